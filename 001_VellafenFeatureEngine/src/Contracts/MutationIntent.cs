@@ -1,0 +1,22 @@
+using System.Text.Json.Serialization;
+
+namespace Vellafen.FeatureEngine.Contracts;
+
+/// <summary>
+/// The durable action an invocation intended to make.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<MutationIntent>))]
+public enum MutationIntent
+{
+    /// <summary>
+    /// Unknown is member zero, so a default value never claims an action.
+    /// </summary>
+    [JsonStringEnumMemberName("unknown")]
+    Unknown,
+    [JsonStringEnumMemberName("create")]
+    Create,
+    [JsonStringEnumMemberName("edit")]
+    Edit,
+    [JsonStringEnumMemberName("delete")]
+    Delete
+}

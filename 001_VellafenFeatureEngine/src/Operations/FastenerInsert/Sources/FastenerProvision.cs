@@ -1,0 +1,17 @@
+using System.Linq;
+using System.Text.Json;
+using Vellafen.DocumentStore;
+using Vellafen.FeatureEngine.Catalog;
+using Vellafen.SchemaGuard;
+using Vellafen.SchemaGuard.Documents;
+
+namespace Vellafen.FeatureEngine.Operations.FastenerInsert.Sources
+{
+    // What a source hands the op: the file to insert, sized, and where it came from.
+    public sealed record FastenerProvision(
+        FastenerSourceKind Source,
+        string ScrewFilePath,
+        ScrewSize Size,
+        double ShankLengthMm,
+        string Note);
+}

@@ -1,0 +1,1 @@
+// The dialogue is held per client conversation; see DrawingChatTranscript and DrawingChatSessions.

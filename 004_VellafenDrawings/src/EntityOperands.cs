@@ -1,0 +1,1 @@
+using Vellafen.Drawings.Reference.Ddm;

@@ -1,0 +1,3 @@
+using Vellafen.Drawings.Contracts.Program;
+
+namespace Vellafen.Drawings.Execution.Toolbox;

@@ -1,0 +1,108 @@
+using System.Collections.Generic;
+using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
+
+namespace Vellafen.AddIn.Core.DynamicContext;
+
+// The row a mate earns when the machine read its subjects: its type, its entity count, its tuning parameters
+// and the entities it names. Parameters are read by name, so a value SolidWorks does not report is simply
+// absent from the row.
+internal static class MateRowProjection
+{
+    // The row's keys.
+    internal const string PidKey = "pid";
+    internal const string NameKey = "name";
+    internal const string MateTypeKey = "mateType";
+    internal const string EntityCountKey = "entityCount";
+    internal const string OwningComponentKey = "owningComponent";
+    // The distinct components an entity names, in entity order — how many parts a mate ties together.
+    // Repeats dropped: two entities on one part count once. Omitted where no entity resolved to a component.
+    internal const string JoinsKey = "joins";
+    internal const string EntitiesKey = "entities";
+    internal const string EntitiesFolderName = "__Entities";
+    internal static Dictionary<string, object?> Build(string pid, string qualifiedName, string owningComponent,
+        IDictionary<string, object?> properties, IReadOnlyList<FeatureTreeNode>? children = null)
+    {
+        // Type and entity count are always present, defaulting to "" and 0 when absent, so a
+        // reader can rely on these keys.
+        var row = new Dictionary<string, object?>
+        {
+            [PidKey] = pid,
+            [NameKey] = qualifiedName,
+            [MateTypeKey] = Read(properties, "mateTypeName") ?? "",
+            [EntityCountKey] = Read(properties, "mateEntityCount") ?? 0,
+        };
+        // An empty owning component leaves the key out rather than writing an empty string.
+        if (owningComponent.Length > 0)
+            row[OwningComponentKey] = owningComponent;
+        foreach (string key in ParameterKeys)
+        {
+            object? value = Read(properties, key);
+            // Only reported parameters are copied; a null value is treated exactly like a missing
+            // key.
+            if (value != null) row[key] = value;
+        }
+        var entities = EntityRows(children);
+        if (entities.Count > 0)
+        {
+            row[EntitiesKey] = entities;
+            // Parts tied together: the distinct owning components, first-seen order. Two entities on one part
+            // count once; the full list stays in "entities".
+            var joins = new List<string>();
+            // Linear Contains keeps first-seen order; entity lists are short, so the quadratic
+            // scan costs little.
+            foreach (Dictionary<string, object?> entity in entities)
+                if (entity.TryGetValue("componentName", out object? c) && c is string n && n.Length > 0 && !joins.Contains(n))
+                    joins.Add(n);
+            // Omitted when no entity named a component, so "joins" never appears empty.
+            if (joins.Count > 0)
+                row[JoinsKey] = joins;
+        }
+        return row;
+    }
+
+    // The subfeature SolidWorks files every entity under, found by name.
+    private static List<Dictionary<string, object?>> EntityRows(IReadOnlyList<FeatureTreeNode>? children)
+    {
+        var rows = new List<Dictionary<string, object?>>();
+        if (children == null) return rows;
+        foreach (FeatureTreeNode child in children)
+        {
+            // Only the subfeature named exactly "__Entities" (ordinal match) holds entities; other
+            // children are ignored.
+            if (child.Name != EntitiesFolderName || child.Children == null) continue;
+            foreach (FeatureTreeNode entity in child.Children)
+            {
+                var row = new Dictionary<string, object?>();
+                foreach (string key in EntityKeys)
+                {
+                    // The cast assumes the node's properties are a Dictionary; any other
+                    // implementation throws InvalidCastException here.
+                    object? value = Read((Dictionary<string, object?>)entity.Properties, key);
+                    if (value != null) row[key] = value;
+                }
+                // An entity carrying none of the listed keys is dropped, so "entities" holds only
+                // rows with content.
+                if (row.Count > 0) rows.Add(row);
+            }
+        }
+        return rows;
+    }
+
+    private static object? Read(IDictionary<string, object?> properties, string key)
+        => properties.TryGetValue(key, out object? v) ? v : null;
+
+    // Every mate's tuning, read by name: alignment, flip state, category, distance and angle values and their
+    // limits. Parameters SolidWorks does not report on a mate are simply absent from its properties.
+    private static readonly string[] ParameterKeys =
+    [
+        "mateAlignmentName", "mateFlipped", "mateCanBeFlipped",
+        "mateCategory",
+        "mateDistanceMm", "mateAngleDeg", "mateIsLimit",
+        "mateMinDistanceMm", "mateMaxDistanceMm", "mateMinAngleDeg", "mateMaxAngleDeg",
+    ];
+
+    // The geometry behind a mate's entity count: each entity's own type, the part it resolved to, and its
+    // position, axis and radius where present.
+    private static readonly string[] EntityKeys =
+        ["index", "mateEntityTypeName", "componentName", "componentPid", "ownerFeatureName", "originMm", "axisUnit", "radiusMm"];
+}
