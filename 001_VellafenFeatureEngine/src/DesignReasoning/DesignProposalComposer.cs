@@ -68,9 +68,9 @@ public static class DesignProposalComposer
 
             // Component 1 — output/axis shaft.
             var shaft = PreliminarySizing.SizeShaftForBendingAndTorsion(
-                momentNm: f.Value * PreliminarySizing.MmToM(reach),
+                bendingMomentNm: f.Value * PreliminarySizing.MmToM(reach),
                 torqueNm: torque.RequiredTorqueNm,
-                mat: mat, safetyFactor: 2.0);
+                material: mat, safetyFactor: 2.0);
             components.Add(new ProposedComponent("Output shaft / axis pin", "rotating structural", shaft.Summary, shaft.Assumptions));
 
             // Component 2 — support bearing.

@@ -70,7 +70,7 @@ public static class MaterialLibrary
 
     /// <summary>The grade tokens named above.</summary>
     private static readonly IReadOnlySet<string> GradeTokens =
-        Grades.SelectMany(grade => TokensOf(grade.Name)).ToHashSet(StringComparer.Ordinal);
+        Grades.SelectMany(grade => TokensOf(grade.Name)).ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 
     /// <summary>Whether a material string names a grade or a family this library knows.</summary>
     public static bool NamesAMaterial(string text)
