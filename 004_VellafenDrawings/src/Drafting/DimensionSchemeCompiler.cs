@@ -595,19 +595,3 @@ public static class DimensionSchemeCompiler
     /// </summary>
     private static string Size(double mm) => mm.ToString(SizeFormat, CultureInfo.InvariantCulture);
 }
-
-public sealed record DimensionSchemeInput(
-    ModelGeometryIndex Geometry,
-    List<ProgramView> Views,
-    FamilyTable Family,
-    ProgramArchetype Archetype,
-    ProgramDimensionScheme Scheme,
-    double EdgeBreakThresholdMm);
-
-/// <summary>The compiled scheme: datum plan, dimension intents, coverage, and any reviewable findings.</summary>
-public sealed record DimensionSchemeResult(
-    List<DatumPlan> Datums,
-    List<DimensionIntent> Intents,
-    CoverageReport Coverage,
-    List<ProgramMarker> Markers,
-    List<string> Review);

@@ -155,8 +155,3 @@ public sealed record ReferenceTableEntry(
     // The revision rows the table carries, where it is a revision block.
     public IReadOnlyList<RevisionRow> Revisions { get; init; } = [];
 }
-
-public sealed record ReferenceBomShape(
-    string Type,
-    string Numbering,
-    bool DetailedCutList);

@@ -168,9 +168,3 @@ public sealed class ReplicaLog
     /// <summary>Where each line goes besides the trace, when something listens.</summary>
     public Action<string>? Sink { get; set; }
 }
-
-/// <summary>
-/// What an element gave up when the unit it was in was abandoned whole, so that the unit
-/// counts once rather than once for each part of it.
-/// </summary>
-internal sealed record ReplicaLeftOut(string Phase, string Element, string Printed);

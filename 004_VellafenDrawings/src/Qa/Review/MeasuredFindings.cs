@@ -505,12 +505,3 @@ public sealed class MeasuredFindings
     /// </summary>
     private static ReviewSubject Named(string kind, string? text) => new(kind, PackText.Clean(text, SubjectChars));
 }
-
-/// <summary>One group of findings the reader rules on together.</summary>
-/// <param name="Subjects">The constructs the group's first line names.</param>
-/// <param name="More">How many more lines the group's subjects would fill.</param>
-/// <param name="Size">The drawing's text floor in millimetres, for too-small-text groups only.</param>
-public sealed record MeasuredGroup(string Id, ReviewFoundKind Kind, string? ViewId, IReadOnlyList<string> Cites, IReadOnlyList<ReviewSubject> Subjects, int More, double? Size, IReadOnlyList<string> Codes, IReadOnlyList<string> Messages);
-
-/// <summary>A finding left out of the review, and why.</summary>
-public sealed record MeasuredSkip(string Kind, string Code, IReadOnlyList<string> Cites, string Because);
