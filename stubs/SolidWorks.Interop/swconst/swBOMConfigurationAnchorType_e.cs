@@ -1,0 +1,11 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swBOMConfigurationAnchorType_e
+{
+    swBOMConfigurationAnchor_BottomLeft = 0,
+    swBOMConfigurationAnchor_BottomRight = 1,
+    swBOMConfigurationAnchor_TopLeft = 2,
+    swBOMConfigurationAnchor_TopRight = 3,
+}

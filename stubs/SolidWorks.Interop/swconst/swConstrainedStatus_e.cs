@@ -1,0 +1,12 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swConstrainedStatus_e
+{
+    swFullyConstrained = 0,
+    swInvalidSolution = 1,
+    swNoSolution = 2,
+    swOverConstrained = 3,
+    swUnknownConstraint = 4,
+}

@@ -1,0 +1,12 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swDetailingStandard_e
+{
+    swDetailingStandardANSI = 0,
+    swDetailingStandardDIN = 1,
+    swDetailingStandardGB = 2,
+    swDetailingStandardISO = 3,
+    swDetailingStandardJIS = 4,
+}

@@ -1,0 +1,11 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swDetailingViewLabelsDelimiter_e
+{
+    swDetailingViewLabelsDelimiter_numberX = 0,
+    swDetailingViewLabelsDelimiter_XcolonXparen = 1,
+    swDetailingViewLabelsDelimiter_XslashX = 2,
+    swDetailingViewLabelsDelimiter_XslashXparen = 3,
+}

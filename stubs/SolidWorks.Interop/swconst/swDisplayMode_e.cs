@@ -1,0 +1,11 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swDisplayMode_e
+{
+    swWIREFRAME = 0,
+    swHIDDEN_GREYED = 1,
+    swSHADED = 3,
+    swSHADED_EDGES = 7,
+}

@@ -1,0 +1,13 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swDrawingViewTypes_e
+{
+    swDrawingSheet = 1,
+    swDrawingSectionView = 2,
+    swDrawingDetailView = 3,
+    swDrawingProjectedView = 4,
+    swDrawingAuxiliaryView = 5,
+    swDrawingNamedView = 7,
+}

@@ -1,0 +1,13 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swLengthUnit_e
+{
+    swCM = 0,
+    swFEET = 1,
+    swFEETINCHES = 2,
+    swINCHES = 3,
+    swMETER = 4,
+    swMM = 5,
+}

@@ -1,0 +1,10 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+[System.Flags]
+public enum swSaveAsOptions_e
+{
+    swSaveAsOptions_Silent = 1,
+    swSaveAsOptions_Copy = 2,
+}

@@ -1,0 +1,12 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swUserPreferenceTextFormat_e
+{
+    swDetailingAuxView_ScaleTextFormat = 0,
+    swDetailingDetailView_ScaleTextFormat = 1,
+    swDetailingMiscView_ScaleTextFormat = 2,
+    swDetailingOrthoView_ScaleTextFormat = 3,
+    swDetailingSectionLabelScaleTextFormat = 4,
+}

@@ -1,0 +1,11 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swUserUnitsType_e
+{
+    swAngleUnit = 0,
+    swAngleUnits = swAngleUnit,
+    swLengthUnit = 1,
+    swLengthUnits = swLengthUnit,
+}

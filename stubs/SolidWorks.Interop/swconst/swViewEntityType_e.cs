@@ -1,0 +1,11 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.swconst, the host CAD system, not rebuilt):
+// the members the project names; values worked out from the project's code, not the maker's.
+namespace SolidWorks.Interop.swconst;
+
+public enum swViewEntityType_e
+{
+    swViewEntityType_Edge = 0,
+    swViewEntityType_Face = 1,
+    swViewEntityType_SilhouetteEdge = 2,
+    swViewEntityType_Vertex = 3,
+}
