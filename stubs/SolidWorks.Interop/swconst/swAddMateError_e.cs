@@ -5,10 +5,10 @@ namespace SolidWorks.Interop.swconst;
 public enum swAddMateError_e
 {
     swAddMateError_ErrorUknown = 0,
-    swAddMateError_IncorrectAlignment = 1,
-    swAddMateError_IncorrectGearRatios = 2,
-    swAddMateError_IncorrectMateType = 3,
-    swAddMateError_IncorrectSelections = 4,
-    swAddMateError_NoError = 5,
+    swAddMateError_NoError = 1,
+    swAddMateError_IncorrectAlignment = 2,
+    swAddMateError_IncorrectGearRatios = 3,
+    swAddMateError_IncorrectMateType = 4,
+    swAddMateError_IncorrectSelections = 5,
     swAddMateError_OverDefinedAssembly = 6,
 }

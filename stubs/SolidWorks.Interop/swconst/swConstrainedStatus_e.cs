@@ -4,9 +4,9 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swConstrainedStatus_e
 {
-    swFullyConstrained = 0,
-    swInvalidSolution = 1,
-    swNoSolution = 2,
-    swOverConstrained = 3,
-    swUnknownConstraint = 4,
+    swUnknownConstraint = 1,
+    swFullyConstrained = 3,
+    swOverConstrained = 4,
+    swNoSolution = 5,
+    swInvalidSolution = 6,
 }

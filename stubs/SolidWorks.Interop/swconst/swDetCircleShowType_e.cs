@@ -4,5 +4,5 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swDetCircleShowType_e
 {
-    swDetCircleCIRCLE = 0,
+    swDetCircleCIRCLE = 1,
 }

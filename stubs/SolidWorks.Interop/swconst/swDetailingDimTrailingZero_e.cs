@@ -4,7 +4,7 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swDetailingDimTrailingZero_e
 {
-    swDimRemoveTrailingZeroes = 0,
+    swDimSmartTrailingZeroes = 0,
     swDimShowTrailingZeroes = 1,
-    swDimSmartTrailingZeroes = 2,
+    swDimRemoveTrailingZeroes = 2,
 }

@@ -4,6 +4,6 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swDimensionDrivenState_e
 {
-    swDimensionDriven = 0,
-    swDimensionDriving = 1,
+    swDimensionDriven = 1,
+    swDimensionDriving = 2,
 }

@@ -5,8 +5,8 @@ namespace SolidWorks.Interop.swconst;
 public enum swDimensionTextParts_e
 {
     swDimensionTextAll = 0,
-    swDimensionTextCalloutAbove = 1,
-    swDimensionTextCalloutBelow = 2,
-    swDimensionTextPrefix = 3,
+    swDimensionTextPrefix = 1,
+    swDimensionTextCalloutAbove = 2,
+    swDimensionTextCalloutBelow = 3,
     swDimensionTextSuffix = 4,
 }

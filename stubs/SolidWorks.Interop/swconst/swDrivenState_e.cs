@@ -4,6 +4,6 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swDrivenState_e
 {
-    swDrivenStateDriven = 0,
-    swDrivenStateDriving = 1,
+    swDrivenStateDriven = 1,
+    swDrivenStateDriving = 2,
 }

@@ -4,5 +4,5 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swDwgPaperSizes_e
 {
-    swDwgPapersUserDefined = 0,
+    swDwgPapersUserDefined = 12,
 }

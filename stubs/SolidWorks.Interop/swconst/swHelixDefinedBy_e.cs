@@ -4,8 +4,8 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swHelixDefinedBy_e
 {
-    swHelixDefinedByHeightAndPitch = 0,
+    swHelixDefinedByPitchAndRevolution = 0,
     swHelixDefinedByHeightAndRevolution = 1,
-    swHelixDefinedByPitchAndRevolution = 2,
+    swHelixDefinedByHeightAndPitch = 2,
     swHelixDefinedBySpiral = 3,
 }

@@ -2,8 +2,9 @@
 // the members the project names; values worked out from the project's code, not the maker's.
 namespace SolidWorks.Interop.swconst;
 
+[System.Flags]
 public enum swRefPlaneReferenceConstraints_e
 {
-    swRefPlaneReferenceConstraint_Angle = 0,
-    swRefPlaneReferenceConstraint_Distance = 1,
+    swRefPlaneReferenceConstraint_Distance = 8,
+    swRefPlaneReferenceConstraint_Angle = 16,
 }

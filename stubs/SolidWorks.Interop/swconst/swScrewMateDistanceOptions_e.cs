@@ -4,6 +4,6 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swScrewMateDistanceOptions_e
 {
-    swScrewMateDistanceOptions_DistancePerRevolution = 0,
-    swScrewMateDistanceOptions_RevolutionsPerLength = 1,
+    swScrewMateDistanceOptions_RevolutionsPerLength = 0,
+    swScrewMateDistanceOptions_DistancePerRevolution = 1,
 }

@@ -6,6 +6,6 @@ public enum swSuppressionError_e
 {
     swBadComponent = 0,
     swBadSuppressionState = 1,
-    swSuppressionChangeFailed = 2,
-    swSuppressionChangeOk = 3,
+    swSuppressionChangeOk = 2,
+    swSuppressionChangeFailed = 3,
 }

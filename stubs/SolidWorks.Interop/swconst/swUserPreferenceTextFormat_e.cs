@@ -5,8 +5,8 @@ namespace SolidWorks.Interop.swconst;
 public enum swUserPreferenceTextFormat_e
 {
     swDetailingAuxView_ScaleTextFormat = 0,
-    swDetailingDetailView_ScaleTextFormat = 1,
-    swDetailingMiscView_ScaleTextFormat = 2,
-    swDetailingOrthoView_ScaleTextFormat = 3,
-    swDetailingSectionLabelScaleTextFormat = 4,
+    swDetailingDetailView_ScaleTextFormat = 2,
+    swDetailingMiscView_ScaleTextFormat = 3,
+    swDetailingOrthoView_ScaleTextFormat = 4,
+    swDetailingSectionLabelScaleTextFormat = 5,
 }
