@@ -1,0 +1,129 @@
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Vellafen.AddIn.Core.Chat;
+using Vellafen.Shared;
+using VellafenCloud;
+using Xunit;
+
+namespace Vellafen.Tests.Cloud;
+
+/// <summary>
+/// The add-in's own wire contracts and readers against the stand-in for the hosted VELLAFEN API
+/// (its HTTP clients do not compile yet; these tests go through the parts of them that do).
+/// </summary>
+public class CloudApiTests
+{
+    private const string Email = "ann@example.test";
+    private const string Password = "correct horse";
+
+    private static CloudServer Started(Action<CloudSettings>? configure = null)
+    {
+        var settings = new CloudSettings();
+        settings.Accounts.Add(new CloudAccount { Email = Email, Password = Password, Name = "Ann" });
+        configure?.Invoke(settings);
+        var server = new CloudServer(settings);
+        server.Start();
+        return server;
+    }
+
+    private static async Task<(HttpStatusCode Status, string Body)> SendAsync(
+        CloudServer server, HttpMethod method, string path, JObject? body = null, string? token = null, string? mode = null)
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(method, server.BaseUrl + path);
+        if (body != null) request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
+        if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        if (mode != null) request.Headers.TryAddWithoutValidation("X-Vellafen-Mode", mode);
+        using var response = await http.SendAsync(request);
+        return (response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    private static async Task<string> SignInAsync(CloudServer server)
+    {
+        var (status, body) = await SendAsync(server, HttpMethod.Post, "/api/auth/signin",
+            new JObject { ["email"] = Email, ["password"] = Password });
+        Assert.Equal(HttpStatusCode.OK, status);
+        return JObject.Parse(body)["accessToken"]!.ToString();
+    }
+
+    [Fact]
+    public async Task A_created_chat_is_listed_and_loaded_with_its_message_through_the_chat_readers()
+    {
+        using var server = Started();
+        var token = await SignInAsync(server);
+
+        var created = ChatCreation.FromResponse(JObject.Parse((await SendAsync(server, HttpMethod.Post, "/api/v1/chats",
+            new JObject { ["initialQuery"] = "make a bracket" }, token)).Body));
+        Assert.NotNull(created);
+        Assert.True(created!.Retained);
+        var append = await SendAsync(server, HttpMethod.Post, "/api/v1/chats/" + created.ChatId + "/messages",
+            new JObject { ["role"] = "user", ["text"] = "10 mm thick", ["writeId"] = "w-1" }, token);
+        Assert.True(ChatWriteAck.Of(JObject.Parse(append.Body)).Stored);
+
+        var listed = ChatResponses.Listed((await SendAsync(server, HttpMethod.Get, "/api/v1/chats?limit=10", token: token)).Body);
+        var loaded = ChatResponses.One((await SendAsync(server, HttpMethod.Get, "/api/v1/chats/" + created.ChatId, token: token)).Body);
+
+        Assert.Equal(created.ChatId, Assert.Single(listed).ChatId);
+        Assert.Equal("10 mm thick", Assert.Single(loaded!.Messages).Text);
+    }
+
+    [Fact]
+    public async Task Company_rules_are_saved_and_loaded_and_text_over_the_wires_cap_is_refused_with_its_code()
+    {
+        using var server = Started();
+        var token = await SignInAsync(server);
+        var wire = TextSettingWire.CompanyRules;
+
+        await SendAsync(server, HttpMethod.Put, wire.Route, new JObject { [wire.TextField] = "Use M6 screws." }, token);
+        var loaded = JObject.Parse((await SendAsync(server, HttpMethod.Get, wire.Route, token: token)).Body);
+        var refused = await SendAsync(server, HttpMethod.Put, wire.Route, new JObject { [wire.TextField] = new string('x', wire.MaxChars + 1) }, token);
+
+        Assert.Equal("Use M6 screws.", loaded[wire.TextField]!.ToString());
+        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+        Assert.Equal(wire.TooLongError, JObject.Parse(refused.Body)[ErrorCodes.Key]!.ToString());
+    }
+
+    [Fact]
+    public async Task An_unpaid_account_is_refused_agent_turns_until_its_plan_is_set()
+    {
+        using var server = Started();
+        var token = await SignInAsync(server);
+        var turn = new JObject { ["messages"] = new JArray(new JObject { ["role"] = "user", ["content"] = new JArray(new JObject { ["text"] = "add a fillet" }) }) };
+
+        var unpaid = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent");
+        server.SetPlan(Email, "professional");
+        var paid = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent");
+
+        Assert.Equal(HttpStatusCode.Forbidden, unpaid.Status);
+        Assert.Equal(ErrorCodes.PlanForbidden, JObject.Parse(unpaid.Body)[ErrorCodes.Key]!.ToString());
+        Assert.Equal(HttpStatusCode.OK, paid.Status);
+    }
+
+    [Fact]
+    public async Task The_version_feed_offers_an_installer_whose_digest_matches_the_download()
+    {
+        var installer = Path.GetTempFileName();
+        File.WriteAllText(installer, "installer bytes");
+        try
+        {
+            using var server = Started(s => { s.Version = "9.1.0"; s.InstallerPath = installer; });
+
+            var feed = JObject.Parse((await SendAsync(server, HttpMethod.Get, "/api/v1/version")).Body);
+            using var http = new HttpClient();
+            var downloaded = await http.GetByteArrayAsync(feed[VersionFeedWire.InstallerUrl]!.ToString());
+            using var sha = SHA256.Create();
+            var digest = BitConverter.ToString(sha.ComputeHash(downloaded)).Replace("-", "").ToLowerInvariant();
+
+            Assert.Equal("9.1.0", feed[VersionFeedWire.LatestVersion]!.ToString());
+            Assert.True(InstallerDigest.IsSha256Hex(feed[VersionFeedWire.InstallerSha256]!.ToString()));
+            Assert.Equal(digest, feed[VersionFeedWire.InstallerSha256]!.ToString());
+        }
+        finally
+        {
+            File.Delete(installer);
+        }
+    }
+}
