@@ -110,11 +110,16 @@ internal static class Plans
         _ => 700_000L,
     };
 
-    /// <summary>The free plan runs the ask and imagine modes only.</summary>
+    /// <summary>Every plan runs ask and imagine; agent needs a paid plan, drawings a plan that includes them.</summary>
     public static bool AllowsMode(string plan, string? mode)
     {
         var m = string.IsNullOrWhiteSpace(mode) ? "ask" : mode!.Trim().ToLowerInvariant();
-        return plan != Free || m == "ask" || m == "imagine";
+        return m switch
+        {
+            "ask" or "imagine" => true,
+            "drawings" => Drawings(plan),
+            _ => Agent(plan),
+        };
     }
 
     public static bool Agent(string plan) => plan != Free;

@@ -264,7 +264,7 @@ public sealed partial class CloudServer
         }
         else
         {
-            foreach (var chunk in Regex.Split(answer.Text ?? "", @"(?<=\s)").Where(c => c.Length > 0))
+            foreach (var chunk in Regex.Matches(answer.Text ?? "", @"[\s\S]{1,40}(?:\s+|$)|[\s\S]{1,40}").Cast<Match>().Select(m => m.Value))
                 line(new JsonObject { ["kind"] = "contentBlockDeltaText", ["index"] = 0, ["text"] = chunk });
         }
         if (saved.Count > 0)
