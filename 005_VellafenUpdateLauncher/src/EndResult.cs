@@ -11,4 +11,9 @@ internal enum EndResult
     NotHung,
     Survived,
     Refused,
+    Killed,
+    Closed,
+    Failed,
+    SurvivedGrace,
+    NotOurs,
 }

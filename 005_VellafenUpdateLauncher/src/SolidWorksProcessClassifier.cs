@@ -30,7 +30,7 @@ internal static class SolidWorksProcessClassifier
             {
                 // Every snapshot lands in exactly one list, so both lists together always hold
                 // every input.
-                if (p.HasMainWindow)
+                if (p.HasVisibleWindow)
                     real.Add(p);
                 else
                     orphans.Add(p);

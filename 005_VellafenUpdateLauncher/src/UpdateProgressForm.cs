@@ -117,12 +117,12 @@ internal sealed class UpdateProgressForm : Form, ISolidWorksWaitView
     }
 
     /// <summary>Shows one step of the update; a number makes the bar determinate, otherwise it stays indeterminate.</summary>
-    public void SetStage(string title, string detail, int? percent = null, string? step = null)
+    public void SetStage(string title, string detail, int? progressPercent = null, string? activeStep = null)
         => OnUiThread(() =>
     {
-        Show(title, detail, percent, onTop: true);
+        Show(title, detail, progressPercent, onTop: true);
         // A null step clears any text left over from the previous stage.
-        _stepLabel.Text = step ?? "";
+        _stepLabel.Text = activeStep ?? "";
         HideAction();
     });
 

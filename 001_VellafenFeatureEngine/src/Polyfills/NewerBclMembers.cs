@@ -13,4 +13,10 @@ public static class NewerBclMembers
         public static string Concat(ReadOnlySpan<char> first, ReadOnlySpan<char> second, ReadOnlySpan<char> third) =>
             first.ToString() + second.ToString() + third.ToString();
     }
+
+    extension(Task)
+    {
+        public static Task Delay(TimeSpan delay, TimeProvider timeProvider, CancellationToken cancellationToken = default) =>
+            timeProvider.Delay(delay, cancellationToken);
+    }
 }
