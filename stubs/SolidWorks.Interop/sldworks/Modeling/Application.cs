@@ -1,0 +1,44 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
+// SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.Interop.sldworks;
+
+public partial interface ISldWorks
+{
+    object ActivateDoc3(string title, bool arg2, int arg3, ref int activateErrors);
+    object ActiveDoc { get; }
+    void CloseDoc(string name);
+    object GetDocuments();
+    int GetErrorMessages(out object arg1, out object arg2, out object arg3);
+    string GetExecutablePath();
+    object GetFirstDocument();
+    object GetImportFileData(string path);
+    object GetMathUtility();
+    object GetOpenDocumentByName(string path);
+    double GetUserPreferenceDoubleValue(int arg1);
+    int GetUserPreferenceIntegerValue(int arg1);
+    string GetUserPreferenceStringValue(int swHoleWizardToolBoxFolder);
+    bool GetUserPreferenceToggle(int arg1);
+    IModelDoc2 IActiveDoc2 { get; }
+    object IsSame(object observed, object wanted);
+    IModelDoc2 LoadFile4(string path, string empty, object fileDetails, ref int errors);
+    object NewDocument(string template, int arg2, int arg3, int arg4);
+    IModelDoc2 OpenDoc6(string path, int arg2, int arg3, string empty, ref int errors, ref int warnings);
+    object SetUserPreferenceDoubleValue(int arg1, double value);
+    object SetUserPreferenceIntegerValue(int arg1, int value);
+    object SetUserPreferenceToggle(int arg1, bool value);
+}
+
+public partial interface SldWorks : ISldWorks, DSldWorksEvents_Event
+{
+}
+
+public partial interface DSldWorksEvents_Event
+{
+    event DSldWorksEvents_ActiveDocChangeNotifyEventHandler ActiveDocChangeNotify;
+    event DSldWorksEvents_FileCloseNotifyEventHandler FileCloseNotify;
+}
+
+public delegate int DSldWorksEvents_ActiveDocChangeNotifyEventHandler();
+public delegate int DSldWorksEvents_FileCloseNotifyEventHandler(string fileName, int reason);

@@ -1,0 +1,151 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
+// SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.Interop.sldworks;
+
+public partial interface IWizardHoleFeatureData2
+{
+    bool AccessSelections(IModelDoc2 targetDoc, IComponent2 component);
+    bool ChangeStandard(int standard, int fastenerType, string callout);
+    double CounterBoreDepth { get; }
+    double CounterBoreDiameter { get; set; }
+    double CounterDrillDiameter { get; set; }
+    double CounterSinkAngle { get; }
+    double CounterSinkDiameter { get; set; }
+    double Depth { get; }
+    double Diameter { get; set; }
+    int EndCondition { get; set; }
+    string FastenerSize { get; }
+    string FastenerType { get; }
+    int FastenerType2 { get; }
+    double GetSketchPointCount();
+    double HoleDepth { get; set; }
+    double HoleDiameter { get; set; }
+    double MajorDiameter { get; set; }
+    double MinorDiameter { get; set; }
+    void ReleaseSelectionAccess();
+    string Standard { get; }
+    int Standard2 { get; }
+    double TapDrillDepth { get; set; }
+    double TapDrillDiameter { get; set; }
+    int TapType { get; }
+    string ThreadClass { get; }
+    double ThreadDepth { get; set; }
+    double ThreadDiameter { get; set; }
+    double ThruHoleDiameter { get; set; }
+    int Type { get; }
+}
+
+public partial interface IExtrudeFeatureData2
+{
+    bool AccessSelections(IModelDoc2 doc, IComponent2 component);
+    bool BothDirections { get; set; }
+    double GetDepth(bool forwardDir);
+    double GetDraftAngle(bool forward);
+    bool GetDraftOutward(bool direction1);
+    int GetEndCondition(bool forward);
+    object GetFace(bool forward);
+    double GetWallThickness(bool arg1);
+    bool IsBossFeature();
+    bool IsThinFeature();
+    void ReleaseSelectionAccess();
+    bool ReverseDirection { get; set; }
+    object SetDepth(bool forwardDir, double priorD1);
+    object SetEndCondition(bool forward, int priorCond);
+    void SetFace(bool forward, object face);
+}
+
+public partial interface IChamferFeatureData2
+{
+    bool AccessSelections(IModelDoc2 topDoc, IComponent2 component);
+    double EdgeChamferAngle { get; set; }
+    double GetEdgeChamferDistance(int arg1);
+    int GetEdgeCount();
+    double GetVertexChamferDistance(int arg1);
+    void ReleaseSelectionAccess();
+    object SetEdgeChamferDistance(int arg1, double d1Meters);
+    object SetVertexChamferDistance(int side, double d1Meters);
+    int Type { get; }
+}
+
+public partial interface ISimpleFilletFeatureData2
+{
+    void AccessSelections(IModelDoc2 topDoc, IComponent2 component);
+    double DefaultRadius { get; set; }
+    object Edges { get; set; }
+    int FilletItemsCount { get; }
+    object GetFilletItemAtIndex(int index);
+    double GetRadius(object item);
+    bool IsMultipleRadius { get; }
+    void ReleaseSelectionAccess();
+    void SetRadius(object item, double arg2);
+    int Type { get; }
+}
+
+public partial interface IVariableFilletFeatureData2
+{
+    bool AccessSelections(IModelDoc2 topDoc, IComponent2 component);
+    double DefaultRadius { get; set; }
+    double GetControlPointRadiusAtIndex(int index, ref double location, ref object edge);
+    int GetControlPointsCount();
+    object GetFilletEdgeAtIndex(int arg1);
+    double GetRadius(object startVertex);
+    bool PropagateToTangentFaces { get; set; }
+    void ReleaseSelectionAccess();
+    object SetControlPointRadiusAtIndex(int index, double location, double arg3);
+    void SetRadius(object startVertex, double startRadiusMeters);
+}
+
+public partial interface ILoftFeatureData
+{
+    int GetProfileCount();
+    double GetWallThickness(bool arg1);
+}
+
+public partial interface IRefPlaneFeatureData
+{
+    sbyte Angle { get; }
+    sbyte Distance { get; }
+}
+
+public partial interface ILinearPatternFeatureData
+{
+    double D1Spacing { get; }
+    int D1TotalInstances { get; }
+    double D2Spacing { get; }
+    int D2TotalInstances { get; }
+    int GetSkippedItemCount();
+    object GetTransform(int index);
+    object PatternFeatureArray { get; }
+}
+
+public partial interface ICircularPatternFeatureData
+{
+    bool EqualSpacing { get; }
+    int GetSkippedItemCount();
+    object GetTransform(int index);
+    object PatternFeatureArray { get; }
+    double Spacing { get; }
+    int TotalInstances { get; }
+}
+
+public partial interface ICurveDrivenPatternFeatureData
+{
+    object PatternFeatureArray { get; }
+}
+
+public partial interface IFillPatternFeatureData
+{
+    object PatternFeatureArray { get; }
+}
+
+public partial interface ISketchPatternFeatureData
+{
+    object PatternFeatureArray { get; }
+}
+
+public partial interface ITablePatternFeatureData
+{
+    object PatternFeatureArray { get; }
+}

@@ -1,0 +1,67 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
+// SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.Interop.sldworks;
+
+public partial interface IConfigurationManager
+{
+    IConfiguration ActiveConfiguration { get; }
+}
+
+public partial interface IConfiguration
+{
+    object AddExplodeStep2(double distanceMeters, int axisIndex, bool reverseDirection, double noRotationRadians, int unknownRotationAxis, bool rotateEachComponentAboutItsOwnOrigin, bool reverseRotation, bool letSolidWorksSpaceTheComponents, ref int errorCode);
+    bool DeleteExplodeStep(string name);
+    object GetExplodeStep(int index);
+    int GetNumberOfExplodeSteps();
+    IComponent2 GetRootComponent3(bool arg1);
+    string Name { get; set; }
+}
+
+public partial interface ICustomPropertyManager
+{
+    int Add3(string name, int typeCode, string value, int arg4);
+    int Delete2(string name);
+    int Get6(string name, bool useCached, out string valOut, out string resolved, out bool wasResolved, out bool linkToProperty);
+    int Set2(string name, string value);
+}
+
+public partial interface CustomPropertyManager : ICustomPropertyManager
+{
+}
+
+public partial interface IEquationMgr
+{
+    int Add(int arg1, string expression);
+    int Add2(int arg1, string expression, bool arg3);
+    int Add3(int arg1, string expression, bool arg3, int swAllConfigurations, object arg5);
+    void Delete(int newIndex);
+    void EvaluateAll();
+    int GetCount();
+    string get_Equation(int index);
+    bool get_GlobalVariable(int i);
+    double get_Value(int index);
+    void set_Equation(int index, string previous);
+}
+
+public partial interface IDimension
+{
+    int DrivenState { get; }
+    object GetFeatureOwner();
+    string GetNameForSelection();
+    double GetSystemValue2(string arg1);
+    object GetSystemValue3(int whichConfig, object configNames);
+    string Name { get; }
+    int SetSystemValue3(double restoreMeters, int whichConfig, object configNamesArg);
+    double SystemValue { get; }
+    new int GetType();
+}
+
+public partial interface IMassProperty2
+{
+    bool IncludeHiddenBodiesOrComponents { get; set; }
+    bool Recalculate();
+    bool UseSystemUnits { get; set; }
+    double Volume { get; }
+}
