@@ -21,6 +21,7 @@ public partial interface ISldWorks
     string GetUserPreferenceStringValue(int swHoleWizardToolBoxFolder);
     bool GetUserPreferenceToggle(int arg1);
     IModelDoc2 IActiveDoc2 { get; }
+    object IFrameObject();
     object IsSame(object observed, object wanted);
     IModelDoc2 LoadFile4(string path, string empty, object fileDetails, ref int errors);
     object NewDocument(string template, int arg2, int arg3, int arg4);

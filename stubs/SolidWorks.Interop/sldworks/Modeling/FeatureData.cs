@@ -41,6 +41,8 @@ public partial interface IExtrudeFeatureData2
 {
     bool AccessSelections(IModelDoc2 doc, IComponent2 component);
     bool BothDirections { get; set; }
+    bool FlipSideToCut { get; }
+    int GetContoursCount();
     double GetDepth(bool forwardDir);
     double GetDraftAngle(bool forward);
     bool GetDraftOutward(bool direction1);
@@ -49,6 +51,7 @@ public partial interface IExtrudeFeatureData2
     double GetWallThickness(bool arg1);
     bool IsBossFeature();
     bool IsThinFeature();
+    bool Merge { get; }
     void ReleaseSelectionAccess();
     bool ReverseDirection { get; set; }
     object SetDepth(bool forwardDir, double priorD1);
@@ -60,12 +63,14 @@ public partial interface IChamferFeatureData2
 {
     bool AccessSelections(IModelDoc2 topDoc, IComponent2 component);
     double EdgeChamferAngle { get; set; }
+    object Edges { get; }
     double GetEdgeChamferDistance(int arg1);
     int GetEdgeCount();
     double GetVertexChamferDistance(int arg1);
     void ReleaseSelectionAccess();
     object SetEdgeChamferDistance(int arg1, double d1Meters);
     object SetVertexChamferDistance(int side, double d1Meters);
+    object TangentPropagation { get; }
     int Type { get; }
 }
 
@@ -105,8 +110,10 @@ public partial interface ILoftFeatureData
 
 public partial interface IRefPlaneFeatureData
 {
+    void AccessSelections(IModelDoc2 model, object arg2);
     sbyte Angle { get; }
     sbyte Distance { get; }
+    void ReleaseSelectionAccess();
 }
 
 public partial interface ILinearPatternFeatureData
@@ -148,4 +155,78 @@ public partial interface ISketchPatternFeatureData
 public partial interface ITablePatternFeatureData
 {
     object PatternFeatureArray { get; }
+}
+
+public partial interface IDraftFeatureData2
+{
+    double Angle { get; }
+    int Type { get; }
+}
+
+public partial interface IHelixFeatureData
+{
+    bool Clockwise { get; }
+    int DefinedBy { get; }
+    double Height { get; }
+    double Pitch { get; }
+    bool ReverseDirection { get; }
+    double Revolution { get; }
+    double StartingAngle { get; }
+    bool Taper { get; }
+    double TaperAngle { get; }
+    bool TaperOutward { get; }
+}
+
+public partial interface ILocalCircularPatternFeatureData
+{
+    bool EqualSpacing { get; set; }
+    bool ReverseDirection { get; set; }
+    double Spacing { get; set; }
+    int TotalInstances { get; set; }
+}
+
+public partial interface ILocalCurvePatternFeatureData
+{
+    int D1AlignmentMethod { get; set; }
+    int D1CurveMethod { get; set; }
+    int D1InstanceCount { get; set; }
+    bool D1IsEqualSpaced { get; set; }
+    bool D1ReverseDirection { get; set; }
+    double D1Spacing { get; set; }
+}
+
+public partial interface ILocalLinearPatternFeatureData
+{
+    bool D1ReverseDirection { get; set; }
+    double D1Spacing { get; set; }
+    int D1TotalInstances { get; set; }
+    bool D2ReverseDirection { get; set; }
+    double D2Spacing { get; set; }
+    int D2TotalInstances { get; set; }
+}
+
+public partial interface IMirrorPatternFeatureData
+{
+    object PatternFeatureArray { get; }
+}
+
+public partial interface IRibFeatureData
+{
+}
+
+public partial interface IRibFeatureData2
+{
+}
+
+public partial interface IShellFeatureData
+{
+    int FacesRemovedCount { get; }
+    double Thickness { get; }
+}
+
+public partial interface ISimpleHoleFeatureData2
+{
+    void AccessSelections(IModelDoc2 topDoc, IComponent2 component);
+    double Diameter { get; set; }
+    void ReleaseSelectionAccess();
 }

@@ -42,6 +42,8 @@ public partial interface IFeatureManager
     object FeatureFillet3(int arg1, double radius, double radius2, double arg4, int constantFilletEdgeMark, int arg6, int arg7, object startRadiusObj, object missing, object missing2, object missing3, object missing4, object missing5, object missing6);
     IFeature FeatureLinearPattern4(int num1, double spacing1M, int num2, double spacing2M, bool flipDir1, bool flipDir2, string arg7, string arg8, bool geometryPattern, bool arg10, bool arg11, bool arg12, bool arg13, bool arg14, bool arg15, bool arg16, bool arg17, bool arg18, double arg19, double arg20);
     IFeature FeatureRevolve2(bool singleDir, bool isSolid, bool isThin, bool isCut, bool reverseDir, bool arg6, int dir1Type, int dir2Type, double dir1Angle, double dir2Angle, bool arg11, bool arg12, double arg13, double arg14, int arg15, double thinThickness, double arg17, bool merge, bool arg19, bool arg20);
+    TreeControlItem GetFeatureTreeRootItem2(int arg1);
+    object GetFeatures(bool arg1);
     IFeature HoleWizard5(int arg1, int standardIndex, int fastenerTypeIndex, string size, short arg5, double diameter, double depth, double length, double value1, double arg10, double arg11, double arg12, double arg13, double arg14, double arg15, double arg16, double arg17, double arg18, double arg19, double arg20, string arg21, bool arg22, bool arg23, bool arg24, bool arg25, bool arg26, bool arg27);
     IFeature InsertCombineFeature(int arg1, Body2 arg2, Body2[] toolBodies);
     IFeature InsertCutBlend(bool closed, bool arg2, bool arg3, double arg4, short arg5, short arg6, bool thinFeature, double arg8, double arg9, short arg10, bool arg11, bool arg12);
@@ -59,7 +61,7 @@ public partial interface IFeatureManager
 
 public partial interface IRefPlane
 {
-    object Transform { get; }
+    IMathTransform Transform { get; }
 }
 
 public partial interface IBodyFolder

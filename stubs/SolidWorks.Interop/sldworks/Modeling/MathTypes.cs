@@ -30,4 +30,9 @@ public partial interface MathVector : IMathVector
 
 public partial interface IMathPoint
 {
+    object ArrayData { get; }
+}
+
+public partial interface MathPoint : IMathPoint
+{
 }

@@ -23,6 +23,7 @@ public partial interface IModelDoc2
     object FirstFeature();
     object GetConfigurationByName(string configurationName);
     object GetConfigurationNames();
+    string GetEntityName(object entity);
     IEquationMgr GetEquationMgr();
     int GetFeatureCount();
     object GetNext();
@@ -32,6 +33,7 @@ public partial interface IModelDoc2
     string GetTitle();
     int GetUserPreferenceIntegerValue(int arg1);
     bool GetUserPreferenceToggle(int value);
+    object GetUserUnit(int arg1);
     void GraphicsRedraw2();
     bool InsertAxis2(bool arg1);
     void InsertFeatureShell(double thicknessMeters, bool outward);
@@ -44,7 +46,8 @@ public partial interface IModelDoc2
     object Parameter(string requestedName);
     int RayIntersections(IBody2[] bodies, double[] originsM, double[] vectors, int arg4, double hitRadiusM, double rayStartOffsetM);
     bool Save3(int thisDocumentOnlyAndSilently, ref int errors, ref int warnings);
-    void SaveAs4(string path, int arg2, int swSaveSilent, ref int errors, ref int warnings);
+    bool SaveAs4(string path, int arg2, int swSaveSilent, ref int errors, ref int warnings);
+    bool SaveBMP(string temporaryPath, int width, int height);
     object SelectionManager { get; }
     void SetTitle2(string title);
     void SetUserPreferenceToggle(int value, bool shown);
@@ -65,6 +68,7 @@ public partial interface ModelDoc2 : IModelDoc2
 public partial interface IModelDocExtension
 {
     bool ChangeSketchPlane(int arg1, object arg2);
+    object CreateMassProperty();
     object CreateMassProperty2();
     bool DeleteSelection2(int options);
     object GetLastFeatureAdded();
@@ -89,6 +93,7 @@ public partial interface IPartDoc
 {
     bool ExportToDWG2(string path, object arg2, int arg3, bool arg4, double[] arg5, bool arg6, bool arg7, int flatPatternGeometryAndBendLines, object arg9);
     object GetBodies2(int btype, bool visibleBodiesOnly);
+    string GetMaterialPropertyName(out string materialDatabase);
     string GetMaterialPropertyName2(string configName, out string arg2);
     object GetPartBox(bool partBoxInSystemUnits);
     bool SaveToFile3(string target, int arg2, int arg3, bool arg4, string empty, out int arg6, out int arg7);

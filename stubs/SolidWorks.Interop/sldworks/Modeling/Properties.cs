@@ -52,16 +52,36 @@ public partial interface IDimension
     string GetNameForSelection();
     double GetSystemValue2(string arg1);
     object GetSystemValue3(int whichConfig, object configNames);
+    int GetToleranceType();
+    object GetToleranceValues();
     string Name { get; }
+    bool ReadOnly { get; }
     int SetSystemValue3(double restoreMeters, int whichConfig, object configNamesArg);
     double SystemValue { get; }
+    double Value { get; }
     new int GetType();
 }
 
 public partial interface IMassProperty2
 {
+    object GetMomentOfInertia(int arg1);
     bool IncludeHiddenBodiesOrComponents { get; set; }
+    object PrincipalMomentsOfInertia { get; }
     bool Recalculate();
     bool UseSystemUnits { get; set; }
     double Volume { get; }
+    object get_PrincipalAxesOfInertia(int axis);
+}
+
+public partial interface IMassProperty
+{
+    object GetMomentOfInertia(int arg1);
+    object PrincipleMomentsOfInertia { get; }
+    object get_PrincipleAxesOfInertia(int axis);
+}
+
+public partial interface IUserUnit
+{
+    string GetFullUnitName(bool arg1);
+    string GetUnitsString(bool arg1);
 }

@@ -50,11 +50,13 @@ public partial interface ISketch
     int GetEllipseCount();
     int GetLineCount();
     object GetReferenceEntity(ref int @type);
+    object GetSketchContours();
     object GetSketchPoints2();
     object GetSketchSegments();
     bool Is3D();
     object ModelToSketchTransform { get; }
     ISketchRelationManager RelationManager { get; }
+    object SafeInvokeInt(string arg1);
 }
 
 public partial interface ISketchSegment
@@ -63,6 +65,7 @@ public partial interface ISketchSegment
     object GetCurve();
     object GetID();
     string GetName();
+    object SafeInvokeInt(string arg1);
     bool Select2(bool arg1, int arg2);
     bool Select4(bool arg1, object arg2);
     new int GetType();
@@ -102,7 +105,10 @@ public partial interface ISketchSpline
 public partial interface ISketchRelation
 {
     object GetEntities();
+    object GetEntitiesType();
     int GetRelationType();
+    object SafeInvokeBool(string arg1);
+    object SafeInvokeObject(string arg1);
 }
 
 public partial interface ISketchRelationManager
@@ -116,4 +122,37 @@ public partial interface ISketchSlot
 {
     double Length { get; }
     double Width { get; }
+}
+
+public partial interface SketchSegment : ISketchSegment
+{
+}
+
+public partial interface ISketchContour
+{
+    object GetSketchSegments();
+    object IsClosed();
+}
+
+public partial interface ISketchEllipse
+{
+    object GetCenterPoint2();
+    object GetEndPoint2();
+    object GetMajorPoint();
+    object GetMajorPoint2();
+    object GetMinorPoint2();
+    object GetStartPoint2();
+}
+
+public partial interface ISketchParabola
+{
+    object GetEndPoint2();
+    object GetStartPoint2();
+}
+
+public partial interface ISketchText
+{
+    object GetTextFormat();
+    void SetTextFormat(bool arg1, ITextFormat fmt);
+    string Text { get; }
 }

@@ -98,8 +98,14 @@ public partial interface ICurve
     object CircleParams { get; }
     object Evaluate2(double pMid, int arg2);
     object GetClosestPointOn(double refX, double refY, double refZ);
+    object GetEllipseParams();
     void GetEndParams(out double arg1, out double arg2, out bool arg3, out bool arg4);
     object IntersectCurve(ICurve curve, double[] candS, double[] candE, double[] selfS, double[] selfE);
     bool IsCircle();
+    bool IsEllipse();
     bool IsLine();
+}
+
+public partial interface Curve : ICurve
+{
 }
