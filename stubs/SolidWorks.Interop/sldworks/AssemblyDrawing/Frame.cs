@@ -1,0 +1,17 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
+// The application frame, model views and the feature tree control.
+
+namespace SolidWorks.Interop.sldworks;
+
+public partial interface IFrame
+{
+}
+
+public partial interface IModelView
+{
+    MathTransform Orientation3 { get; set; }
+}
+
+public partial interface ITreeControlItem
+{
+}

@@ -1,0 +1,74 @@
+// Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
+// Tables: general, BOM and revision tables.
+
+namespace SolidWorks.Interop.sldworks;
+
+public partial interface ITableAnnotation
+{
+    int AnchorType { get; set; }
+    bool Anchored { get; set; }
+    int ColumnCount { get; }
+    IList<bool> ColumnHidden { get; }
+    bool DeleteColumn(int index);
+    bool DeleteRow2(int last, bool arg1);
+    IAnnotation GetAnnotation();
+    ITextFormat GetCellTextFormat(int row, int column);
+    bool GetCellUseDocTextFormat(int row, int column);
+    string GetColumnTitle(int column);
+    int GetColumnType(int column);
+    object GetColumnWidth();
+    double GetColumnWidth(int column);
+    object GetRowHeight();
+    double GetRowHeight(int row);
+    TextFormat GetTextFormat();
+    bool InsertColumn2(int position, int referenceColumn, string title, int arg3);
+    object InsertRow(int tableItemInsertPosition, int last);
+    bool IsCellMerged(int row, int column, ref int withRow, ref int withColumn);
+    bool IsCellTextEditable(int row, int column);
+    bool MergeCells(int top, int left, int bottom, int right);
+    bool MoveColumn(int index, int tableItemInsertPosition, int destination);
+    int RowCount { get; }
+    bool SetCellTextFormat(int row, int column, bool documentFormat, object format);
+    bool SetColumnTitle(int column, string title);
+    void SetColumnType2(int clamped, int columnType, bool countingHiddenColumns);
+    double SetColumnWidth(int column, double width, int sizeCanChange);
+    double SetRowHeight(int row, double height, int sizeCanChange);
+    bool SetTextFormat(bool arg0, object format);
+    string Title { get; set; }
+    bool TitleVisible { get; set; }
+    int TotalColumnCount { get; }
+    int TotalRowCount { get; }
+    int Type { get; }
+    string get_DisplayedText2(int row, int column, bool includesHiddenCells);
+    bool get_RowHidden(int total);
+    string get_Text2(int row, int column, bool includeHiddenColumns);
+    void set_RowHidden(int total, bool arg1);
+    void set_Text2(int row, int column, bool arg2, string text);
+}
+
+public partial interface IBomTableAnnotation
+{
+    IBomFeature BomFeature { get; }
+    bool Dissolve(int index);
+    object GetBomTableSortData();
+    string GetColumnCustomProperty(int column);
+    object GetComponents2(int row, string arg1);
+    object GetModelPathNames(int row, out string item, out string part);
+    bool SetColumnCustomProperty(int index, string property);
+}
+
+public partial interface IBomFeature
+{
+    bool DetailedCutList { get; }
+    string Name { get; }
+    int NumberingTypeOnIndentedBOM { get; }
+    int TableType { get; }
+}
+
+public partial interface IRevisionTableAnnotation
+{
+    int AddRevision(string cell);
+    object DeleteRevision(int id, bool arg1);
+    int GetRowNumberForId(int id);
+    object RevisionTableFeature { get; }
+}
