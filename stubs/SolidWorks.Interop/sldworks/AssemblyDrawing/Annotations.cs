@@ -52,6 +52,7 @@ public partial interface INote
     bool SetText(string drawn);
     bool SetTextFormat(int ownNoteFormat, ITextFormat format);
     void SetTextJustification(int justification);
+    string GetName();
 }
 
 public partial interface IParagraphs
@@ -251,7 +252,7 @@ public partial interface IDisplayDimension
     bool Inspection { get; set; }
     bool IsHoleCallout();
     bool IsReferenceDim();
-    bool MarkedForDrawing { get; }
+    bool MarkedForDrawing { get; set; }
     bool SetOverride(bool arg0, double wanted);
     void SetPrecision3(int arg0, int arg1, int arg2, int arg3);
     bool SetText(int count, string written);
@@ -260,6 +261,8 @@ public partial interface IDisplayDimension
     bool ShowParenthesis { get; set; }
     int Type2 { get; }
     int get_ChamferPrecision(int arg0);
+    string GetNameForSelection();
+    object GetDimension();
 }
 
 public partial interface IDisplayData

@@ -10,6 +10,26 @@ public partial interface IAssemblyDoc
     int GetLightWeightComponentCount();
     bool LightweightAllResolved();
     int ResolveAllLightWeightComponents(bool arg0);
+    int GetComponentCount(bool arg0);
+    int GetExplodedViewCount();
+    IComponent2 AddComponent5(string resolvedPath, int addComponentConfigOptions, string empty, bool arg3, string empty2, double pointX, double pointY, double pointZ);
+    object AddMate5(int mateTypeFromEnum, int alignFromEnum, bool flip, double distance, double distanceAbsUpperLimit, double distanceAbsLowerLimit, double gearRatioNumerator, double gearRatioDenominator, double angle, double angleAbsUpperLimit, double angleAbsLowerLimit, bool forPositioningOnly, bool lockRotation, int widthMateOption, out int errorStatus);
+    bool CreateExplodedView();
+    object CreateMate(object data);
+    object CreateMateData(int swType);
+    void EditAssembly();
+    int EditPart2(bool arg0, bool arg1, ref int editInfo);
+    void FixComponent();
+    object GetBox(int allBodiesOption);
+    object GetEditTarget();
+    object GetEditTargetComponent();
+    int GetExplodedViewCount2(string configurationName);
+    object GetExplodedViewNames2(string configurationName);
+    void MirrorComponents3(object entity, Component2[] arg1, int[] arg2, bool arg3, Component2[] arg4, bool arg5, object arg6, int arg7, object oppositeHandSuffix, string saveIntoFolder, int oppositeHandTransfer, bool arg11, bool arg12, bool arg13);
+    bool ReplaceComponents2(string targetPath, string arg1, bool replaceAll, int arg3, bool reAttachMates);
+    bool SetComponentState(int targetState, object componentList, int configOption, string whichConfig, bool arg4);
+    bool ShowExploded2(bool ToExploded, string ExplodedViewName);
+    void UnfixComponent();
 }
 
 public partial interface IComponent2
@@ -22,9 +42,24 @@ public partial interface IComponent2
     bool IsEnvelope();
     bool IsSuppressed();
     bool IsVirtual { get; }
-    string Name2 { get; }
+    string Name2 { get; set; }
     string ReferencedConfiguration { get; }
     int SetSuppression2(int componentSuppressionState);
+    object GetBody();
+    object GetBox(bool arg0, bool arg1);
+    object GetChildren();
+    int GetConstrainedStatus();
+    object GetParent();
+    int GetSuppression();
+    int IGetChildrenCount();
+    bool IsFixed();
+    MathTransform Transform2 { get; set; }
+    IFeature FeatureByName(string name);
+    object GetCorresponding(object partEntity);
+    int GetRemainingDOFs(out int rotationX, out MathPoint rotationPoint, out int rotationY, out MathVector rotationVector, out int rotationZ, out MathPoint translationPoint, out int translationX, out MathVector translationVector, out int translationY, out MathVector translationVector2, out int translationZ, out object arg11);
+    double[] MaterialPropertyValues { get; set; }
+    bool Select2(bool Append, int Mark);
+    bool Select4(bool append, SelectData data, bool noPopup);
 }
 
 public partial interface Component2 : IComponent2
@@ -33,34 +68,58 @@ public partial interface Component2 : IComponent2
 
 public partial interface IMate2
 {
+    int GetMateEntityCount();
+    object MateEntity(int i);
 }
 
 public partial interface IMateEntity2
 {
+    Component2 ReferenceComponent { get; }
 }
 
 public partial interface IMateReference
 {
+    string Name { get; }
 }
 
 public partial interface IMateFeatureData
 {
+    int ErrorStatus { get; }
 }
 
 public partial interface IDistanceMateFeatureData
 {
+    double Distance { get; set; }
+    int MateAlignment { get; set; }
+    double MaximumDistance { get; }
+    double MinimumDistance { get; }
 }
 
 public partial interface IAngleMateFeatureData
 {
+    double Angle { get; set; }
+    int MateAlignment { get; set; }
+    double MaximumAngle { get; }
+    double MinimumAngle { get; }
 }
 
 public partial interface ISlotMateFeatureData
 {
+    int Constraint { get; set; }
+    double Distance { get; set; }
+    object EntitiesToMate { get; set; }
+    bool FlipDirection { get; set; }
+    int MateAlignment { get; set; }
+    double Percent { get; set; }
 }
 
 public partial interface ILinearCouplerMateFeatureData
 {
+    double CouplerRatioDenominator { get; set; }
+    double CouplerRatioNumerator { get; set; }
+    object MateEntity1 { get; set; }
+    object MateEntity2 { get; set; }
+    bool Reverse { get; set; }
 }
 
 public partial interface IMateReferenceFeatureData
@@ -68,5 +127,104 @@ public partial interface IMateReferenceFeatureData
 }
 
 public partial interface IExplodeStep
+{
+    double ExplodeDistance { get; }
+    int GetNumOfComponents();
+    string Name { get; }
+}
+
+public partial interface ICamFollowerMateFeatureData
+{
+    int MateAlignment { get; set; }
+}
+
+public partial interface ICoincidentMateFeatureData
+{
+    int MateAlignment { get; set; }
+}
+
+public partial interface IConcentricMateFeatureData
+{
+    int MateAlignment { get; set; }
+}
+
+public partial interface IGearMateFeatureData
+{
+    object EntitiesToMate { get; set; }
+    double GearRatioDenominator { get; set; }
+    double GearRatioNumerator { get; set; }
+    bool Reverse { get; set; }
+}
+
+public partial interface IHingeMateFeatureData
+{
+    double Angle { get; set; }
+    bool AngleSelection { get; set; }
+    int MateAlignment { get; set; }
+    double MaxVal { get; set; }
+    double MinVal { get; set; }
+    void set_EntitiesToMate(int arg0, object asSelection);
+}
+
+public partial interface IParallelMateFeatureData
+{
+    int MateAlignment { get; set; }
+}
+
+public partial interface IProfileCenterMateFeatureData
+{
+    object EntitiesToMate { get; set; }
+    bool FlipDimension { get; set; }
+    bool LockRotation { get; set; }
+    int MateAlignment { get; set; }
+    double OffsetDistance { get; set; }
+}
+
+public partial interface IRackPinionMateFeatureData
+{
+    int DiameterType { get; set; }
+    double DiameterVal { get; set; }
+    bool Reverse { get; set; }
+    void set_EntitiesToMate(int arg0, object arg1);
+}
+
+public partial interface IScrewMateFeatureData
+{
+    object EntitiesToMate { get; set; }
+    int MateAlignment { get; set; }
+    bool Reverse { get; set; }
+    int RevolutionType { get; set; }
+    double RevolutionVal { get; set; }
+}
+
+public partial interface ISymmetricMateFeatureData
+{
+    object EntitiesToMate { get; set; }
+    int MateAlignment { get; set; }
+    object SymmetryPlane { get; set; }
+}
+
+public partial interface ITangentMateFeatureData
+{
+    int MateAlignment { get; set; }
+}
+
+public partial interface IUniversalJointMateFeatureData
+{
+    bool DefineJointPoint { get; set; }
+    object EntitiesToMate { get; set; }
+}
+
+public partial interface IWidthMateFeatureData
+{
+    int ConstraintType { get; set; }
+    double DistanceFromEnd { get; set; }
+    bool FlipDimension { get; set; }
+    double PercentDistanceFromEnd { get; set; }
+    object TabSelection { get; set; }
+    object WidthSelection { get; set; }
+}
+
+public partial interface Mate2 : IMate2
 {
 }

@@ -241,6 +241,11 @@ public partial interface IBlockDefinition
 
 public partial interface IImportDxfDwgData
 {
+    IDictionary<string, bool> AddSketchConstraints { get; }
+    IDictionary<string, bool> ImportDimensions { get; }
+    IDictionary<string, int> ImportMethod { get; }
+    IDictionary<string, int> LengthUnit { get; }
+    void SetMergePoints(string arg0, bool arg1, double mergePointsToleranceMeters);
 }
 
 public partial interface DrawingDoc : IDrawingDoc

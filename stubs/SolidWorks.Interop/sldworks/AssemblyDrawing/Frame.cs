@@ -10,6 +10,9 @@ public partial interface IFrame
 public partial interface IModelView
 {
     MathTransform Orientation3 { get; set; }
+    int DisplayMode { get; set; }
+    double Scale2 { get; set; }
+    MathVector Translation3 { get; set; }
 }
 
 public partial interface ITreeControlItem
