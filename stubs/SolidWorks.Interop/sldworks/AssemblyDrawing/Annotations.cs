@@ -6,7 +6,7 @@ namespace SolidWorks.Interop.sldworks;
 public partial interface IAnnotation
 {
     int Color { get; set; }
-    object ConvertToMultiJog(int firstLeader, int oneJog, double[] arg2);
+    bool ConvertToMultiJog(int firstLeader, int oneJog, double[] arg2);
     object GetAttachedEntities3();
     object GetDisplayData();
     int GetLeaderCount();
@@ -25,7 +25,7 @@ public partial interface IAnnotation
     int OwnerType { get; }
     bool Select3(bool arg0, object arg1);
     int SetLeader3(int style, int arg1, bool smartArrowHead, bool perpendicular, bool allAround, bool dashed);
-    object SetLeaderAttachmentPointAtIndex(int firstLeader, double startX, double startY, double sheetZ);
+    bool SetLeaderAttachmentPointAtIndex(int firstLeader, double startX, double startY, double sheetZ);
     bool SetName(string name);
     void SetPosition(double arg0, double arg1, double arg2);
     bool SetPosition2(double x, double y, double arg2);
@@ -161,7 +161,7 @@ public partial interface IWeldSymbol
     bool SetProcess(bool processShown, string process, bool processUnboxed);
     bool SetStagger(bool arg0);
     bool SetSymmetric(int symmetric);
-    object SetText(bool top, string arg1, string weldSymbol, string arg3, string noStagger, int noContour);
+    bool SetText(bool top, string left, string weldSymbol, string right, string stagger, int contour);
 }
 
 public partial interface IDowelSymbol
@@ -256,7 +256,7 @@ public partial interface IDisplayDimension
     bool SetOverride(bool arg0, double wanted);
     void SetPrecision3(int arg0, int arg1, int arg2, int arg3);
     bool SetText(int count, string written);
-    object SetUnits(bool arg0, int unit, int fractionBase, int denominator, bool roundToFraction);
+    int SetUnits(bool useDocUnits, int unit, int fractionBase, int denominator, bool roundToFraction);
     bool ShowDimensionValue { get; set; }
     bool ShowParenthesis { get; set; }
     int Type2 { get; }

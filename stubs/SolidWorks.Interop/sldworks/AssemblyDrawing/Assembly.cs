@@ -69,12 +69,13 @@ public partial interface Component2 : IComponent2
 public partial interface IMate2
 {
     int GetMateEntityCount();
-    object MateEntity(int i);
+    IMateEntity2 MateEntity(int i);
 }
 
 public partial interface IMateEntity2
 {
     Component2 ReferenceComponent { get; }
+    object Reference { get; }
 }
 
 public partial interface IMateReference

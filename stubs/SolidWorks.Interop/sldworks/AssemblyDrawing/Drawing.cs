@@ -11,7 +11,7 @@ public partial interface IDrawingDoc
     object AddChamferDim(double arg0, double arg1, int arg2);
     object AddHoleCallout2(double anchorX, double anchorY, double arg2);
     object CreateAuxiliaryViewAt2(double x, double y, int arg2, bool auxiliaryAligned, string label, bool auxiliaryShowArrow, bool auxiliaryFlip);
-    object CreateBreakOutSection(double depthM);
+    bool CreateBreakOutSection(double depthM);
     object CreateDetailViewAt4(double xM, double yM, double arg2, int detViewStyle, double item1, double item2, string label, int detCircleShowType, bool fullOutline, bool jaggedOutline, bool noOutline, int defaultShapeIntensity);
     IView CreateDrawViewFromModelView3(string modelPath, string orientation, double x, double y, int arg4);
     object CreateFlatPatternViewFromModelView3(string modelPath, object arg1, double x, double y, int arg4, bool hideBendLines, bool flipped);
@@ -144,7 +144,7 @@ public partial interface IView
     bool IsExploded();
     bool IsFlatPatternView();
     bool IsModelLoaded();
-    object ModelToViewTransform { get; }
+    MathTransform ModelToViewTransform { get; }
     string Name { get; }
     double[] Position { get; set; }
     bool ProjectedDimensions { get; set; }
@@ -161,7 +161,7 @@ public partial interface IView
     bool SetKeepLinkedToBOM(bool arg0, string bomName);
     bool SetName2(string newGuid);
     object Sheet { get; }
-    object ShowExploded(bool arg0);
+    bool ShowExploded(bool showExploded);
     bool ShowSheetMetalBendNotes { get; set; }
     int Type { get; }
     bool UseParentScale { get; set; }
@@ -190,9 +190,9 @@ public partial interface IDrSection
 public partial interface ISilhouetteEdge
 {
     ICurve GetCurve();
-    object GetEndPoint();
+    MathPoint GetEndPoint();
     IFace2 GetFace();
-    object GetStartPoint();
+    MathPoint GetStartPoint();
     bool Select2(bool append, SelectData data);
 }
 

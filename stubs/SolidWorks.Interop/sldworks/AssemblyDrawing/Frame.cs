@@ -5,6 +5,7 @@ namespace SolidWorks.Interop.sldworks;
 
 public partial interface IFrame
 {
+    nint GetHWnd();
 }
 
 public partial interface IModelView
@@ -16,5 +17,14 @@ public partial interface IModelView
 }
 
 public partial interface ITreeControlItem
+{
+    object Object { get; }
+    int ObjectType { get; }
+    string Text { get; }
+    TreeControlItem GetFirstChild();
+    TreeControlItem GetNext();
+}
+
+public partial interface TreeControlItem : ITreeControlItem
 {
 }

@@ -22,7 +22,7 @@ public partial interface ITableAnnotation
     double GetRowHeight(int row);
     TextFormat GetTextFormat();
     bool InsertColumn2(int position, int referenceColumn, string title, int arg3);
-    object InsertRow(int tableItemInsertPosition, int last);
+    bool InsertRow(int tableItemInsertPosition, int last);
     bool IsCellMerged(int row, int column, ref int withRow, ref int withColumn);
     bool IsCellTextEditable(int row, int column);
     bool MergeCells(int top, int left, int bottom, int right);
@@ -50,11 +50,20 @@ public partial interface IBomTableAnnotation
 {
     IBomFeature BomFeature { get; }
     bool Dissolve(int index);
-    object GetBomTableSortData();
+    IBomTableSortData GetBomTableSortData();
+    bool Sort(IBomTableSortData data);
     string GetColumnCustomProperty(int column);
     object GetComponents2(int row, string arg1);
     object GetModelPathNames(int row, out string item, out string part);
     bool SetColumnCustomProperty(int index, string property);
+}
+
+public partial interface IBomTableSortData
+{
+    void set_ColumnIndex(int index, int column);
+    void set_Ascending(int index, bool ascending);
+    int SortMethod { get; set; }
+    bool DoNotChangeItemNumber { get; set; }
 }
 
 public partial interface IBomFeature
@@ -68,7 +77,7 @@ public partial interface IBomFeature
 public partial interface IRevisionTableAnnotation
 {
     int AddRevision(string cell);
-    object DeleteRevision(int id, bool arg1);
+    bool DeleteRevision(int id, bool arg1);
     int GetRowNumberForId(int id);
     object RevisionTableFeature { get; }
 }
