@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using Xarial.XCad;
 using Xarial.XCad.Base.Attributes;
 using Xarial.XCad.SolidWorks;
 using Xarial.XCad.UI;

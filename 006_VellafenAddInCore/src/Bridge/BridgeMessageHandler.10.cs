@@ -23,7 +23,6 @@ using Vellafen.Drawings.Contracts.Standard;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Planning;
 using SolidWorks.Interop.sldworks;
-using Xarial.XCad;
 using Xarial.XCad.SolidWorks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -25,7 +25,6 @@ using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Xarial.XCad.Base;
 using Xarial.XCad.SolidWorks;
 using System.Threading;
 using System.Threading.Tasks;

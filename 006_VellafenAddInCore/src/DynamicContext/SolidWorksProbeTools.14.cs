@@ -28,12 +28,7 @@ using Vellafen.Shared;
 using Vellafen.Shared.ApiDocs;
 using Microsoft.Extensions.Logging;
 using SolidWorks.Interop.sldworks;
-using Xarial.XCad.Base;
 using Xarial.XCad.SolidWorks;
-using Xarial.XCad.SolidWorks.Documents;
-using Xarial.XCad.SolidWorks.UI.Commands.Attributes;
-using Xarial.XCad.UI.Commands.Attributes;
-using Xarial.XCad.UI.Commands.Enums;
 
 namespace Vellafen.AddIn.Core.DynamicContext
 {

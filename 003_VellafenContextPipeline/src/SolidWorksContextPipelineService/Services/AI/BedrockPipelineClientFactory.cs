@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using Amazon;
-using Amazon.BedrockRuntime;
 using Amazon.BedrockRuntime.Model;
 using Amazon.Runtime;
 using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Http;

@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using Amazon.BedrockRuntime;
 using Amazon.BedrockRuntime.Model;
 using Vellafen.ContextPipeline.Serialization;
 using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Http;
