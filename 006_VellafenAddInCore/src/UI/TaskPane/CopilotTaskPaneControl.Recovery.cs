@@ -31,10 +31,14 @@ public partial class CopilotTaskPaneControl
         PaneRecoveryLog.Failed(new PaneFailure(e.ProcessFailedKind, PaneFailureDetail.Of(e), remedy), recovering);
         if (!recovering) return;
 
-        // The page is gone: what it was running and asking is stopped and answered now, and the
-        // next page is told what was lost when it says bridge-ready.
-        PaneRecoveryLog.Interrupted(MessageHandler.InterruptForPaneLoss());
-        if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => BeginRecovery(remedy)));
+        if (!IsHandleCreated || IsDisposed) return;
+        BeginInvoke(new Action(() =>
+        {
+            // The page is gone: what it was running and asking is stopped and answered now, and
+            // the next page is told what was lost when it says bridge-ready.
+            PaneRecoveryLog.Interrupted(MessageHandler.InterruptForPaneLoss());
+            BeginRecovery(remedy);
+        }));
     }
 
     private void BeginRecovery(PaneRemedy remedy)
@@ -55,7 +59,7 @@ public partial class CopilotTaskPaneControl
             if (remedy is PaneRemedy.Reload && _webView?.CoreWebView2 is { } core)
                 core.Reload();
             else
-                await RecreateAsync(askTheOldPage: remedy is not PaneRemedy.RecreateAfterBrowserExit).ConfigureAwait(true);
+                await RecreateAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {
@@ -83,10 +87,11 @@ public partial class CopilotTaskPaneControl
     }
 
     /// <summary>
-    /// Lets go of the dead web view and builds a new one. After the runtime itself killed the
-    /// browser, the old web view is discarded without being asked anything.
+    /// Lets go of the dead web view and builds a new one over a new environment. Letting go of a
+    /// view whose browser the runtime already killed may fail; that is logged and the new view is
+    /// built all the same.
     /// </summary>
-    private async Task RecreateAsync(bool askTheOldPage)
+    private async Task RecreateAsync()
     {
         var bridge = _bridge;
         var old = _webView;
@@ -94,16 +99,24 @@ public partial class CopilotTaskPaneControl
         _webView = null;
         try
         {
-            if (askTheOldPage) bridge?.Dispose();
-            if (old != null)
-            {
-                Controls.Remove(old);
-                old.Dispose();
-            }
+            // Retires the bridge first, so replies still in flight are dropped, not posted to the dead page.
+            bridge?.Dispose();
         }
         catch (Exception ex)
         {
             PaneRecoveryLog.CouldNotLetGo(ex);
+        }
+        if (old != null)
+        {
+            try
+            {
+                Controls.Remove(old);
+                old.Dispose();
+            }
+            catch (Exception ex)
+            {
+                PaneRecoveryLog.CouldNotLetGo(ex);
+            }
         }
 
         await CreateWebViewAsync(PaneFolder).ConfigureAwait(true);
