@@ -65,7 +65,7 @@ public partial class CopilotTaskPaneControl : UserControl
         EffectiveModelAdvisory.Attach(substitution =>
         {
             var page = _bridge;
-            if (page != null) _ = SendQuietlyAsync(page, () => ModelSubstitutionNotice.SendAsync(page, substitution));
+            if (page != null) _ = SendQuietlyAsync(() => ModelSubstitutionNotice.SendAsync(page, substitution));
         });
 
         SldWorks? solidWorks;
@@ -144,7 +144,7 @@ public partial class CopilotTaskPaneControl : UserControl
     {
         var page = _bridge;
         if (page == null) return;
-        _ = SendQuietlyAsync(page, () => page.SendAsync(new BridgeEnvelope
+        _ = SendQuietlyAsync(() => page.SendAsync(new BridgeEnvelope
         {
             Type = BridgeMessageTypes.IndexingStatus,
             Payload = JObject.FromObject(new { status = ContextPipelineManager.StatusName(status), message }),
@@ -159,7 +159,7 @@ public partial class CopilotTaskPaneControl : UserControl
         if (IsHandleCreated && !IsDisposed) BeginInvoke(activator);
     }
 
-    private static async Task SendQuietlyAsync(IWebViewBridge page, Func<Task> send)
+    private static async Task SendQuietlyAsync(Func<Task> send)
     {
         try
         {
