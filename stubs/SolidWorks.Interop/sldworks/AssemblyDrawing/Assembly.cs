@@ -229,3 +229,13 @@ public partial interface IWidthMateFeatureData
 public partial interface Mate2 : IMate2
 {
 }
+
+public partial interface IInterference
+{
+    object Components { get; }
+    int GetComponentCount();
+    object GetInterferenceBody();
+    object IGetComponents(int count);
+    bool IsFastener { get; }
+    bool IsPossibleInterference { get; }
+}

@@ -168,6 +168,22 @@ public partial interface IView
     int UseSheetScale { get; set; }
 }
 
+public partial interface View : IView
+{
+}
+
+public partial interface IProjectionArrow
+{
+    string GetLabel();
+    bool Visible { get; }
+}
+
+public partial interface IDetailCircle
+{
+    string GetLabel();
+    string GetName();
+}
+
 public partial interface IDrawingComponent
 {
     Component2 Component { get; }
