@@ -6,7 +6,7 @@ namespace SolidWorks.Interop.sldworks;
 public partial interface IAnnotation
 {
     int Color { get; set; }
-    bool ConvertToMultiJog(int firstLeader, int oneJog, double[] arg2);
+    bool ConvertToMultiJog(int leaderIndex, int jogCount, double[] points);
     object GetAttachedEntities3();
     object GetDisplayData();
     int GetLeaderCount();
@@ -23,13 +23,13 @@ public partial interface IAnnotation
     string Layer { get; set; }
     int LayerOverride { get; set; }
     int OwnerType { get; }
-    bool Select3(bool arg0, object arg1);
+    bool Select3(bool append, object data);
     int SetLeader3(int style, int arg1, bool smartArrowHead, bool perpendicular, bool allAround, bool dashed);
     bool SetLeaderAttachmentPointAtIndex(int firstLeader, double startX, double startY, double sheetZ);
     bool SetName(string name);
-    void SetPosition(double arg0, double arg1, double arg2);
-    bool SetPosition2(double x, double y, double arg2);
-    bool SetTextFormat(int arg0, bool useDocumentFormat, ITextFormat format);
+    void SetPosition(double x, double y, double z);
+    bool SetPosition2(double x, double y, double z);
+    bool SetTextFormat(int index, bool useDocumentFormat, ITextFormat format);
     int Visible { get; set; }
 }
 
@@ -47,7 +47,7 @@ public partial interface INote
     bool IsBendLineNote { get; }
     bool IsBomBalloon();
     string PropertyLinkedText { get; set; }
-    bool SetBalloon(int style, int arg1);
+    bool SetBalloon(int style, int size);
     bool SetBomBalloonText(int insertedOwnText, string wanted, int insertedOwnText2, string noLowerText);
     bool SetText(string drawn);
     bool SetTextFormat(int ownNoteFormat, ITextFormat format);
@@ -78,7 +78,7 @@ public partial interface IGtol
     string GetBelowFrameTextAt(int i);
     int GetBelowFrameTextLineCount();
     bool GetBetweenTwoPoints();
-    string GetBetweenTwoPointsText(int arg0);
+    string GetBetweenTwoPointsText(int index);
     bool GetCompositeFrame2(short frame);
     string GetDatumIdentifier();
     int GetFrameCount();
@@ -96,9 +96,9 @@ public partial interface IGtol
     bool SetBelowFrameTextAt(int index, string line, bool overwriteTheLine);
     void SetCompositeFrame2(bool overwriteTheLine, short line);
     void SetDatumIdentifier(string identifier);
-    void SetFrameSymbols(short frameNumber, short characteristic, bool diameter, short condition, bool secondDiameter, short secondCondition, short arg6, short arg7, short arg8);
-    bool SetFrameValues2(short frameNumber, string tolerance, string secondTolerance, string arg3, string arg4, string arg5);
-    void SetPosition(double arg0, double arg1, double arg2);
+    void SetFrameSymbols(short frameNumber, short characteristic, bool diameter, short condition, bool secondDiameter, short secondCondition, short datum1Condition, short datum2Condition, short datum3Condition);
+    bool SetFrameValues2(short frameNumber, string tolerance, string secondTolerance, string datum1, string datum2, string datum3);
+    void SetPosition(double x, double y, double z);
     bool SetText(int part, string text);
 }
 
@@ -143,13 +143,13 @@ public partial interface ISFSymbol
     bool GetSymbolAllAround();
     string GetText(int part);
     int Orientation { get; set; }
-    bool SetText(int part, string arg1);
+    bool SetText(int part, string text);
 }
 
 public partial interface IWeldSymbol
 {
     object GetAnnotation();
-    int GetContour(bool arg0);
+    int GetContour(bool top);
     int GetFieldWeld();
     object GetNext();
     bool GetPeripheral();
@@ -157,9 +157,9 @@ public partial interface IWeldSymbol
     int GetSymmetric();
     string GetText(int part);
     bool SetFieldWeld(int field);
-    bool SetPeripheral(bool arg0);
+    bool SetPeripheral(bool peripheral);
     bool SetProcess(bool processShown, string process, bool processUnboxed);
-    bool SetStagger(bool arg0);
+    bool SetStagger(bool stagger);
     bool SetSymmetric(int symmetric);
     bool SetText(bool top, string left, string weldSymbol, string right, string stagger, int contour);
 }
@@ -243,7 +243,7 @@ public partial interface IDisplayDimension
     bool GetRoundToFraction();
     bool GetSecondArrow();
     string GetText(int part);
-    void GetTextFormatItems(int dimensionTextParts, out object arg1, out object items);
+    void GetTextFormatItems(int part, out object arg1, out object items);
     int GetUnits();
     bool GetUseDocArrowHeadStyle();
     bool GetUseDocPrecision();
@@ -253,14 +253,14 @@ public partial interface IDisplayDimension
     bool IsHoleCallout();
     bool IsReferenceDim();
     bool MarkedForDrawing { get; set; }
-    bool SetOverride(bool arg0, double wanted);
-    void SetPrecision3(int arg0, int arg1, int arg2, int arg3);
+    bool SetOverride(bool overridden, double value);
+    void SetPrecision3(int decimals, int arg1, int toleranceDecimals, int arg3);
     bool SetText(int count, string written);
     int SetUnits(bool useDocUnits, int unit, int fractionBase, int denominator, bool roundToFraction);
     bool ShowDimensionValue { get; set; }
     bool ShowParenthesis { get; set; }
     int Type2 { get; }
-    int get_ChamferPrecision(int arg0);
+    int get_ChamferPrecision(int index);
     string GetNameForSelection();
     object GetDimension();
 }

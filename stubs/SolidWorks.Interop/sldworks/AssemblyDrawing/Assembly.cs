@@ -6,13 +6,13 @@ namespace SolidWorks.Interop.sldworks;
 public partial interface IAssemblyDoc
 {
     object GetComponentByName(string name);
-    object GetComponents(bool arg0);
+    object GetComponents(bool topLevelOnly);
     int GetLightWeightComponentCount();
     bool LightweightAllResolved();
     int ResolveAllLightWeightComponents(bool arg0);
-    int GetComponentCount(bool arg0);
+    int GetComponentCount(bool topLevelOnly);
     int GetExplodedViewCount();
-    IComponent2 AddComponent5(string resolvedPath, int addComponentConfigOptions, string empty, bool arg3, string empty2, double pointX, double pointY, double pointZ);
+    IComponent2 AddComponent5(string resolvedPath, int addComponentConfigOptions, string arg2, bool arg3, string arg4, double pointX, double pointY, double pointZ);
     object AddMate5(int mateTypeFromEnum, int alignFromEnum, bool flip, double distance, double distanceAbsUpperLimit, double distanceAbsLowerLimit, double gearRatioNumerator, double gearRatioDenominator, double angle, double angleAbsUpperLimit, double angleAbsLowerLimit, bool forPositioningOnly, bool lockRotation, int widthMateOption, out int errorStatus);
     bool CreateExplodedView();
     object CreateMate(object data);
@@ -25,7 +25,7 @@ public partial interface IAssemblyDoc
     object GetEditTargetComponent();
     int GetExplodedViewCount2(string configurationName);
     object GetExplodedViewNames2(string configurationName);
-    void MirrorComponents3(object entity, Component2[] arg1, int[] arg2, bool arg3, Component2[] arg4, bool arg5, object arg6, int arg7, object oppositeHandSuffix, string saveIntoFolder, int oppositeHandTransfer, bool arg11, bool arg12, bool arg13);
+    void MirrorComponents3(object plane, Component2[] mirroredComponents, int[] orientations, bool arg3, Component2[] oppositeHandComponents, bool arg5, object arg6, int arg7, object oppositeHandSuffix, string saveIntoFolder, int oppositeHandTransfer, bool arg11, bool arg12, bool arg13);
     bool ReplaceComponents2(string targetPath, string arg1, bool replaceAll, int arg3, bool reAttachMates);
     bool SetComponentState(int targetState, object componentList, int configOption, string whichConfig, bool arg4);
     bool ShowExploded2(bool ToExploded, string ExplodedViewName);
@@ -56,7 +56,7 @@ public partial interface IComponent2
     MathTransform Transform2 { get; set; }
     IFeature FeatureByName(string name);
     object GetCorresponding(object partEntity);
-    int GetRemainingDOFs(out int rotationX, out MathPoint rotationPoint, out int rotationY, out MathVector rotationVector, out int rotationZ, out MathPoint translationPoint, out int translationX, out MathVector translationVector, out int translationY, out MathVector translationVector2, out int translationZ, out object arg11);
+    int GetRemainingDOFs(out int rotationX, out MathPoint rotationPoint, out int rotationY, out MathVector rotationVector, out int rotationZ, out MathPoint translationPoint, out int translationX, out MathVector translationVector, out int translationY, out MathVector translationVector2, out int translationZ, out object unused);
     double[] MaterialPropertyValues { get; set; }
     bool Select2(bool Append, int Mark);
     bool Select4(bool append, SelectData data, bool noPopup);
@@ -164,7 +164,7 @@ public partial interface IHingeMateFeatureData
     int MateAlignment { get; set; }
     double MaxVal { get; set; }
     double MinVal { get; set; }
-    void set_EntitiesToMate(int arg0, object asSelection);
+    void set_EntitiesToMate(int index, object entities);
 }
 
 public partial interface IParallelMateFeatureData
@@ -186,7 +186,7 @@ public partial interface IRackPinionMateFeatureData
     int DiameterType { get; set; }
     double DiameterVal { get; set; }
     bool Reverse { get; set; }
-    void set_EntitiesToMate(int arg0, object arg1);
+    void set_EntitiesToMate(int index, object entities);
 }
 
 public partial interface IScrewMateFeatureData

@@ -5,19 +5,19 @@ namespace SolidWorks.Interop.sldworks;
 
 public partial interface IDrawingDoc
 {
-    bool ActivateSheet(string _sheetName);
+    bool ActivateSheet(string name);
     bool ActivateView(string viewName);
     object ActiveDrawingView { get; }
-    object AddChamferDim(double arg0, double arg1, int arg2);
-    object AddHoleCallout2(double anchorX, double anchorY, double arg2);
-    object CreateAuxiliaryViewAt2(double x, double y, int arg2, bool auxiliaryAligned, string label, bool auxiliaryShowArrow, bool auxiliaryFlip);
+    object AddChamferDim(double x, double y, double z);
+    object AddHoleCallout2(double x, double y, double z);
+    object CreateAuxiliaryViewAt2(double x, double y, double z, bool auxiliaryAligned, string label, bool auxiliaryShowArrow, bool auxiliaryFlip);
     bool CreateBreakOutSection(double depthM);
-    object CreateDetailViewAt4(double xM, double yM, double arg2, int detViewStyle, double item1, double item2, string label, int detCircleShowType, bool fullOutline, bool jaggedOutline, bool noOutline, int defaultShapeIntensity);
-    IView CreateDrawViewFromModelView3(string modelPath, string orientation, double x, double y, int arg4);
-    object CreateFlatPatternViewFromModelView3(string modelPath, object arg1, double x, double y, int arg4, bool hideBendLines, bool flipped);
-    IView CreateSectionViewAt5(double arg0, double arg1, double inThePlane, string label, int options, object arg5, double noSectionDepth);
-    object CreateText2(string text, double centreX, double arg2, double onTheSheetPlane, double height, double uprightText);
-    IView CreateUnfoldedViewAt3(double dropX, double dropY, double arg2, bool arg3);
+    object CreateDetailViewAt4(double x, double y, double z, int detViewStyle, double scaleNumerator, double scaleDenominator, string label, int detCircleShowType, bool fullOutline, bool jaggedOutline, bool noOutline, int defaultShapeIntensity);
+    IView CreateDrawViewFromModelView3(string modelPath, string orientation, double x, double y, double z);
+    object CreateFlatPatternViewFromModelView3(string modelPath, object configuration, double x, double y, double z, bool hideBendLines, bool flipped);
+    IView CreateSectionViewAt5(double x, double y, double z, string label, int options, object arg5, double sectionDepth);
+    object CreateText2(string text, double x, double y, double z, double height, double angle);
+    IView CreateUnfoldedViewAt3(double x, double y, double z, bool arg3);
     void EditSheet();
     void EditTemplate();
     object GetCurrentSheet();
@@ -26,7 +26,7 @@ public partial interface IDrawingDoc
     object GetViews();
     ICenterLine InsertCenterLine2();
     object InsertModelAnnotations3(int arg0, int types, bool arg2, bool eliminateDuplicates, bool arg4, bool arg5);
-    bool NewSheet4(string id, int paperSizeValue, int dwgTemplates, double ratioNum, double ratioDen, bool arg5, string noSheetFormat, double widthMetres, double heightMetres, string defaultPropertyView, double noZoneMargin, double noZoneMargin2, double noZoneMargin3, double noZoneMargin4, int noZones, int noZones2);
+    bool NewSheet4(string name, int paperSize, int templateIn, double scaleNumerator, double scaleDenominator, bool firstAngle, string sheetFormat, double width, double height, string propertyView, double zoneMargin1, double zoneMargin2, double zoneMargin3, double zoneMargin4, int zones1, int zones2);
     ISheet get_Sheet(string name);
 }
 
@@ -44,7 +44,7 @@ public partial interface ISheet
     IRevisionTableAnnotation RevisionTable { get; }
     bool SaveFormat(string target);
     void SetName(string id);
-    void SetProperties2(int paper, int templateIn, int scale1, int scale2, bool linked, double dispFactor, double dispOffset, bool arg7);
+    void SetProperties2(int paper, int templateIn, int scale1, int scale2, bool linked, double width, double height, bool arg7);
     void SetTemplateName(string stockPath);
     bool SheetFormatVisible { get; set; }
     ITitleBlock TitleBlock { get; }
@@ -55,7 +55,7 @@ public partial interface IView
     void AlignHorizontalTo(string otherName);
     void AlignVerticalTo(string otherName);
     double Angle { get; set; }
-    void AutoInsertCenterMarks2(int holesFilletsAndSlots, int patternOption, bool arg2, bool arg3, bool arg4, double centerMarkSizeMetres, double centerMarkGapMetres, bool arg7, bool arg8, int arg9);
+    void AutoInsertCenterMarks2(int holesFilletsAndSlots, int patternOption, bool arg2, bool arg3, bool arg4, double size, double gap, bool arg7, bool arg8, int arg9);
     object Bodies { get; set; }
     int Crop2(bool jaggedOutline, bool noOutline, int shapeIntensity);
     int GetAlignment();
@@ -138,8 +138,8 @@ public partial interface IView
     int GetWeldBeadCount();
     int GetWeldSymbolCount();
     object GetWeldSymbols();
-    IBomTableAnnotation InsertBomTable4(bool anchored, double x, double y, int anchor, int bomType, string listedConfiguration, string standard, bool arg7, int numbering, bool detailedCutList);
-    object InsertHoleTable2(bool arg0, double arg1, double arg2, int insertedCorner, string tagsStartWhereTheTemplateSays, string template);
+    IBomTableAnnotation InsertBomTable4(bool anchored, double x, double y, int anchor, int bomType, string listedConfiguration, string templateName, bool arg7, int numbering, bool detailedCutList);
+    object InsertHoleTable2(bool anchored, double x, double y, int anchorCorner, string tagStart, string template);
     bool IsCropped();
     bool IsExploded();
     bool IsFlatPatternView();
@@ -158,7 +158,7 @@ public partial interface IView
     bool SelectEntity(object entity, bool append);
     bool SetDisplayMode3(bool arg0, int mode, bool arg2, bool edgesInShaded);
     void SetDisplayTangentEdges2(int mode);
-    bool SetKeepLinkedToBOM(bool arg0, string bomName);
+    bool SetKeepLinkedToBOM(bool linked, string bomName);
     bool SetName2(string newGuid);
     object Sheet { get; }
     bool ShowExploded(bool showExploded);
@@ -198,8 +198,8 @@ public partial interface IDrSection
     bool GetAutoHatch();
     string GetLabel();
     bool GetReversedCutDirection();
-    void SetAutoHatch(bool arg0);
-    void SetReversedCutDirection(bool arg0);
+    void SetAutoHatch(bool autoHatch);
+    void SetReversedCutDirection(bool reversed);
     string GetName();
 }
 
@@ -228,7 +228,7 @@ public partial interface ILayer
 
 public partial interface ILayerMgr
 {
-    int AddLayer(string name, string arg1, int arg2, int arg3, int arg4);
+    int AddLayer(string name, string description, int color, int style, int width);
     object GetLayer(string name);
 }
 
@@ -261,7 +261,7 @@ public partial interface IImportDxfDwgData
     IDictionary<string, bool> ImportDimensions { get; }
     IDictionary<string, int> ImportMethod { get; }
     IDictionary<string, int> LengthUnit { get; }
-    void SetMergePoints(string arg0, bool arg1, double mergePointsToleranceMeters);
+    void SetMergePoints(string sheet, bool merge, double tolerance);
 }
 
 public partial interface DrawingDoc : IDrawingDoc

@@ -10,7 +10,7 @@ public partial interface ITableAnnotation
     int ColumnCount { get; }
     IList<bool> ColumnHidden { get; }
     bool DeleteColumn(int index);
-    bool DeleteRow2(int last, bool arg1);
+    bool DeleteRow2(int row, bool arg1);
     IAnnotation GetAnnotation();
     ITextFormat GetCellTextFormat(int row, int column);
     bool GetCellUseDocTextFormat(int row, int column);
@@ -33,17 +33,17 @@ public partial interface ITableAnnotation
     void SetColumnType2(int clamped, int columnType, bool countingHiddenColumns);
     double SetColumnWidth(int column, double width, int sizeCanChange);
     double SetRowHeight(int row, double height, int sizeCanChange);
-    bool SetTextFormat(bool arg0, object format);
+    bool SetTextFormat(bool useDocumentFormat, object format);
     string Title { get; set; }
     bool TitleVisible { get; set; }
     int TotalColumnCount { get; }
     int TotalRowCount { get; }
     int Type { get; }
     string get_DisplayedText2(int row, int column, bool includesHiddenCells);
-    bool get_RowHidden(int total);
+    bool get_RowHidden(int row);
     string get_Text2(int row, int column, bool includeHiddenColumns);
-    void set_RowHidden(int total, bool arg1);
-    void set_Text2(int row, int column, bool arg2, string text);
+    void set_RowHidden(int row, bool hidden);
+    void set_Text2(int row, int column, bool includeHiddenColumns, string text);
 }
 
 public partial interface IBomTableAnnotation
