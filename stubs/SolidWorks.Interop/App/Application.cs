@@ -1,0 +1,225 @@
+// Stand-in for SolidWorks (the host CAD system, not rebuilt): a plain in-memory application, not the real one.
+// The application's record: its open documents, the active one, user preferences and task panes.
+using System.Drawing;
+using System.Windows.Forms;
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.Interop.sldworks.StandIn;
+
+public sealed class Application : StandInObject
+{
+    private readonly List<Document> _documents = new();
+    private readonly Dictionary<int, object> _preferences = new();
+    private Form? _window;
+    private Document? _active;
+    private int _untitled;
+
+    protected override string[] Kinds => ["SldWorks", "ISldWorks"];
+
+    public Form Window => _window ??= new Form { Text = "SolidWorks (stand-in)", Width = 1200, Height = 800 };
+
+    public bool StartupProcessCompleted => true;
+
+    public string RevisionNumber() => "33.1.0";
+
+    public string GetExecutablePath() => AppDomain.CurrentDomain.BaseDirectory;
+
+    public IReadOnlyList<Document> Documents => _documents;
+
+    // ---- documents ----
+
+    public Document? ActiveDoc => _active;
+
+    public Document? IActiveDoc2 => _active;
+
+    public List<Document> GetDocuments() => _documents.ToList();
+
+    public Document? GetFirstDocument() => _documents.FirstOrDefault();
+
+    public int GetDocumentCount() => _documents.Count;
+
+    public Document? GetOpenDocumentByName(string path) => Find(path);
+
+    public Document? NewDocument(string template, int paperSize, int width, int height)
+    {
+        var ext = Path.GetExtension(template ?? "").ToLowerInvariant();
+        var name = Path.GetFileName(template ?? "").ToLowerInvariant();
+        var type = ext == ".asmdot" || name.Contains("assem") ? swDocumentTypes_e.swDocASSEMBLY
+            : ext == ".drwdot" || name.Contains("draw") ? swDocumentTypes_e.swDocDRAWING
+            : swDocumentTypes_e.swDocPART;
+        var prefix = type switch
+        {
+            swDocumentTypes_e.swDocASSEMBLY => "Assem",
+            swDocumentTypes_e.swDocDRAWING => "Draw",
+            _ => "Part",
+        };
+        return Add(new Document(this, type, "", prefix + ++_untitled));
+    }
+
+    public Document? OpenDoc6(string path, int type, int options, string configuration, ref int errors, ref int warnings)
+    {
+        errors = 0;
+        warnings = 0;
+        var open = Find(path);
+        if (open != null) return Activate(open);
+        var kind = TypeOfPath(path);
+        if (kind == swDocumentTypes_e.swDocNONE)
+        {
+            errors = 1;
+            return null;
+        }
+        var doc = new Document(this, kind, Path.GetFullPath(path), Path.GetFileName(path));
+        if (File.Exists(path)) doc.Load(path);
+        return Add(doc);
+    }
+
+    public Document? LoadFile4(string path, string options, object importData, ref int errors)
+    {
+        var warnings = 0;
+        return OpenDoc6(path, 0, 0, "", ref errors, ref warnings);
+    }
+
+    public Document? ActivateDoc3(string name, bool silent, int options, ref int errors)
+    {
+        errors = 0;
+        var doc = Find(name);
+        if (doc == null)
+        {
+            errors = 1;
+            return null;
+        }
+        return Activate(doc);
+    }
+
+    public Document? ActivateDoc2(string name, bool silent, ref int errors) => ActivateDoc3(name, silent, 0, ref errors);
+
+    public void CloseDoc(string name)
+    {
+        var doc = Find(name);
+        if (doc == null) return;
+        _documents.Remove(doc);
+        doc.Closed();
+        Raise("FileCloseNotify", doc.GetPathName() is { Length: > 0 } p ? p : doc.GetTitle(), 0);
+        if (_active == doc)
+        {
+            _active = _documents.LastOrDefault();
+            Raise("ActiveDocChangeNotify");
+        }
+    }
+
+    public void CloseAllDocuments(bool includeUnsaved)
+    {
+        foreach (var doc in _documents.ToList()) CloseDoc(doc.GetTitle());
+    }
+
+    public int IsSame(object a, object b) => ReferenceEquals(RecordOf(a) ?? a, RecordOf(b) ?? b)
+        ? (int)swObjectEquality_e.swObjectSame
+        : (int)swObjectEquality_e.swObjectNotSame;
+
+    public MathUtility GetMathUtility() => new();
+
+    private Document Add(Document doc)
+    {
+        _documents.Add(doc);
+        return Activate(doc);
+    }
+
+    private Document Activate(Document doc)
+    {
+        if (_active == doc) return doc;
+        _active = doc;
+        Raise("ActiveDocChangeNotify");
+        return doc;
+    }
+
+    private Document? Find(string name)
+    {
+        if (string.IsNullOrEmpty(name)) return null;
+        return _documents.FirstOrDefault(d => string.Equals(d.GetPathName(), name, StringComparison.OrdinalIgnoreCase))
+            ?? _documents.FirstOrDefault(d => d.GetPathName().Length > 0 && SamePath(d.GetPathName(), name))
+            ?? _documents.FirstOrDefault(d => string.Equals(d.GetTitle(), name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Path.GetFileNameWithoutExtension(d.GetTitle()), name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static bool SamePath(string a, string b)
+    {
+        try
+        {
+            return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
+    internal static swDocumentTypes_e TypeOfPath(string path) => Path.GetExtension(path ?? "").ToLowerInvariant() switch
+    {
+        ".sldprt" or ".prtdot" => swDocumentTypes_e.swDocPART,
+        ".sldasm" or ".asmdot" => swDocumentTypes_e.swDocASSEMBLY,
+        ".slddrw" or ".drwdot" => swDocumentTypes_e.swDocDRAWING,
+        _ => swDocumentTypes_e.swDocNONE,
+    };
+
+    // ---- user preferences: what is set reads back; what was never set answers a neutral value ----
+
+    public bool GetUserPreferenceToggle(int key) => _preferences.TryGetValue(key, out var v) && v is bool b && b;
+
+    public bool SetUserPreferenceToggle(int key, bool value) => Set(key, value);
+
+    public int GetUserPreferenceIntegerValue(int key) => _preferences.TryGetValue(key, out var v) && v is int i ? i : 0;
+
+    public bool SetUserPreferenceIntegerValue(int key, int value) => Set(key, value);
+
+    public double GetUserPreferenceDoubleValue(int key) => _preferences.TryGetValue(key, out var v) && v is double d ? d : 0;
+
+    public bool SetUserPreferenceDoubleValue(int key, double value) => Set(key, value);
+
+    public string GetUserPreferenceStringValue(int key) => _preferences.TryGetValue(key, out var v) && v is string s ? s : "";
+
+    public bool SetUserPreferenceStringValue(int key, string value) => Set(key, value);
+
+    private bool Set(int key, object value)
+    {
+        _preferences[key] = value;
+        return true;
+    }
+
+    // ---- task panes ----
+
+    public TaskPane CreateTaskPaneView(Control control, string title, string tooltip, Image? icon)
+    {
+        var pane = new TaskPane(this, control, title);
+        control.Dock = DockStyle.Right;
+        control.Width = Math.Max(control.Width, 420);
+        Window.Controls.Add(control);
+        return pane;
+    }
+
+    internal void Removed(TaskPane pane) => Window.Controls.Remove(pane.Control);
+}
+
+/// <summary>A pane in the application's task pane area, showing one control.</summary>
+public sealed class TaskPane(Application app, Control control, string title) : StandInObject
+{
+    protected override string[] Kinds => ["ITaskPaneView", "TaskpaneView"];
+
+    public Control Control => control;
+
+    public string Title => title;
+
+    public bool IsActive { get; private set; }
+
+    public void Activate()
+    {
+        IsActive = true;
+        control.BringToFront();
+        Raise("Activated");
+    }
+
+    public void Remove()
+    {
+        IsActive = false;
+        app.Removed(this);
+    }
+}

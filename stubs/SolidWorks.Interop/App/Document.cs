@@ -1,0 +1,392 @@
+// Stand-in for SolidWorks (the host CAD system, not rebuilt): a plain in-memory application, not the real one.
+// A part, assembly or drawing document: its feature tree, selection, custom properties, equations, configurations,
+// material and what it was saved as. On disk a document is the stand-in's own small JSON file.
+using System.Text.Json.Nodes;
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.Interop.sldworks.StandIn;
+
+public sealed partial class Document : StandInObject
+{
+    private readonly Application _app;
+    private readonly swDocumentTypes_e _type;
+    private readonly Dictionary<string, int> _nameCounters = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<int, object> _preferences = new();
+    private string _path;
+    private string _title;
+    private bool _dirty;
+
+    public Document(Application app, swDocumentTypes_e type, string path, string title)
+    {
+        _app = app;
+        _type = type;
+        _path = path;
+        _title = title;
+        Extension = new DocumentExtension(this);
+        FeatureManager = new FeatureManager(this);
+        SketchManager = new SketchManager(this);
+        SelectionManager = new SelectionSet(this);
+        Equations = new Equations(this);
+        ConfigurationManager = new ConfigurationManager(this);
+        ConfigurationManager.Add("Default");
+        if (type != swDocumentTypes_e.swDocDRAWING)
+        {
+            Add(new FeatureNode(this, "Front Plane", "RefPlane"));
+            Add(new FeatureNode(this, "Top Plane", "RefPlane"));
+            Add(new FeatureNode(this, "Right Plane", "RefPlane"));
+            Add(new FeatureNode(this, "Origin", "OriginProfileFeature"));
+        }
+        else
+        {
+            Sheets.Add(new Sheet(this, "Sheet1"));
+        }
+    }
+
+    protected override string[] Kinds => _type switch
+    {
+        swDocumentTypes_e.swDocASSEMBLY => ["IModelDoc2", "ModelDoc2", "IAssemblyDoc", "AssemblyDoc"],
+        swDocumentTypes_e.swDocDRAWING => ["IModelDoc2", "ModelDoc2", "IDrawingDoc", "DrawingDoc"],
+        _ => ["IModelDoc2", "ModelDoc2", "IPartDoc", "PartDoc"],
+    };
+
+    public Application App => _app;
+
+    public swDocumentTypes_e Type => _type;
+
+    /// <summary>The top-level feature tree, in order.</summary>
+    public List<FeatureNode> Features { get; } = new();
+
+    public DocumentExtension Extension { get; }
+
+    public FeatureManager FeatureManager { get; }
+
+    public SketchManager SketchManager { get; }
+
+    public SelectionSet SelectionManager { get; }
+
+    public Equations Equations { get; }
+
+    public ConfigurationManager ConfigurationManager { get; }
+
+    /// <summary>Custom properties: "" is the file's own, other keys a configuration's.</summary>
+    public Dictionary<string, CustomProperties> Properties { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public string Material { get; set; } = "";
+
+    public string MaterialDatabase { get; set; } = "";
+
+    public double[] MaterialPropertyValues { get; set; } = [];
+
+    public List<Component> Components { get; } = new();
+
+    public List<Sheet> Sheets { get; } = new();
+
+    // ---- identity ----
+
+    public int KindCode() => (int)_type;
+
+    public string GetTitle() => _title;
+
+    public void SetTitle2(string title) => _title = title;
+
+    public string GetPathName() => _path;
+
+    public bool GetSaveFlag() => _dirty;
+
+    public bool IsOpenedReadOnly() => false;
+
+    public bool Visible => true;
+
+    // ---- the feature tree ----
+
+    public FeatureNode? FirstFeature() => Features.FirstOrDefault();
+
+    public int GetFeatureCount() => AllFeatures().Count();
+
+    public FeatureNode? FeatureByName(string name) => AllFeatures().FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+
+    public IEnumerable<FeatureNode> AllFeatures() => Features.SelectMany(f => new[] { f }.Concat(f.SubFeatures));
+
+    internal FeatureNode? After(FeatureNode feature)
+    {
+        var i = Features.IndexOf(feature);
+        return i >= 0 && i + 1 < Features.Count ? Features[i + 1] : null;
+    }
+
+    /// <summary>The next free name of a feature kind ("Sketch" gives Sketch1, Sketch2, ...).</summary>
+    internal string NextName(string baseName)
+    {
+        _nameCounters.TryGetValue(baseName, out var n);
+        string name;
+        do name = baseName + ++n;
+        while (FeatureByName(name) != null);
+        _nameCounters[baseName] = n;
+        return name;
+    }
+
+    internal T Add<T>(T feature) where T : FeatureNode
+    {
+        Features.Add(feature);
+        Changed();
+        Raise("AddItemNotify", (int)swSelectType_e.swSelBODYFEATURES, feature.Name);
+        return feature;
+    }
+
+    internal bool Delete(FeatureNode feature)
+    {
+        if (!Features.Remove(feature))
+        {
+            var owner = Features.FirstOrDefault(f => f.SubFeatures.Contains(feature));
+            if (owner == null) return false;
+            owner.SubFeatures.Remove(feature);
+        }
+        SelectionManager.Forget(feature);
+        Changed();
+        Raise("DeleteItemNotify", (int)swSelectType_e.swSelBODYFEATURES, feature.Name);
+        return true;
+    }
+
+    internal void Changed()
+    {
+        _dirty = true;
+        Raise("ModifyNotify");
+    }
+
+    internal void Selected() => Raise("NewSelectionNotify");
+
+    // ---- dimensions and parameters ----
+
+    /// <summary>A dimension by its full name, "D1@Boss-Extrude1" (a trailing "@Part1.SLDPRT" is ignored).</summary>
+    public Dimension? Parameter(string name)
+    {
+        var parts = (name ?? "").Split('@');
+        if (parts.Length < 2) return null;
+        var feature = FeatureByName(parts[1]);
+        return feature?.Dimensions.FirstOrDefault(d => string.Equals(d.Name, parts[0], StringComparison.OrdinalIgnoreCase));
+    }
+
+    public Equations GetEquationMgr() => Equations;
+
+    // ---- selection ----
+
+    public bool ClearSelection2(bool all)
+    {
+        SelectionManager.Clear();
+        return true;
+    }
+
+    public void DeleteSelection(bool confirm) => Extension.DeleteSelection2(0);
+
+    // ---- sketch editing ----
+
+    public void InsertSketch2(bool rebuild) => SketchManager.InsertSketch(rebuild);
+
+    public void EditSketch() => SketchManager.EditSketch();
+
+    public bool EditRebuild3()
+    {
+        Equations.EvaluateAll();
+        Raise("RegenPostNotify");
+        return true;
+    }
+
+    public bool ForceRebuild3(bool topOnly) => EditRebuild3();
+
+    // ---- configurations ----
+
+    public List<string> GetConfigurationNames() => ConfigurationManager.Names();
+
+    public Configuration? GetConfigurationByName(string name) => ConfigurationManager.Find(name);
+
+    public Configuration? AddConfiguration3(string name, string comment, string alternateName, int options)
+    {
+        if (ConfigurationManager.Find(name) != null) return null;
+        Changed();
+        return ConfigurationManager.Add(name);
+    }
+
+    public bool DeleteConfiguration2(string name) => ConfigurationManager.Delete(name);
+
+    public bool ShowConfiguration2(string name) => ConfigurationManager.Show(name);
+
+    // ---- document preferences ----
+
+    public bool GetUserPreferenceToggle(int key) => _preferences.TryGetValue(key, out var v) && v is bool b ? b : _app.GetUserPreferenceToggle(key);
+
+    public void SetUserPreferenceToggle(int key, bool value) => _preferences[key] = value;
+
+    public int GetUserPreferenceIntegerValue(int key) => _preferences.TryGetValue(key, out var v) && v is int i ? i : _app.GetUserPreferenceIntegerValue(key);
+
+    internal void SetPreference(int key, object value) => _preferences[key] = value;
+
+    // ---- material (parts) ----
+
+    public string GetMaterialPropertyName2(string configuration, out string database)
+    {
+        database = MaterialDatabase;
+        return Material;
+    }
+
+    public string GetMaterialPropertyName(out string database) => GetMaterialPropertyName2("", out database);
+
+    public void SetMaterialPropertyName2(string configuration, string database, string material)
+    {
+        MaterialDatabase = database ?? "";
+        Material = material ?? "";
+        Changed();
+    }
+
+    // ---- saving and loading ----
+
+    public bool Save3(int options, ref int errors, ref int warnings)
+    {
+        warnings = 0;
+        if (string.IsNullOrEmpty(_path))
+        {
+            errors = 1;
+            return false;
+        }
+        errors = 0;
+        return SaveTo(_path, 0);
+    }
+
+    public bool SaveAs4(string path, int version, int options, ref int errors, ref int warnings) =>
+        Extension.SaveAs(path, version, options, null!, ref errors, ref warnings);
+
+    internal bool SaveTo(string path, int saveType)
+    {
+        Raise("FileSaveNotify", path);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        File.WriteAllText(path, ToJson().ToJsonString());
+        if (Application.TypeOfPath(path) == _type)
+        {
+            _path = Path.GetFullPath(path);
+            _title = Path.GetFileName(path);
+            _dirty = false;
+        }
+        Raise("FileSavePostNotify", saveType, path);
+        return true;
+    }
+
+    internal void Closed()
+    {
+    }
+
+    private JsonObject ToJson() => new()
+    {
+        ["type"] = (int)_type,
+        ["material"] = Material,
+        ["materialDatabase"] = MaterialDatabase,
+        ["configurations"] = new JsonArray(ConfigurationManager.Names().Select(n => (JsonNode)n!).ToArray()),
+        ["features"] = new JsonArray(Features.Select(f => (JsonNode)f.ToJson()).ToArray()),
+        ["properties"] = new JsonObject(Properties.Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value.ToJson()))),
+        ["equations"] = new JsonArray(Equations.All.Select(e => (JsonNode)e!).ToArray()),
+    };
+
+    /// <summary>Reads a file the stand-in wrote; any other file leaves the document empty.</summary>
+    internal void Load(string path)
+    {
+        JsonObject? json;
+        try
+        {
+            json = JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
+        }
+        catch (Exception)
+        {
+            return;
+        }
+        if (json == null) return;
+        Material = (string?)json["material"] ?? "";
+        MaterialDatabase = (string?)json["materialDatabase"] ?? "";
+        foreach (var name in json["configurations"]?.AsArray() ?? new JsonArray())
+            if (ConfigurationManager.Find((string)name!) == null) ConfigurationManager.Add((string)name!);
+        if (json["features"] is JsonArray features)
+        {
+            Features.Clear();
+            foreach (var f in features.OfType<JsonObject>()) Features.Add(FeatureNode.FromJson(this, f));
+        }
+        foreach (var p in json["properties"]?.AsObject() ?? new JsonObject())
+            Properties[p.Key] = CustomProperties.FromJson(this, p.Value as JsonObject);
+        foreach (var e in json["equations"]?.AsArray() ?? new JsonArray())
+            Equations.All.Add((string)e!);
+        _dirty = false;
+    }
+}
+
+/// <summary>The document's extension object: selection by name, custom properties, reorder, save-as.</summary>
+public sealed class DocumentExtension(Document doc) : StandInObject
+{
+    protected override string[] Kinds => ["IModelDocExtension", "ModelDocExtension"];
+
+    public Document Document => doc;
+
+    public bool SelectByID2(string name, string type, double x, double y, double z, bool append, int mark, object callout, int option) =>
+        doc.SelectionManager.SelectByName(name, type, append, mark);
+
+    public bool DeleteSelection2(int options)
+    {
+        var selected = doc.SelectionManager.Items.Select(i => i.Item).ToList();
+        if (selected.Count == 0) return false;
+        var deleted = false;
+        foreach (var item in selected)
+        {
+            switch (item)
+            {
+                case FeatureNode f:
+                    deleted |= doc.Delete(f);
+                    break;
+                case SketchSegment s:
+                    deleted |= s.Sketch.Segments.Remove(s);
+                    break;
+                case Component c:
+                    deleted |= doc.Components.Remove(c);
+                    break;
+            }
+        }
+        doc.SelectionManager.Clear();
+        if (deleted) doc.Changed();
+        return deleted;
+    }
+
+    public FeatureNode? GetLastFeatureAdded() => doc.AllFeatures().LastOrDefault(f => f.Created > 0);
+
+    public bool ReorderFeature(string featureName, string anchorName, int position)
+    {
+        var feature = doc.Features.FirstOrDefault(f => string.Equals(f.Name, featureName, StringComparison.OrdinalIgnoreCase));
+        var anchor = doc.Features.FirstOrDefault(f => string.Equals(f.Name, anchorName, StringComparison.OrdinalIgnoreCase));
+        if (feature == null || anchor == null || feature == anchor) return false;
+        doc.Features.Remove(feature);
+        var at = doc.Features.IndexOf(anchor);
+        // 0 puts the feature after the anchor, 1 before it (the executor's move locations), anything else at the end.
+        doc.Features.Insert(position switch { 0 => at + 1, 1 => at, _ => doc.Features.Count }, feature);
+        doc.Changed();
+        return true;
+    }
+
+    public CustomProperties get_CustomPropertyManager(string configuration)
+    {
+        var key = configuration ?? "";
+        if (!doc.Properties.TryGetValue(key, out var properties))
+            doc.Properties[key] = properties = new CustomProperties(doc);
+        return properties;
+    }
+
+    public bool SaveAs(string path, int version, int options, object exportData, ref int errors, ref int warnings)
+    {
+        errors = 0;
+        warnings = 0;
+        return doc.SaveTo(path, 1);
+    }
+
+    public bool SetUserPreferenceInteger(int key, int option, int value)
+    {
+        doc.SetPreference(key, value);
+        return true;
+    }
+
+    public bool SetUserPreferenceToggle(int key, int option, bool value)
+    {
+        doc.SetPreference(key, value);
+        return true;
+    }
+}

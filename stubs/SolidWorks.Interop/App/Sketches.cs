@@ -1,0 +1,321 @@
+// Stand-in for SolidWorks (the host CAD system, not rebuilt): a plain in-memory application, not the real one.
+// Sketches: the sketch manager that opens and closes a sketch on the selected plane, the sketch feature with its
+// segments and points, and the segments the Create* calls draw (sketch coordinates in metres, as given).
+using SolidWorks.Interop.swconst;
+
+namespace SolidWorks.Interop.sldworks.StandIn;
+
+/// <summary>A sketch: a feature of type ProfileFeature that is also the sketch object.</summary>
+public sealed class Sketch : FeatureNode
+{
+    public const string SketchTypeName = "ProfileFeature";
+
+    public Sketch(Document doc, string name) : base(doc, name, SketchTypeName)
+    {
+    }
+
+    protected override string[] Kinds => ["IFeature", "Feature", "ISketch", "Sketch"];
+
+    /// <summary>The plane or face feature the sketch lies on, when one was selected.</summary>
+    public FeatureNode? Plane { get; set; }
+
+    public List<SketchSegment> Segments { get; } = new();
+
+    public List<SketchPoint> Points { get; } = new();
+
+    public override object GetSpecificFeature2() => this;
+
+    public List<SketchSegment> GetSketchSegments() => Segments.ToList();
+
+    public List<SketchPoint> GetSketchPoints2() => Points.Concat(Segments.SelectMany(s => s.EndPoints)).Distinct().ToList();
+
+    public int GetLineCount() => Segments.Count(s => s.Kind == swSketchSegments_e.swSketchLINE && !s.ConstructionGeometry);
+
+    public int GetArcCount() => Segments.Count(s => s.Kind == swSketchSegments_e.swSketchARC);
+
+    public int GetEllipseCount() => Segments.Count(s => s.Kind == swSketchSegments_e.swSketchELLIPSE);
+
+    public bool Is3D() => false;
+
+    /// <summary>Nothing solves the sketch: a drawn sketch answers "under defined" (swConstrainedStatus 2), an empty one 1.</summary>
+    public int GetConstrainedStatus() => Segments.Count == 0 ? 1 : 2;
+
+    internal SketchSegment Add(SketchSegment segment)
+    {
+        Segments.Add(segment);
+        Doc.Changed();
+        return segment;
+    }
+
+    internal string NextSegmentName(string kind) =>
+        kind + (Segments.Count(s => s.KindName == kind) + 1) + "@" + Name;
+}
+
+/// <summary>A point of a sketch (sketch coordinates, metres).</summary>
+public sealed class SketchPoint(Sketch sketch, double x, double y, double z) : StandInObject
+{
+    private static int _ids;
+
+    protected override string[] Kinds => ["ISketchPoint", "SketchPoint"];
+
+    public Sketch Sketch => sketch;
+
+    public double X { get; set; } = x;
+
+    public double Y { get; set; } = y;
+
+    public double Z { get; set; } = z;
+
+    public int[] Id { get; } = [1, ++_ids];
+
+    public int[] GetID() => Id;
+
+    public bool Select4(bool append, object data) => sketch.Doc.SelectionManager.Select(this, append, 0);
+
+    public bool SelectByMark(bool append, int mark) => sketch.Doc.SelectionManager.Select(this, append, mark);
+}
+
+/// <summary>A segment of a sketch: a line, arc (or circle), ellipse, spline or centre line.</summary>
+public sealed class SketchSegment : StandInObject
+{
+    private static int _ids;
+
+    public SketchSegment(Sketch sketch, swSketchSegments_e kind, string kindName, params SketchPoint[] points)
+    {
+        Sketch = sketch;
+        Kind = kind;
+        KindName = kindName;
+        Name = sketch.NextSegmentName(kindName);
+        EndPoints = points.ToList();
+        Id = [2, ++_ids];
+    }
+
+    protected override string[] Kinds => Kind switch
+    {
+        swSketchSegments_e.swSketchLINE => ["ISketchSegment", "SketchSegment", "ISketchLine", "SketchLine"],
+        swSketchSegments_e.swSketchARC => ["ISketchSegment", "SketchSegment", "ISketchArc", "SketchArc"],
+        swSketchSegments_e.swSketchELLIPSE => ["ISketchSegment", "SketchSegment", "ISketchEllipse", "SketchEllipse"],
+        swSketchSegments_e.swSketchSPLINE => ["ISketchSegment", "SketchSegment", "ISketchSpline", "SketchSpline"],
+        swSketchSegments_e.swSketchPARABOLA => ["ISketchSegment", "SketchSegment", "ISketchParabola", "SketchParabola"],
+        _ => ["ISketchSegment", "SketchSegment"],
+    };
+
+    public Sketch Sketch { get; }
+
+    public swSketchSegments_e Kind { get; }
+
+    public string KindName { get; }
+
+    public string Name { get; }
+
+    /// <summary>Start, end (and for arcs the centre; for ellipses the major and minor points; for splines every point).</summary>
+    public List<SketchPoint> EndPoints { get; }
+
+    public int[] Id { get; }
+
+    public double Radius { get; set; }
+
+    /// <summary>1 for a full circle, 0 for an arc.</summary>
+    public int Circle { get; set; }
+
+    public bool ConstructionGeometry { get; set; }
+
+    public int KindCode() => (int)Kind;
+
+    public string GetName() => Name;
+
+    public int[] GetID() => Id;
+
+    public SketchPoint GetStartPoint2() => EndPoints[0];
+
+    public SketchPoint GetEndPoint2() => EndPoints[Math.Min(1, EndPoints.Count - 1)];
+
+    public SketchPoint GetCenterPoint2() => EndPoints[Math.Min(2, EndPoints.Count - 1)];
+
+    public SketchPoint GetMajorPoint2() => EndPoints[Math.Min(3, EndPoints.Count - 1)];
+
+    public SketchPoint GetMinorPoint2() => EndPoints[Math.Min(4, EndPoints.Count - 1)];
+
+    public double[] GetPoints2() => EndPoints.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
+
+    public double GetRadius() => Radius;
+
+    public void SetRadius(double radius)
+    {
+        Radius = radius;
+        Sketch.Doc.Changed();
+    }
+
+    public int IsCircle() => Circle;
+
+    public bool Select2(bool append, int mark) => Sketch.Doc.SelectionManager.Select(this, append, mark);
+
+    public bool Select4(bool append, object data) => Sketch.Doc.SelectionManager.Select(this, append, (RecordOf(data) as SelectData)?.Mark ?? 0);
+}
+
+/// <summary>Opens a sketch on what is selected, closes it again, and draws into the open one.</summary>
+public sealed class SketchManager(Document doc) : StandInObject
+{
+    protected override string[] Kinds => ["ISketchManager", "SketchManager"];
+
+    public Sketch? ActiveSketch { get; private set; }
+
+    public Document Document => doc;
+
+    public bool AddToDB { get; set; }
+
+    public bool DisplayWhenAdded { get; set; } = true;
+
+    /// <summary>Toggles sketch editing: closes the open sketch, or opens a new one on the selected plane or planar face.</summary>
+    public void InsertSketch(bool rebuild)
+    {
+        if (ActiveSketch != null)
+        {
+            ActiveSketch = null;
+            doc.SelectionManager.Clear();
+            if (rebuild) doc.EditRebuild3();
+            return;
+        }
+        var selected = doc.SelectionManager.Items.Select(i => i.Item).ToList();
+        var on = selected.OfType<FeatureNode>().FirstOrDefault(f => f.TypeName == "RefPlane");
+        var sketch = selected.OfType<Sketch>().FirstOrDefault();
+        if (sketch != null && sketch.Owner == null && on == null)
+        {
+            ActiveSketch = sketch;
+            return;
+        }
+        if (on == null) return;
+        ActiveSketch = doc.Add(new Sketch(doc, doc.NextName("Sketch")) { Plane = on });
+        doc.SelectionManager.Clear();
+    }
+
+    public void Insert3DSketch(bool rebuild) => InsertSketch(rebuild);
+
+    /// <summary>Opens the selected sketch for editing.</summary>
+    internal void EditSketch()
+    {
+        var sketch = doc.SelectionManager.Items.Select(i => i.Item).OfType<Sketch>().FirstOrDefault();
+        if (sketch != null) ActiveSketch = sketch;
+    }
+
+    private SketchPoint Point(double x, double y, double z) => new(ActiveSketch!, x, y, z);
+
+    public SketchSegment? CreateLine(double x1, double y1, double z1, double x2, double y2, double z2) =>
+        ActiveSketch?.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchLINE, "Line", Point(x1, y1, z1), Point(x2, y2, z2)));
+
+    public SketchSegment? CreateCenterLine(double x1, double y1, double z1, double x2, double y2, double z2)
+    {
+        var line = CreateLine(x1, y1, z1, x2, y2, z2);
+        if (line != null) line.ConstructionGeometry = true;
+        return line;
+    }
+
+    /// <summary>A circle from its centre and a point on it.</summary>
+    public SketchSegment? CreateCircle(double xc, double yc, double zc, double xp, double yp, double zp)
+    {
+        if (ActiveSketch == null) return null;
+        var radius = Math.Sqrt((xp - xc) * (xp - xc) + (yp - yc) * (yp - yc) + (zp - zc) * (zp - zc));
+        if (radius <= 0) return null;
+        var rim = Point(xp, yp, zp);
+        return ActiveSketch.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchARC, "Arc", rim, rim, Point(xc, yc, zc)) { Radius = radius, Circle = 1 });
+    }
+
+    public SketchSegment? CreateCircleByRadius(double xc, double yc, double zc, double radius) => CreateCircle(xc, yc, zc, xc + radius, yc, zc);
+
+    /// <summary>An arc from its centre, start and end points.</summary>
+    public SketchSegment? CreateArc(double xc, double yc, double zc, double x1, double y1, double z1, double x2, double y2, double z2, short direction)
+    {
+        if (ActiveSketch == null) return null;
+        var radius = Math.Sqrt((x1 - xc) * (x1 - xc) + (y1 - yc) * (y1 - yc));
+        return ActiveSketch.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchARC, "Arc", Point(x1, y1, z1), Point(x2, y2, z2), Point(xc, yc, zc)) { Radius = radius });
+    }
+
+    /// <summary>An arc through its start, end and one more point: the centre is where the chords' bisectors meet.</summary>
+    public SketchSegment? Create3PointArc(double x1, double y1, double z1, double x2, double y2, double z2, double x3, double y3, double z3)
+    {
+        var d = 2 * (x1 * (y2 - y3) + x2 * (y3 - y1) + x3 * (y1 - y2));
+        if (Math.Abs(d) < 1e-15) return null;
+        var s1 = x1 * x1 + y1 * y1;
+        var s2 = x2 * x2 + y2 * y2;
+        var s3 = x3 * x3 + y3 * y3;
+        var xc = (s1 * (y2 - y3) + s2 * (y3 - y1) + s3 * (y1 - y2)) / d;
+        var yc = (s1 * (x3 - x2) + s2 * (x1 - x3) + s3 * (x2 - x1)) / d;
+        return CreateArc(xc, yc, z1, x1, y1, z1, x2, y2, z2, 1);
+    }
+
+    public SketchSegment? CreateTangentArc(double x2, double y2, double z2, double x3, double y3, double z3, int direction)
+    {
+        var last = ActiveSketch?.Segments.LastOrDefault();
+        if (last == null) return null;
+        var start = last.GetEndPoint2();
+        return Create3PointArc(start.X, start.Y, start.Z, x3, y3, z3, (start.X + x3) / 2 + (y3 - start.Y) * 0.01, (start.Y + y3) / 2 - (x3 - start.X) * 0.01, z3);
+    }
+
+    public SketchSegment? CreateEllipse(double xc, double yc, double zc, double xMajor, double yMajor, double zMajor, double xMinor, double yMinor, double zMinor) =>
+        ActiveSketch?.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchELLIPSE, "Ellipse",
+            Point(xMajor, yMajor, zMajor), Point(xMajor, yMajor, zMajor), Point(xc, yc, zc), Point(xMajor, yMajor, zMajor), Point(xMinor, yMinor, zMinor)));
+
+    public SketchSegment? CreateSpline2(double[] points, bool simulateNaturalEnds)
+    {
+        if (ActiveSketch == null || points.Length < 6) return null;
+        var list = Enumerable.Range(0, points.Length / 3).Select(i => Point(points[3 * i], points[3 * i + 1], points[3 * i + 2])).ToList();
+        list.Insert(1, list[^1]);
+        list.RemoveAt(list.Count - 1);
+        return ActiveSketch.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchSPLINE, "Spline", list.ToArray()));
+    }
+
+    public SketchPoint? CreatePoint(double x, double y, double z)
+    {
+        if (ActiveSketch == null) return null;
+        var point = Point(x, y, z);
+        ActiveSketch.Points.Add(point);
+        return point;
+    }
+
+    /// <summary>A rectangle from two opposite corners: four lines.</summary>
+    public List<SketchSegment>? CreateCornerRectangle(double x1, double y1, double z1, double x2, double y2, double z2) =>
+        Polyline((x1, y1), (x2, y1), (x2, y2), (x1, y2));
+
+    public List<SketchSegment>? CreateCenterRectangle(double xc, double yc, double zc, double x1, double y1, double z1)
+    {
+        double dx = x1 - xc, dy = y1 - yc;
+        return Polyline((xc - dx, yc - dy), (xc + dx, yc - dy), (xc + dx, yc + dy), (xc - dx, yc + dy));
+    }
+
+    public List<SketchSegment>? Create3PointCornerRectangle(double x1, double y1, double z1, double x2, double y2, double z2, double x3, double y3, double z3) =>
+        Polyline((x1, y1), (x2, y2), (x3, y3), (x1 + x3 - x2, y1 + y3 - y2));
+
+    public List<SketchSegment>? CreateParallelogram(double x1, double y1, double z1, double x2, double y2, double z2, double x3, double y3, double z3) =>
+        Create3PointCornerRectangle(x1, y1, z1, x2, y2, z2, x3, y3, z3);
+
+    public List<SketchSegment>? Create3PointCenterRectangle(double xc, double yc, double zc, double x2, double y2, double z2, double x3, double y3, double z3) =>
+        Polyline((2 * xc - x3, 2 * yc - y3), (x2 * 2 - x3, y2 * 2 - y3), (x3, y3), (2 * xc - x2 * 2 + x3, 2 * yc - y2 * 2 + y3));
+
+    /// <summary>A regular polygon from its centre and one vertex (inscribed) or the middle of one side.</summary>
+    public List<SketchSegment>? CreatePolygon(double xc, double yc, double zc, double xv, double yv, double zv, int sides, bool inscribed)
+    {
+        if (sides < 3) return null;
+        var r = Math.Sqrt((xv - xc) * (xv - xc) + (yv - yc) * (yv - yc));
+        var a0 = Math.Atan2(yv - yc, xv - xc);
+        if (!inscribed)
+        {
+            r /= Math.Cos(Math.PI / sides);
+            a0 += Math.PI / sides;
+        }
+        return Polyline(Enumerable.Range(0, sides).Select(i => (xc + r * Math.Cos(a0 + 2 * Math.PI * i / sides), yc + r * Math.Sin(a0 + 2 * Math.PI * i / sides))).ToArray());
+    }
+
+    private List<SketchSegment>? Polyline(params (double X, double Y)[] corners)
+    {
+        if (ActiveSketch == null) return null;
+        var z = 0.0;
+        var lines = new List<SketchSegment>();
+        for (var i = 0; i < corners.Length; i++)
+        {
+            var (ax, ay) = corners[i];
+            var (bx, by) = corners[(i + 1) % corners.Length];
+            lines.Add(CreateLine(ax, ay, z, bx, by, z)!);
+        }
+        return lines;
+    }
+}
