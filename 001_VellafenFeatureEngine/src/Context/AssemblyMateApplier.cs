@@ -1,6 +1,5 @@
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Contracts;
-using Vellafen.FeatureEngine.Features;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

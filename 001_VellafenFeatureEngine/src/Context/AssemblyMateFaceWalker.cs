@@ -1,5 +1,4 @@
 using Vellafen.FeatureEngine.Base;
-using Vellafen.FeatureEngine.Features;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

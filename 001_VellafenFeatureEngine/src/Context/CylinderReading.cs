@@ -1,4 +1,3 @@
-using Vellafen.FeatureEngine.Geometry;
 
 namespace Vellafen.FeatureEngine.Context;
 

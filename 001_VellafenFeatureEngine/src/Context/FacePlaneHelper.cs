@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Vellafen.FeatureEngine.Base;
-using Vellafen.FeatureEngine.Geometry;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.FeatureEngine.Context;

@@ -1,5 +1,4 @@
 using Vellafen.FeatureEngine.Base;
-using Vellafen.FeatureEngine.Features;
 
 namespace Vellafen.FeatureEngine.Context;
 

@@ -30,32 +30,6 @@ namespace Vellafen.FeatureEngine.Context
     }
 
     /// <summary>
-    /// The resolved form of a <see cref="PlacementDatum"/> against the document being built.
-    /// </summary>
-    public readonly struct PlacementAnchorResolution
-    {
-        /// <summary>
-        /// Holds the datum even when the face could not be measured, so a caller can tell a
-        /// sketch-origin placement from a failed face-centre one by checking whether the centre is
-        /// null.
-        /// </summary>
-        public PlacementAnchorResolution(PlacementDatum datum, Vec3? faceCenterModelM)
-        {
-            Datum = datum;
-            FaceCenterModelM = faceCenterModelM;
-        }
-
-        /// <summary>The datum the call asked for.</summary>
-        public PlacementDatum Datum { get; }
-
-        /// <summary>
-        /// The face's measured centre, in MODEL coordinates — present only when the face was actually
-        /// measurable, otherwise <c>null</c>.
-        /// </summary>
-        public Vec3? FaceCenterModelM { get; }
-    }
-
-    /// <summary>
     /// One place that turns the <c>positionRef</c> a tool was called with into a datum, and refuses to turn
     /// anything else into a guess.
     /// </summary>

@@ -8,7 +8,7 @@ namespace Vellafen.FeatureEngine.Context;
 /// by its 0-based position in <c>IRelationManager.GetRelations(0)</c> so a client overlays it on
 /// the feature-tree row it was read from.
 /// </summary>
-public sealed record SketchReferenceScan
+public sealed partial record SketchReferenceScan
 {
     /// <summary>False when <c>GetSpecificFeature2</c> is not an <c>ISketch</c> — the other fields carry nothing.</summary>
     public required bool IsSketch { get; init; }

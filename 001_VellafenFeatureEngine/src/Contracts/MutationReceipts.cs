@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Vellafen.Core;
 
 namespace Vellafen.FeatureEngine.Contracts;
 

@@ -24,7 +24,7 @@ public sealed class SketchRelationFeatureTool : NativeFeatureTool<SketchRelation
     /// Parsing and validation of the JSON input, including the choice between relationType and
     /// relations[], take place in SketchRelationInputNormalizer.
     /// </summary>
-    protected override (SketchRelationSpec? Spec, IOperationResult? Failure) Parse(string? inputJson)
+    protected override (SketchRelationSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
         => SketchRelationInputNormalizer.Parse(inputJson);
 
     protected override IOperationResult Execute(SolidWorks.Interop.sldworks.IModelDoc2 doc, SketchRelationSpec spec)

@@ -17,7 +17,7 @@ public sealed class AddMateFeatureTool : NativeFeatureTool<AddMateSpec>
     public override string Name => "add_mate";
     public override NativeToolContract Contract => AddMateContracts.AddMate;
 
-    protected override (AddMateSpec spec, IOperationResult? preflightFailure) Parse(string inputJson)
+    protected override (AddMateSpec Spec, IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, failure) = AddMateInputNormalizer.Parse(inputJson);
         return (spec, failure);

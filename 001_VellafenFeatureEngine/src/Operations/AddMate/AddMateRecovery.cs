@@ -1,5 +1,4 @@
 using Vellafen.FeatureEngine.Context;
-using Vellafen.FeatureEngine.Internal;
 using SolidWorks.Interop.swconst;
 
 namespace Vellafen.FeatureEngine.Operations.AddMate;

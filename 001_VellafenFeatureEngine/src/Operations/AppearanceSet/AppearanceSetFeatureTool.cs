@@ -14,7 +14,7 @@ public sealed class AppearanceSetFeatureTool : NativeFeatureTool<AppearanceSetSp
 
     public override NativeToolContract Contract => AppearanceSetContracts.SetAppearance;
 
-    protected override (AppearanceSetSpec? Spec, IOperationResult? InputParseError) Parse(string inputJson)
+    protected override (AppearanceSetSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // Input normalisation, including any 0–255 or 0–100 to 0–1 scaling, is left to
         // AppearanceSetInputNormalizer.

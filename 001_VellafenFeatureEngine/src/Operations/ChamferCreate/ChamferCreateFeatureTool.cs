@@ -29,7 +29,7 @@ public sealed class ChamferCreateFeatureTool : NativeFeatureTool<ChamferCreateSp
     /// Narrows the normalizer's OperationResult to IOperationResult for the base class; either the
     /// spec or the failure is null.
     /// </summary>
-    protected override (ChamferCreateSpec? Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (ChamferCreateSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         (ChamferCreateSpec? spec, OperationResult? failure) = ChamferCreateInputNormalizer.Parse(inputJson);
         return (spec, failure);

@@ -34,7 +34,7 @@ public sealed class CircularPatternFeatureTool : NativeFeatureTool<CircularPatte
     public override string Name => "create_circular_pattern";
     public override NativeToolContract Contract => CircularPatternContracts.CreateCircularPattern;
 
-    protected override (CircularPatternSpec? spec, IOperationResult? error) Parse(
+    protected override (CircularPatternSpec? Spec, IOperationResult? Error) Parse(
         string inputJson)
     {
         // Aliases and defaults are resolved by CircularPatternInputNormalizer, so the field names

@@ -1,11 +1,9 @@
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Contracts;
-using Vellafen.FeatureEngine.Coordination;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Serialization;
-using Vellafen.FeatureEngine.Logging;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

@@ -13,7 +13,7 @@ public sealed class ComponentFixFeatureTool : NativeFeatureTool<ComponentFixSpec
     public override string Name => "fix_component";
     public override NativeToolContract Contract => ComponentFixContracts.FixComponent;
 
-    protected override (ComponentFixSpec? Value, IOperationResult? Error) Parse(string inputJson)
+    protected override (ComponentFixSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // The same normalizer serves both tools; only the fix flag differs, and it fixes ToolName
         // on the spec.
@@ -34,7 +34,7 @@ public sealed class ComponentFloatFeatureTool : NativeFeatureTool<ComponentFixSp
     public override string Name => "float_component";
     public override NativeToolContract Contract => ComponentFixContracts.FloatComponent;
 
-    protected override (ComponentFixSpec? Value, IOperationResult? Error) Parse(string inputJson)
+    protected override (ComponentFixSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // fix: false makes the shared executor call UnfixComponent and expect IsFixed() to read
         // false.

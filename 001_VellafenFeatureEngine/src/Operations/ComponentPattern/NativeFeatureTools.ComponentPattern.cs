@@ -24,7 +24,7 @@ public sealed class ComponentPatternFeatureTool : NativeFeatureTool<ComponentPat
     public override string Name => "create_component_pattern";
     public override NativeToolContract Contract => ComponentPatternContracts.CreateComponentPattern;
 
-    protected override (ComponentPatternSpec? Spec, IOperationResult? FailureResult) Parse(string inputJson)
+    protected override (ComponentPatternSpec? Spec, IOperationResult? Error) Parse(string inputJson)
         => ComponentPatternInputNormalizer.Parse(inputJson);
 
     protected override IOperationResult Execute(IModelDoc2 doc, ComponentPatternSpec spec)

@@ -25,7 +25,7 @@ public sealed class ComponentSuppressFeatureTool : NativeFeatureTool<ComponentSu
 
     public override NativeToolContract Contract => ComponentSuppressContracts.SuppressComponent;
 
-    protected override (ComponentSuppressSpec? Spec, IOperationResult? ParseError) Parse(string? inputJson)
+    protected override (ComponentSuppressSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
     {
         // The direction is fixed by the tool, not read from the JSON, so callers can't flip it
         // through an input field.
@@ -53,7 +53,7 @@ public sealed class ComponentUnsuppressFeatureTool : NativeFeatureTool<Component
 
     public override NativeToolContract Contract => ComponentSuppressContracts.UnsuppressComponent;
 
-    protected override (ComponentSuppressSpec? Spec, IOperationResult? ParseError) Parse(string? inputJson)
+    protected override (ComponentSuppressSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
     {
         // Same spec shape as suppress_component; only suppress: false differs.
         var parsed = ComponentSuppressInputNormalizer.Parse(inputJson, suppress: false);

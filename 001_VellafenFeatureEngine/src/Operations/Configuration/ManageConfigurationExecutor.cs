@@ -1,7 +1,6 @@
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Context;
-using Vellafen.FeatureEngine.Guards;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.FeatureEngine.Operations.Configuration;

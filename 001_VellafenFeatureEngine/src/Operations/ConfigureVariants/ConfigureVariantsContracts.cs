@@ -1,5 +1,4 @@
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Dispatch.Inputs;
 using SolidWorks.Interop.swconst;
 
 namespace Vellafen.FeatureEngine.Operations.ConfigureVariants;

@@ -17,7 +17,7 @@ public sealed class ConfigureVariantsFeatureTool : NativeFeatureTool<ConfigureVa
     /// The normalizer returns the spec and an optional parse error; a non-null error is passed back
     /// instead of executing.
     /// </summary>
-    protected override (ConfigureVariantsSpec Spec, Contracts.IOperationResult? ParseError) Parse(string inputJson)
+    protected override (ConfigureVariantsSpec Spec, Contracts.IOperationResult? Error) Parse(string inputJson)
     {
         var parsed = ConfigureVariantsInputNormalizer.Parse(inputJson);
         return (parsed.Item1, parsed.Item2);

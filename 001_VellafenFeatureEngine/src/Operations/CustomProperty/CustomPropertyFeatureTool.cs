@@ -21,7 +21,7 @@ public sealed class CustomPropertyFeatureTool : NativeFeatureTool<CustomProperty
 
     public override NativeToolContract Contract => CustomPropertyContracts.SetCustomProperty;
 
-    protected override (CustomPropertySpec? spec, IOperationResult? parseError) Parse(string inputJson)
+    protected override (CustomPropertySpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // The normalizer is what coerces number and boolean inputs for 'value' into the string the
         // executor writes.

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Dispatch.Inputs;
 using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Serialization;
 

@@ -30,7 +30,7 @@ public sealed class CutExtrudeFeatureTool
     public override NativeToolContract Contract =>
         CutExtrudeContracts.CreateCutExtrude;
 
-    protected override (CutExtrudeSpec Spec, IOperationResult? EarlyReturn)
+    protected override (CutExtrudeSpec Spec, IOperationResult? Error)
         Parse(string inputJson)
     {
         var (spec, result) = CutExtrudeInputNormalizer.Parse(inputJson);

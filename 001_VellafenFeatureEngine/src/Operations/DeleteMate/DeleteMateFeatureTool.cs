@@ -27,7 +27,7 @@ public sealed class DeleteMateFeatureTool : NativeFeatureTool<DeleteMateSpec>
 
     public override NativeToolContract Contract => DeleteMateContracts.DeleteMate;
 
-    protected override (DeleteMateSpec? Spec, IOperationResult? ParseFailure) Parse(string inputJson)
+    protected override (DeleteMateSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, failure) = DeleteMateInputNormalizer.Parse(inputJson);
         return (spec, failure);

@@ -17,7 +17,7 @@ public sealed class EditMateFeatureTool : NativeFeatureTool<EditMateSpec>
     public override string Name => "edit_mate";
     public override NativeToolContract Contract => EditMateContracts.EditMate;
 
-    protected override (EditMateSpec? Spec, IOperationResult? ParseError) Parse(string inputJson)
+    protected override (EditMateSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, error) = EditMateInputNormalizer.Parse(inputJson);
         return (spec, error);

@@ -27,7 +27,7 @@ public sealed class EquationSetFeatureTool : NativeFeatureTool<EquationSpec>
     public override NativeToolContract Contract => EquationContracts.SetEquation;
 
     /// <inheritdoc />
-    protected override (EquationSpec? Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (EquationSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // Parse failures are returned as-is. The executor never runs when Spec is null.
         var (spec, failure) = EquationInputNormalizer.Parse(inputJson);

@@ -26,7 +26,7 @@ public sealed class FastenerInsertFeatureTool : NativeFeatureTool<FastenerInsert
     public override string Name => "insert_fastener";
     public override NativeToolContract Contract => FastenerInsertContracts.InsertFastener;
 
-    protected override (FastenerInsertSpec? Spec, IOperationResult? ParseError) Parse(string? inputJson)
+    protected override (FastenerInsertSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
     {
         (FastenerInsertSpec? spec, OperationResult? parseError) = FastenerInsertInputNormalizer.Parse(inputJson);
         return (spec, parseError);

@@ -30,7 +30,7 @@ public sealed class FeatureDeleteFeatureTool : NativeFeatureTool<FeatureDeleteSp
     /// <summary>
     /// Always parsed as a named delete, so revert mode cannot be reached through this tool's input.
     /// </summary>
-    protected override (FeatureDeleteSpec? Spec, IOperationResult? RejectedResult) Parse(string? inputJson)
+    protected override (FeatureDeleteSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
     {
         (var spec, var rejection) = FeatureDeleteInputNormalizer.Parse(inputJson, revertLast: false);
         return (spec, rejection);

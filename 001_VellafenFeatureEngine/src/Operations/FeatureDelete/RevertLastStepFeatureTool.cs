@@ -29,7 +29,7 @@ public sealed class RevertLastStepFeatureTool : NativeFeatureTool<FeatureDeleteS
     /// Revert mode always comes with an empty spec, so no component path applies and the executor
     /// works on the top-level document.
     /// </summary>
-    protected override (FeatureDeleteSpec? Spec, IOperationResult? RejectedResult) Parse(string? inputJson)
+    protected override (FeatureDeleteSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
     {
         (var spec, var rejection) = FeatureDeleteInputNormalizer.Parse(inputJson, revertLast: true);
         return (spec, rejection);

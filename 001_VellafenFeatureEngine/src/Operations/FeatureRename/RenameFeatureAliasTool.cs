@@ -20,6 +20,9 @@ public sealed class RenameFeatureAliasTool : INativeFeatureTool
     public string Name => "rename_feature";
     public NativeToolContract Contract => FeatureRenameContracts.RenameFeature;
 
+    public NormalizedToolInput Normalize(string inputJson) =>
+        FeatureRenameFeatureTool.Instance.Normalize(inputJson);
+
     /// <summary>
     /// Delegates the raw JSON unchanged, so parsing and validation are exactly those of the
     /// single-rename tool.

@@ -24,7 +24,7 @@ public sealed class FeatureRenameBatchFeatureTool : NativeFeatureTool<FeatureRen
 
     public override NativeToolContract Contract => FeatureRenameBatchContracts.RenameBatch;
 
-    protected override (FeatureRenameBatchSpec? Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (FeatureRenameBatchSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, failure) = FeatureRenameBatchInputNormalizer.Parse(inputJson);
         return (spec, failure);

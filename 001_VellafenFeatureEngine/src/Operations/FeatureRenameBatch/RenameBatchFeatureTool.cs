@@ -98,6 +98,12 @@ public sealed class RenameBatchFeatureTool : INativeFeatureTool
     public string Name => "rename_batch";
     public NativeToolContract Contract => RenameBatchContracts.RenameBatch;
 
+    public NormalizedToolInput Normalize(string inputJson)
+    {
+        var (spec, parseError) = RenameBatchInputNormalizer.Parse(inputJson);
+        return new NormalizedToolInput(spec, parseError);
+    }
+
     /// <summary>
     /// Parse returns either a spec or an error, never both, so spec is non-null when parseError is
     /// null.

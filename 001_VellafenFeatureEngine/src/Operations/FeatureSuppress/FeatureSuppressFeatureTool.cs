@@ -19,7 +19,7 @@ namespace Vellafen.FeatureEngine.Operations.FeatureSuppress
 
         public override NativeToolContract Contract => FeatureSuppressContracts.SuppressFeature;
 
-        protected override (FeatureSuppressSpec Spec, IOperationResult? Failure) Parse(string inputJson)
+        protected override (FeatureSuppressSpec Spec, IOperationResult? Error) Parse(string inputJson)
         {
             // suppress: true fixes the direction, so the input JSON cannot turn this tool into
             // unsuppress.

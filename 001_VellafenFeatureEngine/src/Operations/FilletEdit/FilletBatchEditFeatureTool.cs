@@ -25,7 +25,7 @@ public sealed class FilletBatchEditFeatureTool : NativeFeatureTool<FilletBatchEd
     /// All leniency and validation live in the normalizer. A non-null Failure means Spec is null,
     /// and Execute is not reached with it.
     /// </summary>
-    protected override (FilletBatchEditSpec? Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (FilletBatchEditSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, failure) = FilletBatchEditInputNormalizer.Parse(inputJson);
         return (spec, failure);

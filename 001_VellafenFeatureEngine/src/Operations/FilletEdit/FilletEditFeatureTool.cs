@@ -26,7 +26,7 @@ public sealed class FilletEditFeatureTool : NativeFeatureTool<FilletEditSpec>
     /// The normalizer returns the concrete OperationResult, which is widened here to
     /// IOperationResult for the base contract.
     /// </summary>
-    protected override (FilletEditSpec? Spec, IOperationResult? EarlyFailure) Parse(string inputJson)
+    protected override (FilletEditSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, result) = FilletEditInputNormalizer.Parse(inputJson);
         return (spec, result);

@@ -24,7 +24,7 @@ namespace Vellafen.FeatureEngine.Operations.HelixCreate
         /// The tuple is split and rebuilt here because the normalizer's tuple element names differ
         /// from the names in the override's signature.
         /// </summary>
-        protected override (HelixCreateSpec Spec, IOperationResult ParseError) Parse(string inputJson)
+        protected override (HelixCreateSpec Spec, IOperationResult Error) Parse(string inputJson)
         {
             var (spec, parseError) = HelixCreateInputNormalizer.Parse(inputJson);
             return (spec, parseError);

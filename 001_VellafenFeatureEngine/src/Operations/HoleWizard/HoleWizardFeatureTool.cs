@@ -15,7 +15,7 @@ public sealed class HoleWizardFeatureTool : NativeFeatureTool<HoleWizardSpec>
     public override string Name => "create_hole_wizard";
     public override NativeToolContract Contract => HoleWizardContracts.CreateHoleWizard;
 
-    protected override (HoleWizardSpec Spec, IOperationResult FailedEnvelope) Parse(string inputJson)
+    protected override (HoleWizardSpec Spec, IOperationResult Error) Parse(string inputJson)
     {
         var (spec, failed) = HoleWizardInputNormalizer.Parse(inputJson);
         // Casts map the parser's tuple onto the base class's typed return shape.

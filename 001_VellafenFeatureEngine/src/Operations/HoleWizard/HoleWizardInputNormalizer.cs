@@ -7,7 +7,6 @@ using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Execution;
 using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Serialization;
 using LinearUnit = Vellafen.FeatureEngine.Base.LinearUnit;

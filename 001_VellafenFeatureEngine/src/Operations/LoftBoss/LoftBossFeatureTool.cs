@@ -19,7 +19,7 @@ public sealed class LoftBossFeatureTool : NativeFeatureTool<LoftBossSpec>
     public override string Name => "create_loft";
     public override NativeToolContract Contract => LoftBossContracts.CreateLoft;
 
-    protected override (LoftBossSpec Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (LoftBossSpec Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // Passes create_loft so validation messages name this tool. The cut tool passes its own
         // name to the same parser.

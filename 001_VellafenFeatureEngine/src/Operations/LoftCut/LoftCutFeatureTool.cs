@@ -24,7 +24,7 @@ public sealed class LoftCutFeatureTool : NativeFeatureTool<LoftBossSpec>
     /// Returns the normalizer's pair as-is, so a non-null failure means the dispatcher should not
     /// call Execute.
     /// </summary>
-    protected override (LoftBossSpec Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (LoftBossSpec Spec, IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, failure) = LoftCutInputNormalizer.Parse(inputJson);
         return (spec, failure);

@@ -25,7 +25,7 @@ public sealed class PatternEditFeatureTool : NativeFeatureTool<PatternEditSpec>
 
     public override NativeToolContract Contract => PatternEditContracts.EditPattern;
 
-    protected override (PatternEditSpec? Spec, IOperationResult? Failure) Parse(string? inputJson)
+    protected override (PatternEditSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
     {
         // Either the spec or the failure is set; the base class is expected to stop on a failure
         // before calling Execute.

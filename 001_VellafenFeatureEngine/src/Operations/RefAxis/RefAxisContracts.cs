@@ -1,5 +1,4 @@
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Documents;
 
 namespace Vellafen.FeatureEngine.Operations.RefAxis;
 

@@ -19,7 +19,7 @@ public sealed class RefPlaneFeatureTool : NativeFeatureTool<RefPlaneSpec>
 
     public override NativeToolContract Contract => RefPlaneContracts.CreateReferencePlane;
 
-    protected override (RefPlaneSpec? Spec, IOperationResult? Failure) Parse(string? inputJson)
+    protected override (RefPlaneSpec? Spec, IOperationResult? Error) Parse(string? inputJson)
     {
         var (spec, failure) = RefPlaneInputNormalizer.Parse(inputJson);
         return (spec, failure);

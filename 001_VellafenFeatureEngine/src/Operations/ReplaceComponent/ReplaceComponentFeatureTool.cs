@@ -24,7 +24,7 @@ public sealed class ReplaceComponentFeatureTool
     public override string Name => "replace_component";
     public override NativeToolContract Contract => ReplaceComponentContracts.ReplaceComponent;
 
-    protected override (ReplaceComponentSpec? spec, IOperationResult? failure) Parse(string inputJson)
+    protected override (ReplaceComponentSpec? Spec, IOperationResult? Error) Parse(string inputJson)
         => ReplaceComponentInputNormalizer.Parse(inputJson);
 
     /// <summary>

@@ -20,7 +20,7 @@ public sealed class ReplaceReferenceFeatureTool : NativeFeatureTool<ReplaceRefer
 
     public override NativeToolContract Contract => ReplaceReferenceContracts.ReplaceFeatureReference;
 
-    protected override (ReplaceReferenceSpec? Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (ReplaceReferenceSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // The normalizer already returns the failure shape the base class expects, so the tuple is
         // passed through unchanged.

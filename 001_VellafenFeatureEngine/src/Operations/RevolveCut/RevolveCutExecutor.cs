@@ -26,7 +26,7 @@ public sealed class RevolveCutFeatureTool : NativeFeatureTool<RevolveSpec>
     public override string Name => "create_revolve_cut";
     public override NativeToolContract Contract => RevolveCutContracts.CreateRevolveCut;
 
-    protected override (RevolveSpec Spec, Contracts.IOperationResult? Failure) Parse(string inputJson)
+    protected override (RevolveSpec Spec, Contracts.IOperationResult? Error) Parse(string inputJson)
     {
         var (spec, failure) = RevolveCutInputNormalizer.Parse(inputJson);
         return (spec, failure);

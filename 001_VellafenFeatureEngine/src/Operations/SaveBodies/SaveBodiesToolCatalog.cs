@@ -29,7 +29,7 @@ public sealed class SaveBodiesFeatureTool : NativeFeatureTool<SaveBodiesSpec>
 
     public override NativeToolContract Contract => SaveBodiesContracts.SaveBodiesToParts;
 
-    protected override (SaveBodiesSpec Spec, IOperationResult Invalid) Parse(string inputJson)
+    protected override (SaveBodiesSpec Spec, IOperationResult Error) Parse(string inputJson)
         => SaveBodiesInputNormalizer.Parse(inputJson);
 
     protected override IOperationResult Execute(IModelDoc2 doc, SaveBodiesSpec spec)

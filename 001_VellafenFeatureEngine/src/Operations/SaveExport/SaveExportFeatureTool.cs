@@ -19,7 +19,7 @@ namespace Vellafen.FeatureEngine.Operations.SaveExport
 
         public override NativeToolContract Contract => SaveExportContracts.SaveOrExport;
 
-        protected override (SaveExportSpec Spec, IOperationResult? Refusal) Parse(string inputJson)
+        protected override (SaveExportSpec Spec, IOperationResult? Error) Parse(string inputJson)
         {
             // A non-null second item is a refusal that replaces execution.
             var parsed = SaveExportInputNormalizer.Parse(inputJson);

@@ -25,7 +25,7 @@ public sealed class ScalePartFeatureTool : NativeFeatureTool<ScalePartSpec>
 
     public override NativeToolContract Contract => ScalePartContracts.ScalePart;
 
-    protected override (ScalePartSpec spec, IOperationResult? parseError) Parse(string inputJson)
+    protected override (ScalePartSpec Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // All field aliases and loose JSON shapes are handled by the normalizer. This adapter only
         // passes on its result.

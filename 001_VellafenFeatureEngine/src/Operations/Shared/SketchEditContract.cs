@@ -1,4 +1,3 @@
-using Vellafen.FeatureEngine.Configure;
 using Vellafen.FeatureEngine.Dispatch;
 
 namespace Vellafen.FeatureEngine.Operations.Shared;

@@ -1,5 +1,4 @@
 using Vellafen.FeatureEngine.Context;
-using Vellafen.FeatureEngine.Differencing;
 using Vellafen.FeatureEngine.Operations.SketchTrimPower;
 using SolidWorks.Interop.sldworks;
 

@@ -1,7 +1,6 @@
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Logging;
 using Vellafen.FeatureEngine.Operations.Shared;
 using SolidWorks.Interop.sldworks;
 
@@ -25,7 +24,7 @@ public sealed class SheetMetalBendEditFeatureTool : NativeFeatureTool<SheetMetal
     /// Parsing is delegated wholly to the normalizer, so a spec reaching Execute has already passed
     /// its target and plausibility checks.
     /// </summary>
-    protected override (SheetMetalBendEditSpec? Spec, IOperationResult? Failure) Parse
+    protected override (SheetMetalBendEditSpec? Spec, IOperationResult? Error) Parse
         (string inputJson) =>
         SheetMetalBendEditInputNormalizer.Parse(inputJson);
 

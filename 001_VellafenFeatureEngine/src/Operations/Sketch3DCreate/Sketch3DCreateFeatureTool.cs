@@ -23,7 +23,7 @@ namespace Vellafen.FeatureEngine.Operations.Sketch3DCreate
 
         public override NativeToolContract Contract => Sketch3DCreateContracts.Create3DSketch;
 
-        protected override (Sketch3DCreateSpec spec, IOperationResult failure) Parse(string inputJson)
+        protected override (Sketch3DCreateSpec Spec, IOperationResult Error) Parse(string inputJson)
             => Sketch3DCreateInputNormalizer.Parse(inputJson);
 
         protected override IOperationResult Execute(IModelDoc2 doc, Sketch3DCreateSpec spec)

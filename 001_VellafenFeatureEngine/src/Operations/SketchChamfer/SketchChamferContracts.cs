@@ -1,4 +1,3 @@
-using Vellafen.FeatureEngine.Catalog;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.FeatureEngine.Operations.Shared;
 using SolidWorks.Interop.swconst;

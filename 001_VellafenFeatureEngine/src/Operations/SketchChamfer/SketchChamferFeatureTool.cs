@@ -18,7 +18,7 @@ public sealed class SketchChamferFeatureTool : NativeFeatureTool<SketchChamferSp
 
     public override NativeToolContract Contract => SketchChamferContracts.SketchChamfer;
 
-    protected override (SketchChamferSpec Spec, IOperationResult? DispatchFailure) Parse(
+    protected override (SketchChamferSpec Spec, IOperationResult? Error) Parse(
         string? inputJson)
         => SketchChamferInputNormalizer.Parse(inputJson);
 

@@ -27,7 +27,7 @@ public sealed class SketchCopyFeatureTool : NativeFeatureTool<SketchCopySpec>
     public override NativeToolContract Contract => SketchCopyContracts.SketchCopy;
 
     /// <inheritdoc />
-    protected override (SketchCopySpec? Spec, IOperationResult? Failure) Parse(string inputJson) =>
+    protected override (SketchCopySpec? Spec, IOperationResult? Error) Parse(string inputJson) =>
         SketchCopyInputNormalizer.Parse(inputJson);
 
     /// <inheritdoc />

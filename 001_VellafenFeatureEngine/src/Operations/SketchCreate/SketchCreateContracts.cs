@@ -300,7 +300,7 @@ public sealed class SketchCreateFeatureTool : NativeFeatureTool<SketchCreateSpec
     /// before any document is touched. Target exclusivity, unsupported units and missing
     /// coordinates surface through the ParseFailure slot rather than through Execute.
     /// </summary>
-    protected override (SketchCreateSpec Spec, Contracts.IOperationResult? ParseFailure) Parse(string inputJson)
+    protected override (SketchCreateSpec Spec, Contracts.IOperationResult? Error) Parse(string inputJson)
     {
         // The normaliser returns a spec and a failure together. Both are passed back untouched,
         // and the base class decides which one wins. The spec is not checked here, so it may be

@@ -22,7 +22,7 @@ public sealed class SketchMirrorFeatureTool : NativeFeatureTool<SketchMirrorSpec
     /// <summary>
     /// Parsing and execution are delegated so the tool itself holds only identity and contract.
     /// </summary>
-    protected override (SketchMirrorSpec? Spec, IOperationResult? Failure) Parse(string inputJson)
+    protected override (SketchMirrorSpec? Spec, IOperationResult? Error) Parse(string inputJson)
         => SketchMirrorInputNormalizer.Parse(inputJson);
 
     protected override IOperationResult Execute(IModelDoc2 doc, SketchMirrorSpec spec)

@@ -177,7 +177,7 @@ public sealed class SketchMoveFeatureTool : NativeFeatureTool<SketchMoveSpec>
     public override string Name => "sketch_move_entities";
     public override NativeToolContract Contract => SketchMoveContracts.SketchMove;
 
-    protected override (SketchMoveSpec Spec, IOperationResult? Refusal) Parse(string inputJson)
+    protected override (SketchMoveSpec Spec, IOperationResult? Error) Parse(string inputJson)
         => SketchMoveInputNormalizer.Parse(inputJson);
 
     protected override IOperationResult Execute(IModelDoc2 doc, SketchMoveSpec spec)

@@ -29,7 +29,7 @@ public sealed class FullyDefineSketchFeatureTool : NativeFeatureTool<FullyDefine
 
     public override NativeToolContract Contract => FullyDefineSketchContracts.FullyDefineSketch;
 
-    protected override (FullyDefineSketchSpec? Spec, IOperationResult? ValidationResult) Parse(string inputJson)
+    protected override (FullyDefineSketchSpec? Spec, IOperationResult? Error) Parse(string inputJson)
         => FullyDefineSketchInputNormalizer.Parse(inputJson);
 
     protected override IOperationResult Execute(IModelDoc2 doc, FullyDefineSketchSpec spec)

@@ -18,7 +18,7 @@ public sealed class SketchScaleFeatureTool : NativeFeatureTool<SketchScaleSpec>
     public override string Name => "sketch_scale_entities";
     public override NativeToolContract Contract => SketchScaleContracts.SketchScale;
 
-    protected override (SketchScaleSpec? spec, IOperationResult? error) Parse(string inputJson) =>
+    protected override (SketchScaleSpec? Spec, IOperationResult? Error) Parse(string inputJson) =>
         SketchScaleInputNormalizer.Parse(inputJson);
 
     /// <summary>

@@ -1,9 +1,5 @@
 using System.Linq;
 using System.Text.Json;
-using Vellafen.DocumentStore;
-using Vellafen.FeatureEngine.Catalog;
-using Vellafen.SchemaGuard;
-using Vellafen.SchemaGuard.Documents;
 
 namespace Vellafen.FeatureEngine.Operations.FastenerInsert.Sources
 {

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Vellafen.FeatureEngine.Catalog;
-using Vellafen.SchemaGuard.Documents;
 
 namespace Vellafen.FeatureEngine.Operations.FastenerInsert.Sources
 {

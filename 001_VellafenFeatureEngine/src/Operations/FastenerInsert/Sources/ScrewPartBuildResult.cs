@@ -1,8 +1,4 @@
 using System.Text.Json;
-using Vellafen.DocumentStore;
-using Vellafen.FeatureEngine.Catalog;
-using Vellafen.SchemaGuard;
-using Vellafen.SchemaGuard.Documents;
 
 namespace Vellafen.FeatureEngine.Operations.FastenerInsert.Sources
 {

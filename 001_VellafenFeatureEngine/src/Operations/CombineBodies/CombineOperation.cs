@@ -1,0 +1,9 @@
+namespace Vellafen.FeatureEngine.Operations.CombineBodies;
+
+/// <summary>What combining bodies does with them.</summary>
+public enum CombineOperation
+{
+    Add,
+    Subtract,
+    Common,
+}

@@ -1,0 +1,10 @@
+namespace Vellafen.FeatureEngine.Operations.ComponentPattern;
+
+/// <summary>The kind of component pattern.</summary>
+public enum ComponentPatternKind
+{
+    Linear,
+    Circular,
+    PatternDriven,
+    Curve,
+}

@@ -1,0 +1,10 @@
+namespace Vellafen.FeatureEngine.Operations.Shared;
+
+/// <summary>Where the size a hole is edited from came from.</summary>
+public enum HoleSizeSeed
+{
+    Default,
+    HoleWizardSize,
+    DrilledHole,
+    SketchedCircle,
+}

@@ -1,0 +1,38 @@
+namespace Vellafen.FeatureEngine.Operations.SketchCreate;
+
+/// <summary>The kinds of sketch entity sketch creation draws.</summary>
+public enum SketchEntityKind
+{
+    Line,
+    Centerline,
+    Midline,
+    Circle,
+    PerimeterCircle,
+    Arc,
+    CenterArc,
+    ThreePointArc,
+    TangentArc,
+    Rectangle,
+    CenterRectangle,
+    ThreePointCornerRectangle,
+    ThreePointCenterRectangle,
+    Parallelogram,
+    Polygon,
+    StraightSlot,
+    CenterpointStraightSlot,
+    ThreePointArcSlot,
+    CenterpointArcSlot,
+    Ellipse,
+    CenterEllipse,
+    PartialEllipse,
+    EllipseArc,
+    Parabola,
+    Conic,
+    Spline,
+    EquationDrivenCurve,
+    SketchPoint,
+    SketchText,
+    Fillet,
+    Chamfer,
+    Corner,
+}

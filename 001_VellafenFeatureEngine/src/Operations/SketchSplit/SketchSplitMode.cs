@@ -1,0 +1,8 @@
+namespace Vellafen.FeatureEngine.Operations.SketchSplit;
+
+/// <summary>Whether a split entity is open or closed.</summary>
+public enum SketchSplitMode
+{
+    Open,
+    Closed,
+}

@@ -1,0 +1,9 @@
+namespace Vellafen.Shared;
+
+/// <summary>The size class an attachment is held to.</summary>
+public enum AttachmentSizeClass
+{
+    Document,
+    Image,
+    Cad,
+}

@@ -1,0 +1,12 @@
+namespace Vellafen.Shared;
+
+/// <summary>How a protected-path decision came out.</summary>
+public enum ProtectedPathOutcome
+{
+    Allowed,
+    ApprovalRequired,
+    Undecidable,
+    RulesCannotBeRead,
+    Attention,
+    Block,
+}
