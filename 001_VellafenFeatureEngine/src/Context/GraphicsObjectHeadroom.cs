@@ -71,7 +71,7 @@ namespace Vellafen.FeatureEngine.Context
         public GraphicsObjectUse Use { get; }
 
         /// <inheritdoc />
-        public override SolidWorksOutOfGraphicsObjectsException After(string unfinished) =>
+        public override SolidWorksStopException After(string unfinished) =>
             new(MessageAfter(unfinished), Use, UnfinishedAfter(unfinished));
 
         /// <summary>

@@ -207,7 +207,7 @@ public sealed class BoltCircleExecutor : FeatureOperatorBase<BoltCircleSpec>
         var cutName = cut.CutFeatureName ?? string.Empty;
         // The depth is clamped to at least 1 mm for display only: a 0 depth reads as "1.0 mm
         // deep".
-        var endNote = spec.EndCondition == Base.FeatureEndCondition.Blind
+        var endNote = spec.EndCondition == HoleEndCondition.Blind
             ? $"blind, {UnitConvert.MetersToMm(Math.Max(spec.Depth, 0.001)):F1} mm deep"
             : "through all";
         // One of the two answers the centre could take, never "probably centred": left at the model
@@ -276,7 +276,7 @@ public sealed class BoltCircleExecutor : FeatureOperatorBase<BoltCircleSpec>
             HoleFamily    = spec.HoleFamily,
             Size          = WizardRingSize(spec),
             EndCondition  = spec.EndCondition,
-            Depth         = spec.EndCondition == Base.FeatureEndCondition.Blind
+            Depth         = spec.EndCondition == HoleEndCondition.Blind
                             ? Math.Max(spec.Depth, 0.010)
                             : 0,
             // First point as the primary hole, remainder as ExtraPositions.

@@ -14,7 +14,7 @@ public sealed class BoltCircleFeatureTool : NativeFeatureTool<BoltCircleSpec>
     public override NativeToolContract Contract => BoltCircleContracts.CreateBoltCircle;
 
     // The normalizer turns the wire record into a spec, or into the refusal that explains why it cannot.
-    protected override (BoltCircleSpec Spec, IOperationResult? Fail) Parse(string inputJson)
+    protected override (BoltCircleSpec Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // guard, when non-null, is the refusal and spec is not meant to be used.
         var (spec, guard) = BoltCircleInputNormalizer.Parse(inputJson);

@@ -29,7 +29,7 @@ public sealed class ComponentDeleteFeatureTool : NativeFeatureTool<ComponentDele
     public override NativeToolContract Contract => ComponentDeleteContracts.DeleteComponent;
 
     /// <inheritdoc/>
-    protected override (ComponentDeleteSpec? Value, IOperationResult? Error) Parse(string inputJson)
+    protected override (ComponentDeleteSpec? Spec, IOperationResult? Error) Parse(string inputJson)
     {
         // Parse errors come back as results, not exceptions, so an invalid input never reaches
         // Execute.

@@ -145,12 +145,12 @@ public sealed class ExplodedViewExecutor : FeatureOperatorBase<ExplodedViewSpec>
         // and those nulls are excluded from the tolerance check below.
         var measurements = outcome.Steps
             .Select(step => new BatchItemMeasurement(
-                Name: step.Name,
+                TargetName: step.Name,
                 BeforeMm: null,
                 AfterMm: step.DistanceMeters is { } meters ? UnitConvert.MetersToMm(meters) : null,
-                RequestedMm: spacingMm,
-                Applied: true,
-                Message: null))
+                ExpectedMm: spacingMm,
+                Verified: true,
+                ToleranceMm: null))
             .ToList();
         var unread = outcome.Steps
             .Where(step => step.DistanceMeters is null)

@@ -369,7 +369,7 @@ public sealed class HoleWizardExecutor : FeatureOperatorBase<HoleWizardSpec>
         attempted = "SimpleHole2 created the bore natively";
         // With no supplied position and the projected-origin datum, the native bore is left where
         // SimpleHole2 put it, and no material probe is run.
-        if (!spec.PositionSupplied && spec.PositionRef == PlacementDatum.ProjectedOrigin)
+        if (!spec.PositionSupplied && spec.PositionRef == PlacementDatum.SketchOrigin)
         {
             return HoleResult(targetDoc, "create_hole_wizard", nativeName, 1, diameter, featureGuard.Delta, new List<string>(), PlacementMaterial.NotProbed,
                 reported => DrilledHoleSummary(spec, diameter, nativeName, reported, 1) + NativeCalloutNote);

@@ -74,9 +74,9 @@ public static class RefPlaneParameterReadback {
             return new[] {
                 CommittedParameterReadback.Evidence(
                     DistanceSource, mutationId, target, toolName,
-                    expectedField: "offset",
-                    expected: UnitConvert.MetersToMm(constraints.FirstValue),
-                    resolved: UnitConvert.MetersToMm(magnitude),
+                    quantity: "offset",
+                    requested: UnitConvert.MetersToMm(constraints.FirstValue),
+                    committed: UnitConvert.MetersToMm(magnitude),
                     tolerance: UnitConvert.MetersToMm(DistanceToleranceMeters),
                     unit: "mm"),
             };
@@ -85,9 +85,9 @@ public static class RefPlaneParameterReadback {
         return new[] {
             CommittedParameterReadback.Evidence(
                 AngleSource, mutationId, target, toolName,
-                expectedField: "angle",
-                expected: UnitConvert.RadiansToDegrees(constraints.FirstValue),
-                resolved: UnitConvert.RadiansToDegrees(magnitude),
+                quantity: "angle",
+                requested: UnitConvert.RadiansToDegrees(constraints.FirstValue),
+                committed: UnitConvert.RadiansToDegrees(magnitude),
                 tolerance: PlaneAngleReadbackToleranceDegrees,
                 unit: "deg"),
         };

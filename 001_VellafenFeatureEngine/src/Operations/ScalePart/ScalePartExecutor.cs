@@ -79,7 +79,7 @@ public sealed class ScalePartExecutor : FeatureOperatorBase<ScalePartSpec>
     /// <summary>
     /// scaleFactor must be positive.
     /// </summary>
-    protected override OperationResult? ValidateSpec(ScalePartSpec spec)
+    protected override IOperationResult? ValidateSpec(ScalePartSpec spec)
     {
         // This check catches zero and negative factors. NaN compares false here and is not caught.
         if (spec.ScaleFactor <= 0)

@@ -319,8 +319,8 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
                 UserFacingMessage     = $"Added {spec.Orientation} driving dimension '{newDimName}' to sketch " +
                                         $"'{spec.SketchName}' and set to {readBackMm:F2} mm.",
                 MutationReceipt       = BatchReadbackEvidence.Receipt("sketch_set_dimension", true, "dimension",
-                    new BatchItemMeasurement(newDimName, before: null, after: MeasuredMm(newDim),
-                        requested: UnitConvert.MetersToMm(spec.ValueMeters), applied: true), "mm"),
+                    [new BatchItemMeasurement(newDimName, BeforeMm: null, AfterMm: MeasuredMm(newDim),
+                        ExpectedMm: UnitConvert.MetersToMm(spec.ValueMeters), Verified: true)], "mm"),
             };
         }
         catch (Exception ex)
@@ -391,10 +391,10 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
             FeatureCountDelta = 0,
             UserFacingMessage = beforeMsg,
             MutationReceipt   = BatchReadbackEvidence.Receipt("sketch_set_dimension", true, "dimension",
-                new BatchItemMeasurement(dimName,
-                    before: beforeMm > 0 ? beforeMm : null,
-                    after: MeasuredMm(dim),
-                    requested: UnitConvert.MetersToMm(valueMeters), applied: true), "mm"),
+                [new BatchItemMeasurement(dimName,
+                    BeforeMm: beforeMm > 0 ? beforeMm : null,
+                    AfterMm: MeasuredMm(dim),
+                    ExpectedMm: UnitConvert.MetersToMm(valueMeters), Verified: true)], "mm"),
         };
     }
 

@@ -91,7 +91,7 @@ public sealed class SketchFilletExecutor : FeatureOperatorBase<SketchFilletSpec>
                 FeatureCountDelta = 0,
                 MutationReceipt = radiusMm is double r
                     ? BatchReadbackEvidence.Receipt("sketch_fillet", true, "radius",
-                        [ new BatchItemMeasurement(spec.SketchName ?? "sketch", beforeValue: null, afterValue: r, requestedValue: UnitConvert.MetersToMm(spec.RadiusMeters)) ])
+                        [ new BatchItemMeasurement(spec.SketchName ?? "sketch", BeforeMm: null, AfterMm: r, ExpectedMm: UnitConvert.MetersToMm(spec.RadiusMeters)) ])
                     : SketchEditReadback.Receipt("sketch_fillet", spec.SketchName, SketchChangeExpectation.SegmentsAdded,
                         segmentsBefore, segmentsAfter, false, "segment"),
                 UserFacingMessage = $"Applied sketch fillet (radius {UnitConvert.MetersToMm(spec.RadiusMeters):F3} mm)."
