@@ -55,9 +55,9 @@ public static class RevolveAngleReadback
 
         return CommittedParameterReadback.Evidence(
             Source, mutationId, target, toolName,
-            parameterName: "angle",
+            quantity: "angle",
             requested: requestedAngleDeg,
-            readback: actualDeg,
+            committed: actualDeg,
             tolerance: ToleranceDegrees,
             unit: "deg");
     }

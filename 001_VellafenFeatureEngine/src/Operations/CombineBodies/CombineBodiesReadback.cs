@@ -24,7 +24,7 @@ internal static class CombineBodiesReadback
         return [CommittedParameterReadback.Evidence(
             SolidBodyCountSource,
             mutationId,
-            ownerName: null,
+            target: null,
             toolName,
             "solid body count",
             expected,

@@ -75,10 +75,10 @@ public static class ShellDefinitionReadback
         {
             evidence.Add(CommittedParameterReadback.Evidence(
                 ThicknessSource, mutationId, spec.ComponentPath, toolName,
-                parameter: "wall thickness",
-                asked: UnitConvert.MetersToMm(spec.ThicknessMeters),
-                readBack: UnitConvert.MetersToMm(observed.ThicknessMeters),
-                toleranceMm: UnitConvert.MetersToMm(ThicknessToleranceMeters),
+                quantity: "wall thickness",
+                requested: UnitConvert.MetersToMm(spec.ThicknessMeters),
+                committed: UnitConvert.MetersToMm(observed.ThicknessMeters),
+                tolerance: UnitConvert.MetersToMm(ThicknessToleranceMeters),
                 unit: "mm"));
         }
 
@@ -87,10 +87,10 @@ public static class ShellDefinitionReadback
         {
             evidence.Add(CommittedParameterReadback.Evidence(
                 OpenFaceSource, mutationId, spec.ComponentPath, toolName,
-                parameter: "opened face count",
-                asked: markedOpenFaceCount,
-                readBack: observed.FacesRemoved,
-                toleranceMm: 0,
+                quantity: "opened face count",
+                requested: markedOpenFaceCount,
+                committed: observed.FacesRemoved,
+                tolerance: 0,
                 unit: "face(s)"));
         }
 

@@ -227,7 +227,7 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
             // to (0.04,0) gives the midpoint (0.02,0) before offsetting.
             var midX = (sp.X + ep.X) / 2.0;
             var midY = (sp.Y + ep.Y) / 2.0;
-            var (dimX, dimY) = SketchDimensionLabel.Place(midX, midY, wantHorizontal: spec.Orientation == "horizontal");
+            var (dimX, dimY) = SketchDimensionLabel.Place(midX, midY, horizontal: spec.Orientation == "horizontal");
 
             // The Add*Dimension2 calls dimension the current selection, so exactly the target line
             // must be selected.
