@@ -512,7 +512,7 @@ public sealed class CadModelIndex
                 if (bore) owning.Add(owner!);
             }
         }
-        return owning;
+        return owning.ToReadOnlySet();
     }
 
     /// <summary>Body half-extents from the exact boxes of the body's faces.</summary>

@@ -336,7 +336,7 @@ public sealed record OperationResult : IOperationResult
         "TARGET_STALE",
         "TARGET_AMBIGUOUS",
         "VALIDATION_FAILED"
-    };
+    }.ToReadOnlySet();
 
     /// <summary>A durable-target precondition failure with a stable, typed tag.</summary>
     public static OperationResult TargetFailure(string errorType, string message, string resolution = "")

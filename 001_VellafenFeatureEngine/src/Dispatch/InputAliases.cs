@@ -7,7 +7,7 @@ public static class InputAliases
 {
     /// <summary>Spellings for one concept.</summary>
     public static IReadOnlySet<string> Of(params string[] spellings)
-        => new HashSet<string>(spellings, StringComparer.OrdinalIgnoreCase);
+        => new HashSet<string>(spellings, StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 
     /// <summary>The concepts' spellings as one concept's — for a handler that reads two concepts off one key.</summary>
     public static IReadOnlySet<string> Union(params IReadOnlySet<string>[] concepts)
@@ -20,7 +20,7 @@ public static class InputAliases
                 union.Add(spelling);
         // Overlapping spellings such as "type" in several concepts collapse to one entry, so any
         // key present in one of the inputs is present in the result.
-        return union;
+        return union.ToReadOnlySet();
     }
 
     /// <summary>

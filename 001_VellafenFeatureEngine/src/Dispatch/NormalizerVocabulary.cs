@@ -50,7 +50,7 @@ public static class NormalizerVocabulary
     /// </summary>
     public static IReadOnlySet<string> AcceptedKeys(Type featureToolType) =>
       FlatCache.GetOrAdd(featureToolType, type =>
-        new HashSet<string>(AliasGroups(type).SelectMany(group => group), StringComparer.OrdinalIgnoreCase));
+        new HashSet<string>(AliasGroups(type).SelectMany(group => group), StringComparer.OrdinalIgnoreCase).ToReadOnlySet());
 
     /// <summary>
     /// The spellings grouped by what they mean. Group SIZE is the signal: a group of many is a

@@ -77,7 +77,7 @@ public static class UnknownInputProperties
             names.Add(alias);
         }
 
-        return names;
+        return names.ToReadOnlySet();
     }
 
     /// <summary>The names under the schema's top-level <c>properties</c> object.</summary>

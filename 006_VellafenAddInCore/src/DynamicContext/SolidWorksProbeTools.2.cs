@@ -194,7 +194,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
             var inputJson = System.Text.Json.JsonSerializer.Serialize(input ?? new Dictionary<string, object?>());
             // Feature operations always take the reentrancy fence, whatever the registry reports
             // for the tool.
-            return new SolidWorksThreadProbe(() => _featureDispatcher.Invoke(toolName, input ?? new Dictionary<string, object?>(), requestId, inputJson, rule),
+            return new SolidWorksThreadProbe(() => _featureDispatcher.Dispatch(toolName, inputJson, requestId),
                 ProbeResultDisposition.Stamped, true);
         }
 

@@ -33,21 +33,21 @@ public static class CutExtrudeInputNormalizer
             "depthMm", "depth_mm", "depthmm",
             "cutDepthMm", "cut_depth_mm", "cutdepthmm",
             "pocketDepthMm", "pocket_depth_mm"
-        };
+        }.ToReadOnlySet();
 
     private static readonly IReadOnlySet<string> DepthNeutralKeys =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "depth", "cutDepth", "cut_depth", "pocketDepth", "pocket_depth",
             "value", "d1"
-        };
+        }.ToReadOnlySet();
 
     private static readonly IReadOnlySet<string> DepthMetersExplicitKeys =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "depthMeters", "depth_meters", "depthmeters",
             "cutDepthMeters", "cut_depth_meters", "depthM", "d1m"
-        };
+        }.ToReadOnlySet();
 
     // Every spelling of the end condition: the canonical keys plus the
     // loosely said ones.
@@ -71,7 +71,7 @@ public static class CutExtrudeInputNormalizer
             "cut_outside",
             "removeOutside",
             "remove_outside"
-        };
+        }.ToReadOnlySet();
 
     private static readonly IReadOnlySet<string> DraftAngleKeys =
         InputAliases.DraftAngleDeg;
@@ -96,25 +96,25 @@ public static class CutExtrudeInputNormalizer
         {
             "rectWidthMm", "rect_width_mm", "widthMm", "width_mm",
             "squareSizeMm", "square_size_mm", "sizeMm", "size_mm"
-        };
+        }.ToReadOnlySet();
 
     private static readonly IReadOnlySet<string> RectWidthNeutralKeys =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "rectWidth", "rect_width", "width", "squareSize", "square_size"
-        };
+        }.ToReadOnlySet();
 
     private static readonly IReadOnlySet<string> RectHeightMmKeys =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "rectHeightMm", "rect_height_mm", "heightMm", "height_mm"
-        };
+        }.ToReadOnlySet();
 
     private static readonly IReadOnlySet<string> RectHeightNeutralKeys =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "rectHeight", "rect_height", "height"
-        };
+        }.ToReadOnlySet();
 
     // -----------------------------------------------------------------------
     // End-condition names

@@ -33,7 +33,7 @@ public static class RevolveInputVocabulary
                 union.Add(key);
             }
         }
-        return union;
+        return union.ToReadOnlySet();
     }
 
     /// <summary>
@@ -50,7 +50,7 @@ public static class RevolveInputVocabulary
         "rotationAngle", "rotation_angle",
         "revolveAngle", "revolve_angle",
         "d1Angle", "dir1Angle",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// Radian spellings; the parser converts these to degrees and uses them only when no degree key
@@ -61,7 +61,7 @@ public static class RevolveInputVocabulary
         "angleRad", "angle_rad", "anglerad",
         "radians",
         "d1AngleRad",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// Second-direction angle, used only when the mode resolves to TwoDirection; otherwise it is
@@ -73,7 +73,7 @@ public static class RevolveInputVocabulary
         "angle2",
         "degrees2",
         "dir2Angle", "d2Angle", "dir2AngleDeg",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// Includes generic words such as "type" and "direction", so an unrecognised value under those
@@ -86,7 +86,7 @@ public static class RevolveInputVocabulary
         "endCondition", "end_condition",
         "direction", "directionType",
         "revolveDirection",
-    };
+    }.ToReadOnlySet();
 
     // Generic spellings among RevolveTypeKeys that may carry something other
     // than a revolve mode; an unrecognised value under one of them is not
@@ -96,7 +96,7 @@ public static class RevolveInputVocabulary
         {
             "type", "endCondition", "end_condition",
             "direction", "directionType", "revolveDirection",
-        };
+        }.ToReadOnlySet();
 
     public static readonly IReadOnlySet<string> ReverseDirKeys =
         InputAliases.FlipDirection;
@@ -109,7 +109,7 @@ public static class RevolveInputVocabulary
         "axisPid", "axis_pid", "axispid",
         "axisEntityPid", "axis_entity_pid",
         "revolveAxisPid", "revolve_axis_pid",
-    };
+    }.ToReadOnlySet();
 
     public static readonly IReadOnlySet<string> AxisNameKeys = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
     {
@@ -117,7 +117,7 @@ public static class RevolveInputVocabulary
         "axis",
         "revolvAxis", "revolveAxis", "revolve_axis",
         "axisFeatureName", "axis_feature_name",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// The parser upper-cases this value, and an empty value leaves "AXIS" in place.
@@ -126,7 +126,7 @@ public static class RevolveInputVocabulary
     {
         "axisEntityType", "axis_entity_type", "axisentitytype",
         "axisType", "axis_type",
-    };
+    }.ToReadOnlySet();
 
     public static readonly IReadOnlySet<string> ThinFeatureKeys = InputAliases.ThinFeature;
 
