@@ -1,8 +1,9 @@
 namespace Vellafen.FeatureEngine.Operations.SheetMetalBendEdit;
 
-/// <summary>Why a sheet metal feature's definition could not be opened.</summary>
+/// <summary>How opening selection access on a sheet metal feature's definition went.</summary>
 public enum SheetMetalSelectionAccess
 {
+    Granted,
     Refused,
     Unanswered,
 }
