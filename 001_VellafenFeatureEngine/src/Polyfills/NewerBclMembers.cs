@@ -8,6 +8,22 @@ public static class NewerBclMembers
         public static double Cbrt(double value) => value < 0 ? -Math.Pow(-value, 1.0 / 3.0) : Math.Pow(value, 1.0 / 3.0);
     }
 
+    extension(double)
+    {
+        public static double Pi => Math.PI;
+
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    extension(System.IO.Path)
+    {
+        /// <summary>A drive-rooted or UNC path on Windows, or one rooted at '/' elsewhere; never one relative to a current drive or directory.</summary>
+        public static bool IsPathFullyQualified(string path) =>
+            path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && (path[2] == '\\' || path[2] == '/')
+            || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal)
+            || (System.IO.Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal));
+    }
+
     extension(string)
     {
         public static string Concat(ReadOnlySpan<char> first, ReadOnlySpan<char> second, ReadOnlySpan<char> third) =>

@@ -1,3 +1,4 @@
+using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
 
 namespace Vellafen.FeatureEngine.Operations.PatternSuppress;
