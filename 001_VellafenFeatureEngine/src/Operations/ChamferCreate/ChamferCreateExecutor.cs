@@ -41,7 +41,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
                 return PreconditionResult.Fail(
                     FeatureEngineErrors.RequiresPartOrAssembly("create_chamfer") +
                     " Open a Part (.sldprt) or Assembly (.sldasm) and try again.",
-                    remediation: "Open or activate a Part or Assembly document, then retry.");
+                    resolution: "Open or activate a Part or Assembly document, then retry.");
 
             var componentGuard = DocumentContext.RequireComponentPathInAssembly(doc, "create_chamfer", spec.ComponentPath, "the new chamfer");
             if (!componentGuard.IsMet) return componentGuard;
@@ -72,7 +72,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
                                 "• Chamfer all top edges: pass edgeSelector='all top' — no selection needed — or click the TOP FACE and call with selectFaceEdges=true.\n" +
                                 "• Vertex chamfer: click the VERTEX in the viewport, OR pass vertexPids=['<pid>'] " +
                                 "(obtain from locate_vertex(direction='top front right') or get_body_topology → vertices[i].pid).",
-                                remediation: "Call locate_edge(direction='...') to select the edge and get its pid, " +
+                                resolution: "Call locate_edge(direction='...') to select the edge and get its pid, " +
                                              "then retry create_chamfer with edgePids or vertexPids directly.");
                         }
                     }
@@ -246,7 +246,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
                 return OperationResult.PreconditionFailed(
                     "selectFaceEdges=true but could not extract edges from the selected face. " +
                     "Ensure a solid face is selected (not a surface body or sketch entity).",
-                    remediation: "Select a solid face in SolidWorks, then retry create_chamfer(selectFaceEdges=true).");
+                    resolution: "Select a solid face in SolidWorks, then retry create_chamfer(selectFaceEdges=true).");
             }
         }
 
@@ -273,7 +273,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
                     "Vertex chamfer requires at least one vertex selected. " +
                     $"Found {edges.Count} edge(s) and 0 vertices. " +
                     "Select a VERTEX (not a face or edge) in the SolidWorks viewport, then retry.",
-                    remediation: "Click on a vertex in SolidWorks, then retry create_chamfer.");
+                    resolution: "Click on a vertex in SolidWorks, then retry create_chamfer.");
             }
         }
         else if (!spec.SelectSimilarEdges)
@@ -284,7 +284,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
                     $"create_chamfer ({chamferType}) requires at least one edge selected. " +
                     $"Found {faces.Count} face(s), {vertices.Count} vertex/vertices, 0 edges. " +
                     "Select an EDGE (not a face) in SolidWorks, then retry create_chamfer.",
-                    remediation: "Click on an edge in the SolidWorks viewport, then retry create_chamfer.");
+                    resolution: "Click on an edge in the SolidWorks viewport, then retry create_chamfer.");
             }
         }
         else
@@ -294,7 +294,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
             {
                 return OperationResult.PreconditionFailed(
                     "selectSimilarEdges=true requires at least one seed edge selected. Click on ONE edge — the tool automatically finds all parallel edges.",
-                    remediation: "Select one seed edge in SolidWorks, then retry create_chamfer with selectSimilarEdges=true.");
+                    resolution: "Select one seed edge in SolidWorks, then retry create_chamfer with selectSimilarEdges=true.");
             }
         }
 
@@ -329,7 +329,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
                     ? "The seed edge may not be a straight line or the part body was inaccessible. "
                     : "Select at least one edge in SolidWorks. ") +
                 "Retry after selecting an edge manually.",
-                remediation: "Select one edge in SolidWorks, then retry create_chamfer.");
+                resolution: "Select one edge in SolidWorks, then retry create_chamfer.");
         }
 
         var selectedEntities = chamferType == ChamferCreateType.Vertex

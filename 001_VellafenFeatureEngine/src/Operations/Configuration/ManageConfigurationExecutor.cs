@@ -341,7 +341,7 @@ public sealed class ManageConfigurationExecutor : FeatureOperatorBase<ManageConf
                 : "";
             return (null, OperationResult.PreconditionFailed(
                 $"Configuration '{requestedName}' was not found." + hint,
-                recoveryHint: "Call list_configurations() to confirm the exact name, then retry."));
+                resolution: "Call list_configurations() to confirm the exact name, then retry."));
         }
 
         // Checked after the match, so a count of 1 here means the match is the only configuration.
@@ -352,7 +352,7 @@ public sealed class ManageConfigurationExecutor : FeatureOperatorBase<ManageConf
                 $"Cannot delete '{matchedName}' — it is the document's only " +
                 $"remaining configuration. Every SolidWorks document must " +
                 $"retain at least one configuration.",
-                recoveryHint: "Add another configuration first, e.g. " +
+                resolution: "Add another configuration first, e.g. " +
                               "manage_configuration(action=\"add\", name=\"...\"), " +
                               "then retry delete."));
         }
@@ -366,7 +366,7 @@ public sealed class ManageConfigurationExecutor : FeatureOperatorBase<ManageConf
                 $"Cannot delete '{matchedName}' — it is the active " +
                 $"configuration. SolidWorks requires a different " +
                 $"configuration to be active before this one can be deleted.",
-                recoveryHint: "Activate another configuration first, e.g. " +
+                resolution: "Activate another configuration first, e.g. " +
                               "manage_configuration(action=\"activate\", name=\"<other configuration>\"), " +
                               "then retry manage_configuration(action=\"delete\", name=\"" + matchedName + "\")."));
         }

@@ -206,7 +206,7 @@ public static class ManageConfigurationInputNormalizer
                         $"Use action='add' to create a new configuration, action='activate' " +
                         $"to switch to an existing one, or action='delete' to remove an " +
                         $"existing one. To RENAME a configuration, use the rename tool instead.",
-                        recoveryHint:
+                        resolution:
                             "Example: manage_configuration(action=\"add\", name=\"Large\"), " +
                             "manage_configuration(action=\"activate\", name=\"Default\"), or " +
                             "manage_configuration(action=\"delete\", name=\"Large\")."));
@@ -222,7 +222,7 @@ public static class ManageConfigurationInputNormalizer
                     return (null,
                         OperationResult.PreconditionFailed(
                             missingNameMessage,
-                            recoveryHint:
+                            resolution:
                                 "Example: manage_configuration(action=\"add\", name=\"Large\")."));
                 }
 
@@ -231,7 +231,7 @@ public static class ManageConfigurationInputNormalizer
                 return (null,
                     OperationResult.PreconditionFailed(
                         missingNameMessage,
-                        recoveryHint:
+                        resolution:
                             $"Example: manage_configuration(action=\"{(action == ConfigurationAction.Delete ? "delete" : "activate")}\", name=\"Default\"). " +
                             "Call list_configurations() to see existing names."));
             }
@@ -246,7 +246,7 @@ public static class ManageConfigurationInputNormalizer
                         $"Configuration name '{rawName}' contains an invalid character " +
                         $"'{rawName[nameInvalidCharIdx]}'. SolidWorks configuration names " +
                         $"cannot contain: \\ / : * ? \" < > | @",
-                        recoveryHint:
+                        resolution:
                             "Choose a name without special characters (letters, digits, " +
                             "spaces, dashes and underscores are fine)."));
             }

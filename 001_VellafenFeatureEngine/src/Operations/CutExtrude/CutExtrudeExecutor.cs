@@ -163,7 +163,7 @@ public sealed class CutExtrudeExecutor : FeatureOperatorBase<CutExtrudeSpec>
         if (faceRes is null || operationResult is null || !operationResult.Success) return result;
 
         return operationResult.WithDetail("resolvedFace", faceRes.ToResultDetail(),
-            fieldWarning: faceRes.WarningTheDetailDoesNotAlreadyState());
+            warning: faceRes.WarningTheDetailDoesNotAlreadyState());
     }
 
     private IOperationResult ExecuteCoreInner(IModelDoc2 doc, CutExtrudeSpec spec, out FaceResolution? faceRes)
@@ -565,8 +565,8 @@ public sealed class CutExtrudeExecutor : FeatureOperatorBase<CutExtrudeSpec>
         if (cutTopology.HasAny)
         {
             cutResult = cutResult
-                .WithDetail("createdFaces", cutTopology.CreatedFacesForResult, fieldWarning: null)
-                .WithDetail("createdEdges", cutTopology.CreatedEdgesForResult, fieldWarning: null);
+                .WithDetail("createdFaces", cutTopology.CreatedFacesForResult, warning: null)
+                .WithDetail("createdEdges", cutTopology.CreatedEdgesForResult, warning: null);
         }
 
         // One operation id ties all readback evidence for this cut together. The receipt is

@@ -15,7 +15,7 @@ public enum CutExtrudeEndCondition
     Blind,
     ThroughAll,
     ThroughAllBoth,
-    UpToNext,
+    ThroughNext,
     UpToSurface,
     Offset,
     MidPlane,

@@ -9,6 +9,9 @@ namespace Vellafen.FeatureEngine.Operations.DimensionEdit;
 /// </summary>
 public static class DimensionEditContracts
 {
+    /// <summary>The wire name of the tool.</summary>
+    public const string ToolName = "set_dimension";
+
     /// <summary>
     /// The precondition text treats 0, null and absent as unused, and 1 for scaleBy. So a call
     /// whose only target is scaleBy=1 or deltaMm=0 has no target and falls under the

@@ -111,7 +111,7 @@ public sealed class FastenerInsertExecutor : FeatureOperatorBase<FastenerInsertS
         {
             return OperationResult.Error(
                 $"insert_fastener: the {provision.Source} source reported '{screwFile}' but the file is missing.",
-                elapsedMs: 0);
+                durationMs: 0);
         }
 
         // The screw is opened before reactivating, because opening it can move focus to the screw
@@ -134,7 +134,7 @@ public sealed class FastenerInsertExecutor : FeatureOperatorBase<FastenerInsertS
         }
         catch (Exception ex)
         {
-            return OperationResult.Error($"insert_fastener: AddComponent5 threw inserting the screw: {ex.Message}", elapsedMs: 0);
+            return OperationResult.Error($"insert_fastener: AddComponent5 threw inserting the screw: {ex.Message}", durationMs: 0);
         }
 
         if (inserted is null)

@@ -17,7 +17,7 @@ public sealed record FilletCreateSpec
     public double RadiusMeters { get; init; }
 
     /// <summary>Constant radius, variable radius, or face fillet.</summary>
-    public FilletCreateType FilletType { get; init; } = FilletCreateType.ConstantRadius;
+    public FilletCreateType FilletType { get; init; } = FilletCreateType.Constant;
 
     /// <summary>
     /// The start radius of a VariableRadius fillet, at the edges' first vertices.

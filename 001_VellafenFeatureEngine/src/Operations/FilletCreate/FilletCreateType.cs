@@ -9,9 +9,11 @@ public enum FilletCreateType {
     /// A constant radius over every edge in the group. Further options ride
     /// <see cref="FilletCreateSpec"/> as parameters rather than as further types.
     /// </summary>
-    ConstantRadius,
+    Constant,
     /// <summary>A set radius at each end of the edge, tapering between them.</summary>
-    VariableRadius,
+    Variable,
     /// <summary>A set-width fillet marked against a face.</summary>
-    FaceFillet
+    Face,
+    /// <summary>A fillet whose radius follows from the three faces it spans.</summary>
+    FullRound,
 }

@@ -159,7 +159,7 @@ public sealed class FilletEditExecutor : FeatureOperatorBase<FilletEditSpec>
             return Finish(OperationResult.Error(
                 $"Feature '{spec.FeatureName}' not found{componentHint}. {suggestion} " +
                 $"Call list_features(typeFilter=\"fillet\") to confirm.",
-                elapsedMs: 0));
+                durationMs: 0));
         }
 
         object? definition = feat.GetDefinition();
@@ -168,7 +168,7 @@ public sealed class FilletEditExecutor : FeatureOperatorBase<FilletEditSpec>
             return Finish(OperationResult.Error(
                 $"'{spec.FeatureName}' exposes no fillet definition object, so its radius cannot be " +
                 $"edited here.",
-                elapsedMs: 0));
+                durationMs: 0));
         }
         // Safe to default here only because IsFilletDefinition has just accepted this definition.
         var filletShape = FilletRadii.ShapeOf(definition).GetValueOrDefault();
@@ -219,7 +219,7 @@ public sealed class FilletEditExecutor : FeatureOperatorBase<FilletEditSpec>
             {
                 return Finish(OperationResult.Error(
                     $"ModifyDefinition returned false for '{spec.FeatureName}'. The fillet could not be updated.",
-                    elapsedMs: 0));
+                    durationMs: 0));
             }
         }
 

@@ -298,7 +298,7 @@ public static class HoleWizardInputNormalizer
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires a target face: pass faceSelector ('top'/'bottom'/'front'/'back'/'left'/'right', +z/-z, or 'largest') to pick it autonomously, or facePid (a persistent face reference from get_selection / get_face_geometry).",
-                    remediationHint: "In an autonomous build pass faceSelector='bottom' (no human selection). Otherwise call get_selection first and pass its pid as facePid."));
+                    resolution: "In an autonomous build pass faceSelector='bottom' (no human selection). Otherwise call get_selection first and pass its pid as facePid."));
             }
 
             if (unknownFamily.WasSent)
@@ -313,21 +313,21 @@ public static class HoleWizardInputNormalizer
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires 'holeFamily'. Allowed values: Simple, Tap, PipeTap, Counterbore, Countersink, Legacy.",
-                    remediationHint: "Example: holeFamily=\"Tap\" for M-series threads, holeFamily=\"PipeTap\" for NPT/G/Rc."));
+                    resolution: "Example: holeFamily=\"Tap\" for M-series threads, holeFamily=\"PipeTap\" for NPT/G/Rc."));
             }
 
             if (string.IsNullOrWhiteSpace(size))
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires 'size'. Examples: 'M6x1' (metric tap), '1/4-18 NPT' (pipe tap), 'G1/2' (ISO G), 'Rc1/4' (ISO Rc).",
-                    remediationHint: "Always include the thread series for inch/pipe sizes — bare fractions are tolerated but more reliable when the full callout is supplied."));
+                    resolution: "Always include the thread series for inch/pipe sizes — bare fractions are tolerated but more reliable when the full callout is supplied."));
             }
 
             if (endCondition is null)
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires 'endCondition'. Allowed values: Blind, ThroughAll.",
-                    remediationHint: "Use Blind with a 'depth' value (millimetres; e.g. depth=15). Use ThroughAll for full through-holes."));
+                    resolution: "Use Blind with a 'depth' value (millimetres; e.g. depth=15). Use ThroughAll for full through-holes."));
             }
 
             // ThroughAll needs no depth. Any depth sent with it is still range-checked below and
@@ -338,7 +338,7 @@ public static class HoleWizardInputNormalizer
                 {
                     return (null, OperationResult.PreconditionFailed(
                         "create_hole_wizard with endCondition=Blind requires a positive 'depth' (millimetres by default; e.g. depth=15).",
-                        remediationHint: "Example: depth=15  // 15 mm   — or — depthM=0.015 for metres"));
+                        resolution: "Example: depth=15  // 15 mm   — or — depthM=0.015 for metres"));
                 }
             }
 
@@ -353,7 +353,7 @@ public static class HoleWizardInputNormalizer
                 if (!LinearUnits.TryParse(depthUnitHint, out var hintedUnit))
                     return (null, OperationResult.PreconditionFailed(
                         $"create_hole_wizard does not recognise depthUnit '{depthUnitHint}'.",
-                        remediationHint: $"Supported units: {LinearUnits.SupportedHints}. " +
+                        resolution: $"Supported units: {LinearUnits.SupportedHints}. " +
                                          "Omit depthUnit to use millimetres."));
                 // TryParse can succeed and still yield no unit. In that case depthM stays as the
                 // key implied. Otherwise the raw number is converted again in the hinted unit,

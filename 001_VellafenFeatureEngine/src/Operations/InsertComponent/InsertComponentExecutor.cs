@@ -501,7 +501,7 @@ public sealed class InsertComponentExecutor : FeatureOperatorBase<InsertComponen
         {
             return OperationResult.Error(
                 $"File path resolution failed: {ex.Message}",
-                elapsedMs: 0);
+                durationMs: 0);
         }
 
         // Only a file that exists on disk takes this path. A relative name that no search

@@ -210,7 +210,7 @@ public static class ShellCreateInputNormalizer
                     $"create_shell received openFaceSelector='{raw}', which names {CurvedFaceSelector.Describe(known)}. " +
                     "A shell opening is a PLANAR face: removing a cylindrical or conical wall does not open a cavity, it deletes the wall the shell would keep. " +
                     "Refused before touching the model rather than shelling the wrong face.",
-                    Suggestion: "Open the planar end instead: openFaceSelector='top'/'bottom'/'front'/'back'/'left'/'right'/'largest'/'smallest', or an openFacePid from locate_face. " +
+                    resolution: "Open the planar end instead: openFaceSelector='top'/'bottom'/'front'/'back'/'left'/'right'/'largest'/'smallest', or an openFacePid from locate_face. " +
                         "A tube is hollowed by opening its flat end face — the cylindrical wall is what the shell leaves behind.");
             }
         }
@@ -289,7 +289,7 @@ public static class ShellCreateInputNormalizer
                 return (null, OperationResult.PreconditionFailed(
                     "create_shell requires thicknessMm (shell wall thickness in millimetres, e.g. thicknessMm=3). " +
                     "Field 'thicknessMm' was not found in the input.",
-                    Suggestion: "Example: create_shell(thicknessMm=3)  // 3 mm wall thickness"));
+                    resolution: "Example: create_shell(thicknessMm=3)  // 3 mm wall thickness"));
             }
 
             // NaN fails both comparisons, so the explicit finite check is what rejects it;
@@ -307,7 +307,7 @@ public static class ShellCreateInputNormalizer
                 return (null, OperationResult.PreconditionFailed(
                     $"Shell thickness {thicknessMeters.Value:F3} m via '{thicknessKey}' is implausibly large. " +
                     "Did you pass metres to a millimetre key? Use thicknessMm=3 for a 3 mm wall.",
-                    Suggestion: "Example: create_shell(thicknessMm=3). A bare 'thickness' is MILLIMETRES too, so thickness=3 is a 3 mm wall; use thicknessM=0.003 to say metres."));
+                    resolution: "Example: create_shell(thicknessMm=3). A bare 'thickness' is MILLIMETRES too, so thickness=3 is a 3 mm wall; use thicknessM=0.003 to say metres."));
             }
 
             // This catches the opposite slip: thickness=0.003 read as millimetres is 3 microns.
@@ -315,7 +315,7 @@ public static class ShellCreateInputNormalizer
             {
                 return (null, OperationResult.PreconditionFailed(
                     $"Shell thickness {thicknessMeters} m via '{thicknessKey}' is implausibly small.",
-                    Suggestion: "A bare 'thickness' is MILLIMETRES, so thickness=0.003 is a 3 micron wall, not 3 mm. " +
+                    resolution: "A bare 'thickness' is MILLIMETRES, so thickness=0.003 is a 3 micron wall, not 3 mm. " +
                         "Use thicknessMm=3, or thicknessM=0.003 if you really meant metres. Example: create_shell(thicknessMm=3)"));
             }
 

@@ -204,7 +204,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"'valueMm' must be positive. Received: " +
                 $"{UnitConvert.MetersToMm(resolved.Value):F4} mm. " +
-                $"SolidWorks dimensions must be greater than zero.", entry: ""));
+                $"SolidWorks dimensions must be greater than zero.", resolution: ""));
 
         // Anything above 10 m is treated as a likely unit mistake. For example, value=150 with
         // hint "m" gives 150 m and is rejected, while valueMm=150 gives 0.15 m and passes.
@@ -212,7 +212,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"Computed value {resolved.Value:F3} m ({UnitConvert.MetersToMm(resolved.Value):F0} mm) seems too large. " +
                 $"If the value is in mm, use 'valueMm' instead of 'value'. " +
-                $"If intentional, contact support.", entry: ""));
+                $"If intentional, contact support.", resolution: ""));
 
         // Validate orientation against the allowed values.
         var validOrientations = new[] { "horizontal", "vertical" };

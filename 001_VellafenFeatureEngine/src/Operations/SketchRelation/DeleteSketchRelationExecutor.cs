@@ -100,7 +100,7 @@ public sealed class DeleteSketchRelationExecutor
                     "TARGET_STALE",
                     $"'{Named(sketch!, spec)}' has {relations.Count} relation(s), so " +
                     $"index {string.Join(", ", outOfRange)} names nothing. Nothing was deleted.",
-                    remediation:
+                    resolution:
                         $"Call get_sketch_introspection(sketchName='{Named(sketch!, spec)}') " +
                         "for the current relations[] and use the index values it publishes.");
             }
@@ -120,7 +120,7 @@ public sealed class DeleteSketchRelationExecutor
                 return OperationResult.TargetFailure(
                     "TARGET_STALE",
                     mismatch,
-                    remediation:
+                    resolution:
                         $"Call get_sketch_introspection(sketchName='{Named(sketch!, spec)}') " +
                         "again — every removal renumbers relations[] — and re-send the index " +
                         "it now reports.");
