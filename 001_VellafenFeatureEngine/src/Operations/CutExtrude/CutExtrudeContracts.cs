@@ -9,6 +9,9 @@ namespace Vellafen.FeatureEngine.Operations.CutExtrude;
 /// </summary>
 public static class CutExtrudeContracts
 {
+    /// <summary>The wire name of the tool.</summary>
+    public const string Name = "create_cut_extrude";
+
     /// <summary>
     /// This text is read by the agent that picks and calls the tool, so each rule stated here is a
     /// promise the executor has to keep.

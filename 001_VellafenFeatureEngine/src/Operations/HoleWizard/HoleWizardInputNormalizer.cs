@@ -371,7 +371,7 @@ public static class HoleWizardInputNormalizer
                 var rawStr = rawDepthInput?.ToString(CultureInfo.InvariantCulture) ?? depthM.Value.ToString(CultureInfo.InvariantCulture);
                 return (null, OperationResult.PreconditionFailed(
                     $"{VerbNames.CreateHoleWizard} depth {rawStr} m is implausibly large (via '{magnitudeKey}'). A bare 'depth' is millimetres — did you pass metres by mistake?",
-                    remediationHint: "A bare 'depth' is millimetres (e.g. depth=15). For metres use depthM/depthMeters (e.g. depthM=0.015)."));
+                    resolution: "A bare 'depth' is millimetres (e.g. depth=15). For metres use depthM/depthMeters (e.g. depthM=0.015)."));
             }
 
             // A depth too small to form a body is the other half of the same
@@ -381,7 +381,7 @@ public static class HoleWizardInputNormalizer
                 return (null, OperationResult.PreconditionFailed(
                     $"{VerbNames.CreateHoleWizard} depth {depthM!.Value} m is implausibly small " +
                     $"(via '{magnitudeKey}').",
-                    remediationHint: "A bare 'depth' is MILLIMETRES, so depth=0.015 is a fifteen micron hole, not " +
+                    resolution: "A bare 'depth' is MILLIMETRES, so depth=0.015 is a fifteen micron hole, not " +
                         "15 mm. Use depth=15, or depthM/depthMeters=0.015 if you really meant metres."));
             }
 
@@ -407,7 +407,7 @@ public static class HoleWizardInputNormalizer
             {
                 return (null, OperationResult.PreconditionFailed(
                     $"{VerbNames.CreateHoleWizard} position ({positionX}, {positionY}) m is implausibly large for a face-local offset. Did you mean millimetres?",
-                    remediationHint: "Pass millimetres as positionXMm / positionYMm (positionXMm=30 for 30 mm), positions=[{x,y},...] in millimetres, or metres as positionXm / positionYm."));
+                    resolution: "Pass millimetres as positionXMm / positionYMm (positionXMm=30 for 30 mm), positions=[{x,y},...] in millimetres, or metres as positionXm / positionYm."));
             }
 
             // facePid becomes "" when only a selector picked the face. Missing standard and

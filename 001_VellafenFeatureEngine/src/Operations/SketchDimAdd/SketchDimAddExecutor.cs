@@ -66,7 +66,7 @@ public sealed class SketchDimAddExecutor : FeatureOperatorBase<SketchDimAddSpec>
             using var prompts = SketchDimensionPrompts.Suppress(SwApplicationContext.Current);
             if (prompts is null)
                 return Leave(doc, OperationResult.Error(
-                    $"No dimension was added to '{sketchLabel}': {SketchDimensionPrompts.SilencingFailedExplanation}", 0));
+                    $"No dimension was added to '{sketchLabel}': {SketchDimensionPrompts.StayedOn}", 0));
 
             var display = (spec.DimensionType switch
             {

@@ -242,7 +242,7 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
                 enteredEdit = false;
                 return OperationResult.Error(
                     $"No {spec.Orientation} dimension was added to sketch '{spec.SketchName}': " +
-                    $"{SketchDimensionPrompts.SilencingFailedExplanation}",
+                    $"{SketchDimensionPrompts.StayedOn}",
                     statusCode: 0);
             }
 

@@ -188,7 +188,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"{OperationNames.SketchSetDimension} requires 'sketchName'. " +
                 $"Example: sketch_set_dimension(sketchName='Sketch1', valueMm=150). " +
-                $"Use list_features() to discover sketch names.", entry: ""));
+                $"Use list_features() to discover sketch names.", resolution: ""));
 
         // This also covers a numeric field that held something other than a number. TryReadDouble
         // gives no value, so the field looks as if it was never sent.
@@ -196,7 +196,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"{OperationNames.SketchSetDimension} requires 'valueMm' (target dimension value " +
                 $"in millimetres). Example: sketch_set_dimension(sketchName='Sketch1', " +
-                $"valueMm=150).", entry: ""));
+                $"valueMm=150).", resolution: ""));
 
         // Zero and negative values are rejected. The message reports the value back in
         // millimetres, with four decimals.
