@@ -19,17 +19,17 @@ public sealed record OperationResult : IOperationResult
     [JsonPropertyName("disposition")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public RunDisposition Disposition { get; init; }
-    public string? FeatureName { get; init; }
-    public int FeatureCountDelta { get; init; }
+    public string? FeatureName { get; set; }
+    public int FeatureCountDelta { get; set; }
     public string? ErrorType { get; init; }
-    public string? UserFacingMessage { get; init; }
+    public string? UserFacingMessage { get; set; }
     public string? Resolution { get; init; }
     public bool? RequiresHumanAction { get; init; }
-    public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> Warnings { get; set; } = Array.Empty<string>();
     public IReadOnlyList<string> Substitutions { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> Errors { get; init; } = Array.Empty<string>();
     public long DurationMs { get; init; }
-    public MutationReceipt? MutationReceipt { get; init; }
+    public MutationReceipt? MutationReceipt { get; set; }
     public const string RetainedForRepairKey = "retainedForRepair";
     [JsonPropertyName(RetainedForRepairKey)]
     public IReadOnlyList<string> RetainedForRepair { get; init; } = Array.Empty<string>();
@@ -48,7 +48,7 @@ public sealed record OperationResult : IOperationResult
     /// onto the object root.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, object?>? Details { get; init; }
+    public Dictionary<string, object?>? Details { get; set; }
 
     /// <summary>
     /// Omits what says nothing: an empty <c>Warnings</c>, <c>Substitutions</c> or

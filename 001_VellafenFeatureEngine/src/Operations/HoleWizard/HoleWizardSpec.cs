@@ -7,7 +7,7 @@ namespace Vellafen.FeatureEngine.Operations.HoleWizard;
 /// where on the face it goes. Lengths are in metres; positions are face-local sketch offsets from
 /// <see cref="PositionRef"/>.
 /// </summary>
-public sealed class HoleWizardSpec
+public sealed record HoleWizardSpec
 {
     public string FacePid { get; init; } = "";
     public string? FaceSelector { get; init; }

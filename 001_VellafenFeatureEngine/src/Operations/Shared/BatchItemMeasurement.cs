@@ -5,7 +5,7 @@ namespace Vellafen.FeatureEngine.Operations.Shared;
 /// <see cref="Verified"/> is set only for a value read off the model itself, and only then does a
 /// mismatch contradict the request; <see cref="ToleranceMm"/> overrides the unit's tolerance.
 /// </summary>
-public sealed record BatchItemMeasurement(
+public record struct BatchItemMeasurement(
     string TargetName,
     double? BeforeMm,
     double? AfterMm,
