@@ -4,6 +4,7 @@ using Vellafen.FeatureEngine.Base;
 
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
+using Vellafen.FeatureEngine.Platform;
 
 namespace Vellafen.FeatureEngine.Context;
 

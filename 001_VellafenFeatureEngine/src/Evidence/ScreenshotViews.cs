@@ -1,3 +1,4 @@
+using Vellafen.FeatureEngine.Context;
 namespace Vellafen.FeatureEngine.Evidence;
 
 // The view tokens a screenshot request may name.

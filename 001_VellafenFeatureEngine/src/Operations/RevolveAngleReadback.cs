@@ -1,6 +1,7 @@
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Contracts;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Operations.Shared;
 
 namespace Vellafen.FeatureEngine.Operations;
 

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Context;
 
 namespace Vellafen.FeatureEngine.Platform;
 

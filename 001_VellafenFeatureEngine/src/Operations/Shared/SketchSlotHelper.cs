@@ -7,6 +7,7 @@ using Vellafen;
 using Vellafen.FeatureEngine.Context;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
+using Vellafen.FeatureEngine.Operations.Sketches;
 
 namespace Vellafen.FeatureEngine.Operations.Shared;
 

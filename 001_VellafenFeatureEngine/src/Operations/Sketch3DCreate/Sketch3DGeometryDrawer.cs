@@ -4,6 +4,7 @@ using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Operations.SketchCreate;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Operations.Sketches;
 
 namespace Vellafen.FeatureEngine.Operations.Sketch3DCreate
 {

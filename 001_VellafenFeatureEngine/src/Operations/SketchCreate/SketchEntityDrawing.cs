@@ -2,6 +2,7 @@ using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Operations.Shared;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Operations.Sketches;
 
 namespace Vellafen.FeatureEngine.Operations.SketchCreate;
 

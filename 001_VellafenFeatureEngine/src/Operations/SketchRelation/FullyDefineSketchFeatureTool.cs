@@ -3,6 +3,7 @@ using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.FeatureEngine.Operations.Shared;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Operations.Setup;
 
 namespace Vellafen.FeatureEngine.Operations.SketchRelation;
 
