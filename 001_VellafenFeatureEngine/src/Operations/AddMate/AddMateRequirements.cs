@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Context;
+using Vellafen.FeatureEngine.Internal;
 using SolidWorks.Interop.swconst;
 
 namespace Vellafen.FeatureEngine.Operations.AddMate;

@@ -35,7 +35,7 @@ public static class SaveExportContracts
         PrimaryEntityField = "path",
         EntityResolutionHint = "No selection required — the whole active document is written.",
 
-        StaticPreconditions = new() {
+        StaticPreconditions = new List<string> {
             "A Part, Assembly, or Drawing must be open, and its type must suit " +
             "the format: 3D formats (STEP/IGES/Parasolid/STL/3MF) require a Part " +
             "or Assembly; DXF/DWG require a Drawing or a Part, never an Assembly; " +
@@ -50,7 +50,7 @@ public static class SaveExportContracts
             "drawing or the sheet-metal part.",
         },
 
-        Guarantees = new() {
+        Guarantees = new List<string> {
             "Writes the target file via IModelDocExtension.SaveAs, or " +
             "IPartDoc.ExportToDWG2 for an explicitly requested planar-face outline.",
             "Verifies BOTH the write's return flag and that the file exists on disk " +
@@ -71,7 +71,7 @@ public static class SaveExportContracts
         OutputShape = "{ success: bool, userFacingMessage: string, savedPath: string, format: string, " +
                       "exported: bool, warnings: string[], durationMs: int }",
 
-        ErrorTypes = new()
+        ErrorTypes = new List<ErrorTypeSpec>
         {
             new("PRECONDITION_FAILED",
                 "The write sandbox refused the path, or no compatible document is open, or a " +
