@@ -63,22 +63,22 @@ public static class CutExtrudeContracts
         ErrorTypes =
         [
             new ErrorTypeSpec(
-                ErrorType: "PRECONDITION_FAILED",
-                TriggerCondition: "Doc is not a Part; sketch is in active edit mode; depthMm missing or ≤0 for Blind/MidPlane; depth implausibly large (>10 m); no sketch found for auto-detection",
-                RecoveryGuidance: "Read userFacingMessage — it gives the exact corrective action. For missing sketch: call list_features() and pass the correct sketchName. Retry once with corrections."),
+                Code: "PRECONDITION_FAILED",
+                Meaning: "Doc is not a Part; sketch is in active edit mode; depthMm missing or ≤0 for Blind/MidPlane; depth implausibly large (>10 m); no sketch found for auto-detection",
+                AgentGuidance: "Read userFacingMessage — it gives the exact corrective action. For missing sketch: call list_features() and pass the correct sketchName. Retry once with corrections."),
             new ErrorTypeSpec(
-                ErrorType: "SILENT_FAILURE",
-                TriggerCondition: "FeatureCut4 returned null — most common causes: sketch is open (not closed), sketch geometry is invalid, no sketch found for auto-detection, OR Up-to-Surface could not measure plane-to-face distance (one of the face PIDs failed to resolve, or the profile face is non-planar)",
-                RecoveryGuidance: "Ensure the sketch is fully closed (no open ends) and not in edit mode. Pass an explicit sketchName from list_features(). "
+                Code: "SILENT_FAILURE",
+                Meaning: "FeatureCut4 returned null — most common causes: sketch is open (not closed), sketch geometry is invalid, no sketch found for auto-detection, OR Up-to-Surface could not measure plane-to-face distance (one of the face PIDs failed to resolve, or the profile face is non-planar)",
+                AgentGuidance: "Ensure the sketch is fully closed (no open ends) and not in edit mode. Pass an explicit sketchName from list_features(). "
                     + "FOR UP-TO-SURFACE FAILURES: read userFacingMessage — it states which step failed (face resolution, planarity, etc.). "
                     + "NEVER substitute endCondition='blind' with a guessed depthMm — that creates a wrong-depth cut that silently violates the user's "
                     + "'cut to face X' intent. Instead: ask the user to re-select both the profile face (planar face hosting the sketch) and the "
                     + "termination face, run get_selection() to capture fresh PIDs, then retry create_cut_extrude with the same endCondition='upToSurface'. "
                     + "Report to user if it still fails."),
             new ErrorTypeSpec(
-                ErrorType: "ERROR",
-                TriggerCondition: "Sketch not found by name; unexpected COM exception",
-                RecoveryGuidance: "If userFacingMessage contains 'not found', call list_features() and retry once with the correct sketchName. Otherwise report to user.")
+                Code: "ERROR",
+                Meaning: "Sketch not found by name; unexpected COM exception",
+                AgentGuidance: "If userFacingMessage contains 'not found', call list_features() and retry once with the correct sketchName. Otherwise report to user.")
         ],
         UsageNotes = [
             "The success result echoes a resolvedFace summary. An ambiguous faceSelector/targetFaceSelector refuses the cut — disambiguate with a facePid.",

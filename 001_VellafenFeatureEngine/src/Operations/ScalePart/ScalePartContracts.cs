@@ -91,27 +91,27 @@ public static class ScalePartContracts
         [
             new ErrorTypeSpec(
                 Code: "VALIDATION_FAILED",
-                When: "scaleFactor missing, zero, or out of range.",
-                Recovery: "Provide a positive scaleFactor (e.g. 2.0 for 2x). Retry."
+                Meaning: "scaleFactor missing, zero, or out of range.",
+                AgentGuidance: "Provide a positive scaleFactor (e.g. 2.0 for 2x). Retry."
             ),
 
             new ErrorTypeSpec(
                 Code: "PRECONDITION_FAILED",
-                When: "No document open; assembly context without componentPath; component is read-only.",
-                Recovery: "In assembly context, call get_selection() to find componentPath, then retry."
+                Meaning: "No document open; assembly context without componentPath; component is read-only.",
+                AgentGuidance: "In assembly context, call get_selection() to find componentPath, then retry."
             ),
 
             new ErrorTypeSpec(
                 Code: "SILENT_FAILURE",
-                When: "InsertScale returned null — SolidWorks rejected the scale operation. " +
+                Meaning: "InsertScale returned null — SolidWorks rejected the scale operation. " +
                       "This can happen if the part has no solid bodies.",
-                Recovery: "Open the part directly and check it has at least one solid body, then retry."
+                AgentGuidance: "Open the part directly and check it has at least one solid body, then retry."
             ),
 
             new ErrorTypeSpec(
                 Code: "EXECUTION_ERROR",
-                When: "Unexpected COM exception during InsertScale or EditPart2.",
-                Recovery: "Check the audit log. Try opening the part directly and retrying."
+                Meaning: "Unexpected COM exception during InsertScale or EditPart2.",
+                AgentGuidance: "Check the audit log. Try opening the part directly and retrying."
             ),
         ],
 
