@@ -4,7 +4,6 @@ using System.Linq;
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Contracts;
-using Vellafen.FeatureEngine.DesignReasoning;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.FeatureEngine.Operations.MaterialSet;
