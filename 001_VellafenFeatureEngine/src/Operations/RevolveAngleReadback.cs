@@ -1,6 +1,7 @@
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Contracts;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Operations.Shared;
 
 namespace Vellafen.FeatureEngine.Operations;
 
@@ -55,9 +56,9 @@ public static class RevolveAngleReadback
 
         return CommittedParameterReadback.Evidence(
             Source, mutationId, target, toolName,
-            parameterName: "angle",
+            quantity: "angle",
             requested: requestedAngleDeg,
-            readback: actualDeg,
+            committed: actualDeg,
             tolerance: ToleranceDegrees,
             unit: "deg");
     }

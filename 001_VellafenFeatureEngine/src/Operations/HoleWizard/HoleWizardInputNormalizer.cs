@@ -7,7 +7,6 @@ using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Execution;
 using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Serialization;
 using LinearUnit = Vellafen.FeatureEngine.Base.LinearUnit;
@@ -299,7 +298,7 @@ public static class HoleWizardInputNormalizer
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires a target face: pass faceSelector ('top'/'bottom'/'front'/'back'/'left'/'right', +z/-z, or 'largest') to pick it autonomously, or facePid (a persistent face reference from get_selection / get_face_geometry).",
-                    remediationHint: "In an autonomous build pass faceSelector='bottom' (no human selection). Otherwise call get_selection first and pass its pid as facePid."));
+                    resolution: "In an autonomous build pass faceSelector='bottom' (no human selection). Otherwise call get_selection first and pass its pid as facePid."));
             }
 
             if (unknownFamily.WasSent)
@@ -314,21 +313,21 @@ public static class HoleWizardInputNormalizer
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires 'holeFamily'. Allowed values: Simple, Tap, PipeTap, Counterbore, Countersink, Legacy.",
-                    remediationHint: "Example: holeFamily=\"Tap\" for M-series threads, holeFamily=\"PipeTap\" for NPT/G/Rc."));
+                    resolution: "Example: holeFamily=\"Tap\" for M-series threads, holeFamily=\"PipeTap\" for NPT/G/Rc."));
             }
 
             if (string.IsNullOrWhiteSpace(size))
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires 'size'. Examples: 'M6x1' (metric tap), '1/4-18 NPT' (pipe tap), 'G1/2' (ISO G), 'Rc1/4' (ISO Rc).",
-                    remediationHint: "Always include the thread series for inch/pipe sizes — bare fractions are tolerated but more reliable when the full callout is supplied."));
+                    resolution: "Always include the thread series for inch/pipe sizes — bare fractions are tolerated but more reliable when the full callout is supplied."));
             }
 
             if (endCondition is null)
             {
                 return (null, OperationResult.PreconditionFailed(
                     "create_hole_wizard requires 'endCondition'. Allowed values: Blind, ThroughAll.",
-                    remediationHint: "Use Blind with a 'depth' value (millimetres; e.g. depth=15). Use ThroughAll for full through-holes."));
+                    resolution: "Use Blind with a 'depth' value (millimetres; e.g. depth=15). Use ThroughAll for full through-holes."));
             }
 
             // ThroughAll needs no depth. Any depth sent with it is still range-checked below and
@@ -339,7 +338,7 @@ public static class HoleWizardInputNormalizer
                 {
                     return (null, OperationResult.PreconditionFailed(
                         "create_hole_wizard with endCondition=Blind requires a positive 'depth' (millimetres by default; e.g. depth=15).",
-                        remediationHint: "Example: depth=15  // 15 mm   — or — depthM=0.015 for metres"));
+                        resolution: "Example: depth=15  // 15 mm   — or — depthM=0.015 for metres"));
                 }
             }
 
@@ -354,7 +353,7 @@ public static class HoleWizardInputNormalizer
                 if (!LinearUnits.TryParse(depthUnitHint, out var hintedUnit))
                     return (null, OperationResult.PreconditionFailed(
                         $"create_hole_wizard does not recognise depthUnit '{depthUnitHint}'.",
-                        remediationHint: $"Supported units: {LinearUnits.SupportedHints}. " +
+                        resolution: $"Supported units: {LinearUnits.SupportedHints}. " +
                                          "Omit depthUnit to use millimetres."));
                 // TryParse can succeed and still yield no unit. In that case depthM stays as the
                 // key implied. Otherwise the raw number is converted again in the hinted unit,
@@ -372,7 +371,7 @@ public static class HoleWizardInputNormalizer
                 var rawStr = rawDepthInput?.ToString(CultureInfo.InvariantCulture) ?? depthM.Value.ToString(CultureInfo.InvariantCulture);
                 return (null, OperationResult.PreconditionFailed(
                     $"{VerbNames.CreateHoleWizard} depth {rawStr} m is implausibly large (via '{magnitudeKey}'). A bare 'depth' is millimetres — did you pass metres by mistake?",
-                    remediationHint: "A bare 'depth' is millimetres (e.g. depth=15). For metres use depthM/depthMeters (e.g. depthM=0.015)."));
+                    resolution: "A bare 'depth' is millimetres (e.g. depth=15). For metres use depthM/depthMeters (e.g. depthM=0.015)."));
             }
 
             // A depth too small to form a body is the other half of the same
@@ -382,7 +381,7 @@ public static class HoleWizardInputNormalizer
                 return (null, OperationResult.PreconditionFailed(
                     $"{VerbNames.CreateHoleWizard} depth {depthM!.Value} m is implausibly small " +
                     $"(via '{magnitudeKey}').",
-                    remediationHint: "A bare 'depth' is MILLIMETRES, so depth=0.015 is a fifteen micron hole, not " +
+                    resolution: "A bare 'depth' is MILLIMETRES, so depth=0.015 is a fifteen micron hole, not " +
                         "15 mm. Use depth=15, or depthM/depthMeters=0.015 if you really meant metres."));
             }
 
@@ -408,7 +407,7 @@ public static class HoleWizardInputNormalizer
             {
                 return (null, OperationResult.PreconditionFailed(
                     $"{VerbNames.CreateHoleWizard} position ({positionX}, {positionY}) m is implausibly large for a face-local offset. Did you mean millimetres?",
-                    remediationHint: "Pass millimetres as positionXMm / positionYMm (positionXMm=30 for 30 mm), positions=[{x,y},...] in millimetres, or metres as positionXm / positionYm."));
+                    resolution: "Pass millimetres as positionXMm / positionYMm (positionXMm=30 for 30 mm), positions=[{x,y},...] in millimetres, or metres as positionXm / positionYm."));
             }
 
             // facePid becomes "" when only a selector picked the face. Missing standard and

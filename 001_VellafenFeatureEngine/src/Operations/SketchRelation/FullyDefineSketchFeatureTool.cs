@@ -3,6 +3,7 @@ using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.FeatureEngine.Operations.Shared;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Operations.Setup;
 
 namespace Vellafen.FeatureEngine.Operations.SketchRelation;
 
@@ -29,7 +30,7 @@ public sealed class FullyDefineSketchFeatureTool : NativeFeatureTool<FullyDefine
 
     public override NativeToolContract Contract => FullyDefineSketchContracts.FullyDefineSketch;
 
-    protected override (FullyDefineSketchSpec? Spec, IOperationResult? ValidationResult) Parse(string inputJson)
+    protected override (FullyDefineSketchSpec? Spec, IOperationResult? Error) Parse(string inputJson)
         => FullyDefineSketchInputNormalizer.Parse(inputJson);
 
     protected override IOperationResult Execute(IModelDoc2 doc, FullyDefineSketchSpec spec)
