@@ -1,5 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using System.Collections.Generic;
 using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
@@ -229,4 +230,21 @@ public partial interface ISimpleHoleFeatureData2
     void AccessSelections(IModelDoc2 topDoc, IComponent2 component);
     double Diameter { get; set; }
     void ReleaseSelectionAccess();
+}
+
+public partial interface IMirrorPartFeatureData
+{
+    string PathName { get; }
+}
+
+public partial interface ISheetMetalFeatureData
+{
+    double KFactor { get; }
+    double Thickness { get; }
+}
+
+public partial interface IStructuralMemberFeatureData
+{
+    int GetGroupsCount();
+    string WeldmentProfilePath { get; }
 }

@@ -1,11 +1,13 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using System.Collections.Generic;
 using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
 
 public partial interface IFeature
 {
+    ICustomPropertyManager CustomPropertyManager { get; }
     string DateModified { get; }
     object GetChildren();
     object GetDefinition();
@@ -13,18 +15,21 @@ public partial interface IFeature
     object GetFaces();
     object GetFirstDisplayDimension();
     object GetFirstSubFeature();
+    string GetNameForSelection(out object arg1);
     object GetNextDisplayDimension(IDisplayDimension display);
     object GetNextFeature();
     object GetNextSubFeature();
     object GetParents();
     object GetSpecificFeature2();
     string GetTypeName2();
-    object IsSuppressed();
+    bool IsRolledBack();
+    bool IsSuppressed();
     object IsSuppressed2(int arg1, string[] arg2);
     bool ModifyDefinition(object definition, IModelDoc2 topDoc, IComponent2 component);
     string Name { get; set; }
     bool Select2(bool append, int mark);
     bool SetSuppression2(int suppressType, int configOption, string[] configNames);
+    int Visible { get; }
 }
 
 public partial interface Feature : IFeature
@@ -44,6 +49,8 @@ public partial interface IFeatureManager
     IFeature FeatureRevolve2(bool singleDir, bool isSolid, bool isThin, bool isCut, bool reverseDir, bool arg6, int dir1Type, int dir2Type, double dir1Angle, double dir2Angle, bool arg11, bool arg12, double arg13, double arg14, int arg15, double thinThickness, double arg17, bool merge, bool arg19, bool arg20);
     TreeControlItem GetFeatureTreeRootItem2(int arg1);
     object GetFeatures(bool arg1);
+    object GetFlatPatternFolder();
+    object GetSheetMetalFolder();
     IFeature HoleWizard5(int arg1, int standardIndex, int fastenerTypeIndex, string size, short arg5, double diameter, double depth, double length, double value1, double arg10, double arg11, double arg12, double arg13, double arg14, double arg15, double arg16, double arg17, double arg18, double arg19, double arg20, string arg21, bool arg22, bool arg23, bool arg24, bool arg25, bool arg26, bool arg27);
     IFeature InsertCombineFeature(int arg1, Body2 arg2, Body2[] toolBodies);
     IFeature InsertCutBlend(bool closed, bool arg2, bool arg3, double arg4, short arg5, short arg6, bool thinFeature, double arg8, double arg9, short arg10, bool arg11, bool arg12);
@@ -66,4 +73,7 @@ public partial interface IRefPlane
 
 public partial interface IBodyFolder
 {
+    bool GetAutomaticUpdate();
+    int GetBodyCount();
+    int GetCutListType();
 }

@@ -1,5 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using System.Collections.Generic;
 using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
@@ -17,13 +18,19 @@ public partial interface IConfiguration
     int GetNumberOfExplodeSteps();
     IComponent2 GetRootComponent3(bool arg1);
     string Name { get; set; }
+    int Type { get; }
 }
 
 public partial interface ICustomPropertyManager
 {
     int Add3(string name, int typeCode, string value, int arg4);
+    int Count { get; }
     int Delete2(string name);
+    void Get3(string name, bool arg2, out string arg3, out string arg4);
+    bool Get4(string name, bool resolveCustomPropertyFromCache, out string val, out string resolvedValue);
+    void Get5(string key, bool arg2, out string arg3, out object arg4, out object arg5);
     int Get6(string name, bool useCached, out string valOut, out string resolved, out bool wasResolved, out bool linkToProperty);
+    int GetType2(string name);
     int Set2(string name, string value);
 }
 
@@ -47,16 +54,19 @@ public partial interface IEquationMgr
 
 public partial interface IDimension
 {
+    IMathVector DimensionLineDirection { get; }
     int DrivenState { get; }
+    string FullName { get; }
     object GetFeatureOwner();
     string GetNameForSelection();
     double GetSystemValue2(string arg1);
     object GetSystemValue3(int whichConfig, object configNames);
+    string GetToleranceFitValues();
     int GetToleranceType();
     object GetToleranceValues();
     string Name { get; }
     bool ReadOnly { get; }
-    int SetSystemValue3(double restoreMeters, int whichConfig, object configNamesArg);
+    int SetSystemValue3(double meters, int whichConfig, object configNamesArg);
     double SystemValue { get; }
     double Value { get; }
     new int GetType();
@@ -66,6 +76,7 @@ public partial interface IMassProperty2
 {
     object GetMomentOfInertia(int arg1);
     bool IncludeHiddenBodiesOrComponents { get; set; }
+    object Mass { get; }
     object PrincipalMomentsOfInertia { get; }
     bool Recalculate();
     bool UseSystemUnits { get; set; }

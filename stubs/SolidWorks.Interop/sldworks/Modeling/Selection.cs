@@ -1,5 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using System.Collections.Generic;
 using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
@@ -8,6 +9,7 @@ public partial interface ISelectionMgr
 {
     bool AddSelectionListObject(object target, SelectData data);
     SelectData CreateSelectData();
+    void DeSelect2(int[] arg1, int allMarks);
     object GetSelectedObject6(int i, int arg2);
     int GetSelectedObjectCount2(int arg1);
     int GetSelectedObjectMark(int index);
@@ -18,4 +20,5 @@ public partial interface ISelectionMgr
 public partial interface SelectData
 {
     int Mark { get; set; }
+    View View { get; set; }
 }

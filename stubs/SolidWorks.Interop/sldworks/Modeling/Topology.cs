@@ -1,5 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
+using System.Collections.Generic;
 using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
@@ -7,6 +8,7 @@ namespace SolidWorks.Interop.sldworks;
 public partial interface IEntity
 {
     object GetComponent();
+    object ModelName { get; }
     bool Select2(bool append, int mark);
     bool Select4(bool append, SelectData selectData);
 }
@@ -17,6 +19,7 @@ public partial interface Entity : IEntity
 
 public partial interface IBody2
 {
+    bool ApplyTransform(object transform);
     object Copy();
     object GetBodyBox();
     int GetEdgeCount();
@@ -31,6 +34,7 @@ public partial interface IBody2
     string Name { get; set; }
     object Operations2(int intersectOperation, IBody2 bCopy, out int arg3);
     bool Select2(bool arg1, object arg2);
+    object Visible { get; }
 }
 
 public partial interface Body2 : IBody2
@@ -41,6 +45,7 @@ public partial interface IFace2
 {
     bool FaceInSurfaceSense();
     double GetArea();
+    object GetBody();
     object GetBox();
     object GetClosestPointOn(double x, double y, double z);
     object GetEdges();
@@ -58,6 +63,7 @@ public partial interface IEdge
 {
     object GetCurve();
     object GetCurveParams2();
+    object GetCurveParams3();
     object GetEndVertex();
     object GetStartVertex();
     object GetTwoAdjacentFaces2();
@@ -100,7 +106,9 @@ public partial interface ICurve
     object GetClosestPointOn(double refX, double refY, double refZ);
     object GetEllipseParams();
     void GetEndParams(out double arg1, out double arg2, out bool arg3, out bool arg4);
+    double GetLength3(object uMinValue, object uMaxValue);
     object IntersectCurve(ICurve curve, double[] candS, double[] candE, double[] selfS, double[] selfE);
+    bool IsBcurve();
     bool IsCircle();
     bool IsEllipse();
     bool IsLine();
@@ -108,4 +116,31 @@ public partial interface ICurve
 
 public partial interface Curve : ICurve
 {
+}
+
+public partial interface ICurveParamData
+{
+    object EndPoint { get; }
+    object StartPoint { get; }
+    double UMaxValue { get; }
+    double UMinValue { get; }
+}
+
+public partial interface ISilhouetteEdge
+{
+    ICurve GetCurve();
+    IMathPoint GetEndPoint();
+    IFace2 GetFace();
+    IMathPoint GetStartPoint();
+    bool Select2(bool append, SelectData data);
+}
+
+public partial interface IInterference
+{
+    object Components { get; }
+    int GetComponentCount();
+    object GetInterferenceBody();
+    object IGetComponents(object n);
+    object IsFastener { get; }
+    object IsPossibleInterference { get; }
 }
