@@ -40,6 +40,7 @@ public partial interface INote
     object GetAttachPos();
     string GetBomBalloonText(bool arg0);
     object GetExtent();
+    string GetName();
     string GetText();
     object GetTextFormat();
     int GetTextJustification();
@@ -52,7 +53,6 @@ public partial interface INote
     bool SetText(string drawn);
     bool SetTextFormat(int ownNoteFormat, ITextFormat format);
     void SetTextJustification(int justification);
-    string GetName();
 }
 
 public partial interface IParagraphs
@@ -226,15 +226,18 @@ public partial interface ITextFormat
 public partial interface IDisplayDimension
 {
     int ArrowSide { get; set; }
+    int get_ChamferPrecision(int index);
     int ChamferTextStyle { get; }
     bool Diametric { get; set; }
     bool ExtensionLineSameAsLeaderStyle { get; }
     int GetAlternatePrecision2();
     object GetAnnotation();
     bool GetArrowHeadStyle2(ref int first, ref int second);
+    object GetDimension();
     IDimension GetDimension2(int firstDimension);
     int GetFractionValue();
     string GetLowerText();
+    string GetNameForSelection();
     IDisplayDimension GetNext5();
     bool GetOverride();
     double GetOverrideValue();
@@ -260,9 +263,6 @@ public partial interface IDisplayDimension
     bool ShowDimensionValue { get; set; }
     bool ShowParenthesis { get; set; }
     int Type2 { get; }
-    int get_ChamferPrecision(int index);
-    string GetNameForSelection();
-    object GetDimension();
 }
 
 public partial interface IDisplayData

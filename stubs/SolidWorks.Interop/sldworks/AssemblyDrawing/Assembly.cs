@@ -5,13 +5,6 @@ namespace SolidWorks.Interop.sldworks;
 
 public partial interface IAssemblyDoc
 {
-    object GetComponentByName(string name);
-    object GetComponents(bool topLevelOnly);
-    int GetLightWeightComponentCount();
-    bool LightweightAllResolved();
-    int ResolveAllLightWeightComponents(bool arg0);
-    int GetComponentCount(bool topLevelOnly);
-    int GetExplodedViewCount();
     IComponent2 AddComponent5(string resolvedPath, int addComponentConfigOptions, string arg2, bool arg3, string arg4, double pointX, double pointY, double pointZ);
     object AddMate5(int mateTypeFromEnum, int alignFromEnum, bool flip, double distance, double distanceAbsUpperLimit, double distanceAbsLowerLimit, double gearRatioNumerator, double gearRatioDenominator, double angle, double angleAbsUpperLimit, double angleAbsLowerLimit, bool forPositioningOnly, bool lockRotation, int widthMateOption, out int errorStatus);
     bool CreateExplodedView();
@@ -21,12 +14,19 @@ public partial interface IAssemblyDoc
     int EditPart2(bool arg0, bool arg1, ref int editInfo);
     void FixComponent();
     object GetBox(int allBodiesOption);
+    object GetComponentByName(string name);
+    int GetComponentCount(bool topLevelOnly);
+    object GetComponents(bool topLevelOnly);
     object GetEditTarget();
     object GetEditTargetComponent();
+    int GetExplodedViewCount();
     int GetExplodedViewCount2(string configurationName);
     object GetExplodedViewNames2(string configurationName);
+    int GetLightWeightComponentCount();
+    bool LightweightAllResolved();
     void MirrorComponents3(object plane, Component2[] mirroredComponents, int[] orientations, bool arg3, Component2[] oppositeHandComponents, bool arg5, object arg6, int arg7, object oppositeHandSuffix, string saveIntoFolder, int oppositeHandTransfer, bool arg11, bool arg12, bool arg13);
     bool ReplaceComponents2(string targetPath, string arg1, bool replaceAll, int arg3, bool reAttachMates);
+    int ResolveAllLightWeightComponents(bool arg0);
     bool SetComponentState(int targetState, object componentList, int configOption, string whichConfig, bool arg4);
     bool ShowExploded2(bool ToExploded, string ExplodedViewName);
     void UnfixComponent();
@@ -35,31 +35,31 @@ public partial interface IAssemblyDoc
 public partial interface IComponent2
 {
     bool ExcludeFromBOM { get; }
+    IFeature FeatureByName(string name);
     IFeature FirstFeature();
-    object GetModelDoc2();
-    string GetPathName();
-    int GetSuppression2();
-    bool IsEnvelope();
-    bool IsSuppressed();
-    bool IsVirtual { get; }
-    string Name2 { get; set; }
-    string ReferencedConfiguration { get; }
-    int SetSuppression2(int componentSuppressionState);
     object GetBody();
     object GetBox(bool arg0, bool arg1);
     object GetChildren();
     int GetConstrainedStatus();
-    object GetParent();
-    int GetSuppression();
-    int IGetChildrenCount();
-    bool IsFixed();
-    MathTransform Transform2 { get; set; }
-    IFeature FeatureByName(string name);
     object GetCorresponding(object partEntity);
+    object GetModelDoc2();
+    object GetParent();
+    string GetPathName();
     int GetRemainingDOFs(out int rotationX, out MathPoint rotationPoint, out int rotationY, out MathVector rotationVector, out int rotationZ, out MathPoint translationPoint, out int translationX, out MathVector translationVector, out int translationY, out MathVector translationVector2, out int translationZ, out object unused);
+    int GetSuppression();
+    int GetSuppression2();
+    int IGetChildrenCount();
+    bool IsEnvelope();
+    bool IsFixed();
+    bool IsSuppressed();
+    bool IsVirtual { get; }
     double[] MaterialPropertyValues { get; set; }
+    string Name2 { get; set; }
+    string ReferencedConfiguration { get; }
     bool Select2(bool Append, int Mark);
     bool Select4(bool append, SelectData data, bool noPopup);
+    int SetSuppression2(int componentSuppressionState);
+    MathTransform Transform2 { get; set; }
 }
 
 public partial interface Component2 : IComponent2
@@ -74,8 +74,8 @@ public partial interface IMate2
 
 public partial interface IMateEntity2
 {
-    Component2 ReferenceComponent { get; }
     object Reference { get; }
+    Component2 ReferenceComponent { get; }
 }
 
 public partial interface IMateReference
@@ -123,10 +123,6 @@ public partial interface ILinearCouplerMateFeatureData
     bool Reverse { get; set; }
 }
 
-public partial interface IMateReferenceFeatureData
-{
-}
-
 public partial interface IExplodeStep
 {
     double ExplodeDistance { get; }
@@ -161,10 +157,10 @@ public partial interface IHingeMateFeatureData
 {
     double Angle { get; set; }
     bool AngleSelection { get; set; }
+    void set_EntitiesToMate(int index, object entities);
     int MateAlignment { get; set; }
     double MaxVal { get; set; }
     double MinVal { get; set; }
-    void set_EntitiesToMate(int index, object entities);
 }
 
 public partial interface IParallelMateFeatureData
@@ -185,8 +181,8 @@ public partial interface IRackPinionMateFeatureData
 {
     int DiameterType { get; set; }
     double DiameterVal { get; set; }
-    bool Reverse { get; set; }
     void set_EntitiesToMate(int index, object entities);
+    bool Reverse { get; set; }
 }
 
 public partial interface IScrewMateFeatureData
@@ -224,10 +220,6 @@ public partial interface IWidthMateFeatureData
     double PercentDistanceFromEnd { get; set; }
     object TabSelection { get; set; }
     object WidthSelection { get; set; }
-}
-
-public partial interface Mate2 : IMate2
-{
 }
 
 public partial interface IInterference

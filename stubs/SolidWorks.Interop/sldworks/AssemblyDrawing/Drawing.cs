@@ -65,12 +65,12 @@ public partial interface IView
     int GetBendLineCount();
     object GetBendLines();
     int GetBreakOutSectionCount();
-    int GetCThreadCount();
-    object GetCThreads();
     int GetCenterLineCount();
     object GetCenterLines();
     int GetCenterMarkCount2(ref int rotated);
     object GetCenterMarks();
+    int GetCThreadCount();
+    object GetCThreads();
     int GetDatumOriginCount();
     object GetDatumOrigins();
     int GetDatumPointsCount();
@@ -93,10 +93,10 @@ public partial interface IView
     object GetFaceHatches();
     IAnnotation GetFirstAnnotation3();
     object GetFirstBlockInstance();
-    object GetFirstCThread();
     ICenterLine GetFirstCenterLine();
     ICenterMark GetFirstCenterMark();
     object GetFirstCenterOfMass();
+    object GetFirstCThread();
     object GetFirstCustomSymbol();
     object GetFirstDatumOrigin();
     object GetFirstDatumTag();
@@ -122,13 +122,13 @@ public partial interface IView
     string GetReferencedModelName();
     int GetRevisionCloudCount();
     object GetRevisionClouds();
-    int GetSFSymbolCount();
-    object GetSFSymbols();
     object GetSection();
     int GetSectionLineCount2(out int arg0);
     object GetSectionLineInfo2();
-    object GetSectionLineStrings();
     object GetSectionLines();
+    object GetSectionLineStrings();
+    int GetSFSymbolCount();
+    object GetSFSymbols();
     object GetSketch();
     int GetSolidHatchCount(out object arg0);
     int GetTableAnnotationCount();
@@ -197,10 +197,10 @@ public partial interface IDrSection
     object GetArrowInfo();
     bool GetAutoHatch();
     string GetLabel();
+    string GetName();
     bool GetReversedCutDirection();
     void SetAutoHatch(bool autoHatch);
     void SetReversedCutDirection(bool reversed);
-    string GetName();
 }
 
 public partial interface ISilhouetteEdge

@@ -10,19 +10,19 @@ public partial interface IFrame
 
 public partial interface IModelView
 {
-    MathTransform Orientation3 { get; set; }
     int DisplayMode { get; set; }
+    MathTransform Orientation3 { get; set; }
     double Scale2 { get; set; }
     MathVector Translation3 { get; set; }
 }
 
 public partial interface ITreeControlItem
 {
+    TreeControlItem GetFirstChild();
+    TreeControlItem GetNext();
     object Object { get; }
     int ObjectType { get; }
     string Text { get; }
-    TreeControlItem GetFirstChild();
-    TreeControlItem GetNext();
 }
 
 public partial interface TreeControlItem : ITreeControlItem
