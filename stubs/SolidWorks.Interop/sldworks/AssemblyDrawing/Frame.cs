@@ -13,6 +13,7 @@ public partial interface IModelView
     int DisplayMode { get; set; }
     MathTransform Orientation3 { get; set; }
     double Scale2 { get; set; }
+    MathTransform Transform { get; }
     MathVector Translation3 { get; set; }
 }
 
