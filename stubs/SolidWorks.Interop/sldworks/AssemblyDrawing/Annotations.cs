@@ -55,19 +55,6 @@ public partial interface INote
     void SetTextJustification(int justification);
 }
 
-public partial interface IParagraphs
-{
-    int Count { get; }
-    int CurrentParagraph { get; set; }
-    void GetBulletsAndNumbering(out object paragraphType, out object numberingType, out object startAt, out object type, out object format);
-    void GetFormatting(out object paragraphSpacing, out object lineSpacing);
-    void GetIndentation(out object firstLineIndent, out object indent, out object indentIncrement);
-    void SetBulletsAndNumbering(int paragraphType, int numberingType, int startAt, int type, int format);
-    void SetFormatting(double paragraphSpacing, double lineSpacing);
-    void SetIndentation(double firstLineIndentM, double indentM, double indentIncrementM);
-    void UpdateParagraph();
-}
-
 public partial interface IGtol
 {
     bool GetAllAround();
@@ -195,21 +182,6 @@ public partial interface ICustomSymbol
     object GetNext();
     string GetTextAtIndex(int i);
     int GetTextCount();
-}
-
-public partial interface IMultiJogLeader
-{
-    object GetAnnotation();
-    object GetLineAtIndex(int index);
-    int GetLineCount();
-    object GetNext();
-}
-
-public partial interface IRevisionCloud
-{
-    object GetAnnotation();
-    object GetNext();
-    int Shape { get; }
 }
 
 public partial interface ITextFormat

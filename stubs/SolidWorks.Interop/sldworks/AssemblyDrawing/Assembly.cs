@@ -221,13 +221,3 @@ public partial interface IWidthMateFeatureData
     object TabSelection { get; set; }
     object WidthSelection { get; set; }
 }
-
-public partial interface IInterference
-{
-    object Components { get; }
-    int GetComponentCount();
-    object GetInterferenceBody();
-    object IGetComponents(int count);
-    bool IsFastener { get; }
-    bool IsPossibleInterference { get; }
-}

@@ -172,44 +172,12 @@ public partial interface View : IView
 {
 }
 
-public partial interface IProjectionArrow
-{
-    string GetLabel();
-    bool Visible { get; }
-}
-
-public partial interface IDetailCircle
-{
-    string GetLabel();
-    string GetName();
-}
-
 public partial interface IDrawingComponent
 {
     Component2 Component { get; }
     object GetChildren();
     string Name { get; }
     bool Visible { get; set; }
-}
-
-public partial interface IDrSection
-{
-    object GetArrowInfo();
-    bool GetAutoHatch();
-    string GetLabel();
-    string GetName();
-    bool GetReversedCutDirection();
-    void SetAutoHatch(bool autoHatch);
-    void SetReversedCutDirection(bool reversed);
-}
-
-public partial interface ISilhouetteEdge
-{
-    ICurve GetCurve();
-    MathPoint GetEndPoint();
-    IFace2 GetFace();
-    MathPoint GetStartPoint();
-    bool Select2(bool append, SelectData data);
 }
 
 public partial interface ITitleBlock

@@ -73,11 +73,3 @@ public partial interface IBomFeature
     int NumberingTypeOnIndentedBOM { get; }
     int TableType { get; }
 }
-
-public partial interface IRevisionTableAnnotation
-{
-    int AddRevision(string cell);
-    bool DeleteRevision(int id, bool arg1);
-    int GetRowNumberForId(int id);
-    object RevisionTableFeature { get; }
-}
