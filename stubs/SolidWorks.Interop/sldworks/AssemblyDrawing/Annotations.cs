@@ -40,6 +40,7 @@ public partial interface INote
     object GetAttachPos();
     string GetBomBalloonText(bool arg0);
     object GetExtent();
+    string GetName();
     string GetText();
     object GetTextFormat();
     int GetTextJustification();
@@ -52,20 +53,6 @@ public partial interface INote
     bool SetText(string drawn);
     bool SetTextFormat(int ownNoteFormat, ITextFormat format);
     void SetTextJustification(int justification);
-    string GetName();
-}
-
-public partial interface IParagraphs
-{
-    int Count { get; }
-    int CurrentParagraph { get; set; }
-    void GetBulletsAndNumbering(out object paragraphType, out object numberingType, out object startAt, out object type, out object format);
-    void GetFormatting(out object paragraphSpacing, out object lineSpacing);
-    void GetIndentation(out object firstLineIndent, out object indent, out object indentIncrement);
-    void SetBulletsAndNumbering(int paragraphType, int numberingType, int startAt, int type, int format);
-    void SetFormatting(double paragraphSpacing, double lineSpacing);
-    void SetIndentation(double firstLineIndentM, double indentM, double indentIncrementM);
-    void UpdateParagraph();
 }
 
 public partial interface IGtol
@@ -197,21 +184,6 @@ public partial interface ICustomSymbol
     int GetTextCount();
 }
 
-public partial interface IMultiJogLeader
-{
-    object GetAnnotation();
-    object GetLineAtIndex(int index);
-    int GetLineCount();
-    object GetNext();
-}
-
-public partial interface IRevisionCloud
-{
-    object GetAnnotation();
-    object GetNext();
-    int Shape { get; }
-}
-
 public partial interface ITextFormat
 {
     bool Bold { get; set; }
@@ -226,15 +198,18 @@ public partial interface ITextFormat
 public partial interface IDisplayDimension
 {
     int ArrowSide { get; set; }
+    int get_ChamferPrecision(int index);
     int ChamferTextStyle { get; }
     bool Diametric { get; set; }
     bool ExtensionLineSameAsLeaderStyle { get; }
     int GetAlternatePrecision2();
     object GetAnnotation();
     bool GetArrowHeadStyle2(ref int first, ref int second);
+    object GetDimension();
     IDimension GetDimension2(int firstDimension);
     int GetFractionValue();
     string GetLowerText();
+    string GetNameForSelection();
     IDisplayDimension GetNext5();
     bool GetOverride();
     double GetOverrideValue();
@@ -260,9 +235,6 @@ public partial interface IDisplayDimension
     bool ShowDimensionValue { get; set; }
     bool ShowParenthesis { get; set; }
     int Type2 { get; }
-    int get_ChamferPrecision(int index);
-    string GetNameForSelection();
-    object GetDimension();
 }
 
 public partial interface IDisplayData
