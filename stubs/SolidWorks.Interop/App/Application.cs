@@ -13,6 +13,7 @@ public sealed class Application : StandInObject
     private Form? _window;
     private Document? _active;
     private int _untitled;
+    private readonly List<string> _recent = new();
 
     protected override string[] Kinds => ["SldWorks", "ISldWorks"];
 
@@ -56,6 +57,23 @@ public sealed class Application : StandInObject
         return Add(new Document(this, type, "", prefix + ++_untitled));
     }
 
+    public Document? INewDocument2(string template, int paperSize, double width, double height) => NewDocument(template, paperSize, 0, 0);
+
+    /// <summary>The files opened or saved, most recent first.</summary>
+    public List<string> GetRecentFiles() => _recent.ToList();
+
+    internal void Used(string path)
+    {
+        _recent.Remove(path);
+        _recent.Insert(0, path);
+    }
+
+    public void ExitApp()
+    {
+        foreach (var doc in _documents.ToList()) CloseDoc(doc.GetTitle());
+        _window?.Close();
+    }
+
     public Document? OpenDoc6(string path, int type, int options, string configuration, ref int errors, ref int warnings)
     {
         errors = 0;
@@ -70,6 +88,7 @@ public sealed class Application : StandInObject
         }
         var doc = new Document(this, kind, Path.GetFullPath(path), Path.GetFileName(path));
         if (File.Exists(path)) doc.Load(path);
+        Used(doc.GetPathName());
         return Add(doc);
     }
 
@@ -92,6 +111,8 @@ public sealed class Application : StandInObject
     }
 
     public Document? ActivateDoc2(string name, bool silent, ref int errors) => ActivateDoc3(name, silent, 0, ref errors);
+
+    public Document? IActivateDoc3(string name, bool silent, ref int errors) => ActivateDoc3(name, silent, 0, ref errors);
 
     public void CloseDoc(string name)
     {

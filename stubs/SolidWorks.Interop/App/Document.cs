@@ -132,9 +132,17 @@ public sealed partial class Document : StandInObject
         return feature;
     }
 
-    internal bool Delete(FeatureNode feature)
+    /// <summary>Takes a feature out of the tree; its absorbed features (a boss's sketch) stay, in its place, unless
+    /// <paramref name="withAbsorbed"/>.</summary>
+    internal bool Delete(FeatureNode feature, bool withAbsorbed = true)
     {
-        if (!Features.Remove(feature))
+        var at = Features.IndexOf(feature);
+        if (at >= 0)
+        {
+            Features.RemoveAt(at);
+            if (!withAbsorbed) Features.InsertRange(at, feature.SubFeatures);
+        }
+        else
         {
             var owner = Features.FirstOrDefault(f => f.SubFeatures.Contains(feature));
             if (owner == null) return false;
@@ -175,7 +183,7 @@ public sealed partial class Document : StandInObject
         return true;
     }
 
-    public void DeleteSelection(bool confirm) => Extension.DeleteSelection2(0);
+    public void DeleteSelection(bool confirm) => Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Absorbed);
 
     // ---- sketch editing ----
 
@@ -253,17 +261,19 @@ public sealed partial class Document : StandInObject
     public bool SaveAs4(string path, int version, int options, ref int errors, ref int warnings) =>
         Extension.SaveAs(path, version, options, null!, ref errors, ref warnings);
 
-    internal bool SaveTo(string path, int saveType)
+    /// <summary>Writes the document; unless it is a copy (or another type's file), the document is that file from now on.</summary>
+    internal bool SaveTo(string path, int saveType, bool asCopy = false)
     {
         Raise("FileSaveNotify", path);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         File.WriteAllText(path, ToJson().ToJsonString());
-        if (Application.TypeOfPath(path) == _type)
+        if (!asCopy && Application.TypeOfPath(path) == _type)
         {
             _path = Path.GetFullPath(path);
             _title = Path.GetFileName(path);
             _dirty = false;
         }
+        _app.Used(Path.GetFullPath(path));
         Raise("FileSavePostNotify", saveType, path);
         return true;
     }
@@ -333,7 +343,7 @@ public sealed class DocumentExtension(Document doc) : StandInObject
             switch (item)
             {
                 case FeatureNode f:
-                    deleted |= doc.Delete(f);
+                    deleted |= doc.Delete(f, (options & (int)swDeleteSelectionOptions_e.swDelete_Absorbed) != 0);
                     break;
                 case SketchSegment s:
                     deleted |= s.Sketch.Segments.Remove(s);
@@ -375,7 +385,7 @@ public sealed class DocumentExtension(Document doc) : StandInObject
     {
         errors = 0;
         warnings = 0;
-        return doc.SaveTo(path, 1);
+        return doc.SaveTo(path, 1, (options & (int)swSaveAsOptions_e.swSaveAsOptions_Copy) != 0);
     }
 
     public bool SetUserPreferenceInteger(int key, int option, int value)

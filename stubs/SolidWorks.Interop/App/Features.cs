@@ -236,7 +236,7 @@ public sealed class Dimension : StandInObject
 
     public int GetToleranceType() => 0;
 
-    public int KindCode() => Angular ? 3 : 2;
+    public int KindCode() => Angular ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : 0;
 }
 
 /// <summary>How a dimension is shown; it hands out the dimension it shows.</summary>

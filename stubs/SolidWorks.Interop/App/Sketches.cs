@@ -136,7 +136,8 @@ public sealed class SketchSegment : StandInObject
 
     public SketchPoint GetMinorPoint2() => EndPoints[Math.Min(4, EndPoints.Count - 1)];
 
-    public double[] GetPoints2() => EndPoints.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
+    /// <summary>A spline's points, in order.</summary>
+    public List<SketchPoint> GetPoints2() => Kind == swSketchSegments_e.swSketchSPLINE ? EndPoints.Skip(2).ToList() : EndPoints.ToList();
 
     public double GetRadius() => Radius;
 
@@ -258,9 +259,9 @@ public sealed class SketchManager(Document doc) : StandInObject
     public SketchSegment? CreateSpline2(double[] points, bool simulateNaturalEnds)
     {
         if (ActiveSketch == null || points.Length < 6) return null;
-        var list = Enumerable.Range(0, points.Length / 3).Select(i => Point(points[3 * i], points[3 * i + 1], points[3 * i + 2])).ToList();
-        list.Insert(1, list[^1]);
-        list.RemoveAt(list.Count - 1);
+        var all = Enumerable.Range(0, points.Length / 3).Select(i => Point(points[3 * i], points[3 * i + 1], points[3 * i + 2])).ToList();
+        // Start and end first (the segment's end points), then every point in order.
+        var list = new[] { all[0], all[^1] }.Concat(all).ToList();
         return ActiveSketch.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchSPLINE, "Spline", list.ToArray()));
     }
 

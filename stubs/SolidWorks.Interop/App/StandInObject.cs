@@ -38,12 +38,22 @@ public abstract class StandInObject
         }
     }
 
-    /// <summary>Calls the handlers the project added to the named event (each SolidWorks event handler returns an int).</summary>
+    /// <summary>Calls the handlers the project added to the named event (each SolidWorks event handler returns an int).
+    /// A handler that throws does not stop the others or the call that raised the event, as in SolidWorks.</summary>
     protected void Raise(string eventName, params object?[] args)
     {
         if (!_events.TryGetValue(eventName, out var handlers)) return;
         foreach (var handler in handlers.GetInvocationList())
-            handler.DynamicInvoke(args);
+        {
+            try
+            {
+                handler.DynamicInvoke(args);
+            }
+            catch (TargetInvocationException ex)
+            {
+                System.Diagnostics.Trace.WriteLine($"SolidWorks stand-in: a {eventName} handler threw: {ex.InnerException?.Message}");
+            }
+        }
     }
 
     public static StandInObject? RecordOf(object? o) => (o as IStandInObject)?.Record;
