@@ -162,7 +162,73 @@ public sealed partial class Document : StandInObject
 
     internal void Selected() => Raise("NewSelectionNotify");
 
+    public int SwDocumentType() => (int)_type;
+
+    /// <summary>Millimetres (swLengthUnit_e's MM), the unit the values in the documents' dimensions are read in.</summary>
+    public int LengthUnit => 0;
+
+    public bool IsOpenedViewOnly() => false;
+
+    public void EditDelete() => Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Absorbed);
+
+    public void InsertFeatureShell(double thickness, bool outward) => FeatureManager.OnSelection("Shell", "Shell", ("D1", thickness, false));
+
+    public bool InsertAxis2(bool autoSize) => FeatureManager.OnSelection("Axis", "RefAxis") != null;
+
+    public string GetEntityName(object entity) => entity switch
+    {
+        FeatureNode f => f.Name,
+        SketchSegment s => s.Name,
+        Component c => c.Name2,
+        _ => "",
+    };
+
     // ---- dimensions and parameters ----
+
+    /// <summary>A dimension on what is selected in the open sketch: a line's length, a circle's diameter, an arc's
+    /// radius, or the distance between two selected points or lines.</summary>
+    public DisplayDimension? AddDimension2(double x, double y, double z) => SketchDimension(null);
+
+    public DisplayDimension? AddHorizontalDimension2(double x, double y, double z) => SketchDimension("h");
+
+    public DisplayDimension? AddVerticalDimension2(double x, double y, double z) => SketchDimension("v");
+
+    public DisplayDimension? AddDiameterDimension2(double x, double y, double z) => SketchDimension("d");
+
+    public DisplayDimension? AddRadialDimension2(double x, double y, double z) => SketchDimension("r");
+
+    private DisplayDimension? SketchDimension(string? kind)
+    {
+        var sketch = SketchManager.ActiveSketch;
+        if (sketch == null) return null;
+        var picked = SelectionManager.Items.Select(i => i.Item).ToList();
+        var points = picked.SelectMany(i => i switch
+        {
+            SketchPoint p => new[] { p },
+            SketchSegment { Kind: swSketchSegments_e.swSketchLINE } l when picked.Count > 1 => new[] { l.GetStartPoint2() },
+            _ => Array.Empty<SketchPoint>(),
+        }).ToList();
+        double value;
+        if (picked.Count == 1 && picked[0] is SketchSegment { Kind: swSketchSegments_e.swSketchARC } arc)
+            value = kind == "r" || (kind == null && arc.Circle == 0) ? arc.Radius : 2 * arc.Radius;
+        else if (picked.Count == 1 && picked[0] is SketchSegment { Kind: swSketchSegments_e.swSketchLINE } line)
+            value = Distance(line.GetStartPoint2(), line.GetEndPoint2(), kind);
+        else if (points.Count == 2)
+            value = Distance(points[0], points[1], kind);
+        else
+            return null;
+        var dimension = sketch.AddDimension(sketch.NextDimensionName(), value);
+        SelectionManager.Clear();
+        Changed();
+        return dimension.Display;
+    }
+
+    private static double Distance(SketchPoint a, SketchPoint b, string? kind) => kind switch
+    {
+        "h" => Math.Abs(b.X - a.X),
+        "v" => Math.Abs(b.Y - a.Y),
+        _ => Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y)),
+    };
 
     /// <summary>A dimension by its full name, "D1@Boss-Extrude1" (a trailing "@Part1.SLDPRT" is ignored).</summary>
     public Dimension? Parameter(string name)

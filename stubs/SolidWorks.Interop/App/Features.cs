@@ -455,6 +455,28 @@ public sealed class FeatureManager(Document doc) : StandInObject
     public FeatureNode? InsertRefPlane(int firstConstraint, double firstDistance, int secondConstraint, double secondDistance, int thirdConstraint, double thirdDistance) =>
         OnSelection("Plane", "RefPlane", ("D1", firstDistance, false));
 
+    private static double D(object?[] a, int i) => i < a.Length && a[i] is IConvertible c ? Convert.ToDouble(c) : 0;
+
+    public FeatureNode HoleWizard5(object?[] a) => OnSelection("Hole", "HoleWzd", ("D1", D(a, 5), false), ("D2", D(a, 6), false));
+
+    public FeatureNode? InsertRib(object?[] a) => FromSketch("Rib", "Rib", ("D1", D(a, 2), false));
+
+    public FeatureNode? InsertProtrusionSwept4(object?[] a) => FromSketch("Sweep", "Sweep");
+
+    public FeatureNode? InsertCutSwept4(object?[] a) => FromSketch("Cut-Sweep", "SweepCut");
+
+    public FeatureNode? InsertProtrusionBlend2(object?[] a) => FromSketch("Loft", "Blend");
+
+    public FeatureNode? InsertCutBlend(object?[] a) => FromSketch("Cut-Loft", "BlendCut");
+
+    public FeatureNode InsertMultiFaceDraft(object?[] a) => OnSelection("Draft", "Draft", ("D1", D(a, 0), true));
+
+    public FeatureNode InsertScale(object?[] a) => OnSelection("Scale", "Scale");
+
+    public FeatureNode InsertCombineFeature(object?[] a) => OnSelection("Combine", "Combine");
+
+    public FeatureNode? InsertSheetMetalBaseFlange2(object?[] a) => FromSketch("Base-Flange", "SMBaseFlange", ("D1", D(a, 0), false));
+
     public FeatureNode SimpleHole2(double diameter, bool singleDirection, bool flip, bool reverse, int endType, int endType2, double d1, double d2,
         bool draft1, bool draft2, bool draftOutward1, bool draftOutward2, double draftAngle1, double draftAngle2, bool offsetReverse1,
         bool offsetReverse2, bool translateSurface1, bool translateSurface2, bool useFeatureScope, bool useAutoSelect, bool assemblyFeatureScope,

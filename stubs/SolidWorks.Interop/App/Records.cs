@@ -96,6 +96,14 @@ public sealed class SelectionSet(Document doc) : StandInObject
 
     public SelectData CreateSelectData() => new();
 
+    /// <summary>Takes the items at the given (1-based) indexes out of the selection.</summary>
+    public void DeSelect2(int[] indexes, int mark)
+    {
+        var drop = indexes.Select(i => At(i, mark)?.Item).Where(i => i != null).ToList();
+        Items.RemoveAll(i => drop.Contains(i.Item));
+        doc.Selected();
+    }
+
     public bool AddSelectionListObject(object target, SelectData data) =>
         RecordOf(target) is { } item && Select(item, true, data.Mark);
 }
@@ -166,6 +174,11 @@ public sealed class CustomProperties(Document doc) : StandInObject
         wasResolved = true;
         return 0;
     }
+
+    public bool Get4(string name, bool useCached, out string value, out string resolved) =>
+        Get6(name, useCached, out value, out resolved, out _, out _) != (int)swCustomInfoGetResult_e.swCustomInfoGetResult_NotPresent;
+
+    public void Get3(string name, bool useCached, out string value, out string resolved) => Get4(name, useCached, out value, out resolved);
 
     public int Get5(string name, bool useCached, out string value, out string resolved, out bool wasResolved) =>
         Get6(name, useCached, out value, out resolved, out wasResolved, out _);

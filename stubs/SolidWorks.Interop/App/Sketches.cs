@@ -25,6 +25,18 @@ public sealed class Sketch : FeatureNode
 
     public override object GetSpecificFeature2() => this;
 
+    internal string NextDimensionName() => "D" + (Dimensions.Count + 1);
+
+    /// <summary>From model to sketch coordinates: the sketch's axes are its plane's (Front: x, y; Top: x, -z; Right: -z, y).</summary>
+    public Transform ModelToSketchTransform => new Transform(SketchToModel()).Inverse();
+
+    private double[] SketchToModel() => (Plane?.Name ?? "Front Plane") switch
+    {
+        "Top Plane" => [1, 0, 0, 0, 0, -1, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0],
+        "Right Plane" => [0, 0, -1, 0, 1, 0, 1, 0, 0, 0, 0, 0, 1, 0, 0, 0],
+        _ => [1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0],
+    };
+
     public List<SketchSegment> GetSketchSegments() => Segments.ToList();
 
     public List<SketchPoint> GetSketchPoints2() => Points.Concat(Segments.SelectMany(s => s.EndPoints)).Distinct().ToList();
@@ -119,6 +131,8 @@ public sealed class SketchSegment : StandInObject
     public int Circle { get; set; }
 
     public bool ConstructionGeometry { get; set; }
+
+    public Sketch GetSketch() => Sketch;
 
     public int KindCode() => (int)Kind;
 

@@ -83,6 +83,14 @@ public abstract class StandInObject
 
             var args = invocation.Arguments;
             var target = FindMember(record.GetType(), method, args);
+            if (target == null && FindRaw(record.GetType(), method) is { } raw)
+            {
+                // A record member taking the whole argument list (object[]) for calls with long neutral tails.
+                var rawResult = raw.Invoke(record, [args.Select(a => (object?)(a is IStandInObject s ? s.Record : a)).ToArray()]);
+                FillNeutralOuts(invocation);
+                if (method.ReturnType != typeof(void)) invocation.ReturnValue = Outgoing(rawResult, method.ReturnType);
+                return;
+            }
             if (target == null)
             {
                 invocation.ReturnValue = Neutral(method.ReturnType);
@@ -147,6 +155,12 @@ public abstract class StandInObject
             }
             return null;
         }
+
+        private static MethodInfo? FindRaw(Type recordType, MethodInfo method) =>
+            method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(object[])
+                ? null
+                : recordType.GetMethods(BindingFlags.Instance | BindingFlags.Public).FirstOrDefault(m =>
+                    m.Name == method.Name && m.GetParameters() is { Length: 1 } ps && ps[0].ParameterType == typeof(object[]));
 
         private static bool Fits(object? arg, Type parameterType)
         {
