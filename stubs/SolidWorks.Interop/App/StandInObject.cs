@@ -196,7 +196,11 @@ public abstract class StandInObject
                 if (!type.IsArray && type != typeof(object)) return Neutral(type);
                 if (plainArray) return value;
                 var list = items.Cast<object?>().Select(i => i is StandInObject ir ? ir.Proxy : i).ToList();
-                var elementType = type.IsArray ? type.GetElementType()! : typeof(object);
+                // Strings and numbers go as string[] / double[] (which still cast to object[] for strings).
+                var elementType = type.IsArray ? type.GetElementType()!
+                    : list.Count > 0 && list.All(i => i is string) ? typeof(string)
+                    : list.Count > 0 && list.All(i => i is double) ? typeof(double)
+                    : typeof(object);
                 var result = Array.CreateInstance(elementType, list.Count);
                 for (var i = 0; i < list.Count; i++)
                     result.SetValue(Outgoing(list[i], elementType), i);
