@@ -92,6 +92,19 @@ public sealed class Application : StandInObject
         return Add(doc);
     }
 
+    /// <summary>A model an assembly references: the open one, or loaded from its file (or empty) without being activated.</summary>
+    internal Document? Reference(string path)
+    {
+        var open = Find(path);
+        if (open != null) return open;
+        var kind = TypeOfPath(path);
+        if (kind == swDocumentTypes_e.swDocNONE) return null;
+        var doc = new Document(this, kind, Path.GetFullPath(path), Path.GetFileName(path));
+        if (File.Exists(path)) doc.Load(path);
+        _documents.Add(doc);
+        return doc;
+    }
+
     public Document? LoadFile4(string path, string options, object importData, ref int errors)
     {
         var warnings = 0;

@@ -18,7 +18,7 @@ public sealed partial class Document
     /// <summary>Inserts a component of the model at the path (opened, or an empty model of its type) at a point.</summary>
     public Component? AddComponent5(string path, int configOption, string configuration, bool useConfigForPartReferences, string partConfig, double x, double y, double z)
     {
-        if (Type != swDocumentTypes_e.swDocASSEMBLY || Application.TypeOfPath(path) == swDocumentTypes_e.swDocNONE) return null;
+        if (Type != swDocumentTypes_e.swDocASSEMBLY || App.Reference(path) == null) return null;
         var baseName = Path.GetFileNameWithoutExtension(path);
         var n = Components.Count(c => c.BaseName == baseName) + 1;
         var component = new Component(this, path, baseName, baseName + "-" + n) { Transform = [1, 0, 0, 0, 1, 0, 0, 0, 1, x, y, z, 1, 0, 0, 0] };
@@ -165,8 +165,8 @@ public sealed class Component(Document assembly, string path, string baseName, s
         return 1;
     }
 
-    /// <summary>The component's model, when it is open in the application.</summary>
-    public Document? GetModelDoc2() => assembly.App.Documents.FirstOrDefault(d => string.Equals(d.GetPathName(), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
+    /// <summary>The component's model (loaded with the assembly); none while the component is suppressed.</summary>
+    public Document? GetModelDoc2() => IsSuppressed() ? null : assembly.App.Reference(path);
 
     public FeatureNode? FirstFeature() => GetModelDoc2()?.FirstFeature();
 

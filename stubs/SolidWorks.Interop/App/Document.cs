@@ -357,6 +357,27 @@ public sealed partial class Document : StandInObject
         ["features"] = new JsonArray(Features.Select(f => (JsonNode)f.ToJson()).ToArray()),
         ["properties"] = new JsonObject(Properties.Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value.ToJson()))),
         ["equations"] = new JsonArray(Equations.All.Select(e => (JsonNode)e!).ToArray()),
+        ["components"] = new JsonArray(Components.Select(c => (JsonNode)new JsonObject
+        {
+            ["path"] = c.GetPathName(),
+            ["name"] = c.Name2,
+            ["fixed"] = c.Fixed,
+            ["suppression"] = c.GetSuppression2(),
+            ["transform"] = new JsonArray(c.Transform.Select(v => (JsonNode)v).ToArray()),
+        }).ToArray()),
+        ["sheets"] = new JsonArray(Sheets.Select(sheet => (JsonNode)new JsonObject
+        {
+            ["name"] = sheet.Name,
+            ["views"] = new JsonArray(sheet.Views.Select(v => (JsonNode)new JsonObject
+            {
+                ["name"] = v.Name,
+                ["model"] = v.GetReferencedModelName(),
+                ["orientation"] = v.GetOrientationName(),
+                ["x"] = v.Position[0],
+                ["y"] = v.Position[1],
+            }).ToArray()),
+            ["notes"] = new JsonArray(sheet.Notes.Select(n => (JsonNode)new JsonArray(n.Text, n.GetTextPoint2()[0], n.GetTextPoint2()[1])).ToArray()),
+        }).ToArray()),
     };
 
     /// <summary>Reads a file the stand-in wrote; any other file leaves the document empty.</summary>
@@ -385,6 +406,30 @@ public sealed partial class Document : StandInObject
             Properties[p.Key] = CustomProperties.FromJson(this, p.Value as JsonObject);
         foreach (var e in json["equations"]?.AsArray() ?? new JsonArray())
             Equations.All.Add((string)e!);
+        foreach (var c in json["components"]?.AsArray().OfType<JsonObject>() ?? [])
+        {
+            var modelPath = (string?)c["path"] ?? "";
+            var component = new Component(this, modelPath, Path.GetFileNameWithoutExtension(modelPath), (string?)c["name"] ?? "")
+            {
+                Fixed = (bool?)c["fixed"] ?? false,
+                Transform = c["transform"]?.AsArray().Select(v => (double?)v ?? 0).ToArray() ?? [],
+            };
+            component.SetSuppression2((int?)c["suppression"] ?? 3);
+            Components.Add(component);
+        }
+        if (json["sheets"] is JsonArray { Count: > 0 } sheets)
+        {
+            Sheets.Clear();
+            foreach (var s in sheets.OfType<JsonObject>())
+            {
+                var sheet = new Sheet(this, (string?)s["name"] ?? "Sheet" + (Sheets.Count + 1));
+                foreach (var v in s["views"]?.AsArray().OfType<JsonObject>() ?? [])
+                    sheet.Views.Add(new DrawingView(sheet, (string?)v["name"] ?? "", (string?)v["model"] ?? "", (string?)v["orientation"] ?? "", (double?)v["x"] ?? 0, (double?)v["y"] ?? 0));
+                foreach (var n in s["notes"]?.AsArray().OfType<JsonArray>() ?? [])
+                    sheet.Notes.Add(new Note((string?)n[0] ?? "", (double?)n[1] ?? 0, (double?)n[2] ?? 0));
+                Sheets.Add(sheet);
+            }
+        }
         _dirty = false;
     }
 }

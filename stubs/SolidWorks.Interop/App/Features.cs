@@ -481,5 +481,5 @@ public sealed class FeatureManager(Document doc) : StandInObject
         bool draft1, bool draft2, bool draftOutward1, bool draftOutward2, double draftAngle1, double draftAngle2, bool offsetReverse1,
         bool offsetReverse2, bool translateSurface1, bool translateSurface2, bool useFeatureScope, bool useAutoSelect, bool assemblyFeatureScope,
         bool autoSelectComponents, bool propagateFeatureToParts) =>
-        OnSelection("Hole", "HoleWzd", ("D1", diameter, false), ("D2", d1, false));
+        OnSelection("Hole", "SimpleHole", ("D1", diameter, false), ("D2", d1, false));
 }
