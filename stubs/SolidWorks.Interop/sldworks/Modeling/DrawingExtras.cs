@@ -14,7 +14,8 @@ public partial interface ICThread
 
 public partial interface IDetailCircle
 {
-    object GetName();
+    string GetLabel();
+    string GetName();
 }
 
 public partial interface IDrSection
@@ -22,6 +23,7 @@ public partial interface IDrSection
     object GetArrowInfo();
     bool GetAutoHatch();
     string GetLabel();
+    string GetName();
     bool GetReversedCutDirection();
     void SetAutoHatch(bool arg1);
     void SetReversedCutDirection(bool arg1);
@@ -29,6 +31,7 @@ public partial interface IDrSection
 
 public partial interface IProjectionArrow
 {
+    string GetLabel();
     bool Visible { get; }
 }
 

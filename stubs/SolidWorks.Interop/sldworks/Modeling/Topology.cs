@@ -8,7 +8,7 @@ namespace SolidWorks.Interop.sldworks;
 public partial interface IEntity
 {
     object GetComponent();
-    object ModelName { get; }
+    string ModelName { get; }
     bool Select2(bool append, int mark);
     bool Select4(bool append, SelectData selectData);
 }
