@@ -74,7 +74,7 @@ public sealed class SketchDimAddExecutor : FeatureOperatorBase<SketchDimAddSpec>
                 SketchDimensionType.Vertical => doc.AddVerticalDimension2(x, y, 0.0),
                 SketchDimensionType.Diameter => doc.AddDiameterDimension2(x, y, 0),
                 SketchDimensionType.Radius => doc.AddRadialDimension2(x, y, 0),
-                _ => doc.AddDimension2(x, y, 0.0),
+                _ => doc.AddDimension2(x, y, 0),
             }) as IDisplayDimension;
             doc.ClearSelection2(true);
             if (display?.GetDimension2(0) is not IDimension dim)
