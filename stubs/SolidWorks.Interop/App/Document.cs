@@ -29,6 +29,11 @@ public sealed partial class Document : StandInObject
         Equations = new Equations(this);
         ConfigurationManager = new ConfigurationManager(this);
         ConfigurationManager.Add("Default");
+        // A new document is MMGS: millimetres, degrees, two decimals.
+        _preferences[(int)swUserPreferenceIntegerValue_e.swUnitSystem] = (int)swUnitSystem_e.swUnitSystem_MMGS;
+        _preferences[(int)swUserPreferenceIntegerValue_e.swUnitsLinear] = (int)swLengthUnit_e.swMM;
+        _preferences[(int)swUserPreferenceIntegerValue_e.swUnitsAngular] = (int)swAngularUnit_e.swDEGREES;
+        _preferences[(int)swUserPreferenceIntegerValue_e.swUnitsLinearDecimalPlaces] = 2;
         if (type != swDocumentTypes_e.swDocDRAWING)
         {
             Add(new FeatureNode(this, "Front Plane", "RefPlane"));
@@ -164,8 +169,8 @@ public sealed partial class Document : StandInObject
 
     public int SwDocumentType() => (int)_type;
 
-    /// <summary>Millimetres (swLengthUnit_e's MM), the unit the values in the documents' dimensions are read in.</summary>
-    public int LengthUnit => 0;
+    /// <summary>The document's length unit (swLengthUnit_e).</summary>
+    public int LengthUnit => GetUserPreferenceIntegerValue((int)swUserPreferenceIntegerValue_e.swUnitsLinear);
 
     public bool IsOpenedViewOnly() => false;
 
@@ -292,6 +297,8 @@ public sealed partial class Document : StandInObject
     public int GetUserPreferenceIntegerValue(int key) => _preferences.TryGetValue(key, out var v) && v is int i ? i : _app.GetUserPreferenceIntegerValue(key);
 
     internal void SetPreference(int key, object value) => _preferences[key] = value;
+
+    internal T Preference<T>(int key, T fallback) => _preferences.TryGetValue(key, out var v) && v is T t ? t : fallback;
 
     // ---- material (parts) ----
 
@@ -510,4 +517,24 @@ public sealed class DocumentExtension(Document doc) : StandInObject
         doc.SetPreference(key, value);
         return true;
     }
+
+    public bool SetUserPreferenceDouble(int key, int option, double value)
+    {
+        doc.SetPreference(key, value);
+        return true;
+    }
+
+    public bool SetUserPreferenceString(int key, int option, object value)
+    {
+        doc.SetPreference(key, value?.ToString() ?? "");
+        return true;
+    }
+
+    public int GetUserPreferenceInteger(int key, int option) => doc.GetUserPreferenceIntegerValue(key);
+
+    public double GetUserPreferenceDouble(int key, int option) => doc.Preference(key, doc.App.GetUserPreferenceDoubleValue(key));
+
+    public string GetUserPreferenceString(int key, int option) => doc.Preference(key, doc.App.GetUserPreferenceStringValue(key));
+
+    public bool GetUserPreferenceToggle(int key, int option) => doc.GetUserPreferenceToggle(key);
 }
