@@ -105,6 +105,14 @@ public sealed partial class Document
 
     public DrawingView? GetFirstView() => GetCurrentSheet()?.Views.FirstOrDefault();
 
+    public Note? InsertNote(string text)
+    {
+        var note = new Note(text, 0, 0);
+        (GetCurrentSheet()?.Notes)?.Add(note);
+        Changed();
+        return note;
+    }
+
     public Note? CreateText2(string text, double x, double y, double z, double height, double angle)
     {
         var sheet = GetCurrentSheet();
@@ -181,6 +189,8 @@ public sealed class Component(Document assembly, string path, string baseName, s
 
 public sealed class Sheet(Document drawing, string name) : StandInObject
 {
+    public Document Drawing => drawing;
+
     private string _name = name;
 
     protected override string[] Kinds => ["ISheet", "Sheet"];
@@ -194,6 +204,8 @@ public sealed class Sheet(Document drawing, string name) : StandInObject
     public List<DrawingView> Views { get; } = new();
 
     public List<Note> Notes { get; } = new();
+
+    public List<Table> Tables { get; } = new();
 
     public string GetName() => _name;
 
@@ -235,16 +247,50 @@ public sealed class DrawingView(Sheet sheet, string name, string modelPath, stri
 
     public List<Note> Notes { get; } = new();
 
+    public List<Table> Tables { get; } = new();
+
     public Sheet Sheet => sheet;
+
+    public List<Note> GetNotes() => Notes.ToList();
+
+    public List<Table> GetTableAnnotations() => Tables.ToList();
+
+    public int GetTableAnnotationCount() => Tables.Count;
+
+    /// <summary>A bill of materials: one row per component of the view's assembly (a part lists itself).</summary>
+    public Table InsertBomTable4(bool anchored, double x, double y, int anchorType, int bomType, string configuration, string template, bool hidden, int numbering, bool detailedCutList)
+    {
+        var model = sheet.Drawing.App.Reference(modelPath);
+        var rows = model?.Components.Count > 0
+            ? model.Components.GroupBy(c => c.GetPathName()).Select((g, i) => new[] { (i + 1).ToString(), Path.GetFileNameWithoutExtension(g.Key), g.Count().ToString() }).ToList()
+            : [["1", Path.GetFileNameWithoutExtension(modelPath), "1"]];
+        var table = new Table(sheet.Drawing, rows.Count + 1, 3) { Title = "BOM" };
+        string[] titles = ["ITEM NO.", "PART NUMBER", "QTY."];
+        for (var c = 0; c < 3; c++) table.set_Text2(0, c, false, titles[c]);
+        for (var r = 0; r < rows.Count; r++)
+        for (var c = 0; c < 3; c++)
+            table.set_Text2(r + 1, c, false, rows[r][c]);
+        Tables.Add(table);
+        sheet.Drawing.Changed();
+        return table;
+    }
 }
 
 public sealed class Note(string text, double x, double y) : StandInObject
 {
+    private static int _count;
+
     protected override string[] Kinds => ["INote", "Note"];
 
     public string Text { get; set; } = text;
 
+    public string Name { get; } = "DetailItem" + ++_count;
+
+    public string GetName() => Name;
+
     public string GetText() => Text;
+
+    public double Angle { get; set; }
 
     public bool SetText(string value)
     {
@@ -281,5 +327,93 @@ public sealed class Transform(double[] data) : StandInObject
         for (var j = 0; j < 3; j++)
             r[9 + j] = -(r[j] * data[9] + r[3 + j] * data[10] + r[6 + j] * data[11]);
         return new Transform(r);
+    }
+}
+
+/// <summary>A table annotation: cells of text, with column titles in row 0.</summary>
+public sealed class Table : StandInObject
+{
+    private readonly Document _doc;
+    private readonly List<List<string>> _cells = new();
+
+    public Table(Document doc, int rows, int columns)
+    {
+        _doc = doc;
+        for (var r = 0; r < rows; r++) _cells.Add(Enumerable.Repeat("", columns).ToList());
+    }
+
+    protected override string[] Kinds => Title == "BOM"
+        ? ["ITableAnnotation", "TableAnnotation", "IBomTableAnnotation", "BomTableAnnotation"]
+        : ["ITableAnnotation", "TableAnnotation"];
+
+    public string Title { get; set; } = "";
+
+    public bool TitleVisible { get; set; }
+
+    public int RowCount => _cells.Count;
+
+    public int TotalRowCount => _cells.Count;
+
+    public int ColumnCount => _cells.FirstOrDefault()?.Count ?? 0;
+
+    public int TotalColumnCount => ColumnCount;
+
+    private bool In(int row, int column) => row >= 0 && row < RowCount && column >= 0 && column < ColumnCount;
+
+    public string get_Text2(int row, int column, bool includeHidden) => In(row, column) ? _cells[row][column] : "";
+
+    public string get_DisplayedText2(int row, int column, bool includeHidden) => get_Text2(row, column, includeHidden);
+
+    public void set_Text2(int row, int column, bool includeHidden, string text)
+    {
+        if (!In(row, column)) return;
+        _cells[row][column] = text ?? "";
+        _doc.Changed();
+    }
+
+    public string GetColumnTitle(int column) => get_Text2(0, column, false);
+
+    public bool SetColumnTitle(int column, string title)
+    {
+        if (!In(0, column)) return false;
+        set_Text2(0, column, false, title);
+        return true;
+    }
+
+    public bool IsCellTextEditable(int row, int column) => In(row, column);
+
+    /// <summary>Position 0 inserts before the reference row, anything else after it.</summary>
+    public bool InsertRow(int position, int referenceRow)
+    {
+        if (referenceRow < 0 || referenceRow >= RowCount) return false;
+        _cells.Insert(position == 0 ? referenceRow : referenceRow + 1, Enumerable.Repeat("", ColumnCount).ToList());
+        _doc.Changed();
+        return true;
+    }
+
+    public bool DeleteRow2(int row, bool ignoreHidden)
+    {
+        if (row < 0 || row >= RowCount) return false;
+        _cells.RemoveAt(row);
+        _doc.Changed();
+        return true;
+    }
+
+    public bool InsertColumn2(int position, int referenceColumn, string title, int widthStyle)
+    {
+        if (referenceColumn < 0 || referenceColumn >= ColumnCount) return false;
+        var at = position == 0 ? referenceColumn : referenceColumn + 1;
+        foreach (var row in _cells) row.Insert(at, "");
+        if (RowCount > 0) _cells[0][at] = title ?? "";
+        _doc.Changed();
+        return true;
+    }
+
+    public bool DeleteColumn(int column)
+    {
+        if (column < 0 || column >= ColumnCount) return false;
+        foreach (var row in _cells) row.RemoveAt(column);
+        _doc.Changed();
+        return true;
     }
 }

@@ -530,6 +530,17 @@ public sealed class DocumentExtension(Document doc) : StandInObject
         return true;
     }
 
+    /// <summary>A table of the given size on the current sheet.</summary>
+    public Table? InsertGeneralTableAnnotation(bool placedByPosition, double x, double y, int anchor, string template, int rows, int columns)
+    {
+        var sheet = doc.GetCurrentSheet();
+        if (sheet == null || rows < 1 || columns < 1) return null;
+        var table = new Table(doc, rows, columns);
+        sheet.Tables.Add(table);
+        doc.Changed();
+        return table;
+    }
+
     public int GetUserPreferenceInteger(int key, int option) => doc.GetUserPreferenceIntegerValue(key);
 
     public double GetUserPreferenceDouble(int key, int option) => doc.Preference(key, doc.App.GetUserPreferenceDoubleValue(key));
