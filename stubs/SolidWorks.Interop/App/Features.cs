@@ -167,6 +167,13 @@ public class FeatureNode : StandInObject
         ["suppressedIn"] = new JsonArray(_suppressedIn.Select(c => (JsonNode)c!).ToArray()),
         ["dimensions"] = new JsonObject(Dimensions.Select(d => new KeyValuePair<string, JsonNode?>(d.Name, d.SystemValue))),
         ["sub"] = new JsonArray(SubFeatures.Select(f => (JsonNode)f.ToJson()).ToArray()),
+        ["data"] = new JsonObject(Data.Select(d => new KeyValuePair<string, JsonNode?>(d.Key, d.Value switch
+        {
+            bool b => b,
+            int i => i,
+            double v => v,
+            _ => d.Value.ToString(),
+        }))),
     };
 
     internal static FeatureNode FromJson(Document doc, JsonObject json)
@@ -176,6 +183,17 @@ public class FeatureNode : StandInObject
         foreach (var c in json["suppressedIn"]?.AsArray() ?? new JsonArray()) feature._suppressedIn.Add((string)c!);
         foreach (var d in json["dimensions"]?.AsObject() ?? new JsonObject()) feature.AddDimension(d.Key, (double?)d.Value ?? 0);
         foreach (var s in json["sub"]?.AsArray().OfType<JsonObject>() ?? []) feature.SubFeatures.Add(FromJson(doc, s));
+        foreach (var d in json["data"]?.AsObject() ?? new JsonObject())
+        {
+            if (d.Value is not JsonValue v) continue;
+            feature.Data[d.Key] = v.GetValueKind() switch
+            {
+                System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False => v.GetValue<bool>(),
+                System.Text.Json.JsonValueKind.Number when v.TryGetValue<int>(out var i) => i,
+                System.Text.Json.JsonValueKind.Number => v.GetValue<double>(),
+                _ => v.ToString(),
+            };
+        }
         return feature;
     }
 }
@@ -298,7 +316,10 @@ public sealed class FeatureDefinition : StandInObject
 
     private double Value(string name) => _values.TryGetValue(name, out var v) ? v : 0;
 
-    private T DataOr<T>(string key, T fallback) => _data.TryGetValue(key, out var v) && v is T t ? t : fallback;
+    private T DataOr<T>(string key, T fallback) => !_data.TryGetValue(key, out var v) ? fallback
+        : v is T t ? t
+        : typeof(T).IsPrimitive && v is IConvertible ? (T)Convert.ChangeType(v, typeof(T))
+        : fallback;
 
     public bool AccessSelections(object doc, object component) => true;
 
@@ -363,11 +384,17 @@ public sealed class FeatureManager(Document doc) : StandInObject
     public List<FeatureNode> GetFeatures(bool topLevelOnly) => topLevelOnly ? doc.Features.ToList() : doc.AllFeatures().ToList();
 
     /// <summary>A feature built on the selected (or active) sketch, which it absorbs; null when there is no sketch.</summary>
-    internal FeatureNode? FromSketch(string baseName, string typeName, params (string Name, double Value, bool Angular)[] dimensions)
+    internal FeatureNode? FromSketch(string baseName, string typeName, params (string Name, double Value, bool Angular)[] dimensions) =>
+        FromSketch(baseName, typeName, false, dimensions);
+
+    /// <summary>As above; a solid (not thin) feature needs a closed profile.</summary>
+    internal FeatureNode? FromSketch(string baseName, string typeName, bool thin, params (string Name, double Value, bool Angular)[] dimensions)
     {
-        if (doc.SketchManager.ActiveSketch != null) doc.SketchManager.InsertSketch(true);
-        var sketch = doc.SelectionManager.Items.Select(i => i.Item).OfType<Sketch>().FirstOrDefault();
+        var open = doc.SketchManager.ActiveSketch;
+        if (open != null) doc.SketchManager.InsertSketch(true);
+        var sketch = open ?? doc.SelectionManager.Items.Select(i => i.Item).OfType<Sketch>().FirstOrDefault();
         if (sketch == null || sketch.Owner != null || sketch.Segments.Count == 0) return null;
+        if (!thin && typeName is not ("Sweep" or "SweepCut") && !sketch.HasClosedProfile()) return null;
         var feature = new FeatureNode(doc, doc.NextName(baseName), typeName);
         foreach (var (name, value, angular) in dimensions) feature.AddDimension(name, value, angular);
         doc.Features.Remove(sketch);
@@ -398,7 +425,7 @@ public sealed class FeatureManager(Document doc) : StandInObject
         double endThickness, int revThinDir, int capEnds, bool addBends, double bendRadius, bool useFeatureScope, bool useAutoSelect,
         int startCondition, double startOffset, bool flipStartOffset)
     {
-        var feature = Extrusion("Boss-Extrude-Thin", "Extrusion", singleDirection, endType, endType2, d1, d2, merge, draft1 ? draftAngle1 : 0, draftOutward1, thickness1);
+        var feature = Extrusion("Boss-Extrude-Thin", "Extrusion", singleDirection, endType, endType2, d1, d2, merge, draft1 ? draftAngle1 : 0, draftOutward1, thickness1, thin: true);
         if (feature != null) feature.Data["Thin"] = true;
         return feature;
     }
@@ -415,12 +442,12 @@ public sealed class FeatureManager(Document doc) : StandInObject
     }
 
     private FeatureNode? Extrusion(string baseName, string typeName, bool singleDirection, int endType, int endType2, double d1, double d2,
-        bool merge, double draftAngle, bool draftOutward, double thickness)
+        bool merge, double draftAngle, bool draftOutward, double thickness, bool thin = false)
     {
         var dims = new List<(string, double, bool)> { ("D1", d1, false) };
         if (!singleDirection) dims.Add(("D2", d2, false));
         if (thickness > 0) dims.Add(("Thickness1", thickness, false));
-        var feature = FromSketch(baseName, typeName, dims.ToArray());
+        var feature = FromSketch(baseName, typeName, thin, dims.ToArray());
         if (feature == null) return null;
         feature.Data["EndCondition1"] = endType;
         feature.Data["EndCondition2"] = endType2;

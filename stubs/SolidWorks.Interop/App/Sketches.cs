@@ -25,6 +25,23 @@ public sealed class Sketch : FeatureNode
 
     public override object GetSpecificFeature2() => this;
 
+    /// <summary>Whether the profile segments close: full circles and ellipses close themselves; every other end point
+    /// must be shared by an even number of segment ends.</summary>
+    public bool HasClosedProfile()
+    {
+        var profile = Segments.Where(s => !s.ConstructionGeometry).ToList();
+        if (profile.Count == 0) return false;
+        var ends = new List<SketchPoint>();
+        foreach (var segment in profile)
+        {
+            if (segment.Circle == 1) continue;
+            ends.Add(segment.GetStartPoint2());
+            ends.Add(segment.GetEndPoint2());
+        }
+        const double tolerance = 1e-7;
+        return ends.All(p => ends.Count(q => Math.Abs(q.X - p.X) < tolerance && Math.Abs(q.Y - p.Y) < tolerance && Math.Abs(q.Z - p.Z) < tolerance) % 2 == 0);
+    }
+
     internal string NextDimensionName() => "D" + (Dimensions.Count + 1);
 
     /// <summary>From model to sketch coordinates: the sketch's axes are its plane's (Front: x, y; Top: x, -z; Right: -z, y).</summary>
@@ -266,9 +283,13 @@ public sealed class SketchManager(Document doc) : StandInObject
         return Create3PointArc(start.X, start.Y, start.Z, x3, y3, z3, (start.X + x3) / 2 + (y3 - start.Y) * 0.01, (start.Y + y3) / 2 - (x3 - start.X) * 0.01, z3);
     }
 
-    public SketchSegment? CreateEllipse(double xc, double yc, double zc, double xMajor, double yMajor, double zMajor, double xMinor, double yMinor, double zMinor) =>
-        ActiveSketch?.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchELLIPSE, "Ellipse",
-            Point(xMajor, yMajor, zMajor), Point(xMajor, yMajor, zMajor), Point(xc, yc, zc), Point(xMajor, yMajor, zMajor), Point(xMinor, yMinor, zMinor)));
+    public SketchSegment? CreateEllipse(double xc, double yc, double zc, double xMajor, double yMajor, double zMajor, double xMinor, double yMinor, double zMinor)
+    {
+        if (ActiveSketch == null) return null;
+        var major = Point(xMajor, yMajor, zMajor);
+        return ActiveSketch.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchELLIPSE, "Ellipse",
+            major, major, Point(xc, yc, zc), major, Point(xMinor, yMinor, zMinor)) { Circle = 1 });
+    }
 
     public SketchSegment? CreateSpline2(double[] points, bool simulateNaturalEnds)
     {
