@@ -13,7 +13,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
 /// <summary>
 /// Extracts feature-specific parameters based on feature type.
 /// </summary>
-public sealed class FeatureParameterExtractor(ILogger? logger = null)
+public sealed partial class FeatureParameterExtractor(ILogger? logger = null)
 {
     private readonly ILogger? _logger = logger;
 

@@ -1013,9 +1013,9 @@ public sealed class FeatureTreeExtractor
                 if (ShouldSkipParameterExtraction(feature, node))
                     continue;
 
-                // Selection APIs are disabled for this pass so that parameter reading does not
-                // change the document's selection state.
-                _parameterExtractor.PopulateFeatureParameters(feature, node, modelDoc, suppressSelectApi: true);
+                // The extrude's selected contours are not read on this pass, so parameter reading
+                // stays off the feature's selections.
+                _parameterExtractor.PopulateFeatureParameters(feature, node, modelDoc, includeExtrudeContourDetails: false);
             }
             catch (Exception ex)
             {

@@ -10,14 +10,14 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
 /// <summary>
 /// Shared helper methods for COM interop operations.
 /// </summary>
-public static class ComInteropHelpers
+public static partial class ComInteropHelpers
 {
     /// <summary>
     /// Reads a member with no arguments by late binding, so either a property or a method of that
     /// name works; any failure, including a missing member or a value that cannot convert to int,
     /// yields null.
     /// </summary>
-    public static int? SafeInvokeInt(object comObj, string memberName)
+    public static int? SafeInvokeInt(this object comObj, string memberName)
     {
         try
         {
@@ -41,7 +41,7 @@ public static class ComInteropHelpers
     /// Same as the no-argument form but forwards args; an empty args array behaves like the
     /// overload above.
     /// </summary>
-    public static int? SafeInvokeInt(object comObj, string memberName, params object[] args)
+    public static int? SafeInvokeInt(this object comObj, string memberName, params object[] args)
     {
         try
         {
@@ -65,7 +65,7 @@ public static class ComInteropHelpers
     /// Late-bound double read; a null result, a missing member or a failed conversion all give
     /// null.
     /// </summary>
-    public static double? SafeInvokeDouble(object comObj, string memberName)
+    public static double? SafeInvokeDouble(this object comObj, string memberName)
     {
         try
         {
@@ -89,7 +89,7 @@ public static class ComInteropHelpers
     /// Returns the raw late-bound result unconverted; null means either a real null or a failure,
     /// and callers cannot tell which.
     /// </summary>
-    public static object? SafeInvokeObject(object comObj, string memberName)
+    public static object? SafeInvokeObject(this object comObj, string memberName)
     {
         try
         {
@@ -110,7 +110,7 @@ public static class ComInteropHelpers
     /// Forwards parameters to the member; failures are swallowed into null like the no-argument
     /// form.
     /// </summary>
-    public static object? SafeInvokeObject(object comObj, string memberName, params object[] parameters)
+    public static object? SafeInvokeObject(this object comObj, string memberName, params object[] parameters)
     {
         try
         {
@@ -207,7 +207,7 @@ public static class ComInteropHelpers
     /// <summary>
     /// Null covers both a missing member and a value Convert.ToBoolean rejects.
     /// </summary>
-    public static bool? SafeInvokeBool(object comObj, string memberName)
+    public static bool? SafeInvokeBool(this object comObj, string memberName)
     {
         try
         {

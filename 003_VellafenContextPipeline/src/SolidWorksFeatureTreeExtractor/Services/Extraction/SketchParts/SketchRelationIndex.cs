@@ -24,7 +24,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
             int? RelationType,
             IReadOnlyList<object> Members,
             IReadOnlyList<string?> MemberPersistentIds,
-            IReadOnlyDictionary<string, object> Shared);
+            IDictionary<string, object> Shared);
 
         /// <summary>
         /// One shared empty instance; its list is never added to, so sharing it is harmless.
