@@ -8,9 +8,9 @@ internal static class FeatureTreeDetailReach
 {
     /// <summary>
     /// Whether the tier reads a node's own declared parameters at all — true
-    /// for every tier above Structural.
+    /// for every tier above Identity.
     /// </summary>
-    public static bool ReadsOwnParameters(this FeatureTreeDetail detail) => detail is not FeatureTreeDetail.Structural;
+    public static bool ReadsOwnParameters(this FeatureTreeDetail detail) => detail is not FeatureTreeDetail.Identity;
 
     /// <summary>
     /// Whether the tier opens each feature's incoming references and names

@@ -35,7 +35,11 @@ public sealed class FeatureTreeNode
 
     public ExtrudeParameters? Extrude { get; set; }
 
-    public CutExtrudeParameters? CutExtrude { get; set; }
+    /// <summary>
+    /// <see cref="CutExtrudeParameters"/> from the classic parameter reader, or
+    /// <see cref="ExtrudeParameters"/> (with FlipSideToCut) from the cut-extrude family reader.
+    /// </summary>
+    public object? CutExtrude { get; set; }
 
     public FilletParameters? Fillet { get; set; }
 

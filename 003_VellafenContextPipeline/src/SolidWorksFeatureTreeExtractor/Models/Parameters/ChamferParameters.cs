@@ -15,6 +15,7 @@ public sealed class ChamferParameters
     public string ChamferTypeName { get; init; } = "";
     public double Distance1Meters { get; init; }
     public double? Distance2Meters { get; init; }
+    public double? Distance3Meters { get; init; }
     public double? AngleRadians { get; init; }
     public double? AngleDegrees { get; init; }
     public bool FlipDirection { get; init; }

@@ -18,6 +18,15 @@ public sealed class ExtrudeParameters
     /// </summary>
     public double[]? DirectionVector { get; init; }
     public bool? ReverseDirection { get; init; }
+    public bool? BothDirections { get; init; }
+    /// <summary>
+    /// Which side of the profile a cut removes; read on cut extrudes.
+    /// </summary>
+    public bool? FlipSideToCut { get; init; }
+    /// <summary>
+    /// How many contours the feature uses when it extrudes selected contours only.
+    /// </summary>
+    public int? SelectedContourCount { get; init; }
     public double? ForwardDraftAngleRadians { get; init; }
     public double? ReverseDraftAngleRadians { get; init; }
     public bool? DraftOutward { get; init; }

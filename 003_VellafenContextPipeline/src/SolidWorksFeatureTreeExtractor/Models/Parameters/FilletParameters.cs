@@ -1,6 +1,7 @@
 namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Parameters;
 
 using System.Collections.Generic;
+using Vellafen.FeatureEngine.Operations.FilletEdit;
 
 /// <summary>
 /// Fillet settings; DefaultRadiusMeters applies unless variable radius points override it.
@@ -13,6 +14,7 @@ public sealed class FilletParameters
     /// </summary>
     public string? FilletTypeName { get; init; } = "";
     public double DefaultRadiusMeters { get; init; }
+    public FilletShape? Shape { get; init; }
     public bool? TangentPropagation { get; init; }
     public int ItemCount { get; init; }
     public bool? PropagateToTangentFaces { get; init; }

@@ -29,7 +29,7 @@ public sealed class ReferencePlaneParameters
     public double[]? TransformMatrix { get; init; }
 }
 
-public sealed class ReferenceEntity
+public sealed record ReferenceEntity
 {
     public string? Name { get; init; }
     public string? EntityType { get; init; }

@@ -77,6 +77,11 @@ public sealed partial class FeatureParameterExtractor
         return FeatureFamily.Unknown;
     }
 
+    /// <summary>
+    /// The label for a sheet-metal BendAllowanceType code, kept with the code so the two travel together.
+    /// </summary>
+    internal static string GetBendAllowanceTypeName(int type) => $"BendAllowanceType_{type}";
+
     private static bool Is(string typeName, string expected) =>
         string.Equals(typeName, expected, StringComparison.OrdinalIgnoreCase);
 

@@ -1659,7 +1659,7 @@ public sealed partial class FeatureParameterExtractor(ILogger? logger = null)
         }
     }
 
-    private static string GetPlaneTypeName(int type) => type switch
+    internal static string GetPlaneTypeName(int type) => type switch
     {
         0 => "Default",
         1 => "ReferencePoint",
@@ -1675,7 +1675,7 @@ public sealed partial class FeatureParameterExtractor(ILogger? logger = null)
         _ => $"Unknown({type})"
     };
 
-    private static string GetRefPlaneConstraintTypeName(int type) => type switch
+    internal static string GetRefPlaneConstraintTypeName(int type) => type switch
     {
         0 => "Coincident",
         1 => "Parallel",

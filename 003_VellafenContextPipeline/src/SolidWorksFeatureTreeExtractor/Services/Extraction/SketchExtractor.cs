@@ -10,7 +10,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
 /// <summary>
 /// Extractor for sketch features - extracts sketch plane references, dimensions, constraints, and connectivity
 /// </summary>
-public sealed class SketchExtractor
+public sealed partial class SketchExtractor
 {
 	/// <summary>
 	/// The logger is stored but every extraction method here is static and fails quietly.

@@ -8,7 +8,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
     /// <summary>
     /// Discovers sketch-bearing features under profile parents (extrusions, revolves, etc.).
     /// </summary>
-    public static class SketchFeatureDiscovery
+    public static partial class SketchFeatureDiscovery
     {
         /// <summary>
         /// True when the feature type is a 2D or 3D sketch or a profile feature that may own a sketch subtree.

@@ -65,7 +65,7 @@ internal sealed class ReferencePlaneFamilyReader : IFeatureFamilyReader
         return new ReferencePlaneParameters
         {
             PlaneType = planeType,
-            PlaneTypeName = FeatureParameterExtractor.GetRefPlaneTypeName(planeType),
+            PlaneTypeName = FeatureParameterExtractor.GetPlaneTypeName(planeType),
             OffsetDistanceMeters = distance,
             AngleRadians = angle,
             AngleDegrees = angle.HasValue ? UnitConvert.RadiansToDegrees(angle.Value) : null,
@@ -249,7 +249,7 @@ internal sealed class ReferencePlaneFamilyReader : IFeatureFamilyReader
         try
         {
             var constraintType = NumberTokens.ReadCount(constraintTypeObj);
-            return new ConstraintDescription(constraintType, FeatureParameterExtractor.GetRefPlaneConstraintName(constraintType));
+            return new ConstraintDescription(constraintType, FeatureParameterExtractor.GetRefPlaneConstraintTypeName(constraintType));
         }
         catch (Exception ex)
         {

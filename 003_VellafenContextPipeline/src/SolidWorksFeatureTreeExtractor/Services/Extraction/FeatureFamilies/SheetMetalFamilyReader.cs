@@ -47,7 +47,7 @@ internal sealed class SheetMetalFamilyReader : IFeatureFamilyReader
     /// type reports its displayed bend angle.
     /// </summary>
     private static readonly IReadOnlySet<string> DefinitionReadKeepsFlatPatternCurrent =
-        new HashSet<string>(StringComparer.Ordinal) { "SheetMetal", "SolidToSheetMetal", "OneBend", "UiBend" };
+        new HashSet<string>(StringComparer.Ordinal) { "SheetMetal", "SolidToSheetMetal", "OneBend", "UiBend" }.ToReadOnlySet();
 
     /// <summary>
     /// Records the first angular displayed dimension on the feature.
