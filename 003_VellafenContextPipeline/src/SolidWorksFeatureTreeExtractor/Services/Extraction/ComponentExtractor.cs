@@ -14,7 +14,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
 /// Extracts comprehensive component node information including geometry, properties, and metadata
 /// Supports assemblies, components, bodies, faces, edges, and vertices
 /// </summary>
-public sealed class ComponentExtractor
+public sealed partial class ComponentExtractor
 {
     private readonly ILogger? _logger;
 

@@ -16,7 +16,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
 /// Main extractor class that traverses the SolidWorks FeatureManager tree and extracts
 /// metadata, geometry, and details for all features, sketches, planes, and components.
 /// </summary>
-public sealed class FeatureTreeExtractor
+public sealed partial class FeatureTreeExtractor
 {
     private readonly ILogger<FeatureTreeExtractor>? _logger;
     private int _nodeCounter;

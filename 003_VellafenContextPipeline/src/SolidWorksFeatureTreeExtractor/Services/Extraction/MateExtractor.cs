@@ -10,7 +10,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
 /// <summary>
 /// Extracts Mate details (entities, numeric params).
 /// </summary>
-public sealed class MateExtractor
+public sealed partial class MateExtractor
 {
     private readonly ILogger? _logger;
 

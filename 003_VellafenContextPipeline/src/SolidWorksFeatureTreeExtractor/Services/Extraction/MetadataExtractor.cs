@@ -11,7 +11,7 @@ using SolidWorks.Interop.swconst;
 
 namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 
-public sealed class MetadataExtractor
+public sealed partial class MetadataExtractor
 {
 	private readonly ILogger? _logger;
 
