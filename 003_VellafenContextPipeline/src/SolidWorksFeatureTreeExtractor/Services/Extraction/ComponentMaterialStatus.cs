@@ -23,4 +23,8 @@ public enum ComponentMaterialStatus
 
     /// <summary>The read was attempted and SolidWorks reported a failure.</summary>
     ReadFailed,
+
+    /// <summary>No material status is known for the component: nothing has been read for it
+    /// yet.</summary>
+    Unavailable,
 }
