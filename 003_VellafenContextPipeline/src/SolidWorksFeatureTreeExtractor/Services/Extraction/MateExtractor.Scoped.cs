@@ -46,7 +46,7 @@ public sealed partial class MateExtractor
             return;
         }
 
-        foreach (var folder in featureNode.Children)
+        foreach (var folder in featureNode.Children ?? new List<FeatureTreeNode>())
         {
             if (folder.Name != "__Entities" || folder.Children == null)
                 continue;
