@@ -227,7 +227,7 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
             // to (0.04,0) gives the midpoint (0.02,0) before offsetting.
             var midX = (sp.X + ep.X) / 2.0;
             var midY = (sp.Y + ep.Y) / 2.0;
-            var (dimX, dimY) = SketchDimensionLabel.Place(midX, midY, wantHorizontal: spec.Orientation == "horizontal");
+            var (dimX, dimY) = SketchDimensionLabel.Place(midX, midY, horizontal: spec.Orientation == "horizontal");
 
             // The Add*Dimension2 calls dimension the current selection, so exactly the target line
             // must be selected.
@@ -242,7 +242,7 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
                 enteredEdit = false;
                 return OperationResult.Error(
                     $"No {spec.Orientation} dimension was added to sketch '{spec.SketchName}': " +
-                    $"{SketchDimensionPrompts.SilencingFailedExplanation}",
+                    $"{SketchDimensionPrompts.StayedOn}",
                     statusCode: 0);
             }
 
@@ -319,8 +319,8 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
                 UserFacingMessage     = $"Added {spec.Orientation} driving dimension '{newDimName}' to sketch " +
                                         $"'{spec.SketchName}' and set to {readBackMm:F2} mm.",
                 MutationReceipt       = BatchReadbackEvidence.Receipt("sketch_set_dimension", true, "dimension",
-                    new BatchItemMeasurement(newDimName, before: null, after: MeasuredMm(newDim),
-                        requested: UnitConvert.MetersToMm(spec.ValueMeters), applied: true), "mm"),
+                    [new BatchItemMeasurement(newDimName, BeforeMm: null, AfterMm: MeasuredMm(newDim),
+                        ExpectedMm: UnitConvert.MetersToMm(spec.ValueMeters), Verified: true)], "mm"),
             };
         }
         catch (Exception ex)
@@ -391,10 +391,10 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
             FeatureCountDelta = 0,
             UserFacingMessage = beforeMsg,
             MutationReceipt   = BatchReadbackEvidence.Receipt("sketch_set_dimension", true, "dimension",
-                new BatchItemMeasurement(dimName,
-                    before: beforeMm > 0 ? beforeMm : null,
-                    after: MeasuredMm(dim),
-                    requested: UnitConvert.MetersToMm(valueMeters), applied: true), "mm"),
+                [new BatchItemMeasurement(dimName,
+                    BeforeMm: beforeMm > 0 ? beforeMm : null,
+                    AfterMm: MeasuredMm(dim),
+                    ExpectedMm: UnitConvert.MetersToMm(valueMeters), Verified: true)], "mm"),
         };
     }
 

@@ -188,7 +188,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"{OperationNames.SketchSetDimension} requires 'sketchName'. " +
                 $"Example: sketch_set_dimension(sketchName='Sketch1', valueMm=150). " +
-                $"Use list_features() to discover sketch names.", entry: ""));
+                $"Use list_features() to discover sketch names.", resolution: ""));
 
         // This also covers a numeric field that held something other than a number. TryReadDouble
         // gives no value, so the field looks as if it was never sent.
@@ -196,7 +196,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"{OperationNames.SketchSetDimension} requires 'valueMm' (target dimension value " +
                 $"in millimetres). Example: sketch_set_dimension(sketchName='Sketch1', " +
-                $"valueMm=150).", entry: ""));
+                $"valueMm=150).", resolution: ""));
 
         // Zero and negative values are rejected. The message reports the value back in
         // millimetres, with four decimals.
@@ -204,7 +204,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"'valueMm' must be positive. Received: " +
                 $"{UnitConvert.MetersToMm(resolved.Value):F4} mm. " +
-                $"SolidWorks dimensions must be greater than zero.", entry: ""));
+                $"SolidWorks dimensions must be greater than zero.", resolution: ""));
 
         // Anything above 10 m is treated as a likely unit mistake. For example, value=150 with
         // hint "m" gives 150 m and is rejected, while valueMm=150 gives 0.15 m and passes.
@@ -212,7 +212,7 @@ public static class SketchDimSetInputNormalizer
             return (null, OperationResult.PreconditionFailed(
                 $"Computed value {resolved.Value:F3} m ({UnitConvert.MetersToMm(resolved.Value):F0} mm) seems too large. " +
                 $"If the value is in mm, use 'valueMm' instead of 'value'. " +
-                $"If intentional, contact support.", entry: ""));
+                $"If intentional, contact support.", resolution: ""));
 
         // Validate orientation against the allowed values.
         var validOrientations = new[] { "horizontal", "vertical" };
