@@ -10,9 +10,6 @@ public partial interface ISldWorks
 {
     /// <summary>Adds a pane to the application's task pane area that shows <paramref name="control"/>.</summary>
     ITaskPaneView CreateTaskPaneView(Control control, string title, string tooltip, Image? icon);
-
-    /// <summary>The application's version text, "major.minor.build" (the xCAD Application.Version reads it).</summary>
-    string RevisionNumber();
 }
 
 /// <summary>A pane in the application's task pane area.</summary>
