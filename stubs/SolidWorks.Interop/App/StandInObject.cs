@@ -49,9 +49,9 @@ public abstract class StandInObject
             {
                 handler.DynamicInvoke(args);
             }
-            catch (TargetInvocationException ex)
+            catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine($"SolidWorks stand-in: a {eventName} handler threw: {ex.InnerException?.Message}");
+                System.Diagnostics.Trace.WriteLine($"SolidWorks stand-in: a {eventName} handler threw: {(ex.InnerException ?? ex).Message}");
             }
         }
     }
