@@ -35,6 +35,7 @@ public partial interface ISldWorks
     IModelDoc2 LoadFile4(string path, string empty, object fileDetails, ref int errors);
     object NewDocument(string template, int arg2, int arg3, int arg4);
     IModelDoc2 OpenDoc6(string path, int arg2, int arg3, string empty, ref int errors, ref int warnings);
+    string RevisionNumber();
     bool RunMacro2(string macroPath, string moduleName, string procedureName, int options, out int errors);
     object SetUserPreferenceDoubleValue(int arg1, double value);
     object SetUserPreferenceIntegerValue(int arg1, int value);
