@@ -148,6 +148,19 @@ public sealed class Component(Document assembly, string path, string baseName, s
 
     public bool Fixed { get; set; }
 
+    /// <summary>The component's own appearance, over its model's.</summary>
+    public double[] MaterialPropertyValues
+    {
+        get => _appearance ?? GetModelDoc2()?.MaterialPropertyValues ?? [];
+        set
+        {
+            _appearance = value;
+            assembly.Changed();
+        }
+    }
+
+    private double[]? _appearance;
+
     public string GetPathName() => path;
 
     public string ReferencedConfiguration => "Default";

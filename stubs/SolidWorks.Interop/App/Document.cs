@@ -80,7 +80,18 @@ public sealed partial class Document : StandInObject
 
     public string MaterialDatabase { get; set; } = "";
 
-    public double[] MaterialPropertyValues { get; set; } = [];
+    /// <summary>Colour and light: red, green, blue, ambient, diffuse, specular, shininess, transparency, emission (0..1).</summary>
+    public double[] MaterialPropertyValues
+    {
+        get => _appearance;
+        set
+        {
+            _appearance = value ?? [];
+            Changed();
+        }
+    }
+
+    private double[] _appearance = [0.792, 0.820, 0.933, 1, 1, 0.5, 0.3125, 0, 0];
 
     public List<Component> Components { get; } = new();
 
@@ -360,6 +371,7 @@ public sealed partial class Document : StandInObject
         ["type"] = (int)_type,
         ["material"] = Material,
         ["materialDatabase"] = MaterialDatabase,
+        ["appearance"] = new JsonArray(_appearance.Select(v => (JsonNode)v).ToArray()),
         ["configurations"] = new JsonArray(ConfigurationManager.Names().Select(n => (JsonNode)n!).ToArray()),
         ["features"] = new JsonArray(Features.Select(f => (JsonNode)f.ToJson()).ToArray()),
         ["properties"] = new JsonObject(Properties.Select(p => new KeyValuePair<string, JsonNode?>(p.Key, p.Value.ToJson()))),
@@ -402,6 +414,7 @@ public sealed partial class Document : StandInObject
         if (json == null) return;
         Material = (string?)json["material"] ?? "";
         MaterialDatabase = (string?)json["materialDatabase"] ?? "";
+        if (json["appearance"] is JsonArray appearance) _appearance = appearance.Select(v => (double?)v ?? 0).ToArray();
         foreach (var name in json["configurations"]?.AsArray() ?? new JsonArray())
             if (ConfigurationManager.Find((string)name!) == null) ConfigurationManager.Add((string)name!);
         if (json["features"] is JsonArray features)
@@ -485,8 +498,9 @@ public sealed class DocumentExtension(Document doc) : StandInObject
         if (feature == null || anchor == null || feature == anchor) return false;
         doc.Features.Remove(feature);
         var at = doc.Features.IndexOf(anchor);
-        // 0 puts the feature after the anchor, 1 before it (the executor's move locations), anything else at the end.
-        doc.Features.Insert(position switch { 0 => at + 1, 1 => at, _ => doc.Features.Count }, feature);
+        // Move locations: 1 to the end, 2 before the anchor, 3 after it, 4 to the top (after the planes and origin).
+        var top = doc.Features.FindLastIndex(f => f.Created == 0) + 1;
+        doc.Features.Insert(position switch { 2 => at, 3 => at + 1, 4 => top, _ => doc.Features.Count }, feature);
         doc.Changed();
         return true;
     }
