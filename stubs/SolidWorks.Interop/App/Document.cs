@@ -45,6 +45,7 @@ public sealed partial class Document : StandInObject
         {
             Sheets.Add(new Sheet(this, "Sheet1"));
         }
+        _dirty = false;
     }
 
     protected override string[] Kinds => _type switch
