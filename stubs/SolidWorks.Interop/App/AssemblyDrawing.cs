@@ -101,9 +101,20 @@ public sealed partial class Document
         return view;
     }
 
-    public List<object> GetViews() => Sheets.Select(s => (object)new object[] { s.Proxy }.Concat(s.Views.Select(v => v.Proxy)).ToArray()).ToList();
+    public List<object> GetViews() => Sheets.Select(s => (object)new[] { s.SheetView.Proxy }.Concat(s.Views.Select(v => v.Proxy)).ToArray()).ToList();
 
-    public DrawingView? GetFirstView() => GetCurrentSheet()?.Views.FirstOrDefault();
+    /// <summary>Brings the models' dimensions into the current sheet's views (each dimension shown once per view).</summary>
+    public List<DisplayDimension> InsertModelAnnotations3(int option, int types, bool allViews, bool eliminateDuplicates, bool hiddenFeatures, bool usePlacementInSketch)
+    {
+        var views = GetCurrentSheet()?.Views ?? [];
+        var before = views.ToDictionary(v => v, v => v.DisplayDimensions.Count);
+        foreach (var view in views) view.ImportModelDimensions();
+        if (views.Count > 0) Changed();
+        return views.SelectMany(v => v.DisplayDimensions.Skip(before[v])).ToList();
+    }
+
+    /// <summary>The current sheet's own view; its next views are the sheet's drawing views.</summary>
+    public DrawingView? GetFirstView() => GetCurrentSheet()?.SheetView;
 
     public Note? InsertNote(string text)
     {
@@ -236,6 +247,11 @@ public sealed class Sheet(Document drawing, string name) : StandInObject
     }
 
     public List<DrawingView> GetViews() => Views.ToList();
+
+    /// <summary>The sheet as a view (type swDrawingSheet), ahead of its drawing views.</summary>
+    public DrawingView SheetView => _sheetView ??= new DrawingView(this, _name, "", "", 0, 0) { Type = (int)swDrawingViewTypes_e.swDrawingSheet };
+
+    private DrawingView? _sheetView;
 }
 
 public sealed class DrawingView(Sheet sheet, string name, string modelPath, string orientation, double x, double y) : StandInObject
@@ -254,6 +270,16 @@ public sealed class DrawingView(Sheet sheet, string name, string modelPath, stri
 
     public string GetReferencedModelName() => modelPath;
 
+    public int Type { get; init; } = (int)swDrawingViewTypes_e.swDrawingNamedView;
+
+    /// <summary>After the sheet's own view come its drawing views, in order.</summary>
+    public DrawingView? GetNextView()
+    {
+        if (Type == (int)swDrawingViewTypes_e.swDrawingSheet) return sheet.Views.FirstOrDefault();
+        var i = sheet.Views.IndexOf(this);
+        return i >= 0 && i + 1 < sheet.Views.Count ? sheet.Views[i + 1] : null;
+    }
+
     public string GetOrientationName() => orientation;
 
     public double[] Position { get; set; } = [x, y];
@@ -262,7 +288,30 @@ public sealed class DrawingView(Sheet sheet, string name, string modelPath, stri
 
     public List<Table> Tables { get; } = new();
 
+    public List<DisplayDimension> DisplayDimensions { get; } = new();
+
     public Sheet Sheet => sheet;
+
+    public List<DisplayDimension> GetDisplayDimensions() => DisplayDimensions.ToList();
+
+    public int GetDisplayDimensionCount() => DisplayDimensions.Count;
+
+    public DisplayDimension? GetFirstDisplayDimension5() => DisplayDimensions.FirstOrDefault();
+
+    /// <summary>Shows the dimensions of the view's model that it does not show yet; returns how many were added.</summary>
+    internal int ImportModelDimensions()
+    {
+        var model = sheet.Drawing.App.Reference(modelPath);
+        if (model == null) return 0;
+        var added = 0;
+        foreach (var dimension in model.AllFeatures().Where(f => !f.IsSuppressed()).SelectMany(f => f.Dimensions))
+        {
+            if (DisplayDimensions.Any(d => d.Dimension == dimension)) continue;
+            DisplayDimensions.Add(new DisplayDimension(dimension, this));
+            added++;
+        }
+        return added;
+    }
 
     public List<Note> GetNotes() => Notes.ToList();
 

@@ -258,8 +258,11 @@ public sealed class Dimension : StandInObject
 }
 
 /// <summary>How a dimension is shown; it hands out the dimension it shows.</summary>
-public sealed class DisplayDimension(Dimension dimension) : StandInObject
+public sealed class DisplayDimension(Dimension dimension, DrawingView? view = null) : StandInObject
 {
+    /// <summary>The drawing view that shows this dimension; null for the model's own display.</summary>
+    public DrawingView? View => view;
+
     protected override string[] Kinds => ["IDisplayDimension", "DisplayDimension"];
 
     public Dimension Dimension => dimension;
@@ -272,7 +275,12 @@ public sealed class DisplayDimension(Dimension dimension) : StandInObject
 
     public string GetNameForSelection() => dimension.GetNameForSelection();
 
-    public DisplayDimension? GetNext5() => dimension.Owner.GetNextDisplayDimension(this);
+    public DisplayDimension? GetNext5()
+    {
+        if (view == null) return dimension.Owner.GetNextDisplayDimension(this);
+        var i = view.DisplayDimensions.IndexOf(this);
+        return i >= 0 && i + 1 < view.DisplayDimensions.Count ? view.DisplayDimensions[i + 1] : null;
+    }
 
     public bool ShowDimensionValue { get; set; } = true;
 
