@@ -1,7 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
 using System.Collections.Generic;
-using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
 
@@ -67,6 +66,6 @@ public partial interface IRevisionTableAnnotation
 {
     int AddRevision(string revision);
     bool DeleteRevision(int id, bool arg2);
-    int GetRowNumberForId(int value);
+    int GetRowNumberForId(int id);
     object RevisionTableFeature { get; }
 }

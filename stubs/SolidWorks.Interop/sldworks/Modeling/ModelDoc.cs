@@ -1,7 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
 using System.Collections.Generic;
-using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
 
@@ -15,7 +14,7 @@ public partial interface IModelDoc2
     object AddRadialDimension2(double x, double y, int arg3);
     object AddVerticalDimension2(double dimX, double dimY, double z);
     void BlankSketch();
-    bool ClearSelection2(bool clearAll);
+    bool ClearSelection2(bool all);
     double ClosestDistance(object entity1, object entity2, out object point1, out object point2);
     IConfigurationManager ConfigurationManager { get; }
     bool DeleteConfiguration2(string matchedName);
@@ -42,9 +41,9 @@ public partial interface IModelDoc2
     object GetRayIntersectionsPoints();
     bool GetSaveFlag();
     string GetTitle();
-    int GetUserPreferenceIntegerValue(int arg1);
+    int GetUserPreferenceIntegerValue(int userPreferenceIntegerValue);
     bool GetUserPreferenceToggle(int value);
-    object GetUserUnit(int arg1);
+    object GetUserUnit(int unitType);
     void GraphicsRedraw2();
     bool InsertAxis2(bool arg1);
     object InsertDatumTag2();
@@ -62,7 +61,7 @@ public partial interface IModelDoc2
     double[] MaterialPropertyValues { get; set; }
     void NameView(string name);
     object Parameter(string dimName);
-    int RayIntersections(IBody2[] bodies, double[] originsM, double[] vectors, int arg4, double hitRadiusM, double rayStartOffsetM);
+    int RayIntersections(IBody2[] bodies, double[] originsM, double[] vectors, int rayPtsOpts, double hitRadiusM, double rayStartOffsetM);
     bool Save3(int thisDocumentOnlyAndSilently, ref int errors, ref int warnings);
     bool SaveAs4(string path, int arg2, int swSaveSilent, ref int errors, ref int warnings);
     bool SaveBMP(string temporaryPath, int width, int height);
@@ -90,40 +89,40 @@ public partial interface ModelDoc2 : IModelDoc2
 
 public partial interface IModelDocExtension
 {
-    int AddOrdinateDimension(int arg1, double x, double y, int arg4);
+    int AddOrdinateDimension(int axis, double x, double y, int arg4);
     bool AlignDimensions(int arg1, double autoArrangeSpacingMetres);
     bool ChangeSketchPlane(int arg1, object arg2);
     BalloonOptions CreateBalloonOptions();
     object CreateMassProperty();
     object CreateMassProperty2();
     IReadOnlyDictionary<string, CustomPropertyManager> CustomPropertyManager { get; }
-    bool DeleteSelection2(int options);
+    bool DeleteSelection2(int deleteSelectionOptions);
     bool EditDimensionProperties(int toleranceType, double upperMetres, double lowerMetres, string noText, string noText2, bool doDecimals, int arg7, int unchangedArrowStyle, bool useDocumentArrows, int arrowsInside, int arrowsInside2, string arg12, string arg13, bool showDimensionValue, string arg15, string arg16, string arg17, bool centerDimensionText, int arg19, object arg20);
     object GetDependencies(bool arg1, bool arg2, bool arg3, bool arg4, bool arg5);
     object GetLastFeatureAdded();
     object GetPersistReference3(object entity);
     double GetUserPreferenceDouble(int id, int option);
-    int GetUserPreferenceInteger(int id, int noOption);
+    int GetUserPreferenceInteger(int userPreferenceIntegerValue, int noOption);
     string GetUserPreferenceString(int id, int noOption);
     ITextFormat GetUserPreferenceTextFormat(int key, int noOption);
-    bool GetUserPreferenceToggle(int id, int noOption);
+    bool GetUserPreferenceToggle(int id, int option);
     bool GetWhatsWrong(out object names, out object codes, out object warnings);
     int GetWhatsWrongCount();
-    INote InsertBOMBalloon2(object arg1);
-    ITableAnnotation InsertGeneralTableAnnotation(bool placedByPosition, double x, double y, int arg4, string noTableTemplate, int rowCount, int columnCount);
-    ISFSymbol InsertSurfaceFinishSymbol3(int arg1, int arg2, double arg3, double arg4, double onTheSheet, int arg6, int arg7, string arg8, string arg9, string arg10, string arg11, string arg12, string arg13, string arg14);
+    INote InsertBOMBalloon2(BalloonOptions arg1);
+    ITableAnnotation InsertGeneralTableAnnotation(bool placedByPosition, double x, double y, int bOMConfigurationAnchorType, string noTableTemplate, int rowCount, int columnCount);
+    ISFSymbol InsertSurfaceFinishSymbol3(int symbol, int leader, double arg3, double arg4, double onTheSheet, int lay, int arg7, string arg8, string arg9, string arg10, string arg11, string arg12, string arg13, string arg14);
     bool IsExploded(out object arg1);
     void ListExternalFileReferences(out object paths, out object componentPaths, out object features, out object dataTypes, out object statuses, out object entities, out object owners, out int configOption, out string configName);
     void MoveOrCopy(bool copy, int numCopies, bool keepRelations, double baseX, double baseY, double baseZ, double destX, double destY, double destZ);
     bool ReorderFeature(string featureName, string anchorName, int positionInt);
     void RotateOrCopy(bool copy, int numCopies, bool keepRelations, double arg4, double arg5, double arg6, double axisXMm, double axisYMm, double axisZMm, double angleRad);
-    bool SaveAs(string path, int arg2, int options, object exportData, ref int errors, ref int warnings);
+    bool SaveAs(string path, int saveAsVersion, int options, object exportData, ref int errors, ref int warnings);
     void ScaleOrCopy(bool copy, int numCopies, double centerX, double centerY, double centerZ, double scaleFactor);
     bool SelectByID2(string sketchName, string @type, double x, double y, double z, bool append, int mark, object callout, int option);
     bool SetUserPreferenceDouble(int id, int option, double wanted);
-    bool SetUserPreferenceInteger(int arg1, int documentWide, int arg3);
+    bool SetUserPreferenceInteger(int userPreferenceIntegerValue, int documentWide, int unitSystem);
     bool SetUserPreferenceString(int id, int option, object value);
-    bool SetUserPreferenceTextFormat(int key, int noOption, object arg3);
+    bool SetUserPreferenceTextFormat(int key, int noOption, object record);
     void SetUserPreferenceToggle(int id, int option, bool wanted);
     void Stretch(bool keepRelations, double arg2, double arg3, double arg4, double arg5);
     int ToolboxPartType { get; }
@@ -136,9 +135,9 @@ public partial interface ModelDocExtension : IModelDocExtension
 
 public partial interface IPartDoc
 {
-    bool ExportToDWG2(string path, object arg2, int arg3, bool arg4, double[] arg5, bool arg6, bool arg7, int flatPatternGeometryAndBendLines, object arg9);
+    bool ExportToDWG2(string path, object arg2, int exportToDWG, bool arg4, double[] arg5, bool arg6, bool arg7, int flatPatternGeometryAndBendLines, object arg9);
     object FeatureByName(string sketch);
-    object GetBodies2(int btype, bool visibleBodiesOnly);
+    object GetBodies2(int bodyType, bool visibleBodiesOnly);
     string GetMaterialPropertyName(out string materialDatabase);
     string GetMaterialPropertyName2(string configName, out string arg2);
     object GetPartBox(bool partBoxInSystemUnits);

@@ -1,7 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
 using System.Collections.Generic;
-using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
 
@@ -23,7 +22,7 @@ public partial interface IConfiguration
 
 public partial interface ICustomPropertyManager
 {
-    int Add3(string name, int typeCode, string value, int arg4);
+    int Add3(string name, int typeCode, string value, int customPropertyAddOption);
     int Count { get; }
     int Delete2(string name);
     void Get3(string name, bool arg2, out string arg3, out string arg4);

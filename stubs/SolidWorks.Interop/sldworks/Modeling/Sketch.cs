@@ -1,7 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
 using System.Collections.Generic;
-using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
 
@@ -13,7 +12,7 @@ public partial interface ISketchManager
     ISketchSegment Create3PointArc(double startX, double startY, double startZ, double endX, double endY, double endZ, double throughX, double throughY, double throughZ);
     object Create3PointCenterRectangle(double x1, double y1, double z1, double x2, double y2, double z2, double x3, double y3, double z3);
     object Create3PointCornerRectangle(double x1, double y1, double z1, double x2, double y2, double z2, double x3, double y3, double z3);
-    SketchSegment CreateArc(double x1, double y1, double z1, double rOuterEnd1X, double rOuterEnd1Y, double az, double x3, double y3, double az2, short arg10);
+    SketchSegment CreateArc(double x1, double y1, double z1, double rOuterEnd1X, double rOuterEnd1Y, double az, double x3, double y3, double az2, short direction);
     SketchSegment CreateCenterLine(double x1, double y1, double z1, double x2, double y2, double z2);
     object CreateCenterRectangle(double x0, double y0, double z0, double x1, double y1, double z1);
     SketchSegment CreateChamfer(int chamferType, double chamferDistance, double chamferDistance2);

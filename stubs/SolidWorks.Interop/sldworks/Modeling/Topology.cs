@@ -1,7 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
 using System.Collections.Generic;
-using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
 
@@ -29,7 +28,7 @@ public partial interface IBody2
     object GetFaces();
     object GetMassProperties(int massPropertyAccuracy);
     object GetVertices();
-    int IGetIntersectionEdgeCount(Body2 arg1);
+    int IGetIntersectionEdgeCount(Body2 b);
     double[] MaterialPropertyValues2 { get; set; }
     string Name { get; set; }
     object Operations2(int intersectOperation, IBody2 bCopy, out int arg3);
