@@ -1,7 +1,6 @@
 // Stand-in for SolidWorks' interop (SolidWorks.Interop.sldworks): declarations the project calls.
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
 using System.Collections.Generic;
-using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks;
 
@@ -14,7 +13,8 @@ public partial interface ICThread
 
 public partial interface IDetailCircle
 {
-    object GetName();
+    string GetLabel();
+    string GetName();
 }
 
 public partial interface IDrSection
@@ -22,6 +22,7 @@ public partial interface IDrSection
     object GetArrowInfo();
     bool GetAutoHatch();
     string GetLabel();
+    string GetName();
     bool GetReversedCutDirection();
     void SetAutoHatch(bool arg1);
     void SetReversedCutDirection(bool arg1);
@@ -29,6 +30,7 @@ public partial interface IDrSection
 
 public partial interface IProjectionArrow
 {
+    string GetLabel();
     bool Visible { get; }
 }
 
@@ -64,6 +66,6 @@ public partial interface IRevisionTableAnnotation
 {
     int AddRevision(string revision);
     bool DeleteRevision(int id, bool arg2);
-    int GetRowNumberForId(int value);
+    int GetRowNumberForId(int id);
     object RevisionTableFeature { get; }
 }
