@@ -17,11 +17,6 @@ using Vellafen.AddIn.Properties;
 using Vellafen.AddIn.UI.TaskPane;
 using Microsoft.Extensions.Logging;
 using Vellafen.AddIn.Core.Bridge;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Access;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Core;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Extractors;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Parsing;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Validation;
 using Vellafen.AddIn.Core.Version;
 
 namespace Vellafen.AddIn.Core;

@@ -2,6 +2,18 @@ using System.Collections.Generic;
 
 namespace Vellafen.AddIn.Core.Bedrock;
 
+/// <summary>One event of a converse stream as the hosted API writes it (one NDJSON line each).</summary>
+public abstract record BedrockWireStreamEvent;
+
+/// <summary>Wire event opening a content block; a tool_use block carries the call's id and name.</summary>
+public sealed record ContentBlockStartWire(int Index, string? ToolUseId, string? ToolUseName) : BedrockWireStreamEvent;
+
+/// <summary>Wire event carrying a text delta.</summary>
+public sealed record ContentBlockDeltaTextWire(int Index, string Text) : BedrockWireStreamEvent;
+
+/// <summary>Wire event carrying a reasoning delta and, at its end, the reasoning's signature.</summary>
+public sealed record ContentBlockDeltaReasoningWire(int Index, string Text, string? Signature) : BedrockWireStreamEvent;
+
 /// <summary>Wire event carrying a tool_use input delta.</summary>
 public sealed record ContentBlockDeltaToolUseWire(int Index, string ToolInput) : BedrockWireStreamEvent;
 

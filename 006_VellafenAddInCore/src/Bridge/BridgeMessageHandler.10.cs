@@ -10,13 +10,9 @@ using Vellafen.AddIn.Core.Chat;
 using Vellafen.AddIn.Utils;
 using Vellafen.AddIn.UI;
 using Vellafen.ContextPipeline;
-using Vellafen.ContextPipeline.LlmConsumer;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Serialization;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.Shared;
-using Vellafen.Shared.Persistence;
-using Vellafen.Shared.Contracts;
 using Vellafen.Drawings;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Standard;
@@ -28,7 +24,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
-using Vellafen.AddIn.Resources;
 using Vellafen.Drawings.Session;
 
 namespace Vellafen.AddIn.Core.Bridge

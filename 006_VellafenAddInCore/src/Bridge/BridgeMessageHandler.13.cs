@@ -1,7 +1,5 @@
-using Vellafen.AddIn.Core.Configuration;
 using Vellafen.AddIn.Core.MacroGeneration;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
-using Vellafen.AddIn.Models;
 using Vellafen.AddIn.Utils;
 using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.FeatureEngine.Context;
@@ -17,20 +15,11 @@ using System.Threading.Tasks;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using Vellafen.AddIn.Core.Chat;
-using Vellafen.AddIn.Core.Idp;
 using Vellafen.AddIn.Core.DynamicContext;
-using Vellafen.AddIn.Core.RulesGraph;
-using Vellafen.AddIn.Core.Evaluation;
-using Vellafen.AddIn.Core.Templates;
-using Vellafen.AddIn.Core.ToolHealth;
 using Vellafen.AddIn.Core.Telemetry;
-using Vellafen.AddIn.Core.Bridge.JsonDataProvider;
-using Vellafen.AddIn.Core.Bridge.JsonDataProvider.AddInInfo.Json;
-using Vellafen.AddIn.Core.Bridge.JsonDataProvider.AddInInfo.Status;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
 using Vellafen.AddIn.Core.Concepts;
-using Vellafen.AddIn.Core.Bridge.AssemblyAwareness;
 
 namespace Vellafen.AddIn.Core.Bridge
 {

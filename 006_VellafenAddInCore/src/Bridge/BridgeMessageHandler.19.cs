@@ -12,25 +12,14 @@ using Vellafen.AddIn.Core.Auth;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
 using Vellafen.AddIn.Core.DynamicContext;
-using Vellafen.AddIn.Core.DynamicContext.Wiring;
 using Vellafen.AddIn.Core.Registry;
-using Vellafen.AddIn.Core.Services;
-using Vellafen.AddIn.Core.Macro;
 using Vellafen.AddIn.Core.MacroGeneration;
-using Vellafen.AddIn.Core.UI;
-using Vellafen.AddIn.Core.Wire;
 using Vellafen.AddIn.Utils;
-using Vellafen.FeatureEngine.Registry;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Drawing;
-using Vellafen.Drawings.Integration;
-using Vellafen.Drawings.Integration.Wire;
 using Vellafen.Drawings.Reference;
-using Vellafen.Drawings.Roll;
 using Vellafen.Shared;
-using Vellafen.AddIn.Core.DynamicContext.Agent;
 
 namespace Vellafen.AddIn.Core.Bridge
 {

@@ -10,16 +10,7 @@ using System.Threading.Tasks;
 using Vellafen.AddIn.Core.Auth;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Intake;
-using Vellafen.Drawings.Intake.Pdf;
-using Vellafen.Drawings.Intake.Step;
-using Vellafen.Drawings.Key;
 using Vellafen.Drawings.Qa;
-using Vellafen.Drawings.Qa.Economy;
-using Vellafen.Drawings.Qa.Geometry;
-using Vellafen.Drawings.Qa.Semantic;
-using Vellafen.Drawings.Qa.Rules;
-using Vellafen.Drawings.SolidWorks;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
 

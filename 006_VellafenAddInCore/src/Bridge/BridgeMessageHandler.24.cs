@@ -78,7 +78,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
         private async Task HandleStandardCreateAsync(IWebViewBridge? bridge, string? requestId, string name, bool activate)
         {
-            var created = await Standards().CreateNamedStandardAsync(name, makeActive: activate).ConfigureAwait(false);
+            var created = await Standards().CreateNamedStandardAsync(name, activate: activate).ConfigureAwait(false);
 
             var reference = (created as StandardCreation.Created)?.StandardId;
             StandardRefusal? refusal = (created as StandardCreation.Refused)?.Refusal;

@@ -8,10 +8,8 @@ using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
 using Vellafen.AddIn.Core.Usage;
-using Vellafen.AddIn.ModelContext;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using Vellafen.Drawings.Session;
-using Vellafen.Drawings.Standards;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.AddIn.Core.Bridge;

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Vellafen.FeatureEngine.Model;
 using Vellafen.FeatureEngine.Context;
 
 using Vellafen.AddIn.Core.Bedrock;
@@ -18,15 +17,9 @@ using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
 using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Telemetry;
-using Vellafen.AddIn.Core.Context;
-using Vellafen.AddIn.Core.Execution;
-using Vellafen.AddIn.Core.ResultPackaging;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
-using Vellafen.AddIn.Core.Updates;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Utils;
-using Vellafen.ContextPipeline.Models;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Snapshot;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
 using CodingAgent = Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.CodingAgent;
 

@@ -7,29 +7,13 @@ using System.Text.Encodings.Web;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Vellafen.AddIn.Configuration;
-using Vellafen.AddIn.Core.Agent;
 using Vellafen.AddIn.Core.Auth;
-using Vellafen.CefWebView;
 using Vellafen.AddIn.Core.DynamicContext;
-using Vellafen.AddIn.Core.ExecuteMacro;
 using Vellafen.AddIn.Core.Bedrock;
 using LSTabConfiguration = Vellafen.AddIn.Configuration.AppConfig.LibrarySourcesTab;
-using Vellafen.AddIn.Core.CommandManager.Html.Services.Client;
-using Vellafen.AddIn.Core.Constants;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
-using Vellafen.AddIn.Core.Drawings.Qa;
-using Vellafen.AddIn.Core.FunctionSearch.Services;
-using Vellafen.AddIn.Core.FunctionSearch.Services.Client;
-using Vellafen.AddIn.Core.Models;
-using Vellafen.AddIn.Core.Templates.Prompts;
-using Vellafen.AddIn.Core.Templates.Services.Client;
 using Vellafen.AddIn.Utils;
-using Vellafen.AddIn.Core.LibrarySources;
-using Vellafen.AddIn.Core.LibrarySources.OAuth;
-using Vellafen.AddIn.Core.LibrarySources.Services;
-using Vellafen.AddIn.Core.LibrarySources.Models.Api;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
@@ -39,7 +23,6 @@ using Vellafen.ContextPipeline;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Standard;
-using Vellafen.Drawings.Ordering;
 using Vellafen.Drawings.Qa;
 using Vellafen.Drawings.Session;
 using Vellafen.Drawings.Execution;
@@ -48,23 +31,13 @@ using DynamicContexts = Vellafen.DynamicContexts;
 using LibrarySourceModels = Vellafen.AddIn.Core.LibrarySources.Models;
 using Xarial.XCad.SolidWorks;
 using Message = Vellafen.AddIn.Core.Models.Message;
-using Vellafen.AddIn.Core.Bridge.Actions;
 using Vellafen.AddIn.Core.Concepts;
-using Vellafen.AddIn.Core.Exports;
-using Vellafen.AddIn.Core.Tools;
-using Vellafen.AddIn.Core.Models.Threads;
 using Vellafen.AddIn.Core.Usage;
 using System.ComponentModel;
 using System.Net.Http;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using Vellafen.AddIn.Core.Session;
 using Vellafen.AddIn.Core.Telemetry;
-using Vellafen.AddIn.Core.Telemetry.Plots;
-using Vellafen.AddIn.Core.Models.Turns;
-using Vellafen.AddIn.Services.Composition;
-using Vellafen.AddIn.Utils.WebView;
-using VellafenStaticAccess.Commands.CommandManager;
 using SolidWorks.Interop.sldworks;
 using ExecuteMacrosResult = Vellafen.AddIn.Core.DynamicContext.ExecuteMacrosResult;
 
@@ -147,9 +120,9 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         // Exactly one of the three senders runs when the gate refuses; the result is true only
         // then.
         return DrawingTurnGate.RefuseAsync(info,
-            stop: () => SendLimitReachedAsync(bridge, requestId, chatId, info),
-            upgrade: () => SendModeUpgradeAsync(bridge, requestId, chatId, "drawings"),
-            unconfirmed: () => SendAccountUnconfirmedAsync(bridge, requestId, chatId));
+            sayOverLimit: () => SendLimitReachedAsync(bridge, requestId, chatId, info),
+            sayNotEntitled: () => SendModeUpgradeAsync(bridge, requestId, chatId, "drawings"),
+            sayUnconfirmed: () => SendAccountUnconfirmedAsync(bridge, requestId, chatId));
     }
 
     /// <summary>The drawing turn's tier, the generative default where the visit named none.</summary>

@@ -11,20 +11,12 @@ using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Chat;
 using Vellafen.AddIn.Core.Concepts;
 using Vellafen.AddIn.Core.Drawings;
-using Vellafen.AddIn.Core.Drawings.Publish;
-using Vellafen.AddIn.Core.Drawings.Setting;
-using Vellafen.AddIn.Core.Context;
 using Vellafen.AddIn.Core.DynamicContext;
-using Vellafen.AddIn.Core.DynamicContext.Integration;
-using Vellafen.AddIn.Core.DynamicContext.Safety;
-using Vellafen.AddIn.Core.DynamicContext.Toolsets;
-using Vellafen.AddIn.Core.Drawings.Agent.Prompting;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Session;
 using Vellafen.AddIn.Core.Drawings.Agent;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Core.Version;
-using Vellafen.AddIn.DynamicContext.Toolsets;
 using Vellafen.AddIn.Utils;
 using Vellafen.Shared;
 using Newtonsoft.Json;
@@ -683,6 +675,14 @@ namespace Vellafen.AddIn.Core.Bridge
 
             await bridge.SendAsync(new BridgeEnvelope { Type = "chat-response", RequestId = requestId, Payload = payload });
         }
+
+        /// <summary>The usage mode the model-changing agent turn (<c>generate-macro</c>) is metered and traced under.</summary>
+        private const string DrawingsAgentRun = VellafenModes.Agent;
+
+        // Pages of the VELLAFEN site, relative to its base URL.
+        private const string ForgotPasswordPath = "/forgot-password";
+        private const string DashboardPath = "/dashboard";
+        private const string BillingPath = "/billing";
 
         private void OpenSiteRelative(string relativePath)
         {

@@ -1,6 +1,5 @@
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Commands;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.Bridge;

@@ -1,7 +1,6 @@
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Commands;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.Bridge;

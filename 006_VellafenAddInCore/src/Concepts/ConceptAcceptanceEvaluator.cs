@@ -1,6 +1,4 @@
 using System.Globalization;
-using Vellafen.AddIn.Core.Concepts.Tracker;
-using Vellafen.AddIn.Core.History;
 using Vellafen.FeatureEngine.Context;
 
 namespace Vellafen.AddIn.Core.Concepts;

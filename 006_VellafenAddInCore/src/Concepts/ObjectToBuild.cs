@@ -1,4 +1,3 @@
-using Vellafen.AddIn.Core.DynamicContext.CapabilityBoundaries;
 
 namespace Vellafen.AddIn.Core.Concepts
 {

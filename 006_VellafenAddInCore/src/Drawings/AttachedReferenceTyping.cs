@@ -3,7 +3,6 @@ using Vellafen.Drawings.Contracts.Ddm;
 using Vellafen.Drawings.Contracts.Program;
 using Vellafen.Drawings.Contracts.Standard;
 using Vellafen.Drawings.Reference;
-using Vellafen.Drawings.Runtime.Drawings;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.AddIn.Core.Drawings;

@@ -1,5 +1,4 @@
 using Vellafen.AddIn.Core.Bridge;
-using Vellafen.Drawings.Read;
 using Vellafen.Drawings.Replica;
 
 namespace Vellafen.AddIn.Core.Drawings;

@@ -1,9 +1,7 @@
-using Vellafen.AddIn.Core.Model;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Reference;
 using Vellafen.Drawings.Replica;
 using Vellafen.Drawings.Session;
-using Vellafen.Models;
 using Vellafen.Shared;
 using Microsoft.Extensions.Logging;
 using System;

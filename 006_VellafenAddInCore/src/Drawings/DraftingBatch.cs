@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Vellafen.AddIn.Core.Assistant;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings.Contracts;

@@ -1,6 +1,5 @@
 namespace Vellafen.AddIn.Core.Drawings;
 
-using Bridge;
 using Vellafen.Drawings.Execution;
 using Newtonsoft.Json.Linq;
 

@@ -1,22 +1,10 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Vellafen.AddIn.Bridge;
-using Vellafen.AddIn.Core.Audit;
 using Vellafen.AddIn.Core.Bridge;
-using Vellafen.AddIn.Core.Context;
-using Vellafen.AddIn.Core.Ingest;
-using Vellafen.AddIn.Core.Logging;
-using Vellafen.AddIn.Core.Routing;
-using Vellafen.AddIn.Core.Runners;
-using Vellafen.AddIn.Core.Settings;
-using Vellafen.AddIn.Models;
-using Vellafen.AddIn.Workspace;
 using Vellafen.Drawings;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Execution.Environment;
-using Vellafen.Drawings.Execution.Guides;
 using Vellafen.Drawings.Execution.Toolbox;
 using Vellafen.Shared;
 using Microsoft.Extensions.Logging;
@@ -390,16 +378,5 @@ public sealed partial class DrawingRefineAgent
         [property: JsonPropertyName("title")] string Title,
         [property: JsonPropertyName("url")] string Url,
         [property: JsonPropertyName("snippet")] string Snippet);
-
-    /// <summary>
-    /// What a lookup answered: whether it found anything, the query, a message, and an
-    /// optional answer and hits.
-    /// </summary>
-    private sealed partial record LookUpSaid(
-        [property: JsonPropertyName("found")] bool Found,
-        string Query,
-        string Message,
-        string? Answer = null,
-        IReadOnlyList<LookUpHit>? Results = null);
 
 }

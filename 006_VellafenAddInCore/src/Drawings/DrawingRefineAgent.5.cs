@@ -11,8 +11,6 @@ using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Model;
 using Vellafen.Drawings.Qa;
-using Vellafen.Drawings.Tools;
-using Vellafen.Foundation.Geometry;
 using Vellafen.Shared;
 using VellafenModel = Vellafen.Foundation.Contracts.VellafenModelSnapshot;
 

@@ -1,16 +1,9 @@
 using System.Security.Cryptography;
 using Vellafen.AddIn.Core.Bridge;
-using Vellafen.AddIn.Core.Tools;
 using Vellafen.AddIn.Core.Usage;
-using Vellafen.AddIn.Localization;
 using Vellafen.AddIn.Utils;
-using Vellafen.Drawings.Catalog;
-using Vellafen.Drawings.Catalog.Tools;
-using Vellafen.Drawings.Errors;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Inspect;
 using Vellafen.Drawings.Qa;
-using Vellafen.Drawings.Wrappers.Drawings;
 using Vellafen.Shared;
 using Newtonsoft.Json.Linq;
 

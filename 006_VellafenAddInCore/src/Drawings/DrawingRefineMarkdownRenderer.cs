@@ -1,8 +1,5 @@
 using System.Text;
 using Vellafen.AddIn.Core.Bridge;
-using Vellafen.AddIn.Localization;
-using Vellafen.Drawings.Catalog;
-using Vellafen.Drawings.Catalog.Tools;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Qa;

@@ -3,12 +3,7 @@ using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Drawings.Review;
 using Vellafen.Drawings.Contracts.Ddm;
 using Vellafen.Drawings.Qa;
-using Vellafen.Drawings.Qa.Reference;
 using Vellafen.Drawings.Replica;
-using Vellafen.FeatureEngine.Drawings;
-using Vellafen.FeatureEngine.Drawings.Model;
-using Vellafen.FeatureEngine.Drawings.Obs;
-using Vellafen.ModelBackbone.Model;
 
 namespace Vellafen.AddIn.Core.Drawings;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Reference;
-using Vellafen.Drawings.Reference.Events;
 using Vellafen.Drawings.Learning;
 using Vellafen.Drawings.Replica;
 using Vellafen.Shared;

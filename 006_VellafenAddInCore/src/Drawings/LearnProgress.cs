@@ -3,7 +3,6 @@ using System.Threading;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings.Learning;
-using Vellafen.Drawings.Reference.Events;
 
 namespace Vellafen.AddIn.Core.Drawings;
 

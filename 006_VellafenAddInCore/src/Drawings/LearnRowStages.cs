@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Learning;
-using Vellafen.Drawings.Reference.Events;
 
 namespace Vellafen.AddIn.Core.Drawings;
 

@@ -1,5 +1,4 @@
 using System.IO;
-using Vellafen.AddIn.AI;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Replica;

@@ -10,11 +10,9 @@ using System.Threading.Tasks;
 
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Contracts.Paths;
 using Vellafen.Drawings.Contracts.Standard;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Reference;
-using Vellafen.FeatureEngine.Materials;
 
 /// <summary>
 /// Gives a part type to each of the company standard's references that was listed without one, by

@@ -3,12 +3,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Vellafen.AddIn.Core.Concepts;
-using Vellafen.AddIn.Core.Authoring.StructuredPlan;
-using Vellafen.FeatureEngine.Bridge;
 using Vellafen.FeatureEngine.Contracts;
-using Vellafen.FeatureEngine.Operations.Sketch;
-using Vellafen.FeatureEngine.Operations.Trim;
-using Vellafen.FeatureEngine.Runtime;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.AddIn.Core.Concepts;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
-using Vellafen.AddIn.Core.Services;
-using Vellafen.AddIn.Core.Services.Interfaces;
 using Vellafen.AddIn.Utils;
 using Vellafen.Shared;
 

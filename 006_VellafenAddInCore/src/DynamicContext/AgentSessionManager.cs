@@ -5,7 +5,6 @@ using System.Threading;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.AddIn.Core.Chat;
 using Vellafen.AddIn.Core.Concepts;
-using Vellafen.AddIn.Core.Context;
 using Vellafen.AddIn.Utils;
 using Vellafen.Shared;
 

@@ -1,4 +1,3 @@
-using Vellafen.AddIn.Core.Features.App;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

@@ -1,6 +1,5 @@
 namespace Vellafen.AddIn.Core.DynamicContext;
 
-using Vellafen.AddIn.Services;
 
 /// <summary>
 /// Where each call of a run stood, as observed — one visit per document the run navigated to, each

@@ -2,20 +2,11 @@ using Vellafen.Shared;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.Json;
-using Vellafen.AddIn.Core.Security;
 using Vellafen.AddIn.Core.Concepts;
-using Vellafen.AddIn.Core.Assist;
-using Vellafen.AddIn.Core.Backends;
 using Vellafen.AddIn.Core.Bridge;
-using Vellafen.AddIn.Core.Cache;
-using Vellafen.AddIn.Core.Kernel;
 using Vellafen.AddIn.Core.Observability;
-using Vellafen.AddIn.Core.Operations;
-using Vellafen.AddIn.Core.Routing;
-using Vellafen.AddIn.Core.Session;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.FeatureEngine.Base;
-using Vellafen.FeatureEngine.Complete;
 using Vellafen.FeatureEngine.Contracts;
 
 namespace Vellafen.AddIn.Core.DynamicContext

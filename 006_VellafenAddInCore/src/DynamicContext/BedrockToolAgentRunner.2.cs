@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Text.RegularExpressions;
 using Vellafen.AddIn.Core.Bedrock;
-using Vellafen.AddIn.Core.Models.ConStack;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

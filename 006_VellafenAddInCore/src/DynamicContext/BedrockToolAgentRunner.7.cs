@@ -4,15 +4,11 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.DynamicContext;
-using Vellafen.AddIn.Core.Memory;
-using Vellafen.AddIn.Core.StepReporting;
 using Vellafen.AddIn.Core.Usage;
-using Vellafen.AddIn.Platform.Abstractions;
 using Vellafen.AddIn.Utils;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Services;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

@@ -13,8 +13,6 @@ using System.Threading.Tasks;
 using Vellafen.AddIn.Core;
 using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Drawings;
-using Vellafen.AddIn.Core.Errors;
-using Vellafen.AddIn.Core.Logging;
 using Vellafen.AddIn.Core.WebSearch;
 using Vellafen.AddIn.Utils;
 using Vellafen.FeatureEngine.Audit;

@@ -2,13 +2,8 @@ using System.Text.Json;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Vellafen.AddIn.Core.Usage;
-using Vellafen.AddIn.Dispatch;
-using Vellafen.AddIn.Models;
-using Vellafen.AddIn.Settings;
-using Vellafen.AddIn.Tools;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings;
-using Vellafen.Geometry;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

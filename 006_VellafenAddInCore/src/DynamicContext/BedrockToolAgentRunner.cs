@@ -551,13 +551,6 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 : ImageSanitizeOutcome.Strip;
         }
 
-        private enum ImageSanitizeOutcome
-        {
-            Unchanged,
-            Clamped,
-            Strip,
-        }
-
         private static string MapImageFormat(string contentType)
         {
             // An unrecognised content type defaults to jpeg.

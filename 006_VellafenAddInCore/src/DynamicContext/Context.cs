@@ -1,30 +1,10 @@
-using Vellafen.AddIn.Core.Agents;
 using Vellafen.AddIn.Core.Concepts;
-using Vellafen.AddIn.Core.Guards;
-using Vellafen.AddIn.Core.Memory;
-using Vellafen.AddIn.Core.Model;
-using Vellafen.AddIn.Core.Policy;
-using Vellafen.AddIn.Core.ProactiveSensing;
-using Vellafen.AddIn.Core.SolidWorks.Adapters;
-using Vellafen.AddIn.Core.SolidWorks.FeatureManager;
-using Vellafen.AddIn.Core.SolidWorks.Shapes;
-using Vellafen.AddIn.Core.System;
 using Vellafen.AddIn.Core.Telemetry;
 using Vellafen.AddIn.Core.WebSearch;
-using Vellafen.AddIn.Core.WorkGoal;
 using Vellafen.ContextPipeline;
-using Vellafen.ContextPipeline.Modules;
 using Vellafen.FeatureEngine;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Contracts;
-using Vellafen.FeatureEngine.SolidWorks;
-using Vellafen.FeatureEngine.SolidWorks.FeatureTree;
-using Vellafen.FeatureEngine.SolidWorks.Features;
-using Vellafen.FeatureEngine.SolidWorks.Materials;
-using Vellafen.FeatureEngine.SolidWorks.Sketches;
-using Vellafen.FeatureEngine.SolidWorks.Templates;
-using Vellafen.FeatureEngine.SolidWorks.Units;
-using Vellafen.FeatureEngine.SolidWorks.VisualCheck;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

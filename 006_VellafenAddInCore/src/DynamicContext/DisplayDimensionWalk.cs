@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Vellafen.Mcp.Result;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Vellafen.Mcp.Tools;
-using Vellafen.Mcp.Tools.Geometry;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

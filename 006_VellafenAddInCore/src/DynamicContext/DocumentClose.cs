@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Vellafen.FeatureEngine.Context;
-using Vellafen.FeatureEngine.Sketches;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

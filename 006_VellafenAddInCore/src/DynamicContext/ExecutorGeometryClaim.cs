@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using Vellafen.FeatureEngine.Contracts;
-using Vellafen.FeatureEngine.Execution;
 
 namespace Vellafen.AddIn.Core.DynamicContext
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json;
 using Vellafen.FeatureEngine.Base;
-using Vellafen.FeatureEngine.Execution;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext

@@ -1,7 +1,4 @@
-using Vellafen.AddIn.Core.Agents;
 using Vellafen.AddIn.Core.Concepts;
-using Vellafen.AddIn.Core.Policy;
-using Vellafen.AddIn.Core.WorkGoal;
 using Vellafen.FeatureEngine.Contracts;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

@@ -1,4 +1,3 @@
-using Vellafen.AddIn.Core.Agents;
 using Vellafen.AddIn.Core.Concepts;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

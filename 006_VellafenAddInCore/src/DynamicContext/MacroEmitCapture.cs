@@ -1,4 +1,3 @@
-using Vellafen.AddIn.Core.Agents;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

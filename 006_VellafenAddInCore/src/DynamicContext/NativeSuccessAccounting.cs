@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Vellafen.AddIn.Contract;
 using Vellafen.AddIn.Core;
 using Vellafen.FeatureEngine.Operations.HoleWizard;
 

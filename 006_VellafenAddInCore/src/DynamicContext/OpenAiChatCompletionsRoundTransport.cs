@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Vellafen.AddIn.Core.Llm;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Utils;
+using Vellafen.Shared;
 using Amazon.BedrockRuntime.Model;
 using Amazon.Runtime.Documents;
 
@@ -147,7 +148,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                             Success = true,
                             IsStreamed = false,
                             StopReason = stopReason,
-                            ReconstructedMessage = contentBlocks
+                            ReconstructedMessage = ToModelParts(contentBlocks)
                         };
                     }
                 }
@@ -319,9 +320,17 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 Success = true,
                 IsStreamed = true,
                 StopReason = stopReason,
-                ReconstructedMessage = blocks
+                ReconstructedMessage = ToModelParts(blocks)
             };
         }
+
+        /// <summary>The round's result carries model parts: each block read from the completion becomes one.</summary>
+        private static List<ModelPart> ToModelParts(List<ContentBlock> blocks) =>
+            blocks.Select(block => block.ToolUse is { } use
+                    ? ModelPart.OfToolCall(use.ToolUseId ?? "", use.Name ?? "",
+                        OpenAiBedrockMessageConverter.DocumentToJsonNode(use.Input) ?? new JsonObject())
+                    : ModelPart.OfText(block.Text ?? ""))
+                .ToList();
 
         private static List<ContentBlock> MessageElementToContentBlocks(JsonElement msg)
         {

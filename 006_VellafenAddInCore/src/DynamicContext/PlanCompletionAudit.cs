@@ -1,7 +1,4 @@
-using Vellafen.AddIn.Core.Session;
 using Vellafen.FeatureEngine;
-using GeminiContextPipeline;
-using GeminiContextPipeline.Conversation;
 using Vellafen.FeatureEngine.Contracts;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

@@ -1,7 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Vellafen.AddIn.Core.Agent;
-using Vellafen.AddIn.Core.Context;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

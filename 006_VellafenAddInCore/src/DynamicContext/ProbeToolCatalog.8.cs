@@ -1,7 +1,6 @@
 using Vellafen.AddIn.Core.Registry;
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
-using Vellafen.FeatureEngine.Registry;
 using System.Collections.Generic;
 using System.Text.Json;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Vellafen.AddIn.Core.ModelFractures;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.ContextPipeline;
 using Vellafen.FeatureEngine;

@@ -6,7 +6,6 @@ using Vellafen.AddIn.Utils;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction.SketchParts;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
-using Vellafen.Drawings.Utilities;
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Operations.Shared;

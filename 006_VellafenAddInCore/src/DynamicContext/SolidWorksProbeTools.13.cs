@@ -7,7 +7,6 @@ using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.Shared;
-using Vellafen.Shared.Serialization;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

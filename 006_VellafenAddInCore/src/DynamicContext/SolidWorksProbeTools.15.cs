@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Vellafen.AddIn.Core.Agent;
-using Vellafen.AddIn.Core.Agent.DynamicContext;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

@@ -4,11 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Vellafen.AddIn.Core;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
-using Vellafen.AddIn.Core.Conversations;
-using Vellafen.AddIn.Core.SketchPlacement;
-using Vellafen.AddIn.Core.SolidWorksOperations.Common;
-using Vellafen.AddIn.Core.SolidWorksOperations.Sketching.Drafting;
-using Vellafen.AddIn.Core.SolidWorksReferences;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings;
 using Vellafen.Drawings.Model;
@@ -19,9 +14,7 @@ using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
 using Vellafen.FeatureEngine.Base;
-using Vellafen.FeatureEngine.Base.Units;
 using Vellafen.FeatureEngine.Context;
-using Vellafen.FeatureEngine.Operations.Sketching.Dimensions;
 using Vellafen.FeatureEngine.Operations.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using XCadSolidWorks = Xarial.XCad.SolidWorks;
 using Vellafen.AddIn.Utils;
-using Vellafen.ContextPipeline.Abstractions.Models;
 using Logger = Vellafen.AddIn.Utils.Logger;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
 using SolidWorks.Interop.sldworks;
@@ -15,9 +14,6 @@ using SolidWorks.Interop.swconst;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Base;
-using Vellafen.FeatureEngine.Operations.Fasteners;
-using Vellafen.FeatureEngine.Operations.Features.Cuts;
-using Vellafen.FeatureEngine.Operations.Features.Drill;
 using Vellafen.FeatureEngine.Operations.BoltCircle;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
 

@@ -2,7 +2,6 @@ using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Core.WebSearch;
 using Vellafen.AddIn.Utils;
-using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Utilities;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;

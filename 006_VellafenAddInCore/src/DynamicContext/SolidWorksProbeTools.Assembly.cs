@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.References;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;

@@ -1,6 +1,4 @@
-using Vellafen.AddIn.Tools;
 using Vellafen.AddIn.Utils;
-using Vellafen.FeatureEngine.CommittedState;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Vellafen.AddIn.Managers.Bridge;
 using Vellafen.AddIn.Utils;
 using Vellafen.FeatureEngine.Contracts;
 

@@ -1,8 +1,5 @@
-using Vellafen.AddIn.Abstractions;
 using Vellafen.AddIn.Core.Bedrock;
-using Vellafen.AddIn.Core.Features.Model.Tools.Vocabulary;
 using Vellafen.FeatureEngine;
-using Vellafen.FeatureEngine.Workflows;
 using Microsoft.Extensions.Logging;
 using Vellafen.Shared;
 

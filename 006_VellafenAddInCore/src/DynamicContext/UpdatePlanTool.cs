@@ -9,15 +9,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Vellafen.Drawings.Model;
-using Vellafen.FeatureEngine.Commands.Model.Sketch;
-using Vellafen.FeatureEngine.Commands.Model.Sketch.Entities;
-using Vellafen.FeatureEngine.Commands.Model.Sketch.PrimitiveFeatures;
-using Vellafen.FeatureEngine.Model.Sketch;
-using Vellafen.FeatureEngine.Model.Sketch.Entities;
-using Vellafen.FeatureEngine.Model.Sketch.PrimitiveFeatures;
-using Vellafen.AddIn.Core.Tools;
 using Vellafen.AddIn.Core.Usage;
-using Vellafen.AddIn.Providers.SW.Model.Features;
 using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext;

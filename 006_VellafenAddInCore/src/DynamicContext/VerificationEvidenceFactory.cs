@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Vellafen.AddIn.Core.DynamicContext.BuildControlLoop;
-using Vellafen.AddIn.Core.DynamicContext.Ledger;
 using Vellafen.FeatureEngine.Contracts;
 using Vellafen.FeatureEngine.Operations.HoleWizard;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;

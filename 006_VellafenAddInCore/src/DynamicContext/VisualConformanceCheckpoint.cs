@@ -1,9 +1,7 @@
 using Vellafen.AddIn.Core.Bridge;
-using Vellafen.AddIn.Core.Tools.Impl;
 using Vellafen.AddIn.Utils;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Mcp.Tools;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Vellafen.AddIn.Core.DynamicContext

@@ -259,7 +259,7 @@ public static class OpenAiBedrockMessageConverter
     }
 
     /// <summary>Converts an SDK <see cref="Document"/> tree to JSON (Bedrock tool schemas, tool inputs/results).</summary>
-    private static JsonNode? DocumentToJsonNode(Document? doc)
+    internal static JsonNode? DocumentToJsonNode(Document? doc)
     {
         // A missing document becomes an empty object, while an explicit null value inside the tree
         // becomes JSON null.

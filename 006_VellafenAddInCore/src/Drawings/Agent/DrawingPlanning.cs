@@ -1,12 +1,8 @@
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Contracts.Command;
-using Vellafen.Drawings.Contracts.Commands;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Execution.Document;
 using Vellafen.Drawings.Execution.Journal;
 using Vellafen.Drawings.Planning;
-using Vellafen.FeatureEngine.Api;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

@@ -3,11 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using Vellafen.Drawings;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Execution.Document;
 using Vellafen.Drawings.Execution.Journal;
 using Vellafen.Drawings.Session;
 using Vellafen.FeatureEngine.Context;
-using Vellafen.FeatureEngine.Context.Document;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.AddIn.Core.Drawings.Agent;

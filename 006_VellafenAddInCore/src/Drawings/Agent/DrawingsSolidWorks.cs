@@ -10,7 +10,6 @@ using Vellafen.Drawings.Drafting;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Execution.Journal;
 using Vellafen.Drawings.Execution.Toolbox;
-using Vellafen.Drawings.Execution.Toolbox.Executors.Drawings;
 using Vellafen.Drawings.Execution.Toolbox.Verification;
 using Vellafen.Drawings.Reference.Ddm;
 using Vellafen.Drawings.Session;

@@ -3,7 +3,6 @@ using Vellafen.AddIn.Core.Drawings.Toolbox;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Drafting.StageLoop;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Execution.Journal;
 using Vellafen.Drawings.Execution.Toolbox;

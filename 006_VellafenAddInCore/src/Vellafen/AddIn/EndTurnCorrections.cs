@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Vellafen.AddIn.Core;
-using Vellafen.AddIn.Modules.Drawing;
 using Vellafen.Shared;
-using Vellafen.Shared.Bedrock;
 
 namespace Vellafen.AddIn
 {

@@ -15,7 +15,7 @@ public enum ModelProtocol
     /// OpenAI chat/completions — GPT/o-series, Azure, Mistral, Groq, OpenRouter,
     /// llama.cpp / vLLM / SGLang, and Gemini and DeepSeek via documented OpenAI-compatibility URLs.
     /// </summary>
-    ChatCompletions,
+    OpenAiChatCompletions,
 
     /// <summary>OpenAI Responses — native.</summary>
     OpenAiResponses,

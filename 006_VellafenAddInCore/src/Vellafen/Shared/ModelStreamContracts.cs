@@ -40,13 +40,6 @@ public enum ModelEndpoint
 /// </summary>
 public enum ModelTier { Low, Medium, High, Max }
 
-public enum ModelProtocol
-{
-    AnthropicMessages,
-    OpenAiResponses,
-    OpenAiChatCompletions,
-}
-
 public enum ModelService
 {
     ConceptImage,
@@ -55,8 +48,6 @@ public enum ModelService
     ConceptAuthoringFailover,
     WebSearch,
 }
-
-public enum ModelFileKind { Image, Document }
 
 public enum ModelRole { User, Assistant }
 
@@ -147,12 +138,6 @@ public interface IModelStreamSink
 }
 
 public enum ModelToolChoiceKind { Auto, Any, Tool }
-
-public enum ModelCacheTtl
-{
-    ProviderDefault,
-    OneHour,
-}
 
 public enum ModelToolResultStatus { Success, Error }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
-using Vellafen.Platform;
 
 namespace Vellafen.Shared
 {
