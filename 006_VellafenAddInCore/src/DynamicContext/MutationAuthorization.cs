@@ -1,0 +1,8 @@
+namespace Vellafen.AddIn.Core.DynamicContext;
+
+/// <summary>Whether a turn may change the model.</summary>
+public enum MutationAuthorization
+{
+    Denied,
+    Authorized,
+}

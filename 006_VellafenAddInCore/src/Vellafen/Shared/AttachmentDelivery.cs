@@ -1,0 +1,11 @@
+namespace Vellafen.Shared;
+
+/// <summary>How an attachment is handed to the model.</summary>
+public enum AttachmentDelivery
+{
+    InlineText,
+    Image,
+    ClaudeImageBase64,
+    Pdf,
+    DocumentBlock,
+}

@@ -1,0 +1,9 @@
+namespace Vellafen.Shared;
+
+/// <summary>How a model caches a prompt prefix.</summary>
+public enum CachingControl
+{
+    None,
+    ImplicitPrefix,
+    ExplicitCachePoints,
+}

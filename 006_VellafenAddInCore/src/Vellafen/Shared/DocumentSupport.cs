@@ -1,0 +1,8 @@
+namespace Vellafen.Shared;
+
+/// <summary>How a model reads an attached document.</summary>
+public enum DocumentSupport
+{
+    TextExtraction,
+    Native,
+}
