@@ -12,6 +12,7 @@ using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extractio
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Logging.Console;
+using Vellafen.Shared;
 using SldWorks = SolidWorks.Interop.sldworks.SldWorks;
 
 namespace Vellafen.AddIn.Core

@@ -1,3 +1,4 @@
+using Vellafen.AddIn.Core.DynamicContext;
 
 namespace Vellafen.AddIn.Core.Concepts
 {

@@ -2,6 +2,7 @@ namespace Vellafen.AddIn.Core.Drawings;
 
 using Vellafen.Drawings.Execution;
 using Newtonsoft.Json.Linq;
+using Vellafen.AddIn.Core.Bridge;
 
 /// <summary>The clauses one save/close answer is put together from, each a name for the wording it uses: every file-level report names the document by its
 /// file name.</summary>

@@ -7,6 +7,7 @@ using Vellafen.AddIn.Utils;
 using Vellafen.FeatureEngine.Context;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
+using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.DynamicContext
 {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Vellafen.AddIn.Core;
 using Vellafen.Shared;
+using Vellafen.AddIn.Core.DynamicContext;
 
 namespace Vellafen.AddIn
 {

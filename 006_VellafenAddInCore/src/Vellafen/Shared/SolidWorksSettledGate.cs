@@ -29,16 +29,22 @@ public sealed class SolidWorksSettledGate
     {
         ArgumentNullException.ThrowIfNull(work);
         var item = new SettledWork(label, work);
+        PostWhenSettled(item);
+        return item;
+    }
+
+    /// <summary>Queues <paramref name="item"/>, or runs it at once when SolidWorks has settled.</summary>
+    internal void PostWhenSettled(SettledWork item)
+    {
         lock (_lock)
         {
             if (!_settled)
             {
                 _waiting.Add(item);
-                return item;
+                return;
             }
         }
         item.Run();
-        return item;
     }
 
     /// <summary>
