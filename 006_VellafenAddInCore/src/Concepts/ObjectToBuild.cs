@@ -1,4 +1,4 @@
-using Vellafen.AddIn.Core.DynamicContext;
+using static Vellafen.AddIn.Core.DynamicContext.CapabilityBoundaries;
 
 namespace Vellafen.AddIn.Core.Concepts
 {

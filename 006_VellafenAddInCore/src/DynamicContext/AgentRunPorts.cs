@@ -1,0 +1,23 @@
+namespace Vellafen.AddIn.Core.DynamicContext;
+
+/// <summary>Where a run's activity is published (the pane's progress stream).</summary>
+public interface IAgentActivitySink
+{
+    void Accept(AgentActivity activity);
+}
+
+/// <summary>Entities the agent learnt about a document, kept across sessions.</summary>
+public interface IEntityStore
+{
+    void RestoreIntoSession(AgentSession session);
+
+    Task PersistFromSessionAsync(AgentSession session);
+}
+
+/// <summary>One check run when the model tries to end its turn.</summary>
+internal interface IEndTurnGate
+{
+    string Name { get; }
+
+    GateOutcome Evaluate(EndTurnGateContext gate);
+}
