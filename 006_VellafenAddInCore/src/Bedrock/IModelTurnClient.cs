@@ -42,13 +42,9 @@ public interface IModelTurnClient : IDisposable
     /// Streams the turn, with <paramref name="onOpened"/> meant to run once the gateway has accepted it.
     /// </summary>
     /// <remarks>
-    /// By default <paramref name="onOpened"/> is not called and the turn streams as the plain
-    /// overload does.
+    /// A client that cannot tell when the gateway accepted the turn does not call
+    /// <paramref name="onOpened"/> and streams as the plain overload does, so callers must not
+    /// depend on it running.
     /// </remarks>
-    IAsyncEnumerable<ModelStreamEvent> StreamTurnAsync(ModelTurnRequest request, Action onOpened, CancellationToken cancellationToken)
-    {
-        // Implementers that do not override this overload never invoke onOpened, so callers must
-        // not depend on it running.
-        return StreamTurnAsync(request, cancellationToken);
-    }
+    IAsyncEnumerable<ModelStreamEvent> StreamTurnAsync(ModelTurnRequest request, Action onOpened, CancellationToken cancellationToken);
 }

@@ -68,6 +68,13 @@ public sealed class MeteredTurnClient : IModelTurnClient, IDisposable
         CancellationToken cancellationToken = default) =>
         throw new NotSupportedException(UnmeteredCall);
 
+    /// <summary>The gateway's acceptance is not seen here, so <paramref name="onOpened"/> is not called.</summary>
+    public IAsyncEnumerable<ModelStreamEvent> StreamTurnAsync(
+        ModelTurnRequest request,
+        Action onOpened,
+        CancellationToken cancellationToken) =>
+        StreamTurnAsync(request, cancellationToken);
+
     public void Dispose()
     {
     }

@@ -178,6 +178,23 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         public string ActiveDocumentType() => "Unknown";
 
         public OpenDocumentSaveState SaveStateOfOpenDocuments() => OpenDocumentSaveState.NothingUnsaved;
+
+        public void ResetRunCheckpoint() { }
+
+        public void BindRunDocument() { }
+
+        public void BeginRun()
+        {
+            ResetRunCheckpoint();
+            BindRunDocument();
+        }
+
+        public DocumentWrite WriteChangedDocument(string path) =>
+            new(path, DocumentWriteRefusal.Refused, null);
+
+        public UiThreadVerdict UiThreadResponds(int timeoutMs) => UiThreadVerdict.CouldNotAsk;
+
+        public void RevokeInFlight() { }
     }
 
     /// <summary>The macro-run shape of an agent turn, carried across generation and the reaction to a run.</summary>

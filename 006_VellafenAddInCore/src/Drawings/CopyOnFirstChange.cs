@@ -188,4 +188,8 @@ internal sealed class CopyOnFirstChange : IDrawingSubsystem
 
     public Task<bool> ShowDrawingAsync(string drawingPath, CancellationToken cancellationToken = default) =>
         _drawings.ShowDrawingAsync(At(drawingPath), cancellationToken);
+
+    /// <summary>No review target is registered here: the drawing counts as not opened and the work does not run.</summary>
+    public Task<LocalizedText> WhileOpenAsync(string drawingPath, Func<string, Task> work, CancellationToken cancellationToken = default)
+        => Task.FromResult(DrawingReviewAnswer.NotOpened(Path.GetFileName(drawingPath)));
 }

@@ -103,12 +103,11 @@ public interface IDrawingSubsystem
     /// opening: its tab is brought to the front and its own work is left alone.
     /// </summary>
     /// <returns>Whether this call opened it, or found it open and surfaced it rather than closing it on the way down.</returns>
-    Task<bool> ShowDrawingAsync(string drawingPath, CancellationToken cancellationToken = default) => Task.FromResult(false);
+    Task<bool> ShowDrawingAsync(string drawingPath, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Runs <paramref name="work"/> with the drawing registered as a review target, so a change it reads on its own
     /// can reach the <c>drawings:updated</c> wire event and re-render the review window.
     /// </summary>
-    Task<LocalizedText> WhileOpenAsync(string drawingPath, Func<string, Task> work, CancellationToken cancellationToken = default)
-        => Task.FromResult(DrawingReviewAnswer.NotOpened(Path.GetFileName(drawingPath)));
+    Task<LocalizedText> WhileOpenAsync(string drawingPath, Func<string, Task> work, CancellationToken cancellationToken = default);
 }

@@ -17,22 +17,18 @@ public interface IAgentToolExecutor
 
 	Vellafen.AddIn.Core.SolidWorksAutomation.OpenDocumentSaveState SaveStateOfOpenDocuments();
 
-	void ResetRunCheckpoint() { }
+	void ResetRunCheckpoint();
 
-	void BindRunDocument() { }
+	void BindRunDocument();
 
-	void BeginRun()
-	{
-		ResetRunCheckpoint();
-		BindRunDocument();
-	}
+	/// <summary>Resets the run checkpoint, then binds the run's document.</summary>
+	void BeginRun();
 
-	DocumentWrite WriteChangedDocument(string path) =>
-		new(path, DocumentWriteRefusal.Refused, null);
+	DocumentWrite WriteChangedDocument(string path);
 
-	UiThreadVerdict UiThreadResponds(int timeoutMs) => UiThreadVerdict.CouldNotAsk;
+	UiThreadVerdict UiThreadResponds(int timeoutMs);
 
-	void RevokeInFlight() { }
+	void RevokeInFlight();
 }
 
 public readonly record struct FailedCall(int Count, string Error);

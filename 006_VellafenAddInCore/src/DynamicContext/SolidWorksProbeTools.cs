@@ -248,6 +248,13 @@ namespace Vellafen.AddIn.Core.DynamicContext
             _solidWorksThread.Invoke(RebindRunDocumentToActive);
         }
 
+        /// <summary>Resets the run checkpoint, then binds the run's document.</summary>
+        public void BeginRun()
+        {
+            ResetRunCheckpoint();
+            BindRunDocument();
+        }
+
         /// <summary>
         /// Runs a tool handler, then re-binds the run to whatever document is active afterwards, however the handler left it.
         /// </summary>
