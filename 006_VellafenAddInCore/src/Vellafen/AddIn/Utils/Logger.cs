@@ -88,10 +88,10 @@ public static class Logger
             return;
 
         VellafenTelemetry.Emit(
-            type: "app_log",
+            kind: "app_log",
             level: TelemetryLevel.Debug,
             message: message,
-            extra: new
+            data: new
             {
                 debugSessionId = sessionId ?? "debug-session",
                 runId = runId ?? "run1",
