@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Vellafen.AddIn.Core;
-using Vellafen.AddIn.Modules.Drawing;
 using Vellafen.Shared;
-using Vellafen.Shared.Bedrock;
+using Vellafen.AddIn.Core.DynamicContext;
 
 namespace Vellafen.AddIn
 {
