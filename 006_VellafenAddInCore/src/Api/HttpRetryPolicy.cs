@@ -10,7 +10,7 @@ internal static class HttpRetryPolicy
 {
     /// <summary>Transient for the retry loop: rate limits and 5xx.</summary>
     public static bool IsRetryable(HttpStatusCode status) =>
-        status == HttpStatusCode.TooManyRequests || (int)status >= 500;
+        status == (HttpStatusCode)429 || (int)status >= 500;
 
     /// <summary>Naturally safe verbs that may be repeated (GET/HEAD).</summary>
     public static bool IsSafeToRepeat(HttpMethod method) =>

@@ -129,7 +129,7 @@ public static class LocalUsageReporter
     /// 5xx and 429 keep the report queued for a later flush; every other failure status drops it.
     /// </summary>
     private static bool Retryable(HttpResponseMessage response) =>
-        (int)response.StatusCode >= 500 || response.StatusCode == HttpStatusCode.TooManyRequests;
+        (int)response.StatusCode >= 500 || response.StatusCode == (HttpStatusCode)429;
 
     private static string? Receipt(string body)
     {

@@ -176,7 +176,7 @@ internal sealed class PolledTurnExchange(IModelGatewayExchange exchange, Func<Ti
                     response.Dispose();
                     // Null marks the job as lost, and the caller submits it again.
                     return null;
-                case HttpStatusCode.TooManyRequests
+                case (HttpStatusCode)429
                     or HttpStatusCode.BadGateway
                     or HttpStatusCode.ServiceUnavailable
                     or HttpStatusCode.GatewayTimeout:

@@ -114,7 +114,7 @@ public sealed class RagIndexAdmission
         if (answer.Status is { } status)
         {
             if (status == HttpStatusCode.Forbidden ||
-                (status == HttpStatusCode.TooManyRequests && answer.Error == "limit_reached"))
+                (status == (HttpStatusCode)429 && answer.Error == "limit_reached"))
             {
                 return new HoldReason($"the index answered {(int)status} for this account", RefusalHolds);
             }

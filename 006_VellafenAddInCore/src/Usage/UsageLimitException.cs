@@ -7,7 +7,7 @@ namespace Vellafen.AddIn.Core.Usage
 {
     public sealed class UsageLimitException : Exception
     {
-        public const int LimitReachedStatus = (int)HttpStatusCode.TooManyRequests;
+        public const int LimitReachedStatus = (int)(HttpStatusCode)429;
 
         public const int CreditsRequiredStatus = (int)HttpStatusCode.PaymentRequired;
 

@@ -27,7 +27,7 @@ public sealed record WebResearchFailure(WebResearchFault Fault, string Reason)
     /// </summary>
     public static WebResearchFailure OfStatus(HttpStatusCode status, string reason) => new(status switch
     {
-        HttpStatusCode.TooManyRequests => WebResearchFault.RateLimited,
+        (HttpStatusCode)429 => WebResearchFault.RateLimited,
         HttpStatusCode.RequestTimeout or HttpStatusCode.GatewayTimeout => WebResearchFault.TimedOut,
 
         // A 400 means the provider rejected this call, not that the user is logged out or the

@@ -61,7 +61,7 @@ public static class ModelFailureCodes
     /// </summary>
     public static string FromStatus(int status) => (HttpStatusCode)status switch
     {
-        HttpStatusCode.TooManyRequests => RateLimited,
+        (HttpStatusCode)429 => RateLimited,
         HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => Unauthorized,
         HttpStatusCode.RequestTimeout or HttpStatusCode.GatewayTimeout => Timeout,
         HttpStatusCode.InternalServerError

@@ -2,13 +2,13 @@
 // the members the add-in calls.
 namespace System.Buffers
 {
-    internal static class SearchValues
+    public static class SearchValues
     {
         public static SearchValues<char> Create(string values) => new(values);
     }
 
     /// <summary>A fixed set of values a span is searched for.</summary>
-    internal sealed class SearchValues<T> where T : IEquatable<T>
+    public sealed class SearchValues<T> where T : IEquatable<T>
     {
         private readonly HashSet<T> _values;
 
@@ -20,7 +20,7 @@ namespace System.Buffers
 
 namespace Polyfills
 {
-    internal static class SearchValuesSpanMembers
+    public static class SearchValuesSpanMembers
     {
         /// <summary>The index of the first item not in <paramref name="values"/>, or -1 when every item is.</summary>
         public static int IndexOfAnyExcept<T>(this ReadOnlySpan<T> span, System.Buffers.SearchValues<T> values) where T : IEquatable<T>

@@ -2,7 +2,7 @@
 // a served package gives.
 namespace Polyfills;
 
-internal static class NewerStringMembers
+public static class NewerStringMembers
 {
     /// <summary>Replaces every occurrence of <paramref name="oldValue"/>, compared as <paramref name="comparison"/> says.</summary>
     public static string Replace(this string text, string oldValue, string? newValue, StringComparison comparison)
