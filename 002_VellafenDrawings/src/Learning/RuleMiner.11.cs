@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts.Ddm;
 using Vellafen.Drawings.Contracts.Standard;
 using Vellafen.Drawings.Reference.Ddm;
-using Vellafen.Drawings.Reference.Standard;
 
 namespace Vellafen.Drawings.Learning;
 

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts.Standard;
 using Vellafen.Drawings.Reference.Ddm;
-using Vellafen.Drawings.Validation;
 
 namespace Vellafen.Drawings.Learning;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Contracts.Kg;
 using Vellafen.Drawings.Reference.Ddm;
 
 /// <summary>

@@ -2,10 +2,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Contracts.Learning;
 using Vellafen.Drawings.Contracts.Standard;
 using Vellafen.Drawings.Reference.Ddm;
-using Vellafen.Drawings.Reference.Standard;
 
 namespace Vellafen.Drawings.Learning;
 

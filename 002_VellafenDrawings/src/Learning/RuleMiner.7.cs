@@ -3,7 +3,6 @@ using Vellafen.Drawings.Contracts;
 using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts.Ddm;
 using Vellafen.Drawings.Contracts.Standard;
-using Vellafen.Drawings.Projection;
 using Vellafen.Drawings.Reference.Ddm;
 
 namespace Vellafen.Drawings.Learning;

@@ -3,15 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Vellafen.Drawings.Constants;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Contracts.Export;
-using Vellafen.Drawings.Contracts.Notes;
 using Vellafen.Drawings.Contracts.Standard;
-using Vellafen.Drawings.CoordinateMath;
-using Vellafen.Drawings.Markup;
-using Vellafen.Drawings.Model.NoteClassification;
-using Vellafen.Drawings.Symbols;
 
 namespace Vellafen.Drawings.Learning;
 

@@ -1,8 +1,6 @@
 using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Contracts.Json;
-using Vellafen.Drawings.Contracts.Spec;
 using Vellafen.Drawings.Contracts.Standard;
 
 namespace Vellafen.Drawings.Learning;

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.Json.Serialization;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Engine;
 using Vellafen.Drawings.Families;
 using SolidWorks.Interop.swconst;
 

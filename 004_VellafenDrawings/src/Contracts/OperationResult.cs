@@ -1,6 +1,4 @@
-using Vellafen.Drawings.Analysis;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Naming;
 
 namespace Vellafen.Drawings.Contracts;
 

@@ -1,5 +1,4 @@
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Execution.Operations;
 using Vellafen.Drawings.Execution.Toolbox.Verification;
 using Vellafen.Drawings.Families;
 using Vellafen.Drawings.Reference;

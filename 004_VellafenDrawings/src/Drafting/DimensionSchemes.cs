@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Program;
 using Vellafen.Drawings.Contracts.Standard;
-using Vellafen.Drawings.Drafting.Internal;
 using Vellafen.Drawings.Families;
 using Vellafen.FeatureEngine.Base;
 using Solids = Vellafen.FeatureEngine.Features.Solids;

@@ -6,11 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Contracts.Creation;
 using Vellafen.Drawings.Contracts.Program;
-using Vellafen.Drawings.Drawings;
-using Vellafen.Drawings.Semantic;
-using Vellafen.Drawings.Serialization;
 using Vellafen.Drawings.SolidWorks.Conformance;
 
 namespace Vellafen.Drawings.Drafting;

@@ -1,4 +1,3 @@
-using Vellafen.Drawings.Specification;
 
 namespace Vellafen.Drawings.Execution;
 

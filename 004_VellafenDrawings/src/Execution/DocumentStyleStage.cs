@@ -1,5 +1,4 @@
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Execution.Layout;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.Drawings.Execution;

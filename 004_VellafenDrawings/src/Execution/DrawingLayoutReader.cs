@@ -1,5 +1,4 @@
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Execution.DrawingAnnotationReads;
 using Vellafen.Drawings.Families;
 using Vellafen.Drawings.Reference;
 using Vellafen.FeatureEngine.Base;

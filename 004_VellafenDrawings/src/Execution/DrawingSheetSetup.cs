@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Execution.Retry;
 using Vellafen.Drawings.Families;
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;

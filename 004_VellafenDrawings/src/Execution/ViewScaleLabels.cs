@@ -1,6 +1,5 @@
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Model.Records;
 using Vellafen.Drawings.Reference.Ddm;
 using Vellafen.FeatureEngine.Base;
 using SolidWorks.Interop.sldworks;

@@ -2,7 +2,6 @@ using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Model;
 using Vellafen.Drawings.Reference.Ddm;
-using Vellafen.Drawings.Rules;
 using Vellafen.FeatureEngine.Base;
 
 namespace Vellafen.Drawings.Planning;

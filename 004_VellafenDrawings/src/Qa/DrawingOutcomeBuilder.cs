@@ -8,7 +8,6 @@ using Vellafen.Drawings.Contracts.Program;
 using Vellafen.Drawings.Execution.Toolbox;
 using Vellafen.Drawings.Qa;
 using Vellafen.Drawings.Qa.Gates;
-using Vellafen.Drawings.Qa.Reference;
 
 namespace Vellafen.Drawings.Qa;
 

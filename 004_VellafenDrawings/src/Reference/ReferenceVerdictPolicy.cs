@@ -1,5 +1,4 @@
 using Vellafen.Drawings.Contracts;
-using Vellafen.Drawings.Standard;
 
 namespace Vellafen.Drawings.Reference;
 

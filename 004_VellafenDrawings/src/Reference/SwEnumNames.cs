@@ -1,6 +1,5 @@
 using System.Globalization;
 using Vellafen.Drawings.Model;
-using Vellafen.Drawings.Observe;
 
 namespace Vellafen.Drawings.Reference;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Ddm;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Logging;
 using Vellafen.Drawings.Reference;
 using Vellafen.Drawings.Reference.Ddm;
 using SolidWorks.Interop.sldworks;

@@ -16,7 +16,7 @@ public static class DdmShown
         return Why(note.Visible, note.IsDangling, note.DisplayData);
     }
 
-    public static DdmUnshown? Why(IDdmShown symbol)
+    public static DdmUnshown? Why(this IDdmShown symbol)
     {
         ArgumentNullException.ThrowIfNull(symbol);
         return Why(symbol.Visible, dangling: null, drawn: null);

@@ -5,7 +5,6 @@ using SolidWorks.Interop.swconst;
 
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Mapping;
 
 namespace Vellafen.Drawings.Execution.Toolbox;
 

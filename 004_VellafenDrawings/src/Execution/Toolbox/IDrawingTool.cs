@@ -33,10 +33,10 @@ public interface IDrawingTool
     /// An independent read of what the execution left on the sheet, against what the receipt claims.
     /// </summary>
     /// <remarks>
-    /// It returns the receipt, updated, and nothing else. The default returns the receipt unchanged: a
-    /// result-only edit has nothing an independent read could probe.
+    /// It returns the receipt, updated, and nothing else. A result-only edit returns the receipt
+    /// unchanged: it has nothing an independent read could probe.
     /// </remarks>
-    ToolReceipt Verify(ToolContext context, DrawingEditRequest request, ToolReceipt receipt) => receipt;
+    ToolReceipt Verify(ToolContext context, DrawingEditRequest request, ToolReceipt receipt);
 }
 
 /// <summary>

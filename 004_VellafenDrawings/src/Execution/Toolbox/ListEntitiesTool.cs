@@ -63,4 +63,7 @@ internal sealed class ListEntitiesTool : IDrawingTool
         ["VisibleEntitiesWalk"],
         DefaultTimeoutMs: 30_000,
         Undo: ToolUndo.None);
+
+    /// <summary>A read changes nothing, so there is nothing to verify: the receipt stands.</summary>
+    public ToolReceipt Verify(ToolContext context, DrawingEditRequest request, ToolReceipt receipt) => receipt;
 }

@@ -2,7 +2,6 @@ using SolidWorks.Interop.sldworks;
 
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
-using Vellafen.Drawings.Mapping;
 
 namespace Vellafen.Drawings.Execution.Toolbox;
 

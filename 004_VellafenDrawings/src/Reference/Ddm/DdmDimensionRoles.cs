@@ -4,7 +4,6 @@ using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Ddm;
-using Vellafen.Drawings.Contracts.Ddm.Dsl;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Model;
 

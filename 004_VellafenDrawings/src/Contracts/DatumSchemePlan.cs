@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Contracts;
+
+public sealed class DatumSchemePlan
+{
+}

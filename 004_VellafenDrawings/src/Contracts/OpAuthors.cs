@@ -1,0 +1,7 @@
+namespace Vellafen.Drawings.Contracts;
+
+public enum OpAuthors
+{
+    Any,
+    Host,
+}

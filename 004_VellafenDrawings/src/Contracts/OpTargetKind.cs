@@ -1,0 +1,10 @@
+namespace Vellafen.Drawings.Contracts;
+
+public enum OpTargetKind
+{
+    View,
+    Dimension,
+    Note,
+    Table,
+    Sheet,
+}

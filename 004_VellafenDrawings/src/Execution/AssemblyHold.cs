@@ -1,0 +1,6 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum AssemblyHold
+{
+    Open,
+}

@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum BomColumnAction
+{
+    Insert,
+    Move,
+    Hide,
+}

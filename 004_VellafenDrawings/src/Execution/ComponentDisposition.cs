@@ -1,0 +1,15 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum ComponentDisposition
+{
+    Missing,
+    Suppressed,
+    Virtual,
+    ExcludedFromBom,
+    Envelope,
+    SubAssembly,
+    NotADrawablePart,
+    Draw,
+    SavedInAssembly,
+    NonPart,
+}

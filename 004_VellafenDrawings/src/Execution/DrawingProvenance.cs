@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum DrawingProvenance
+{
+    Copied,
+    Composed,
+    Replicated,
+}

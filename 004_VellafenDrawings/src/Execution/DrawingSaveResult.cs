@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Execution;
+
+public sealed record DrawingSaveResult
+{
+}

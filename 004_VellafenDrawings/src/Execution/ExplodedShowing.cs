@@ -1,0 +1,11 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum ExplodedShowing
+{
+    Refused,
+    Unread,
+    Exploded,
+    Settled,
+    Shown = Exploded,
+    ReadsAssembled = Settled,
+}

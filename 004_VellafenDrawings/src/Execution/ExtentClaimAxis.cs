@@ -1,0 +1,11 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum ExtentClaimAxis
+{
+    EitherAxis,
+    BothAxes,
+    NotAnExtent,
+    Horizontal,
+    Vertical,
+    AlongItsModelLine,
+}

@@ -1,0 +1,9 @@
+namespace Vellafen.Drawings.Execution.Journal;
+
+public enum WrittenAs
+{
+    EditedCopy,
+    Batch,
+    GeneratedDrawing,
+    EditCopy,
+}

@@ -1,0 +1,15 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum LinearUnitKind
+{
+    None,
+    Unknown,
+    Millimetres,
+    Inches,
+    InchesDecimal,
+    InchesFractional,
+    Centimetres,
+    Metres,
+    Feet,
+    FeetInches,
+}

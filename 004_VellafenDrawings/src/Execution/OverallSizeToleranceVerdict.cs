@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum OverallSizeToleranceVerdict
+{
+    Untoleranced,
+    LeftToTheTitleBlock,
+    Write,
+}

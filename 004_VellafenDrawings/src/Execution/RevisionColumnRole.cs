@@ -1,0 +1,11 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum RevisionColumnRole
+{
+    Date,
+    ChangedBy,
+    Revision,
+    Description,
+    ApprovedBy,
+    Other,
+}

@@ -1,0 +1,9 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum SheetLayoutRoute
+{
+    ExactReplay,
+    FollowsReference,
+    ExplodedFill,
+    Solved,
+}

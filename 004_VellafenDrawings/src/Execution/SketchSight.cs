@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum SketchSight
+{
+    Shown,
+    Hidden,
+    Covered,
+}

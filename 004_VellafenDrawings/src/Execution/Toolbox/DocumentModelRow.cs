@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Execution.Toolbox;
+
+public sealed record DocumentModelRow
+{
+}

@@ -1,0 +1,10 @@
+namespace Vellafen.Drawings.Execution.Toolbox;
+
+public enum EditToolKind
+{
+    Structural,
+    Layout,
+    Annotation,
+    CreateSection,
+    Mutation,
+}

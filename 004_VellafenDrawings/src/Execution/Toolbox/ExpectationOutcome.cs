@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Execution.Toolbox;
+
+public enum ExpectationOutcome
+{
+    Failed,
+    Passed,
+    Unmeasured,
+}

@@ -1,0 +1,7 @@
+namespace Vellafen.Drawings.Execution.Toolbox;
+
+public enum OpAuthor
+{
+    Agent,
+    Model,
+}

@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Execution.Toolbox.Verification;
+
+public enum DdmChangeKind
+{
+    Appeared,
+    Disappeared,
+    Altered,
+}

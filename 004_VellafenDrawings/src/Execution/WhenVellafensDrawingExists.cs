@@ -1,0 +1,10 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum WhenVellafensDrawingExists
+{
+    Ask,
+    AskWhenAutomatic,
+    Replace,
+    Asks = Ask,
+    AskBeforeOverwrite = Ask,
+}

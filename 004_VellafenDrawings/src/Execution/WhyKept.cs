@@ -1,0 +1,15 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum WhyKept
+{
+    OpenWithUnsavedChanges,
+    StandardWasLearnedFromIt,
+    CannotShowItWroteIt,
+    DrawsAnotherModel,
+    IsAnEditCopy,
+    NotProvenDrawing,
+    LearnedReference,
+    OpenInSolidWorks,
+    EditInProgress,
+    AnotherModel,
+}

@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Execution;
+
+public enum ZerosPrinted
+{
+    Removed,
+    Shown,
+    TrimmedWhenWhole,
+}

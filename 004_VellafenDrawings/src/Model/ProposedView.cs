@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Model;
+
+public sealed record ProposedView
+{
+}

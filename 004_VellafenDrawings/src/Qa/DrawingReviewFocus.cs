@@ -1,0 +1,9 @@
+namespace Vellafen.Drawings.Qa;
+
+public enum DrawingReviewFocus
+{
+    Release,
+    Readability,
+    Full,
+    ReadabilityPass,
+}

@@ -1,0 +1,10 @@
+namespace Vellafen.Drawings.Qa;
+
+public enum QaStatus
+{
+    NotApplicable,
+    Skipped,
+    Fail,
+    Pass,
+    Unmeasured,
+}

@@ -1,0 +1,8 @@
+namespace Vellafen.Drawings.Qa.Review;
+
+public enum Coverage
+{
+    Unknown,
+    Sized,
+    NotSized,
+}

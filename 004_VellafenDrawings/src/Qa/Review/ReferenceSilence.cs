@@ -1,0 +1,6 @@
+namespace Vellafen.Drawings.Qa.Review;
+
+public enum ReferenceSilence
+{
+    PartNeedsGround,
+}

@@ -1,0 +1,7 @@
+namespace Vellafen.Drawings.Qa.Review;
+
+public enum ReleasedSheetScope
+{
+    PartContradictions,
+    OwnPrecedent,
+}

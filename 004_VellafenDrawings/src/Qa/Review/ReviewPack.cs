@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Qa.Review;
+
+public sealed class ReviewPack
+{
+}

@@ -1,0 +1,9 @@
+namespace Vellafen.Drawings.Qa;
+
+public enum RevisionRuleKind
+{
+    Ignored,
+    Unchecked,
+    Revision,
+    Sheet,
+}

@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Qa;
+
+public sealed record VisualCandidate
+{
+}

@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Reference;
+
+public sealed class AttachmentResolver
+{
+}

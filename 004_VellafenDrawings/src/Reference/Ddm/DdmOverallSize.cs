@@ -1,0 +1,5 @@
+namespace Vellafen.Drawings.Reference.Ddm;
+
+public static class DdmOverallSize
+{
+}
