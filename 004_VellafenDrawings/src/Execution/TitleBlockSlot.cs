@@ -1,8 +1,11 @@
 namespace Vellafen.Drawings.Execution;
 
+/// <summary>
+/// The title-block field a property name or caption stands for. <see cref="Unknown"/> (also named
+/// None, Unmapped and UnresolvedField) is what a name that maps to no field gets.
+/// </summary>
 public enum TitleBlockSlot
 {
-    None,
     Unknown,
     Weight,
     Date,
@@ -14,10 +17,11 @@ public enum TitleBlockSlot
     Material,
     Finish,
     Company,
-    UnresolvedField,
     PartNumber,
     OverallSize,
-    Unmapped,
     Scale,
     SheetSize,
+    None = Unknown,
+    Unmapped = Unknown,
+    UnresolvedField = Unknown,
 }
