@@ -1,5 +1,4 @@
 namespace Vellafen.Drawings.Model;
 
-public sealed record ProposedView
-{
-}
+/// <summary>A view the view-set solver proposes: its kind, whether the part needs it, and why.</summary>
+public sealed record ProposedView(string Kind, bool Required, string Reason);

@@ -1,5 +1,0 @@
-namespace Vellafen.Drawings.Qa;
-
-public sealed record VisualCandidate
-{
-}
