@@ -1,5 +1,4 @@
 namespace Vellafen.Drawings.Execution;
 
-public sealed record UndimensionedView
-{
-}
+/// <summary>A view the drawing left without dimensions: its name and its kind.</summary>
+public sealed record UndimensionedView(string ViewName, string Kind);

@@ -1,5 +1,0 @@
-namespace Vellafen.Drawings.Contracts;
-
-public sealed class BriefCallout
-{
-}
