@@ -12,15 +12,31 @@ public enum DateStampSource
     Table,
     TableInTitleBlockOrder,
     TableInStandardOrder,
-    Standard,
+    /// <summary>The standard's own date format, with no dated row to follow.</summary>
+    Settings,
     TitleBlock,
     AmbiguousTable,
     /// <summary>
     /// Default is the fallback, used when nothing more specific supplied a date.
     /// </summary>
     Default,
+
+    // The names the revision-date record gives the same sources.
+    Requested = Asked,
+    Reference = Table,
+    Drawing = TableInTitleBlockOrder,
+    Standard = TableInStandardOrder,
+    Title = TitleBlock,
+    Ambiguous = AmbiguousTable,
 }
 
 /// <summary>Where the date order used came from.</summary>
 [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
-public enum DateOrderSource { Reference, Standard, Model, DraftingStandard, Computer }
+public enum DateOrderSource
+{
+    Reference, Standard, Model, DraftingStandard, Computer,
+
+    /// <summary>The notation family the drafting standard belongs to.</summary>
+    Family = DraftingStandard,
+    Machine = Computer,
+}

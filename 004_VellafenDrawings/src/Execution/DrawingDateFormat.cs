@@ -292,7 +292,7 @@ public static class DrawingDateFormat
     /// </summary>
     private static DateStamp Fallback(Lazy<IReadOnlyList<string>> drawingDates, string? learned, DateStampSource otherwise, IReadOnlyList<string> rows, DateEvidence open, DateTime today)
     {
-        if (learned is not null) return new DateStamp(learned, DateStampSource.Standard);
+        if (learned is not null) return new DateStamp(learned, DateStampSource.Settings);
         var printed = PatternOf(drawingDates.Value);
         if (printed is not null) return new DateStamp(printed, DateStampSource.TitleBlock);
 

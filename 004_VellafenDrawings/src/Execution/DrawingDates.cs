@@ -69,7 +69,7 @@ public sealed record DateStamp(string Pattern, DateStampSource Source)
                 DateStampSource.TableInStandardOrder
                     => $"written the way the table's earlier rows write dates, "
                         + $"{DrawingDateFormat.FieldOrderWords(Pattern!)} as the standard's dates are",
-                DateStampSource.Standard
+                DateStampSource.Settings
                     => "written in the standard's date format",
                 DateStampSource.TitleBlock
                     => "written the way the title block writes dates",

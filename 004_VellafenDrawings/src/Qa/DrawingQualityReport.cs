@@ -47,6 +47,14 @@ public sealed class DrawingQualityReport
     /// </summary>
     public bool Releasable => !Checks.Any(c => c.HoldsRelease);
 
+    /// <summary>The score as a trace records it.</summary>
+    public double Composite => Score;
+
+    /// <summary>One line: the score, the failed and unmeasured checks, and whether the drawing may be released.</summary>
+    public string Summarize() =>
+        $"quality {Score}/100, {Failed.Count()} failed, {Unmeasured.Count()} unmeasured of {Checks.Count}"
+        + (Releasable ? "" : ", release held");
+
     public int Score
     {
         get

@@ -36,6 +36,9 @@ public static class DrawingReadability
 
     public static bool IsWorkable(LayoutIssue issue) => IsWorkable(ActionOf(issue));
 
+    /// <summary>Whether an editing tool can repair the issue: its correction is workable.</summary>
+    public static bool IsRepairable(LayoutIssue issue) => IsWorkable(issue);
+
     /// <summary>
     /// A null action is never covered, so a catalog rule without an action falls outside
     /// readability.

@@ -32,6 +32,11 @@ public enum DefaultsBecause
     NonePicked = 2,
 
     Unread = 3,
+
+    // The names the chat gives the same reasons.
+    Declined = Chosen,
+    OneReference = NonePicked,
+    NothingReadOfTheFamily = Unread,
 }
 
 /// <summary>The codes a drawing-standard question is asked under.</summary>
@@ -52,6 +57,9 @@ public enum ReferenceChoiceReason
     MirrorSource = 2,
 
     OnlyOne = 3,
+
+    /// <summary>The part is a standard part's mirror, so it is drawn from its source's reference.</summary>
+    StandardPart = MirrorSource,
 }
 
 /// <summary>The channels a rule comes in by.</summary>
@@ -106,4 +114,7 @@ public enum UnansweredPartTypes
     Ask = 0,
 
     DrawWithDefaults = 1,
+
+    /// <summary>A turn that leaves nothing unanswered asks, as <see cref="DrawingStandardAsking.OnATurn"/> does.</summary>
+    None = Ask,
 }

@@ -151,6 +151,19 @@ public enum DrawingReferenceLearning
 
     /// <summary>Not a drawing at all: a model, a template, a sheet format, a capture or a stored record.</summary>
     NotAReference,
+
+    /// <summary>A reference pair that no drawing file has been seen for yet.</summary>
+    Uninterpreted,
+
+    // What a reference pair is learned as, named after the file kind that gives it.
+    /// <summary>Learned from a native drawing.</summary>
+    LearnedDrawing = NativeDrawing,
+    /// <summary>Only a PDF of the drawing is held, so it is learned as a document.</summary>
+    PdfDocumentOnly = PdfDocument,
+    /// <summary>The native drawing whose document preferences are the ones in force.</summary>
+    ActivePreference = NativeDrawing,
+    /// <summary>Nothing to learn from.</summary>
+    None = Uninterpreted,
 }
 
 /// <summary>
