@@ -226,7 +226,7 @@ public static class ReferenceExtraction
     /// <summary>The fully qualified keys the checklist asks for; comparison is case-insensitive.</summary>
     static readonly IReadOnlySet<string> Keys =
         AskedKeys.Where(key => !key.Contains(AnyMember, StringComparison.Ordinal) && !key.Contains('<'))
-                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
+                 .ToHashSet(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 
     /// <summary>
     /// Every prefix a wildcard or placeholder question opens, e.g. <c>note.</c> for <c>note.*</c>

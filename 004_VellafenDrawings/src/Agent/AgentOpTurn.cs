@@ -26,7 +26,7 @@ public static class AgentOpTurn
         return new OpTurn(OpAuthor.Agent, Mode, model is not null && sheet is not null ? model.Views.Count(view => view.Sheet == sheet.Id) : 0, sheet is { WidthM: { } widthM, HeightM: { } heightM }
                     ? [UnitConvert.MetersToMm(widthM), UnitConvert.MetersToMm(heightM)]
                     : null)
-            { Offered = offer.Ops.Select(spec => spec.Op.Id).ToHashSet(StringComparer.Ordinal) };
+            { Offered = offer.Ops.Select(spec => spec.Op.Id).ToHashSet(StringComparer.Ordinal).ToReadOnlySet() };
     }
 
     // The active sheet the document model resolves, with its size in metres. Null where there is

@@ -58,7 +58,7 @@ public sealed class DrawingsAgentOffer
     private static readonly IReadOnlySet<string> ReplacedByAgentTools =
         new HashSet<string>(
             ["undo_drawing_edit", "list_entities"],
-            StringComparer.Ordinal);
+            StringComparer.Ordinal).ToReadOnlySet();
 
     /// <summary>
     ///     Every given tool any author may call, less those this agent replaces.

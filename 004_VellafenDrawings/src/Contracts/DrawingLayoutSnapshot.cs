@@ -531,7 +531,7 @@ public static class LayoutIssueCodes
             ViewOverlapsTitleBlock,
             TextCrossesBorder,
             TextOverFormat,
-        };
+        }.ToReadOnlySet();
 
     /// <summary>
     /// Every code the evaluator can emit, derived from this class's own constants so a new

@@ -73,7 +73,7 @@ internal static class StandardViewNames
 
     /// <summary>Those names, alone, are the ones that render an exploded assembly.</summary>
     private static readonly IReadOnlySet<string> ExplodedIsometric =
-        ExplodedIsometricInEachSolidWorksLanguage.Values.Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        ExplodedIsometricInEachSolidWorksLanguage.Values.Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 
     /// <summary>Every spelling the catalogue recognises, folded and keyed for an exact lookup.</summary>
     private static readonly IReadOnlyDictionary<string, string> EnglishByName = Index();

@@ -408,7 +408,7 @@ public static class AnnotationIntentCompiler
 				// The set of views already holding a weld is rebuilt for every joint, so a joint
 				// placed earlier in this call steers later joints toward views that do not yet
 				// carry a weld.
-				var view = Framing(program, matching, joint, welded.Select(entry => entry.View).ToHashSet(StringComparer.Ordinal));
+				var view = Framing(program, matching, joint, welded.Select(entry => entry.View).ToHashSet(StringComparer.Ordinal).ToReadOnlySet());
 				if (view is null)
 				{
 					program.Markers.Add(new ProgramMarker

@@ -224,7 +224,7 @@ public static class AnnotationLaneSolver
             if (overCapacity)
                 overCapacitySides.Add(SideToken(side));
             UncrossLeaders(placements);
-            RevertMovesLongerThanTheyAreWorth(viewOutline, placements, keepOuts, reassigned);
+            RevertMovesLongerThanTheyAreWorth(viewOutline, placements, keepOuts, reassigned.ToReadOnlySet());
 
             foreach (var p in placements)
             {

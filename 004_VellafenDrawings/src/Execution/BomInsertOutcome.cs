@@ -12,5 +12,5 @@ internal sealed record BomInsertOutcome(
 {
     /// <summary>Nothing: no table was inserted, or it could not be read.</summary>
     public static readonly BomInsertOutcome Nothing = new(
-        new HashSet<string>(StringComparer.OrdinalIgnoreCase), Array.Empty<BomItem>());
+        new HashSet<string>(StringComparer.OrdinalIgnoreCase).ToReadOnlySet(), Array.Empty<BomItem>());
 }

@@ -262,7 +262,7 @@ internal static class BomInserter
         if (!resolution.Supported)
         {
             warnings.Add("balloons planned but skipped: " + resolution.SkipReason);
-            return hosts;
+            return hosts.ToReadOnlySet();
         }
         if (resolution.Caveat != null) warnings.Add(resolution.Caveat);
 
@@ -362,7 +362,7 @@ internal static class BomInserter
             try { doc.ClearSelection2(true); }
             catch (COMException ex) { warnings.Add($"balloons: clearing the selection failed: {ex.Message}"); }
         }
-        return hosts;
+        return hosts.ToReadOnlySet();
     }
 
     /// Per view, the components a balloon can attach to and the entity it

@@ -85,7 +85,7 @@ public static class BomTableRows
     /// reads that need it cannot disagree.
     /// </summary>
     public static IReadOnlySet<string> CalledOut(IEnumerable<string> ballooned) =>
-        ballooned.SelectMany(ListedUnder).ToHashSet(StringComparer.Ordinal);
+        ballooned.SelectMany(ListedUnder).ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 
     /// <summary>
     /// How many items a set of balloon texts reports: every item number with the

@@ -68,7 +68,7 @@ internal static class DefaultSheetFill
 
         // Only rungs above the sheet's scale are considered; the largest one
         // the measured views still arrange at wins.
-        var raise = LargestScaleTheViewsHold(measured, onTheSheetScale, sheetScale,
+        var raise = LargestScaleTheViewsHold(measured, onTheSheetScale.ToReadOnlySet(), sheetScale,
             ctx.ScaleLadder, ceiling, firstAngle, drawableArea, keepOuts, gapMetres, arrangement);
         // Null when no rung above the sheet's scale and at or below the ceiling arranges,
         // including when the ladder has no such rung at all.
@@ -80,18 +80,18 @@ internal static class DefaultSheetFill
         // A rung is kept only when the redrawn drawing stands: no view overlaps
         // another, none reaches a keep-out and every view stays on the drawable
         // area. A raise that would leave overlaps keeps the held scale.
-        if (Redrawn(ctx, viewsByPlannedId, executedSteps, onTheSheetScale, raise, sheetScale,
+        if (Redrawn(ctx, viewsByPlannedId, executedSteps, onTheSheetScale.ToReadOnlySet(), raise, sheetScale,
             annotationReserveMetres, keepOuts, drawableArea, warnings))
         {
             // The warning names the views left at the sheet's scale, so the labelled exceptions
             // are reported whenever the raise stands.
-            warnings.Add(RaisedLine(ctx, sheetScale, raise, onTheSheetScale));
+            warnings.Add(RaisedLine(ctx, sheetScale, raise, onTheSheetScale.ToReadOnlySet()));
             return raise.Scale;
         }
 
         // The raise did not stand; redraw the views at the held scale.
-        Redrawn(ctx, viewsByPlannedId, executedSteps, onTheSheetScale,
-            new Raise(sheetScale, onTheSheetScale), sheetScale,
+        Redrawn(ctx, viewsByPlannedId, executedSteps, onTheSheetScale.ToReadOnlySet(),
+            new Raise(sheetScale, onTheSheetScale.ToReadOnlySet()), sheetScale,
             annotationReserveMetres, keepOuts, drawableArea, warnings);
         // By here the drawing has been redrawn at the held scale whether or not that redraw itself
         // stands clear; its result is not checked.
@@ -134,7 +134,7 @@ internal static class DefaultSheetFill
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Order matters: the full set is tried before the lane-carrying subset at the same rung,
         // so growing every view wins when both place.
-        IReadOnlySet<string>[] growths = [onTheSheetScale, heldByPromise];
+        IReadOnlySet<string>[] growths = [onTheSheetScale, heldByPromise.ToReadOnlySet()];
         // The slack keeps a rung equal to the sheet's scale out and a rung equal to the ceiling in
         // despite floating-point noise; with a ladder of 1, 2 and 5, a sheet at 1 and a ceiling of
         // 2, only 2 is tried.

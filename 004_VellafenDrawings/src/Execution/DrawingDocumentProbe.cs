@@ -444,7 +444,7 @@ internal static class DrawingDocumentProbe
             }
         }
 
-        return new DimensionsOnView(ordinals, notFound);
+        return new DimensionsOnView(ordinals.ToReadOnlySet(), notFound);
     }
 
     /// <summary>

@@ -167,7 +167,7 @@ public sealed class DrawingLayoutDelta
             }
         }
 
-        return (changed, unchanged);
+        return (changed.ToReadOnlySet(), unchanged);
     }
 
     /// <summary>
@@ -271,5 +271,5 @@ public sealed class DrawingLayoutDelta
     private static string Number(double? value)
         => value?.ToString(CultureInfo.InvariantCulture) ?? "";
 
-    private static readonly IReadOnlySet<string> Empty = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    private static readonly IReadOnlySet<string> Empty = new HashSet<string>(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 }

@@ -37,7 +37,7 @@ public static class HoleSizesCalledOut
         // With no index there is no feature to tie a dimension to, so nothing is held back and the
         // set is empty. Only targets with CalledOut set contribute. Names are compared ordinally,
         // so a name counted under two targets appears once.
-        return geometry is not null
+        return (geometry is not null
             ? targets
                 .Where(target => target.CalledOut)
                 .SelectMany(target => FeaturesHolding(target, geometry)
@@ -47,7 +47,7 @@ public static class HoleSizesCalledOut
                         dimension.ValueMm, target.DiameterMm))
                     .Select(dimension => dimension.Name))
                 .ToHashSet(StringComparer.Ordinal)
-            : new HashSet<string>(StringComparer.Ordinal);
+            : new HashSet<string>(StringComparer.Ordinal)).ToReadOnlySet();
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ public static class ReferenceFillIns
         // literal cell printing "ABC".
         var itsOwn = referenceValues.Select(Words).Where(value => value.Length >= DistinctiveValueChars)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var entries = cells.Select(cell => (Cell: cell, Kind: KindOf(cell, itsOwn, source))).ToList();
+        var entries = cells.Select(cell => (Cell: cell, Kind: KindOf(cell, itsOwn.ToReadOnlySet(), source))).ToList();
         // Only cells with a box on the sheet are placed; a cell that fills nothing in offers its
         // own text as a caption for its neighbours.
         var placed = entries.Select(entry =>

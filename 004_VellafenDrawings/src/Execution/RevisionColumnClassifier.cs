@@ -19,7 +19,7 @@ internal static class RevisionColumnClassifier
         {
             "UPDATE", "UPDATED", "CHANGE", "CHANGED",
             "DRAWN", "DRN", "REVISED", "MODIFIED", "EDITED", "DRAFTED", "MADE",
-        };
+        }.ToReadOnlySet();
 
     /// <summary>
     /// Headers split on these, so "Revised.By" and "Drawn-By" both yield a verb followed by BY.

@@ -60,7 +60,7 @@ public static class ReferencedFileProbe
             // finished check narrows the group to the files it found absent.
             absent.UnionWith(verdict.IsCompletedSuccessfully ? verdict.Result : asked);
         }
-        return absent;
+        return absent.ToReadOnlySet();
     }
 
     /// <summary>

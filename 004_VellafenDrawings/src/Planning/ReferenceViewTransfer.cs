@@ -420,7 +420,7 @@ internal static class ReferenceViewTransfer
         // Ranks index the spans sorted ascending. Example: for spans 30, 300, 40 at index 2 the
         // result is {1}. For 98, 100, 300 at index 0 it is {0, 1}, since 2 ≤ 5% of 100.
         var ordered = spans.OrderBy(span => span).ToList();
-        return Enumerable.Range(0, ordered.Count).Where(rank => Alike(ordered[rank], spans[index])).ToHashSet();
+        return Enumerable.Range(0, ordered.Count).Where(rank => Alike(ordered[rank], spans[index])).ToHashSet().ToReadOnlySet();
     }
 
     /// <summary>
@@ -429,10 +429,10 @@ internal static class ReferenceViewTransfer
     private static readonly int LongestRank = GeometryAxis.All.Count - 1;
 
     /// <summary>The longest rank alone.</summary>
-    private static readonly IReadOnlySet<int> TheLongest = new HashSet<int> { LongestRank };
+    private static readonly IReadOnlySet<int> TheLongest = new HashSet<int> { LongestRank }.ToReadOnlySet();
 
     /// <summary>Each rank <b>except the longest</b>.</summary>
-    private static readonly IReadOnlySet<int> ShorterThanTheLongest = Enumerable.Range(0, LongestRank).ToHashSet();
+    private static readonly IReadOnlySet<int> ShorterThanTheLongest = Enumerable.Range(0, LongestRank).ToHashSet().ToReadOnlySet();
 
     /// <summary>Precedence between profiles: the heavier (<see cref="Weight"/>) first, then the
     /// projection's base (<see cref="IsTheProjectionRoot"/>).</summary>

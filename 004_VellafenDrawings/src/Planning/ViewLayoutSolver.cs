@@ -786,12 +786,12 @@ public static class ViewLayoutSolver
 
         // The current slots are tried first. Then every spacing with both placements of the extras
         // is rearranged and put into its own roomiest band, and the first seat found wins.
-        var seated = InItsCorner(slots, pictorialIds, footprints, place, arrangement, sheet)
+        var seated = InItsCorner(slots, pictorialIds.ToReadOnlySet(), footprints, place, arrangement, sheet)
             ?? spacings
                 .SelectMany(spacing => ExtrasBesideFirst.Select(extrasBeside =>
                     Arrange(movable, footprints, sheet, projection, extrasBeside, spacing)))
                 .Where(closer => closer.Count > 0)
-                .Select(closer => InItsCorner(closer, pictorialIds, footprints,
+                .Select(closer => InItsCorner(closer, pictorialIds.ToReadOnlySet(), footprints,
                     Roomiest(places, Extent(closer, footprints)).Place, arrangement, sheet))
                 .FirstOrDefault(candidate => candidate != null);
         // When no seat is found, the original slots are centred in the band and reported as

@@ -30,7 +30,7 @@ public sealed class DrawingQaReport
     public IReadOnlySet<string> ConventionsHeld =>
         Results.Where(r => r.Status == QaStatus.Pass && StandardConformanceChecks.IsConvention(r.CheckId))
                .Select(r => r.CheckId)
-               .ToHashSet(StringComparer.Ordinal);
+               .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 
     public string Summarize()
     {

@@ -18,7 +18,7 @@ public static class DrawingReadability
         "separateSymbols", "symbolOnSheet", "textInsideBorder", "noteOffView", "textOffFormat", "notesApart",
         "tableOnSheet", "bomOffTitleBlock", "balloonsClearOfTables", "balloonsApart",
         "reattachDimension", "recreateSection", "fitTitleText",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>The readability corrections that no editing tool can carry out on the sheet.</summary>
     public static readonly IReadOnlySet<string> NoRepairTool = new HashSet<string>(StringComparer.Ordinal)
@@ -26,7 +26,7 @@ public static class DrawingReadability
         "viewInsideSheet", "viewMargin", "viewsApart", "viewOffTitleBlock", "viewOffTable",
         "showFormedPart", "enlargeViews", "raiseTextHeight", "tableOnSheet", "bomOffTitleBlock",
         "separateSymbols", "symbolOnSheet", "reattachDimension", "recreateSection", "fitTitleText",
-    };
+    }.ToReadOnlySet();
 
     public static bool Covers(DrawingRevision revision) => Covers(revision.Action);
 

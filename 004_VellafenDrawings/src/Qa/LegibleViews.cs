@@ -18,7 +18,7 @@ public static class LegibleViews
     /// <summary>
     /// Matching is case-insensitive, like the switch in Weigh.
     /// </summary>
-    public static readonly IReadOnlySet<string> WeighedTools = new HashSet<string>(["set_sheet_scale", "set_drawing_view_scale", "move_drawing_view"], StringComparer.OrdinalIgnoreCase);
+    public static readonly IReadOnlySet<string> WeighedTools = new HashSet<string>(["set_sheet_scale", "set_drawing_view_scale", "move_drawing_view"], StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 
     /// <summary>True unless this drawing recreates its reference exactly, keeping its layout as drawn.</summary>
     public static bool MayRelayout(DrawingPlan? plan)

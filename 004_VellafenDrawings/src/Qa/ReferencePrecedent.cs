@@ -233,7 +233,7 @@ public sealed class ReferencePrecedent
         // Excused findings are kept, not dropped: they become informational and are flagged as
         // following the reference.
         return markers
-            .Select((marker, index) => inAView[index] || (marker.ViewName is null && ExcusedOnTheSheet(marker, doneWhereTheReferenceDoesNot))
+            .Select((marker, index) => inAView[index] || (marker.ViewName is null && ExcusedOnTheSheet(marker, doneWhereTheReferenceDoesNot.ToReadOnlySet()))
                 ? marker with { Severity = "info", FollowsReference = true }
                 : marker)
             .ToList();

@@ -53,7 +53,7 @@ public sealed record SheetReadability
         "table_outside_safe_area",
         "bom_overlaps_title_block",
         "view_overlaps_table",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// Scores one laid-out sheet of a document: the <see cref="Weight"/> sum above and the

@@ -64,5 +64,5 @@ public static class StandardCheckIds
         .Where(field => field.IsLiteral)
         .Select(field => field.GetRawConstantValue())
         .OfType<string>()
-        .ToHashSet(System.StringComparer.Ordinal);
+        .ToHashSet(System.StringComparer.Ordinal).ToReadOnlySet();
 }

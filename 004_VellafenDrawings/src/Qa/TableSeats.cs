@@ -27,7 +27,7 @@ internal static class TableSeats
     private static readonly IReadOnlySet<string> TableFindings = new HashSet<string>(StringComparer.Ordinal)
     {
         "table_outside_safe_area", "bom_overlaps_title_block", "view_overlaps_table",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// Works out the re-seating that the table findings call for. The clearance is a fixed 4 mm, converted to the sheet's

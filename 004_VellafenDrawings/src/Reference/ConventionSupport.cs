@@ -86,7 +86,7 @@ public static class ConventionSupport
         }
 
         return groups
-            .Select(group => new ValueSupport(group.Value, group.Fingerprints))
+            .Select(group => new ValueSupport(group.Value, group.Fingerprints.ToReadOnlySet()))
             .ToList();
     }
 

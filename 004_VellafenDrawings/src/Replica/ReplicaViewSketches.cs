@@ -184,7 +184,7 @@ internal static class ReplicaViewSketches
         // Each pass clicks only sketches not yet attempted, so the loop ends after at most as many
         // passes as there are sketches. For example, three sketches shown at first, with one
         // coming into view after the others are hidden, take two passes.
-        for (var due = Due(hidden, last, attempted); due.Count > 0; due = Due(hidden, last, attempted))
+        for (var due = Due(hidden, last, attempted.ToReadOnlySet()); due.Count > 0; due = Due(hidden, last, attempted.ToReadOnlySet()))
         {
             // The callback runs once before the first click, and never when no sketch is due, so
             // the remembered annotations reflect the view before any hide.

@@ -78,7 +78,7 @@ public static class ReadabilityWeights
         "overlap.text_buried",
         "overlap.text_text",
         "overlap.section_letter",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// The three collision codes are a subset of the weighted codes, so every collision also
@@ -115,7 +115,7 @@ public static class ReadabilityWeights
         IReadOnlyDictionary<string, PairWeight> earlier) =>
         later.Where(pair => pair.Value.IsHeavierThan(earlier.GetValueOrDefault(pair.Key)))
             .Select(pair => pair.Key)
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 }
 
 /// <summary>

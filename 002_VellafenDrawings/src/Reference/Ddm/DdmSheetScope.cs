@@ -48,7 +48,7 @@ public static class DdmSheetScope
         model.Tables.RemoveAll(table => table.OwnerView is null && !OnSheet(table.Sheet, sheetId));
         model.SheetOwnedDimensions.RemoveAll(dimension => !OnSheet(dimension.Sheet, sheetId));
         model.TitleBlock.Cells.RemoveAll(cell => !OnSheet(cell.Sheet, sheetId));
-        KeepOwnedBy(model.Annotations, owners);
+        KeepOwnedBy(model.Annotations, owners.ToReadOnlySet());
         return model;
     }
 
@@ -63,7 +63,7 @@ public static class DdmSheetScope
             .Where(view => OnSheet(view.Sheet, sheetId))
             .Select(view => view.Name)
             .Append(sheetId)
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
     }
 
     static void KeepOwnedBy(DdmAnnotationFamilies families, IReadOnlySet<string> owners)

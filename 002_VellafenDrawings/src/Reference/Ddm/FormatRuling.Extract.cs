@@ -382,7 +382,7 @@ public sealed partial record FormatRuling
             var open = Enumerable.Range(0, Columns * Rows).Where(cell => Root(cell) == middle).ToHashSet();
             // Any field cell in the outer ring of cells means the middle's area leaks out to the
             // paper's edge, so it is not framed.
-            return open.Any(TouchesThePaperEdge) ? null : open;
+            return open.Any(TouchesThePaperEdge) ? null : open.ToReadOnlySet();
         }
 
         private static int Index(double[] edges, double at) =>

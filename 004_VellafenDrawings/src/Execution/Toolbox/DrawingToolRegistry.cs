@@ -21,7 +21,7 @@ public sealed class DrawingToolRegistry
         ToolHops.Compile | ToolHops.Amend | ToolHops.QaAuto | ToolHops.QaUser;
 
     private static readonly IReadOnlySet<string> DeclaredNames =
-        DrawingEditToolNames.Declared.ToHashSet(StringComparer.Ordinal);
+        DrawingEditToolNames.Declared.ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 
     private readonly Dictionary<string, IDrawingTool> _byName;
     private readonly Dictionary<string, IDrawingTool> _byOp;

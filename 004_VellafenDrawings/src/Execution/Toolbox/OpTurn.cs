@@ -15,5 +15,5 @@ public sealed record OpTurn(
     /// <summary>
     /// Defaults to an empty set so a turn that offered nothing never holds null.
     /// </summary>
-    public IReadOnlySet<string> Offered { get; init; } = new HashSet<string>();
+    public IReadOnlySet<string> Offered { get; init; } = new HashSet<string>().ToReadOnlySet();
 }

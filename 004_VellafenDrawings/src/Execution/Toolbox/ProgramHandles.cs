@@ -27,7 +27,7 @@ public sealed class ProgramHandles
         // Only handles some op declares in Creates are treated as handles; any other string
         // argument passes through untouched.
         _declared = ops.Select(op => op.Creates).Where(handle => !string.IsNullOrWhiteSpace(handle))
-            .Select(handle => handle!).ToHashSet(StringComparer.Ordinal);
+            .Select(handle => handle!).ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
     }
 
     /// <summary>

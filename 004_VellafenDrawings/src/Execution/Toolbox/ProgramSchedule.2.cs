@@ -111,7 +111,7 @@ public static class ProgramSchedule
                     // Only dependencies that are neither scheduled nor dropped are named, so the
                     // message points at the ops still waiting rather than at ones already placed
                     // or refused.
-                    IReadOnlyList<string> blockedBy = Blocking(op, scheduled, dropped);
+                    IReadOnlyList<string> blockedBy = Blocking(op, scheduled.ToReadOnlySet(), dropped.ToReadOnlySet());
 
                     faults.Add(new ProgramScheduleFault(op, "RC-DEPENDENCY-CYCLE",
                         $"'{op.Id}' waits on {string.Join(", ", blockedBy)}, which " +

@@ -32,7 +32,7 @@ internal sealed record ReadGaps(IReadOnlySet<string> UnreadBefore, IReadOnlySet<
 
     /// <summary>The same gaps with the subjects unread afterwards renamed to the names they had before.</summary>
     public ReadGaps AfterIn(Func<string, string> namesBefore) =>
-        this with { UnreadAfter = UnreadAfter.Select(namesBefore).ToHashSet(StringComparer.Ordinal) };
+        this with { UnreadAfter = UnreadAfter.Select(namesBefore).ToHashSet(StringComparer.Ordinal).ToReadOnlySet() };
 
     /// <summary>Why <paramref name="subject" /> could not be compared, or null when both reads covered it.</summary>
     public string? FailedToList(string? subject, string moment)
@@ -77,5 +77,5 @@ internal sealed record ReadGaps(IReadOnlySet<string> UnreadBefore, IReadOnlySet<
         model.Ledger
             .Where(entry => string.Equals(entry.Status, Unread, StringComparison.Ordinal))
             .Select(entry => entry.Subject)
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 }

@@ -601,19 +601,19 @@ public static class ReviewLeash
         var subject = Subject(item);
         return item.Kind switch
         {
-            "missing_note" => new HashSet<string> { "note" },
-            "missing_tolerance" => new HashSet<string> { GeneralTolerance },
-            "missing_title_entry" => new HashSet<string> { "titleblock_field_filled" },
-            "missing_view" => new HashSet<string> { "required_view", "flat_pattern" },
-            "missing_table" => subject.Contains(RevisionWord, StringComparison.Ordinal) ? new HashSet<string> { "revision_table" }
+            "missing_note" => new HashSet<string> { "note" }.ToReadOnlySet(),
+            "missing_tolerance" => new HashSet<string> { GeneralTolerance }.ToReadOnlySet(),
+            "missing_title_entry" => new HashSet<string> { "titleblock_field_filled" }.ToReadOnlySet(),
+            "missing_view" => new HashSet<string> { "required_view", "flat_pattern" }.ToReadOnlySet(),
+            "missing_table" => (subject.Contains(RevisionWord, StringComparison.Ordinal) ? new HashSet<string> { "revision_table" }
                 : subject.Contains(BomWord, StringComparison.Ordinal) || subject.Contains(BillWord, StringComparison.Ordinal) ? new HashSet<string> { BomWord }
-                : new HashSet<string> { "revision_table", BomWord },
-            "missing_balloon" => new HashSet<string> { BomWord },
-            "missing_callout" => new HashSet<string> { "hole_callout_form" },
-            "missing_size" or "missing_location" => [],
-            "differs_from_standard" => ReviewItemSubjects.IsSheetAttribute(item.Subject)
+                : new HashSet<string> { "revision_table", BomWord }).ToReadOnlySet(),
+            "missing_balloon" => new HashSet<string> { BomWord }.ToReadOnlySet(),
+            "missing_callout" => new HashSet<string> { "hole_callout_form" }.ToReadOnlySet(),
+            "missing_size" or "missing_location" => new HashSet<string>().ToReadOnlySet(),
+            "differs_from_standard" => (ReviewItemSubjects.IsSheetAttribute(item.Subject)
                 ? new HashSet<string> { SheetAttributeFamily[subject] }
-                : OnTheDrawing(item, input).SelectMany(FamiliesOf).ToHashSet(StringComparer.Ordinal),
+                : OnTheDrawing(item, input).SelectMany(FamiliesOf).ToHashSet(StringComparer.Ordinal)).ToReadOnlySet(),
             _ => null,
         };
     }

@@ -51,7 +51,7 @@ public static class DdmDimensionRoles
         var overall = (DdmOverallSize.StatingOn(reference, view) ?? [])
             .Select(stating => stating.Dimension).ToHashSet();
         foreach (var dimension in DdmDimensions.ShownOn(reference, view))
-            yield return new RoledDimension(dimension, view, RoleOf(dimension, view, overall, thickness));
+            yield return new RoledDimension(dimension, view, RoleOf(dimension, view, overall.ToReadOnlySet(), thickness));
     }
 
     /// <summary>

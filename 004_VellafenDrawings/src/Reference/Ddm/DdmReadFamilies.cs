@@ -27,5 +27,5 @@ public static class DdmReadFamilies
         ViewBodies,
         SketchBlocks,
         HoleCalloutDefinitions,
-    };
+    }.ToReadOnlySet();
 }

@@ -62,7 +62,7 @@ internal static partial class CreatedElements
         IEnumerable<KeyValuePair<int, Judgement>> plural = creations
             .Where(creation => !byHandle.ContainsKey(creation.Index))
             .GroupBy(creation => (creation.Adds.Kind, creation.Adds.Filter, creation.Adds.Scope, creation.Where))
-            .SelectMany(pool => Allocate(reads, pool.ToList(), claimed));
+            .SelectMany(pool => Allocate(reads, pool.ToList(), claimed.ToReadOnlySet()));
 
         // Keys never collide: by-handle indexes were excluded from the pools.
         return byHandle.Concat(plural).ToDictionary(pair => pair.Key, pair => pair.Value);

@@ -30,7 +30,7 @@ internal sealed class StatementScope
         bool moved = Target is not null && Changed(Target.Key, DdmFields.View.Position);
         var aligned = moved
             ? ViewNames(reads.Views.Where(view => view.Aligned && view.BaseView == TargetView))
-            : new HashSet<string>(StringComparer.Ordinal);
+            : new HashSet<string>(StringComparer.Ordinal).ToReadOnlySet();
         _aligned = aligned;
 
         // A statement with no target view has no descendants, dependents or scale followers,
@@ -49,7 +49,7 @@ internal sealed class StatementScope
             : [];
         _followingSheetScale = ViewNames(rescaled).Union(
                 DescendantsOf(ViewNames(rescaled), FollowsItsParent))
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
         _followingTargetScale = DescendantsOf(
             TargetView is null ? Array.Empty<string>() : [TargetView], FollowsItsParent);
         // Sections only count as recut when the target itself moved or was rescaled. Only sections
@@ -323,7 +323,7 @@ internal sealed class StatementScope
                 }
             }
         }
-        return found;
+        return found.ToReadOnlySet();
     }
 
     private bool SheetChanged(DdmField field) => Changed(DdmElementKey.OfSheet(SheetId), field);
@@ -351,7 +351,7 @@ internal sealed class StatementScope
         var stillDrawn = ViewNames(_reads.After.Values.Where(element =>
             element.Key.Kind == DdmElementKind.View));
         return dependents.Intersect(stillDrawn, StringComparer.Ordinal)
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
     }
 
     private static bool Links(DdmElement element, string property) =>
@@ -362,5 +362,5 @@ internal sealed class StatementScope
 
     private static IReadOnlySet<string> ViewNames(IEnumerable<DdmElement> views) =>
         // A view read without its name is left out.
-        views.Select(view => view.ViewName).OfType<string>().ToHashSet(StringComparer.Ordinal);
+        views.Select(view => view.ViewName).OfType<string>().ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 }
