@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Vellafen.Drawings.Contracts.Standard;
 
 namespace Vellafen.Drawings.Contracts;
 

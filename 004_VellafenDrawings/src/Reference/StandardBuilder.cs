@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Shared;
+using Vellafen.Drawings.Contracts.Standard;
 
 namespace Vellafen.Drawings.Reference;
 
