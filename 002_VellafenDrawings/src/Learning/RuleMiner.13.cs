@@ -60,8 +60,8 @@ public sealed partial class RuleMiner
                 ["references"] = secViews.Select(static s => s.Record).Distinct().Count(),
             },
             secViews.Select(static s => s.Record),
-            occurrences: secViews.Select(static s => s.Record).Distinct().Count(),
-            sampleSize: refs.Count,
-            source: "how section views are labelled and hatched"));
+            seen: secViews.Select(static s => s.Record).Distinct().Count(),
+            of: refs.Count,
+            consequence: "how section views are labelled and hatched"));
     }
 }

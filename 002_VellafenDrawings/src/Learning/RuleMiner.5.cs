@@ -26,12 +26,12 @@ public sealed partial class RuleMiner
             var top = buckets[0];
             var names = top.First().Names;
             set.Rules.Add(Observed(
-                id: "learn.views.set",
+                path: "learn.views.set",
                 scope: scope,
                 statement: buckets.Count == 1
                     ? $"{Cap(scope)} drawings carry the views {string.Join(", ", names)}."
                     : $"{Cap(scope)} drawings carry {buckets.Count} different view sets; the most common is {string.Join(", ", names)} ({top.Count()} of {sets.Count}).",
-                evidence: new JsonArray([.. buckets.Select(g => (JsonNode)new JsonObject
+                value: new JsonArray([.. buckets.Select(g => (JsonNode)new JsonObject
                 {
                     // The group's first member stands for all of them, since every member has the
                     // same key.
@@ -39,10 +39,10 @@ public sealed partial class RuleMiner
                     ["seen"] = g.Count(),
                     ["fingerprints"] = new JsonArray([.. g.Select(x => (JsonNode)JsonValue.Create(x.Record.Fingerprint)!)])
                 })]),
-                support: done.Select(r => r.Record).ToList(),
-                favored: top.Count(),
-                among: sets.Count,
-                subject: "which views a new drawing of this kind starts with"));
+                evidence: done.Select(r => r.Record).ToList(),
+                seen: top.Count(),
+                of: sets.Count,
+                consequence: "which views a new drawing of this kind starts with"));
 
             // References with no base orientation drop out here, so the front rule's count can be
             // smaller than the view-set rule's.
@@ -53,16 +53,16 @@ public sealed partial class RuleMiner
                 // With a tie, the orientation seen first wins, because the ordering is stable.
                 var fronts = fronted.GroupBy(f => f.Model!, StringComparer.Ordinal).OrderByDescending(g => g.Count()).ToList();
                 set.Rules.Add(Observed(
-                    id: "learn.views.front",
+                    path: "learn.views.front",
                     scope: scope,
                     statement: fronts.Count == 1
                         ? $"{Cap(scope)} drawings put the model's {fronts[0].Key} view in front."
                         : $"{Cap(scope)} drawings use {fronts.Count} different front views; the most common is {fronts[0].Key} ({fronts[0].Count()} of {fronted.Count}).",
-                    evidence: JsonValue.Create(fronts[0].Key)!,
-                    support: fronted.Select(f => f.Record).ToList(),
-                    favored: fronts[0].Count(),
-                    among: fronted.Count,
-                    subject: "which model orientation becomes the front view"));
+                    value: JsonValue.Create(fronts[0].Key)!,
+                    evidence: fronted.Select(f => f.Record).ToList(),
+                    seen: fronts[0].Count(),
+                    of: fronted.Count,
+                    consequence: "which model orientation becomes the front view"));
             }
 
             ViewScaleRules(set, scope, done);
@@ -91,19 +91,19 @@ public sealed partial class RuleMiner
         // Favored counts the distinct drawings with at least one usable view, measured against all
         // references in the scope, not the number of views.
         set.Rules.Add(Observed(
-            id: "learn.views.display",
+            path: "learn.views.display",
             scope: scope,
             statement: $"{Cap(scope)} drawings show their views {string.Join(", ", modes.Select(role => role.role + " " + role.mode.Key))}.",
-            evidence: new JsonArray([.. modes.Select(role => (JsonNode)new JsonObject
+            value: new JsonArray([.. modes.Select(role => (JsonNode)new JsonObject
             {
                 ["role"] = role.role,
                 ["displayMode"] = role.mode.Key,
                 ["shown"] = role.mode.Count(),
                 ["seen"] = role.seen
             })]),
-            support: seen.Select(entry => entry.Record).Distinct().ToList(),
-            favored: seen.Select(entry => entry.Record).Distinct().Count(),
-            among: refs.Count,
-            subject: "whether a view of that kind is drawn shaded or with its hidden lines removed"));
+            evidence: seen.Select(entry => entry.Record).Distinct().ToList(),
+            seen: seen.Select(entry => entry.Record).Distinct().Count(),
+            of: refs.Count,
+            consequence: "whether a view of that kind is drawn shaded or with its hidden lines removed"));
     }
 }

@@ -242,6 +242,10 @@ public sealed class DdmSheet
     [JsonPropertyName("id")]
     public string Id { get; set; } = "";
 
+    /// <summary>The sheet's name, which is its id.</summary>
+    [JsonIgnore]
+    public string Name => Id;
+
     [JsonPropertyName("paperSize")]
     public string? PaperSize { get; set; }
 
