@@ -20,6 +20,9 @@ public sealed record ToolReceipt(ToolStatus Status, string Message, IReadOnlyLis
 
 	public bool Poisoned => Status == ToolStatus.Poisoned;
 
+	/// <summary>The status of a receipt whose tool did what it was asked.</summary>
+	public const ToolStatus Succeeded = ToolStatus.Ok;
+
 	/// <summary>
 	/// Any status other than Ok, Refused or Failed counts as a change, so hung, poisoned, partial
 	/// and unverified edits are treated as having touched the drawing.
