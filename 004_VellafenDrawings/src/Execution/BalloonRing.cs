@@ -1,5 +1,0 @@
-namespace Vellafen.Drawings.Execution;
-
-public static class BalloonRing
-{
-}

@@ -1,5 +1,0 @@
-namespace Vellafen.Drawings.Execution;
-
-public sealed record FlatPatternSource
-{
-}

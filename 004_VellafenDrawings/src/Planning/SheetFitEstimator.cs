@@ -1,5 +1,0 @@
-namespace Vellafen.Drawings.Planning;
-
-public static class SheetFitEstimator
-{
-}

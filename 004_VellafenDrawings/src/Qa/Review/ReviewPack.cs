@@ -1,5 +1,0 @@
-namespace Vellafen.Drawings.Qa.Review;
-
-public sealed class ReviewPack
-{
-}

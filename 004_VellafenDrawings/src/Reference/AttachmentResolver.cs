@@ -1,5 +1,0 @@
-namespace Vellafen.Drawings.Reference;
-
-public sealed class AttachmentResolver
-{
-}
