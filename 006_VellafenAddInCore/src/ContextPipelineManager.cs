@@ -8,14 +8,11 @@ using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Utils;
 using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services;
 using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.AI;
-using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Caching;
-using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Embeddings;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.FeatureTree;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.VectorStore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Logging.Console;
+using Vellafen.Shared;
 using SldWorks = SolidWorks.Interop.sldworks.SldWorks;
 
 namespace Vellafen.AddIn.Core

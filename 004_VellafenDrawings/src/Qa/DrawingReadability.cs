@@ -18,7 +18,7 @@ public static class DrawingReadability
         "separateSymbols", "symbolOnSheet", "textInsideBorder", "noteOffView", "textOffFormat", "notesApart",
         "tableOnSheet", "bomOffTitleBlock", "balloonsClearOfTables", "balloonsApart",
         "reattachDimension", "recreateSection", "fitTitleText",
-    };
+    }.ToReadOnlySet();
 
     /// <summary>The readability corrections that no editing tool can carry out on the sheet.</summary>
     public static readonly IReadOnlySet<string> NoRepairTool = new HashSet<string>(StringComparer.Ordinal)
@@ -26,7 +26,7 @@ public static class DrawingReadability
         "viewInsideSheet", "viewMargin", "viewsApart", "viewOffTitleBlock", "viewOffTable",
         "showFormedPart", "enlargeViews", "raiseTextHeight", "tableOnSheet", "bomOffTitleBlock",
         "separateSymbols", "symbolOnSheet", "reattachDimension", "recreateSection", "fitTitleText",
-    };
+    }.ToReadOnlySet();
 
     public static bool Covers(DrawingRevision revision) => Covers(revision.Action);
 
@@ -35,6 +35,9 @@ public static class DrawingReadability
     public static bool Covers(LayoutIssue issue) => Covers(ActionOf(issue));
 
     public static bool IsWorkable(LayoutIssue issue) => IsWorkable(ActionOf(issue));
+
+    /// <summary>Whether an editing tool can repair the issue: its correction is workable.</summary>
+    public static bool IsRepairable(LayoutIssue issue) => IsWorkable(issue);
 
     /// <summary>
     /// A null action is never covered, so a catalog rule without an action falls outside

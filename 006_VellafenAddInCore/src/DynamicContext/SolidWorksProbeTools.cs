@@ -9,17 +9,11 @@ using Vellafen.AddIn.Core.Registry;
 using Vellafen.AddIn.Core.Telemetry;
 using Vellafen.AddIn.Core.WebSearch;
 using Vellafen.AddIn.Utils;
-using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Drawings;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
-using Vellafen.Drawings.Canva;
-using Vellafen.Drawings.Diagnostics;
 using Vellafen.FeatureEngine.Audit;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Dispatch;
-using Vellafen.FeatureEngine.Ops.Features;
-using Vellafen.FeatureEngine.Results;
-using Vellafen.FeatureEngine.Session;
 using Vellafen.Shared;
 using Microsoft.Extensions.Logging;
 using SolidWorks.Interop.sldworks;
@@ -115,7 +109,6 @@ namespace Vellafen.AddIn.Core.DynamicContext
         private const string BodyCountUnknownNote = " (WARNING: the body enumeration itself failed, so this count is a LOWER BOUND — there may be more bodies than listed. Do not conclude a body is absent from its absence here.)";
         private const int MinimumDistanceEntityCount = 2;
         internal const double MeasureNotApplicable = -1d;
-        internal const string ArcConditionCentreToCentre = "centerToCenter";
         private const string LinearDimensionUnit = "mm";
         private const string AngularDimensionUnit = "deg";
         private const int MaxSnapshotDimensions = 2000;
@@ -253,6 +246,13 @@ namespace Vellafen.AddIn.Core.DynamicContext
         public void BindRunDocument()
         {
             _solidWorksThread.Invoke(RebindRunDocumentToActive);
+        }
+
+        /// <summary>Resets the run checkpoint, then binds the run's document.</summary>
+        public void BeginRun()
+        {
+            ResetRunCheckpoint();
+            BindRunDocument();
         }
 
         /// <summary>
