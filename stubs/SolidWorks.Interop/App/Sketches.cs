@@ -76,8 +76,7 @@ public sealed class Sketch : FeatureNode
         return segment;
     }
 
-    internal string NextSegmentName(string kind) =>
-        kind + (Segments.Count(s => s.KindName == kind) + 1) + "@" + Name;
+    internal string NextSegmentName(string kind) => kind + (Segments.Count(s => s.KindName == kind) + 1);
 }
 
 /// <summary>A point of a sketch (sketch coordinates, metres).</summary>
@@ -114,7 +113,7 @@ public sealed class SketchSegment : StandInObject
         Sketch = sketch;
         Kind = kind;
         KindName = kindName;
-        Name = sketch.NextSegmentName(kindName);
+        _localName = sketch.NextSegmentName(kindName);
         EndPoints = points.ToList();
         Id = [2, ++_ids];
     }
@@ -135,7 +134,10 @@ public sealed class SketchSegment : StandInObject
 
     public string KindName { get; }
 
-    public string Name { get; }
+    private readonly string _localName;
+
+    /// <summary>"Line1@Sketch1": the segment's own name at its sketch's current name.</summary>
+    public string Name => _localName + "@" + Sketch.Name;
 
     /// <summary>Start, end (and for arcs the centre; for ellipses the major and minor points; for splines every point).</summary>
     public List<SketchPoint> EndPoints { get; }
