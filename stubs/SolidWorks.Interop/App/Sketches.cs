@@ -76,7 +76,15 @@ public sealed class Sketch : FeatureNode
         return segment;
     }
 
-    internal string NextSegmentName(string kind) => kind + (Segments.Count(s => s.KindName == kind) + 1);
+    private readonly Dictionary<string, int> _segmentCounters = new();
+
+    /// <summary>"Line1", "Line2", ...: numbers are not reused after a segment is deleted.</summary>
+    internal string NextSegmentName(string kind)
+    {
+        _segmentCounters.TryGetValue(kind, out var n);
+        _segmentCounters[kind] = ++n;
+        return kind + n;
+    }
 }
 
 /// <summary>A point of a sketch (sketch coordinates, metres).</summary>
