@@ -183,6 +183,7 @@ public class FeatureNode : StandInObject
         foreach (var c in json["suppressedIn"]?.AsArray() ?? new JsonArray()) feature._suppressedIn.Add((string)c!);
         foreach (var d in json["dimensions"]?.AsObject() ?? new JsonObject()) feature.AddDimension(d.Key, (double?)d.Value ?? 0);
         foreach (var s in json["sub"]?.AsArray().OfType<JsonObject>() ?? []) feature.SubFeatures.Add(FromJson(doc, s));
+        (feature as Sketch)?.ReadSegments(json);
         foreach (var d in json["data"]?.AsObject() ?? new JsonObject())
         {
             if (d.Value is not JsonValue v) continue;

@@ -1,6 +1,7 @@
 // Stand-in for SolidWorks (the host CAD system, not rebuilt): a plain in-memory application, not the real one.
 // Sketches: the sketch manager that opens and closes a sketch on the selected plane, the sketch feature with its
 // segments and points, and the segments the Create* calls draw (sketch coordinates in metres, as given).
+using System.Text.Json.Nodes;
 using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks.StandIn;
@@ -40,6 +41,37 @@ public sealed class Sketch : FeatureNode
         }
         const double tolerance = 1e-7;
         return ends.All(p => ends.Count(q => Math.Abs(q.X - p.X) < tolerance && Math.Abs(q.Y - p.Y) < tolerance && Math.Abs(q.Z - p.Z) < tolerance) % 2 == 0);
+    }
+
+    internal override JsonObject ToJson()
+    {
+        var json = base.ToJson();
+        json["plane"] = Plane?.Name;
+        json["segments"] = new JsonArray(Segments.Select(segment => (JsonNode)new JsonObject
+        {
+            ["kind"] = (int)segment.Kind,
+            ["name"] = segment.KindName,
+            ["construction"] = segment.ConstructionGeometry,
+            ["radius"] = segment.Radius,
+            ["circle"] = segment.Circle,
+            ["points"] = new JsonArray(segment.EndPoints.Select(p => (JsonNode)new JsonArray(p.X, p.Y, p.Z)).ToArray()),
+        }).ToArray());
+        return json;
+    }
+
+    internal void ReadSegments(JsonObject json)
+    {
+        Plane = Doc.FeatureByName((string?)json["plane"] ?? "");
+        foreach (var s in json["segments"]?.AsArray().OfType<JsonObject>() ?? [])
+        {
+            var points = (s["points"]?.AsArray().OfType<JsonArray>() ?? []).Select(p => new SketchPoint(this, (double?)p[0] ?? 0, (double?)p[1] ?? 0, (double?)p[2] ?? 0)).ToArray();
+            Segments.Add(new SketchSegment(this, (swSketchSegments_e)((int?)s["kind"] ?? 0), (string?)s["name"] ?? "Line", points)
+            {
+                ConstructionGeometry = (bool?)s["construction"] ?? false,
+                Radius = (double?)s["radius"] ?? 0,
+                Circle = (int?)s["circle"] ?? 0,
+            });
+        }
     }
 
     internal string NextDimensionName() => "D" + (Dimensions.Count + 1);
