@@ -13,6 +13,8 @@ public static class NewerBclMembers
         public static double Pi => Math.PI;
 
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+
+        public static double Hypot(double x, double y) => Math.Sqrt(x * x + y * y);
     }
 
     extension(System.IO.Path)
