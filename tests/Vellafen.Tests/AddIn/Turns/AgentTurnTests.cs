@@ -1,0 +1,173 @@
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using SolidWorks.Interop.sldworks;
+using Vellafen.AddIn.Core;
+using Vellafen.AddIn.Core.Bedrock;
+using Vellafen.AddIn.Core.Bridge;
+using Vellafen.AddIn.Core.Governance;
+using Vellafen.AddIn.Core.SolidWorksAutomation;
+using VellafenCloud;
+using Xunit;
+
+namespace Vellafen.Tests.AddIn.Turns;
+
+/// <summary>
+/// The chat and model-change turns through BridgeMessageHandler.HandleAsync, as the pane sends them, against the
+/// hosted-API stand-in (its model answers "tool: NAME {json}" with that tool call) and a part open in the
+/// SolidWorks stand-in. The test's bridge is the page's side: it records every envelope the add-in sends.
+/// </summary>
+[Collection("add-in turns")]
+public sealed class AgentTurnTests : IDisposable
+{
+    private const string Email = "ann@example.test";
+    private const string Password = "correct horse";
+
+    private readonly CloudServer _cloud;
+    private readonly SldWorksApplication _app = new();
+    private readonly IModelDoc2 _part;
+    private readonly ContextPipelineManager _pipeline;
+    private readonly BridgeMessageHandler _handler;
+    private readonly Page _page = new();
+
+    public AgentTurnTests()
+    {
+        var settings = new CloudSettings();
+        settings.Accounts.Add(new CloudAccount { Email = Email, Password = Password, Name = "Ann" });
+        _cloud = new CloudServer(settings);
+        _cloud.Start();
+        Environment.SetEnvironmentVariable("VELLAFEN_API_BASE_URL", _cloud.BaseUrl);
+
+        var errors = 0;
+        var warnings = 0;
+        _part = ((ISldWorks)_app).OpenDoc6(
+            Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
+
+        _pipeline = new ContextPipelineManager(_app, NullLoggerFactory.Instance);
+        _pipeline.SetUiInvokeTarget(new InlineThread());
+        _handler = new BridgeMessageHandler(
+            VellafenBedrockClientFactory.Create(), null, ProtectedPathTurnGate.Unarmed(), null);
+        _handler.AttachSolidWorks(new MacroExecutor(_app));
+        _handler.SetContextPipelineManager(_pipeline);
+        _pipeline.InitializeAsync().GetAwaiter().GetResult();
+
+        Send("auth-signin", new JObject { ["email"] = Email, ["password"] = Password }).GetAwaiter().GetResult();
+    }
+
+    public void Dispose()
+    {
+        _pipeline.Dispose();
+        _cloud.Dispose();
+    }
+
+    [Fact]
+    public async Task A_chat_message_streams_its_answer_and_ends_with_a_chat_response()
+    {
+        var id = await Send("chat-message", new JObject { ["text"] = "What is a fillet?", ["mode"] = "ask" });
+
+        Assert.Contains(_page.Sent(id), e => e.Type == "agent-token");
+        var response = _page.Sent(id).Last(e => e.Type == "chat-response");
+        Assert.Contains("What is a fillet?", (string?)response.Payload["text"]);
+    }
+
+    [Fact]
+    public async Task Generate_macro_on_a_plan_without_the_agent_gets_the_upgrade_reply_and_changes_nothing()
+    {
+        var id = await Send("generate-macro", new JObject
+        {
+            ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent",
+        });
+
+        var response = _page.Sent(id).Single(e => e.Type == "chat-response");
+        Assert.True((bool?)response.Payload["upgradeRequired"]);
+        Assert.Null(FirstFeatureOfType("ProfileFeature"));
+    }
+
+    [Fact]
+    public async Task Generate_macro_on_an_agent_plan_runs_the_tools_the_model_asks_for_against_the_open_part()
+    {
+        _cloud.SetPlan(Email, "standard");
+
+        var first = await Send("generate-macro", new JObject { ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent" });
+        var sketch = FirstFeatureOfType("ProfileFeature");
+        Assert.NotNull(sketch);
+        Assert.Contains(_page.Sent(first), e => e.Type == "agent-tool");
+
+        var second = await Send("generate-macro", new JObject
+        {
+            ["text"] = "tool: create_boss_extrude " + new JObject { ["sketchName"] = sketch!.Name, ["depthMm"] = 10 }.ToString(Newtonsoft.Json.Formatting.None),
+            ["mode"] = "agent",
+        });
+
+        Assert.NotNull(FirstFeatureOfType("Extrusion"));
+        var response = _page.Sent(second).Last(e => e.Type == "chat-response");
+        Assert.Contains("create_boss_extrude", response.Payload.ToString());
+    }
+
+    [Fact]
+    public async Task Approve_action_resumes_the_parked_turn_under_its_own_request()
+    {
+        _cloud.SetPlan(Email, "standard");
+
+        var parked = await Send("generate-macro", new JObject
+        {
+            ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent", ["reviewMode"] = true,
+        });
+        Assert.Contains(_page.Sent(parked), e => e.Type is "agent-approval-request" or "agent-review-pending");
+        Assert.Null(FirstFeatureOfType("ProfileFeature"));
+
+        await Send("approve-action", new JObject { ["requestId"] = parked });
+
+        Assert.NotNull(FirstFeatureOfType("ProfileFeature"));
+        Assert.Contains(_page.Sent(parked), e => e.Type == "chat-response");
+    }
+
+    private const string SketchInput =
+        "{\"plane\":\"front\",\"entities\":[{\"type\":\"rectangle\",\"x1\":0,\"y1\":0,\"x2\":40,\"y2\":20}]}";
+
+    private async Task<string> Send(string type, JObject payload)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        await _handler.HandleAsync(new BridgeEnvelope { Type = type, RequestId = id, Payload = payload }, _page);
+        return id;
+    }
+
+    private IFeature? FirstFeatureOfType(string typeName)
+    {
+        for (var feature = _part.FirstFeature() as IFeature; feature != null; feature = feature.GetNextFeature() as IFeature)
+            if (feature.GetTypeName2() == typeName) return feature;
+        return null;
+    }
+
+    /// <summary>The page's side of the bridge: keeps every envelope the add-in sends.</summary>
+    private sealed class Page : IWebViewBridge
+    {
+        private readonly ConcurrentQueue<BridgeEnvelope> _sent = new();
+
+        public Task SendAsync(BridgeEnvelope envelope)
+        {
+            _sent.Enqueue(envelope);
+            return Task.CompletedTask;
+        }
+
+        public IReadOnlyList<BridgeEnvelope> Sent(string requestId) =>
+            _sent.Where(e => e.RequestId == requestId).ToList();
+    }
+
+    /// <summary>SolidWorks' UI thread for the test: work asked of it runs on the caller's thread.</summary>
+    private sealed class InlineThread : ISynchronizeInvoke
+    {
+        public bool InvokeRequired => false;
+
+        public IAsyncResult BeginInvoke(Delegate method, object?[]? args)
+        {
+            var result = method.DynamicInvoke(args);
+            return Task.FromResult(result);
+        }
+
+        public object? EndInvoke(IAsyncResult result) => ((Task<object?>)result).Result;
+
+        public object? Invoke(Delegate method, object?[]? args) => method.DynamicInvoke(args);
+    }
+}
