@@ -56,7 +56,7 @@ namespace Vellafen.AddIn.Core.Bridge
             // refused and nothing is planned.
             await SignedInWork.RunAsync(scope,
                 $"reading the references picked for '{standardId}'",
-                () => PlanStandardReferencesAsync(bridge, envelope.RequestId, picked),
+                () => PlanStandardReferencesAsync(bridge, envelope.RequestId, scope, picked),
                 () => RefuseSignInAsync(bridge, envelope)).ConfigureAwait(false);
         }
 

@@ -169,7 +169,7 @@ namespace Vellafen.AddIn.Core.Bridge
       try
       {
         var learned = DrawingReferenceLearnOutcome.Of(
-          await AutoLearnStandardAsync(bridge, stored, scope, terms).ConfigureAwait(false), attached);
+          await AutoLearnAsync(bridge, stored, scope, terms).ConfigureAwait(false), attached);
         return new PickLearn(learned, DrawingReferenceAddPolicy.LearnStateOf(learned))
         {
           LeftModified = PartsSaved.ModifiedSince(learning)
