@@ -8,12 +8,17 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using Vellafen.AddIn.Core.Auth;
+using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
 using Vellafen.AddIn.Utils;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
+using Vellafen.AddIn.Core.Usage;
 using Vellafen.Drawings.Contracts;
+using Vellafen.Drawings.Agent;
+using Vellafen.Drawings.Execution;
+using Vellafen.Drawings.Execution.Toolbox;
 using Vellafen.Drawings.Planning;
 using Vellafen.Drawings.Reference;
 using Vellafen.Drawings.Session;
@@ -48,6 +53,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
     {
         var requestId = envelope.RequestId;
         var owned = RegisterRequestCancellation(requestId, out var ct);
+        using var trace = AgentTraceContext.Enter(ChatOf(envelope), "drawings", traceInput);
         Logger.Info($"[Bridge] drawing turn {requestId} started ({envelope.Type}): \"{traceInput}\"");
         try
         {
@@ -130,6 +136,64 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         DrawingRequest request,
         AssemblyBatchSelection scope = null) =>
         BatchDrawingGenerationWork(bridge, envelope, swApp, extractor, uiTarget, transcript, modelPath, ct, request, scope);
+
+    /// <summary>
+    /// The agent engine (<c>VELLAFEN_DRAWINGS_ENGINE=Agent</c>): the drawings agent loop runs the turn with its
+    /// tools on the SolidWorks thread, and its ending is said in the chat.
+    /// </summary>
+    private async Task RunDrawingsAgentTurnAsync(
+        BridgeEnvelope envelope,
+        IWebViewBridge bridge,
+        IModelTurnClient chatClient,
+        ISldWorks swApp,
+        FeatureTreeExtractor extractor,
+        ISynchronizeInvoke uiTarget,
+        string chatId,
+        DrawingChatTranscript transcript,
+        DrawingRequest request,
+        CancellationToken ct)
+    {
+        var requestId = envelope.RequestId;
+        var modelId = DrawingModelIdOrDefault(envelope);
+        var chat = ChatDrawingOf(swApp, chatId);
+        var call = new DrawingsAgentCall(envelope, bridge, swApp, extractor, uiTarget, chat, modelId);
+        var skills = new DrawingsAgentSkills(this, call);
+        var catalog = DrawingOpCatalog.Default;
+        using var host = DrawingsTurnHost.Open(new DrawingsTurnSetup(
+            DrawingsSolidWorks.Over(SolidWorksThread, () => swApp, extractor),
+            skills,
+            skills,
+            _drawingSessions.GroupsOf(chatId),
+            DrawingsAgentOffer.For(catalog, WrapperResolver.LoadEmbeddedManifest()),
+            catalog,
+            progress => SendDrawingsAgentProgress(bridge, requestId, progress),
+            notice => Announce(bridge, requestId, transcript, notice),
+            refusal => Announce(bridge, requestId, transcript, refusal),
+            (from, to) => Logger.Info($"[DrawingsAgent] the drawing moved from '{from}' to '{to}'."))
+        {
+            DrawingPath = chat.Target.Path,
+            ModelPath = chat.ModelPath ?? TurnTargetModel(envelope, swApp, uiTarget),
+            NoDrawing = "No drawing is open. Open a drawing, or ask me to make one of the open part or assembly.",
+            Defaults = _drawingDefaults.Family
+        });
+
+        var tokens = new DrawingTokenStream(bridge, requestId);
+        var pane = new DrawingsAgentPane(tokens.Send,
+            (name, input, output, success, error, startMs, stepIndex) =>
+                AgentTraceContext.Current?.AddSpan(name, input, output, success, error, startMs,
+                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), stepIndex, "drawings"),
+            () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        var turn = new DrawingsAgentTurn(modelId, WordsOfTheRequest(envelope), DrawingsAuthorityOf(envelope))
+        {
+            Conversation = transcript.RenderForPrompt(),
+            ActiveDocType = chat.Target.Kind.ToString(),
+            ActiveDocName = Path.GetFileName(chat.Target.Path),
+        };
+        var outcome = await new DrawingsAgentLoop(chatClient, new BedrockToolRoundTransport())
+            .RunAsync(turn, host, pane, ct).ConfigureAwait(false);
+        var changes = outcome.Rounds.Sum(round => round.Calls.Count(c => c.ChangedDrawing));
+        await AnswerDrawingsAgentTurnAsync(envelope, bridge, transcript, outcome, changes, null).ConfigureAwait(false);
+    }
 
     // ------------------------------------------------------------------
     // Standards settings routes whose work their siblings do
