@@ -1,0 +1,157 @@
+using System.Collections.Concurrent;
+using Newtonsoft.Json.Linq;
+using SolidWorks.Interop.sldworks;
+using Vellafen.AddIn.Core;
+using Vellafen.AddIn.Core.Bedrock;
+using Vellafen.AddIn.Core.Bridge;
+using Vellafen.AddIn.Core.SolidWorksAutomation;
+using VellafenCloud;
+using Xunit;
+
+namespace Vellafen.Tests.AddIn.Drawings;
+
+/// <summary>
+/// The drawing turns and the drawing-standard settings through BridgeMessageHandler.HandleAsync, against the
+/// stand-in for the hosted API and the SolidWorks stand-in, with the pane's side played by a recording bridge.
+/// </summary>
+[Collection("VELLAFEN_API_BASE_URL")]
+public sealed class DrawingTurnsTests : IDisposable
+{
+    private const string Email = "dee@example.test";
+    private const string Password = "drafting table";
+
+    private readonly CloudServer _server;
+    private readonly string? _baseUrlBefore = Environment.GetEnvironmentVariable("VELLAFEN_API_BASE_URL");
+    private readonly RecordingBridge _pane = new();
+    private readonly BridgeMessageHandler _handler;
+
+    public DrawingTurnsTests()
+    {
+        var settings = new CloudSettings();
+        settings.Accounts.Add(new CloudAccount { Email = Email, Password = Password, Name = "Dee" });
+        _server = new CloudServer(settings);
+        _server.Start();
+        Environment.SetEnvironmentVariable("VELLAFEN_API_BASE_URL", _server.BaseUrl);
+        _handler = new BridgeMessageHandler(VellafenBedrockClientFactory.Create());
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("VELLAFEN_API_BASE_URL", _baseUrlBefore);
+        _server.Dispose();
+    }
+
+    private async Task<JObject> SendAsync(string type, JObject payload, string answerType)
+    {
+        var requestId = Guid.NewGuid().ToString("N");
+        await _handler.HandleAsync(new BridgeEnvelope { Type = type, RequestId = requestId, Payload = payload }, _pane);
+        return _pane.Sent.LastOrDefault(e => e.RequestId == requestId && e.Type == answerType)?.Payload
+               ?? throw new Xunit.Sdk.XunitException($"'{type}' was not answered with '{answerType}'.");
+    }
+
+    private Task SignInAsync() =>
+        _handler.HandleAsync(new BridgeEnvelope
+        {
+            Type = "auth-signin",
+            RequestId = Guid.NewGuid().ToString("N"),
+            Payload = new JObject { ["email"] = Email, ["password"] = Password }
+        }, _pane);
+
+    /// <summary>A part open in the SolidWorks stand-in, with the add-in attached to it as the host attaches it.</summary>
+    private ISldWorks OpenPartInSolidWorks()
+    {
+        var app = new SldWorksApplication();
+        _handler.AttachSolidWorks(new MacroExecutor(app.Sw));
+        _handler.SetContextPipelineManager(new ContextPipelineManager(app.Sw, Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance));
+        int errors = 0, warnings = 0;
+        var path = Path.Combine(Path.GetTempPath(), "Bracket-" + Guid.NewGuid().ToString("N") + ".SLDPRT");
+        Assert.NotNull(((ISldWorks)app.Sw).OpenDoc6(path, 1, 0, "", ref errors, ref warnings));
+        return app.Sw;
+    }
+
+    [Fact]
+    public async Task The_standards_routes_create_list_rename_activate_deactivate_delete_and_select_a_template()
+    {
+        _server.SetPlan(Email, "enterprise");
+        await SignInAsync();
+
+        var created = await SendAsync("settings-standard-create", new JObject { ["name"] = "Shop floor", ["activate"] = false },
+            "settings-standard-result");
+        Assert.True((bool)created["success"]!);
+        var id = (string)created["standardId"]!;
+
+        var listed = await SendAsync("settings-standards-list", new JObject(), "settings-standards");
+        Assert.True((bool)listed["available"]!);
+        Assert.Contains(id, listed.ToString());
+
+        Assert.True((bool)(await SendAsync("settings-standard-rename", new JObject { ["standardId"] = id, ["name"] = "Machine shop" },
+            "settings-standard-result"))["success"]!);
+        Assert.True((bool)(await SendAsync("settings-standard-activate", new JObject { ["standardId"] = id },
+            "settings-standard-result"))["success"]!);
+
+        var template = await SendAsync("settings-template-select",
+            new JObject { ["standardId"] = id, ["artifactId"] = null, ["choice"] = "defaults" }, "settings-template-result");
+        Assert.True((bool)template["success"]!);
+        Assert.Equal("defaults", (string)template["choice"]!);
+
+        Assert.True((bool)(await SendAsync("settings-standard-deactivate", new JObject(),
+            "settings-standard-result"))["success"]!);
+        Assert.True((bool)(await SendAsync("settings-standard-delete", new JObject { ["standardId"] = id },
+            "settings-standard-result"))["success"]!);
+        Assert.DoesNotContain(id, (await SendAsync("settings-standards-list", new JObject(), "settings-standards")).ToString());
+    }
+
+    [Fact]
+    public async Task A_standard_name_over_the_limit_is_refused_without_reaching_the_server()
+    {
+        await SignInAsync();
+        var refused = await SendAsync("settings-standard-create", new JObject { ["name"] = new string('x', 500) },
+            "settings-standard-result");
+        Assert.False((bool)refused["success"]!);
+        Assert.Equal("invalid_name", (string)refused["error"]!);
+    }
+
+    [Fact]
+    public async Task A_drawing_chat_without_the_drawings_capability_answers_with_the_upgrade_reply()
+    {
+        _server.SetPlan(Email, "professional");
+        await SignInAsync();
+        OpenPartInSolidWorks();
+
+        var reply = await SendAsync("drawing-chat", new JObject { ["text"] = "Make a drawing of the open part" }, "chat-response");
+        Assert.True((bool)reply["upgradeRequired"]!);
+        Assert.Equal("drawings", (string)reply["mode"]!);
+    }
+
+    [Fact]
+    public async Task A_drawing_chat_draws_the_open_part_into_a_drawing_and_a_review_of_it_returns_findings()
+    {
+        _server.SetPlan(Email, "enterprise");
+        await SignInAsync();
+        var solidWorks = OpenPartInSolidWorks();
+
+        await SendAsync("drawing-chat", new JObject { ["text"] = "Make a drawing of the open part" }, "chat-response");
+        var drawing = ((object[])solidWorks.GetDocuments()).OfType<IModelDoc2>()
+            .SingleOrDefault(doc => doc.GetType() == 3);
+        Assert.NotNull(drawing);
+        Assert.True(File.Exists(drawing!.GetPathName()), "the drawing of the open part was saved");
+
+        var review = await SendAsync("drawing-chat", new JObject { ["text"] = "Review this drawing" }, "chat-response");
+        Assert.False(string.IsNullOrWhiteSpace(review.ToString()));
+        Assert.Contains("finding", review.ToString(), StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>The pane's side of the bridge: records every envelope the add-in sends.</summary>
+    private sealed class RecordingBridge : IWebViewBridge
+    {
+        private readonly ConcurrentQueue<BridgeEnvelope> _sent = new();
+
+        public IReadOnlyList<BridgeEnvelope> Sent => _sent.ToArray();
+
+        public Task SendAsync(BridgeEnvelope envelope)
+        {
+            _sent.Enqueue(envelope);
+            return Task.CompletedTask;
+        }
+    }
+}
