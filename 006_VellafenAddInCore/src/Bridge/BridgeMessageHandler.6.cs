@@ -375,7 +375,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
 
         var subsystem = AgentPlanSubsystem(call);
         var plan = await subsystem.PlanAsync(modelPath, ProgressTo(call.Bridge, call.Envelope.RequestId), request, ct,
-            authoredBy: await SignedInDrawnByAsync().ConfigureAwait(false), scopeKey: ChatScopeOf(call.Envelope)).ConfigureAwait(false);
+            drawnBy: await SignedInDrawnByAsync().ConfigureAwait(false), chatScope: ChatScopeOf(call.Envelope)).ConfigureAwait(false);
 
         // Tells the user which standard the plan used, noting a recreate request or a replica
         // miss.
