@@ -294,17 +294,12 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
                 return;
             }
 
-            var scope = new DrawingArtifactScope(standardId, account, lease);
-            foreach (var (id, path) in pickedById)
-            {
-                lease.Ended.ThrowIfCancellationRequested();
-                var fileName = Path.GetFileName(path);
-                await DrawingStandardWire.PushStatusAsync(bridge, scope, id, fileName, "uploading").ConfigureAwait(false);
-                var artifactId = await standards.UploadReferenceFileAsync(standardId,
-                    Vellafen.Drawings.Reference.DrawingFingerprint.FromFile(path), fileName, path, lease.Ended).ConfigureAwait(false);
-                await DrawingStandardWire.PushStatusAsync(bridge, scope, id, fileName,
-                    artifactId != null ? "saved" : "failed", artifactId != null ? null : "upload_failed").ConfigureAwait(false);
-            }
+            // The pane already holds an id for each picked file; every status is pushed under it.
+            var attachmentIds = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var (id, path) in pickedById) attachmentIds[path] = id;
+            var uploads = await UploadPickAsync(bridge, new DrawingArtifactScope(standardId, account, lease),
+                pickedById.Select(picked => picked.path).ToList(), attachmentIds).ConfigureAwait(false);
+            Logger.Info($"[Bridge] {uploads.Count} picked reference file(s) went up to standard '{standardId}'.");
             ActiveStandard.Invalidate();
         }
         catch (OperationCanceledException) when (lease.Ended.IsCancellationRequested)
