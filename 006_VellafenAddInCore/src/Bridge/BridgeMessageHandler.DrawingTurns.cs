@@ -26,7 +26,8 @@ using Vellafen.Drawings.Session;
 namespace Vellafen.AddIn.Core.Bridge;
 
 /// <summary>
-/// The drawing turns' own frame (one cancellable run per request, its failure said in the turn's words),
+/// The drawing turns' own frame (one cancellable run per request; a usage cap said as the limit reply, any other
+/// failure in the turn's words),
 /// the standards routes that only forward to their siblings, and the learning helpers the settings
 /// handlers call.
 /// </summary>
@@ -58,6 +59,11 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         try
         {
             await work(ct).ConfigureAwait(false);
+        }
+        catch (UsageLimitException ex)
+        {
+            // A cap reached partway through is said as the limit reply, not as a failed drawing.
+            await SendLimitReachedAsync(bridge, requestId, ChatOf(envelope), ex.Info).ConfigureAwait(false);
         }
         catch (Exception ex) when (DrawingTurnStop.Describes(ex) || ct.IsCancellationRequested)
         {
