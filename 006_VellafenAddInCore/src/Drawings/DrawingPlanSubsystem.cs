@@ -200,10 +200,10 @@ public sealed class DrawingPlanSubsystem : IDrawingSubsystem
         Task.FromResult(OnTheThread("showing '" + Path.GetFileName(drawingPath) + "'", () =>
         {
             // Open already: brought to the front, its own work left alone.
-            if (OpenDocument.At(_swApp, drawingPath) is not null)
+            if (OpenDocument.At(_swApp, drawingPath) is { } open)
             {
                 int activated = 0;
-                _swApp.ActivateDoc3(drawingPath, false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref activated);
+                _swApp.ActivateDoc3(open.GetTitle(), false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref activated);
                 return false;
             }
             Opened(drawingPath);
