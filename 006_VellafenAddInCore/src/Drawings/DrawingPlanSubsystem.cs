@@ -79,16 +79,27 @@ public sealed class DrawingPlanSubsystem : IDrawingSubsystem
         if (string.IsNullOrWhiteSpace(modelPath) || !File.Exists(modelPath))
             return DrawingPlanResult.Fail(ModelGone(modelPath ?? ""));
 
-        // The learned standard is the one the chat settled on, else the account's active standard; without
-        // either the family the asking carries is drawn to.
-        var standard = chatScope?.Standard ?? await ActiveStandardAsync(cancellationToken).ConfigureAwait(false);
-        var builtIn = standard is null ? new DrawingStandardChoice.BuiltIn(Asking.Defaults, null, DefaultsBecause.NoReference) : null;
-        standard ??= CompanyDrawingStandard.BuiltIn(Asking.Defaults);
-        if (builtIn is not null) onStep?.Invoke(DrawingSteps.PlanningWithDefaults(Asking.Defaults));
-
         onStep?.Invoke(DrawingSteps.ReadingFile(Path.GetFileName(modelPath)));
         cancellationToken.ThrowIfCancellationRequested();
         var model = ReadModel(modelPath, configuration);
+
+        // The learned standard is the one the chat settled on, else the account's active standard. Without
+        // either, the asking decides: the family answered, the defaults, or a question that pauses the turn.
+        var standard = chatScope?.Standard ?? await ActiveStandardAsync(cancellationToken).ConfigureAwait(false);
+        DrawingStandardChoice.BuiltIn? builtIn = null;
+        if (standard is null)
+        {
+            var partType = DrawingPartTypes.Normalize(model.PartTypeGuess);
+            var choice = RuleScopes.ForPartType(partType) is null
+                ? null
+                : DrawingStandardAskPolicy.Choose(null!, partType, Path.GetFileName(modelPath), Array.Empty<string>(),
+                    Array.Empty<PartTypeReadiness>(), string.Empty, Asking, new ReferenceHint(Path.GetFileName(modelPath), null!), _ => true);
+            if (choice is DrawingStandardChoice.Asks asks)
+                return new DrawingPlanResult { Outcome = "needs_input", Ask = asks.Ask, Message = "The drawing waits for its standard to be chosen." };
+            builtIn = choice as DrawingStandardChoice.BuiltIn ?? new DrawingStandardChoice.BuiltIn(Asking.Defaults, null, DefaultsBecause.NoReference);
+            standard = CompanyDrawingStandard.BuiltIn(builtIn.Family);
+            onStep?.Invoke(DrawingSteps.PlanningWithDefaults(builtIn.Family));
+        }
 
         var plan = new DrawingPlanner().Plan(standard, model, today: DateTime.Today, request: request, drawnBy: drawnBy);
         // The program the drawing is run from, compiled against the model just read; the plan carries its views.

@@ -129,6 +129,9 @@ public sealed class DrawingTurnsTests : IDisposable
         _server.SetPlan(Email, "enterprise");
         await SignInAsync();
         var solidWorks = OpenPartInSolidWorks();
+        // An active standard, so the drawing is planned to it rather than pausing to ask for one.
+        Assert.True((bool)(await SendAsync("settings-standard-create", new JObject { ["name"] = "Shop floor" },
+            "settings-standard-result"))["success"]!);
 
         await SendAsync("drawing-chat", new JObject { ["text"] = "Make a drawing of the open part" }, "chat-response");
         var drawing = ((object[])solidWorks.GetDocuments()).OfType<IModelDoc2>()
