@@ -8,7 +8,7 @@ using Vellafen.Shared;
 
 namespace Vellafen.FeatureEngine.Audit;
 
-public sealed class AuditFileWriter : IOperationAuditSink
+public class AuditFileWriter : IOperationAuditSink
 {
     /// <summary>
     /// Static so every writer instance in the process serialises appends, even when two target the
@@ -426,7 +426,7 @@ public sealed class AuditFileWriter : IOperationAuditSink
     public static AuditFileWriter WritingTo(string filePath)
         => new(Path.GetDirectoryName(filePath)!, Path.GetFileName(filePath));
 
-    private string BuildFilePath(DateTimeOffset ts)
+    protected virtual string BuildFilePath(DateTimeOffset ts)
     {
         return Path.Combine(_directory, _fileName ?? $"vellafen-build-{AuditStamp.Day(ts)}.jsonl");
     }

@@ -97,7 +97,7 @@ public static class BatchCollateralBreakage
         // is not reported.
         return new BatchCollateralBreakageResult(
             after.Diagnostics
-                .Where(d => d.Origin == FeatureDiagnosticOrigin.Diagnosed
+                .Where(d => d.Origin == RebuildErrorOrigin.PartFeature
                             && !d.IsWarning
                             && !edited.Contains(Normalize(d.FeatureName))
                             && !baseline.Contains(Normalize(d.FeatureName)))

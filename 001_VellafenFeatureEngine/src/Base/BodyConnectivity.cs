@@ -1,5 +1,6 @@
 using Vellafen.FeatureEngine.Evidence;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Vellafen.FeatureEngine.Base;
 

@@ -31,9 +31,9 @@ public static class FeatureErrorAttribution
         if (errorBaseline.Any(d => string.Equals(Normalize(d.FeatureName), target, StringComparison.OrdinalIgnoreCase)))
             return false;
 
-        // Only a non-warning diagnostic of Error origin counts as blocking.
+        // Only a non-warning diagnostic of PartFeature origin counts as blocking.
         return after.Any(d =>
-            d.Origin == RebuildDiagnosticOrigin.Error
+            d.Origin == RebuildErrorOrigin.PartFeature
             && !d.IsWarning
             && string.Equals(Normalize(d.FeatureName), target, StringComparison.OrdinalIgnoreCase));
     }

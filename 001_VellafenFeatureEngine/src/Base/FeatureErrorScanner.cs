@@ -57,7 +57,7 @@ namespace Vellafen.FeatureEngine.Base
                 // in both cases.
                 return errorCode == 0
                     ? FeatureErrorState.Clean
-                    : (bWarning ? FeatureErrorState.CleanWithWarning : FeatureErrorState.Blocking);
+                    : (bWarning ? FeatureErrorState.Warning : FeatureErrorState.Blocking);
             }
             catch (System.Exception ex)
             {
@@ -95,7 +95,7 @@ namespace Vellafen.FeatureEngine.Base
         /// <summary>
         /// Delete a named feature. <paramref name="absorbed"/> decides what happens to the sketch a
         /// body command (extrude/sweep/revolve/loft) absorbed into the feature:
-        /// <see cref="AbsorbedSubFeatures.Delete"/> to remove it along with the feature, or
+        /// <see cref="AbsorbedSubFeatures.Remove"/> to remove it along with the feature, or
         /// <see cref="AbsorbedSubFeatures.Keep"/> to leave it in the model.
         /// </summary>
         public static void TryDeleteFeatureByName(IModelDoc2 doc, string featureName,

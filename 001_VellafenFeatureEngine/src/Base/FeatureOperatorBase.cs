@@ -289,7 +289,7 @@ public abstract class FeatureOperatorBase<TSpec> : IFeatureOperation<TSpec>
         .WithRollbackReceipt(new RollbackReceipt
         {
             Attempted = true,
-            State = failed.Count == 0 ? VerificationState.Verified : VerificationState.Mismatch,
+            State = failed.Count == 0 ? VerificationState.VerifiedChanged : VerificationState.VerificationFailed,
             Summary = summary,
             Restored = restored,
             Remaining = failed,

@@ -95,8 +95,8 @@ public static class GeometryStateCapture
                 Bodies: 0,
                 Faces: 0,
                 Edges: 0,
-                GeometricVolumeM3: TryGetSolidVolumeM3(doc),
-                NoGeometryRead: false,
+                VolumeM3: TryGetSolidVolumeM3(doc),
+                CountsKnown: false,
                 BodyExtents: null,
                 NewBodySeparation: null,
                 Unread: null);
@@ -111,8 +111,8 @@ public static class GeometryStateCapture
                 Bodies: 0,
                 Faces: 0,
                 Edges: 0,
-                GeometricVolumeM3: TryGetSolidVolumeM3(doc),
-                NoGeometryRead: false,
+                VolumeM3: TryGetSolidVolumeM3(doc),
+                CountsKnown: false,
                 BodyExtents: null,
                 NewBodySeparation: null,
                 Unread: null);
@@ -127,8 +127,8 @@ public static class GeometryStateCapture
                 Edges: 0,
                 // A part with no bodies is empty rather than unmeasured: zero volume
                 // is true.
-                GeometricVolumeM3: EmptyPartVolumeM3,
-                NoGeometryRead: true,
+                VolumeM3: EmptyPartVolumeM3,
+                CountsKnown: true,
                 BodyExtents: null,
                 NewBodySeparation: null,
                 Unread: null);
@@ -146,8 +146,8 @@ public static class GeometryStateCapture
             Bodies: bodies.Length,
             Faces: faceTotal,
             Edges: edgeTotal,
-            GeometricVolumeM3: TryGetSolidVolumeM3(doc),
-            NoGeometryRead: !unread.Any,
+            VolumeM3: TryGetSolidVolumeM3(doc),
+            CountsKnown: !unread.Any,
             BodyExtents: extents,
             NewBodySeparation: null,
             Unread: unread.Faults);

@@ -18,7 +18,7 @@ public static class SketchEditReadback
         string countedThing = "segment")
     {
         // No receipt at all when the caller declared no change, so there is nothing to confirm.
-        if (expectation == SketchChangeExpectation.NoneExpected)
+        if (expectation == SketchChangeExpectation.None)
             return null;
 
         // A negative count means the read failed. Null is returned rather than a reading built on
@@ -40,7 +40,7 @@ public static class SketchEditReadback
             _ => false
         };
 
-        var receipt = MutationReceipt.Pending(toolName, mutationStarted: true);
+        var receipt = MutationReceipt.Pending(toolName, claimedSuccess: true);
 
         var reading = new VerificationEvidence
         {

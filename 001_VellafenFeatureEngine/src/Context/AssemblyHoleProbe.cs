@@ -337,9 +337,9 @@ public static class AssemblyHoleProbe
                                      new[] { Math.Round( centroidAsm.X, 3 ), Math.Round( centroidAsm.Y, 3 ), Math.Round( centroidAsm.Z, 3 ) },
                                      pid,
                                      farEndCapped,
-                                     SeedName: string.IsNullOrWhiteSpace( seedName ) ? null : seedName,
-                                     SeedType: string.IsNullOrWhiteSpace( seedType ) ? null : seedType,
-                                     Sweep: OpeningWalls.SweepOf(
+                                     OwningFeatureName: string.IsNullOrWhiteSpace( seedName ) ? null : seedName,
+                                     OwningFeatureType: string.IsNullOrWhiteSpace( seedType ) ? null : seedType,
+                                     WallSweepRadians: OpeningWalls.SweepOf(
                                          SurfaceClassificationReader.TryReadUvBounds( face ) ) );
         }
         catch { return null; }

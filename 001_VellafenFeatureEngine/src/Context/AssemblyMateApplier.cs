@@ -182,7 +182,7 @@ public static class AssemblyMateApplier
     private static bool TrySelectEntity(object entity, bool append)
     {
         if (entity is IEntity ent)
-            return ent.Select4(Append: append, Data: null);
+            return ent.Select4(append, null);
         // Entities that do not expose IEntity through the typed interop are tried through late
         // binding instead of being rejected.
         return LateBoundSelection.TrySelect4LateBound(entity, append);
@@ -217,7 +217,7 @@ public static class AssemblyMateApplier
             // Select4 that returns false does not fall through.
             return (entity as IEntity
                     ?? (entity as IFace2) as IEntity
-                    ?? (entity as IEdge) as IEntity)?.Select4(Append: append, Data: null)
+                    ?? (entity as IEdge) as IEntity)?.Select4(append, null)
                    ?? LateBoundSelection.TrySelect4LateBound(entity, append);
         }
         catch

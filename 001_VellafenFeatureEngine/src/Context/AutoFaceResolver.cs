@@ -615,7 +615,7 @@ public static class AutoFaceResolver
     {
         if (tied.Count < 2)
             return null;
-        if (kind is not (CurvedFaceKind.Outer or CurvedFaceKind.Bore))
+        if (kind is not (CurvedFaceKind.OuterCylinder or CurvedFaceKind.Bore))
             return null;
 
         var first = tied[0];

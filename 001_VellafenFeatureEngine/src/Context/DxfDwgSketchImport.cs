@@ -93,7 +93,7 @@ public static class DxfDwgSketchImport
         var doc = swApp.LoadFile4(path, string.Empty, fileDetails, ref errors);
         if (doc is null)
             return new DxfDwgImportOutcome(
-                Doc: null, SketchNames: [], SketchExtentMeasurement.None, LoadErrors: errors,
+                Document: null, SketchNames: [], SketchExtentMeasurement.None, Errors: errors,
                 Failure: $"SolidWorks could not import '{Path.GetFileName(path)}' (LoadFile4 errors={errors}). " +
                          "The file is malformed, or uses a DXF/DWG revision this SolidWorks build rejects.");
 
@@ -104,7 +104,7 @@ public static class DxfDwgSketchImport
         if (sketchNames.Count == 0)
         {
             return new DxfDwgImportOutcome(
-                Doc: doc, sketchNames, SketchExtentMeasurement.None, LoadErrors: errors,
+                Document: doc, sketchNames, SketchExtentMeasurement.None, Errors: errors,
                 Failure: $"'{Path.GetFileName(path)}' imported into a part but produced no sketch — the file carries no model-space geometry SolidWorks could convert.");
         }
 
@@ -112,7 +112,7 @@ public static class DxfDwgSketchImport
         var extent = MeasureExtent(doc, sketchNames[^1]);
 
         // Failure is null only on this path; extent may still be None or Partial here.
-        return new DxfDwgImportOutcome(Doc: doc, sketchNames, extent, LoadErrors: errors, Failure: null);
+        return new DxfDwgImportOutcome(Document: doc, sketchNames, extent, Errors: errors, Failure: null);
     }
 
     /// <summary>
@@ -144,5 +144,5 @@ public static class DxfDwgSketchImport
     }
 
     private static DxfDwgImportOutcome Failed(string failure)
-        => new(Doc: null, SketchNames: [], SketchExtentMeasurement.None, LoadErrors: 0, Failure: failure);
+        => new(Document: null, SketchNames: [], SketchExtentMeasurement.None, Errors: 0, Failure: failure);
 }

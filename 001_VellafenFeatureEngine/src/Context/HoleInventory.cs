@@ -129,7 +129,7 @@ public static class HoleInventory
             var sketchEvidence = InspectSketchEvidence(partDoc, seedFeat, diameterMeters);
             var evidence = new HoleStrategyEvidence(
                 SeedFeatureType: seedType.Length > 0 ? seedType : null,
-                SeedIsSimpleHole: seedIsSimpleHole,
+                IsSimpleHoleDefinition: seedIsSimpleHole,
                 HasFullCircles: sketchEvidence.HasFullCircles,
                 HasRadiusMatchingDims: sketchEvidence.HasRadiusMatchingDims,
                 OwnerIsAmbiguous: seedAmbiguous,
@@ -283,7 +283,7 @@ public static class HoleInventory
         var sketchEvidence = InspectSketchEvidence(partDoc, feat, radiusMeters);
         var evidence = new HoleStrategyEvidence(
             SeedFeatureType: seedType.Length > 0 ? seedType : null,
-            SeedIsSimpleHole: feat != null && IsSimpleHole(feat),
+            IsSimpleHoleDefinition: feat != null && IsSimpleHole(feat),
             HasFullCircles: sketchEvidence.HasFullCircles,
             HasRadiusMatchingDims: sketchEvidence.HasRadiusMatchingDims,
             OwnerIsAmbiguous: false,

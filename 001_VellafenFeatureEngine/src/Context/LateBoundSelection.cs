@@ -8,7 +8,7 @@ namespace Vellafen.FeatureEngine.Context;
 internal static class LateBoundSelection
 {
     /// <returns>True only when the call returned True; a thrown or non-True result is False.</returns>
-    internal static bool TrySelect4LateBound(object raw, bool append, object selectData)
+    internal static bool TrySelect4LateBound(object raw, bool append, object? selectData = null)
     {
         object? value;
         try

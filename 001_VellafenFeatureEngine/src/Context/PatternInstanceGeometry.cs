@@ -85,7 +85,7 @@ public static class PatternInstanceGeometry
 
         return new PatternArtifactCheck.RealizedInstanceCount(
             Measured: true,
-            Count: Realized(transforms, seed.PointsM, point => bodyFaces.Any(face => face.Holds(point))));
+            Instances: Realized(transforms, seed.PointsM, point => bodyFaces.Any(face => face.Holds(point))));
     }
 
     /// <summary>

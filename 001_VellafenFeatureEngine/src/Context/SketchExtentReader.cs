@@ -78,7 +78,7 @@ public static class SketchExtentReader
         if (measurable == 0)
         {
             return new SketchExtentMeasurement(
-                undiscoverable == 0 ? SketchExtentState.None : SketchExtentState.Partial,
+                undiscoverable == 0 ? SketchExtentState.Empty : SketchExtentState.Partial,
                 null, null, 0, undiscoverable,
                 [.. undiscoverableKinds]);
         }
@@ -86,7 +86,7 @@ public static class SketchExtentReader
         // Every discovered segment bounded → exact. Any unbounded member → a measured but partial
         // envelope the caller must surface as an uncertainty, never present as the whole-part truth.
         return new SketchExtentMeasurement(
-            undiscoverable == 0 ? SketchExtentState.Exact : SketchExtentState.Partial,
+            undiscoverable == 0 ? SketchExtentState.Measured : SketchExtentState.Partial,
             Vellafen.FeatureEngine.Base.UnitConvert.MetersToMm(maxX - minX), Vellafen.FeatureEngine.Base.UnitConvert.MetersToMm(maxY - minY),
             measurable, undiscoverable,
             [.. undiscoverableKinds]);

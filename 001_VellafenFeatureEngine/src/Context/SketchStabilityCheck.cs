@@ -31,7 +31,7 @@ public static class SketchStabilityCheck
         // also yields null.
         return (constrainedStatus, space) switch
         {
-            (2, SketchSpace.Geometric) =>
+            (2, SketchSpace.Planar) =>
                 $"Sketch '{sketchName}' is UNDER-DEFINED — its geometry "
                 + "still has freedom to move, so this feature's position is provisional: a "
                 + "later rebuild, drag, or added relation can shift it. Any coordinate "
@@ -153,7 +153,7 @@ public static class SketchStabilityCheck
                 ? DescribeInstability(
                     feature.Name,
                     sketch.GetConstrainedStatus(),
-                    sketch.Is3D() ? SketchSpace.ThreeDimensional : SketchSpace.Geometric)
+                    sketch.Is3D() ? SketchSpace.Spatial : SketchSpace.Planar)
                 : null;
         }
         catch (ExternalException) { return null; }

@@ -12,7 +12,7 @@ public sealed record MutationReceipt
 
     public required bool ClaimedSuccess { get; init; }
 
-    public MutationIntent Intent { get; init; } = MutationIntent.Unspecified;
+    public MutationIntent Intent { get; init; } = MutationIntent.Unknown;
 
     public string? TargetDocument { get; init; }
 
@@ -45,7 +45,7 @@ public sealed record MutationReceipt
 
     /// <summary>
     /// Creates the unevaluated receipt. A null mutationId gets a fresh 32-character hex GUID. A
-    /// claimed failure starts as ExecutionFailed rather than pending.
+    /// claimed failure starts as VerificationFailed rather than pending.
     /// </summary>
     public static MutationReceipt Pending(
         string toolName,
@@ -70,7 +70,7 @@ public sealed record MutationReceipt
             ExpectedFeatureName = expectedFeatureName,
             Verification = new VerificationReceipt
             {
-                State = claimedSuccess ? VerificationState.VerificationPending : VerificationState.ExecutionFailed,
+                State = claimedSuccess ? VerificationState.VerificationPending : VerificationState.VerificationFailed,
                 Summary = claimedSuccess
                     ? "The mutation reported success but has not been verified."
                     : "The mutation reported failure."
@@ -185,9 +185,9 @@ public static class MutationReceiptEvaluator
         else if (!mutation.ClaimedSuccess)
         {
             // Index 1 selects RolledBack only when the rollback reports that state. Any other
-            // case, including no rollback, gives ExecutionFailed.
+            // case, including no rollback, gives VerificationFailed.
             verification = Receipt(
-                new[] { VerificationState.ExecutionFailed, VerificationState.RolledBack }[rollback?.State == VerificationState.RolledBack ? 1 : 0],
+                new[] { VerificationState.VerificationFailed, VerificationState.RolledBack }[rollback?.State == VerificationState.RolledBack ? 1 : 0],
                 rollback?.State == VerificationState.RolledBack
                     ? "The failed mutation was rolled back and the rollback was verified."
                     : "The mutation did not execute successfully.",
@@ -346,9 +346,9 @@ public static class MutationReceiptEvaluator
             return false;
         }
 
-        // FeatureTreeDelta verifies that the model DID something, not what it did, so it
+        // FeatureTree evidence verifies that the model DID something, not what it did, so it
         // counts only for intents whose result the feature tree can verify.
-        if (evidence.Kind == VerificationEvidenceKind.FeatureTreeDelta
+        if (evidence.Kind == VerificationEvidenceKind.FeatureTree
             && !MutationIntentPolicy.FeatureTreeCanVerify(mutation.Intent, mutation.ToolName))
         {
             return false;

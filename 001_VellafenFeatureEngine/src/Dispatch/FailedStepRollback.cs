@@ -46,7 +46,7 @@ internal static class FailedStepRollback
         return new FailedStepRollbackOutcome(reverted, new RollbackReceipt
         {
             Attempted = true,
-            State = remaining.Count == 0 ? VerificationState.Verified : VerificationState.VerificationFailed,
+            State = remaining.Count == 0 ? VerificationState.VerifiedChanged : VerificationState.VerificationFailed,
             Summary = remaining.Count == 0
                 ? "Partial features from the failed mutation were removed and the feature-tree baseline was restored."
                 : "ROLLBACK FAILED: feature-tree evidence shows partial features still present.",

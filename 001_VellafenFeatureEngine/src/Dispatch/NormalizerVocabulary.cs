@@ -40,8 +40,8 @@ public static class NormalizerVocabulary
     /// </summary>
     private static readonly Lazy<IReadOnlyList<IReadOnlySet<string>>> SharedGroups = new(() =>
     [
-        Group(ComponentPathReader.Keys),
-        Group(SketchProfileReference.Keys)
+        Group(ComponentPathReader.Keys).ToReadOnlySet(),
+        Group(SketchProfileReference.Keys).ToReadOnlySet()
     ]);
 
     /// <summary>
@@ -89,7 +89,7 @@ public static class NormalizerVocabulary
 
                 // An empty sequence adds no group, so it cannot be mistaken for a concept with no
                 // accepted name.
-                if (group is { Count: > 0 }) { groups.Add(group); }
+                if (group is { Count: > 0 }) { groups.Add(group.ToReadOnlySet()); }
             }
         }
 

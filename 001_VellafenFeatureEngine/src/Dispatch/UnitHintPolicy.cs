@@ -38,7 +38,7 @@ public static class UnitHintPolicy
                 if (!LinearUnits.IsHintKey(property.Name)
                     || property.Value.ValueKind != JsonValueKind.String
                     || !LinearUnits.TryParse(property.Value.GetString(), out var unit)
-                    || unit is not { } stated || stated == LinearUnit.Millimetre)
+                    || unit is not { } stated || stated == LinearUnit.Millimeters)
                 {
                     continue;
                 }

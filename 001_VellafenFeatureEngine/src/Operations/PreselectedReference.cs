@@ -94,8 +94,8 @@ public static class PreselectedReference
         // an id is still selected by name first.
         if (EntityWireToken.IsWellFormed(reference, out _))
         {
-            // A well-formed persistent id resolves through the id selector, preferring body features.
-            return PidEntitySelector.TrySelectByPid(doc, reference.Trim(), preferBodyFeature: true, mark);
+            // A well-formed persistent id resolves through the id selector, appending like the name path.
+            return PidEntitySelector.TrySelectByPid(doc, reference.Trim(), append: true, mark);
         }
 
         return false;

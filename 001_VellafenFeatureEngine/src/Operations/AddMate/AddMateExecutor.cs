@@ -58,7 +58,7 @@ public sealed class AddMateExecutor : FeatureOperatorBase<AddMateSpec>
         if (doc is null)
             return PreconditionResult.Fail(
                 "No SolidWorks document is currently open.",
-                FeatureEngineErrors.OpenDocumentResolution);
+                FeatureEngineErrors.OpenAnAssembly);
         if (!DocumentContext.IsAssembly(doc))
             return PreconditionResult.Fail(
                 FeatureEngineErrors.RequiresAssembly("add_mate") +
@@ -359,12 +359,12 @@ public sealed class AddMateExecutor : FeatureOperatorBase<AddMateSpec>
         => new(
             MateType: definition.SwType,
             Alignment: (swMateAlign_e)AlignFrom(spec.Alignment),
-            DistanceMeters: UnitConvert.MmToMeters(spec.DistanceMm),
-            MaxDistanceMeters: UnitConvert.MmToMeters(spec.MaxDistanceMm ?? 0),
-            MinDistanceMeters: UnitConvert.MmToMeters(spec.MinDistanceMm ?? 0),
-            AngleRadians: UnitConvert.DegreesToRadians(spec.AngleDeg),
-            MaxAngleRadians: UnitConvert.DegreesToRadians(spec.MaxAngleDeg ?? 0),
-            MinAngleRadians: UnitConvert.DegreesToRadians(spec.MinAngleDeg ?? 0),
+            DistanceM: UnitConvert.MmToMeters(spec.DistanceMm),
+            DistanceUpperM: UnitConvert.MmToMeters(spec.MaxDistanceMm ?? 0),
+            DistanceLowerM: UnitConvert.MmToMeters(spec.MinDistanceMm ?? 0),
+            AngleRad: UnitConvert.DegreesToRadians(spec.AngleDeg),
+            AngleUpperRad: UnitConvert.DegreesToRadians(spec.MaxAngleDeg ?? 0),
+            AngleLowerRad: UnitConvert.DegreesToRadians(spec.MinAngleDeg ?? 0),
             spec.ForPositioningOnly,
             spec.LockRotation,
             1.0,
@@ -425,24 +425,24 @@ public sealed class AddMateExecutor : FeatureOperatorBase<AddMateSpec>
             : UnitConvert.MmToMeters(spec.DistancePerRevolutionMm ?? 0);
 
         return new AdvancedMateOptions(
-            Align: (swMateAlign_e)align,
+            Alignment: (swMateAlign_e)align,
             FlipDimension: flip,
             LockRotation: lock_,
             Reverse: reverse,
-            DistanceMeters: distance,
+            DistanceM: distance,
             Percent: percent,
-            AngleRadians: angle,
-            MaxAngleRadians: maxAngle,
-            MinAngleRadians: minAngle,
-            AngleLimited: limited,
-            Width: (swMateWidthOptions_e)width,
-            Slot: (swSlotMateConstraintOptions_e)slot,
+            AngleRad: angle,
+            AngleUpperRad: maxAngle,
+            AngleLowerRad: minAngle,
+            AngleIsLimited: limited,
+            WidthConstraint: (swMateWidthOptions_e)width,
+            SlotConstraint: (swSlotMateConstraintOptions_e)slot,
             RatioNumerator: numerator,
             RatioDenominator: denominator,
-            RackPinionDistanceOption: rackDistance,
-            RackPinionTravelMeters: travel,
-            ScrewDistanceOption: screwDistance,
-            ScrewMetersPerRevolution: perRevolution);
+            RackPinionDistanceType: rackDistance,
+            RackPinionDistanceM: travel,
+            ScrewDistanceType: screwDistance,
+            ScrewDistanceValue: perRevolution);
     }
 
     /// <summary>

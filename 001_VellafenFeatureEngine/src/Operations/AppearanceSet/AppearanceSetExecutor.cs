@@ -201,7 +201,7 @@ public sealed class AppearanceSetExecutor : FeatureOperatorBase<AppearanceSetSpe
         foreach (var reading in readbacks)
             valueReadbacks.Add(new Operations.Shared.ValueReadback(
                 $"{target} {reading.Channel}", reading.Before, reading.After, reading.Expected,
-                UnverifiedWhenAfterIsNull: doc_component is null));
+                MismatchIsContradiction: doc_component is null));
 
         return new OperationResult
         {
@@ -282,7 +282,7 @@ public sealed class AppearanceSetExecutor : FeatureOperatorBase<AppearanceSetSpe
             foreach (var reading in AppearanceReadbacks(before, after, vals, spec))
                 readbacks.Add(new Operations.Shared.ValueReadback(
                     NameOfBody(body) + " " + reading.Channel,
-                    reading.Before, reading.After, reading.Expected, UnverifiedWhenAfterIsNull: true));
+                    reading.Before, reading.After, reading.Expected, MismatchIsContradiction: true));
 
             painted.Add(NameOfBody(body));
         }

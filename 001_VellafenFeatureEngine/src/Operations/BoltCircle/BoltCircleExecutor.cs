@@ -198,7 +198,7 @@ public sealed class BoltCircleExecutor : FeatureOperatorBase<BoltCircleSpec>
             spec.Depth,
             editScope.Component,
             center,
-            isPcdPlacement: true,
+            centresRequested: true,
             HoleLayout.RingAboutDatum);
 
         if (!cut.Success)

@@ -266,7 +266,7 @@ public sealed class BossExtrudeExecutor : FeatureOperatorBase<BossExtrudeSpec>
             if (!FacePidSelector.TrySelectFace(
                     targetDoc,
                     spec.TargetFacePid,
-                    appendSelection: true,
+                    append: true,
                     mark: 1))
             {
                 assemblyDoc.ClearSelection2(true);
@@ -493,7 +493,7 @@ public sealed class BossExtrudeExecutor : FeatureOperatorBase<BossExtrudeSpec>
         string changeSetId = Guid.NewGuid().ToString("N");
         var receiptEvidence = new List<VerificationEvidence>();
         VerificationEvidence? d1Evidence = ExtrudeDepthReadback.TryBuild(
-            featureObj, endType, spec.DepthMeters, changeSetId, spec.ComponentPath, "create_boss_extrude", isBoss: true);
+            featureObj, endType, spec.DepthMeters, changeSetId, spec.ComponentPath, "create_boss_extrude");
         if (d1Evidence is not null)
         {
             receiptEvidence.Add(d1Evidence);
@@ -516,7 +516,7 @@ public sealed class BossExtrudeExecutor : FeatureOperatorBase<BossExtrudeSpec>
         if (draft.Direction1)
         {
             VerificationEvidence? draftEvidence = ExtrudeShapeReadback.TryBuildDraft(
-                featureObj, spec.DraftAngleDeg, spec.DraftInward, side1: true,
+                featureObj, spec.DraftAngleDeg, spec.DraftInward, forward: true,
                 changeSetId, spec.ComponentPath, "create_boss_extrude");
             if (draftEvidence is not null)
             {
@@ -526,7 +526,7 @@ public sealed class BossExtrudeExecutor : FeatureOperatorBase<BossExtrudeSpec>
         if (draft.Direction2)
         {
             VerificationEvidence? draft2Evidence = ExtrudeShapeReadback.TryBuildDraft(
-                featureObj, spec.DraftAngleDeg, spec.DraftInward, side1: false,
+                featureObj, spec.DraftAngleDeg, spec.DraftInward, forward: false,
                 changeSetId, spec.ComponentPath, "create_boss_extrude");
             if (draft2Evidence is not null)
             {

@@ -24,7 +24,7 @@ public sealed class ChamferCreateExecutor : FeatureOperatorBase<ChamferCreateSpe
     private const double AngleToleranceRadians = 1e-4;
     private const string ReadbackSource = "ChamferCreateExecutor.IChamferFeatureData2";
 
-    private static readonly EdgeTargetFields VertexPidFields = EdgeTargetFields.For("", input: "vertexPids");
+    private static readonly EdgeTargetFields VertexPidFields = EdgeTargetFields.For("", pidField: "vertexPids");
 
     private IReadOnlyList<EdgeSelectionDiagnostics.PidBatch>? _pidBatches;
     private IOperationResult? _edgeSelectorFailure;

@@ -45,7 +45,7 @@ public static class ChamferEditContracts
             "Two or more chamfers: one call each, there is no batch field.",
             "Use the host MutationReceipt, not raw tool success, as completion authority.",
         ],
-        InputSchema = new(
+        InputSchema = new Dispatch.ToolInputSchema(
             "object",
             "Send at least one change: distanceMm, distance2Mm, angleDeg, or exactly one relative field (reduceByPercent, increaseByPercent, percentDelta, scaleBy, deltaMm). A relative field is resolved by the executor against the chamfer's CURRENT distance read from its definition, and D2 scales with D1 on a distance-distance chamfer — never pre-compute the target, and never send a relative field together with distanceMm/distance2Mm. 0 (1 for scaleBy), null, and absent all count as unused.",
             new(StringComparer.Ordinal)

@@ -100,7 +100,7 @@ public sealed class CircularPatternExecutor : FeatureOperatorBase<CircularPatter
         bool axisSelected = false;
         if (!string.IsNullOrWhiteSpace(spec.AxisName))
             axisSelected = PatternDirectionSelector.TrySelectRotationAxis(
-                topDoc, targetDoc, comp, spec.AxisName, 1);
+                topDoc, targetDoc, comp, spec.AxisName, 1, append: false);
 
         // The cylinder or cone test runs before selecting, so a planar face drops through to the
         // synthesised-axis branch below instead of being passed as the rotation direction.
@@ -197,7 +197,7 @@ public sealed class CircularPatternExecutor : FeatureOperatorBase<CircularPatter
         bool seedSelected = seedBody != null
             ? PatternSeedTarget.TrySelectBody(topDoc, seedBody.Body)
             : PatternDirectionSelector.TrySelectSeedFeature(
-                topDoc, targetDoc, comp, spec.SeedFeatureName, mark: 4, requireSolid: true);
+                topDoc, targetDoc, comp, spec.SeedFeatureName, mark: 4, append: true);
         if (!seedSelected)
         {
             topDoc.ClearSelection2(true);
@@ -289,7 +289,7 @@ public sealed class CircularPatternExecutor : FeatureOperatorBase<CircularPatter
             patFeature,
             spec.Count,
             guard.Delta,
-            healthStrict: true,
+            circular: true,
             measurements);
     }
 

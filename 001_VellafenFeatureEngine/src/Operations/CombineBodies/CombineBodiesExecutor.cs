@@ -66,7 +66,7 @@ public sealed class CombineBodiesExecutor : FeatureOperatorBase<CombineBodiesSpe
         {
             // A failed boolean reports a state delta of zero, so the caller treats the part as
             // unchanged.
-            return OperationResult.SilentFailure(outcome.Failure + " " + outcome.Resolution, stateDelta: 0);
+            return OperationResult.SilentFailure(outcome.Failure + " " + outcome.Resolution);
         }
         // An empty feature name stands in when the engine reports no created feature.
         var featureName = outcome.CreatedFeatures.FirstOrDefault() ?? string.Empty;

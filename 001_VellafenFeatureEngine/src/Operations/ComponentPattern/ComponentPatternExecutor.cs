@@ -159,8 +159,8 @@ public sealed class ComponentPatternExecutor : FeatureOperatorBase<ComponentPatt
         {
             return kind switch
             {
-                ComponentPatternKind.Linear => PatternDirectionSelector.TrySelectLinearDirection(doc, doc, null, reference, mark, reportCandidates: true),
-                _ => PatternDirectionSelector.TrySelectRotationAxis(doc, doc, null, reference, mark, reportCandidates: true),
+                ComponentPatternKind.Linear => PatternDirectionSelector.TrySelectLinearDirection(doc, doc, null, reference, mark, append: true),
+                _ => PatternDirectionSelector.TrySelectRotationAxis(doc, doc, null, reference, mark, append: true),
             };
         }
         return PreselectedReference.TrySelect(doc, reference, mark, types);

@@ -316,7 +316,7 @@ public sealed class ComponentSuppressExecutor : FeatureOperatorBase<ComponentSup
         // hasNamedConfiguration lets ConfigurationScope choose the option when the caller gave a
         // name but no explicit option.
         swInConfigurationOpts_e option = ConfigurationScope.ToInConfigurationOption(
-            configurationOption, hasNamedConfiguration: !string.IsNullOrWhiteSpace(configuration));
+            configurationOption, hasConfigurationName: !string.IsNullOrWhiteSpace(configuration));
 
         // Any option other than all or specify falls to the active configuration, which is
         // reported by its name when that could be read.

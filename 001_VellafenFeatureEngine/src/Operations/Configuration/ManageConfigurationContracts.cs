@@ -85,7 +85,7 @@ public static class ManageConfigurationContracts
             "Several dimension variants at once → configure_variants, which creates each configuration and writes each value in one verified call."
         ],
 
-        InputSchema = new(
+        InputSchema = new ToolInputSchema(
             Type: "object",
             Properties: new()
             {

@@ -145,7 +145,7 @@ public sealed class ManageConfigurationExecutor : FeatureOperatorBase<ManageConf
                     "absent",
                     TryGetConfigurationNames(doc).Any(n => string.Equals(n, spec.Name, StringComparison.OrdinalIgnoreCase)) ? spec.Name : "absent",
                     spec.Name,
-                    TypedValues: true)]),
+                    MismatchIsContradiction: true)]),
             Details = new Dictionary<string, object?>
             {
                 ["action"] = "add",
@@ -222,7 +222,7 @@ public sealed class ManageConfigurationExecutor : FeatureOperatorBase<ManageConf
             MutationReceipt = Operations.Shared.ValueReadbackEvidence.Receipt(
                 "manage_configuration",
                 "active configuration",
-                [new Operations.Shared.ValueReadback(spec.Name, null, activeAfter, spec.Name, TypedValues: false)]),
+                [new Operations.Shared.ValueReadback(spec.Name, null, activeAfter, spec.Name, MismatchIsContradiction: false)]),
             FeatureName = string.Empty,
             FeatureCountDelta = 0,
             UserFacingMessage = $"Configuration **{spec.Name}** activated.",
@@ -308,7 +308,7 @@ public sealed class ManageConfigurationExecutor : FeatureOperatorBase<ManageConf
             MutationReceipt = Operations.Shared.ValueReadbackEvidence.Receipt(
                 "manage_configuration",
                 "configuration",
-                [new Operations.Shared.ValueReadback(matchedName, matchedName, "absent", "absent", TypedValues: true)]),
+                [new Operations.Shared.ValueReadback(matchedName, matchedName, "absent", "absent", MismatchIsContradiction: true)]),
             Details = new Dictionary<string, object?>
             {
                 ["action"] = "delete",

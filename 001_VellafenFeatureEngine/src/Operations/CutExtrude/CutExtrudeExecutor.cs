@@ -272,7 +272,7 @@ public sealed class CutExtrudeExecutor : FeatureOperatorBase<CutExtrudeSpec>
         // The scope is disposed when the method returns, which ends any Edit Part session on every
         // path, including the early error returns below.
         using var editScope = AssemblyEditPartScope.Enter(
-            doc, spec.ComponentPath, logFailures: false);
+            doc, spec.ComponentPath);
         if (!editScope.Success)
             return editScope.FailureResult!;
 

@@ -195,8 +195,8 @@ public sealed class EditMateExecutor : FeatureOperatorBase<EditMateSpec>
             // committed value against the requested one.
             MutationReceipt = committed is { } reading
                 ? BatchReadbackEvidence.Receipt(
-                    operation: "edit_mate",
-                    succeeded: true,
+                    toolName: "edit_mate",
+                    claimedSuccess: true,
                     quantity: reading.Quantity,
                     [new BatchItemMeasurement(spec.MateName, null, reading.Actual, reading.Requested)],
                     unit: reading.Unit)

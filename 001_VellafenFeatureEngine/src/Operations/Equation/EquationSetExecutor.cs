@@ -217,8 +217,8 @@ public sealed class EquationSetExecutor : FeatureOperatorBase<EquationSpec>
                 "equation",
                 new ValueReadback[]
                 {
-                    new(PropertyName: spec.LhsName, BeforeValue: null, ReadValue: stored,
-                        ExpectedValue: spec.Expression)
+                    new(Target: spec.LhsName, Before: null, After: stored,
+                        Expected: spec.Expression)
                 }),
         }
         .WithDetail("equationExpression", spec.Expression)
@@ -320,10 +320,10 @@ public sealed class EquationSetExecutor : FeatureOperatorBase<EquationSpec>
                 "equation",
                 new ValueReadback[]
                 {
-                    new(PropertyName: spec.LhsName,
-                        BeforeValue: previous,
-                        ReadValue: actualLhs,
-                        ExpectedValue: spec.Expression),
+                    new(Target: spec.LhsName,
+                        Before: previous,
+                        After: actualLhs,
+                        Expected: spec.Expression),
                 }),
         }
         .WithDetail("equationExpression", spec.Expression)

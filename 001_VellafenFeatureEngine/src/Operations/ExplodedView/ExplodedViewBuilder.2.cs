@@ -468,7 +468,7 @@ public static class ExplodedViewBuilder {
 
     private static void ClearSelection(IModelDoc2 doc, List<string> failures) {
         try {
-            doc.ClearSelection2(All: true);
+            doc.ClearSelection2(true);
         }
         catch (Exception exception) {
             failures.Add($"the selection could not be cleared ({exception.GetType().Name}: {exception.Message}), so a step " +

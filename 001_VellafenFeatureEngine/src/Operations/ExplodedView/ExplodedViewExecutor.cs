@@ -111,8 +111,7 @@ public sealed class ExplodedViewExecutor : FeatureOperatorBase<ExplodedViewSpec>
             layout.Steps,
             layout.AxisIndex,
             layout.ReverseDirection,
-            read.ComponentsByName,
-            PartOnly: false));
+            read.ComponentsByName));
 
         // A fault may come after the view was already created, so the message says whether a view
         // now exists; a retry rebuilds it in place.
@@ -219,7 +218,7 @@ public sealed class ExplodedViewExecutor : FeatureOperatorBase<ExplodedViewSpec>
             Warnings = notes.ToArray(),
             UserFacingMessage = Message(spec, read, layout, outcome, viewName, spacingMm),
             MutationReceipt = BatchReadbackEvidence.Receipt(
-                "create_exploded_view", applied: true, batch: "explodeDistance", measurements, unit: "mm"),
+                "create_exploded_view", claimedSuccess: true, quantity: "explodeDistance", measurements, unit: "mm"),
         };
     }
 

@@ -335,7 +335,7 @@ public sealed class ExtrudeEditExecutor : FeatureOperatorBase<ExtrudeEditSpec>
                     spec.ComponentPath,
                     ExtrudeEditReadback.ReverseDirection(
                         feat,
-                        expectedReversed: !wasReversed,
+                        requestedReversed: !wasReversed,
                         priorReversed: wasReversed,
                         directionMutationId,
                         spec.ComponentPath));

@@ -141,7 +141,7 @@ public sealed class FastenerInsertExecutor : FeatureOperatorBase<FastenerInsertS
         {
             return OperationResult.SilentFailure(
                 $"insert_fastener: AddComponent5 returned null for '{Path.GetFileName(screwFile)}'. " +
-                "The screw file may be locked or incompatible with this assembly.", elapsedMs: 0);
+                "The screw file may be locked or incompatible with this assembly.", durationMs: 0);
         }
 
         // The name is read once and captured by the restore lambda, so rollback deletes exactly

@@ -136,7 +136,7 @@ public sealed class FeatureDeleteExecutor
         // revert_last_step removes a committed step without taking absorbed sub-features
         // along. A named delete_feature call targets a specific feature and also removes
         // its absorbed sub-features.
-        int deleteOption = FeatureDeleteOptions.For(spec.RevertLast ? AbsorbedSubFeatures.Keep : AbsorbedSubFeatures.Delete);
+        int deleteOption = FeatureDeleteOptions.For(spec.RevertLast ? AbsorbedSubFeatures.Keep : AbsorbedSubFeatures.Remove);
 
         try
         {

@@ -18,7 +18,7 @@ public sealed class RenameFeatureAliasTool : INativeFeatureTool
     public static readonly RenameFeatureAliasTool Instance = new();
 
     public string Name => "rename_feature";
-    public NativeToolContract Contract => FeatureRenameContracts.RenameFeature;
+    public NativeToolContract Contract => FeatureRenameContracts.Rename;
 
     public NormalizedToolInput Normalize(string inputJson) =>
         FeatureRenameFeatureTool.Instance.Normalize(inputJson);

@@ -121,8 +121,8 @@ public sealed class FeatureRenameBatchExecutor
         stopwatch.Stop();
 
         // Evidence is merged only from items that produced a receipt.
-        var batchResult = BatchOperationResult.Tallied(items, BatchSubject.Rename, lineageEpoch: 1,
-            documentMutated: landed =>
+        var batchResult = BatchOperationResult.Tallied(items, BatchSubject.Rename, parts: 1,
+            receiptClaiming: landed =>
                 BatchReadbackEvidence.Merge("rename_batch", landed, evidence)) with
         {
             DurationMs = stopwatch.ElapsedMilliseconds,

@@ -205,7 +205,7 @@ public sealed class FeatureReorderExecutor : FeatureOperatorBase<FeatureReorderS
             UserFacingMessage =
                 $"**{spec.FeatureName}** moved {locationDesc} in the feature tree{componentScopeNote}. " +
                 $"(Position: {positionBefore} → {positionAfter})",
-            MutationReceipt = ValueReadbackEvidence.Receipt("reorder_feature", writeMethod: "tree order", new[]
+            MutationReceipt = ValueReadbackEvidence.Receipt("reorder_feature", quantity: "tree order", new[]
             {
                 new ValueReadback(spec.FeatureName, $"position {positionBefore}",
                     ObservedOrdering(targetDoc, spec, positionAfter, locationDesc), locationDesc, true),

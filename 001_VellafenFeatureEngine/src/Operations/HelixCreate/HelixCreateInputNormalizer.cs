@@ -368,7 +368,7 @@ public static partial class HelixCreateInputNormalizer
     {
         definedBy = HelixDefinition.PitchAndRevolution;
         if (string.IsNullOrWhiteSpace(raw)) return false;
-        switch (Canonical(raw))
+        switch (ToolInputFields.Canonical(raw))
         {
             case "pitchandrevolution" or "pitchandrevolutions" or "pitchrevolution" or "pitchrevolutions":
                 definedBy = HelixDefinition.PitchAndRevolution; return true;
@@ -391,7 +391,7 @@ public static partial class HelixCreateInputNormalizer
     {
         handedness = HelixHandedness.Right;
         if (string.IsNullOrWhiteSpace(raw)) return false;
-        switch (Canonical(raw))
+        switch (ToolInputFields.Canonical(raw))
         {
             case "right" or "rh" or "righthand" or "righthanded" or "r":
                 handedness = HelixHandedness.Right; return true;

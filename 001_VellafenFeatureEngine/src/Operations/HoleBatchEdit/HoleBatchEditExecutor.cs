@@ -135,8 +135,8 @@ public sealed class HoleBatchEditExecutor
                 (warnings.Count > 0 ? " " + string.Join(" ", warnings) : ""));
 
         return BatchOperationResult.Tallied(
-            results, BatchSubject.Hole, scopedEntities: scopes.Scopes.Count,
-            receipt: landed => collateral.ApplyTo(BatchReadbackEvidence.Receipt(
+            results, BatchSubject.Hole, parts: scopes.Scopes.Count,
+            receiptClaiming: landed => collateral.ApplyTo(BatchReadbackEvidence.Receipt(
                 "edit_hole_batch", landed, "bore", measurements, "mm"))) with
         {
             DurationMs = stopwatch.ElapsedMilliseconds,

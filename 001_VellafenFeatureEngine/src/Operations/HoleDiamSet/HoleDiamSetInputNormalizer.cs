@@ -263,12 +263,12 @@ public static class HoleDiamSetInputNormalizer
                 return (null, OperationResult.ValidationFailed(boundsInvalid));
             }
 
-            // hasBounds is passed as false while the bounds themselves are passed alongside, so
-            // bound conflicts are judged from the bounds value.
+            // A diameter set carries no callout, so hasCallout is false; bound conflicts are judged from
+            // the bounds value passed alongside.
             var conflict = SizeTargetConflict.Describe(
                 HoleDiamSetFeatureTool.ToolName,
-                hasAbsoluteSize: radiusMetersResolved.HasValue,
-                hasBounds: false,
+                hasAbsolute: radiusMetersResolved.HasValue,
+                hasCallout: false,
                 relative,
                 bounds);
             if (conflict is not null)

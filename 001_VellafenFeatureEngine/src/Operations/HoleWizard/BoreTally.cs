@@ -171,7 +171,7 @@ public readonly record struct BoreTally(
     /// </summary>
     public MutationReceipt Receipt(string toolName, string featureName)
     {
-        var receipt = MutationReceipt.Pending(toolName, verificationPending: true, featureName: featureName);
+        var receipt = MutationReceipt.Pending(toolName, claimedSuccess: true, expectedFeatureName: featureName);
         return receipt with
         {
             Verification = receipt.Verification with { Evidence = [Evidence(receipt.MutationId, featureName)] },

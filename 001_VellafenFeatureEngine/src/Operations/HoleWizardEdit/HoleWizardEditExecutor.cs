@@ -945,7 +945,7 @@ public sealed class HoleWizardEditExecutor : FeatureOperatorBase<HoleWizardEditS
 
                 if (!CadTargetResolver.TryResolveFeature(
                         targetDoc,
-                        targetRef: null,
+                        supplied: null,
                         featureName: restoreFeatureName,
                         componentPath: targetRef.ComponentPath,
                         featurePid: null,

@@ -69,7 +69,7 @@ public static class LinearPatternContracts
             "Holes arranged in a CIRCLE or RING → create_bolt_circle.",
             "Do NOT call list_features(typeFilter='axis') — pass 'X'/'Y'/'Z' or a standard plane.",
         ],
-        InputSchema             = new(
+        InputSchema             = new ToolInputSchema(
             Type: "object",
             Properties: new()
             {

@@ -253,13 +253,13 @@ public sealed class LinearPatternExecutor : FeatureOperatorBase<LinearPatternSpe
         // The readback runs against targetDoc because that is where the pattern feature and its
         // instances live, even in edit-part mode.
         return PatternArtifactCheck.BuildResult(
-            kindLabel: "Linear pattern",
-            topDoc: targetDoc,
-            seedSamples: seedSamples,
+            patternKind: "Linear pattern",
+            targetDoc: targetDoc,
+            seed: seedSamples,
             patternFeature: patternFeature,
             requestedInstances: totalRequested,
             featureCountDelta: guard.Delta,
-            componentScoped: false,
-            patternParams: patternParams);
+            circular: false,
+            requestedSpacing: patternParams);
     }
 }

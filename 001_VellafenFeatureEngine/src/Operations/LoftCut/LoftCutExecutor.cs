@@ -67,7 +67,7 @@ public sealed class LoftCutExecutor : FeatureOperatorBase<LoftBossSpec>
         // Disposing the scope leaves the component edit on every return path, including the
         // failure returns below.
         using var editScope = AssemblyEditPartScope.Enter(
-            doc, spec.ComponentPath, visualProperties: false, sketchEditSetup: null);
+            doc, spec.ComponentPath);
         if (!editScope.Success) return editScope.FailureResult!;
         var topDoc = editScope.TopDoc;
         var targetDoc = editScope.TargetDoc;

@@ -249,10 +249,10 @@ public sealed class PatternEditExecutor : FeatureOperatorBase<PatternEditSpec>
 
         IReadOnlyDictionary<string, double>? requestedSpacing = RequestedSpacing(family, spec);
 
-        // Skips are passed as zero here, so the expected count is the full grid and not the grid
-        // minus the skipped instances.
+        // An edit adds no feature, so the feature-count delta is zero and the expected count is the
+        // full grid.
         IOperationResult result = PatternInstanceCheck.BuildResult(
-            family.Label, feature, spec.FeatureName, requested, skipped: 0,
+            family.Label, feature, spec.FeatureName, requested, featureCountDelta: 0,
             family.SpacingIsAngular, requestedSpacing);
         if (result is not OperationResult ok || !ok.Success)
         {

@@ -50,7 +50,7 @@ public sealed class PatternSuppressExecutor
         // decide, because CheckPreconditionsPublic passes null here.
         var componentScoped = DocumentContext.RequireComponentPathInAssembly(
             doc, "suppress_pattern_instance", spec.ComponentPath,
-            subject: "the instance suppression");
+            routed: "the instance suppression");
         if (!componentScoped.IsMet) return componentScoped;
 
         return PreconditionResult.Ok();

@@ -71,7 +71,7 @@ public sealed class RefAxisExecutor : FeatureOperatorBase<RefAxisSpec>
         // componentPath is an INPUT (component instance name), resolved via the
         // shared assembly edit-part scope. Subsequent selections are routed to
         // the component-file coordinate space through _componentScope.
-        using var scope = AssemblyEditPartScope.Enter(doc, spec.ComponentPath, requireModel: true);
+        using var scope = AssemblyEditPartScope.Enter(doc, spec.ComponentPath);
         if (!scope.Success)
             return scope.FailureResult!;
         // Stored on the instance, so one executor must not run two specs at once; the tool creates

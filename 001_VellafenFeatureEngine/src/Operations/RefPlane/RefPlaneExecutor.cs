@@ -309,12 +309,12 @@ public sealed class RefPlaneExecutor : FeatureOperatorBase<RefPlaneSpec>
         try
         {
             feature = (IFeature)fm.InsertRefPlane(
-                FirstConstraint: firstConstraint,
-                FirstDistance: firstValue,
-                SecondConstraint: secondConstraint,
-                SecondDistance: secondValue,
-                ThirdConstraint: thirdConstraint,
-                ThirdDistance: thirdValue);
+                firstConstraint: firstConstraint,
+                firstDistance: firstValue,
+                secondConstraint: secondConstraint,
+                secondDistance: secondValue,
+                thirdConstraint: thirdConstraint,
+                thirdDistance: thirdValue);
         }
         catch (Exception ex)
         {

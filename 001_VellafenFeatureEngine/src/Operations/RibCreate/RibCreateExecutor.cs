@@ -113,7 +113,7 @@ public sealed class RibCreateExecutor
         }
 
         // Scope FeatureManager operations to the targeted component.
-        using var scope = AssemblyEditPartScope.Enter(doc, spec.ComponentPath, measureFeatures: false);
+        using var scope = AssemblyEditPartScope.Enter(doc, spec.ComponentPath);
         // When the component path cannot be opened for editing, the scope supplies the failure
         // result and nothing is inserted.
         if (!scope.Success) return scope.FailureResult!;

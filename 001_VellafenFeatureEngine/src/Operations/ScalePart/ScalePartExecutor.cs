@@ -69,7 +69,7 @@ public sealed class ScalePartExecutor : FeatureOperatorBase<ScalePartSpec>
         // Assembly context requires componentPath
         var cpResult = DocumentContext.RequireComponentPathInAssembly(
             doc, "scale_part", spec.ComponentPath,
-            verb: "the scale");
+            routed: "the scale");
         // In a part document this check is expected to pass whether or not componentPath is set.
         if (!cpResult.IsMet) return cpResult;
 
@@ -101,7 +101,7 @@ public sealed class ScalePartExecutor : FeatureOperatorBase<ScalePartSpec>
     {
         // ---- Resolve the edit target ---------------------------------------
         using var partEditScope = AssemblyEditPartScope.Enter(
-            doc, spec.ComponentPath, clearSelection: false);
+            doc, spec.ComponentPath);
         // The scope is disposed when the method returns on any path, including the early returns
         // below.
         if (!partEditScope.Success) return partEditScope.FailureResult!;
@@ -136,7 +136,7 @@ public sealed class ScalePartExecutor : FeatureOperatorBase<ScalePartSpec>
                 $"InsertScale threw an unexpected COM exception: {ex.Message}. " +
                 "Check the audit log for details. " +
                 "Try opening the part document directly and retrying.",
-                commandMs: 0);
+                durationMs: 0);
         }
 
         // A null return is a silent refusal, not an exception, so it gets a separate result kind
@@ -148,7 +148,7 @@ public sealed class ScalePartExecutor : FeatureOperatorBase<ScalePartSpec>
                 "This typically means the part has no solid bodies, is suppressed, or the scale " +
                 "factor conflicted with an existing constraint. " +
                 "Open the part directly and verify it contains at least one solid body.",
-                commandMs: 0);
+                durationMs: 0);
         }
 
         int deltaFeature = guard.Delta;

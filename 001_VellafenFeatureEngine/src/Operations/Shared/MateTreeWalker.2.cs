@@ -155,7 +155,7 @@ public static class MateTreeWalker
         {
             // An empty owning component leaves the key as the raw name, which is why top-level
             // mates match by bare name.
-            mates.Add(new MateInstance(mate, doc, owningComponent: ""));
+            mates.Add(new MateInstance(mate, doc, OwningComponent: ""));
         }
 
         if (doc is not IAssemblyDoc asm) return new MateInventory(mates, unread);

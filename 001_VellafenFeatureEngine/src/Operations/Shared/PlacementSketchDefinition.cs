@@ -133,8 +133,8 @@ internal sealed class PlacementSketchDefinition
     {
         SketchAutoConstrainOutcome outcome = SketchAutoConstrain.Apply(
             sketchMgr,
-            direct: false,
-            probePreexistingRelations: true);
+            addRelations: false,
+            addDimensions: true);
 
         bool acceptedRelevant = outcome.Result is
             AutomaticDefinition.DefinedByAutomaticRelation or AutomaticDefinition.NoRelevantGeometry;

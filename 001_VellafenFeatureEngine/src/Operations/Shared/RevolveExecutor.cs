@@ -76,7 +76,7 @@ public abstract class RevolveExecutor : FeatureOperatorBase<RevolveSpec>
         {
             return PreconditionResult.Fail(
                 FeatureEngineErrors.RequiresPartOrAssembly(_variant.ToolName),
-                precondition: "Open or activate a Part or Assembly document, then retry.");
+                resolution: "Open or activate a Part or Assembly document, then retry.");
         }
 
         // Component-context support. Leaving the component path to every
@@ -308,17 +308,17 @@ public abstract class RevolveExecutor : FeatureOperatorBase<RevolveSpec>
         // honours merge lets spec.Merge turn it off. DeclaresMergeIntent applies the same
         // HonoursMerge gate.
         return new RevolveGeometry(
-            Blind: blind,
-            WallThickness: true,                                   // inward wall along `direction` (+v)
-            RevType2: revType2,
-            EndCond2: endCond2,
-            AngleRad: angleRad,
-            Angle2Rad: angle2Rad,
-            Reverse: spec.ReverseDir,
-            Thin: spec.ThinFeature,
-            WallThicknessM: spec.ThinFeature ? spec.WallThicknessMeters : 0.0,
+            SingleDir: blind,
+            IsSolid: true,
+            Dir1Type: revType2,
+            Dir2Type: endCond2,
+            Dir1Angle: angleRad,
+            Dir2Angle: angle2Rad,
+            ReverseDir: spec.ReverseDir,
+            IsThin: spec.ThinFeature,
+            ThinThickness: spec.ThinFeature ? spec.WallThicknessMeters : 0.0,
             Merge: !_variant.HonoursMerge || spec.Merge,
-            CutPass: _variant.IsCut);
+            IsCut: _variant.IsCut);
     }
 
     /// <summary>
@@ -474,8 +474,8 @@ public abstract class RevolveExecutor : FeatureOperatorBase<RevolveSpec>
             : CommittedParameterReadback.AttachReceipt(
                 result, _variant.ToolName,
                 Vellafen.FeatureEngine.Contracts.MutationIntent.Create, spec.ComponentPath,
-                createdFeatureName: feature.Name, compactOpId: compactId,
-                additionalEvidence: new[] { angleReadback });
+                expectedFeatureName: feature.Name, mutationId: compactId,
+                readbacks: new[] { angleReadback });
     }
 
     /// <summary>

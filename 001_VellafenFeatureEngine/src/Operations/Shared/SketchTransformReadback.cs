@@ -181,7 +181,7 @@ internal static class SketchTransformReadback
 
 		string sketch = string.IsNullOrWhiteSpace(sketchName) ? "sketch" : sketchName;
 		bool matched = comparison.Outcome == SketchEditOutcome.Matched;
-		MutationReceipt receipt = MutationReceipt.Pending(toolName, semanticMutation: true);
+		MutationReceipt receipt = MutationReceipt.Pending(toolName, claimedSuccess: true);
 		var evidence = new VerificationEvidence
 		{
 			Kind = VerificationEvidenceKind.Readback,

@@ -48,7 +48,7 @@ public static class SketchTreeHelper
             if (!walkCompleted
                 || freeSketches.Any(n => string.Equals(n, plain, StringComparison.OrdinalIgnoreCase))
                 || TryFindConsumingFeature(doc, plain, out _))
-                return new ProfileSketchChoice(plain, Note: null, Failure: null);
+                return new ProfileSketchChoice(plain, AutoPickNote: null, Refusal: null);
 
             // The name is not there — a create_sketch that already failed in this batch explains why.
             var failedCreate = SketchCreationFailedThisBatch(toolName, profileNoun);
@@ -69,7 +69,7 @@ public static class SketchTreeHelper
                     + $"'{created}'. SolidWorks names a sketch, not the caller, so a name predicted "
                     + "before create_sketch returned does not have to match. Omit sketchName when the "
                     + "sketch is created in the same batch of calls.",
-                    Failure: null);
+                    Refusal: null);
 
             // Reached when the walk completed, the name is absent and unconsumed, and neither
             // single-sketch recovery applies.

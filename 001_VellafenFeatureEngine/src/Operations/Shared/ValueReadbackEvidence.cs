@@ -42,7 +42,7 @@ public static class ValueReadbackEvidence
     {
         // The receipt is created first so that its MutationId can be stamped onto every evidence
         // entry built from it.
-        MutationReceipt pending = MutationReceipt.Pending(toolName);
+        MutationReceipt pending = MutationReceipt.Pending(toolName, claimedSuccess: true);
         List<VerificationEvidence> evidence = readings
             .Where(reading => reading.After is not null)
             .Select(reading => Evidence(toolName, pending.MutationId, quantity, reading))

@@ -80,7 +80,7 @@ public sealed class SheetMetalBaseFlangeExecutor : FeatureOperatorBase<SheetMeta
             return PreconditionResult.Fail(
                 FeatureEngineErrors.RequiresPartOrAssembly("create_sheet_metal_base_flange") +
                 " Open a Part (.sldprt) or Assembly (.sldasm) and try again.",
-                userFacingAction: "Open or activate a Part or Assembly document, then retry.");
+                resolution: "Open or activate a Part or Assembly document, then retry.");
 
         var componentGate = DocumentContext.RequireComponentPathInAssembly(
             doc, "create_sheet_metal_base_flange", spec.ComponentPath, "the base flange");
@@ -287,7 +287,7 @@ public sealed class SheetMetalBaseFlangeExecutor : FeatureOperatorBase<SheetMeta
             // Sheet-Metal feature from a missing Flat-Pattern one.
             return OperationResult.SilentFailure(
                     SheetMetalArtefact.FailureMessage(
-                        sketchName, createdReturned: created is not null, guard.Delta, reading),
+                        sketchName, flangeReturned: created is not null, guard.Delta, reading),
                     durationMs: 0)
                 .WithDetail("sheetMetalFeature", reading.HasSheetMetalFeature)
                 .WithDetail("flatPattern", reading.HasFlatPattern);

@@ -38,7 +38,7 @@ public sealed class SheetMetalBendEditExecutor
         using var _ = RebuildDeferral.Begin();
 
         var resolved = AssemblyEditScopeResolver.Resolve(
-            doc, spec.ComponentPath, mustHave: false, toolName: "edit_sheet_metal_bends");
+            doc, spec.ComponentPath, allComponents: false, toolName: "edit_sheet_metal_bends");
         if (resolved.Failed)
             return BatchOperationResult.NoTargetsFound(
                 resolved.Failure.UserFacingMessage
@@ -359,8 +359,8 @@ public sealed class SheetMetalBendEditExecutor
             .ToArray();
 
         var r = BatchOperationResult.Tallied(perItem,
-            Contracts.BatchSubject.Bend, changed: 1,
-            receipt: landed =>
+            Contracts.BatchSubject.Bend, parts: 1,
+            receiptClaiming: landed =>
                 BatchReadbackEvidence.Receipt("edit_sheet_metal_bends", landed, "bend radius", measurements, "mm"));
 
         return r with

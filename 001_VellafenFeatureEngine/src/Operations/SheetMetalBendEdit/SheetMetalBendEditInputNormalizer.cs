@@ -50,7 +50,7 @@ public static class SheetMetalBendEditInputNormalizer
                 "change (scaleBy / percentDelta / reduceByPercent / increaseByPercent)."));
 
         if (!ToolInputDocument.TryParse(inputJson,
-                tool: "edit_sheet_metal_bends", out var doc, out var failure)) return (null, failure);
+                toolName: "edit_sheet_metal_bends", out var doc, out var failure)) return (null, failure);
         // The parsed document owns pooled buffers; every early return below still disposes it.
         using (doc)
         {

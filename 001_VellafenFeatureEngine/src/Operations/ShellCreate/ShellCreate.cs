@@ -213,7 +213,7 @@ namespace Vellafen.FeatureEngine.Operations.ShellCreate
             List<string> openFacePids = savedFaceEntities
                 .ConvertAll(face => EntityPidReader.TryGetEntityPid(doc, face.com));
 
-            using var scope = AssemblyEditPartScope.Enter(doc, spec.ComponentPath, skipWarmup: false);
+            using var scope = AssemblyEditPartScope.Enter(doc, spec.ComponentPath);
             if (!scope.Success) return scope.FailureResult!;
 
             var topSelMgr = (ISelectionMgr)scope.TopDoc!.SelectionManager;

@@ -110,7 +110,7 @@ public sealed class SketchConvertExecutor : FeatureOperatorBase<SketchConvertSpe
                 FeatureCountDelta = openedNewSketch ? 1 : 0,
                 MutationReceipt = SketchEditReadback.Receipt("sketch_convert_entities", resultSketchName,
                     SketchChangeExpectation.SegmentsAdded, segmentsBefore, segmentsAfter,
-                    feature: false, nounSingular: "segment"),
+                    geometryMoved: false, countedThing: "segment"),
                 UserFacingMessage = Landed(openedNewSketch, segmentsBefore, segmentsAfter),
             };
         }
@@ -209,7 +209,7 @@ public sealed class SketchConvertExecutor : FeatureOperatorBase<SketchConvertSpe
             // The first edge replaces any selection and the later edges append. Reordering this
             // would drop edges or keep stale ones.
             var append = i > 0;
-            if (!EdgePidSelector.TrySelectEdge(doc, spec.EdgePids[i], appendToSelection: append))
+            if (!EdgePidSelector.TrySelectEdge(doc, spec.EdgePids[i], append: append))
                 return (OperationResult.PreconditionFailed(
                     $"Could not select edge PID at index {i}.",
                     "Use edge PIDs from get_body_topology edges[].pid or get_selection."), running);

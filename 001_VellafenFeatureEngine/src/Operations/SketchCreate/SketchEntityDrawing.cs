@@ -168,7 +168,7 @@ internal static class SketchEntityDrawing
                     e.X2, e.Y2, 0, e.X3, e.Y3, 0, e.Direction)!;
                 profile.Capture(seg,
                     RequestedSegment.Arc(entity, e.X2, e.Y2, e.X3, e.Y3,
-                        geometry: default(CircleGeometry?)));
+                        circle: default(CircleGeometry?)));
                 return One(seg);
             }
 
@@ -360,7 +360,7 @@ internal static class SketchEntityDrawing
         return (seg, sx, sy, _, ex, ey, _) =>
         {
             profile.Capture(seg, seg is ISketchArc
-                ? RequestedSegment.Arc(entity, sx, sy, ex, ey, geometry: null)
+                ? RequestedSegment.Arc(entity, sx, sy, ex, ey, circle: null)
                 : RequestedSegment.Line(entity, sx, sy, ex, ey));
         };
     }

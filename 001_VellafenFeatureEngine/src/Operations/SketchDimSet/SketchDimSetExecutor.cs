@@ -242,8 +242,7 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
                 enteredEdit = false;
                 return OperationResult.Error(
                     $"No {spec.Orientation} dimension was added to sketch '{spec.SketchName}': " +
-                    $"{SketchDimensionPrompts.StayedOn}",
-                    statusCode: 0);
+                    $"{SketchDimensionPrompts.StayedOn}");
             }
 
             var dispResult = (spec.Orientation == "horizontal"

@@ -42,7 +42,7 @@ internal static class SketchExtendHelper
     {
         // append is false so the selection holds only this segment. SketchExtend then acts on the
         // selected end, and the coordinates passed to it are ignored.
-        if (!SketchSegmentPidSelector.TrySelectSegmentAtPoint(doc, segmentPid, pickX, pickY, pickZ, append: false, markForTrim: 0))
+        if (!SketchSegmentPidSelector.TrySelectSegmentAtPoint(doc, segmentPid, pickX, pickY, pickZ, append: false, mark: 0))
             return false;
 
         return InvokeSketchExtend(sketchMgr);

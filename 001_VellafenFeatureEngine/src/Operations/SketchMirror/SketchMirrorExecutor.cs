@@ -117,7 +117,7 @@ public sealed class SketchMirrorExecutor : FeatureOperatorBase<SketchMirrorSpec>
                 andCenterline?.Selected is [var centerline]
                     ? SketchTransform.Reflection(centerline.Start, centerline.End)
                     : null,
-                movedMinimum: 1);
+                copies: 1);
             // Saving happens only after verification, so a silent no-op is never committed.
             SketchEditHelper.ExitSketchSave(doc);
             return new OperationResult

@@ -83,7 +83,7 @@ public static class SketchMirrorInputNormalizer
         // The generic segment PID parser is a fallback used only when no alias yielded a PID.
         if (entities.Count == 0)
         {
-            entities.AddRange(SketchModifyInputParser.ParseSegmentPids(root));
+            entities.AddRange(SketchModifyInputParser.ParseSegmentPids(root, required: false));
         }
 
         if (entities.Count == 0)

@@ -133,7 +133,7 @@ public sealed class SketchMoveExecutor : FeatureOperatorBase<SketchMoveSpec>
                 SketchTransform.Translation(
                     UnitConvert.MmToMeters(spec.DestXMm - spec.BaseXMm),
                     UnitConvert.MmToMeters(spec.DestYMm - spec.BaseYMm)),
-                segmentCountChange: 0);
+                copies: 0);
             // A move that changed nothing is returned as a refusal, not as a success. On this path
             // the sketch is neither saved nor exited.
             if (measurement.Outcome == SketchEditOutcome.Unchanged)

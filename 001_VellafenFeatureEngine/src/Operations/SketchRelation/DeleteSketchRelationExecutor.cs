@@ -182,8 +182,8 @@ public sealed class DeleteSketchRelationExecutor
                     SketchChangeExpectation.SegmentsRemovedOrReshaped,
                     before ?? -1,
                     after ?? -1,
-                    loadsComponents: false,
-                    readbackUnit: "relation"),
+                    geometryMoved: false,
+                    countedThing: "relation"),
                 UserFacingMessage =
                     $"Removed {removed.Count} relation(s) ({string.Join(", ", removed)}) from " +
                     $"'{Named(sketch!, spec)}'. The sketch was {solveBefore} and is now {solveAfter}.",

@@ -58,7 +58,7 @@ internal static class FullyDefineSketchReport
                     SketchSolveStatus.Describe(statusBefore),
                     SketchSolveStatus.Describe(statusAfter),
                     SketchSolveStatus.Describe(3),
-                    Observed: true)),
+                    MismatchIsContradiction: true)),
             UserFacingMessage =
                 $"Fully defined sketch '{sketchName}' — SolidWorks auto-added {Added(spec)} so it can be " +
                 "hand-edited and parametrically resized.",

@@ -185,13 +185,13 @@ public sealed class SketchRelationExecutor : FeatureOperatorBase<SketchRelationS
                 FeatureName = sketch is IFeature feature ? feature.Name : spec.SketchName ?? "sketch",
                 FeatureCountDelta = 0,
                 MutationReceipt = SketchEditReadback.Receipt(
-                    tool: "add_sketch_relation",
+                    toolName: "add_sketch_relation",
                     sketchName: spec.SketchName,
-                    expected: SketchChangeExpectation.SegmentsAdded,
-                    relationsBefore: relationsBefore ?? -1,
-                    relationsAfter: relationsAfter ?? -1,
-                    sketchOpenedByTool: false,
-                    mixedEditDetail: "relation"),
+                    expectation: SketchChangeExpectation.SegmentsAdded,
+                    countBefore: relationsBefore ?? -1,
+                    countAfter: relationsAfter ?? -1,
+                    geometryMoved: false,
+                    countedThing: "relation"),
                 UserFacingMessage =
                     (applied.Count == 1
                         ? $"Applied '{applied[0]}' relation to the selected sketch entities. "

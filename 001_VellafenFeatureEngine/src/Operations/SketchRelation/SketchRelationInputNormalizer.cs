@@ -169,8 +169,8 @@ public static class SketchRelationInputNormalizer
 
         IReadOnlyList<string> pids = SketchModifyInputParser.ParseSegmentPids(
             element,
-            suffixRequired: false,
-            expectedSegmentCount: null);
+            required: false,
+            exactCount: null);
 
         int expected = SketchRelationCatalog.EntityCountFor(wireName);
 

@@ -80,7 +80,7 @@ public sealed class SketchRotateExecutor : FeatureOperatorBase<SketchRotateSpec>
             // in-plane Z; the copy count tells a copy from a move.
             var measured = SketchTransformReadback.Measure(
                 doc, baseline, InPlaneRotation(spec, angleRad),
-                copiesMade: spec.Copy ? spec.NumCopies : 0);
+                copies: spec.Copy ? spec.NumCopies : 0);
             // A call that returned without moving anything is refused instead of reported as
             // success; the sketch stays in edit mode on this path, not aborted or saved.
             if (measured.Outcome == SketchEditOutcome.Unchanged)
@@ -101,8 +101,8 @@ public sealed class SketchRotateExecutor : FeatureOperatorBase<SketchRotateSpec>
                 Warnings = SketchTransformReadback.Warnings(measured),
                 MutationReceipt = SketchTransformReadback.Receipt(
                     "sketch_rotate_entities", spec.SketchName, measured,
-                    spec.Copy ? SketchChangeExpectation.ExpectCreated
-                              : SketchChangeExpectation.ExpectNothingCreated,
+                    spec.Copy ? SketchChangeExpectation.SegmentsAdded
+                              : SketchChangeExpectation.GeometryMovedSameCount,
                     segmentCountBefore, segmentCountAfter),
                 UserFacingMessage =
                     $"{(spec.Copy ? "Copied and r" : "R")}otated {spec.SegmentPids.Count} " +

@@ -98,7 +98,7 @@ public sealed class SketchScaleExecutor : FeatureOperatorBase<SketchScaleSpec>
                 return SketchTransformNoOp.Refusal(
                     doc,
                     "Scale",
-                    recovery: "Read the current entity coordinates with get_sketch_introspection (segments[].startMm/endMm), then confirm scaleFactor != 1 and the center is on/near the selected entities before retrying.");
+                    retryHint: "Read the current entity coordinates with get_sketch_introspection (segments[].startMm/endMm), then confirm scaleFactor != 1 and the center is on/near the selected entities before retrying.");
             }
 
             // The sketch is saved and exited only after the measurement confirms a change.
@@ -114,7 +114,7 @@ public sealed class SketchScaleExecutor : FeatureOperatorBase<SketchScaleSpec>
                     "sketch_scale_entities",
                     spec.SketchName,
                     measurement,
-                    spec.Copy ? SketchChangeExpectation.Added : SketchChangeExpectation.Rewritten,
+                    spec.Copy ? SketchChangeExpectation.SegmentsAdded : SketchChangeExpectation.GeometryMovedSameCount,
                     segmentCountBefore,
                     segmentCountAfter),
                 UserFacingMessage =

@@ -98,7 +98,7 @@ public sealed class SketchSplitExecutor : FeatureOperatorBase<SketchSplitSpec>
                 MutationReceipt = SketchEditReadback.Receipt(
                     "sketch_split_entities", spec.SketchName,
                     SketchChangeExpectation.SegmentsAdded,
-                    segmentsBefore, segmentsAfter, mutationChanged: false, evidence: "segment"),
+                    segmentsBefore, segmentsAfter, geometryMoved: false, countedThing: "segment"),
                 UserFacingMessage = spec.Mode == SketchSplitMode.Closed
                     ? $"Split closed sketch entity at ({spec.Split1XMm:F2}, {spec.Split1YMm:F2}) " +
                       $"and ({spec.Split2XMm:F2}, {spec.Split2YMm:F2}) mm."

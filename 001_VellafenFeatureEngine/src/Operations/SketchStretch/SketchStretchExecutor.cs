@@ -96,7 +96,7 @@ public sealed class SketchStretchExecutor : FeatureOperatorBase<SketchStretchSpe
             // is chosen from the dominant component only.
             var receipt = SketchTransformReadback.Measure(doc, moveBefore, pull.AsTransform(
                 deltaXMm: spec.DestXMm - spec.BaseXMm,
-                deltaYMm: spec.DestYMm - spec.BaseYMm));
+                deltaYMm: spec.DestYMm - spec.BaseYMm), copies: 0);
             // An unchanged result returns a refusal without AbortSketchEdit here.
             if (receipt.Outcome == SketchEditOutcome.Unchanged)
                 return SketchTransformNoOp.Refusal(doc, "Stretch",

@@ -185,7 +185,7 @@ public sealed class SketchTrimCornerExecutor : FeatureOperatorBase<SketchTrimCor
                     "sketch_trim_corner", spec.SketchName,
                     SketchChangeExpectation.GeometryMovedSameCount,
                     segmentsBefore, segmentsAfter,
-                    liveReadbackConfirmed: true, countNoun: "segment"),
+                    geometryMoved: true, countedThing: "segment"),
                 UserFacingMessage =
                     $"Extended/trimmed two segments to a corner at {Mm(keepSide.Corner)} mm.",
             };

@@ -72,7 +72,7 @@ public static class SketchTrimCornerInputNormalizer
         {
             var fromList = SketchModifyInputParser.ParseSegmentPids(
                 root,
-                requireAtLeastOne: false);
+                required: false);
             if (fromList.Count >= 2)
             {
                 // When only one explicit id was given, the other slot takes its list position, so

@@ -107,7 +107,7 @@ internal static class PartTemplateLocator
         // Empty entries and whitespace are dropped, so "a;;b ;" yields "a" and "b".
         return string.IsNullOrWhiteSpace(recorded)
             ? (IEnumerable<string>)Array.Empty<string>()
-            : recorded.Split(TemplateFolderSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            : recorded.Split(TemplateFolderSeparator, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0);
     }
 
     /// <summary>
