@@ -29,22 +29,22 @@ public static class AssemblyMateFaceWalker
         string? role2)
     {
         var c1 = AssemblyComponentResolver.ResolveComponent(assemblyDoc, component1);
-        if (c1.error is not null || c1.comp is null)
+        if (c1.Error is not null || c1.Component is null)
         {
-            var msg = $"Could not resolve component '{component1}': {c1.error?.UserFacingMessage ?? "not found"}.";
+            var msg = $"Could not resolve component '{component1}': {c1.Error?.UserFacingMessage ?? "not found"}.";
             return new DescriptorResolution(false, null, null, 0, false, msg);
         }
 
         var c2 = AssemblyComponentResolver.ResolveComponent(assemblyDoc, component2);
-        if (c2.error is not null || c2.comp is null)
+        if (c2.Error is not null || c2.Component is null)
         {
-            var msg = $"Could not resolve component '{component2}': {c2.error?.UserFacingMessage ?? "not found"}.";
+            var msg = $"Could not resolve component '{component2}': {c2.Error?.UserFacingMessage ?? "not found"}.";
             return new DescriptorResolution(false, null, null, 0, false, msg);
         }
 
         // A null or blank role becomes Any, which accepts planar, cylindrical and conical faces
         // alike.
-        return ResolvePair(assemblyDoc, kind, c1.comp, MateFaceRole.Parse(role1), c2.comp, MateFaceRole.Parse(role2));
+        return ResolvePair(assemblyDoc, kind, c1.Component, MateFaceRole.Parse(role1), c2.Component, MateFaceRole.Parse(role2));
     }
 
     /// <inheritdoc cref="ResolvePair(IModelDoc2,MateKind,string?,string?,string?,string?)" />

@@ -467,6 +467,7 @@ public static class AutoFaceResolver
         // leaves the other fields unset.
         var probe = new FaceCandidate
         {
+            Face = null!,
             NormalX = outermost[0].NormalX,
             NormalY = outermost[0].NormalY,
             NormalZ = outermost[0].NormalZ,

@@ -153,7 +153,7 @@ public static class CadTargetResolver
         if (!DocumentContext.IsAssembly(topDoc)) return true;
         if (string.IsNullOrWhiteSpace(componentPath))
         { failure = OperationResult.TargetFailure("TARGET_CONTEXT_CHANGED", "A component target requires its full componentPath in assembly context.", "Capture a fresh target with get_selection/list_components."); return false; }
-        var componentResult = AssemblyComponentResolver.Resolve(topDoc, componentPath); if (componentResult.Failure is not null) { failure = componentResult.Failure as OperationResult ?? OperationResult.TargetFailure("TARGET_STALE", $"Component '{componentPath}' could not be resolved.", ""); return false; } targetDoc = componentResult.Document; component = componentResult.Component;
+        var componentResult = AssemblyComponentResolver.Resolve(topDoc, componentPath); if (componentResult.Error is not null) { failure = componentResult.Error as OperationResult ?? OperationResult.TargetFailure("TARGET_STALE", $"Component '{componentPath}' could not be resolved.", ""); return false; } targetDoc = componentResult.Document; component = componentResult.Component;
         // A resolver result without a failure but missing its document or component still returns
         // false; failure is null in that case.
         if (targetDoc is null || component is null) return false;
@@ -485,7 +485,7 @@ public static class CadTargetResolver
             .Where(n => !string.Equals(n, requested, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var close = FeatureNameSuggestions.NearestWithDistance(requested, names, 3, maxDistance: 2);
+        var close = FeatureNameSuggestions.NearestWithDistance(requested, names, maxDistance: 2, max: 3);
         if (close.Count == 0) return false;
         // Two names at the same nearest distance are ambiguous, so nothing is corrected.
         if (close.Count > 1 && close[1].Distance == close[0].Distance) return false;

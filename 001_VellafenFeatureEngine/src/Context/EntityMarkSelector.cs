@@ -14,7 +14,7 @@ public static class EntityMarkSelector
     /// unmarked. Returns <see langword="false"/> when <paramref name="entity"/> is null or the select call
     /// fails -- a select failure is never thrown out of this class.
     /// </summary>
-    public static bool TrySelect(IModelDoc2 doc, object? entity, bool append, int mark)
+    public static bool TrySelect(IModelDoc2 doc, object? entity, bool append, int mark = 0)
     {
         if (entity is null)
         {

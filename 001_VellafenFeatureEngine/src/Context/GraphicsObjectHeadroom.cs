@@ -72,7 +72,7 @@ namespace Vellafen.FeatureEngine.Context
 
         /// <inheritdoc />
         public override SolidWorksStopException After(string unfinished) =>
-            new(MessageAfter(unfinished), Use, UnfinishedAfter(unfinished));
+            new SolidWorksOutOfGraphicsObjectsException(MessageAfter(unfinished), Use, UnfinishedAfter(unfinished));
 
         /// <summary>
         /// The invariant culture keeps the counts free of locale grouping. With the default quota

@@ -60,7 +60,7 @@ public static class HoleInventory
         }
 
         // The index is built once and reused for every face's body-extent lookup.
-        var index = CadModelIndex.Build(topo.Faces, topo.Edges);
+        var index = CadModelIndex.Build(topo.Faces, topo.Edges, Array.Empty<CadModelIndex.FaceAdjacency>());
 
         var builders = new Dictionary<string, TargetBuilder>(StringComparer.OrdinalIgnoreCase);
 
@@ -131,10 +131,10 @@ public static class HoleInventory
                 SeedFeatureType: seedType.Length > 0 ? seedType : null,
                 IsSimpleHoleDefinition: seedIsSimpleHole,
                 HasFullCircles: sketchEvidence.HasFullCircles,
-                HasRadiusMatchingDims: sketchEvidence.HasRadiusMatchingDims,
-                OwnerIsAmbiguous: seedAmbiguous,
+                HasRadiusMatchingDrivingDims: sketchEvidence.HasRadiusMatchingDims,
+                SeedWalkAmbiguous: seedAmbiguous,
                 // A missing seed feature also gets the seed-walk attempt.
-                NeedsSeedWalkRecovery: needsSeedWalkRecovery || seedFeat == null
+                SeedMissing: needsSeedWalkRecovery || seedFeat == null
             );
 
             var strategy = HoleStrategyClassifier.Classify(evidence);
@@ -285,9 +285,9 @@ public static class HoleInventory
             SeedFeatureType: seedType.Length > 0 ? seedType : null,
             IsSimpleHoleDefinition: feat != null && IsSimpleHole(feat),
             HasFullCircles: sketchEvidence.HasFullCircles,
-            HasRadiusMatchingDims: sketchEvidence.HasRadiusMatchingDims,
-            OwnerIsAmbiguous: false,
-            NeedsSeedWalkRecovery: feat == null // seed absent → same walk escape as the scan
+            HasRadiusMatchingDrivingDims: sketchEvidence.HasRadiusMatchingDims,
+            SeedWalkAmbiguous: false,
+            SeedMissing: feat == null // seed absent → same walk escape as the scan
         );
         var strategy = HoleStrategyClassifier.Classify(evidence);
         // Same order as the scan: classify, promote an unclassified revolve cut, then apply the

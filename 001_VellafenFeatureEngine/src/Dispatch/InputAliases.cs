@@ -26,7 +26,7 @@ public static class InputAliases
     /// <summary>
     /// One concept plus this handler's own spellings.
     /// </summary>
-    public static IReadOnlySet<string> Plus(IReadOnlySet<string> concept, params string[] spellings)
+    public static IReadOnlySet<string> Plus(this IReadOnlySet<string> concept, params string[] spellings)
         => Union(concept, Of(spellings));
 
     /// <summary>A flip of the direction.</summary>

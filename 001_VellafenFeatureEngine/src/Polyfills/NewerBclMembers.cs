@@ -13,6 +13,8 @@ public static class NewerBclMembers
         public static double Pi => Math.PI;
 
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+
+        public static double Clamp(double value, double min, double max) => Math.Max(min, Math.Min(max, value));
     }
 
     extension(System.IO.Path)
@@ -28,6 +30,10 @@ public static class NewerBclMembers
     {
         public static string Concat(ReadOnlySpan<char> first, ReadOnlySpan<char> second, ReadOnlySpan<char> third) =>
             first.ToString() + second.ToString() + third.ToString();
+
+        public static string Create(IFormatProvider? provider,
+            [System.Runtime.CompilerServices.InterpolatedStringHandlerArgument(nameof(provider))]
+            ref ProviderInterpolatedStringHandler handler) => handler.ToStringAndClear();
     }
 
     extension(Task)

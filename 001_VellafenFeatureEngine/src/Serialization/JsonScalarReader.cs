@@ -30,7 +30,7 @@ internal static class JsonScalarReader
     /// True for any string, including an empty one. Numbers keep their raw text, so 1e3 stays "1e3"
     /// and is not normalised to "1000".
     /// </summary>
-    internal static bool TryReadIdentifier(JsonElement el, [NotNullWhen(true)] out string? value)
+    internal static bool TryReadIdentifier(this JsonElement el, [NotNullWhen(true)] out string? value)
     {
         value = ReadIdentifier(el);
         return value is not null;
@@ -40,14 +40,14 @@ internal static class JsonScalarReader
     /// Read a JSON scalar as text. Booleans are stringified to "true" / "false";
     /// anything that is not a string, number or boolean gives null.
     /// </summary>
-    internal static string? ReadString(JsonElement el) => el.ValueKind switch
+    internal static string? ReadString(this JsonElement el) => el.ValueKind switch
     {
         JsonValueKind.True => "true",
         JsonValueKind.False => "false",
         _ => ReadIdentifier(el),
     };
 
-    internal static double? TryReadDouble(JsonElement el)
+    internal static double? TryReadDouble(this JsonElement el)
     {
         switch (el.ValueKind)
         {
@@ -66,7 +66,7 @@ internal static class JsonScalarReader
         }
     }
 
-    internal static bool TryReadDouble(JsonElement el, out double value)
+    internal static bool TryReadDouble(this JsonElement el, out double value)
     {
         switch (el.ValueKind)
         {
@@ -117,7 +117,7 @@ internal static class JsonScalarReader
     // 0 is read as "no value supplied" rather than as a value.
 
     /// <summary>A supplied magnitude, or null when none was. 0 is absence, never a value.</summary>
-    internal static double? TryReadSuppliedMagnitude(JsonElement el)
+    internal static double? TryReadSuppliedMagnitude(this JsonElement el)
     {
         var value = TryReadDouble(el);
         // -0 equals 0d, so it also counts as absent. A string "NaN" is not equal to 0, so it
@@ -126,7 +126,7 @@ internal static class JsonScalarReader
     }
 
     /// <summary>A supplied magnitude. False for absent AND for 0 — not a value supplied.</summary>
-    internal static bool TryReadSuppliedMagnitude(JsonElement el, out double value)
+    internal static bool TryReadSuppliedMagnitude(this JsonElement el, out double value)
         => TryReadDouble(el, out value) && value != 0d;
 
     /// <summary>
@@ -134,7 +134,7 @@ internal static class JsonScalarReader
     /// and integral numbers (nonzero is true).
     /// Returns null when none of those reads as a boolean.
     /// </summary>
-    internal static bool? TryReadBool(JsonElement el)
+    internal static bool? TryReadBool(this JsonElement el)
     {
         // The two TryReadBool forms disagree on some inputs. Here 1.5 gives null because it is not
         // an Int32, while the out form reads it as true. Strings here must match exactly with no
@@ -165,7 +165,7 @@ internal static class JsonScalarReader
     /// Out-parameter form of <see cref="TryReadBool(JsonElement)"/>. Strings are read through
     /// the shared boolean tokens; numeric values are nonzero-true.
     /// </summary>
-    internal static bool TryReadBool(JsonElement el, out bool value)
+    internal static bool TryReadBool(this JsonElement el, out bool value)
     {
         switch (el.ValueKind)
         {

@@ -42,7 +42,7 @@ internal static class OptionalJsonValue
         => CarriesContent(value) ? JsonScalarReader.ReadString(value)?.Trim() is { Length: > 0 } text ? text : value.GetRawText() : null;
 
     /// <summary>The top-level properties that supply content, in document order.</summary>
-    internal static IEnumerable<JsonProperty> SuppliedProperties(JsonElement root)
+    internal static IEnumerable<JsonProperty> SuppliedProperties(this JsonElement root)
     {
         // Anything that is not an object supplies no properties.
         if (root.ValueKind != JsonValueKind.Object) yield break;

@@ -199,9 +199,9 @@ public sealed class AddMateExecutor : FeatureOperatorBase<AddMateSpec>
         var first = AssemblyComponentResolver.Resolve(doc, spec.Component1);
         // The first component is checked before the second, so the refusal names the first one
         // that fails.
-        if (first.Failure is not null) return MateAttempt.Refused(first.Failure);
+        if (first.Error is not null) return MateAttempt.Refused(first.Error);
         var second = AssemblyComponentResolver.Resolve(doc, spec.Component2);
-        if (second.Failure is not null) return MateAttempt.Refused(second.Failure);
+        if (second.Error is not null) return MateAttempt.Refused(second.Error);
 
         bool firstSelected = false, secondSelected = false;
         try

@@ -174,7 +174,7 @@ public sealed class BossExtrudeExecutor : FeatureOperatorBase<BossExtrudeSpec>
                 if (!FaceTargetResolver.TryResolve(
                         doc, spec.TargetFacePid, spec.TargetFaceSelector,
                         "create_boss_extrude", FaceTargetFields.For("targetFaceSelector", "targetFacePid"),
-                        out FaceResolution resolvedTarget, out OperationResult? targetRefusal))
+                        out FaceResolution resolvedTarget, out IOperationResult? targetRefusal))
                 {
                     return targetRefusal;
                 }

@@ -54,7 +54,7 @@ public sealed record ComponentPatternSpec
     /// <see cref="ComponentPatternKind.PatternDriven"/> only: put each instance in
     /// the same orientation as its seed rather than following the pattern member.
     /// </summary>
-    public bool AlignToSeed { get; init; }
+    public bool? AlignToSeed { get; init; }
 
     /// <summary>
     /// How many new instances one seed yields, the seed itself not counted. For a

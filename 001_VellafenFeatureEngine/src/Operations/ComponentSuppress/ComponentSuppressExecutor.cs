@@ -205,7 +205,7 @@ public sealed class ComponentSuppressExecutor : FeatureOperatorBase<ComponentSup
         {
             applied = assemblyDoc.SetComponentState(
                 targetState,
-                ComEntityArray.Of(comp),
+                ComEntityArray.Of(new object[] { comp }),
                 cfg.ConfigOption,
                 cfg.WhichConfig,
                 false);

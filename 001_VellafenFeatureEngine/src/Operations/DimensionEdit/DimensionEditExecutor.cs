@@ -87,7 +87,7 @@ public sealed class DimensionEditExecutor : FeatureOperatorBase<DimensionEditSpe
             // document, not the assembly.
             var target = AssemblyComponentResolver.Resolve(doc, spec.ComponentPath!);
             if (target.Error != null) return target.Error;
-            model = target.PartDoc!;
+            model = target.Document!;
             componentName = target.Component!.Name2;
             // The referenced configuration is optional. If reading it throws, the value stays
             // null, and the configuration target falls back to the active configuration.

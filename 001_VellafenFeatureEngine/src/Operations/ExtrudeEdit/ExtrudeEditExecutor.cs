@@ -322,12 +322,12 @@ public sealed class ExtrudeEditExecutor : FeatureOperatorBase<ExtrudeEditSpec>
                 // current state, the message and the expected readback still report a flip.
                 var afterDir   = wasReversed ? "forward" : "reversed";
 
-                var msg = $"{messageFacts.Kind} **{feat.Name}**{inLbl} direction flipped: {beforeDir} → {afterDir}{bothDirectionsMessage}.";
+                var flipMessage = $"{messageFacts.Kind} **{feat.Name}**{inLbl} direction flipped: {beforeDir} → {afterDir}{bothDirectionsMessage}.";
 
                 var directionResult = new OperationResult { Success = true };
                 directionResult.FeatureName = feat.Name ?? spec.FeatureName;
                 directionResult.FeatureCountDelta = 0;
-                directionResult.UserFacingMessage = msg;
+                directionResult.UserFacingMessage = flipMessage;
                 var directionMutationId = NewMutationId();
                 return WithReadbackReceipt(
                     directionResult,

@@ -33,7 +33,7 @@ public static class ExtrudeEditInputNormalizer
             // Only a scale factor becomes a relative change here; the reader's deltaMm is handled
             // separately as an additive delta.
             var rel = relative.ScaleFactor is { } factor
-                ? new RelativeMagnitude(factor)    // legacy alias → a proportional scale factor
+                ? new RelativeMagnitude(factor, null) // legacy alias → a proportional scale factor
                 : RelativeMagnitude.None;
 
             // deltaMm from the relative reader, converted to metres.

@@ -936,7 +936,7 @@ public sealed class FilletCreateExecutor : FeatureOperatorBase<FilletCreateSpec>
                 return definitionFeat;
             }
 
-            _ = FeatureErrorScanner.TryDeleteFeatureByName(workDoc, definitionFeat.Name, AbsorbedSubFeatures.Keep);
+            FeatureErrorScanner.TryDeleteFeatureByName(workDoc, definitionFeat.Name, AbsorbedSubFeatures.Keep);
             // Deleting the feature leaves the selection unusable, so edges are re-marked first. If
             // none can be re-marked, nothing is built.
             if (!reselectEdges())

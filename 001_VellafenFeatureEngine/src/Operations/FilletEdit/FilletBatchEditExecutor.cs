@@ -16,6 +16,21 @@ namespace Vellafen.FeatureEngine.Operations.FilletEdit;
 /// </summary>
 public sealed class FilletBatchEditExecutor
 {
+    /// <summary>
+    /// Resolves the parts the batch reaches (the part itself, one component, or every component)
+    /// and sweeps them: one scope directly, several one after another.
+    /// </summary>
+    public BatchOperationResult Execute(IModelDoc2 doc, FilletBatchEditSpec spec)
+    {
+        var scopes = AssemblyEditScopeResolver.Resolve(doc, spec.ComponentPath, spec.AllComponents, "edit_fillet_batch");
+        if (scopes.Failed)
+            return BatchOperationResult.NoTargetsFound(
+                scopes.Failure!.UserFacingMessage ?? "Could not resolve an edit scope.");
+        return scopes.Scopes.Count == 1
+            ? ExecuteInScope(doc, scopes.Scopes[0], spec, scopes.SkippedNotes)
+            : ExecuteAcrossScopes(doc, scopes, spec);
+    }
+
     private BatchOperationResult ExecuteAcrossScopes(
         IModelDoc2 doc, AssemblyEditScopeSet scopeSet, FilletBatchEditSpec spec)
     {

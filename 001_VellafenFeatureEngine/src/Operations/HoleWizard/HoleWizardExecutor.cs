@@ -194,7 +194,7 @@ public sealed class HoleWizardExecutor : FeatureOperatorBase<HoleWizardSpec>
         if (bypass is not OperationResult drilledHoleOutcome || !drilledHoleOutcome.Success)
             return bypass;
 
-        IOperationResult annotated = drilledHoleOutcome.WithDetail("targetRef", binding);
+        OperationResult annotated = drilledHoleOutcome.WithDetail("targetRef", binding);
         return faceResolution is null
             ? annotated
             : annotated.WithDetail("resolvedFace", faceResolution.ToResultDetail(), faceResolution.WarningTheDetailDoesNotAlreadyState());

@@ -54,7 +54,7 @@ public static class WizardHoleCalloutReader
             ThreadDepthMeters = Positive(() => data.ThreadDepth),
             ThreadClass = Text(() => data.ThreadClass),
 
-            InstanceCount = Positive(() => data.GetSketchPointCount()),
+            InstanceCount = (int?)Positive(() => data.GetSketchPointCount()),
         };
     }
 

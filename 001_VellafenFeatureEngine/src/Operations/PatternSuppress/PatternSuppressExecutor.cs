@@ -110,7 +110,7 @@ public sealed class PatternSuppressExecutor
             component = resolved.Component;
             // Later feature lookups use the resolved part, while the top-level doc and component
             // still go to ApplySkippedInstances for the definition lease.
-            workingDoc = resolved.Subject!;
+            workingDoc = resolved.Document!;
         }
 
         // Locate the target feature by name; a missing feature and a feature that is
@@ -269,12 +269,12 @@ public sealed class PatternSuppressExecutor
         return OperationResult.SilentFailure(
             $"{Verb(spec)} instance(s) [{string.Join(", ", spec.InstanceNumbers)}] of {familyLabel} "
             + $"'{spec.FeatureName}' did not take: SolidWorks reports {actualSkipped} skipped instance(s) "
-            + $"where {expectedCount} was expected, written as {shapesTried}. ",
+            + $"where {expectedCount} was expected, written as {shapesTried}. ") with { Resolution =
             "ModifyDefinition reported success, so nothing was added to the tree and the "
             + "automatic revert has nothing to remove — the pattern's skipped set is whatever "
             + "SolidWorks kept. Read it back with get_feature_details before any further edit, "
             + "confirm the instance numbers against the pattern's real instance count, then "
-            + "retry. Do NOT fall back to emit_solidworks_macro.");
+            + "retry. Do NOT fall back to emit_solidworks_macro." };
     }
 
     private static IOperationResult Applied(PatternSuppressSpec spec, string familyLabel) =>

@@ -37,7 +37,7 @@ public static class RevertBuildContracts
                 "Read notUndoable and couldNotRevert. Close any open PropertyManager page and delete remaining features by name via delete_feature; for each in-place edit, re-apply the original value with the matching edit tool, or tell the user which values you could not restore.")
         },
         UsageNotes = new[] { "No input fields — call with an empty object {}.", "Reverts the WHOLE run in one call. To peel back a single step, use revert_last_step instead.", "In-place value edits made this run persist; the result lists them under notUndoable." },
-        RoutingHints = "One step back rather than the whole run → revert_last_step. One named feature → delete_feature.",
+        RoutingHints = new[] { "One step back rather than the whole run → revert_last_step. One named feature → delete_feature." },
         InputSchema = new
         {
             type = "object",

@@ -229,7 +229,7 @@ public sealed class SaveBodiesExecutor : FeatureOperatorBase<SaveBodiesSpec>
 
         var result = OperationResult.From((warnings.Count > 0
                 ? OperationResult.OkWithWarnings(null, warnings)
-                : OperationResult.Ok())
+                : OperationResult.Ok(null))
             with
         {
             UserFacingMessage = message,

@@ -461,7 +461,7 @@ namespace Vellafen.FeatureEngine.Operations.SaveExport
                     Diagnostic: Vellafen.Shared.ProtectedPathRefusal.Message(save.Governed!, path));
             }
 
-            return new SaveExportExecutor.WriteOutcome(save.Written, save.Errors, save.Warnings, save.Diagnostic);
+            return new SaveExportExecutor.WriteOutcome(save.Written, save.Errors, save.Warnings);
         }
 
         private static SaveExportExecutor.WriteOutcome TrySaveAs(

@@ -112,7 +112,7 @@ public static class ContourValidator
             e.X2, e.Y2, 0,
             e.X3, e.Y3, 0,
             e.StartAngleDeg, e.EndAngleDeg);
-        return new Endpoints(arc.startX, arc.startY, arc.endX, arc.endY);
+        return new Endpoints(arc.StartX, arc.StartY, arc.EndX, arc.EndY);
     }
 
     private static Endpoints SplineEndpoints(SketchEntitySpec e)

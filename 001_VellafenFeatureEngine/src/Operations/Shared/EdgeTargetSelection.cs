@@ -60,7 +60,7 @@ public sealed class EdgeTargetSelection(IModelDoc2 doc, string toolLabel)
         // None selectable is a different failure from partial selection and suggests re-walking
         // with the selector.
         if (selected <= 0) return NoTargetEdgeSelectable(fields, selector, matched);
-        return EdgeTargetResolver.PartiallyResolvedPidFailure(target: null, toolLabel, fields, selected, skippedPids);
+        return EdgeTargetResolver.PartiallyResolvedPidFailure(malformedReason: null, toolLabel, fields, selected, skippedPids);
     }
 
     /// <summary>SELECT vertice(s) by PID. Returns a failure only when some, but not all, of the vertices
@@ -84,7 +84,7 @@ public sealed class EdgeTargetSelection(IModelDoc2 doc, string toolLabel)
         // apart.
         if (found <= 0 || missing.Count <= 0) return null;
         return EdgeTargetResolver.PartiallyResolvedPidFailure(
-            target: null, toolLabel, fields, found, missing);
+            malformedReason: null, toolLabel, fields, found, missing);
     }
     /// <summary>Count of vertices selected by the last <see cref="SelectVertices"/> call.</summary>
     public int VerticesSelected { get; private set; }

@@ -60,7 +60,7 @@ public static class MateTreeWalker
     /// matches only a top-level mate. A MateGroup folder is never matched.
     /// Also returns every qualified name that was tried.
     /// </summary>
-    public static (IFeature? match, List<string> namesTried) FindMate(IModelDoc2 doc, string targetName)
+    public static (IFeature? Feature, List<string> namesTried) FindMate(IModelDoc2 doc, string targetName)
     {
         var found = FindMateInstance(doc, targetName);
         return (found.match?.Feature, found.namesTried);

@@ -90,7 +90,7 @@ public static class OnMaterialPlacement
         var voidVerdict = new OnMaterialPlacementResult(
             OnMaterialVerdict.OverVoid,
             centre,
-            FaceVoidCheck.Describe(miss!, probedMm.X, probedMm.Y, probedMm.Z));
+            FaceVoidCheck.Describe(miss!.Value, probedMm.X, probedMm.Y, probedMm.Z));
 
         // A diameter near zero gives no clearance step, so the position is reported instead of
         // moved.
@@ -99,7 +99,7 @@ public static class OnMaterialPlacement
         // The nearest on-face point comes back in model mm and is turned into sketch coordinates
         // before stepping.
         var clearOf = ClearOf(
-            SketchDatum.ModelToSketch(frame.Value, NearestModelM(miss!)),
+            SketchDatum.ModelToSketch(frame.Value, NearestModelM(miss!.Value)),
             centre,
             diameterM);
         // The move is accepted only when a second probe confirms material at the new spot; an

@@ -305,8 +305,8 @@ public static class SketchTreeHelper
         IModelDoc2 targetDoc,
         IComponent2? component,
         string sketchName,
-        int mark,
-        bool append)
+        int mark = 0,
+        bool append = false)
     {
         var plain = StripSwStatusPrefix(sketchName);
         try

@@ -14,4 +14,8 @@ public static class ThinFeatureThickness
                 "thinFeature=true needs a positive wallThicknessMm (the wall, not the depth); " +
                 $"got {wallThicknessMeters * 1000.0:0.###} mm.")
             : null;
+
+    /// <summary>An absent thickness counts as none given, so a thin request without one is refused.</summary>
+    public static OperationResult? Validate(bool thinFeature, double? wallThicknessMeters) =>
+        Validate(thinFeature, wallThicknessMeters ?? 0d);
 }

@@ -224,8 +224,7 @@ internal static class SketchEntityDrawing
                 var pts = SketchEllipseHelper.ArcEndpoints(e.X1, e.Y1, 0, e.X2, e.Y2, 0, e.X3, e.Y3, 0,
                     e.StartAngleDeg, e.EndAngleDeg);
                 profile.Capture(arc, new RequestedSegment(entity, SegmentShape.Other,
-                    new SketchPointM(pts.Sx, pts.Sy), new SketchPointM(pts.Ex, pts.Ey),
-                    Geometry: null, RequiresClosure: false, CheckClosed: false));
+                    new SketchPointM(pts.StartX, pts.StartY), new SketchPointM(pts.EndX, pts.EndY)));
                 return One(arc);
             }
 

@@ -54,7 +54,7 @@ internal static class SketchOffsetReadback
         // expected.
         var claim = string.Create(CultureInfo.InvariantCulture,
             $"{baseline.Selected.Count} entit(ies) offset {Mm(distanceM)} mm"
-            + (bothDirections ? " to both sides" : "") + ", "
+            + $"{(bothDirections ? " to both sides" : "")}, "
             + $"at least {minimumSegments} segment(s) in the sketch");
 
         if (after is null)

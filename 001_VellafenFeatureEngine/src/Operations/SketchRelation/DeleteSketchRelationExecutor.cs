@@ -71,7 +71,7 @@ public sealed class DeleteSketchRelationExecutor
             // Read the whole list ONCE, before anything is deleted. The indexes in
             // the request were read from introspection, from index order, and this
             // is the same order — nothing has been removed since.
-            var relations = SketchRelationList.Read(sketch!);
+            var relations = SketchRelationList.Read(sketch!, 0);
             if (relations is null)
             {
                 // Every early exit after entering edit aborts the edit, so the sketch is left

@@ -28,7 +28,7 @@ public sealed class SketchRotateExecutor : FeatureOperatorBase<SketchRotateSpec>
     {
         // A null name is passed as an empty string, leaving sketchPid to identify the sketch.
         var enter = SketchEditHelper.TryEnterSketchEdit(doc, spec.SketchName ?? "", spec.SketchPid);
-        if (enter.Refusal is { } enterRefusal)
+        if (enter.Failure is { } enterRefusal)
             return enterRefusal;
 
         try

@@ -29,7 +29,7 @@ public sealed class SketchStretchExecutor : FeatureOperatorBase<SketchStretchSpe
     {
         // An empty name is passed when only a pid is given, which lets the helper resolve the
         // sketch by pid.
-        var warn = SketchEditHelper.TryEnterSketchEdit(doc, spec.SketchName ?? "", spec.SketchPid).Warning;
+        var warn = SketchEditHelper.TryEnterSketchEdit(doc, spec.SketchName ?? "", spec.SketchPid).Failure;
         if (warn != null)
             return warn;
 

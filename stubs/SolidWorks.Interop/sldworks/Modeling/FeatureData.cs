@@ -118,10 +118,10 @@ public partial interface IRefPlaneFeatureData
 
 public partial interface ILinearPatternFeatureData
 {
-    double D1Spacing { get; }
-    int D1TotalInstances { get; }
-    double D2Spacing { get; }
-    int D2TotalInstances { get; }
+    double D1Spacing { get; set; }
+    int D1TotalInstances { get; set; }
+    double D2Spacing { get; set; }
+    int D2TotalInstances { get; set; }
     int GetSkippedItemCount();
     object GetTransform(int index);
     object PatternFeatureArray { get; }
@@ -129,12 +129,12 @@ public partial interface ILinearPatternFeatureData
 
 public partial interface ICircularPatternFeatureData
 {
-    bool EqualSpacing { get; }
+    bool EqualSpacing { get; set; }
     int GetSkippedItemCount();
     object GetTransform(int index);
     object PatternFeatureArray { get; }
-    double Spacing { get; }
-    int TotalInstances { get; }
+    double Spacing { get; set; }
+    int TotalInstances { get; set; }
 }
 
 public partial interface ICurveDrivenPatternFeatureData

@@ -9,7 +9,7 @@ public partial interface IModelDoc2
     object ActiveView { get; }
     object AddConfiguration3(string name, string arg2, string empty, int defaultAddOptions);
     object AddDiameterDimension2(double x, double y, double arg3);
-    object AddDimension2(double placementX, double placementY, int z);
+    object AddDimension2(double placementX, double placementY, double z);
     object AddHorizontalDimension2(double dimX, double dimY, double z);
     object AddRadialDimension2(double x, double y, int arg3);
     object AddVerticalDimension2(double dimX, double dimY, double z);

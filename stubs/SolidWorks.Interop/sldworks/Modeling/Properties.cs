@@ -63,7 +63,7 @@ public partial interface IDimension
     string GetToleranceFitValues();
     int GetToleranceType();
     object GetToleranceValues();
-    string Name { get; }
+    string Name { get; set; }
     bool ReadOnly { get; }
     int SetSystemValue3(double meters, int whichConfig, object configNamesArg);
     double SystemValue { get; }

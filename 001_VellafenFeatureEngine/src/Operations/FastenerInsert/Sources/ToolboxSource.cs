@@ -56,7 +56,7 @@ public sealed class ToolboxSource : IFastenerSource
 
         // Distinct nominals stop duplicate sizes across subfolders from skewing the nearest-size
         // choice.
-        double? match = StandardScrewSizes.NearestAvailableNominal(context.HoleDiameterMm, files.Select(t => t.nominalMm).Distinct().ToList());
+        double? match = StandardScrewSizes.NearestAvailableNominal(context.HoleDiameterMm, files.Select(t => t.NominalMm).Distinct().ToList());
         if (match == null) return FastenerSourceOutcome.Declined($"none of the {files.Count} Toolbox screws in '{toolboxDir}' fits a Ø{context.HoleDiameterMm:F1} mm hole");
 
         // Several files may share the matched nominal; which one is returned is up to
@@ -65,8 +65,8 @@ public sealed class ToolboxSource : IFastenerSource
         // The catalog entry is looked up from the matched nominal, not the hole diameter, so label
         // and part size agree.
         ScrewSize screw = CompanyPartSource.ClosestCatalog(match.Value);
-        // Shank may be null; it is passed through as-is rather than failing the provision.
-        double? shank = StandardScrewSizes.RecommendShankLengthMm(context.HoleDepthMm, match.Value);
+        // The shank is recommended from the hole depth and the matched nominal.
+        double shank = StandardScrewSizes.RecommendShankLengthMm(context.HoleDepthMm, match.Value);
         return FastenerSourceOutcome.Supplied(new FastenerProvision(Kind, filePath, screw, shank,
             $"Toolbox part '{Path.GetFileName(filePath)}' ({screw.Label}) for Ø{context.HoleDiameterMm:F1} mm hole."));
     }

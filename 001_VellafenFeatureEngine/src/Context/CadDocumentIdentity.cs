@@ -1,0 +1,13 @@
+namespace Vellafen.FeatureEngine.Context;
+
+/// <summary>
+/// The identity of a document in a target reference. A saved document is its path; an unsaved one
+/// has no path, so it is named by its title under a prefix no path can start with.
+/// </summary>
+public static class CadDocumentIdentity
+{
+    private const string UnsavedPrefix = "unsaved:";
+
+    public static string OfUnsaved(string? title) =>
+        UnsavedPrefix + (string.IsNullOrWhiteSpace(title) ? "unknown" : title!.Trim());
+}
