@@ -1,0 +1,98 @@
+using System.Text.Json.Nodes;
+using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Audit;
+using Vellafen.FeatureEngine.Dispatch;
+using Vellafen.FeatureEngine.Operations.Configuration;
+using Vellafen.FeatureEngine.Operations.FeatureDelete;
+using Vellafen.FeatureEngine.Operations.RefPlane;
+using Vellafen.FeatureEngine.Operations.SketchCreate;
+using Xunit;
+
+namespace Vellafen.Tests.FeatureEngine;
+
+/// <summary>
+/// More job groups through FeatureDispatcher.Dispatch on a part open in the SolidWorks stand-in, as the add-in
+/// dispatches them: reference geometry, configurations and deleting from the tree.
+/// </summary>
+public class FeatureJobsOnStandInTests
+{
+    private readonly SldWorksApplication _app = new();
+    private readonly FeatureDispatcher _dispatcher;
+    private readonly IModelDoc2 _part;
+
+    public FeatureJobsOnStandInTests()
+    {
+        _dispatcher = new FeatureDispatcher(_app, new NoAudit(), new INativeFeatureTool[]
+        {
+            SketchCreateFeatureTool.Instance, RefPlaneFeatureTool.Instance, ManageConfigurationFeatureTool.Instance,
+            FeatureDeleteFeatureTool.Instance,
+        });
+        var errors = 0;
+        var warnings = 0;
+        _part = ((ISldWorks)_app).OpenDoc6(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
+    }
+
+    [Fact]
+    public void An_offset_reference_plane_lands_in_the_tree_under_the_reported_name()
+    {
+        var result = Dispatch("create_reference_plane", new JsonObject
+        {
+            ["planeType"] = "offset", ["reference1"] = "Top Plane", ["offsetMm"] = 40,
+        });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        var plane = FeatureInTree((string)result["featureName"]!);
+        Assert.NotNull(plane);
+        Assert.Equal("RefPlane", plane!.GetTypeName2());
+    }
+
+    [Fact]
+    public void An_added_configuration_is_listed_by_the_document()
+    {
+        var result = Dispatch("manage_configuration", new JsonObject { ["action"] = "add", ["name"] = "Long" });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Contains("Long", ((object[])_part.GetConfigurationNames()).Cast<string>());
+    }
+
+    [Fact]
+    public void Deleting_a_feature_removes_it_from_the_tree()
+    {
+        var sketch = Sketch();
+
+        var result = Dispatch("delete_feature", new JsonObject { ["featureName"] = sketch });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Null(FeatureInTree(sketch));
+    }
+
+    private string Sketch()
+    {
+        var sketch = Dispatch("create_sketch", new JsonObject
+        {
+            ["plane"] = "front",
+            ["entities"] = new JsonArray(new JsonObject { ["type"] = "rectangle", ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 20 }),
+        });
+        Assert.True(Succeeded(sketch), sketch.ToJsonString());
+        return (string)sketch["featureName"]!;
+    }
+
+    private JsonObject Dispatch(string tool, JsonObject input) =>
+        (JsonObject)JsonNode.Parse(_dispatcher.Dispatch(tool, input.ToJsonString(), Guid.NewGuid().ToString("N")))!;
+
+    private static bool Succeeded(JsonObject result) => (bool?)result["success"] == true;
+
+    private IFeature? FeatureInTree(string name)
+    {
+        for (var feature = _part.FirstFeature() as IFeature; feature != null; feature = feature.GetNextFeature() as IFeature)
+            if (feature.Name == name) return feature;
+        return null;
+    }
+
+    private sealed class NoAudit : IOperationAuditSink
+    {
+        public void Append(OperationAuditEntry entry)
+        {
+        }
+    }
+}
