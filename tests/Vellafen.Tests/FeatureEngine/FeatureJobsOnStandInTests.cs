@@ -12,7 +12,7 @@ namespace Vellafen.Tests.FeatureEngine;
 
 /// <summary>
 /// More job groups through FeatureDispatcher.Dispatch on a part open in the SolidWorks stand-in, as the add-in
-/// dispatches them: reference geometry, configurations and deleting from the tree.
+/// dispatches them: reference geometry, configurations, materials, deleting from the tree and export.
 /// </summary>
 public class FeatureJobsOnStandInTests
 {
@@ -25,7 +25,8 @@ public class FeatureJobsOnStandInTests
         _dispatcher = new FeatureDispatcher(_app, new NoAudit(), new INativeFeatureTool[]
         {
             SketchCreateFeatureTool.Instance, RefPlaneFeatureTool.Instance, ManageConfigurationFeatureTool.Instance,
-            FeatureDeleteFeatureTool.Instance,
+            FeatureDeleteFeatureTool.Instance, Vellafen.FeatureEngine.Operations.SaveExport.SaveExportFeatureTool.Instance,
+            Vellafen.FeatureEngine.Operations.MaterialSet.MaterialSetFeatureTool.Instance,
         });
         var errors = 0;
         var warnings = 0;
@@ -64,6 +65,27 @@ public class FeatureJobsOnStandInTests
 
         Assert.True(Succeeded(result), result.ToJsonString());
         Assert.Null(FeatureInTree(sketch));
+    }
+
+    [Fact]
+    public void A_step_export_is_written_to_the_path_asked_for()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".step");
+
+        var result = Dispatch("save_or_export", new JsonObject { ["path"] = path, ["format"] = "step" });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.True(File.Exists(path));
+        Assert.Equal("verified_changed", (string)result["mutationReceipt"]!["Verification"]!["State"]!);
+    }
+
+    [Fact]
+    public void A_material_reads_back_from_the_part()
+    {
+        var result = Dispatch("set_material", new JsonObject { ["material"] = "AISI 1020" });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Equal("AISI 1020", ((IPartDoc)_part).GetMaterialPropertyName2("", out _));
     }
 
     private string Sketch()
