@@ -467,6 +467,7 @@ public static class AutoFaceResolver
         // leaves the other fields unset.
         var probe = new FaceCandidate
         {
+            Face = null!,
             NormalX = outermost[0].NormalX,
             NormalY = outermost[0].NormalY,
             NormalZ = outermost[0].NormalZ,
@@ -615,7 +616,7 @@ public static class AutoFaceResolver
     {
         if (tied.Count < 2)
             return null;
-        if (kind is not (CurvedFaceKind.Outer or CurvedFaceKind.Bore))
+        if (kind is not (CurvedFaceKind.OuterCylinder or CurvedFaceKind.Bore))
             return null;
 
         var first = tied[0];

@@ -60,7 +60,7 @@ public static class HoleInventory
         }
 
         // The index is built once and reused for every face's body-extent lookup.
-        var index = CadModelIndex.Build(topo.Faces, topo.Edges);
+        var index = CadModelIndex.Build(topo.Faces, topo.Edges, Array.Empty<CadModelIndex.FaceAdjacency>());
 
         var builders = new Dictionary<string, TargetBuilder>(StringComparer.OrdinalIgnoreCase);
 
@@ -129,12 +129,12 @@ public static class HoleInventory
             var sketchEvidence = InspectSketchEvidence(partDoc, seedFeat, diameterMeters);
             var evidence = new HoleStrategyEvidence(
                 SeedFeatureType: seedType.Length > 0 ? seedType : null,
-                SeedIsSimpleHole: seedIsSimpleHole,
+                IsSimpleHoleDefinition: seedIsSimpleHole,
                 HasFullCircles: sketchEvidence.HasFullCircles,
-                HasRadiusMatchingDims: sketchEvidence.HasRadiusMatchingDims,
-                OwnerIsAmbiguous: seedAmbiguous,
+                HasRadiusMatchingDrivingDims: sketchEvidence.HasRadiusMatchingDims,
+                SeedWalkAmbiguous: seedAmbiguous,
                 // A missing seed feature also gets the seed-walk attempt.
-                NeedsSeedWalkRecovery: needsSeedWalkRecovery || seedFeat == null
+                SeedMissing: needsSeedWalkRecovery || seedFeat == null
             );
 
             var strategy = HoleStrategyClassifier.Classify(evidence);
@@ -283,11 +283,11 @@ public static class HoleInventory
         var sketchEvidence = InspectSketchEvidence(partDoc, feat, radiusMeters);
         var evidence = new HoleStrategyEvidence(
             SeedFeatureType: seedType.Length > 0 ? seedType : null,
-            SeedIsSimpleHole: feat != null && IsSimpleHole(feat),
+            IsSimpleHoleDefinition: feat != null && IsSimpleHole(feat),
             HasFullCircles: sketchEvidence.HasFullCircles,
-            HasRadiusMatchingDims: sketchEvidence.HasRadiusMatchingDims,
-            OwnerIsAmbiguous: false,
-            NeedsSeedWalkRecovery: feat == null // seed absent → same walk escape as the scan
+            HasRadiusMatchingDrivingDims: sketchEvidence.HasRadiusMatchingDims,
+            SeedWalkAmbiguous: false,
+            SeedMissing: feat == null // seed absent → same walk escape as the scan
         );
         var strategy = HoleStrategyClassifier.Classify(evidence);
         // Same order as the scan: classify, promote an unclassified revolve cut, then apply the

@@ -15,6 +15,8 @@ public static class NewerBclMembers
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
 
         public static double Hypot(double x, double y) => Math.Sqrt(x * x + y * y);
+
+        public static double Clamp(double value, double min, double max) => Math.Max(min, Math.Min(max, value));
     }
 
     extension(System.IO.Path)
@@ -30,6 +32,10 @@ public static class NewerBclMembers
     {
         public static string Concat(ReadOnlySpan<char> first, ReadOnlySpan<char> second, ReadOnlySpan<char> third) =>
             first.ToString() + second.ToString() + third.ToString();
+
+        public static string Create(IFormatProvider? provider,
+            [System.Runtime.CompilerServices.InterpolatedStringHandlerArgument(nameof(provider))]
+            ref ProviderInterpolatedStringHandler handler) => handler.ToStringAndClear();
     }
 
     extension(Task)

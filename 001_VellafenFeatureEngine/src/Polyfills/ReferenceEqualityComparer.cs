@@ -1,16 +1,15 @@
-// ReferenceEqualityComparer (newer than net48), which neither the Polyfill package nor a served package gives.
+// net48 lacks System.Collections.Generic.ReferenceEqualityComparer (newer BCL); the same comparer, public here.
 using System.Runtime.CompilerServices;
 
-namespace System.Collections.Generic
+namespace System.Collections.Generic;
+
+public sealed class ReferenceEqualityComparer : IEqualityComparer<object?>, IEqualityComparer
 {
-    public sealed class ReferenceEqualityComparer : IEqualityComparer<object?>, IEqualityComparer
-    {
-        private ReferenceEqualityComparer() { }
+    private ReferenceEqualityComparer() { }
 
-        public static ReferenceEqualityComparer Instance { get; } = new();
+    public static ReferenceEqualityComparer Instance { get; } = new();
 
-        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+    public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
 
-        public int GetHashCode(object? obj) => RuntimeHelpers.GetHashCode(obj!);
-    }
+    public int GetHashCode(object? obj) => RuntimeHelpers.GetHashCode(obj!);
 }

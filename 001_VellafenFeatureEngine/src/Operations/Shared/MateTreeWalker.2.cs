@@ -60,7 +60,7 @@ public static class MateTreeWalker
     /// matches only a top-level mate. A MateGroup folder is never matched.
     /// Also returns every qualified name that was tried.
     /// </summary>
-    public static (IFeature? match, List<string> namesTried) FindMate(IModelDoc2 doc, string targetName)
+    public static (IFeature? Feature, List<string> namesTried) FindMate(IModelDoc2 doc, string targetName)
     {
         var found = FindMateInstance(doc, targetName);
         return (found.match?.Feature, found.namesTried);
@@ -155,7 +155,7 @@ public static class MateTreeWalker
         {
             // An empty owning component leaves the key as the raw name, which is why top-level
             // mates match by bare name.
-            mates.Add(new MateInstance(mate, doc, owningComponent: ""));
+            mates.Add(new MateInstance(mate, doc, OwningComponent: ""));
         }
 
         if (doc is not IAssemblyDoc asm) return new MateInventory(mates, unread);
