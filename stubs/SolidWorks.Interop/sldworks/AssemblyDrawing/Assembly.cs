@@ -45,7 +45,7 @@ public partial interface IComponent2
     object GetModelDoc2();
     object GetParent();
     string GetPathName();
-    int GetRemainingDOFs(out int rotationX, out MathPoint rotationPoint, out int rotationY, out MathVector rotationVector, out int rotationZ, out MathPoint translationPoint, out int translationX, out MathVector translationVector, out int translationY, out MathVector translationVector2, out int translationZ, out object unused);
+    int GetRemainingDOFs(out int rotationX, out MathPoint rotationPoint, out int rotationY, out MathVector rotationVector, out int rotationZ, out MathPoint translationPoint, out int translationX, out MathVector translationVector, out int translationY, out MathVector translationVector2, out int translationZ, out MathVector translationVector3);
     int GetSuppression();
     int GetSuppression2();
     int IGetChildrenCount();

@@ -16,7 +16,7 @@ public partial interface IModelDoc2
     void BlankSketch();
     bool ClearSelection2(bool all);
     double ClosestDistance(object entity1, object entity2, out object point1, out object point2);
-    IConfigurationManager ConfigurationManager { get; }
+    ConfigurationManager ConfigurationManager { get; }
     bool DeleteConfiguration2(string matchedName);
     void DeleteNamedView(string name);
     void DeleteSelection(bool arg1);

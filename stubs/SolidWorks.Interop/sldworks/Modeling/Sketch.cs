@@ -60,7 +60,6 @@ public partial interface ISketch
     bool Is3D();
     object ModelToSketchTransform { get; }
     ISketchRelationManager RelationManager { get; }
-    int SafeInvokeInt(string arg1);
 }
 
 public partial interface ISketchSegment
@@ -71,7 +70,6 @@ public partial interface ISketchSegment
     string GetName();
     ISketch GetSketch();
     string Layer { get; set; }
-    object SafeInvokeInt(string arg1);
     bool Select2(bool arg1, int arg2);
     bool Select4(bool arg1, object arg2);
     int Style { get; set; }
@@ -117,8 +115,6 @@ public partial interface ISketchRelation
     object GetEntitiesCount();
     object GetEntitiesType();
     int GetRelationType();
-    object SafeInvokeBool(string arg1);
-    object SafeInvokeObject(string arg1);
     object Suppressed { get; }
 }
 

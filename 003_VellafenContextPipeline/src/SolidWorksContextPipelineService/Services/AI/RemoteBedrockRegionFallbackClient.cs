@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Amazon.BedrockRuntime.Model;
+using Vellafen.AddIn.Serialization;
 using Vellafen.ContextPipeline.Serialization;
 using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Http;
 using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Models;
@@ -33,12 +34,12 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.AI
         public RemoteBedrockRegionFallbackClient(IOptions<AiOptions> options)
         {
             // The Amazon Document converter lets Converse payloads that contain Document values
-            // serialize through Newtonsoft. Ignoring nulls keeps unset SDK properties out of the
-            // body.
+            // serialize through Newtonsoft, and the MemoryStream converter writes image bytes as
+            // base64. Ignoring nulls keeps unset SDK properties out of the body.
             _jsonSettings = new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore,
-                Converters = { new AmazonDocumentNewtonsoftConverter() }
+                Converters = { new AmazonDocumentNewtonsoftConverter(), new MemoryStreamBase64NewtonsoftConverter() }
             };
         }
 
