@@ -53,6 +53,6 @@ internal sealed class SketchFamilyReader : IFeatureFamilyReader
         // Only an object array sets the count; any other answer leaves the key absent.
         if (ComInteropHelpers.SafeInvokeObject(sketch, "GetSketchSegments") is object[] segments)
             node.Properties["sketchSegmentCount"] = segments.Length;
-        SketchExtentReader.Read(node.Properties, sketch);
+        SketchParts.SketchExtentReader.Read(node.Properties, sketch);
     }
 }
