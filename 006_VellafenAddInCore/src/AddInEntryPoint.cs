@@ -37,7 +37,7 @@ namespace Vellafen.AddIn.Core;
         private Microsoft.Extensions.Logging.ILoggerFactory? _loggerFactory;
         private CopilotTaskPaneControl? _taskPaneControl;
         private SaveReminderPreferenceGuard? _saveReminderGuard;
-        private Vellafen.FeatureEngine.Context.SessionLeftovers? _sessionLeftovers;
+        private Vellafen.FeatureEngine.Platform.SessionLeftovers? _sessionLeftovers;
         private SolidWorksLoopClock? _loopClock;
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace Vellafen.AddIn.Core;
                     ?? throw new System.InvalidOperationException(
                         "SolidWorks did not expose an ISldWorks instance to the add-in; VELLAFEN cannot start.");
 
-                _sessionLeftovers = Vellafen.FeatureEngine.Context.SessionLeftovers.Watch(
+                _sessionLeftovers = Vellafen.FeatureEngine.Platform.SessionLeftovers.Watch(
                     swApp,
                     line => Logger.Warn("[SolidWorksSession] " + line));
                 // The guard keeps the user's original preference, and Restore in OnDisconnect puts
@@ -162,7 +162,7 @@ namespace Vellafen.AddIn.Core;
                 // The settled clock runs until SolidWorks reports that its
                 // startup process has completed.
                 _loopClock = SolidWorksLoopClock.Start(
-                    SolidWorksSettledGate.Shared,
+                    Vellafen.Shared.SolidWorksSettledGate.Shared,
                     () => swApp.StartupProcessCompleted);
 
                 _taskPane = CreateTaskPane<CopilotTaskPaneControl>(taskPaneSpec);
@@ -310,7 +310,7 @@ namespace Vellafen.AddIn.Core;
                 });
 
                 // Set StaticLogger with the ILogger
-                StaticLogger.SetLogger(_loggerFactory.CreateLogger("Vellafen.ContextPipeline"));
+                Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Core.StaticLogger.SetLogger(_loggerFactory.CreateLogger("Vellafen.ContextPipeline"));
                 Logger.Debug("LoggerFactory created");
 
                 Logger.Debug("Creating ContextPipelineManager...");

@@ -13,6 +13,20 @@ public static class NewerBclMembers
         public static double Pi => Math.PI;
 
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+
+        public static bool IsInteger(double value) => !double.IsNaN(value) && !double.IsInfinity(value) && Math.Floor(value) == value;
+    }
+
+    extension(TimeSpan)
+    {
+        public static TimeSpan operator *(TimeSpan span, double factor) => TimeSpan.FromTicks((long)Math.Round(span.Ticks * factor));
+
+        public static TimeSpan operator *(double factor, TimeSpan span) => TimeSpan.FromTicks((long)Math.Round(span.Ticks * factor));
+    }
+
+    extension(System.Net.Http.HttpMethod)
+    {
+        public static System.Net.Http.HttpMethod Patch => new("PATCH");
     }
 
     extension(System.IO.Path)

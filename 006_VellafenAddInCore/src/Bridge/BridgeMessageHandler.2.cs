@@ -227,7 +227,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
                     if (CanPersistFor(chatId))
                         _ = TryUpdateChatSummaryAsync(chatId,
-                            answered ? TitleMoment.Answered : TitleMoment.Unanswered, modelId);
+                            answered ? TitleMoment.AfterASuccessfulExchange : TitleMoment.AfterAFailure, modelId);
 
                     Logger.Info("Bridge: ask-mode chat-response sent via shared agent runner");
                 }

@@ -214,5 +214,5 @@ internal readonly record struct DrawingReferenceLearnOutcome(
 		"solidworks_busy",
 		"read_unfinished",
 		"solidworks_out_of_graphics",
-	};
+	}.ToReadOnlySet();
 }

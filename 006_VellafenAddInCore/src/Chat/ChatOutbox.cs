@@ -85,7 +85,7 @@ public sealed class ChatOutbox : IDisposable
     }
 
     /// <summary>Whether any write has been dropped as failed since the last <see cref="ClearFailures"/>.</summary>
-    public bool HasFailures => Volatile.Read(in _failed) > 0;
+    public bool HasFailures => Volatile.Read(ref _failed) > 0;
 
     /// <summary>
     ///     Loads any journal a previous launch left and starts draining the signed-in user's chats.
@@ -312,7 +312,7 @@ public sealed class ChatOutbox : IDisposable
     {
         var count = PendingCount;
         // Failed takes precedence over Pending until ClearFailures resets the counter.
-        var state = HasFailures ? ChatWriteState.Failed : count > 0 ? ChatWriteState.Pending : ChatWriteState.Idle;
+        var state = HasFailures ? ChatWriteState.Failed : count > 0 ? ChatWriteState.Pending : ChatWriteState.Settled;
         try
         {
             // Runs on whichever thread changed state, often a drain worker; listeners must marshal

@@ -36,14 +36,14 @@ internal sealed class ChatTitling
     /// <summary>What to derive the name from this turn, or null to keep what the chat already has.</summary>
     /// <param name="chat">The newest persisted copy of the conversation.</param>
     /// <param name="moment">
-    /// When the caller means to derive the name: at <see cref="TitleMoment.Opening"/> a chat whose
+    /// When the caller means to derive the name: at <see cref="TitleMoment.AfterASuccessfulExchange"/> a chat whose
     /// title was derived provisionally (without a verified answer) is named again.
     /// </param>
     public ChatTitleSource? SourceFor(Shared.ChatWithMessages chat, TitleMoment moment)
     {
-        // A provisional mark only forces a rename at the opening moment; at any other moment a
+        // A provisional mark only forces a rename after a successful exchange; at any other moment a
         // provisional title whose text differs from the opening question is kept.
-        var reopening = moment == TitleMoment.Opening && _provisional.ContainsKey(chat.ChatId);
+        var reopening = moment == TitleMoment.AfterASuccessfulExchange && _provisional.ContainsKey(chat.ChatId);
         if (!NeedsGeneratedTitle(chat) && !reopening)
         {
             return null;

@@ -50,7 +50,7 @@ namespace Vellafen.AddIn.Core.Drawings
         {
             "set_dimension_tolerance", "set_dimension_text", "set_projection", "set_document_units",
             "attach_sheet_format", "add_drawing_sheet", "new_drawing",
-        };
+        }.ToReadOnlySet();
 
         /// <summary>
         /// What the person is told when the run could not finish.

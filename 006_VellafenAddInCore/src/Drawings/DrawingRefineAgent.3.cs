@@ -43,7 +43,7 @@ public sealed partial class DrawingRefineAgent
     /// </summary>
     internal static readonly IReadOnlySet<string> AgentControlToolNames = new HashSet<string>(
         new[] { "finish_refine", LookUpToolName, "load_drawing_tools" },
-        StringComparer.OrdinalIgnoreCase);
+        StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 
     /// <summary>
     /// The readable text of the standard's scale ladder: the standard's own rungs, joined

@@ -239,7 +239,7 @@ namespace Vellafen.AddIn.Core.Drawings
         }
 
         private static IReadOnlySet<string> DeterministicRepairCodes(string mode) =>
-            MovesViews(mode) ? ViewAndLaneRepairCodes : LaneSpacingFixableCodes;
+            (MovesViews(mode) ? ViewAndLaneRepairCodes : LaneSpacingFixableCodes).ToReadOnlySet();
 
         /// <summary>
         /// Only a user-requested pass moves views deterministically. Automatic passes space

@@ -65,5 +65,5 @@ internal static class DrawingEditToolLoading
          || model != Vellafen.Drawings.Contracts.DrawingPartTypes.Normalize(partType));
 
     /// <summary>The write tools left off every drawing workspace surface and offered when a sheet is being changed, whether in place or on a copy of it.</summary>
-    public static readonly IReadOnlySet<string> OnRequest = SheetSetup.Concat(OneModelKindOnly.Keys).Concat(RarelyAskedFor).ToHashSet(StringComparer.Ordinal);
+    public static readonly IReadOnlySet<string> OnRequest = SheetSetup.Concat(OneModelKindOnly.Keys).Concat(RarelyAskedFor).ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 }

@@ -115,7 +115,7 @@ public sealed class BuildDocuments
         "open_document",
         "open_component_part",
         "activate_document"
-    };
+    }.ToReadOnlySet();
 
     /// <summary>
     /// Where each opening tool answers with the path of the document it opened.

@@ -481,7 +481,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 Logger.Warn("[Probe] bore-owner scan failed, hole filtering falls back to type names: " + ex.Message);
                 // A failed topology scan returns an empty set, so only type names decide what
                 // counts as a hole.
-                return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                return new HashSet<string>(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
             }
         }
 

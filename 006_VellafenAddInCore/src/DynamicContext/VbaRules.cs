@@ -414,13 +414,13 @@ internal static class VbaNativeRoutingGuard
             "create_revolve_boss",
             "create_sweep",
             "create_loft",
-        };
+        }.ToReadOnlySet();
 
     /// <summary>
     /// Raw integers, so a literal and an enum name for the same mate compare equal.
     /// </summary>
     private static readonly IReadOnlySet<int> NativeMateTypes =
-        MateTypeVocabulary.All.Select(d => (int)d.SwType).ToHashSet();
+        MateTypeVocabulary.All.Select(d => (int)d.SwType).ToHashSet().ToReadOnlySet();
 
     /// <summary>
     /// Used in the add_mate description so the message lists exactly the mate types the tool

@@ -33,7 +33,7 @@ namespace Vellafen.AddIn.Core.Registry
                       .Select(t => t.ToolId)
                       .OfType<string>()
                       .Where(id => !string.IsNullOrWhiteSpace(id))
-                      .ToHashSet(StringComparer.OrdinalIgnoreCase));
+                      .ToHashSet(StringComparer.OrdinalIgnoreCase).ToReadOnlySet());
 
         /// <summary>
         /// The full registry id set.  Because the registry JSONs are

@@ -71,7 +71,7 @@ public sealed class SelectionPreserver : IDisposable
     private static void Log(Vellafen.FeatureEngine.Context.SelectionFault fault)
     {
         // A selection that fails to come back is the one of these worth the Error level.
-        if (fault.Stage == Vellafen.FeatureEngine.Context.SelectionStage.Restore)
+        if (fault.Stage == Vellafen.FeatureEngine.Context.SelectionStage.PutBack)
             Utils.Logger.Error($"{LogPrefix} {fault}");
         else
             Utils.Logger.Warn($"{LogPrefix} {fault}");

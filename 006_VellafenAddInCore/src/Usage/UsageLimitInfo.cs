@@ -8,7 +8,7 @@ namespace Vellafen.AddIn.Core.Usage
     {
         public const string FreePlan = "free";
 
-        private static readonly IReadOnlySet<PlanCapability> NoCapabilities = new HashSet<PlanCapability>();
+        private static readonly IReadOnlySet<PlanCapability> NoCapabilities = new HashSet<PlanCapability>().ToReadOnlySet();
 
         public string Plan { get; init; } = FreePlan;
 
@@ -92,7 +92,7 @@ namespace Vellafen.AddIn.Core.Usage
                     held.Add(capability);
                 }
             }
-            return held;
+            return held.ToReadOnlySet();
         }
     }
 }

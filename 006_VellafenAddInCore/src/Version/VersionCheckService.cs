@@ -180,7 +180,7 @@ namespace Vellafen.AddIn.Core.Version
 
                 using var resp = await VellafenApiClient.SendAsync(
                     () => new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url),
-                    requestTimeout: VellafenApiTimeouts.Background).ConfigureAwait(false);
+                    timeout: VellafenApiTimeouts.Background).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
                 {
                     Logger.Warn($"VersionCheckService: /api/v1/version returned {(int)resp.StatusCode}");

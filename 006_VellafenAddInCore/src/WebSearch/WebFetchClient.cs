@@ -58,7 +58,7 @@ public sealed class WebFetchClient
                     Content = new StringContent(json, Encoding.UTF8, "application/json"),
                 },
                 ct,
-                timeoutOverride: VellafenApiTimeouts.WebResearch), ct).ConfigureAwait(false);
+                timeout: VellafenApiTimeouts.WebResearch), ct).ConfigureAwait(false);
 
             // No request went out in this case, so the login reason is reported rather than a
             // network one.

@@ -73,7 +73,7 @@ public sealed class WebSearchClient : IWebSearch
                     Content = new StringContent(json, Encoding.UTF8, "application/json"),
                 },
                 ct,
-                timeoutOverride: VellafenApiTimeouts.WebResearch), ct).ConfigureAwait(false);
+                timeout: VellafenApiTimeouts.WebResearch), ct).ConfigureAwait(false);
 
             // A null response means nothing was sent, so this is reported as NotConfigured rather
             // than as a network fault.

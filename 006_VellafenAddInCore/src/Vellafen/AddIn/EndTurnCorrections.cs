@@ -85,7 +85,7 @@ namespace Vellafen.AddIn
             => GateOutcome.Nudge(new EndTurnNudge(
                 new NudgeBid.FromText(nudgeName, intent, userText, lifetimeMaxFires),
                 subject,
-                whenUnbought: () => Refused(nudgeName),
+                WhenUnbought: () => Refused(nudgeName),
                 onBought));
 
         /// <summary>An ask whose prose lives on the nudge's own <see cref="IEndTurnNudge"/>.</summary>

@@ -252,7 +252,9 @@ namespace Vellafen.Shared
             // Commas, semicolons and spaces all separate, empty entries are dropped and duplicates
             // collapse, so "a,,a; b" allows two endpoints.
             var permitted = configured
-                .Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries)
+                .Select(entry => entry.Trim())
+                .Where(entry => entry.Length > 0)
                 .Select(ParseOrThrow)
                 .Distinct()
                 .ToArray();

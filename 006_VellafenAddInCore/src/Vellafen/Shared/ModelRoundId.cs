@@ -54,8 +54,7 @@ public static class ModelRoundId
     {
         // For example, round id "abc" gives "round-abc-" followed by eight hex digits. The
         // invariant culture keeps the number formatting the same on every machine.
-        return string.Create(
-            CultureInfo.InvariantCulture,
+        return FormattableString.Invariant(
             $"round-{roundId}-{Shape(modelId, messageCount, promptChars)}");
     }
 

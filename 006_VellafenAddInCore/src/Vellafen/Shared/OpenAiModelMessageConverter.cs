@@ -213,7 +213,7 @@ public static class OpenAiModelMessageConverter
 
         // Only PDFs are sent as a file part; every other classified document becomes a text part
         // built from its extracted text.
-        if (payload.Kind != DocumentBlockPayload.DocumentKind.Pdf)
+        if (payload.Kind != DocumentBlockPayload.Delivery.Pdf)
         {
             // Non-PDF documents are folded in as a regular text block.
             var t = new JsonObject();

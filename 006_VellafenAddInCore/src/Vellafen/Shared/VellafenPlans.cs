@@ -150,7 +150,7 @@ public static class PlanCapabilities
             PlanCapability.PooledCredits,
             PlanCapability.EncryptedContent,
             PlanCapability.SubscriptionManaged,
-        };
+        }.ToReadOnlySet();
 
     /// <summary>
     /// The capabilities that travel on the wire, in serialization order - which is enum order.
@@ -220,7 +220,7 @@ public static class PlanCapabilities
             });
 
     private static IReadOnlySet<PlanCapability> Grant(params PlanCapability[] capabilities) =>
-        new HashSet<PlanCapability>(capabilities);
+        new HashSet<PlanCapability>(capabilities).ToReadOnlySet();
 
     /// <summary>
     /// An unknown or null plan is answered as free, never as a missing key.
