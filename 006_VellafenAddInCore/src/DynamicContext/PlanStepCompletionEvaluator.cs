@@ -6,7 +6,7 @@ namespace Vellafen.AddIn.Core.DynamicContext;
 /// Decides whether a structured plan may settle: a checked-off step only counts when the mutation
 /// bound to it held or could not be verified by design.
 /// </summary>
-public static class PlanStepCompletionEvaluator
+public static partial class PlanStepCompletionEvaluator
 {
     /// <summary>
     /// Returns a one-based position for the step whose Id matches the working id, or null when none
