@@ -148,7 +148,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             if (resolution.PointerWasReused)
             {
                 Logger.Warn(
-                    $"[DocumentTracker] IUnknown {ptr.ToInt64():x} now resolves to a different document " +
+                    $"[DocumentTracker] IUnknown {(long)ptr:x} now resolves to a different document " +
                     $"('{path ?? title}'); minted a fresh handle so the probe cache cannot serve the closed " +
                     $"document's results.");
             }
@@ -177,7 +177,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             try
             {
                 var ptr = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(doc);
-                return ptr != nint.Zero ? ptr : null;
+                return ptr != IntPtr.Zero ? ptr : null;
             }
             catch (Exception ex)
             {
@@ -296,19 +296,19 @@ namespace Vellafen.AddIn.Core.DynamicContext
             foreach (var item in live)
             {
                 if (item is not IModelDoc2 d) continue;
-                nint ptr = nint.Zero;
+                nint ptr = IntPtr.Zero;
                 try { ptr = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(d); }
-                catch { ptr = nint.Zero; }
+                catch { ptr = IntPtr.Zero; }
                 // The pointer is only used as a comparison key, so it is released right away; the
                 // set holds addresses, not references.
-                if (ptr != nint.Zero)
+                if (ptr != IntPtr.Zero)
                 {
                     liveKeys.Add(ptr);
                     try { System.Runtime.InteropServices.Marshal.Release(ptr); } catch { }
                 }
             }
 
-            foreach (var pruned in _registry.PruneTo(liveKeys))
+            foreach (var pruned in _registry.PruneTo(liveKeys.ToReadOnlySet()))
             {
                 Logger.Info($"[DocumentTracker] Pruned dead handle {pruned}");
             }
