@@ -17,6 +17,20 @@ public static class NewerBclMembers
         public static double Hypot(double x, double y) => Math.Sqrt(x * x + y * y);
 
         public static double Clamp(double value, double min, double max) => Math.Max(min, Math.Min(max, value));
+
+        public static bool IsInteger(double value) => !double.IsNaN(value) && !double.IsInfinity(value) && Math.Floor(value) == value;
+    }
+
+    extension(TimeSpan)
+    {
+        public static TimeSpan operator *(TimeSpan span, double factor) => TimeSpan.FromTicks((long)Math.Round(span.Ticks * factor));
+
+        public static TimeSpan operator *(double factor, TimeSpan span) => TimeSpan.FromTicks((long)Math.Round(span.Ticks * factor));
+    }
+
+    extension(System.Net.Http.HttpMethod)
+    {
+        public static System.Net.Http.HttpMethod Patch => new("PATCH");
     }
 
     extension(System.IO.Path)
