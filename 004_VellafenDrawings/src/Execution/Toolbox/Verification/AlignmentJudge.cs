@@ -1,7 +1,7 @@
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Reference;
 using Vellafen.FeatureEngine.Base;
-using SolidWorks.Interop;
+using swconst = SolidWorks.Interop.swconst;
 
 namespace Vellafen.Drawings.Execution.Toolbox.Verification;
 
