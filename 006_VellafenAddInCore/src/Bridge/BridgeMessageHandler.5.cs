@@ -21,7 +21,6 @@ using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Utils;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
-using CodingAgent = Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.CodingAgent;
 
 namespace Vellafen.AddIn.Core.Bridge;
 
