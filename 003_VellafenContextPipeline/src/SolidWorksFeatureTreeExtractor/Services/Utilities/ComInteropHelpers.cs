@@ -187,22 +187,8 @@ public static partial class ComInteropHelpers
     /// <summary>
     /// Failures are ignored, so callers get no signal that the value was not set.
     /// </summary>
-    public static void SafeSetProperty(object comObj, string propertyName, object value)
-    {
-        try
-        {
-            comObj.GetType().InvokeMember(
-                propertyName,
-                System.Reflection.BindingFlags.SetProperty,
-                null,
-                comObj,
-                new object[] { value });
-        }
-        catch
-        {
-            // Property doesn't exist or can't be set
-        }
-    }
+    public static void SafeSetProperty(object comObj, string propertyName, object value) =>
+        TrySetProperty(comObj, propertyName, value);
 
     /// <summary>
     /// Null covers both a missing member and a value Convert.ToBoolean rejects.
