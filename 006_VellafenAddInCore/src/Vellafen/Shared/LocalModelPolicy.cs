@@ -87,15 +87,15 @@ public static class LocalModelPolicy
     /// The capabilities a local row declares.
     /// </summary>
     public static readonly ModelCapabilities Capabilities = new(
-        ContextTokens: 200_000,
+        ContextWindowTokens: 200_000,
         MaxOutputTokens: 32_000,
         Reasoning: ReasoningControl.OpenAiEffort,
-        DefaultEffort: "off",
-        MaximumEffort: "high",
+        EffortFloor: "off",
+        EffortCeiling: "high",
         Caching: CachingControl.ImplicitPrefix,
         Documents: DocumentSupport.TextExtraction,
         Images: false,
-        CanCountTokens: true,
+        ParallelToolCalls: true,
         false,
         false,
         true,

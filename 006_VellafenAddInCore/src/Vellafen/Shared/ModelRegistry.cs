@@ -430,6 +430,30 @@ public static partial class ModelRegistry
             : Validated(ModelLineupWire.ReadRows(overrideJson, OverrideEnvKey));
 
     /// <summary>
+    /// Refuses a lineup with no row or whose levels leave a gap: the levels served must run
+    /// without a hole from the weakest, so every level above the floor has one under it.
+    /// </summary>
+    private static void ContiguousFromTheWeakestLevel(IReadOnlyList<ModelRegistration> rows)
+    {
+        var served = rows.Select(row => row.Tier).Distinct().OrderBy(tier => tier).ToList();
+        if (served.Count == 0)
+        {
+            throw new LineupRefused("The lineup serves no level, so no turn could run on it.");
+        }
+        var expected = ModelTier.Low;
+        foreach (var tier in served)
+        {
+            if (tier != expected)
+            {
+                throw new LineupRefused(
+                    $"The lineup serves the {tier} level but not the {expected} level under it. Levels run " +
+                    "contiguously from the weakest, so a level left unserved must take every level above it along.");
+            }
+            expected = tier + 1;
+        }
+    }
+
+    /// <summary>
     /// Refuses a lineup any host, vendor, wire, price, effort, floor or
     /// failover rule forbids, and one whose levels get harder to reach as they
     /// get cheaper. A lineup is refused whole rather than served partially.
@@ -958,7 +982,7 @@ public static partial class ModelRegistry
         Version: 0,
         Rows: Default,
         Source: LineupSource.Compiled,
-        PublishedAt: DateTimeOffset.UtcNow,
+        LoadedAt: DateTimeOffset.UtcNow,
         Services: DefaultServices);
 
     /// <summary>

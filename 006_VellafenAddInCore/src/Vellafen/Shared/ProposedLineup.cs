@@ -172,9 +172,9 @@ public static class AgenticFloor
         yield return (capabilities.MaxOutputTokens >= OutputTokens,
             $"its output window is {capabilities.MaxOutputTokens:N0} tokens, so a turn on it " +
             "could emit nothing");
-        yield return (capabilities.Caching != CacheDiscipline.Unsupported,
+        yield return (capabilities.Caching != CachingControl.None,
             "it declares no prompt caching, and the cached prefix is most of what a turn costs");
-        yield return (capabilities.Reasoning != ReasoningSupport.Absent,
+        yield return (capabilities.Reasoning != ReasoningControl.None,
             "it declares no reasoning control, so effort could neither be raised for a " +
             "mutation nor capped for cost");
     }
