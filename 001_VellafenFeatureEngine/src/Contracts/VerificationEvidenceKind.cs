@@ -45,4 +45,32 @@ public enum VerificationEvidenceKind
     /// </summary>
     [JsonStringEnumMemberName("collateral_breakage")]
     CollateralBreakage,
+
+    /// <summary>What the operation itself reported when it ran.</summary>
+    [JsonStringEnumMemberName("execution_result")]
+    ExecutionResult,
+
+    /// <summary>A reading that something expected to be gone is absent.</summary>
+    [JsonStringEnumMemberName("absence")]
+    Absence,
+
+    /// <summary>A dimension read back from the model.</summary>
+    [JsonStringEnumMemberName("dimensional")]
+    Dimensional,
+
+    /// <summary>A direct reference to the changed entity, resolved by its persistent identity.</summary>
+    [JsonStringEnumMemberName("direct_strong_reference")]
+    DirectStrongReference,
+
+    /// <summary>The document's own rebuild errors and warnings.</summary>
+    [JsonStringEnumMemberName("document_diagnostics")]
+    DocumentDiagnostics,
+
+    /// <summary>The error and warning state of a feature.</summary>
+    [JsonStringEnumMemberName("feature_health")]
+    FeatureHealth,
+
+    /// <summary>Counts of the model's bodies, faces and edges.</summary>
+    [JsonStringEnumMemberName("structural")]
+    Structural,
 }

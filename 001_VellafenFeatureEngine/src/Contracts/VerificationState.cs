@@ -43,4 +43,48 @@ public enum VerificationState
     /// <summary>A cleanup rebuild or save roundtrip raised an error even though the first step's own check passed.</summary>
     [JsonStringEnumMemberName("rollback_failed")]
     RollbackFailed,
+
+    /// <summary>The expected result was confirmed by a fallback reading rather than the primary one.</summary>
+    [JsonStringEnumMemberName("fallback_confirmed")]
+    FallbackConfirmed,
+
+    /// <summary>The readings disagree about whether the change took place.</summary>
+    [JsonStringEnumMemberName("evidence_conflict")]
+    EvidenceConflict,
+
+    /// <summary>The change looks made, but a reading suggests it broke something else.</summary>
+    [JsonStringEnumMemberName("breakage_suspected")]
+    BreakageSuspected,
+
+    /// <summary>The change was built, but the model did not come back the way the change expected.</summary>
+    [JsonStringEnumMemberName("built_but_unexpected")]
+    BuiltButUnexpected,
+
+    /// <summary>A reading contradicts the change the operation reported.</summary>
+    [JsonStringEnumMemberName("contradicted")]
+    Contradicted,
+
+    /// <summary>An undo ran but left part of the change behind.</summary>
+    [JsonStringEnumMemberName("rollback_incomplete")]
+    RollbackIncomplete,
+
+    /// <summary>Verification is required and has not run yet.</summary>
+    [JsonStringEnumMemberName("required")]
+    Required,
+
+    /// <summary>The change needs no verification.</summary>
+    [JsonStringEnumMemberName("not_required")]
+    NotRequired,
+
+    /// <summary>Verification was skipped.</summary>
+    [JsonStringEnumMemberName("skipped")]
+    Skipped,
+
+    /// <summary>No reading could be taken to verify the change.</summary>
+    [JsonStringEnumMemberName("unavailable")]
+    Unavailable,
+
+    /// <summary>The change is of a kind no reading can verify.</summary>
+    [JsonStringEnumMemberName("unverifiable")]
+    Unverifiable,
 }

@@ -44,8 +44,8 @@ public static class ModelCatalog
     {
         var registration = FindById(modelId);
         // An unregistered id is never tolerated; registered models tolerate it unless they use the
-        // TokenMeans protocol.
-        return registration is not null && registration.Protocol != InferenceProtocol.TokenMeans;
+        // Anthropic Messages protocol, whose thinking blocks replay only signed.
+        return registration is not null && registration.Protocol != ModelProtocol.AnthropicMessages;
     }
 
     /// <summary>

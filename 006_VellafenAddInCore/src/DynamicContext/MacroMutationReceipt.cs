@@ -51,7 +51,7 @@ internal static class MacroMutationReceipt
         // One record for all new features. No expectation was stated.
         if (succeeded && addedFeatures.Count > 0)
         {
-            evidence.Add(Observed(mutation, VerificationEvidenceKind.FeatureTreeObserved,
+            evidence.Add(Observed(mutation, VerificationEvidenceKind.FeatureTree,
                 TreeSource,
                 "identity-tracked feature-tree checkpoint",
                 string.Join(", ", addedFeatures),
@@ -67,7 +67,7 @@ internal static class MacroMutationReceipt
             // An unchanged before/after pair adds nothing, so a macro that left geometry untouched
             // yields only tree evidence, or none.
             if (delta.HadChange)
-                evidence.Add(Observed(mutation, VerificationEvidenceKind.GeometryObserved,
+                evidence.Add(Observed(mutation, VerificationEvidenceKind.Geometry,
                     GeometrySource,
                     JsonSerializer.Serialize(before),
                     JsonSerializer.Serialize(after),

@@ -61,7 +61,7 @@ public static class PlanAcceptanceChecklist
         // turn-final engine stays in charge.
         return Evaluate(facts with
         {
-            Verification = facts.Verification with { State = VerificationState.Pending, AnyRunMutationFailed = false },
+            Verification = facts.Verification with { State = VerificationState.VerificationPending, AnyRunMutationFailed = false },
         }).IsSatisfied;
     }
 
@@ -172,7 +172,7 @@ public static class PlanAcceptanceChecklist
         => TerminalMutationIsUnverifiableByDesign(verification.State, verification.TerminalIntent);
 
     internal static bool TerminalMutationIsUnverifiableByDesign(VerificationState state, MutationIntent intent)
-        => state == VerificationState.Indeterminate && intent == MutationIntent.Terminal;
+        => state == VerificationState.VerificationIndeterminate && intent == MutationIntent.Terminal;
 
     /// <summary>
     /// Whether completion is blocked by anything the host cannot settle with a read of its own.

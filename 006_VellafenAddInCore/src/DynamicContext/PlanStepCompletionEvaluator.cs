@@ -117,7 +117,7 @@ public static partial class PlanStepCompletionEvaluator
     }
 
     private static string DescribeReceiptShortfall(MutationReceipt receipt)
-        => receipt.Verification.State == VerificationState.Fail
+        => receipt.Verification.State == VerificationState.VerificationFailed
             ? "checked off, but the change behind it broke something downstream: " + receipt.Verification.Summary
             : "checked off, but the change behind it did not hold in the model";
 

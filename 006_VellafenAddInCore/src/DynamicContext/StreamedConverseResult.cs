@@ -100,6 +100,9 @@ namespace Vellafen.AddIn.Core.DynamicContext
         public static StreamedConverseResult Failed(string failure, string diagnostic) =>
             new() { Success = false, ErrorMessage = diagnostic, Failure = failure, Refusal = TransportFailure.RefusalFor(failure) };
 
+        /// <summary>A failure the transport can describe but not name with a gateway code: "unknown".</summary>
+        public static StreamedConverseResult Failed(string diagnostic) => Failed("unknown", diagnostic);
+
         /// <summary>
         /// A failure carried by a refusal; without a diagnostic, the
         /// refusal's transcript is the error message.

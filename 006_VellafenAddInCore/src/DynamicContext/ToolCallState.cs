@@ -197,14 +197,14 @@ internal static class ToolCallReceipt {
         // other uncontradicted state, including RolledBack, reads as Confirmed here, with its note
         // added separately.
         return receipt.Verification.State is
-            VerificationState.Skipped or VerificationState.CollateralChange or VerificationState.Unchanged
+            VerificationState.Skipped or VerificationState.VerifiedChangedWithCollateral or VerificationState.VerifiedIdempotent
             ? ToolVerification.Skipped
             : ToolVerification.Confirmed;
     }
 
     private static ToolOutcomeNotes NotesOf(VerificationState state) => state switch {
-        VerificationState.Unchanged => ToolOutcomeNotes.AlreadyInPlace,
-        VerificationState.CollateralChange => ToolOutcomeNotes.CollateralBreakage,
+        VerificationState.VerifiedIdempotent => ToolOutcomeNotes.AlreadyInPlace,
+        VerificationState.VerifiedChangedWithCollateral => ToolOutcomeNotes.CollateralBreakage,
         VerificationState.RolledBack => ToolOutcomeNotes.RolledBack,
         _ => ToolOutcomeNotes.None
     };

@@ -243,7 +243,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
         private static bool IsStructural(VerificationEvidence evidence)
         {
-            return evidence.Kind is VerificationEvidenceKind.ReadBack
+            return evidence.Kind is VerificationEvidenceKind.Readback
                 or VerificationEvidenceKind.DocumentDiagnostics;
         }
 
@@ -334,7 +334,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 return One(new VerificationEvidence
                 {
-                    Kind = VerificationEvidenceKind.RequiredProbeFailed,
+                    Kind = VerificationEvidenceKind.ProbeFailure,
                     Source = toolName,
                     MutationId = mutation.MutationId,
                     // A failed read still witnessed the receipt's scope; scoped it here so it
@@ -385,7 +385,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 {
                     Kind = string.Equals(toolName, "rebuild_and_collect_diagnostics", StringComparison.OrdinalIgnoreCase)
                         ? VerificationEvidenceKind.DocumentDiagnostics
-                        : VerificationEvidenceKind.ReadBack,
+                        : VerificationEvidenceKind.Readback,
                     Source = toolName,
                     MutationId = mutation.MutationId,
                     Target = ReceiptScope(mutation),
@@ -462,7 +462,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 // Deliberately not a hierarchy read-back: the contract gate counts corroborators,
                 // and a foreign-document read must never count toward verifying this mutation.
-                Kind = VerificationEvidenceKind.RequiredProbeFailed,
+                Kind = VerificationEvidenceKind.ProbeFailure,
                 Source = toolName,
                 MutationId = mutation.MutationId,
                 Target = readDocument,
@@ -531,7 +531,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 // distinguishes a wrong instrument, an unverifiable intent and a partial view.
                 return new VerificationEvidence
                 {
-                    Kind = VerificationEvidenceKind.RequiredProbeFailed,
+                    Kind = VerificationEvidenceKind.ProbeFailure,
                     Source = toolName,
                     MutationId = mutation.MutationId,
                     Target = ReceiptScope(mutation),
@@ -773,7 +773,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 return new VerificationEvidence
                 {
                     // Indeterminate rather than a broken feature.
-                    Kind = VerificationEvidenceKind.RequiredProbeFailed,
+                    Kind = VerificationEvidenceKind.ProbeFailure,
                     Source = toolName,
                     MutationId = mutation.MutationId,
                     Target = ReceiptScope(mutation),

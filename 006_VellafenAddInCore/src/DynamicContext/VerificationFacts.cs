@@ -18,14 +18,14 @@ public sealed record VerificationFacts(
     IReadOnlyList<string>? FailedMutations = null,
     bool AnyRollbackFailed = false,
     bool TreeLegCanSpeak = true,
-    MutationIntent TerminalIntent = MutationIntent.None,
+    MutationIntent TerminalIntent = MutationIntent.Unknown,
     bool StructuralLegCanSpeak = true)
 {
     /// <summary>
     /// True when the state is a passed verdict or a confirmed fallback.
     /// </summary>
     public bool IsVerifiedSuccess =>
-        State is VerificationState.Passed or VerificationState.FallbackConfirmed;
+        State is VerificationState.VerifiedChanged or VerificationState.FallbackConfirmed;
 
     /// <summary>
     /// True when every leg that can speak produced a probe result. A leg
