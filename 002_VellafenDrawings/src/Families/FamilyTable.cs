@@ -31,7 +31,7 @@ public sealed class FamilyTable
         // portrait entry can find the landscape its portraitOf names.
         var landscapes = file.PaperSizes
             .Where(pair => pair.Value.PortraitOf is null)
-            .Select(pair => new FamilyPaperSize(file.Family, pair.Key, pair.Value, LandscapeOf: null))
+            .Select(pair => new FamilyPaperSize(file.Family, pair.Key, pair.Value, landscape: null))
             .ToDictionary(size => size.Token, StringComparer.Ordinal);
         // The table's own order is kept. A landscape entry reuses the instance built above, so a
         // portrait's LandscapeOf refers to the very object listed here.

@@ -50,16 +50,16 @@ public static class LeaderedNotes
         // count as an instruction. Any other note stays a component label whatever its wording.
         bool isInstruction = origin.IsLiteral && DraftingProse.ReadsAsInstruction(text);
         return new ReadLeaderNote(
-            Label: text,
-            DrawingRole: isInstruction ? "process_note" : "component_label",
+            Text: text,
+            Kind: isInstruction ? "process_note" : "component_label",
             ViewName: note.OwnerView ?? "",
             ViewRole: ViewRoleOf(note, ddm),
-            AttachedTo: attached,
-            Against: origin,
-            LetterCase: AnnotationWords.CaseOf(text),
-            DraftingClass: isInstruction ? draftingClass : "unclassified",
-            CarriesAReferenceNumber: isInstruction ? AnnotationWords.HasNumber(text) : origin.IsLiteral,
-            IsLeadered: DdmNotes.IsLeadered(note),
+            Target: attached,
+            Origin: origin,
+            TextCase: AnnotationWords.CaseOf(text),
+            ProcessClass: isInstruction ? draftingClass : "unclassified",
+            PartSpecific: isInstruction ? AnnotationWords.HasNumber(text) : origin.IsLiteral,
+            Leadered: DdmNotes.IsLeadered(note),
             TextOffsetMm: TextOffsetMm(note));
     }
 

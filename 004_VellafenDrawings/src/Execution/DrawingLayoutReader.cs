@@ -701,7 +701,7 @@ public sealed class DrawingLayoutReader
                 catch (Exception ex) { diagnostics.Add($"sheet GetSize: {ex.GetType().Name}"); }
                 ComRead<List<double[]>> rules = FormatSketchLines.Read(sheet);
                 formatRules = rules.Value;
-                if (rules.Status == ComReadStatus.Failed)
+                if (rules.Status == ComReadStatus.Unread)
                     diagnostics.Add($"sheet format rules: {rules.Describe()}");
             }
             else diagnostics.Add("GetCurrentSheet returned null");

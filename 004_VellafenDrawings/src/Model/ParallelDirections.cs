@@ -33,7 +33,7 @@ public static class ParallelDirections
     /// Whether two directions are the same direction within <see cref="ParallelWithinDegrees"/>,
     /// either sign, since a part balances about an axis regardless of which way it runs.
     /// </summary>
-    public static bool Parallel(Vec3 one, Vec3 other)
+    public static bool Parallel(this Vec3 one, Vec3 other)
     {
         // Abs makes opposite directions match. A dot product of -1 passes just as 1 does.
         return Math.Abs(one.Normalized().Dot(other.Normalized())) >= ParallelCosine;

@@ -1,6 +1,6 @@
 namespace Vellafen.Drawings.Qa;
 
-public enum QualitySeverity { Info, Major, Blocker }
+public enum QualitySeverity { Info, Minor, Major, Blocker }
 
 public enum QualityOutcome { Pass, Fail, Unmeasured, Skipped }
 

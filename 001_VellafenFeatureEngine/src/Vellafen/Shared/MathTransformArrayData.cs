@@ -35,7 +35,7 @@ public static class MathTransformArrayData
     /// The point placed through the transform: rotated, scaled and translated. Data too short to hold
     /// a placement leaves the point as it is.
     /// </summary>
-    public static (double, double, double) Project(double[]? arrayData, double x, double y, double z)
+    public static (double X, double Y, double Z) Project(double[]? arrayData, double x, double y, double z)
     {
         // At least 12 values are needed for rotation and translation; the scale at index 12 is
         // optional.

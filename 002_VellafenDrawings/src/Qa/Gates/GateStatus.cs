@@ -17,6 +17,9 @@ public enum GateStatus
 
     /// <summary>The gate does not apply to this drawing.</summary>
     NotApplicable,
+
+    /// <summary>The comparison was made and found a fault worth a reader's notice that does not break the scheme.</summary>
+    Warn,
 }
 
 /// <summary>

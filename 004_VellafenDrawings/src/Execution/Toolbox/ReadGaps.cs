@@ -15,7 +15,7 @@ internal sealed record ReadGaps(IReadOnlySet<string> UnreadBefore, IReadOnlySet<
     /// A ledger entry counts as unread only when its status text equals the name the ledger uses
     /// for a failed read, compared ordinally.
     /// </summary>
-    private static readonly string Unread = DdmReadEntry.StatusName(ComReadStatus.Failed);
+    private static readonly string Unread = DdmReadEntry.StatusName(ComReadStatus.Unread);
 
     /// <summary>The unread subjects of <paramref name="before" /> and <paramref name="after" />.</summary>
     /// <exception cref="System.ArgumentNullException">Either model is null.</exception>

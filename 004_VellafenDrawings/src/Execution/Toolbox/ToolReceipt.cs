@@ -5,9 +5,14 @@ using Vellafen.Drawings.Contracts;
 
 namespace Vellafen.Drawings.Execution.Toolbox;
 
-public sealed record ToolReceipt(ToolStatus Status, string Message, IReadOnlyList<string> Created, IReadOnlyList<string> Changed, DrawingEditRequest? Inverse, IReadOnlyList<string> Warnings, IReadOnlyList<string> Unmeasured, IReadOnlyList<string> ComMembers, long ElapsedMs, ViewLayoutInfo? View, NoteLayoutInfo? Note, DimensionLayoutInfo? Dimension, TableFootprint? TableFootprint = null, SheetPlacement? Placement = null, RevisionDateStamp? RevisionDate = null)
+public sealed record ToolReceipt(ToolStatus Status, string Message, IReadOnlyList<string> Created, IReadOnlyList<string> Changed, DrawingEditRequest? Inverse = null, IReadOnlyList<string>? Warnings = null, IReadOnlyList<string>? Unmeasured = null, IReadOnlyList<string>? ComMembers = null, long ElapsedMs = 0L, ViewLayoutInfo? View = null, NoteLayoutInfo? Note = null, DimensionLayoutInfo? Dimension = null, TableFootprint? TableFootprint = null, SheetPlacement? Placement = null, RevisionDateStamp? RevisionDate = null)
 {
 	private static readonly string[] Nothing = Array.Empty<string>();
+
+	// A receipt built without these lists carries empty ones.
+	public IReadOnlyList<string> Warnings { get; init; } = Warnings ?? Nothing;
+	public IReadOnlyList<string> Unmeasured { get; init; } = Unmeasured ?? Nothing;
+	public IReadOnlyList<string> ComMembers { get; init; } = ComMembers ?? Nothing;
 
 	public bool Verifiable
 	{
@@ -147,18 +152,17 @@ public sealed record ToolReceipt(ToolStatus Status, string Message, IReadOnlyLis
 				ToolStatus.Hung => "RC-COM-HUNG: " + Message, 
 				ToolStatus.Poisoned => "RC-PLACEMENT-REFUSED: " + Message, 
 				_ => Message, 
-			}
+			},
+			View = View,
+			Note = Note,
+			Dimension = Dimension,
+			TableFootprint = TableFootprint,
+			Placement = Placement,
+			RevisionDate = RevisionDate,
+			// Copied into a new list so the result does not share the receipt's list.
+			Warnings = Warnings.ToList()
 		};
-		DrawingEditResult result = obj;
-		result.View = View;
-		result.Note = Note;
-		result.Dimension = Dimension;
-		result.TableFootprint = TableFootprint;
-		result.Placement = Placement;
-		result.RevisionDate = RevisionDate;
-		// Copied into a new list so the result does not share the receipt's list.
-		result.Warnings = Warnings.ToList();
-		return result;
+		return obj;
 	}
 
 	private static bool TouchedSheet(ToolStatus status, DrawingEditResult result)

@@ -57,7 +57,7 @@ internal static class DimsTopic
 	/// </summary>
 	private static string? AsDrawn(DdmDocument document, DdmDimension dimension) =>
 		!IsAngular(dimension) && dimension.SystemValueMm is { } millimetres
-			&& DrawnIn(document, dimension) is { } unit and not FeatureEngine.Base.LinearUnit.Millimeter
+			&& DrawnIn(document, dimension) is { } unit and not FeatureEngine.Base.LinearUnit.Millimeters
 				? QueryText.Drawn(millimetres, unit)
 				: null;
 
