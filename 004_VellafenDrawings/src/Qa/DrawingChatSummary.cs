@@ -42,7 +42,7 @@ namespace Vellafen.Drawings.Qa
             };
             // Gates not yet measured are skipped here and listed together at the end, so none of
             // them reads as a pass or a fail.
-            foreach (GateResult gate in gates.Gates.Where(g => g.Status != GateStatus.NotChecked))
+            foreach (GateResult gate in gates.Gates.Where(g => g.Status != GateStatus.Unmeasured))
             {
                 int failed = gate.Findings.Count(f => f.Status == GateStatus.Fail);
                 int notChecked = gate.Findings.Count(f => f.Status == GateStatus.Unmeasured);
@@ -72,7 +72,7 @@ namespace Vellafen.Drawings.Qa
                 }
             }
 
-            List<string> waiting = gates.Gates.Where(g => g.Status == GateStatus.NotChecked)
+            List<string> waiting = gates.Gates.Where(g => g.Status == GateStatus.Unmeasured)
                 .Select(g => g.Gate + " " + g.Name)
                 .ToList();
             if (waiting.Count > 0)

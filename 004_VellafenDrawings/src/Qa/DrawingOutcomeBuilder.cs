@@ -228,7 +228,7 @@ public static class DrawingOutcomeBuilder {
         foreach (var gate in gateReport.Gates) {
             switch (gate.Status) {
             case GateStatus.Pass: checks.Passed++; break;
-            case GateStatus.Skipped: checks.Skipped++; break;
+            case GateStatus.NotApplicable: checks.Skipped++; break;
             case GateStatus.Fail: checks.Failed++; break;
             default: checks.Unmeasured++; break;
             }
