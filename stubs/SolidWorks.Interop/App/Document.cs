@@ -490,6 +490,10 @@ public sealed class DocumentExtension(Document doc) : StandInObject
         return deleted;
     }
 
+    /// <summary>A part's mass properties; null when it has no solid body.</summary>
+    public MassProperty? CreateMassProperty2() =>
+        doc.Type == swDocumentTypes_e.swDocPART && Body.Of(doc).Count > 0 ? new MassProperty(doc) : null;
+
     public FeatureNode? GetLastFeatureAdded() => doc.AllFeatures().LastOrDefault(f => f.Created > 0);
 
     public bool ReorderFeature(string featureName, string anchorName, int position)

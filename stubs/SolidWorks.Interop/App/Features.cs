@@ -425,8 +425,12 @@ public sealed class FeatureManager(Document doc) : StandInObject
     public FeatureNode? FeatureExtrusion3(bool singleDirection, bool flip, bool reverse, int endType, int endType2, double d1, double d2,
         bool draft1, bool draft2, bool draftOutward1, bool draftOutward2, double draftAngle1, double draftAngle2, bool offsetReverse1,
         bool offsetReverse2, bool translateSurface1, bool translateSurface2, bool merge, bool useFeatureScope, bool useAutoSelect,
-        int startCondition, double startOffset, bool flipStartOffset) =>
-        Extrusion("Boss-Extrude", "Extrusion", singleDirection, endType, endType2, d1, d2, merge, draft1 ? draftAngle1 : 0, draftOutward1, 0);
+        int startCondition, double startOffset, bool flipStartOffset)
+    {
+        var feature = Extrusion("Boss-Extrude", "Extrusion", singleDirection, endType, endType2, d1, d2, merge, draft1 ? draftAngle1 : 0, draftOutward1, 0);
+        if (feature != null) feature.Data["ReverseDirection"] = reverse;
+        return feature;
+    }
 
     public FeatureNode? FeatureExtrusionThin2(bool singleDirection, bool flip, bool reverse, int endType, int endType2, double d1, double d2,
         bool draft1, bool draft2, bool draftOutward1, bool draftOutward2, double draftAngle1, double draftAngle2, bool offsetReverse1,

@@ -79,7 +79,7 @@ public sealed class Sketch : FeatureNode
     /// <summary>From model to sketch coordinates: the sketch's axes are its plane's (Front: x, y; Top: x, -z; Right: -z, y).</summary>
     public Transform ModelToSketchTransform => new Transform(SketchToModel()).Inverse();
 
-    private double[] SketchToModel() => (Plane?.Name ?? "Front Plane") switch
+    internal double[] SketchToModel() => (Plane?.Name ?? "Front Plane") switch
     {
         "Top Plane" => [1, 0, 0, 0, 0, -1, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0],
         "Right Plane" => [0, 0, -1, 0, 1, 0, 1, 0, 0, 0, 0, 0, 1, 0, 0, 0],
