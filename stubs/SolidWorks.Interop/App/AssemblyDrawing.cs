@@ -57,7 +57,8 @@ public sealed partial class Document
 
     public bool SetComponentState(int state, object components, int configOption, string configuration, bool affectChildren)
     {
-        var list = (components as IEnumerable<object> ?? []).Select(RecordOf).OfType<Component>().ToList();
+        var list = (components as IEnumerable<object> ?? [])
+            .Select(o => RecordOf(o is System.Runtime.InteropServices.DispatchWrapper w ? w.WrappedObject : o)).OfType<Component>().ToList();
         foreach (var c in list) c.SetSuppression2(state);
         return list.Count > 0;
     }
@@ -204,7 +205,10 @@ public sealed class Component(Document assembly, string path, string baseName, s
 
     public FeatureNode? FeatureByName(string name) => GetModelDoc2()?.FeatureByName(name);
 
-    public List<Component> GetChildren() => new();
+    /// <summary>The assembly's own root component (a configuration's GetRootComponent3), whose children are its components.</summary>
+    internal bool IsRoot { get; init; }
+
+    public List<Component> GetChildren() => IsRoot ? assembly.Components.ToList() : new();
 
     public bool Select2(bool append, int mark) => assembly.SelectionManager.Select(this, append, mark);
 

@@ -479,7 +479,9 @@ public sealed class Configuration(Document doc, string name) : StandInObject
         }
     }
 
-    public Component? GetRootComponent3(bool resolve) => null;
+    public Component? GetRootComponent3(bool resolve) => doc.Type == swDocumentTypes_e.swDocASSEMBLY
+        ? new Component(doc, doc.GetPathName(), Path.GetFileNameWithoutExtension(doc.GetTitle()), "") { IsRoot = true }
+        : null;
 
     public CustomProperties CustomPropertyManager => doc.Extension.get_CustomPropertyManager(_name);
 }
