@@ -26,20 +26,18 @@ public sealed class Application : StandInObject
     public string GetExecutablePath() => AppDomain.CurrentDomain.BaseDirectory;
 
     /// <summary>The material database files: the stand-in's own small library (classifications of materials with an
-    /// elastic modulus EX and a density DENS, SI units), written to the temp folder when first asked for.</summary>
+    /// elastic modulus EX and a density DENS, SI units), written to the temp folder when asked for.</summary>
     public string[] GetMaterialDatabases()
     {
         var path = Path.Combine(Path.GetTempPath(), "sw-stand-in-materials.sldmat");
-        if (!File.Exists(path))
-        {
-            static string Material(string name, string ex, string dens) =>
-                $"<material name=\"{name}\"><physicalproperties><EX value=\"{ex}\"/><DENS value=\"{dens}\"/></physicalproperties></material>";
-            File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><materials>"
-                + "<classification name=\"Steel\">" + Material("Plain Carbon Steel", "2.1e11", "7800") + Material("AISI 304", "1.9e11", "8000") + "</classification>"
-                + "<classification name=\"Aluminium Alloys\">" + Material("6061 Alloy", "6.9e10", "2700") + "</classification>"
-                + "<classification name=\"Plastics\">" + Material("ABS", "2.0e9", "1020") + "</classification>"
-                + "</materials>");
-        }
+        static string Material(string name, string ex, string dens) =>
+            $"<material name=\"{name}\"><physicalproperties><EX value=\"{ex}\"/><DENS value=\"{dens}\"/></physicalproperties></material>";
+        File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><materials>"
+            + "<classification name=\"Steel\">" + Material("Plain Carbon Steel", "2.1e11", "7800") + Material("AISI 1020", "2.0e11", "7900")
+            + Material("AISI 304", "1.9e11", "8000") + "</classification>"
+            + "<classification name=\"Aluminium Alloys\">" + Material("6061 Alloy", "6.9e10", "2700") + "</classification>"
+            + "<classification name=\"Plastics\">" + Material("ABS", "2.0e9", "1020") + "</classification>"
+            + "</materials>");
         return [path];
     }
 
