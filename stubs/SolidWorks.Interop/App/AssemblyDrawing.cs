@@ -191,11 +191,13 @@ public sealed class Component(Document assembly, string path, string baseName, s
 
     public bool IsSuppressed() => _suppression == (int)swComponentSuppressionState_e.swComponentSuppressed;
 
+    /// <summary>A state swComponentSuppressionState_e does not name is refused.</summary>
     public int SetSuppression2(int state)
     {
+        if (!Enum.IsDefined(typeof(swComponentSuppressionState_e), state)) return (int)swSuppressionError_e.swBadSuppressionState;
         _suppression = state;
         assembly.Changed();
-        return 1;
+        return (int)swSuppressionError_e.swSuppressionChangeOk;
     }
 
     /// <summary>The component's model (loaded with the assembly); none while the component is suppressed.</summary>
