@@ -57,7 +57,8 @@ public sealed partial class Document
 
     public bool SetComponentState(int state, object components, int configOption, string configuration, bool affectChildren)
     {
-        var list = (components as IEnumerable<object> ?? []).Select(RecordOf).OfType<Component>().ToList();
+        var list = (components as IEnumerable<object> ?? [])
+            .Select(o => RecordOf(o is System.Runtime.InteropServices.DispatchWrapper w ? w.WrappedObject : o)).OfType<Component>().ToList();
         foreach (var c in list) c.SetSuppression2(state);
         return list.Count > 0;
     }
@@ -190,11 +191,13 @@ public sealed class Component(Document assembly, string path, string baseName, s
 
     public bool IsSuppressed() => _suppression == (int)swComponentSuppressionState_e.swComponentSuppressed;
 
+    /// <summary>A state swComponentSuppressionState_e does not name is refused.</summary>
     public int SetSuppression2(int state)
     {
+        if (!Enum.IsDefined(typeof(swComponentSuppressionState_e), state)) return (int)swSuppressionError_e.swBadSuppressionState;
         _suppression = state;
         assembly.Changed();
-        return 1;
+        return (int)swSuppressionError_e.swSuppressionChangeOk;
     }
 
     /// <summary>The component's model (loaded with the assembly); none while the component is suppressed.</summary>
@@ -204,7 +207,10 @@ public sealed class Component(Document assembly, string path, string baseName, s
 
     public FeatureNode? FeatureByName(string name) => GetModelDoc2()?.FeatureByName(name);
 
-    public List<Component> GetChildren() => new();
+    /// <summary>The assembly's own root component (a configuration's GetRootComponent3), whose children are its components.</summary>
+    internal bool IsRoot { get; init; }
+
+    public List<Component> GetChildren() => IsRoot ? assembly.Components.ToList() : new();
 
     public bool Select2(bool append, int mark) => assembly.SelectionManager.Select(this, append, mark);
 
