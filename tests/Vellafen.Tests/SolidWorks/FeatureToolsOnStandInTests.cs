@@ -62,7 +62,8 @@ public class FeatureToolsOnStandInTests
     [Fact]
     public void Suppress_reads_the_suppression_back()
     {
-        var extrude = SketchAndExtrude(depthMm: 10);
+        SketchAndExtrude(depthMm: 10);
+        var extrude = SketchAndExtrude(depthMm: 5);
 
         var result = Dispatch("suppress_feature", new JsonObject { ["featureName"] = extrude });
 

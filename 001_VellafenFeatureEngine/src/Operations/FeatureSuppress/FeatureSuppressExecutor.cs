@@ -37,12 +37,11 @@ namespace Vellafen.FeatureEngine.Operations.FeatureSuppress
         /// <summary>
         /// Scope-aware refinement. A <c>configOption="specifyConfiguration"</c> suppression
         /// stores its state PER CONFIGURATION, so a geometry comparison against the active
-        /// configuration is not meaningful; None (assume-PASS) is the honest class. A suppression
-        /// may rightly leave the part with no body (its base feature), so it too is None. The
+        /// configuration is not meaningful; None (assume-PASS) is the honest class. The
         /// verdict stays the per-configuration read-back at the end of ExecuteCore.
         /// </summary>
         protected override GeometricEffect ExpectedEffectFor(FeatureSuppressSpec spec) =>
-            spec.Suppress || string.Equals(spec.ConfigOption, "specifyConfiguration",
+            string.Equals(spec.ConfigOption, "specifyConfiguration",
                           StringComparison.OrdinalIgnoreCase)
                 ? GeometricEffect.None   // per-config suppression never compares across configs; assume-PASS
                 : ExpectedEffect;        // every other scope keeps the class declared above
