@@ -29,6 +29,8 @@ public sealed class Body(Document doc, string name) : StandInObject
     /// <summary>Model box in metres: x, y, z minimum then maximum.</summary>
     public double[] Box { get; internal set; } = new double[6];
 
+    public bool Select2(bool append, SelectData? data) => doc.SelectionManager.Select(this, append, data?.Mark ?? 0);
+
     public int GetFaceCount() => Faces;
 
     public int GetEdgeCount() => Edges;

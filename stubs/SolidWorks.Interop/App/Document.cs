@@ -346,6 +346,14 @@ public sealed partial class Document : StandInObject
     public bool SaveAs4(string path, int version, int options, ref int errors, ref int warnings) =>
         Extension.SaveAs(path, version, options, null!, ref errors, ref warnings);
 
+    /// <summary>Writes the selected bodies to a new part file: with no geometry kernel, the part carries this document's features.</summary>
+    public bool SaveToFile3(string path, int options, int bodyOptions, bool useCurrentFolder, string template, out int errors, out int warnings)
+    {
+        warnings = 0;
+        errors = SelectionManager.Items.Any(i => i.Item is Body) ? 0 : 1;
+        return errors == 0 && SaveTo(path, 0, asCopy: true);
+    }
+
     /// <summary>Writes the document; unless it is a copy (or another type's file), the document is that file from now on.</summary>
     internal bool SaveTo(string path, int saveType, bool asCopy = false)
     {

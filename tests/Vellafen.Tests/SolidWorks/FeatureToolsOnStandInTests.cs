@@ -8,6 +8,8 @@ using Vellafen.FeatureEngine.Operations.DimensionEdit;
 using Vellafen.FeatureEngine.Operations.Equation;
 using Vellafen.FeatureEngine.Operations.FeatureRename;
 using Vellafen.FeatureEngine.Operations.FeatureSuppress;
+using Vellafen.FeatureEngine.Operations.LinearPattern;
+using Vellafen.FeatureEngine.Operations.SaveBodies;
 using Vellafen.FeatureEngine.Operations.SketchCreate;
 using Xunit;
 
@@ -29,7 +31,8 @@ public class FeatureToolsOnStandInTests
         {
             SketchCreateFeatureTool.Instance, BossExtrudeFeatureTool.Instance, FeatureRenameFeatureTool.Instance,
             FeatureSuppressFeatureTool.Instance, CustomPropertyFeatureTool.Instance, EquationSetFeatureTool.Instance,
-            DimensionEditFeatureTool.Instance,
+            DimensionEditFeatureTool.Instance, LinearPatternFeatureTool.Instance,
+            SaveBodiesFeatureTool.Instance,
         });
         var errors = 0;
         var warnings = 0;
@@ -113,6 +116,32 @@ public class FeatureToolsOnStandInTests
 
         Assert.False(Succeeded(result));
         Assert.Equal(before, _part.GetFeatureCount());
+    }
+
+    [Fact]
+    public void A_linear_pattern_of_a_boss_carries_the_instances_asked_for()
+    {
+        var extrude = SketchAndExtrude(depthMm: 10);
+
+        var result = Dispatch("create_linear_pattern", new JsonObject
+        {
+            ["seedFeatureName"] = extrude, ["direction1"] = "X", ["totalInstances1"] = 3, ["spacingMm1"] = 50,
+        });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Equal("LPattern", FeatureInTree((string)result["featureName"]!)!.GetTypeName2());
+    }
+
+    [Fact]
+    public void Each_solid_body_is_saved_as_a_part_file_in_the_folder_asked_for()
+    {
+        SketchAndExtrude(depthMm: 10);
+        var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        var result = Dispatch("save_bodies_to_parts", new JsonObject { ["directory"] = directory });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Single(Directory.GetFiles(directory));
     }
 
     private string SketchAndExtrude(double depthMm)
