@@ -392,6 +392,9 @@ public sealed class FeatureManager(Document doc) : StandInObject
 
     public List<FeatureNode> GetFeatures(bool topLevelOnly) => topLevelOnly ? doc.Features.ToList() : doc.AllFeatures().ToList();
 
+    /// <summary>The FeatureManager tree: an invisible root whose children are the top-level features, then an assembly's components.</summary>
+    public TreeItem GetFeatureTreeRootItem2(int pane) => new(doc.GetTitle(), null, [.. doc.Features, .. doc.Components], [], 0);
+
     /// <summary>A feature built on the selected (or active) sketch, which it absorbs; null when there is no sketch.</summary>
     internal FeatureNode? FromSketch(string baseName, string typeName, params (string Name, double Value, bool Angular)[] dimensions) =>
         FromSketch(baseName, typeName, false, dimensions);
@@ -522,4 +525,25 @@ public sealed class FeatureManager(Document doc) : StandInObject
         bool offsetReverse2, bool translateSurface1, bool translateSurface2, bool useFeatureScope, bool useAutoSelect, bool assemblyFeatureScope,
         bool autoSelectComponents, bool propagateFeatureToParts) =>
         OnSelection("Hole", "SimpleHole", ("D1", diameter, false), ("D2", d1, false));
+}
+
+/// <summary>An item of the FeatureManager tree over a feature (its children are its sub-features) or a component.</summary>
+public sealed class TreeItem(string text, StandInObject? item, List<StandInObject> children, List<StandInObject> siblings, int index) : StandInObject
+{
+    protected override string[] Kinds => ["ITreeControlItem", "TreeControlItem"];
+
+    public string Text => text;
+
+    public StandInObject? Object => item;
+
+    public TreeItem? GetFirstChild() => children.Count > 0 ? Of(children, 0) : null;
+
+    public TreeItem? GetNext() => index + 1 < siblings.Count ? Of(siblings, index + 1) : null;
+
+    private static TreeItem Of(List<StandInObject> items, int i) => items[i] switch
+    {
+        FeatureNode feature => new(feature.Name, feature, [.. feature.SubFeatures], items, i),
+        Component component => new(component.Name2, component, [], items, i),
+        var other => new("", other, [], items, i),
+    };
 }

@@ -1,7 +1,12 @@
 extern alias cp;
 
 using cp::Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
+using System.Text.Json.Nodes;
 using SolidWorks.Interop.sldworks;
+using Vellafen.FeatureEngine.Audit;
+using Vellafen.FeatureEngine.Dispatch;
+using Vellafen.FeatureEngine.Operations.BossExtrude;
+using Vellafen.FeatureEngine.Operations.SketchCreate;
 using Xunit;
 
 namespace Vellafen.Tests.ContextPipeline;
@@ -45,5 +50,49 @@ public class ExtractionOnStandInTests
         Assert.Equal(document.Metadata.DocumentType, metadata.DocumentType);
         Assert.Contains("Default", metadata.Configurations!);
         Assert.Equal("Default", metadata.ActiveConfiguration);
+    }
+
+    [Fact]
+    public void Extract_walks_the_tree_into_the_extrude_its_depth_and_its_sketch()
+    {
+        var dispatcher = new FeatureDispatcher(_app, new NoAudit(), new INativeFeatureTool[] { SketchCreateFeatureTool.Instance, BossExtrudeFeatureTool.Instance });
+        var sketch = JsonNode.Parse(dispatcher.Dispatch("create_sketch", new JsonObject
+        {
+            ["plane"] = "front",
+            ["entities"] = new JsonArray(new JsonObject { ["type"] = "rectangle", ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 20 }),
+        }.ToJsonString(), "sketch"))!["featureName"]!.ToString();
+        dispatcher.Dispatch("create_boss_extrude", new JsonObject { ["sketchName"] = sketch, ["depthMm"] = 12 }.ToJsonString(), "boss");
+
+        var document = new FeatureTreeExtractor().Extract(_part);
+
+        var extrude = document.FeatureTree.Single(n => n.TypeName == "Extrusion");
+        Assert.Equal(0.012, extrude.Extrude!.ForwardDepthMeters, 6);
+        var profile = extrude.Children.Single(n => n.Name == sketch);
+        Assert.Equal(true, profile.Properties["isSketch"]);
+        Assert.Equal(4, profile.Properties["sketchSegmentCount"]);
+    }
+
+    [Fact]
+    public void Extract_of_an_assembly_reads_each_component_and_the_part_it_references()
+    {
+        var errors = 0;
+        var warnings = 0;
+        _part.Save3(1, ref errors, ref warnings);
+        var assembly = ((ISldWorks)_app).OpenDoc6(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDASM"), 2, 0, "", ref errors, ref warnings);
+        ((IAssemblyDoc)assembly).AddComponent5(_part.GetPathName(), 0, "", false, "", 0, 0, 0);
+
+        var document = new FeatureTreeExtractor().Extract(assembly);
+
+        var component = document.FeatureTree.Single(n => n.NodeType == "Component");
+        Assert.Equal("Part", component.TypeName);
+        Assert.Equal(_part.GetPathName(), component.Properties["referencedDocument"]);
+        Assert.Equal(false, component.Properties["isSuppressed"]);
+    }
+
+    private sealed class NoAudit : IOperationAuditSink
+    {
+        public void Append(OperationAuditEntry entry)
+        {
+        }
     }
 }
