@@ -57,4 +57,16 @@ public static class NewerBclMembers
         public static Task Delay(TimeSpan delay, TimeProvider timeProvider, CancellationToken cancellationToken = default) =>
             timeProvider.Delay(delay, cancellationToken);
     }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
+    // A MatchCollection is an IEnumerable<Match> from .NET Core 2.0 on; on net48 it is only an IEnumerable.
+    extension(System.Text.RegularExpressions.MatchCollection matches)
+    {
+        public IEnumerable<TResult> Select<TResult>(Func<System.Text.RegularExpressions.Match, TResult> selector) =>
+            System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Text.RegularExpressions.Match>(matches), selector);
+    }
 }

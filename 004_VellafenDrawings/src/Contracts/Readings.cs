@@ -116,4 +116,12 @@ public static class WrapperProbeStampPolicy
                stamp.Utc, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var at)
             ? at
             : null;
+
+    // Whether the wrapper carries a confirming probe stamp: one with a readable time whose result
+    // confirms the wrapper, in the manifest's own status words ("confirmed", "confirmed_with_caveats").
+    public static bool IsConfirmation(WrapperEntry? wrapper)
+        => wrapper?.Probe is { } stamp
+           && StampedAt(stamp) is not null
+           && (string.Equals(stamp.Result, "confirmed", StringComparison.OrdinalIgnoreCase)
+               || string.Equals(stamp.Result, "confirmed_with_caveats", StringComparison.OrdinalIgnoreCase));
 }

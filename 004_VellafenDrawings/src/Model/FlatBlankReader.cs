@@ -79,7 +79,7 @@ public static class FlatBlankReader
         {
             return null;
         }
-        return LinearUnitVocabulary.Measured(kind);
+        return LinearUnitVocabulary.Measured(LinearUnitVocabulary.Kind(swUnit));
     }
 
     private static double Millimetres(double value, LinearUnit unit)

@@ -115,10 +115,10 @@ internal static class ReplicaAnnotations
         var move = AnnotationPositionWriter.To(annotation, at[0], at[1]);
         switch (move.Outcome)
         {
-            case AnnotationPositionWriter.Result.Moved:
+            case AnnotationPositionWriter.Result.Landed:
             // An annotation that was already in place counts as no difference, just like one that
             // was moved.
-            case AnnotationPositionWriter.Result.Unmoved:
+            case AnnotationPositionWriter.Result.AlreadyThere:
                 return null;
             default:
                 return move.Detail;

@@ -10,10 +10,10 @@ internal static class ReplicaBendLines
     public const string ElementName = "folded sheet-metal bend lines";
 
     public static ReplicaElement Element { get; } = new(
-        Section: "sheet",
+        Phase: "sheet",
         Name: ElementName,
-        How: Hide,
-        Order: 1);
+        Build: Hide,
+        Budgets: 1);
 
     private static void Hide(ReplicaContext context)
     {

@@ -41,9 +41,9 @@ internal static class ReplicaBom
             ? wanted : [context.SheetWidthM / 2, context.SheetHeightM / 2];
 
         BomTableShape shape = ShapeOf(reference, bom);
-        string configuration = BomTableWriter.ListedConfiguration(host.View, browsed: null);
+        string configuration = BomTableWriter.ListedConfiguration(host.View, stated: null);
         ComRead<IBomTableAnnotation?> inserted = ComRead.Attempt("IView.InsertBomTable4", () =>
-            BomTableWriter.Insert(host.View, visible: false, placement[0], placement[1],
+            BomTableWriter.Insert(host.View, anchored: false, placement[0], placement[1],
                 anchor: ReplicaTables.AnchorOf(reference), configuration, shape));
         if (inserted.Value is not { } table)
         {

@@ -8,6 +8,7 @@ using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Reference;
 using Vellafen.Drawings.Reference.Ddm;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Vellafen.Drawings.Replica;
 
@@ -246,7 +247,7 @@ internal static class ReplicaCenterLines
     /// <summary>What this rebuild's sheet stands its own centre lines with, and the reason any could not all be read.</summary>
     private static Own OwnLines(IView view)
     {
-        var walk = AnnotationFamilyWalk.Collect(
+        var walk = AnnotationFamilyWalk.Collect<ICenterLine>(
             () => view.GetCenterLines(),
             () => view.GetFirstCenterLine(),
             line => line.GetNext());

@@ -354,7 +354,7 @@ internal static class ReplicaDimensionFinish
 
         // Min and max are asserted non-null; a known kind is assumed to come with both bounds.
         DrawingEditResult result = DrawingDimensionEditOps.SetTolerance(
-            context.Doc, display, label, kind, reference.Protocol!.ToleranceMin!, reference.Protocol.ToleranceMax!);
+            context.Doc, display, label, kind, reference.Protocol!.ToleranceMin!, reference.Protocol.ToleranceMax!, precision: null);
         if (!result.Success)
         {
             faults.Add(result.Message ?? $"the {kind} tolerance was refused");

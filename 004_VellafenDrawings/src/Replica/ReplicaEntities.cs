@@ -432,7 +432,7 @@ internal static class ReplicaEntities
     /// Selects the entity through the drawing view, and without the view
     /// when that fails. Returns whether it was drawn.
     /// </remarks>
-    public static bool Select(ReplicaContext context, IView view, ReplicaEntity entity, bool append, int mark)
+    public static bool Select(ReplicaContext context, IView view, ReplicaEntity entity, bool append = false, int mark = 0)
     {
         var manager = context.Doc.SelectionManager as ISelectionMgr;
         // When not appending, the previous count is zero, so any nonzero count afterwards counts

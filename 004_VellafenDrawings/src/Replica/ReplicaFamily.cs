@@ -11,7 +11,7 @@ internal sealed record PrintedElement(string Element, string Printed)
     /// An empty or null printed string falls back to the element, so Printed is never empty for a
     /// non-empty element; "" prints as the element name.
     /// </summary>
-    public static PrintedElement Of(string element, string printed)
+    public static PrintedElement Of(string element, string printed = "")
         => new(element, printed is { Length: > 0 } ? printed : element);
 }
 

@@ -18,9 +18,9 @@ namespace Vellafen.Drawings.Replica;
 internal static class ReplicaGeometricTolerances
 {
     public static readonly SymbolFamily<GeometricToleranceInfo> Family = new(
-        label: "geometric tolerances",
-        kind: "frame",
-        tool: "InsertGtol")
+        "geometric tolerances",
+        "frame",
+        "InsertGtol")
     {
         Prints = Prints,
         Named = Prints,
@@ -187,13 +187,13 @@ internal static class ReplicaGeometricTolerances
 
     /// <summary>The reference frame as written, datums capped at the frame's three slots.</summary>
     private static GtolFrame Written(GeometricToleranceFrame frame) => new(
-        characteristic: Symbol(frame.Characteristic),
-        tolerance: frame.Tolerance ?? "",
-        diameter: frame.ToleranceIsDiameter == true,
-        condition: Condition(frame.ToleranceModifier),
-        secondTolerance: frame.SecondTolerance ?? "",
-        secondDiameter: frame.SecondToleranceIsDiameter == true,
-        secondCondition: Condition(frame.SecondToleranceModifier))
+        Characteristic: Symbol(frame.Characteristic),
+        Tolerance: frame.Tolerance ?? "",
+        Diameter: frame.ToleranceIsDiameter == true,
+        Condition: Condition(frame.ToleranceModifier),
+        SecondTolerance: frame.SecondTolerance ?? "",
+        SecondDiameter: frame.SecondToleranceIsDiameter == true,
+        SecondCondition: Condition(frame.SecondToleranceModifier))
     {
         Datums = Enumerable.Range(FirstDatum, DatumSlots).Select(order =>
         {

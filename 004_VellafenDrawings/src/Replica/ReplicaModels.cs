@@ -104,7 +104,7 @@ internal sealed class ReplicaModels
     private static IReadOnlyList<string> OthersDrawnOn(DrawingDocumentModel reference, IEnumerable<DdmSheet> sheets, string targetPath)
     {
         return sheets
-            .SelectMany(static sheet => ReplicaContext.ViewsOn(reference, sheet))
+            .SelectMany(sheet => ReplicaContext.ViewsOn(reference, sheet))
             .Select(view => OtherThanTheTarget(view.RefModelFile, targetPath))
             .OfType<string>()
             .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -110,7 +110,7 @@ internal static class ReplicaOrdinates
         context.Doc.ClearSelection2(true);
 
         ReplicaDimensions.Selected picked = ReplicaDimensions.SelectOne(
-            context, view, first.View, first.Attachments[ZeroAttachment], null, replace: false, zeroNear: members[0].Member?.At, skipAHiddenEdge: true);
+            context, view, first.View, first.Attachments[ZeroAttachment], null, append: false, toward: members[0].Member?.At);
 
         // Without a zero there is nothing to measure from, so every member is missed along with
         // it.
@@ -128,7 +128,7 @@ internal static class ReplicaOrdinates
             // A member that fails to select is kept and logged later, unless its failure also lost
             // the selection made so far.
             ReplicaDimensions.Selected selected = ReplicaDimensions.SelectOne(
-                context, view, ordinate.View, ordinate.Attachments[MemberAttachment], member, replace: true, zeroNear: null, skipAHiddenEdge: true);
+                context, view, ordinate.View, ordinate.Attachments[MemberAttachment], member, append: true, toward: null);
 
             if (selected.SelectionLost)
             {
@@ -171,7 +171,7 @@ internal static class ReplicaOrdinates
             }
 
             placed = OrdinatePlacement.At(
-                context.Doc, context.Drawing, viewName, OrdinateGeometry.Direction(first), at[0], at[1], anchors);
+                context.Doc, context.Drawing, viewName, (swAddOrdinateDims_e)OrdinateGeometry.Direction(first), at[0], at[1], anchors.ToReadOnlySet());
         }
 
         if (placed is OrdinatePlacement.NotPlaced none)

@@ -300,7 +300,7 @@ internal static class ReplicaSheet
         // approximate, not missed.
         bool given = formatPath != null && formatPath.Length > 0 && File.Exists(formatPath);
         DrawingSheetSetup.AttachFormat(
-            drawing, size.Token, size, scale, projection, given ? formatPath : null, warnings,
+            drawing, size.Token, size, scale, projection, given ? formatPath : null, warnings, templateSource: null!,
             onCopied: name => copied = name);
 
         // Done is decided by the copy callback firing, not by any return value; a given format

@@ -65,8 +65,8 @@ internal static class ReplicaSketchBlocks
 
     /// <summary>What a block keeps, as much of it as the reader recorded.</summary>
     private static string Content(DrawingDocumentModel reference, HeldBlock held) =>
-        string.Join(ListSeparator, [DdmSketchBlockGeometry.Described(held.Block.Geometry), NotesHeld(held.Block.Notes.Count),
-                                    ..UnreadContent(reference, held).Select(read => $"its {read} could not be read")]
+        string.Join(ListSeparator, ((string[])[DdmSketchBlockGeometry.Described(held.Block.Geometry), NotesHeld(held.Block.Notes.Count),
+                                    ..UnreadContent(reference, held).Select(read => $"its {read} could not be read")])
                                   .Where(part => part.Length > Nothing));
 
     /// <summary>

@@ -131,13 +131,13 @@ internal static class ReplicaSymbols
         if (attachments.Count == 0)
         {
             context.Doc.ClearSelection2(true);
-            return ReplicaSelection.Unpicked();
+            return ReplicaSelection.Unpicked([]);
         }
 
         return view is not null
             ? ReplicaEntities.SelectIdentified(context, view, attachments, tip)
-            : ReplicaSelection.Unpicked($"it belongs to the sheet and names {attachments.Count} entities, " +
-                                        "which are looked for only inside a view");
+            : ReplicaSelection.Unpicked([$"it belongs to the sheet and names {attachments.Count} entities, " +
+                                        "which are looked for only inside a view"]);
     }
 
     private static void Draw<T>(ReplicaContext context, SymbolFamily<T> family, T reference, string element,

@@ -19,9 +19,9 @@ internal static class ReplicaUnshown
 
     private static string? Why(DdmUnshown? unshown) => unshown switch
     {
-        DdmUnshown.NotShown =>
+        DdmUnshown.Hidden =>
             "SolidWorks hides it in the reference, so the reference shows nothing here to replicate",
-        DdmUnshown.Dangling =>
+        DdmUnshown.DanglingWithNothingDrawn =>
             "it is dangling in the reference and SolidWorks draws nothing for it, so the reference " +
             "shows nothing here to replicate",
         _ => null,

@@ -168,8 +168,10 @@ internal static class ReplicaViewContent
         if (drawn.Value is not { } raw) return Unreadable(drawn);
         // Position and scale place the decoded polylines on the sheet; either read failing leaves
         // the geometry unmeasured rather than compared at a guessed place.
-        if (ComRead.Attempt("IView.Position", () => view.Position as double[]) is not { IsMeasured: true } where) return Unreadable(where);
-        if (ComRead.Attempt("IView.ScaleDecimal", () => view.ScaleDecimal) is not { IsMeasured: true } scale) return Unreadable(scale);
+        var where = ComRead.Attempt("IView.Position", () => view.Position as double[]);
+        if (!where.IsMeasured) return Unreadable(where);
+        var scale = ComRead.Attempt("IView.ScaleDecimal", () => view.ScaleDecimal);
+        if (!scale.IsMeasured) return Unreadable(scale);
 
         // Structural rejection only: a set with nothing comparable in it is not measured.
         var (set, whyEmpty) = DdmReader.PolylineSet(raw, where.Value, scale.Value, WithoutRaw);

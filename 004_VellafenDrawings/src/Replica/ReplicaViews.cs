@@ -204,7 +204,7 @@ internal static class ReplicaViews
 
         // A shift of 0.0001 m (0.1 mm) or less on both axes counts as landed and yields null, so
         // settling does not report or chase sub-tenth-millimetre drift.
-        return Math.Abs(by.Dx) > ViewSettledToleranceM || Math.Abs(by.Dy) > ViewSettledToleranceM
+        return Math.Abs(by.DeltaX) > ViewSettledToleranceM || Math.Abs(by.DeltaY) > ViewSettledToleranceM
             ? by
             : null;
     }

@@ -154,8 +154,7 @@ internal static class ReplicaWelds
         var operand = attachments.Find(a => a.Resolved) ?? UnnamedEdge;
         // The tip needs at least an X and a Y; a shorter or absent tip skips the pick and records
         // why through NotAtTheTip.
-        if (tip is { Length: >= 2 } && ReplicaEntities.PickAt(context, null, operand, null, new[] { tip },
-            allowIntersections: true, replaceMode: false) is { } picked)
+        if (tip is { Length: >= 2 } && ReplicaEntities.PickAt(context, null, operand, null, new[] { tip }) is { } picked)
             return new ReplicaSelection([picked], [.. unnamed.Append(ReplicaEntities.Approximated(operand, picked)).OfType<string>()]);
         return ReplicaSelection.Unpicked([.. unnamed, NotAtTheTip(operand, tip)]);
     }

@@ -7,4 +7,7 @@ public enum ProtectedPathStance
     RulesOnly,
     Guarded,
     AbsentMeansRefused,
+
+    /// <summary>A write the user started on files of their own choosing (a replica's model and destination): any refusing verdict stops it.</summary>
+    UserProtected,
 }

@@ -30,11 +30,11 @@ internal sealed class AddBomTableTool : IDrawingTool
             "two tables claiming to be the BOM.",
         Category: ToolCategory.Table,
         Kind: EditToolKind.Structural,
-        LoopAllowed: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For("add_bom_table"),
-        Schema: DrawingToolSchemas.For("add_bom_table"),
-        Contract: DrawingOpContracts.For("add_bom_table"),
-        ComMembers: new[] { "InsertBomTable", "IndentedCutListBom", "BomCustomPropertyColumn" },
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For("add_bom_table"),
+        DrawingToolSchemas.For("add_bom_table"),
+        DrawingOpContracts.For("add_bom_table"),
+        new[] { "InsertBomTable", "IndentedCutListBom", "BomCustomPropertyColumn" },
         BudgetMs: 120000,
         Undo: ToolUndo.DeleteCreated);
 
@@ -104,10 +104,10 @@ internal sealed class AddBomTableTool : IDrawingTool
             // With a wanted corner the table goes in unplaced at that anchor; otherwise SOLIDWORKS
             // places it, with the request's anchor corner as the table's anchor.
             inserted = wanted is { } at
-                ? BomTableWriter.Insert(view, placed: false, at.Anchor[0], at.Anchor[1],
-                    at.Corner, customPropertyView: null, shape)
-                : BomTableWriter.Insert(view, placed: true, 0.0, 0.0,
-                    TableAnchors.Of(request.BomAnchorCorner), customPropertyView: null, shape);
+                ? BomTableWriter.Insert(view, anchored: false, at.Anchor[0], at.Anchor[1],
+                    at.Corner, configuration: null, shape)
+                : BomTableWriter.Insert(view, anchored: true, 0.0, 0.0,
+                    TableAnchors.Of(request.BomAnchorCorner), configuration: null, shape);
         }
         catch (Exception ex)
         {

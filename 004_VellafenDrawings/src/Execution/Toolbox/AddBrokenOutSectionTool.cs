@@ -27,11 +27,11 @@ internal sealed class AddBrokenOutSectionTool : IDrawingTool
             "the cut goes.",
         Category: ToolCategory.View,
         Kind: EditToolKind.Structural,
-        LoopAllowed: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For("add_broken_out_section"),
-        Schema: DrawingToolSchemas.For("add_broken_out_section"),
-        Contract: DrawingOpContracts.For("add_broken_out_section"),
-        ComMembers: new[] { "BreakOutSection" },
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For("add_broken_out_section"),
+        DrawingToolSchemas.For("add_broken_out_section"),
+        DrawingOpContracts.For("add_broken_out_section"),
+        new[] { "BreakOutSection" },
         BudgetMs: 60000,
         Undo: ToolUndo.SnapshotOnly);
 

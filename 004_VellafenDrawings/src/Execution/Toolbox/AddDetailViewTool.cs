@@ -45,14 +45,13 @@ internal sealed class AddDetailViewTool : IDrawingTool
         Category: ToolCategory.View,
         Kind: EditToolKind.Structural,
         Hops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For(Tool),
-        Schema: DrawingToolSchemas.For(Tool),
-        Contract: DrawingOpContracts.For(Tool),
-        ComMembers:
+        DrawingEditToolArguments.For(Tool),
+        DrawingToolSchemas.For(Tool),
+        DrawingOpContracts.For(Tool),
         [
             "CreateDetailView",
         ],
-        TimeoutMs: 60_000,
+        60_000,
         Undo: ToolUndo.DeleteCreated);
 
     private static readonly string[] Members =

@@ -29,14 +29,13 @@ internal sealed class AddDiameterDimensionTool : IDrawingTool
         Category: ToolCategory.Dimension,
         Kind: EditToolKind.Annotation,
         Hops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For(Tool),
-        Schema: DrawingToolSchemas.For(Tool),
-        Contract: DrawingOpContracts.For(Tool),
-        ComMembers:
+        DrawingEditToolArguments.For(Tool),
+        DrawingToolSchemas.For(Tool),
+        DrawingOpContracts.For(Tool),
         [
             "DiameterDimension",
         ],
-        TimeoutMs: 20_000,
+        20_000,
         Undo: ToolUndo.DeleteCreated);
 
     private static readonly string[] Members =

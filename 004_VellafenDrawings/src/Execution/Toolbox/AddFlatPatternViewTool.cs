@@ -28,15 +28,15 @@ internal sealed class AddFlatPatternViewTool : IDrawingTool
     /// Inverse built in Execute names the view to delete.
     /// </summary>
     public ToolSpec Spec { get; } = new(
-        LlmId: "add_flat_pattern_view",
+        "add_flat_pattern_view",
         Description: "Add the FLAT PATTERN view of a sheet-metal part — the blank as it is cut before bending. It is the one view a sheet-metal drawing cannot be made without, and no other view tool can produce it. The part the drawing already references supplies the geometry.",
         Category: ToolCategory.View, Kind: EditToolKind.Structural,
         Hops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: Contracts.DrawingEditToolArguments.For("add_flat_pattern_view"),
-        InputSchema: Contracts.DrawingToolSchemas.For("add_flat_pattern_view"),
-        Contract: Contracts.DrawingOpContracts.For("add_flat_pattern_view"),
-        ComMembers: new[] { "CreateFlatPatternView" },
-        TimeoutMs: 60000, Undo: ToolUndo.DeleteCreated);
+        Contracts.DrawingEditToolArguments.For("add_flat_pattern_view"),
+        Contracts.DrawingToolSchemas.For("add_flat_pattern_view"),
+        Contracts.DrawingOpContracts.For("add_flat_pattern_view"),
+        new[] { "CreateFlatPatternView" },
+        60000, Undo: ToolUndo.DeleteCreated);
 
     private const string Tool = "add_flat_pattern_view";
 
@@ -95,9 +95,9 @@ internal sealed class AddFlatPatternViewTool : IDrawingTool
         var attempt = FlatPatternViewCreator.Create(
             context.SwApp, context.Doc, context.Drawing, modelPath,
             source,
-            configuration: request.Configuration ?? source.Flat,
+            plannedConfiguration: request.Configuration ?? source.Flat,
             hideBendLines: noBendNotes,
-            showBendNotes: !noBendNotes, hideBends: false,
+            showBendNotes: !noBendNotes, flipped: false,
             xMetres, yMetres, warnings);
         // A null view is a refusal, not a failure, and it still carries the warnings the attempt
         // gathered.

@@ -22,15 +22,15 @@ internal sealed class AddGeneralTableTool : IDrawingTool
     /// Spec allows a two-minute timeout, and undo deletes the created table.
     /// </summary>
     public ToolSpec Spec { get; } = new(
-        LlmId: "add_general_table",
+        "add_general_table",
         Description: "Add an empty general table of tableRows by tableColumns on the sheet and write the cells tableCells names. It is a real table annotation, so the cells stay editable in SOLIDWORKS and the whole table moves as one.",
         Category: ToolCategory.Table, Kind: EditToolKind.Structural,
         Hops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: Contracts.DrawingEditToolArguments.For("add_general_table"),
-        InputSchema: Contracts.DrawingToolSchemas.For("add_general_table"),
-        Contract: Contracts.DrawingOpContracts.For("add_general_table"),
-        ComMembers: new[] { "GeneralTableInsert" },
-        TimeoutMs: 120000, Undo: ToolUndo.DeleteCreated);
+        Contracts.DrawingEditToolArguments.For("add_general_table"),
+        Contracts.DrawingToolSchemas.For("add_general_table"),
+        Contracts.DrawingOpContracts.For("add_general_table"),
+        new[] { "GeneralTableInsert" },
+        120000, Undo: ToolUndo.DeleteCreated);
 
     private const string Tool = "add_general_table";
     private const string Kind = "general";
@@ -137,7 +137,7 @@ internal sealed class AddGeneralTableTool : IDrawingTool
     }
 
     private static IReadOnlyList<TableCellRequest> Cells(DrawingEditRequest request) =>
-        request.TableCells ?? Array.Empty<TableCellRequest>();
+        request.TableCells ?? [];
 
     /// <summary>A cell that refuses a value still leaves the rest written —
     /// abandoning a half-filled title block would be no better.

@@ -27,15 +27,15 @@ internal sealed class AddItemBalloonTool : IDrawingTool
     /// Spec: the timeout is twenty seconds, and undo deletes the created annotation.
     /// </summary>
     public ToolSpec Spec { get; } = new(
-        LlmId: "add_item_balloon",
+        "add_item_balloon",
         Description: "Balloon ONE item on a view, numbered from the bill of materials the sheet already carries. On an assembly view name the component or send an entityId from list_entities for the exact edge; on a weldment view the balloon takes the cut-list item number of the body that edge belongs to. Refuses when the sheet carries no BOM, because the number would refer to nothing.",
         Category: ToolCategory.Annotation, Kind: EditToolKind.Annotation,
         Hops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: Contracts.DrawingEditToolArguments.For("add_item_balloon"),
-        InputSchema: Contracts.DrawingToolSchemas.For("add_item_balloon"),
-        Contract: Contracts.DrawingOpContracts.For("add_item_balloon"),
-        ComMembers: new[] { "ItemBalloonOnCutListBody" },
-        TimeoutMs: 20000, Undo: ToolUndo.DeleteCreated);
+        Contracts.DrawingEditToolArguments.For("add_item_balloon"),
+        Contracts.DrawingToolSchemas.For("add_item_balloon"),
+        Contracts.DrawingOpContracts.For("add_item_balloon"),
+        new[] { "ItemBalloonOnCutListBody" },
+        20000, Undo: ToolUndo.DeleteCreated);
 
     private const string Tool = "add_item_balloon";
     /// <summary>

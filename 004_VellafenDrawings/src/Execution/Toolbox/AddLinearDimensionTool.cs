@@ -55,7 +55,7 @@ internal sealed class AddLinearDimensionTool : IDrawingTool
     /// </summary>
     public string? Precondition(ToolContext context, DrawingEditRequest request)
     {
-        var view = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component, named: false);
+        var view = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component);
         if (view.Refusal != null)
         {
             return view.Refusal;
@@ -296,7 +296,7 @@ internal sealed class AddLinearDimensionTool : IDrawingTool
 
     private static LinearTarget Resolve(ToolContext context, DrawingEditRequest request)
     {
-        var view = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component, named: false);
+        var view = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component);
         if (view.Refusal != null)
         {
             return Refused(view.Refusal);

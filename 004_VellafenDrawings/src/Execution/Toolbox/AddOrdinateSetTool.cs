@@ -95,7 +95,7 @@ internal sealed class AddOrdinateSetTool : IDrawingTool
         {
             // Only the first pick replaces the selection; every later one appends, so the order of
             // the list is the order of the chain.
-            var ok = selected[i].Select(appendSelection: i > 0);
+            var ok = selected[i].Select(append: i > 0);
             if (!ok.ValueOr(false))
             {
                 return ToolReceipt.Failed(
@@ -109,7 +109,7 @@ internal sealed class AddOrdinateSetTool : IDrawingTool
         var axisType = AxisOf(axis);
 
         var placement = OrdinatePlacement.At(context.Doc, context.Drawing, request.ViewName,
-            axisType, sheetX, sheetY, beforeNames);
+            axisType, sheetX, sheetY, beforeNames.ToReadOnlySet());
         switch (placement)
         {
             case OrdinatePlacement.NotPlaced declined:
@@ -235,10 +235,10 @@ internal sealed class AddOrdinateSetTool : IDrawingTool
         if (requested.Count > 0)
         {
             var operands = EntityOperands.Resolve(Tool, walked, request.ViewName, requested);
-            if (operands.Diagnostic is not null)
-                return new(resolved.View, null, Array.Empty<VisibleEntity>(), operands.Diagnostic);
+            if (operands.Refusal is not null)
+                return new(resolved.View, null, Array.Empty<VisibleEntity>(), operands.Refusal);
 
-            var chain = operands.Resolved!;
+            var chain = operands.Edges;
             // Fewer than two resolved entities cannot form a chain: a zero alone measures nothing.
             if (chain.Count < MinimumChain)
                 return new(resolved.View, null, Array.Empty<VisibleEntity>(),
@@ -274,12 +274,12 @@ internal sealed class AddOrdinateSetTool : IDrawingTool
                      "ordinate sits.",
         Category: ToolCategory.Dimension,
         Kind: EditToolKind.Annotation,
-        Reachability: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For("add_ordinate_set"),
-        InputSchema: DrawingToolSchemas.For("add_ordinate_set"),
-        Contract: DrawingOpContracts.For("add_ordinate_set"),
-        Selects: new[] { "OrdinateDimensionSet" },
-        WatchdogMs: 60000,
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For("add_ordinate_set"),
+        DrawingToolSchemas.For("add_ordinate_set"),
+        DrawingOpContracts.For("add_ordinate_set"),
+        new[] { "OrdinateDimensionSet" },
+        60000,
         Undo: ToolUndo.DeleteCreated)
     {
         // Marks that the position can be read by SolidWorks as a click on sheet content, which is

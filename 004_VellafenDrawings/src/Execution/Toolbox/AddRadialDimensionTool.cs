@@ -54,7 +54,7 @@ internal sealed class AddRadialDimensionTool : IDrawingTool
         context.Doc.ClearSelection2(true);
         // A fresh selection holding only this edge; appending would let an earlier pick become the
         // dimensioned entity.
-        var selected = edge.Select(appendSelection: false);
+        var selected = edge.Select(append: false);
         if (!selected.ValueOr(false))
         {
             return ToolReceipt.Failed(
@@ -192,12 +192,12 @@ internal sealed class AddRadialDimensionTool : IDrawingTool
                      "apply to THIS dimension only.",
         Category: ToolCategory.Dimension,
         Kind: EditToolKind.Annotation,
-        Reachability: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For("add_radial_dimension"),
-        InputSchema: DrawingToolSchemas.For("add_radial_dimension"),
-        Contract: DrawingOpContracts.For("add_radial_dimension"),
-        Selects: new[] { nameof(DimensionClick.RadialDimension) },
-        WatchdogMs: 20000,
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For("add_radial_dimension"),
+        DrawingToolSchemas.For("add_radial_dimension"),
+        DrawingOpContracts.For("add_radial_dimension"),
+        new[] { nameof(DimensionClick.RadialDimension) },
+        20000,
         Undo: ToolUndo.DeleteCreated);
 
     private static readonly string[] Members =

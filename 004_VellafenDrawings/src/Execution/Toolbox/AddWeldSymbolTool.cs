@@ -31,7 +31,7 @@ internal sealed class AddWeldSymbolTool : IDrawingTool
         DrawingToolSchemas.For(Tool),
         DrawingOpContracts.For(Tool),
         ["WeldSymbolInsert"],
-        VerifyMs: 20_000,
+        20_000,
         Undo: ToolUndo.DeleteCreated);
 
     private const string Tool = "add_weld_symbol";
@@ -132,7 +132,7 @@ internal sealed class AddWeldSymbolTool : IDrawingTool
                 $"added weld symbol {described} on {EntityAttachment.Describe(entity)} in '{component}' — its " +
                 $"annotation could not be read ({note.Describe()}), so nothing can address it later",
                 Nothing, ["sheet:active"],
-                Warnings: warnings, ReadBack: [note.Describe()], ComMembers: Members,
+                Warnings: warnings, Unmeasured: [note.Describe()], ComMembers: Members,
                 ElapsedMs: watch.ElapsedMilliseconds);
 
         var readName = ComRead.Attempt("IAnnotation.GetName", () => Supplied.Text(annotation.GetName()));
@@ -143,7 +143,7 @@ internal sealed class AddWeldSymbolTool : IDrawingTool
                 $"added weld symbol {described} on {EntityAttachment.Describe(entity)} in '{component}' — its " +
                 $"name could not be read ({readName.Describe()}), so nothing can address it later",
                 Nothing, ["sheet:active"],
-                Warnings: warnings, ReadBack: [readName.Describe()], ComMembers: Members,
+                Warnings: warnings, Unmeasured: [readName.Describe()], ComMembers: Members,
                 ElapsedMs: watch.ElapsedMilliseconds);
 
         return ToolReceipt.Ok(

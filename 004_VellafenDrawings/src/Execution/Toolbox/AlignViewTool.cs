@@ -37,20 +37,20 @@ internal sealed class AlignViewTool : IDrawingTool
     /// <inheritdoc/>
     public ToolSpec Spec { get; } = new(
         Name: Tool,
-        Purpose: "Line ONE view up with another, or release it: horizontal puts the two on the same "
+        "Line ONE view up with another, or release it: horizontal puts the two on the same "
             + "horizontal line, vertical on the same vertical line, and release frees the view from "
             + "the projection alignment it inherits from its parent so it moves in both directions. "
             + "Release only when the user asks — an unaligned projection is a drafting error unless "
             + "they want it.",
         Category: ToolCategory.View,
-        KindOfEdit: EditToolKind.Structural,
-        LlmHops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For(Tool),
+        EditToolKind.Structural,
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For(Tool),
         ArgumentSchema: DrawingToolSchemas.For(Tool),
-        OperationContract: DrawingOpContracts.For(Tool),
-        RecipesUsed: ["ViewAlignment"],
-        ExpectedDurationMs: 60000,
-        UndoStrategy: ToolUndo.SnapshotOnly);
+        DrawingOpContracts.For(Tool),
+        ["ViewAlignment"],
+        60000,
+        ToolUndo.SnapshotOnly);
 
     /// <inheritdoc/>
     public string? Precondition(ToolContext context, DrawingEditRequest request)

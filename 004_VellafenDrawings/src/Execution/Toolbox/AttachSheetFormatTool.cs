@@ -21,19 +21,19 @@ internal sealed class AttachSheetFormatTool : IDrawingTool
     /// <inheritdoc/>
     public ToolSpec Spec { get; } = new(
         Name: Tool,
-        Purpose: "Put a border and title block on the active sheet: the .slddrt at formatPath, or the "
+        "Put a border and title block on the active sheet: the .slddrt at formatPath, or the "
             + "stock SOLIDWORKS format for sheetSize when none is named. SOLIDWORKS writes the paper "
             + "size, the scale and the projection angle in the same call as the format; an omitted "
             + "scale or projection keeps the sheet's own.",
         Category: ToolCategory.Sheet,
-        KindOfEdit: EditToolKind.Structural,
-        LlmHops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For(Tool),
+        EditToolKind.Structural,
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For(Tool),
         ArgumentSchema: DrawingToolSchemas.For(Tool),
-        OperationContract: DrawingOpContracts.For(Tool),
-        RecipesUsed: ["AttachCustomerSheetFormat"],
-        ExpectedDurationMs: 60000,
-        UndoStrategy: ToolUndo.RestoreBeforeState);
+        DrawingOpContracts.For(Tool),
+        ["AttachCustomerSheetFormat"],
+        60000,
+        ToolUndo.RestoreBeforeState);
 
     /// <inheritdoc/>
     public string? Precondition(ToolContext context, DrawingEditRequest request)
@@ -114,9 +114,8 @@ internal sealed class AttachSheetFormatTool : IDrawingTool
                 ["sheet:active"],
                 Inverse: Restore(before, request, current, currentProjection),
                 Warnings: warnings,
-                Hops: Array.Empty<string>(),
                 ComMembers: Members,
-                DurationMs: stopwatch.ElapsedMilliseconds);
+                ElapsedMs: stopwatch.ElapsedMilliseconds);
         }
 
         // A copied reference format is described first, then a stock attach; otherwise the sheet

@@ -38,17 +38,17 @@ internal sealed class CropViewTool : IDrawingTool
 
     public ToolSpec Spec { get; } = new ToolSpec(
         Name: Tool,
-        Docs: "Crop ONE view down to a region of itself: the region is a circle centred on an entityId from list_entities or on regionCenterMm from the view's centre, with regionRadiusMm as its radius. Everything " +
+        "Crop ONE view down to a region of itself: the region is a circle centred on an entityId from list_entities or on regionCenterMm from the view's centre, with regionRadiusMm as its radius. Everything " +
               "outside it stops printing. SolidWorks exposes no uncrop call, so undo_drawing_edit is the only way back.",
         Category: ToolCategory.View,
         Kind: EditToolKind.Structural,
         Hops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For(Tool),
-        ResultSchema: DrawingToolSchemas.For(Tool),
-        Contract: DrawingOpContracts.For(Tool),
-        ComMembers: new[] { "CropView" },
-        TimeoutMs: 60000,
-        UndoGranularity: ToolUndo.SnapshotOnly);
+        DrawingEditToolArguments.For(Tool),
+        DrawingToolSchemas.For(Tool),
+        DrawingOpContracts.For(Tool),
+        new[] { "CropView" },
+        60000,
+        ToolUndo.SnapshotOnly);
 
     /// <summary>
     /// Cropping a detail view is refused, and a second crop on an already

@@ -118,17 +118,17 @@ internal sealed class SetDocumentUnitsTool : IDrawingTool
     /// </summary>
     public ToolSpec Spec { get; } = new(
         Name: "set_document_units",
-        Summary: "State the unit, the decimal places and the drafting standard EVERY dimension on this " +
+        "State the unit, the decimal places and the drafting standard EVERY dimension on this " +
                  "drawing is read in, and reconcile the sheet format's own units note with it. A drawing " +
                  "dimensioned in the wrong unit is wrong by 25.4x, so set it before any dimension is added.",
         Category: ToolCategory.Sheet,
         Kind: EditToolKind.Structural,
-        AllowedHops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For(Tool),
-        ArgumentsSchema: DrawingToolSchemas.For(Tool),
-        Contract: DrawingOpContracts.For(Tool),
-        MutatedComProperties: new[] { "DocumentUnits" },
-        QaTimeoutMs: 20000,
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For(Tool),
+        DrawingToolSchemas.For(Tool),
+        DrawingOpContracts.For(Tool),
+        new[] { "DocumentUnits" },
+        20000,
         Undo: ToolUndo.RestoreBeforeState);
 }
 
@@ -232,17 +232,17 @@ internal sealed class SetProjectionTool : IDrawingTool
     /// </summary>
     public ToolSpec Spec { get; } = new(
         Name: "set_projection",
-        Summary: "Set the active sheet's projection angle. It decides which side of its parent " +
+        "Set the active sheet's projection angle. It decides which side of its parent " +
                  "SOLIDWORKS folds a projected view onto, and which symbol the title block shows, so " +
                  "set it BEFORE the projected views are added — changing it afterwards leaves the " +
                  "views where the old angle put them.",
         Category: ToolCategory.Sheet,
         Kind: EditToolKind.Structural,
-        AllowedHops: ToolHops.QaUser | ToolHops.Edit,
-        Arguments: DrawingEditToolArguments.For(Tool),
-        ArgumentsSchema: DrawingToolSchemas.For(Tool),
-        Contract: DrawingOpContracts.For(Tool),
-        MutatedComProperties: new[] { "SheetProjectionAngle" },
-        QaTimeoutMs: 180000,
+        ToolHops.QaUser | ToolHops.Edit,
+        DrawingEditToolArguments.For(Tool),
+        DrawingToolSchemas.For(Tool),
+        DrawingOpContracts.For(Tool),
+        new[] { "SheetProjectionAngle" },
+        180000,
         Undo: ToolUndo.RestoreBeforeState);
 }

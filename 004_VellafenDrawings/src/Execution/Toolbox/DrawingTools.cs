@@ -165,13 +165,13 @@ internal sealed class RotateViewTool : IDrawingTool
 
         // The view is resolved with protected views excluded, and the refusal is returned as is,
         // so a null means the tool may run.
-        return ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, null, allowProtected: false).Refusal;
+        return ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, null).Refusal;
     }
 
     public ToolReceipt Execute(ToolContext context, DrawingEditRequest request)
     {
         Stopwatch clock = Stopwatch.StartNew();
-        ViewTarget target = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, null, allowProtected: false);
+        ViewTarget target = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, null);
 
         if (target.Refusal is not null)
         {

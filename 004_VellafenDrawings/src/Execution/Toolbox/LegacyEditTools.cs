@@ -493,7 +493,7 @@ internal static class LegacyEditTools
         DrawingEditRequest request) => DrawingAnnotationInsertOps.AddGeometricTolerance(
             context.Doc, context.Drawing, request.ViewName, SheetPoint(context, request),
             request.Symbol, request.ToleranceValue, request.Datums,
-            request.DiameterZone ?? false, request.MaterialCondition, selector: null);
+            request.DiameterZone ?? false, request.MaterialCondition, attachToFeature: null);
 
     /// <summary>
     /// add_datum_tag's body.
@@ -521,7 +521,7 @@ internal static class LegacyEditTools
             var result = DrawingAnnotationInsertOps.AddDatumTag(context.Doc, context.Drawing,
                 name, point, request.Label,
                 _ => ViewCircularEdgeSelector.SelectDatumEdge(view, edge,
-                    appendToSelection: false));
+                    append: false));
             // The edge side is reported only after a successful insert, so a failed result never
             // names an edge that carries nothing.
             if (result.Success)
@@ -622,8 +622,8 @@ internal static class LegacyEditTools
             // centrelines only. A single call never adds both.
             var marks = request.CenterMarks ?? true;
             var result = CenterGeometryWriter.Apply(context.Doc, context.Drawing,
-                view, name, warnings, selectOnly: false,
-                markCenters: marks, markLines: !marks);
+                view, name, warnings,
+                insertCenterMarks: marks, insertCenterLines: !marks);
             // Only the requested kind is counted, so a stray item of the other kind cannot make a
             // zero look like success.
             var added = marks ? result.CenterMarksAdded : result.CenterLinesAdded;

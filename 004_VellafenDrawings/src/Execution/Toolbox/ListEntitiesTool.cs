@@ -19,14 +19,13 @@ internal sealed class ListEntitiesTool : IDrawingTool
     /// refused at execution if the sheet has not changed in between.
     /// </summary>
     public string? Precondition(ToolContext context, DrawingEditRequest request) =>
-        ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component, needsModel: false)
+        ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component)
             .Refusal;
 
     public ToolReceipt Execute(ToolContext context, DrawingEditRequest request)
     {
         var clock = Stopwatch.StartNew();
-        var target = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component,
-            needsModel: false);
+        var target = ViewTarget.Resolve(context.Drawing, Tool, request.ViewName, request.Component);
         // Execution resolves again instead of trusting the precondition, since the view or
         // component may have gone between the two calls.
         if (target.Refusal is not null)
@@ -61,7 +60,7 @@ internal sealed class ListEntitiesTool : IDrawingTool
         DrawingToolSchemas.For(Tool),
         DrawingOpContracts.For(Tool),
         ["VisibleEntitiesWalk"],
-        DefaultTimeoutMs: 30_000,
+        30_000,
         Undo: ToolUndo.None);
 
     /// <summary>A read changes nothing, so there is nothing to verify: the receipt stands.</summary>

@@ -202,6 +202,6 @@ internal sealed class MarkReferenceTool : IDrawingTool
         DrawingToolSchemas.For(Tool),
         DrawingOpContracts.For(Tool),
         Nothing,
-        DefaultTimeoutMs: 20_000,
+        20_000,
         Undo: ToolUndo.RestoreBeforeState);
 }

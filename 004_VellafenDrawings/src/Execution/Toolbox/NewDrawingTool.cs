@@ -118,7 +118,7 @@ internal sealed class NewDrawingTool : IDrawingTool, IDrawingDocumentStart
         DrawingToolSchemas.For(Tool),
         DrawingOpContracts.For(Tool),
         ["CreateDrawingFromTemplateWithFormat"],
-        DefaultTimeoutMs: 60_000,
+        60_000,
         Undo: ToolUndo.SnapshotOnly);
 
     private static readonly string[] Members =

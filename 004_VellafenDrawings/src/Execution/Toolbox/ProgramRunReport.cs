@@ -6,7 +6,7 @@ using Vellafen.Drawings.Contracts.Program;
 
 namespace Vellafen.Drawings.Execution.Toolbox;
 
-public sealed record ProgramSaveVerdict(string? Finding, string HashBefore, string HashAfter)
+public sealed record ProgramSaveVerdict(string? Finding, string? HashBefore = null, string? HashAfter = null)
 {
     /// <summary>
     /// A null finding means the hashes before and after saving were judged to match.
@@ -94,7 +94,7 @@ public sealed record ProgramRunReport(string OpsHash, IReadOnlyList<ProgramOpRun
         if (Save.Refusal is { } refusal) markers.Add(new DrawingReviewMarker { Code = "RC-SAVE-UNVERIFIED", Severity = "blocker", Message = refusal, Source = "process" });
         // Each phase whose snapshot did not succeed adds a review marker, because that phase ran
         // without a rollback copy.
-        foreach (var snapshot in Snapshots.Where(snapshot => snapshot.Receipt.Status != ProgramOperationStatus.Ok))
+        foreach (var snapshot in Snapshots.Where(snapshot => snapshot.Receipt.Status != ToolStatus.Ok))
             markers.Add(new DrawingReviewMarker
             {
                 Code = "ops.snapshot." + snapshot.Phase,

@@ -218,7 +218,7 @@ internal static class ViewRegions
                 $"'{handle.View}', not '{viewName}'");
         }
         // The walk is limited to edges and to at most 400 of them.
-        EntityWalk walk = EntityResolver.Walk(view, viewName, visibility: null, swViewEntityType_e.swViewEntityType_Edge, 400);
+        EntityWalk walk = EntityResolver.Walk(view, viewName, component: null, swViewEntityType_e.swViewEntityType_Edge, 400);
         if (walk.Diagnostic is { } silent)
         {
             return NoCentre($"RC-NO-ENTITY: {tool}: {silent}");

@@ -72,7 +72,7 @@ public partial interface IModelDoc2
     bool ShowConfiguration2(string name);
     void ShowNamedView2(string namedView, int arg2);
     bool SketchAddConstraints(string constraint);
-    ISketchManager SketchManager { get; }
+    SketchManager SketchManager { get; }
     void SketchMirror();
     int SwDocumentType();
     void UnblankSketch();

@@ -54,7 +54,7 @@ public partial interface IEquationMgr
 public partial interface IDimension
 {
     IMathVector DimensionLineDirection { get; }
-    int DrivenState { get; }
+    int DrivenState { get; set; }
     string FullName { get; }
     object GetFeatureOwner();
     string GetNameForSelection();
@@ -75,7 +75,7 @@ public partial interface IMassProperty2
 {
     object GetMomentOfInertia(int arg1);
     bool IncludeHiddenBodiesOrComponents { get; set; }
-    object Mass { get; }
+    double Mass { get; }
     object PrincipalMomentsOfInertia { get; }
     bool Recalculate();
     bool UseSystemUnits { get; set; }

@@ -17,7 +17,7 @@ public partial interface ISketchManager
     object CreateCenterRectangle(double x0, double y0, double z0, double x1, double y1, double z1);
     SketchSegment CreateChamfer(int chamferType, double chamferDistance, double chamferDistance2);
     SketchSegment CreateCircle(double x1, double y1, double z1, double radiusM, double y12, double z12);
-    SketchSegment CreateCircleByRadius(double x, double y, int arg3, double radius);
+    SketchSegment CreateCircleByRadius(double x, double y, double z, double radius);
     SketchSegment CreateConic(double x1, double y1, double z1, double x2, double y2, double z2, double x3, double y3, double z3, double x4, double y4, double z4);
     SketchSegment CreateEllipse(double x1, double y1, double z1, double x2, double y2, double z2, double x3, double y3, double z3);
     SketchSegment CreateEllipticalArc(double cx, double cy, double cz, double majX, double majY, double majZ, double minX, double minY, double minZ, double sx, double sy, double sz, double ex, double ey, double ez, short arg16);

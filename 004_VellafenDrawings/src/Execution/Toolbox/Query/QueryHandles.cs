@@ -78,11 +78,11 @@ internal sealed class QueryHandles
     /// entity, no answer handle. An entity that still names more than one element is
     /// refused as <c>shared_id</c>.
     /// </summary>
-    public IEnumerable<(string kind, QueryHandle quote)> Addressing(GateFinding finding) =>
+    public IEnumerable<(string Kind, QueryHandle Handle)> Addressing(GateFinding finding) =>
         from entity in finding.Entities ?? Array.Empty<string>()
         let meant = Meant(finding, entity)
         where meant.Count > 0
-        select (meant[0].Kind, quote: meant.Count == 1 ? meant[0].Handle : QueryHandle.None("shared_id"));
+        select (meant[0].Kind, Handle: meant.Count == 1 ? meant[0].Handle : QueryHandle.None("shared_id"));
 
     private IReadOnlyList<Addressed> Meant(GateFinding finding, string entity)
     {

@@ -42,7 +42,7 @@ internal static class QueryText
     const string MoreListed = "+";
 
     /* A distance on the sheet is written in millimetres. */
-    static readonly string MillimetreUnit = LinearUnits.CanonicalToken(LinearUnit.Mm);
+    static readonly string MillimetreUnit = LinearUnits.CanonicalToken(LinearUnit.Millimeters);
 
     /// <summary>
     /// Each decimal place is an optional digit, so trailing zeros drop: 12.500 with three places

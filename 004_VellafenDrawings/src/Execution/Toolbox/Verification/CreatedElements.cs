@@ -191,6 +191,33 @@ internal static partial class CreatedElements
         }
     }
 
+    // A counted kind is judged by how far its census count grew: each statement creating
+    // exactly one element takes one of the growth, and a statement creating at least one needs
+    // some growth left after them.
+    private static IEnumerable<KeyValuePair<int, Judgement>> Counted(
+        GroupReads reads, IReadOnlyList<Creation> pool, List<DdmChange> fresh)
+    {
+        int grown = fresh.Sum(Increment);
+        foreach (Creation creation in pool.Where(creation => creation.Adds.Count is AddedCount.ExactlyOne))
+        {
+            if (grown < 1)
+            {
+                yield return new(creation.Index, creation.Missing(reads, creation.Shortfall));
+                continue;
+            }
+
+            grown--;
+            yield return new(creation.Index, Created(reads, creation, fresh.ToList()));
+        }
+
+        foreach (Creation creation in pool.Where(creation => creation.Adds.Count is AddedCount.AtLeastOne))
+        {
+            yield return new(creation.Index, grown < 1
+                ? creation.Missing(reads, creation.Shortfall)
+                : Created(reads, creation, fresh.ToList()));
+        }
+    }
+
     private static bool Creates(DdmChange change, Creation creation)
     {
         // Only changes of the creation's kind and inside its scope count; others would let an

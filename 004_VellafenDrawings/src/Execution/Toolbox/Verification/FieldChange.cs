@@ -1,3 +1,5 @@
+using Vellafen.Drawings.Contracts;
+
 namespace Vellafen.Drawings.Execution.Toolbox.Verification;
 
 // One field's value before and after a change to an element.

@@ -69,7 +69,7 @@ public static class StatementTargets
     {
         var candidates = DdmDimensions.Editable(before).ToList();
         var resolution = DimensionTargetResolver.Resolve(
-            QueryHandles.DimensionCandidates(candidates), handle);
+            QueryHandles.DimensionCandidates(candidates), handle, modelFullName: "", ownerView: "");
         // The resolver's index points into the same editable list it was given, so the candidates
         // are built into a list once.
         return resolution.Success ? DdmElementKey.Of(candidates[resolution.Index]) : null;
@@ -78,7 +78,7 @@ public static class StatementTargets
     private static DdmElementKey? Note(DrawingDocumentModel before, string handle)
     {
         var result = NoteMatchResolver.Resolve(
-            QueryHandles.NoteCandidates(before.Notes), handle);
+            QueryHandles.NoteCandidates(before.Notes), handle, noteTextPrefix: null, destination: null);
         if (!result.Matched)
         {
             return null;
