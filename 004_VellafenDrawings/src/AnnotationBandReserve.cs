@@ -83,9 +83,9 @@ public static class AnnotationBandReserve
 
     /// <summary>Width of one callout's label, mm, at <paramref name="textHeightMm"/>.</summary>
     public static double TextWidthMm(double textHeightMm)
-        => UnitConvert.MetersToMm(DimensionTextMetrics.Extent(UnitConvert.MmToMeters(textHeightMm), null).width);
+        => UnitConvert.MetersToMm(DimensionTextMetrics.Extent(UnitConvert.MmToMeters(textHeightMm), null).Width);
 
     /// <summary>Height of one callout's glyphs, mm, at <paramref name="textHeightMm"/>.</summary>
     public static double TextHeightMm(double textHeightMm)
-        => UnitConvert.MetersToMm(DimensionTextMetrics.Extent(UnitConvert.MmToMeters(textHeightMm), null).height);
+        => UnitConvert.MetersToMm(DimensionTextMetrics.Extent(UnitConvert.MmToMeters(textHeightMm), null).Height);
 }

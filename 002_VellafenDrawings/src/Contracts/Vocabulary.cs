@@ -147,6 +147,12 @@ public enum ViewPlacement
 
     /// <summary>The child is placed below its parent.</summary>
     Below,
+
+    /// <summary>Above, as a side of the parent is named.</summary>
+    Top = Above,
+
+    /// <summary>Below, as a side of the parent is named.</summary>
+    Bottom = Below,
 }
 
 /// <summary>Vocabulary for the <c>kind</c> of a view-owned drawn symbol.</summary>

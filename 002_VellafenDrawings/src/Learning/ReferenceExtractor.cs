@@ -221,7 +221,7 @@ public static class ReferenceExtraction
 
     /// <summary>Every key the checklist asks for, once each, in order of first appearance.</summary>
     static readonly IReadOnlyList<string> AskedKeys =
-        AskedKey.Matches(Checklist).Select(match => match.Groups["key"].Value).Distinct(StringComparer.Ordinal).ToList();
+        AskedKey.Matches(Checklist).Cast<System.Text.RegularExpressions.Match>().Select(match => match.Groups["key"].Value).Distinct(StringComparer.Ordinal).ToList();
 
     /// <summary>The fully qualified keys the checklist asks for; comparison is case-insensitive.</summary>
     static readonly IReadOnlySet<string> Keys =

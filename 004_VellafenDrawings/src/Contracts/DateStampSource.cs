@@ -39,4 +39,8 @@ public enum DateOrderSource
     /// <summary>The notation family the drafting standard belongs to.</summary>
     Family = DraftingStandard,
     Machine = Computer,
+
+    /// <summary>The reference's own dates, written with numbers or with month names.</summary>
+    ReferenceNumeric = Reference,
+    ReferenceTextual = Reference,
 }

@@ -16,7 +16,7 @@ public sealed class FollowedReference
     [JsonPropertyName("scale")]          public double? Scale { get; init; }
     [JsonPropertyName("sheetsLeftOut")]  public List<string> SheetsLeftOut { get; init; } = new();
     [JsonPropertyName("viewsLeftOut")]   public List<string> ViewsLeftOut  { get; init; } = new();
-    [JsonPropertyName("conventions")]    public List<ReferenceConvention> Conventions { get; init; } = new();
+    [JsonPropertyName("conventions")]    public List<ReferenceConvention> Conventions { get; set; } = new();
 }
 
 public sealed class DrawingMeta

@@ -69,7 +69,7 @@ public sealed record DrawingViewSpec
     /// Free text kept with the spec for diagnostics; nothing in this record reads it.
     /// </summary>
     [JsonPropertyName("reason")]
-    public string Reason { get; init; } = string.Empty;
+    public string Reason { get; set; } = string.Empty;
 
     /// <summary>
     /// Null is written to the JSON as null; this property has no WhenWritingNull condition, so the
@@ -89,7 +89,7 @@ public sealed record DrawingViewSpec
     /// base scale.
     /// </summary>
     [JsonPropertyName("scale")]
-    public double? Scale { get; init; }
+    public double? Scale { get; set; }
 
     /// <summary>
     /// Scale relative to the SHEET. When a child is tied to its parent by a
@@ -117,7 +117,7 @@ public sealed record DrawingViewSpec
     /// sheet's default view display mode.
     /// </summary>
     [JsonPropertyName("displayMode")]
-    public string DisplayMode { get; init; } = string.Empty;
+    public string DisplayMode { get; set; } = string.Empty;
 
     /// <summary>
     /// Free-floating annotation notes rendered WITH this view. Annotation only —
@@ -148,7 +148,7 @@ public sealed record DrawingViewSpec
     /// attached with a leader.
     /// </summary>
     [JsonPropertyName("featureCallouts")]
-    public List<PlannedViewCallout> FeatureCallouts { get; init; } = [];
+    public List<PlannedViewCallout> FeatureCallouts { get; set; } = [];
 
     /// <summary>
     /// DDM <c>center_source</c> rule: which center anchors the view on its band —
@@ -169,7 +169,7 @@ public sealed record DrawingViewSpec
     /// as 0 and is not treated the same as null.
     /// </summary>
     [JsonPropertyName("sectionOffset")]
-    public double? SectionOffset { get; init; }
+    public double? SectionOffset { get; set; }
 
     /// <summary>
     /// Empty means no authored direction.
@@ -182,7 +182,7 @@ public sealed record DrawingViewSpec
     /// (false).
     /// </summary>
     [JsonPropertyName("sectionVertical")]
-    public bool? SectionVertical { get; init; }
+    public bool? SectionVertical { get; set; }
 
     // ── Detail-view members ──────
 
@@ -193,7 +193,7 @@ public sealed record DrawingViewSpec
     /// default placement.
     /// </summary>
     [JsonPropertyName("detailCenterOffset")]
-    public double[]? DetailCenterOffset { get; init; }
+    public double[]? DetailCenterOffset { get; set; }
 
     /// <summary>
     /// Detail views: estimated callout-circle radius as a fraction of the
@@ -201,7 +201,7 @@ public sealed record DrawingViewSpec
     /// Null = no known callout intent; the bridge uses its built-in floor.
     /// </summary>
     [JsonPropertyName("detailRadius")]
-    public double? DetailRadius { get; init; }
+    public double? DetailRadius { get; set; }
 
     /// <summary>
     /// Detail views: the kind of the detailed model subject — e.g. a
@@ -271,7 +271,7 @@ public sealed record DrawingViewSpec
     /// </summary>
     [JsonPropertyName("exploded")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public bool Exploded { get; init; }
+    public bool Exploded { get; set; }
 
     /// <summary>
     /// FILL-THE-SHEET signal: when true, the view is meant to fill the sheet.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Vellafen.Drawings.Contracts.Program;
+using Vellafen.Drawings.Execution.Toolbox.Verification;
 
 namespace Vellafen.Drawings.Contracts
 {

@@ -116,4 +116,11 @@ public static class WrapperProbeStampPolicy
                stamp.Utc, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var at)
             ? at
             : null;
+
+    // Whether the wrapper carries a probe stamp that confirms it: one taken at a readable time whose
+    // result is a confirmation, with or without caveats, as the manifest's own statuses read.
+    public static bool IsConfirmation(WrapperEntry? wrapper)
+        => wrapper?.Probe is { } stamp && StampedAt(stamp) is not null
+           && (string.Equals(stamp.Result, "confirmed", StringComparison.OrdinalIgnoreCase)
+               || string.Equals(stamp.Result, "confirmed_with_caveats", StringComparison.OrdinalIgnoreCase));
 }

@@ -80,7 +80,7 @@ public sealed class RequestedValue
     /// sheet-relative terms can be turned into the metres the drawing reads back in.
     /// </summary>
     internal static RequestedValue OnSheet(string label, Func<DrawingEditRequest, double, double, (double X, double Y)?> read) =>
-        new(label, DdmValueShape.Point, context => read(context.Request, context.Sheet.WidthM, context.Sheet.HeightM) is { } point ? DdmValue.Point(point.X, point.Y) : null);
+        new(label, DdmValueShape.Point, context => read(context.Request, context.Sheet.WidthM, context.Sheet.HeightM) is { } point ? DdmValue.Point([point.X, point.Y]) : null);
 
     internal static RequestedValue OnTarget(string label, Func<DrawingEditRequest, bool> named, Func<RequestContext, DdmElement, double[]?> read, Func<RequestContext, string> unplaced)
     {
@@ -108,7 +108,7 @@ public sealed class RequestedValue
             // Width becomes the point's X and height its Y, so a sheet size is compared as a point
             // with the sheet read back.
             var (width, height) = read(context.Request);
-            return DdmValue.Point(width, height);
+            return DdmValue.Point([width, height]);
         });
 
     /// <summary>

@@ -216,14 +216,17 @@ public static class ReviewBasisKinds
     /// <summary>A drawing the user attached to the chat.</summary>
     public const string ChatReference = "chatReference";
 
+    /// <summary>The sheet alone, before anything was read against it.</summary>
+    public const string Sheet = "sheet";
+
     /// <summary>
     /// This list must match the constants above. Each kind has a factory on ReviewBasis that fills
-    /// Standard, Reference or Type. Only UnknownType and ChatReference may leave Standard null, and
+    /// Standard, Reference or Type. Only UnknownType, ChatReference and Sheet may leave Standard null, and
     /// then it is left out of the JSON.
     /// </summary>
     public static readonly IReadOnlyList<string> All = new[]
     {
-        Reference, MissingType, Several, UnknownType, Unavailable, ChatReference,
+        Reference, MissingType, Several, UnknownType, Unavailable, ChatReference, Sheet,
     };
 }
 
@@ -259,4 +262,7 @@ public sealed record ReviewBasis(
     /// <summary>A drawing the user attached to the chat.</summary>
     public static ReviewBasis AttachedToTheChat(string reference) =>
         new(ReviewBasisKinds.ChatReference, null, Reference: reference);
+
+    /// <summary>The sheet alone, before anything was read against it.</summary>
+    public static ReviewBasis Sheet => new(ReviewBasisKinds.Sheet, null);
 }

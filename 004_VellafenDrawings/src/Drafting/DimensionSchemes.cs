@@ -4,7 +4,6 @@ using Vellafen.Drawings.Contracts.Program;
 using Vellafen.Drawings.Contracts.Standard;
 using Vellafen.Drawings.Families;
 using Vellafen.FeatureEngine.Base;
-using Solids = Vellafen.FeatureEngine.Features.Solids;
 
 namespace Vellafen.Drawings.Drafting;
 

@@ -21,7 +21,7 @@ public static class DraftingCompiler
         var program = new DrawingProgram { Model = model.File };
 
         // 1. What the part is, and the part type it is drawn as.
-        ArchetypeVerdict archetype = ArchetypeClassifier.Classify(model);
+        ArchetypeDecision archetype = ArchetypeClassifier.Classify(model);
         PartTypeDecision partType = input.PartType ?? PartTypeDecision.FromArchetype(archetype);
         program.Archetype = archetype;
         program.PartType = partType;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Program;
-using Vellafen.Drawings.SolidWorks.Conformance;
 
 namespace Vellafen.Drawings.Drafting;
 

@@ -52,7 +52,7 @@ public static class ProgramLowering
 
         // The placements are produced once, against the standard, and carried through every op.
         ProgramSheetLayout layout = ProgramViewLayout.Place(
-            program, model, program_view, sheetSize, scale, projection, input.DraftingStandard);
+            program, model, program_view, sheetSize, scale, projection, input.DraftingStandard, Array.Empty<KeepOutZone>());
         Sheet sheet = Sheet.Of(layout.SheetSize);
         OpLog log = new();
 
@@ -520,13 +520,8 @@ public static class ProgramLowering
             layout.Scale,
             layout.SheetSize,
             today,
-            project: null,
             company: SheetFormatPlaceholders.CompanyFromNoteTexts(program.Notes),
-            customer: null,
-            finish: null,
-            drawnBy: null,
-            checkedBy: null,
-            approvedBy: null);
+            drawnBy: null);
 
         // The format's company placeholder is settled here — the model's company where it carries
         // one, otherwise a wording that names the owner without naming one.

@@ -78,7 +78,7 @@ public static class ProgramViewLayout
         var ladder = StandardScaleLadder.ForStandard(draftingStandard);
 
         // The drawing's projection, not the program's, so the placement agrees with the plan it came from.
-        var solved = ViewLayoutSolver.Solve(specs, model.BoundingBoxMm, scale, sheetSize, projection, keepOuts);
+        var solved = ViewLayoutSolver.Solve(specs, model.BoundingBoxMm, scale, sheetSize, projection, keepOuts, true);
         var positioned = solved.Views;
         // A view with no two-value centre means the solver could not place it; this alone makes
         // the layout not fit, whatever happens after.
@@ -105,15 +105,15 @@ public static class ProgramViewLayout
         var onThePaper = solverFit && offPaper.Count == 0;
         return new ProgramSheetLayout(
             SheetName: "Sheet1", SheetSize: sheetSize, Scale: scale,
-            AllowedScales: StandardScaleLadder.OneRungBelow(ladder, scale),
-            Views: composed, FitsTheSheet: onThePaper,
-            FitFailureReason: onThePaper ? null
+            MinimumScale: StandardScaleLadder.OneRungBelow(ladder, scale),
+            Views: composed, Fits: onThePaper,
+            Overflow: onThePaper ? null
                 : !solverFit
                     ? $"the layout could not place every view on one {sheetSize} sheet at " +
                       ViewFitRepair.FormatScale(scale)
                     : $"{string.Join(", ", offPaper)} would be drawn past the edge of {sheetSize} at " +
                       ViewFitRepair.FormatScale(scale),
-            LayoutRationale: layoutRationale);
+            HabitRationale: layoutRationale);
     }
 
     /// <summary>
@@ -191,7 +191,7 @@ public static class ProgramViewLayout
             var parent = Beside(placed, footprints, detailSpec.ParentViewId, sheetWidthMm, sheetHeightMm);
             if (parent is null) continue;
 
-            if (Clear(habit, takenPlacements, placed, footprints, detailSpec, parent.Value, detail, gapMm,
+            if (Clear(habit, takenPlacements.ToReadOnlySet(), placed, footprints, detailSpec, parent.Value, detail, gapMm,
                     sheetWidthMm, sheetHeightMm, takenOnParent++) is not { } clear)
                 continue;
 

@@ -131,6 +131,16 @@ public static partial class DefaultViews
         return Choosable.Where(kind => kept.Contains(kind) && !RepeatsTheFront(kind, geometry)).ToList();
     }
 
+    /// <summary>
+    /// <paramref name="kept"/> with only one of the kinds of <paramref name="alike"/> it holds: the one
+    /// <see cref="Preference"/> ranks first. Kinds outside the group stay.
+    /// </summary>
+    private static List<string> OneOf(List<string> kept, IReadOnlyList<string> alike, string side)
+    {
+        var keep = kept.Where(alike.Contains).OrderBy(kind => Preference(kind, side)).FirstOrDefault();
+        return kept.Where(kind => !alike.Contains(kind) || kind == keep).ToList();
+    }
+
     /// <summary>The order of preference for the view kept of a pair: the side, then the top, then any other.</summary>
     private static int Preference(string kind, string side) =>
         kind == side ? 0 : kind == "top" ? 1 : 2;

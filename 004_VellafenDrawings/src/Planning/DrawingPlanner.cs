@@ -68,7 +68,7 @@ public sealed class DrawingPlanner
                 : (model.HasInternalFeatures || decisions.SectionRecommended)
                 && ViewSpecBuilder.SectionPolicyAllows(rule, model.HasInternalFeatures));
         var normalizedStandard = PlanMetaBuilder.NormalizeStandard(
-            DrawingRequestOverlay.Standard(request) ?? standard.Common.Standard?.Value);
+            DrawingRequestOverlay.Standard(request) ?? Drafting.RuleValue.Text(standard.Common.Standard?.Value));
 
         // The arrangement's own ratios and its keep-out zones (DefaultViewArrangement).
         var arrangement = arranges ? DefaultViewArrangement.For(normalizedStandard) : null;
@@ -103,10 +103,10 @@ public sealed class DrawingPlanner
             ?? PlanScaleResolver.ResolveScale(standard, partType);
         var projection = PlanMetaBuilder.ResolveProjection(
             DrawingRequestOverlay.Projection(request) ?? assemblySheet?.Projection
-                ?? reference?.Projection ?? standard.Common.Projection?.Value,
+                ?? reference?.Projection ?? Drafting.RuleValue.Text(standard.Common.Projection?.Value),
             normalizedStandard);
         var units = PlanMetaBuilder.ResolveUnits(
-            DrawingRequestOverlay.Units(request) ?? standard.Common.Units?.Value,
+            DrawingRequestOverlay.Units(request) ?? Drafting.RuleValue.Text(standard.Common.Units?.Value),
             model.LinearUnit);
 
         var notes = PlannedNotesBuilder.SelectNotes(standard, partType, out var notesNeedReview);
@@ -196,8 +196,8 @@ public sealed class DrawingPlanner
                 : DrawingRequestOverlay.Roles(request);
             views = ViewSpecBuilder.BuildViews(
                 rule, viewHints, model, requiresSectionView, flatRequested, decisions.SectionReason, isAssembly, projection,
-                ref viewsNeedReview, requestedBaseViewKind, layout?.IsoCorner, decisions.SectionPlane, model.Geometry?.Envelope, roles: roles,
-                scaleOverride: assemblySheet?.Scale
+                ref viewsNeedReview, requestedBaseViewKind, layout?.IsoCorner, decisions.SectionPlane, model.Geometry?.Envelope, requestedRoles: roles,
+                learnedSheetScale: assemblySheet?.Scale
                     ?? reference?.Scale
                     ?? PlanScaleResolver.LearnedScale(standard, partType));
             var heldSheetSize = drawnPortraitOnLandscapeStock ?? referencePaper ?? templateFormatSize
@@ -271,15 +271,15 @@ public sealed class DrawingPlanner
             sheetSetSelection = SheetSetSolver.Solve(
                 views,
                 model.BoundingBoxMm,
-                heldSheetSize: sheetSize,
+                sheetSize: sheetSize,
                 scale: scale,
-                heldSheetSizeIsRequired: true,
-                normalizedStandard: normalizedStandard,
-                projectionValue: projection,
-                keepOutZones: SheetKeepOutsOf(partsList),
-                scaleFloor: requestedScale.HasValue ? null : SheetSetSolver.LegibleScaleFloor(model.Geometry, views),
-                fidelityFloorIsPinned: requestedScale.HasValue,
-                standardScaleFloor: requestedScale.HasValue ? null : PlanScaleResolver.StandardFidelityFloor(standard, partType),
+                reservesAnnotationLane: true,
+                draftingStandard: normalizedStandard,
+                projection: projection,
+                keepOuts: SheetKeepOutsOf(partsList),
+                legibleScaleFloor: requestedScale.HasValue ? null : SheetSetSolver.LegibleScaleFloor(model.Geometry, views),
+                honourScale: requestedScale.HasValue,
+                standardFidelityFloor: requestedScale.HasValue ? null : PlanScaleResolver.StandardFidelityFloor(standard, partType),
                 scaleCeiling: raisedCeiling,
                 arrangement: arrangement?.Arranging(views));
             var solverSheetScale = sheetSetSelection.Sheets.Count > 0

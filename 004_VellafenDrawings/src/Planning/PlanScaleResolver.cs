@@ -88,7 +88,7 @@ internal static class PlanScaleResolver
     /// evidence never said.
     /// </summary>
     public static string? DraftingStandardOf(CompanyDrawingStandard standard) =>
-        PlanMetaBuilder.NormalizeStandard(standard.Common.Standard?.Value);
+        PlanMetaBuilder.NormalizeStandard(Drafting.RuleValue.Text(standard.Common.Standard?.Value));
 
     /// <summary>Fit a ladder scale into the drawable ascending range; refusal describes any hold.</summary>
     public static double? ClampToDrawableRange(

@@ -17,7 +17,7 @@ public sealed record ReferenceLayoutView(
     double[] Box,
     double ScaleFactor,
     string DisplayMode,
-    string Label,
+    string? Label = null,
     bool LabelAbove = false,
     bool BendNotes = false,
     ViewOverallSize? OverallSize = null,

@@ -115,8 +115,8 @@ public static class PlanningStandard
 
         var usedBecause = new StandardUse(
             StandardName: request.StandardName,
-            Scope: request.TargetScope,
-            Reference: reference.DisplayName,
+            PartType: request.TargetScope,
+            ReferenceName: reference.DisplayName,
             Because: request.Because,
             MirrorSource: request.MirrorSource,
             ChatScoped: request.ChatScoped,
@@ -204,7 +204,7 @@ public static class PlanningStandard
         if (references.Count == 1)
         {
             var only = references[0];
-            return new DrawingStandardChoice.UseReference(only, scope, ReferenceChoiceReason.OnlyReferenceAvailable);
+            return new DrawingStandardChoice.UseReference(only, scope, ReferenceChoiceReason.OnlyOne);
         }
 
         var readiness = new PartTypeReadiness
@@ -220,7 +220,7 @@ public static class PlanningStandard
         // back to a standard with nothing learned in it.
         var choice = DrawingStandardAskPolicy.Choose(
             references.Count == 0 ? null : chat.StandardId,
-            scope, modelFileName, evidence, [readiness], rememberedAskId: null, asking, hint, candidate: _ => true);
+            scope, modelFileName, evidence, [readiness], standardFamily: null, asking, hint, learned: _ => true);
 
         // Marking the question as scoped to the chat keeps its answer from being remembered beyond
         // this chat.
@@ -302,8 +302,8 @@ public static class PlanningStandard
     private static HandProof HandProofFor(ReferenceCandidate candidate, string targetModelFileName, DrawnModel drawn) =>
         new(
             DrawnModels.Same(candidate.ModelFileName, targetModelFileName),
-            MirroredBy: drawn.MirroredBy,
-            InAHanded: drawn.MirrorOf is not null || HandednessNotes.MarksAHand(targetModelFileName));
+            mirroredBy: drawn.MirroredBy,
+            handed: drawn.MirrorOf is not null || HandednessNotes.MarksAHand(targetModelFileName));
 
     /// <summary>
     /// Weld notes are reported by count rather than by text, since one entry stands for every weld

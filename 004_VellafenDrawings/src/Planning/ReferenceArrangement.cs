@@ -369,14 +369,13 @@ public static class ReferenceArrangement
             target.Model.BoundingBoxMm,
             paper,
             StandardScaleLadder.AtOrBelow(ladder, ceiling),
-            allowEnlarging: true,
-            ladderFamily: LadderFamilyOf(paper),
+            reservesAnnotationLane: true,
+            draftingStandard: LadderFamilyOf(paper),
             projection: projection,
             keepOuts: keepOuts,
-            legibleSheetScale: SheetSetSolver.LegibleScaleFloor(target.Model.Geometry, views),
-            partLengthSheets: false,
-            rangeFloor: rangeFloor,
-            rangeCeiling: ceiling);
+            legibleScaleFloor: SheetSetSolver.LegibleScaleFloor(target.Model.Geometry, views),
+            standardFidelityFloor: rangeFloor,
+            scaleCeiling: ceiling);
         // Only the first sheet of the solve is used, since one sheet is drawn.
         var seated = solve.Sheets[0];
         // Views without an id cannot be matched to a slot and are left out of the lookup.

@@ -38,4 +38,8 @@ public static partial class ReferenceDimensionColour
         }
         return printed.Key;
     }
+
+    /// <summary>Whether the dimension was given its colour rather than keeping the default.</summary>
+    private static bool ChoseItsColour(DdmDimension dimension) =>
+        Execution.AnnotationLayerOverride.ExplicitColour(dimension) is not null;
 }

@@ -42,7 +42,7 @@ public static class ReferenceSheetMetalDimensioning
         return !bendLinePosition && !thickness
             ? null
             : new SheetMetalDimensioning(
-                BendLinePosition: bendLinePosition,
+                BendLinePositions: bendLinePosition,
                 Thickness: thickness);
     }
 

@@ -268,7 +268,7 @@ internal static class ReferenceSheetSolver
     /// </summary>
     private static double[]? ClearOffsetAround(IEnumerable<double[]> cluster, double[] extent, double[] offset, SeatingArea area) =>
         SheetSeating.OffsetsKeeping(extent, offset, area, area.Step, area.Step * 3)
-            .FirstOrDefault(candidate => cluster.All(box => SheetSeating.Clear(Translate(box, candidate), area)));
+            .FirstOrDefault(candidate => cluster.All(box => SheetSeating.Clear(Translate(box, candidate), area, Array.Empty<double[]>())));
 
     private static bool PlaceFree(
         IReadOnlyList<Sized> free,

@@ -16,7 +16,11 @@ namespace Vellafen.Drawings.Planning;
 /// <param name="Seen">
 /// How the reference drew the view.
 /// </param>
-internal sealed record ReferenceSlot(string Id, DrawingViewSpec Spec, ReferenceLayoutView Seen);
+internal sealed record ReferenceSlot(string Id, DrawingViewSpec Spec, ReferenceLayoutView Seen)
+{
+    /// <summary>The view as it is planned; a relaxed copy takes a new one.</summary>
+    public DrawingViewSpec Spec { get; set; } = Spec;
+}
 
 /// <summary>
 /// Where a view is asked to be placed: the centre, and the scale only where the view owns

@@ -144,7 +144,7 @@ internal static class ReferenceViewSet
         // with none, null is passed.
         string? known = specs.FirstOrDefault(spec => spec.CreationIntent is "detail_from_parent" or "auxiliary_from_parent")?.ParentViewId;
         specs = ViewSpecBuilder.ApplyDerivedViews(specs, model.Geometry, scale, projection, scaleLadder,
-            groupedShelves: false, knownFirstAxisParentViewId: known);
+            addMissing: false, parentId: known);
         specs = ViewSpecBuilder.ApplySectionCut(specs, decisions.SectionPlane, model.Geometry?.Envelope, projection);
         // Specs are matched back to slots by index, so the derived-view and section steps must
         // return one spec per input, in the same order.

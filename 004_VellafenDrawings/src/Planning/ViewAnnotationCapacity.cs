@@ -64,7 +64,7 @@ public static class ViewAnnotationCapacity
     {
         // The text extent is measured in metres, so a given height in millimetres is converted
         // first.
-        var (width, height) = DimensionTextMetrics.Extent(charHeightMm is > 0 and var mm ? Vellafen.FeatureEngine.Base.UnitConvert.MmToMeters(mm) : DimensionTextMetrics.DefaultCharHeightMetres);
+        var (width, height) = DimensionTextMetrics.Extent(charHeightMm is > 0 and var mm ? Vellafen.FeatureEngine.Base.UnitConvert.MmToMeters(mm) : DimensionTextMetrics.DefaultCharHeightMetres, null);
 
         var widthSlots = AnnotationLaneCapacity.SlotsPerLane(widthMm, PitchMm(width));
         var heightSlots = AnnotationLaneCapacity.SlotsPerLane(heightMm, PitchMm(height));

@@ -144,7 +144,7 @@ public static class ViewLayoutSolver
         // and are reported as fitting.
         if (footprints.Count == 0)
             return new Seating(new Outcome(laid, true, false), 0);
-        var sheet = SheetGeometry.ResolveMm(sizeToken);
+        (double Width, double Height) sheet = SheetGeometry.ResolveMm(sizeToken);
         // A sheet with no positive size cannot normalise centres, so the views are returned
         // unmoved and reported as fitting.
         if (sheet.Width <= 0 || sheet.Height <= 0)

@@ -297,6 +297,10 @@ public sealed class DdmNote : IDdmLayered
     public string? Text { get; set; }
     [JsonPropertyName("linkedText")]
     public string? LinkedText { get; set; }
+    /// <summary>The path of the model whose property the note's text is linked to; null when it is linked to none.</summary>
+    [JsonPropertyName("modelPath")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? ModelPath { get; set; }
     [JsonPropertyName("positionM")]
     public double[]? PositionM { get; set; }
     [JsonPropertyName("extentM")]

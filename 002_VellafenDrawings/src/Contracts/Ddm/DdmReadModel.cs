@@ -467,6 +467,11 @@ public sealed class DdmView
     /// </summary>
     [JsonPropertyName("hiddenComponents")]
     public List<string> HiddenComponents { get; set; } = [];
+
+    /// <summary>The names of the model features the view shows; null when they were not read.</summary>
+    [JsonPropertyName("features")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public List<string>? Features { get; set; }
 }
 
 /// <summary>One instance of a sketch block, on a sheet or on a view: its

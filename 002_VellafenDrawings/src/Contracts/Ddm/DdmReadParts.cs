@@ -84,7 +84,19 @@ public sealed class DdmTable
     /// <summary>The bill of materials, for a BOM table.</summary>
     [JsonPropertyName("bom")]
     public DdmBom? Bom { get; set; }
+
+    /// <summary>Every cell's text, row by row, from <see cref="Rows"/>.</summary>
+    [JsonIgnore]
+    public IEnumerable<DdmTableCell> Cells =>
+        Rows.SelectMany((row, index) => row.Select((text, column) => new DdmTableCell(index, column, text)));
+
+    /// <summary>The first row's text, or null when the table has no rows.</summary>
+    [JsonIgnore]
+    public IReadOnlyList<string>? HeaderRowText => Rows.Count > 0 ? Rows[0] : null;
 }
+
+/// <summary>One cell of a table: its row, its column and its text.</summary>
+public sealed record DdmTableCell(int Row, int Column, string Text);
 
 /// <summary>A table cell's own text format.</summary>
 public sealed class DdmCellFormat

@@ -30,6 +30,18 @@ public enum PlacementTier
 
     /// <summary>Normalised sheet coordinates, 0–1 in each axis.</summary>
     Normalized = 4,
+
+    /// <summary>The point the program derives itself, for an auto-placed opcode.</summary>
+    DerivedPoint = Auto,
+
+    /// <summary>Placed from the geometry that locates it: an offset from a placed anchor.</summary>
+    LocatingGeometry = Relative,
+
+    /// <summary>A named point the engine pre-computed.</summary>
+    NamedPoint = Slot,
+
+    /// <summary>Sheet coordinates in millimetres.</summary>
+    Coordinates = SheetMm,
 }
 
 /// <summary>Vocabulary for an operand's <c>tier</c> — the precision of its designation.</summary>
@@ -46,6 +58,12 @@ public enum OperandTier
 
     /// <summary>A symbolic designation resolved against the current model.</summary>
     Semantic = 3,
+
+    /// <summary>Anchored to a concrete id.</summary>
+    Anchored = Id,
+
+    /// <summary>Described by its semantics, resolved against the current model.</summary>
+    Described = Semantic,
 }
 
 /// <summary>Vocabulary for the canonical <c>kind</c> values a dimension record can carry.</summary>

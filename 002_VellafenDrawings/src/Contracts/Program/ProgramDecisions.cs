@@ -243,7 +243,7 @@ public sealed class CoverageReport
 /// The document styling a drawing carries: preferences, text formats and the sheet format it
 /// inherits.
 /// </summary>
-public sealed class DocumentStyle
+public sealed record DocumentStyle
 {
     /// <summary>The standard rule this styling comes from; null when none.</summary>
     [JsonPropertyName("ruleId")] public string? RuleId { get; set; }

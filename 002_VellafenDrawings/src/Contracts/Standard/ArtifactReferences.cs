@@ -25,7 +25,7 @@ public static class ArtifactIds
     /// Lower-case ASCII letters, digits and underscore only, so no dot or slash can reach a path
     /// segment.
     /// </summary>
-    private static readonly SearchValues<char> SuffixChars = SearchValues.Create("0123456789abcdefghijklmnopqrstuvwxyz_".AsSpan());
+    private static readonly SearchValues<char> SuffixChars = SearchValues.Create("0123456789abcdefghijklmnopqrstuvwxyz_");
 
     /// <summary>The shape contract: the prefix and a bounded suffix of the allowed characters.</summary>
     public static bool IsSafe(string? id) =>

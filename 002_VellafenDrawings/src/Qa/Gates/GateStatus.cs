@@ -34,4 +34,7 @@ public enum TextFloor
     /// A ratio of two lengths carried in one document style, so no physical floor applies.
     /// </summary>
     DocumentStyle,
+
+    /// <summary>No floor: the text is another drafter's, judged as it stands.</summary>
+    None,
 }

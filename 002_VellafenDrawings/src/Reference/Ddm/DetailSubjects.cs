@@ -19,7 +19,7 @@ namespace Vellafen.Drawings.Reference.Ddm
         private const int BoxValues = 4;
         private const int PointValues = 3;
 
-        public static string Kind(DdmDetailSubject subject)
+        public static string Kind(this DdmDetailSubject subject)
         {
             ArgumentNullException.ThrowIfNull(subject);
             // Prefers the feature type, then the feature, then the component; null only when all

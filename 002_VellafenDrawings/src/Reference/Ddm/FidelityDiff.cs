@@ -273,7 +273,7 @@ public static class FidelityDiff
             // content. Content carried by the candidate alone is still judged.
             if (outline is null && !DdmViewContent.Carries(refContent) && !DdmViewContent.Carries(candContent))
                 continue;
-            var problem = DdmViewContent.Joined(outline?.Unlike, DdmViewContent.CarriedDifference(refContent, candContent));
+            var problem = DdmViewContent.Joined([outline?.Unlike, DdmViewContent.CarriedDifference(refContent, candContent)]);
             result.Add(view.Name, problem is null ? "reproduced" : "mismatched", problem);
         }
     }

@@ -292,7 +292,7 @@ public sealed class FidelityReport
   [JsonPropertyName("reproduced")]
   public bool Reproduced => this.Blocking.Count == 0;
 
-  public IEnumerable<(string Name, FidelityClass Role)> Classes()
+  public IEnumerable<(string Name, FidelityClass Components)> Classes()
   {
     // This order sets the row order of the text table. It differs from the property order and so
     // from the JSON field order.

@@ -45,4 +45,10 @@ public enum DdmUnshown
 
     /// <summary>Shown in no view, so nothing of it reaches the sheet, yet a dimension still refers to it.</summary>
     DanglingWithNothingDrawn,
+
+    /// <summary>Not shown: hidden by the model's own state.</summary>
+    NotShown = Hidden,
+
+    /// <summary>Dangling, with nothing of it drawn.</summary>
+    Dangling = DanglingWithNothingDrawn,
 }

@@ -20,10 +20,10 @@ public static class Sha256Hex
     /// <summary>The digest of the UTF-8 encoding of this text.</summary>
     public static string OfText(string text) => Of(Encoding.UTF8.GetBytes(text));
 
-    /// <summary>The digest of a file's bytes, read in one pass through <see cref="SharedFileRead.Open"/>.</summary>
+    /// <summary>The digest of a file's bytes, read in one pass while another writer may still have the file open.</summary>
     public static string OfFile(string path)
     {
-        using FileStream stream = SharedFileRead.Open(path);
+        using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         // HashData reads the stream to its end, and the using statement closes the file after it.
         return Hex(SHA256.HashData(stream));
     }
