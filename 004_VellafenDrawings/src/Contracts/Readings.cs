@@ -117,11 +117,10 @@ public static class WrapperProbeStampPolicy
             ? at
             : null;
 
-    // Whether the wrapper carries a confirming probe stamp: one with a readable time whose result
-    // confirms the wrapper, in the manifest's own status words ("confirmed", "confirmed_with_caveats").
+    // Whether the wrapper carries a probe stamp that confirms it: one taken at a readable time whose
+    // result is a confirmation, with or without caveats, as the manifest's own statuses read.
     public static bool IsConfirmation(WrapperEntry? wrapper)
-        => wrapper?.Probe is { } stamp
-           && StampedAt(stamp) is not null
+        => wrapper?.Probe is { } stamp && StampedAt(stamp) is not null
            && (string.Equals(stamp.Result, "confirmed", StringComparison.OrdinalIgnoreCase)
                || string.Equals(stamp.Result, "confirmed_with_caveats", StringComparison.OrdinalIgnoreCase));
 }
