@@ -8,6 +8,14 @@ public readonly record struct BodyTopologyScope(string? ComponentName, int? Body
 {
     public static BodyTopologyScope Everything => new(null, null, null);
 
+    public bool ScopesComponents => !string.IsNullOrWhiteSpace(ComponentName);
+
+    public bool ScopesBodies => BodyIndex is not null;
+
+    public bool ScopesFaceTypes => !string.IsNullOrWhiteSpace(FaceType);
+
+    public bool IsScoped => ScopesComponents || ScopesBodies || ScopesFaceTypes;
+
     public bool IncludesComponent(string? componentName) =>
         string.IsNullOrWhiteSpace(ComponentName)
         || string.Equals(ComponentName, componentName, StringComparison.OrdinalIgnoreCase);

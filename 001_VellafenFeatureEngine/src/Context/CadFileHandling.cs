@@ -12,6 +12,17 @@ public static class CadFileHandling
     public static readonly IReadOnlyList<string> NativeExtensions =
         new[] { CadFileExtensions.Part, CadFileExtensions.Assembly, CadFileExtensions.Drawing };
 
+    /// <summary>The drawing exchange formats that enter as a part sketch.</summary>
+    public static readonly IReadOnlyList<string> SketchImportExtensions =
+        new[] { CadFileExtensions.Dxf, CadFileExtensions.Dwg };
+
+    /// <summary>Every extension this application loads: the native ones, then the sketch imports.</summary>
+    public static readonly IReadOnlyList<string> LoadableExtensions =
+        NativeExtensions.Concat(SketchImportExtensions).ToArray();
+
+    /// <summary>True when the file's extension opens natively or imports as a part sketch.</summary>
+    public static bool IsLoadable(string path) => For(path) != CadFileLoad.Unsupported;
+
     public static bool IsNativeDocumentExtension(string extension) =>
         NativeExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase);
 

@@ -40,6 +40,38 @@ public static class DocumentNaming
             + "at most one document per name in a session, so both would answer to it. Give this one a different name, or activate_document the one that is already open.";
     }
 
+    /// <summary>
+    /// Checks a requested document name: a blank one asks for no name (null, accepted); otherwise the
+    /// name, trimmed and without a native extension, must be non-empty, hold no character a file name
+    /// cannot hold, and fit <see cref="LongestTitle"/>.
+    /// </summary>
+    public static Boolean TryAccept(String? raw, out String? name, out String? error)
+    {
+        name = null;
+        error = null;
+        if (String.IsNullOrWhiteSpace(raw)) return true;
+
+        String title = Normalize(raw);
+        if (title.Length == 0)
+        {
+            error = $"'{raw}' is only an extension; give the document a name.";
+            return false;
+        }
+        var unusable = title.Where(character => Unusable.Contains(character)).Distinct().ToList();
+        if (unusable.Count > 0)
+        {
+            error = $"The name '{title}' holds characters a file name cannot hold: {Describe(unusable)}. Choose a name without them.";
+            return false;
+        }
+        if (title.Length > LongestTitle)
+        {
+            error = $"The name is {title.Length} characters long; a document name can be at most {LongestTitle}.";
+            return false;
+        }
+        name = title;
+        return true;
+    }
+
     public static String? TitleOf(IModelDoc2? doc)
     {
         if (doc is null) return null;

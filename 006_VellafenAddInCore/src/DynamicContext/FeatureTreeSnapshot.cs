@@ -124,6 +124,9 @@ internal static class FeatureTreeSnapshot
         return null;
     }
 
+    /// <summary>Whether a tree row is a feature a caller would name, by the snapshot's own rule.</summary>
+    internal static bool IsSubstantiveFeature(string? name, string? type) => ShouldInclude(name ?? "", type);
+
     private static bool ShouldInclude(string name, string? type)
     {
         if (string.IsNullOrWhiteSpace(name))

@@ -40,6 +40,15 @@ internal sealed class MateDiagnosticsBuilder
         _logger = logger;
     }
 
+    /// <summary>
+    /// The sub-assembly component a mate instance names as its owner, or null for a top-level mate
+    /// (an empty name) or a name that no longer resolves.
+    /// </summary>
+    internal static IComponent2? OwningComponentOf(IModelDoc2 doc, string? owningComponent) =>
+        string.IsNullOrWhiteSpace(owningComponent)
+            ? null
+            : Vellafen.FeatureEngine.Context.AssemblyComponentResolver.ResolveComponent(doc, owningComponent!).Component;
+
     internal MateDiagnostics Build(IModelDoc2 doc)
     {
         var mates = new List<Dictionary<string, object>>();
@@ -78,8 +87,10 @@ internal sealed class MateDiagnosticsBuilder
             // Propagate the owning component down the shared walker so every __Entities
             // child resolves in the mate's own component scope.
             bool? suppressed = ComInteropHelpers.TryFeatureIsSuppressedThisConfiguration(feature);
+            // The instance names its owning sub-assembly component; the walker needs the component itself.
+            IComponent2? owningComponent = OwningComponentOf(doc, instance.OwningComponent);
             extractorApi.ExtractMateInfo(rawNode, mate, instance.OwnerDocument, ref ignored, suppressed,
-                owningComponent: instance.OwningComponent);
+                owningComponent: owningComponent);
 
             // The persistent reference is only useful for locating the mate in the requested
             // document's tree; nested mates can't be addressed that way, so they carry an empty locator.
@@ -87,14 +98,12 @@ internal sealed class MateDiagnosticsBuilder
                 ? ""
                 : (ComInteropHelpers.TryGetPersistentReferenceId(doc, feature) ?? "");
 
-            // lastError is passed as null here and overwritten below once health is known, because
-            // BuildLastError depends on it.
+            // lastError is set below once health is known, because BuildLastError depends on it.
             var row = MateRowProjection.Build(
                 rowPersistentRef,
                 instance.QualifiedName,
                 instance.OwningComponent,
-                rawNode.Properties,
-                lastError: null); // lastError assigned below once the error is resolved
+                rawNode.Properties);
             var issues = ExtractMateIssues(rawNode.Properties);
 
             var unreadableIdentities = new List<string>();
@@ -163,7 +172,7 @@ internal sealed class MateDiagnosticsBuilder
                 .Select(r => r!)
                 .ToArray() ?? Array.Empty<string>();
             var keyInput = new EntitySignatureCanonicalizer.ComparableKeyInput(
-                OwnerComponentPersistentRef: instance.OwningComponent?.Pid ?? "",
+                OwnerComponentPersistentRef: owningComponent is null ? "" : ComInteropHelpers.TryGetPersistentReferenceId(doc, owningComponent) ?? "",
                 MemberPersistentRefs: memberRefs,
                 MemberDigests: null);
             row["signatureKey"] = EntitySignatureCanonicalizer.ComparableKey(keyInput);
@@ -378,7 +387,7 @@ internal sealed class MateDiagnosticsBuilder
 
         foreach (string raw in components)
         {
-            if (AssemblyComponentResolver.MatchesInstanceName(NormalizeComponentName(raw), normalizedComponent))
+            if (Vellafen.FeatureEngine.Context.AssemblyComponentResolver.MatchesInstanceName(NormalizeComponentName(raw), normalizedComponent))
             {
                 return true;
             }

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
+using Vellafen.FeatureEngine.Operations.Shared;
+using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 
@@ -20,7 +22,7 @@ internal static class MateRowProjection
     internal const string EntitiesKey = "entities";
     internal const string EntitiesFolderName = "__Entities";
     internal static Dictionary<string, object?> Build(string pid, string qualifiedName, string owningComponent,
-        IDictionary<string, object?> properties, IReadOnlyList<FeatureTreeNode>? children = null)
+        IDictionary<string, object?> properties, IReadOnlyList<FeatureTreeNode>? children = null, string? typeNameOverride = null)
     {
         // Type and entity count are always present, defaulting to "" and 0 when absent, so a
         // reader can rely on these keys.
@@ -28,7 +30,8 @@ internal static class MateRowProjection
         {
             [PidKey] = pid,
             [NameKey] = qualifiedName,
-            [MateTypeKey] = Read(properties, "mateTypeName") ?? "",
+            // An override names the type when the caller knows it better than the extracted properties.
+            [MateTypeKey] = typeNameOverride ?? Read(properties, "mateTypeName") ?? "",
             [EntityCountKey] = Read(properties, "mateEntityCount") ?? 0,
         };
         // An empty owning component leaves the key out rather than writing an empty string.
@@ -86,6 +89,50 @@ internal static class MateRowProjection
             }
         }
         return rows;
+    }
+
+    /// <summary>
+    /// Why an Error or Warning mate does not solve, read from the entities it names: those that no longer
+    /// resolve to geometry and those whose component is suppressed. Null for a mate of any other health.
+    /// </summary>
+    internal static Dictionary<string, object?>? BuildLastError(IModelDoc2 doc, IMate2 mate, string health)
+    {
+        if (health != MateHealth.Error && health != MateHealth.Warning) return null;
+
+        int count = 0;
+        try { count = mate.GetMateEntityCount(); } catch { }
+        var unresolved = new List<int>();
+        var suppressedComponents = new List<string>();
+        for (int i = 0; i < count; i++)
+        {
+            try
+            {
+                IMateEntity2 entity = mate.MateEntity(i);
+                if (entity?.Reference is null) unresolved.Add(i);
+                if (entity?.ReferenceComponent is IComponent2 component && component.IsSuppressed()
+                    && !suppressedComponents.Contains(component.Name2 ?? ""))
+                    suppressedComponents.Add(component.Name2 ?? "");
+            }
+            catch
+            {
+                unresolved.Add(i);
+            }
+        }
+
+        string message = unresolved.Count > 0
+            ? $"{unresolved.Count} of {count} mate entities no longer resolve to geometry (deleted or rebuilt away); reselect them."
+            : suppressedComponents.Count > 0
+                ? "The mate references a suppressed component: " + string.Join(", ", suppressedComponents) + "."
+                : $"Every entity of the mate resolves, yet SolidWorks reports it as {health}: it conflicts with another mate or over-defines the assembly.";
+        var error = new Dictionary<string, object?>
+        {
+            ["severity"] = health,
+            ["entityCount"] = count,
+            ["message"] = message,
+        };
+        if (unresolved.Count > 0) error["unresolvedEntityIndices"] = unresolved;
+        if (suppressedComponents.Count > 0) error["suppressedComponents"] = suppressedComponents;
+        return error;
     }
 
     private static object? Read(IDictionary<string, object?> properties, string key)

@@ -67,8 +67,8 @@ public static class MaterialLibraryProbe
         {
             return KnowledgeResult.Unavailable(
                 "This install's material library could not be read.",
-                "upstream_error", retryable: false, useful: false,
-                instruction:
+                "upstream_error", available: false, retryable: false,
+                guidance:
                     "You cannot know which material names set_material accepts. Do not " +
                     "guess one — say the library could not be read and ask the user for " +
                     "the exact name.");
@@ -91,9 +91,9 @@ public static class MaterialLibraryProbe
             .GroupBy(entry => entry.Classification, StringComparer.OrdinalIgnoreCase)
             .OrderBy(group => group.Key, StringComparer.Ordinal)
             .Select(group => new KnowledgeEntry(
-                Path: group.Key,
-                Name: group.Key,
-                Detail: string.Join(", ", group.Select(entry => entry.Name).Distinct(StringComparer.Ordinal))))
+                Title: group.Key,
+                Url: group.Key,
+                Snippet: string.Join(", ", group.Select(entry => entry.Name).Distinct(StringComparer.Ordinal))))
             .ToList();
 
         // The description covers only the matching entries, so a filtered call describes the

@@ -104,18 +104,18 @@ internal sealed class ProbeComponentScope
         string componentName = ToolInputReader.GetString(input, "componentName");
 
         var resolved = LiveDocumentResolver.ResolveComponent(
-            assemblyDoc, componentPid, componentName, out var componentMatch, includeVirtual: true);
+            assemblyDoc, componentPid, componentName, out var componentMatch, recursive: true);
         if (resolved == null)
             return ComponentDocumentResolution.FromError(ComponentMatchFailureText.ToJson(
-                componentMatch, requestedName: componentName, requestedId: componentPid,
-                assemblyDocType: docType));
+                componentMatch, requestedName: componentName, requestedPid: componentPid,
+                docType: docType));
 
         // Captured before GetOrOpenReferencedDocument, because fetching or opening the component's
         // document can make that document active; the assembly is then switched back right after
         // the fetch, and Release switches back to it again.
         var assemblyActive = _swApp.ActiveDoc as IModelDoc2;
         var doc = LiveDocumentResolver.GetOrOpenReferencedDocument(
-            _swApp, resolved.Component, allowOpen: true, _logger, out var openedForRead);
+            _swApp, resolved.Component, openIfNeeded: true, _logger, out var openedForRead);
         // Only re-activates when something was active; a null ActiveDoc leaves the fetched
         // document active.
         if (assemblyActive != null)

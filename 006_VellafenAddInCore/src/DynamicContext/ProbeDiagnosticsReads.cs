@@ -97,7 +97,8 @@ internal sealed class ProbeDiagnosticsReads
                         // The extractor takes this counter by reference; its value after the call
                         // is not used here.
                         int unusedIndex = 0;
-                        extractor.ExtractMateInfo(node, mate, instance.OwnerDocument, ref unusedIndex, configs, instance.OwningComponent);
+                        extractor.ExtractMateInfo(node, mate, instance.OwnerDocument, ref unusedIndex, configs,
+                            MateDiagnosticsBuilder.OwningComponentOf(doc, instance.OwningComponent));
                     }
 
                     // Persistent references exist for top-level mates only — they are document-scoped.
@@ -201,7 +202,8 @@ internal sealed class ProbeDiagnosticsReads
         int maxPoints = 0;
         var extractor = new MateExtractor(_logger);
         var extractorConfigs = ComInteropHelpers.TryFeatureIsSuppressedThisConfiguration(feature);
-        extractor.ExtractMateInfo(node, mate, ownerDoc, ref maxPoints, extractorConfigs, component);
+        extractor.ExtractMateInfo(node, mate, ownerDoc, ref maxPoints, extractorConfigs,
+            MateDiagnosticsBuilder.OwningComponentOf(doc, component));
 
         // Surface the references as a navigable list — the whole point of a mate.
         var entities = new List<Dictionary<string, object>>();
@@ -1058,7 +1060,7 @@ internal sealed class ProbeDiagnosticsReads
             }
         }
 
-        var (component, failure) = AssemblyComponentResolver.ResolveComponent(doc, componentName!.Trim());
+        var (component, failure) = Vellafen.FeatureEngine.Context.AssemblyComponentResolver.ResolveComponent(doc, componentName!.Trim());
         if (component is null)
         {
             return (null, MateDiagnosticsBuilder.ScopeNotFoundJson(

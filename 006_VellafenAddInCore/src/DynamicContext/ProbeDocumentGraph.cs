@@ -155,28 +155,30 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 (scope == PropagationScope.Document || scope == PropagationScope.Both);
 
             return new PropagationResult(
-                Propagated: failed.Count == 0 && unknown.Count == 0 && !referencesUnknown,
+                Success: failed.Count == 0 && unknown.Count == 0 && !referencesUnknown,
                 DocumentPropagation.ScopeName(scope),
                 Configuration: configuration.Length == 0 ? "document-level" : configuration,
                 Saved: save && failed.Count == 0 && savedCount == applied.Count,
-                PropertiesRequested: properties.Count,
-                WrittenCount: applied.Count,
+                PropertiesWritten: properties.Count,
+                DocumentsWritten: applied.Count,
                 Documents: applied.Select(outcome => outcome.Row).ToList(),
-                UnresolvedDocuments: failed.Select(outcome => outcome.Row).ToList(),
+                DocumentsFailed: failed.Select(outcome => outcome.Row).ToList(),
                 Skipped: plan.Skipped.Select(row => new SkippedRow(row.Path, row.Reason)).ToList(),
                 Coverage: new PropagationCoverage(
-                    SearchedScopes: snapshot.SearchedScopes,
-                    SearchTruncated: searchTruncated,
-                    WhereUsed: WhereUsedIsNotAnIndex,
-                    RootDependenciesReadable: snapshot.RootDependenciesReadable,
-                    RootDependenciesUnreadBecause: snapshot.RootDependenciesUnreadBecause,
-                    ReferencesUnknownCount: unknown.Count,
+                    Searched: snapshot.SearchedScopes,
+                    // Where-used is never an index, so the search is never complete; a capped
+                    // folder listing says so in front of the boundary.
+                    Complete: false,
+                    Unsearched: (searchTruncated ? $"The folder search stopped at {MaxFolderCandidates} candidates. " : "") + WhereUsedIsNotAnIndex,
+                    ReferencesReadable: snapshot.RootDependenciesReadable,
+                    ReferencesUnreadBecause: snapshot.RootDependenciesUnreadBecause,
+                    DocumentsUnreadable: unknown.Count,
                     Unreadable: UnreadableRows(snapshot)),
-                Summary: Summarise(
+                Message: Summarise(
                     applied.Count, savedCount, failed.Count, plan.Skipped.Count, save, unknown.Count, referencesUnknown,
                     written.SelectMany(outcome => outcome.Notices)),
                 // Every file a property was stored on, whether or not it was saved.
-                WorkedOn: written.Select(outcome => outcome.Changed).OfType<string>().ToList(),
+                ChangedDocuments: written.Select(outcome => outcome.Changed).OfType<string>().ToList(),
                 SavedDocuments: written
                     .Where(outcome => outcome.Row.Saved == true)
                     .Select(outcome => outcome.Row.Document)
@@ -329,8 +331,8 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     Applied: stored && (isSaved || everLit is not null),
                     Changed: changes.Any(change => change.Stored) ? target.Path : null,
                     Row: new PropagatedDocument(
-                        path: target.Path,
-                        because: stored
+                        Document: target.Path,
+                        Error: stored
                             ? (everLit is not null ? HeldBecause(everLit.Value)
                                : isSaved ? ""
                                : NotSavedBecause(saved!))
@@ -440,7 +442,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             return new DocumentGraphSnapshot(
                 RootPath: rootPath,
                 RootTitle: doc.GetTitle() ?? "",
-                RootIsReadOnly: RootIsReadOnly(doc),
+                RootReadOnly: RootIsReadOnly(doc),
                 References: references,
                 ReferencedBy: referencedBy,
                 SearchedScopes: scopes,
@@ -605,7 +607,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 _ => swDocumentTypes_e.swDocPART,
             };
 
-        private static string DocumentTypeName(string path) =>
+        internal static string DocumentTypeName(string path) =>
             Path.GetExtension(path).ToLowerInvariant() switch
             {
                 ".sldasm" => "Assembly",

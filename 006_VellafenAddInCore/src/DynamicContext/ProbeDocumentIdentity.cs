@@ -88,7 +88,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             // A componentName that is present but not a JSON string makes GetValue throw;
             // TryStampFrame catches that and adds frameUnreadable instead of a frame.
             string? reading = node["componentName"]?.GetValue<string>();
-            MeasurementFrame frame = string.IsNullOrWhiteSpace(reading)
+            string frame = string.IsNullOrWhiteSpace(reading)
                 ? MeasurementFrame.ForDocument(doc)
                 : MeasurementFrame.ForComponent(reading!);
             return JsonValue.Create(frame)!;

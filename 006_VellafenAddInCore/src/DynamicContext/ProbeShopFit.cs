@@ -64,7 +64,7 @@ internal static class ProbeShopFit
 
         // OfType drops any entry that is not an IBody2.
         var bodies = rawBodies.OfType<IBody2>().ToList();
-        var report = ManufacturabilityAnalyzer.Analyze(doc, bodies, direction);
+        var report = ManufacturabilityAnalyzer.Analyze(doc, bodies, direction, DraftRule.DefaultRequiredDraftDeg);
         var fit = ShopFit.Evaluate(report, reading.Capability, ExtentsMm(bodies));
         return JsonSerializer.Serialize(new
         {

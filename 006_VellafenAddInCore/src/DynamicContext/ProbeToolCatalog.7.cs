@@ -1,5 +1,6 @@
 using Vellafen.AddIn.Core.Registry;
 using Vellafen.FeatureEngine.Context;
+using Vellafen.FeatureEngine.Evidence;
 using Vellafen.Shared;
 using System;
 using System.Linq;

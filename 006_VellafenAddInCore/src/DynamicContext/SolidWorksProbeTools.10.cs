@@ -227,7 +227,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
                 var rankedFaces = BodyTopologyPayload.RankFaces(index, rankedFaceCount);
 
-                int filletEdgeCount = snapshot.Edges.Count(e => EdgeSharpnessRule.IsFilletable(e.Sharpness, e.LengthMm));
+                int filletEdgeCount = snapshot.Edges.Count(e => EdgeSharpnessRule.IsFilletable(e.Sharpness, e.LengthMm, 0));
 
                 // The largest feature regions first, by the volume of their boxes.
                 var featureSummaries = FeatureSpatialIndex.Aggregate(snapshot.Faces)

@@ -6,7 +6,7 @@ internal readonly record struct OpenDocumentResolution(
     string? ResolvedPath,
     IReadOnlyList<string> AttemptedPaths,
     IReadOnlyList<string> NearMissCandidates,
-    string? Error)
+    string? Error = null)
 {
     /// <summary>
     /// Each property re-declares its positional parameter so callers can use "with" to change one
@@ -26,16 +26,16 @@ internal readonly record struct OpenDocumentResolution(
 public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
 {
     /// <summary>
-    /// Unspecified is first so a default value means no selection mode was given.
+    /// None is first so a default value means no selection mode was given.
     /// </summary>
     internal enum SetSelectionMode
     {
-        Unspecified,
+        None,
         SketchPoint,
         NameAndEntityType,
         ModelCoordinates,
         FeatureName,
-        PersistentId,
+        Pid,
     }
 
     private enum ProbeResultDisposition

@@ -420,7 +420,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         {
             // Without a bore-owner set, hole detection relies on the type name alone, and lookups
             // are case-insensitive.
-            var familyOwners = boreOwners ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var familyOwners = boreOwners ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
             var entries = new List<CadModelIndex.FeatureEntry>(flat.Count);
             var fingerprint = new System.Text.StringBuilder(flat.Count * 24);
             for (int i = 0; i < flat.Count; i++)
@@ -472,9 +472,8 @@ namespace Vellafen.AddIn.Core.DynamicContext
         {
             try
             {
-                var topology = BodyTopologyHelper.Capture(doc);
-                return CadModelIndex.Build(topology.Faces, topology.Edges)
-                .BoreOwningFeatureNames();
+                // The index is built with the face adjacency the walk collects alongside it.
+                return BodyTopologyHelper.BuildIndex(doc).BoreOwningFeatureNames();
             }
             catch (Exception ex)
             {

@@ -58,7 +58,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
                 // Owner detection is only done for hole families so non-hole queries stay free.
                 IReadOnlySet<string> owners = WantsHoles(families)
                     ? BoreOwners(doc)
-                    : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    : new HashSet<string>(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
                 filtered = filtered.Where(n => FeatureFamilyQuery.Matches(
                     n.TypeName,
                     owners.Contains(n.Name ?? ""),
@@ -173,7 +173,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
         IReadOnlySet<string> queryBoreOwners =
             queryResolvesToFamilies && WantsHoles(queryFamilies)
                 ? BoreOwners(doc)
-                : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                : new HashSet<string>(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 
         // Scope is the FULL walk, not a typed-feature subset: a sheet-metal base
         // flange or an imported "Part1" is a legitimate operation or root whose

@@ -108,7 +108,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 // NewDocument may throw or return null; both are reported, the null case naming
                 // the template path tried.
-                newDoc = ((ISldWorks)_swApp).NewDocument(templatePath, 0, 0.0, 0.0) as IModelDoc2;
+                newDoc = ((ISldWorks)_swApp).NewDocument(templatePath, 0, 0, 0) as IModelDoc2;
             }
             catch (Exception ex)
             {
@@ -506,7 +506,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             var resolvedPath = resolution.ResolvedPath;
             // DXF and DWG never go through the ordinary open path; they branch to the sketch
             // import here.
-            if (CadFileHandling.For(resolvedPath) == CadFileLoad.SketchImport)
+            if (CadFileHandling.For(resolvedPath) == CadFileLoad.ImportToPartSketch)
             {
                 return ImportDxfDwgAsPartSketch(
                     resolvedPath, GetString(input, "importUnits"), requested?.Trim().Trim('"'), resolution.AutoResolvedFromNearMiss);
@@ -557,7 +557,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         {
             var units = default(DxfImportUnit);
             // An unknown units token is refused before any document is closed or created.
-            if (!DxfImportUnits.TryResolve(unitsToken, ref units))
+            if (!DxfImportUnits.TryResolve(unitsToken, out units))
             {
                 return System.Text.Json.JsonSerializer.Serialize(new
                 {
@@ -624,7 +624,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 extentHeightMm = extent.HeightMm,
                 // True when the size is only the lowest an incomplete read justifies; the unmeasured
                 // pieces are counted and named below.
-                extentIsLowerBound = extent.State == SketchExtentState.LowerBound,
+                extentIsLowerBound = extent.State == SketchExtentState.Partial,
                 unmeasuredSegments = extent.UnmeasuredSegments,
                 unmeasuredKinds = extent.UnmeasuredKinds,
                 output = $"Imported '{fileName}' into a new UNSAVED Part '{title}' as sketch " +

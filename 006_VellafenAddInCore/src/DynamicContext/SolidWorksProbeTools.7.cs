@@ -53,7 +53,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
                 // Change the one thing this tool exists to set. Nothing else in the document
                 // is touched — no feature, no selection, no dimension.
-                StandardViewOrientation.Apply(doc, spec, makeDefault: true);
+                StandardViewOrientation.Apply(doc, spec, zoomToFit: true);
 
                 // Verify intent: a view that did not move means the chosen plane did not take,
                 // and the agent must be TOLD that rather than believe it looked.
@@ -763,7 +763,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 // The flag is read here, on the UI thread, and set by the caller only after a
                 // timeout; a job that starts after that point returns null without running, so a
                 // stalled capture cannot run late and delay the next UI-thread call.
-                if (System.Threading.Volatile.Read(in abandoned))
+                if (System.Threading.Volatile.Read(ref abandoned))
                 {
                     Logger.Warn("[Situation] abandoned capture reached the SolidWorks UI thread after its budget expired — skipping it so it cannot delay the first tool call of the turn.");
                     return null;

@@ -675,7 +675,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
             {
                 var any = false;
                 foreach (var c in r.Candidates)
-                    if (c.Face is IEntity e && e.Select4(Append: true, null)) any = true;
+                    if (c.Face is IEntity e && e.Select4(true, null)) any = true;
                 return any;
             }
 
@@ -684,7 +684,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
             if (!string.IsNullOrWhiteSpace(pid) && FacePidSelector.TrySelectFace(doc, pid, false, 0))
                 return true;
 
-            return r.Face is IEntity f && f.Select4(Append: false, null);
+            return r.Face is IEntity f && f.Select4(false, null);
         }
         catch (Exception ex)
         {

@@ -5,6 +5,8 @@ using Vellafen.AddIn.Utils;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
 using Vellafen.FeatureEngine.Base;
 using Vellafen.FeatureEngine.Context;
+using Vellafen.FeatureEngine.Evidence;
+using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Utilities;
 using Vellafen.Shared;
 using Microsoft.Extensions.Logging;
 using System;

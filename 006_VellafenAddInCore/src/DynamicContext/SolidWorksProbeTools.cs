@@ -182,7 +182,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         private string InvokeRevocable(string toolName, Func<string> work) =>
             _revocableInvoker.Invoke(
                 work,
-                revokedResult: () =>
+                onRevoked: () =>
                 {
                     Logger.Warn($"[Probe] {toolName} reached the SolidWorks UI thread after it was abandoned — refusing to run it.");
                     return RevokedResultJson(toolName);

@@ -47,6 +47,24 @@ public static class MaterialLibrary
         return entries.Count > 0 && entries.All(e => !e.Applies) ? entries[0].Entry : null;
     }
 
+    /// <summary>The applicable entries of this install as a catalogue; empty when none could be read.</summary>
+    public static string Describe(ISldWorks? app) => Describe(Applicable(app));
+
+    /// <summary>
+    /// The entries as a catalogue: a heading, then one line per category (ordinal order) naming its
+    /// entries; empty for no entries.
+    /// </summary>
+    public static string Describe(IReadOnlyList<MaterialEntry> entries)
+    {
+        if (entries is null || entries.Count == 0) return string.Empty;
+        var lines = entries
+            .GroupBy(e => e.Classification, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(g => g.Key, StringComparer.Ordinal)
+            .Select(g => "- " + (g.Key.Length == 0 ? "(no category)" : g.Key) + ": "
+                + string.Join(", ", g.Select(e => e.Name).Distinct(StringComparer.OrdinalIgnoreCase)));
+        return "MATERIAL LIBRARY (the exact names set_material accepts on this install):\n" + string.Join("\n", lines);
+    }
+
     private static bool SameName(string a, string b) =>
         string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
 

@@ -366,6 +366,40 @@ public static partial class ComInteropHelpers
     }
 
     /// <summary>
+    /// The same lookup, with <paramref name="error"/> saying why the pid could not even be looked up
+    /// (blank, not Base64, no document extension); error stays null once the lookup itself ran.
+    /// </summary>
+    public static object? TryResolvePersistentReference(IModelDoc2 modelDoc, string? pidBase64, out int status, out string? error)
+    {
+        status = -1;
+        error = null;
+        if (string.IsNullOrWhiteSpace(pidBase64))
+        {
+            error = "pid is empty.";
+            return null;
+        }
+        try
+        {
+            if (Convert.FromBase64String(pidBase64).Length == 0)
+            {
+                error = "pid decodes to nothing.";
+                return null;
+            }
+        }
+        catch (FormatException)
+        {
+            error = $"pid '{pidBase64}' is not a persistent id (it is not Base64). Pass a pid exactly as a read tool returned it.";
+            return null;
+        }
+        if (modelDoc.Extension == null)
+        {
+            error = "IModelDocExtension is null.";
+            return null;
+        }
+        return TryResolvePersistentReference(modelDoc, pidBase64, out status);
+    }
+
+    /// <summary>
     /// status stays -1 unless the API call itself sets it, so -1 marks input, lookup or invocation
     /// failure.
     /// </summary>
