@@ -57,4 +57,16 @@ public static class NewerBclMembers
         public static Task Delay(TimeSpan delay, TimeProvider timeProvider, CancellationToken cancellationToken = default) =>
             timeProvider.Delay(delay, cancellationToken);
     }
+
+    extension(System.Threading.Tasks.Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion;
+    }
+
+    extension<TKey, TValue>(System.Collections.Concurrent.ConcurrentDictionary<TKey, TValue> dictionary)
+    {
+        /// <summary>Removes the entry only while the key still maps to the given value.</summary>
+        public bool TryRemove(KeyValuePair<TKey, TValue> item) =>
+            ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Remove(item);
+    }
 }

@@ -32,5 +32,5 @@ internal sealed class AgentPlanBroadcast
     static JObject Payload(PlanView plan, string runMode) => AgentProgressWire.ToJObject(new AgentPlanPayload(
         Revision: plan.Revision,
         Steps: plan.Steps.Select(step => new AgentPlanStepPayload(step.Id, step.Text, AgentPlanStepStatuses.Of(step.Status), step.Note)).ToList(),
-            RunMode: runMode));
+            Mode: runMode));
 }

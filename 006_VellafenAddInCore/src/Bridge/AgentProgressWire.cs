@@ -164,6 +164,9 @@ namespace Vellafen.AddIn.Core.Bridge
             MacroProgressPhase.Repairing => "repairing",
             MacroProgressPhase.VerificationFailed => "verification-failed",
             MacroProgressPhase.Cancelled => "cancelled",
+            MacroProgressPhase.TargetingDocument => "targeting-document",
+            MacroProgressPhase.ValidatingMacro => "validating-macro",
+            MacroProgressPhase.ExecutingMacro => "executing-macro",
             _ => "start",
         };
     }

@@ -60,7 +60,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 : new AssemblySaveAnswer.DontSave(assemblyPath);
             // Missing parts are read only after both the path and the answer are valid; they never
             // cause a not-asked result.
-            read.OpenedWithout = TurnMissingParts.Read(answer[OpenedWithoutKey]);
+            read = read with { OpenedWithout = TurnMissingParts.Read(answer[OpenedWithoutKey]) };
             return read;
         }
     }

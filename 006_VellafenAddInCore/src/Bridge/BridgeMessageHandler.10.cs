@@ -153,7 +153,7 @@ namespace Vellafen.AddIn.Core.Bridge
         private Task ReplyWithoutAModelAsync(
             IWebViewBridge bridge, string requestId, DrawingChatTranscript transcript, ISldWorks swApp, ISynchronizeInvoke uiTarget, string noModel)
             => ReplyToDrawingTurnAsync(bridge, requestId, transcript,
-                DrawingTurnTargets.WithoutGeometryInFront(swApp, uiTarget) ?? noModel);
+                DrawingTurnTargets.WithoutGeometryInFront(swApp, uiTarget) ?? new LocalizedText("drawings.noModel", noModel));
 
         private Task ReplyThatNoPlanWasMadeAsync(
             IWebViewBridge bridge, string requestId, DrawingChatTranscript transcript, DrawingPlanResult planned, string modelPath)
@@ -218,7 +218,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
             // The host assembly is not rebuilt, because only listing is needed here. Nothing is
             // drawn or saved in this step.
-            var walk = AssemblyComponentWalker.Walk(swApp, modelPath, rebuildHostAssembly: false);
+            var walk = AssemblyComponentWalker.Walk(swApp, modelPath, false);
             LogDrawingDiagnostics(walk.Diagnostics);
             // Unread components end the turn with a reply. A partial list would let the user pick
             // from parts that were not all found.
@@ -362,7 +362,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 subsystem,
                 new BatchRecreation(
                     replicas,
-                    StoredDrawingTurnOf(envelope, request),
+                    StoredDrawingTurnOf(envelope, request, WhenVellafensDrawingExists.Ask),
                     new ReplicaTurnPane(bridge, envelope.RequestId, subsystem, _drawingSessions),
                     DrawingTraceSpans.NowMs,
                     (await DrawingInstructionsForAsync(ChatOf(envelope), ct).ConfigureAwait(false)).Apply),
@@ -372,7 +372,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 (slot, plan, assemblySave, token) => ExecutePlanCoreAsync(
                     bridge, envelope.RequestId, subsystem, slot, plan, assemblySave,
                     TurnModelTier.ModelIdFrom(envelope.Payload), null, transcript,
-                    telemetryRun, overwriteConfirmed: false, envelope, token));
+                    telemetryRun, answersTheTurn: false, envelope, token));
         }
 
         /// <summary>

@@ -308,7 +308,7 @@ namespace Vellafen.AddIn.Core.Bridge
         /// </summary>
         private DrawingReplication ReplicationOf(ISldWorks swApp, DrawingChatScope chat) => chat != null
             ? ReplicationFor(swApp, SolidWorksThread, _ => Task.FromResult(chat.Standard), new ReplicaStore(chat.ReplicaRoot))
-            : ReplicationFor(swApp, SolidWorksThread, ActiveStandard, new ReplicaStore(root: null));
+            : ReplicationFor(swApp, SolidWorksThread, ActiveStandard, new ReplicaStore(null));
 
         /// <summary>
         /// The stored drawings this turn is served and recreated from: the chat's standard first, when the turn has a chat, then
@@ -390,7 +390,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 SolidWorksThread,
                 "Select reference drawings, matching parts, and templates",
                 DrawingReferenceKinds.OpenFileDialogFilter("Drawing standard files"),
-                multiSelect: true);
+                multiselect: true);
 
             var filesArr = new JArray();
             var pickedById = new List<(string id, string path)>();
@@ -468,7 +468,7 @@ namespace Vellafen.AddIn.Core.Bridge
             catch (Exception ex)
             {
                 Logger.Warn("[Bridge] get-drawing-readiness failed: " + ex.Message);
-                payload = AgentProgressWire.ToJObject(new DrawingReadinessPayload(false));
+                payload = AgentProgressWire.ToJObject(new DrawingReadinessPayload(false, null));
             }
 
             await bridge.SendAsync(new BridgeEnvelope

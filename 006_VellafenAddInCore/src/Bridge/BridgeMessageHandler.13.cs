@@ -99,7 +99,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 // there is none.
                 if (runner == null)
                 {
-                    var probeTools = ProbeToolsFor(apiTargetYear);
+                    var probeTools = ProbeToolsFor(apiTargetYear, _webSearchClient);
                     // With no probe tools for this API year there is nothing to verify with, so
                     // the whole context is declined.
                     if (probeTools == null) return false;
@@ -315,7 +315,7 @@ namespace Vellafen.AddIn.Core.Bridge
                         SafeRebuildDocument(targetDocument);
                         if (target.RequiresTargetDocumentActivation && target.ParentDocument != null)
                         {
-                            LiveDocumentResolver.TryActivateDocument(swApp, target.ParentDocument);
+                            LiveDocumentResolver.TryActivateDocument(swApp, target.ParentDocument, null);
                             SafeRebuildDocument(target.ParentDocument);
                         }
 
@@ -506,7 +506,7 @@ namespace Vellafen.AddIn.Core.Bridge
                     // This runs on every exit, including early returns and exceptions, so the
                     // engineer's document comes back to the front even when activating the target
                     // failed.
-                    LiveDocumentResolver.TryActivateDocument(swApp, restoreDocument);
+                    LiveDocumentResolver.TryActivateDocument(swApp, restoreDocument, null);
                 }
             }
         }
@@ -519,7 +519,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
             // The deterministic fallback must speak the same contract as a model-composed answer, or changing
             // who composes a message would change whether it parses.
-            return answer is null ? string.Empty : AgentResultPresenter.FormatFinalSummary(answer, combined: true);
+            return answer is null ? string.Empty : AgentResultPresenter.FormatFinalSummary(answer, true);
         }
 
         private static string? PlanningAnswerOf(MacroExecutionTarget target) =>
@@ -683,9 +683,9 @@ namespace Vellafen.AddIn.Core.Bridge
             // runs on approval is the same request, scoped to what the engineer was shown.
             _approvalTurns.Stash(
                 start: AsParked(turn.Start).ReadAs(await turn.ReadingWithItsObjectAsync().ConfigureAwait(false)),
-                plan: ApprovalPlanPassOutcome.PlanOf(planRun.Outcome),
-                protectedPathDocument: protectedPathDocument,
-                protectedPathTouched: protectedPathDocument.Length > 0,
+                approvedPlan: ApprovalPlanPassOutcome.PlanOf(planRun.Outcome),
+                protectedDocumentPath: protectedPathDocument,
+                approvalWasRequired: protectedPathDocument.Length > 0,
                 plannedAgainst: plannedAgainst);
 
             // AGENT-REACT: a node-targeted request ladders its planner steps into the persistent

@@ -7,7 +7,6 @@ using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Utils;
 using Vellafen.FeatureEngine;
 using Vellafen.FeatureEngine.Contracts;
-using MacroProgressPhase = Vellafen.FeatureEngine.Interaction.ChatContract.MacroProgressPhase;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Vellafen.AddIn.Core.Chat;
@@ -129,10 +128,10 @@ namespace Vellafen.AddIn.Core.Bridge
             // so the text is left empty rather than filled with a generic success line.
             var terminalText = verification is null && respFallback.Length == 0 && findings.Count > 0
                 ? string.Empty
-                : AgentResultPresenter.FormatFinalSummary(verification, succeeded: true, respFallback);
+                : AgentResultPresenter.FormatFinalSummary(verification, success: true, respFallback);
             // `complete` is true only when no planned step was blocked.
             var responsePayload = AgentProgressWire.ToJObject(new MacroSuccessResponsePayload(
-                terminalText, complete: !planHasBlockedStep, true));
+                terminalText, !planHasBlockedStep, true));
             // The macro path is exposed only when the runtime keeps macro artifacts and a path was
             // actually recorded.
             if (VellafenRuntimeMode.KeepMacroArtifacts &&
@@ -197,12 +196,12 @@ namespace Vellafen.AddIn.Core.Bridge
                 ? string.Empty
                 : AgentResultPresenter.FormatFinalSummary(
                     StripLeadingErrorPrefix((authored ?? OperationFailedTranscript).Trim()),
-                    succeeded: false, null);
+                    success: false, null);
 
             // The raw execution error is kept in its own field even when the visible text was
             // taken from verification or the planner.
             var responsePayload = AgentProgressWire.ToJObject(new MacroErrorResponsePayload(
-                terminalText, complete: false, executionResult.ErrorMessage, earlyReject: false));
+                terminalText, false, executionResult.ErrorMessage, false));
             if (resultFallback)
             {
                 LocalizedPayload.Stamp(responsePayload,
@@ -541,7 +540,7 @@ namespace Vellafen.AddIn.Core.Bridge
                     SuppressConceptProposal(
                         envelope.Payload,
                         ConceptTurnPayload.IsSelected(envelope.Payload),
-                        compatibleHostTurn: true))
+                        true))
                 , reading,
                 () => BeginTheSessionTurn(pipeline, turn.ChatId, sharp, reading));
             if (proposal is null)
@@ -629,7 +628,7 @@ namespace Vellafen.AddIn.Core.Bridge
         {
             // The user's message is saved before the hand-off reply so the stored history keeps
             // its order.
-            await TryPersistDeferredUserMessageAsync(requestId).ConfigureAwait(false);
+            await TryPersistDeferredUserMessageAsync(requestId, null).ConfigureAwait(false);
             var handoff = ModeHandoffReply.For(targetMode);
             await SendTerminalAndPersistAsync(
                     bridge,

@@ -74,7 +74,7 @@ namespace Vellafen.AddIn.Core.Bridge
             var hasCitationTail = AnswerSourceCitations.TrySplitTrailingSection(answer.Text, out var prose, out var tail);
 
             var answerPayload = AgentProgressWire.ToJObject(new AgentAnswerPayload(
-                GeneratedMacro: answer.PlanHasBlockedStep ? false : null,
+                Success: answer.PlanHasBlockedStep ? false : null,
                 Text: hasCitationTail ? prose : answer.Text));
 
             // Sources are read from the tail only when the split succeeded, and an empty parse
@@ -135,7 +135,7 @@ namespace Vellafen.AddIn.Core.Bridge
             {
                 turn.TraceStatusOverride = "failure";
                 var mapMsg = executionTarget.ErrorMessage;
-                await SendMacroProgressAsync(bridge, envelope.RequestId, MacroProgressPhase.GenerationFailed, "Failed to prepare the target document.", errorMessage: mapMsg, routingMode: executionTarget.RoutingMode);
+                await SendMacroProgressAsync(bridge, envelope.RequestId, MacroProgressPhase.GenerationFailed, "Failed to prepare the target document.", error: mapMsg, routingMode: executionTarget.RoutingMode);
                 await RefuseTurnAsync(
                     bridge, envelope.RequestId, turn.ChatId,
                     "agent.targetUnresolved",
@@ -272,7 +272,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 // same failure the pane saw.
                 await PersistAssistantTurnAsync(
                     turn.ChatId, envelope.RequestId, validationErrMsg,
-                    traceStatus: "error", extraPayload: validationPayload,
+                    terminalType: "error", terminalPayload: validationPayload,
                     traceId: turn.TraceId);
 
                 await bridge.SendAsync(new BridgeEnvelope
@@ -412,7 +412,7 @@ namespace Vellafen.AddIn.Core.Bridge
         {
             // Load sends whatever the store returns; a null result reaches the pane as empty text
             // and not shared.
-            var rules = await _companyRules.GetAsync().ConfigureAwait(false);
+            var rules = await _companyRules.GetAsync(CancellationToken.None).ConfigureAwait(false);
             await SendModelingStandardsAsync(bridge, envelope.RequestId, rules).ConfigureAwait(false);
         }
 
@@ -691,7 +691,7 @@ namespace Vellafen.AddIn.Core.Bridge
         /// </summary>
         internal static bool PrewarmWarmsTheAgentLoopPrefix(string mode)
             => Vellafen.AddIn.Core.DynamicContext.TurnExecutionPolicy
-                   .Resolve(mode, readOnly: false).EffectiveMode
+                   .Resolve(mode, hostReadOnly: false).EffectiveMode
                != Vellafen.AddIn.Core.DynamicContext.EffectiveMode.Drawings;
 
         /// <summary>

@@ -257,7 +257,7 @@ namespace Vellafen.AddIn.Core.Bridge
                             $"keeps '{before}' for side hops and other devices.");
                 return;
             }
-            RememberSessionLevel(after);
+            RememberSessionLevel(after, null);
             Logger.Info($"[Level] preferred level stored: {before} -> {after}");
         }
 

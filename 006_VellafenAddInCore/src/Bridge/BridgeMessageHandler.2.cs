@@ -24,7 +24,6 @@ using Vellafen.Shared;
 using Timer = System.Timers.Timer;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using IGeminiSettingsStore = Vellafen.AddIn.Core.Download.IModelSettingsStore;
 
 using ChatMessage = Vellafen.Shared.ChatMessage;
 using ChatAttachment = Vellafen.Shared.ChatAttachment;
@@ -192,7 +191,7 @@ namespace Vellafen.AddIn.Core.Bridge
                             break;
 
                         default:
-                            reply = AgentToolsUnavailableTranscript;
+                            reply = AgentToolsUnavailable.Transcript;
                             localizedCode = "agent.toolsUnavailable";
                             break;
                     }

@@ -147,6 +147,10 @@ namespace Vellafen.AddIn.Core.Bridge
             }
         }
 
+        Task<StoredDrawingDrawn> IDrawingsAgentBridge.StoredDrawingAsync(
+            DrawingsAgentCall call, string modelPath, DrawingRequest request, CancellationToken ct) =>
+            DrawStoredDrawingAsync(call, modelPath, request, ct);
+
         /// <summary>
         /// Draws the model's stored drawing once any in-flight learn has settled; a recreated drawing
         /// notes that the turn's drawing instructions were not applied.

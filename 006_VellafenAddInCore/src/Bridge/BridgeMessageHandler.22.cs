@@ -12,28 +12,49 @@ using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Utils;
 using Vellafen.ContextPipeline;
-using P = Vellafen.AddIn.Utils.WebBridgeProtocol;
 namespace Vellafen.AddIn.Core.Bridge;
 
 public sealed partial class BridgeMessageHandler
     : IAgentMacroExecutor, IDrawingsAgentBridge
 {
     /// <summary>
+    ///     Draws a plan into the slot its turn resolved. A turn the drawing answers gets the
+    ///     worded reply (or the stop) here; an agent round or a batch item only gets the execution
+    ///     back and words the turn itself.
+    /// </summary>
+    private Task<DrawingExecution> ExecutePlanCoreAsync(
+        IWebViewBridge bridge,
+        string requestId,
+        IDrawingSubsystem subsystem,
+        GeneratedSlot.Write slot,
+        DrawingPlan plan,
+        AssemblySaveAnswer assemblySave,
+        string requestedModelId,
+        string? noticePrefix,
+        DrawingChatTranscript transcript,
+        string telemetryRun,
+        bool answersTheTurn,
+        BridgeEnvelope envelope,
+        CancellationToken ct) =>
+        GenerateAfterResolveAsync(bridge, requestId, envelope, transcript, slot, subsystem, plan, assemblySave,
+            telemetryRun, requestedModelId, noticePrefix, answersTheTurn, ct);
+
+    /// <summary>
     ///     Everything after the model resolves: place the views, review and
     ///     save the drawing, judge its release state and answer the turn.
     /// </summary>
     private async Task<DrawingExecution> GenerateAfterResolveAsync(
-        IWebBridge bridge,
+        IWebViewBridge bridge,
         string requestId,
-        BridgeMessage envelope,
-        ConversationTranscript transcript,
-        DrawingModelResolveResult slot,
-        DrawingsSubsystemService subsystem,
+        BridgeEnvelope envelope,
+        DrawingChatTranscript transcript,
+        GeneratedSlot.Write slot,
+        IDrawingSubsystem subsystem,
         DrawingPlan plan,
-        bool assemblySave,
+        AssemblySaveAnswer assemblySave,
         string telemetryRun,
         string requestedModelId,
-        LocalizedText? noticePrefix,
+        string? noticePrefix,
         bool sendResponse,
         CancellationToken ct)
     {
@@ -60,7 +81,7 @@ public sealed partial class BridgeMessageHandler
                 + $"saved={(string.IsNullOrWhiteSpace(result.DrawingPath) ? "-" : Path.GetFileName(result.DrawingPath))}, "
                 + $"skippedRequired={result.SkippedRequired.Count}, warnings={result.Warnings.Count}",
             result.Success, result.Success ? null : result.Message ?? "generation failed", placingStarted,
-            depth: 1);
+            stepIndex: 1);
         Logger.Info($"[Bridge] {telemetryRun}: success={result.Success}, path={result.DrawingPath}, "
             + $"created={result.CreatedViews.Count}, skippedRequired={result.SkippedRequired.Count}, "
             + $"warnings={result.Warnings.Count}");
@@ -135,10 +156,7 @@ public sealed partial class BridgeMessageHandler
                                 DrawingModel.Read(requestedPath, plan),
                                 transcript.RenderForPrompt(),
                                 ProgressTo(bridge, requestId),
-                                line => bridge.SendAsync(
-                                    DrawingMsgTypes.DrawingLog,
-                                    new ResultPayload { Result = line },
-                                    requestId))),
+                                line => SendDrawingLog(bridge, requestId, line))),
                         ct)
                     .ConfigureAwait(false);
                 if (preparationNotice is not null)
@@ -191,7 +209,7 @@ public sealed partial class BridgeMessageHandler
                     .ConfigureAwait(false);
                 var assessment = DrawingReleaseAssessment.Evaluate(
                     finalLayout, plan, modelGeometry, standard,
-                    document: refinement.Final?.Document);
+                    drawn: refinement.Final?.Document);
                 var planReport = assessment.PlanReport;
                 var layoutReport = assessment.LayoutReport;
                 var qualityReport = assessment.QualityReport;
@@ -226,7 +244,7 @@ public sealed partial class BridgeMessageHandler
                     assessment.ReleaseReady,
                     assessment.ReleaseReady ? null : "drawing is not release-ready",
                     assessmentStarted,
-                    depth: 3);
+                    stepIndex: 3);
 
                 outcome = DrawingOutcomeBuilder.FromAssessment(
                     assessment, finalLayout, unmet,
@@ -247,7 +265,7 @@ public sealed partial class BridgeMessageHandler
                     var (gatedOutcome, gateSummary, gatedDocument) = await ReleaseGates.ApplyReleaseGatesAsync(
                             subsystem, drawingPath, outcome, ct,
                             program: plan.Program,
-                            milestoneFixing: false,
+                            settle: false,
                             modelGeometry)
                         .ConfigureAwait(false);
                     gateDocument = gatedDocument;
@@ -329,7 +347,7 @@ public sealed partial class BridgeMessageHandler
                     new { type = qaEx.GetType().Name, message = qaEx.Message });
                 DrawingTraceSpans.Add(
                     "drawing.refine.auto", "mode=auto_refine", null,
-                    false, qaEx.Message, DrawingTraceSpans.NowMs(), depth: 2);
+                    false, qaEx.Message, DrawingTraceSpans.NowMs(), stepIndex: 2);
             }
         }
 

@@ -35,7 +35,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
             var paths = ShowSettingsFilePicker("Select drawings with their parts or assemblies, and templates",
                 DrawingReferenceKinds.OpenFileDialogFilter("Drawings, their models, and templates", StandardReferencePick.Extensions),
-                pickFolders: true);
+                multiselect: true);
 
             // A cancelled or empty pick still gets a reply, so the panel never waits on this
             // request.
@@ -110,7 +110,7 @@ namespace Vellafen.AddIn.Core.Bridge
             // This handler is passed in so that, after approval, the same batch can be run again;
             // a true result means this turn has already been answered.
             if (await RefusedUntilApprovedAsync(
-                    envelope, bridge, transcript, BatchDrawingGenerationWork).ConfigureAwait(false))
+                    envelope, bridge, transcript, BatchGenerationWork).ConfigureAwait(false))
                 return;
 
             var current = await ModelToDrawAsync(envelope, bridge, swApp, uiTarget,

@@ -14,13 +14,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using BridgeModels = Vellafen.AddIn.Core.Bridge.Models;
 using System.Text.Json;
 using System.Security.Cryptography;
-using ExecutionResult = Vellafen.AddIn.Core.Registry.ExecutionResult;
-using WorkbenchDocFacts = Vellafen.AddIn.Core.DynamicContext.SolidWorksContext.WorkbenchDocFacts;
 using Vellafen.AddIn.Core.Governance;
-using ApiType = Vellafen.AddIn.Core.Registry.Type;
 
 namespace Vellafen.AddIn.Core.Bridge;
 

@@ -39,7 +39,6 @@ using swSaveAsOptions_e = SolidWorks.Interop.swconst.swSaveAsOptions_e;
 using System.Linq.Expressions;
 using System.Text.Encodings.Web;
 using swFeatureNameID_e = SolidWorks.Interop.swconst.swFeatureNameID_e;
-using ModelShards = Vellafen.Drawings.Validation.ModelShards;
 
 namespace Vellafen.AddIn.Core.Bridge
 {
@@ -107,7 +106,7 @@ namespace Vellafen.AddIn.Core.Bridge
                             envelope,
                             turn.AgentRunner,
                             turn.AgentSession,
-                            () => turn.RepairAttemptCount,
+                            () => Interlocked.Increment(ref turn.ProgressSequence),
                             turn.TheUserReadTheAnswer ? turn.TurnPolicy : null)
                         .RunAsync(
                             turn.AgentActionTarget,

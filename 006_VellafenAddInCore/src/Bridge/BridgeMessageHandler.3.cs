@@ -140,7 +140,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         await bridge.SendAsync(terminal).ConfigureAwait(false);
         await WriteAssistantTurnAsync(chatId, terminal.RequestId,
             HostFindingWire.Carrying(
-                TurnOutcome.OfTheTerminal(text, cancelled: false, verified),
+                TurnOutcome.OfTheTerminal(text, stopped: false, verified),
                 terminal.Payload),
             terminalRun, traceId, verified).ConfigureAwait(false);
     }

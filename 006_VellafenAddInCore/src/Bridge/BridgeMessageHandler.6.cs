@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using Vellafen.AddIn.Core.Auth;
 using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Bedrock;
-using LSTabConfiguration = Vellafen.AddIn.Configuration.AppConfig.LibrarySourcesTab;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
 using Vellafen.AddIn.Utils;
@@ -27,10 +26,7 @@ using Vellafen.Drawings.Qa;
 using Vellafen.Drawings.Session;
 using Vellafen.Drawings.Execution;
 using Vellafen.FeatureEngine.Context;
-using DynamicContexts = Vellafen.DynamicContexts;
-using LibrarySourceModels = Vellafen.AddIn.Core.LibrarySources.Models;
 using Xarial.XCad.SolidWorks;
-using Message = Vellafen.AddIn.Core.Models.Message;
 using Vellafen.AddIn.Core.Concepts;
 using Vellafen.AddIn.Core.Usage;
 using System.ComponentModel;
@@ -39,7 +35,6 @@ using Microsoft.Win32;
 using System.Security.Cryptography;
 using Vellafen.AddIn.Core.Telemetry;
 using SolidWorks.Interop.sldworks;
-using ExecuteMacrosResult = Vellafen.AddIn.Core.DynamicContext.ExecuteMacrosResult;
 
 namespace Vellafen.AddIn.Core.Bridge;
 
@@ -59,7 +54,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         // already references the turn's target model, so routing does not hand it away just
         // because no drawing is open.
         inHand = inHand || (reading.Work == RequestedWork.ModelChange && await StoredDrawingOfTheTurnAsync(envelope, ct).ConfigureAwait(false) != null);
-        var owner = OwningModeElsewhere("drawings", reading, documentType, feasible: inHand);
+        var owner = OwningModeElsewhere("drawings", reading, documentType, drawingInHand: inHand);
         if (owner is null) return false;
         await SendDrawingHandoffAsync(bridge, envelope.RequestId, owner).ConfigureAwait(false);
         return true;

@@ -18,7 +18,6 @@ using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Utils;
 using Microsoft.Extensions.Logging;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
-using Onboarding = Vellafen.AddIn.Features.Onboarding;
 using Vellafen.Drawings;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Standard;
@@ -79,7 +78,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
                 Logger.Info($"[Bridge] drawing-refine ({telemetryRun}): target={Path.GetFileName(drawingPath)}, "
                             + $"instruction=\"{sanitized}\"");
-                DrawingTelemetry.BeginRun(telemetryRun, subject: null, drawingPath);
+                DrawingTelemetry.BeginRun(telemetryRun, null, drawingPath);
                 DrawingTelemetry.Emit("refine_instruction", new
                 {
                     instruction = sanitized
@@ -243,7 +242,7 @@ namespace Vellafen.AddIn.Core.Bridge
             try
             {
                 Logger.Info($"[Bridge] drawing-review: target={fileName}");
-                DrawingTelemetry.BeginRun("review", subject: null, drawingPath);
+                DrawingTelemetry.BeginRun("review", null, drawingPath);
                 SendDrawingProgress(bridge, envelope.RequestId, DrawingSteps.ReadingFile(fileName));
 
                 var result = await review().ConfigureAwait(false);
@@ -584,7 +583,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 {
                     // A readiness push that fails is logged and dropped, so the settled typing is
                     // not reported as a failure.
-                    await PushDrawingReadinessAsync(bridge).ConfigureAwait(false);
+                    await PushDrawingReadinessAsync(bridge, null).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

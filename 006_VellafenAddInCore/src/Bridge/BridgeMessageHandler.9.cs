@@ -27,7 +27,6 @@ using SolidWorks.Interop.swconst;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
-using AsNames = Vellafen.AddIn.Core.Context.AssemblyContextNames;
 
 namespace Vellafen.AddIn.Core.Bridge;
 
@@ -60,7 +59,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         // loads what the finished learn pass wrote rather than a copy taken before it. The wait
         // runs whether or not a run was found for this account, so a pass started under another
         // lease is still waited out.
-        if (await _learnRuns.WhenIdleAsync().ConfigureAwait(false)) ActiveStandard.Invalidate();
+        if (await _learnRuns.WhenIdleAsync(CancellationToken.None).ConfigureAwait(false)) ActiveStandard.Invalidate();
     }
 
     /// <summary>Post the chat's overwrite question and park the held turn under the echoed request.</summary>
@@ -290,7 +289,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
             await SignedInDrawnByAsync().ConfigureAwait(false), ChatScopeOf(envelope)).ConfigureAwait(false);
         DrawingTraceSpans.Add("drawing.plan", $"model={Path.GetFileName(modelPath)}",
             result.Plan is not null ? $"views={result.Plan.Sheets.Sum(s => s.Views.Count)}, executable={result.ValidationReport?.IsExecutable}" : result.Message ?? "no plan",
-            result.Success && result.Plan is not null, result.Success ? null : result.Message, planStartMs);
+            result.Success && result.Plan is not null, result.Success ? null : result.Message, planStartMs, 1);
         // Tracing is seeded only when a plan exists, because the seed is keyed on the plan.
         if (result.Plan is not null) DrawingTraceSpans.Seed(result.Plan, modelPath, DrawingModelIdOrDefault(envelope));
 
@@ -300,7 +299,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         if (result is { Outcome: "needs_input", Ask: { } standardAsk })
         {
             await ParkOnStandardAskAsync(bridge, transcript,
-                    new PendingDrawingStandardAsk(envelope, standardAsk, modelPath, request, ToDrawOnly: true),
+                    new PendingDrawingStandardAsk(envelope, standardAsk, modelPath, request, PlanOnly: true),
                     result.Message ?? "")
                 .ConfigureAwait(false);
             return;
@@ -397,7 +396,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         if (plan is { Outcome: "needs_input", Ask: { } standardAsk })
         {
             await ParkOnStandardAskAsync(bridge, transcript,
-                    new PendingDrawingStandardAsk(envelope, standardAsk, modelPath, request, ToDrawOnly: false),
+                    new PendingDrawingStandardAsk(envelope, standardAsk, modelPath, request, PlanOnly: false),
                     plan.Message ?? "")
                 .ConfigureAwait(false);
             return;

@@ -241,6 +241,18 @@ namespace Vellafen.AddIn.Core.Bridge
         }
 
         /// <summary>
+        /// The chat's agent session for the document in front, opened for this turn's request.
+        /// </summary>
+        private static AgentSession BeginTheSessionTurn(
+            ContextPipelineManager pipeline, string? chatId, string userText, RequestReading reading)
+        {
+            var handle = pipeline.GetActiveDocHandle();
+            var docId = handle?.Id.ToString("N");
+            var baseline = string.IsNullOrWhiteSpace(docId) ? null : pipeline.BaselineCache.Get(docId);
+            return pipeline.AgentSessionManager.GetOrCreate(chatId ?? string.Empty, userText, handle, baseline, reading);
+        }
+
+        /// <summary>
         /// Sends the planning run's trace once. The status the turn ended on wins; otherwise the
         /// verification receipt or the planning outcome decides it.
         /// </summary>
@@ -296,6 +308,44 @@ namespace Vellafen.AddIn.Core.Bridge
             ct.ThrowIfCancellationRequested();
             await CompleteMacroVerificationAsync(turn, bridge, envelope, ct).ConfigureAwait(false);
         }
+
+        /// <summary>
+        /// Runs a macro the agent emitted, against the document its target names, the way a repair
+        /// step runs one: resolve the target, validate, execute, log. The model reads the JSON reply.
+        /// </summary>
+        async Task<string> IAgentMacroExecutor.RunAgentMacroAsync(
+            string vba, AgentActionTarget? target, CancellationToken cancellationToken)
+        {
+            TryInitializeMacroServices();
+            if (_macroRunnerService == null)
+                return MacroReply(false, "MACRO_SERVICES_UNAVAILABLE",
+                    "SolidWorks is not attached to VELLAFEN, so the macro could not be run.");
+
+            var actionTarget = target ?? new AgentActionTarget();
+            actionTarget.TargetScope = AgentTargetScopes.Normalize(actionTarget.TargetScope);
+            var executionTarget = ResolveMacroExecutionTargetOnSolidWorksThread(actionTarget);
+            if (!string.IsNullOrWhiteSpace(executionTarget.ErrorMessage))
+                return MacroReply(false, "TARGET_UNRESOLVED", executionTarget.ErrorMessage);
+
+            var apiYear = SolidWorksApiTargetYearResolver.Resolve(null, GetSldWorksFromExecutor());
+            var validation = _macroRunnerService.ValidateMacro(vba, executionTarget.TargetDocumentType, apiYear);
+            if (!validation.IsValid)
+                return MacroReply(false, "VALIDATION_FAILED",
+                    "The macro failed validation: " + string.Join("; ", validation.Errors.Select(e => e.Message)));
+
+            cancellationToken.ThrowIfCancellationRequested();
+            var result = await ExecuteMacroForTargetAsync(vba, executionTarget, apiYear).ConfigureAwait(false);
+            try { _executionLogger?.LogExecution(result); }
+            catch (Exception ex) { Logger.Debug($"Execution log write failed (ignored): {ex.Message}"); }
+
+            return result.Success
+                ? MacroReply(true, "EXECUTED", "The macro ran against " + (executionTarget.ComponentName ?? "the active document") + ".")
+                : MacroReply(false, result.TimedOut ? "TIMED_OUT" : "EXECUTION_ERROR",
+                    "The macro could not be run: " + result.ErrorMessage);
+        }
+
+        private static string MacroReply(bool success, string code, string userFacingMessage) =>
+            System.Text.Json.JsonSerializer.Serialize(new { success, code, userFacingMessage });
 
         /// <summary>
         /// The engineer approved the pending action card: the parked turn runs as approved.

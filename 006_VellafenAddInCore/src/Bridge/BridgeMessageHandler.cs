@@ -638,7 +638,7 @@ namespace Vellafen.AddIn.Core.Bridge
         // Tells the user which plan unlocks building a concept into a model.
         private async Task SendConceptBuildUpgradeAsync(IWebViewBridge bridge, string requestId, string chatId)
         {
-            var plan = PlanCapabilities.LowestPlanWith(PlanCapability.Agent);
+            var plan = PlanCapabilities.LowestPlanWith(Vellafen.Shared.PlanCapability.Agent);
             var text = "Building a concept is available on the " + plan + " plan. Upgrade in your dashboard to turn this design into a model.";
 
             var payload = LocalizedPayload.Text("concepts.buildUpgradeRequired", text,

@@ -494,6 +494,9 @@ namespace Vellafen.AddIn.Core.Bridge
         Repairing,
         VerificationFailed,
         Cancelled,
+        TargetingDocument,
+        ValidatingMacro,
+        ExecutingMacro,
     }
 
     internal static class MacroRoutingModes

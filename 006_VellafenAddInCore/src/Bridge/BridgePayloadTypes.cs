@@ -18,3 +18,25 @@ internal sealed record AgentReviewPendingPayload(string Plan);
 /// </summary>
 internal sealed record DrawingProgressPayload([property: JsonPropertyName("current_step")] string? CurrentStep);
 internal sealed record DrawingLogPayload(string Message, string Level);
+
+/// <summary>
+/// The pane came back after a reload: the chat it had open (null when that chat cannot be
+/// restored) and whether a turn was interrupted by the reload.
+/// </summary>
+internal sealed class PaneRecoveredPayload
+{
+    public PaneRecoveredPayload(string? chatId, bool interrupted)
+    {
+        ChatId = chatId;
+        Interrupted = interrupted;
+    }
+
+    public string? ChatId { get; }
+    public bool Interrupted { get; }
+}
+
+/// <summary>
+/// A drawing batch an earlier session left unfinished: its id (which a continue answer quotes as
+/// <c>continueBatch</c>) and the assembly it was drawing.
+/// </summary>
+internal sealed record DrawingBatchUnfinishedPayload(string Id, string AssemblyName);

@@ -54,8 +54,8 @@ internal static class DrawingConsentCards
     private static AssemblySaveWithoutPartsPayload? WithoutPartsOf(
         AssemblySaveNeed.ConsentWithoutParts? without)
         => without is null ? null : new AssemblySaveWithoutPartsPayload(
-            Missing: without.Missing.Files.Count,
+            Count: without.Missing.Files.Count,
             Location: without.Missing.Location,
-            OtherLocations: without.Missing.OtherLocations,
-            Listing: AssemblyNote.Listing(without.Work.Components));
+            More: without.Missing.OtherLocations,
+            Files: AssemblyNote.Listing(without.Work.Components));
 }

@@ -58,6 +58,6 @@ internal static class DrawingStandardAnswerWire {
       StandardFamilies.Known(family)
           ? new DrawingStandardAnswer(partType, Family: family)
           : ArtifactIds.IsSafe(referenceId)
-              ? new DrawingStandardAnswer(partType, ReferenceId: referenceId)
+              ? new DrawingStandardAnswer(partType, Family: null, ReferenceId: referenceId)
               : null;
 }

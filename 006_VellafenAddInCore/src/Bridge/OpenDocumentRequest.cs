@@ -32,14 +32,14 @@ internal static class OpenDocumentRequest
         // When a path is given, the title is never tried, even if opening by path fails.
         if (!string.IsNullOrWhiteSpace(path))
         {
-            return LiveDocumentResolver.OpenOrActivateDocument(swApp, path).Document is not null;
+            return LiveDocumentResolver.OpenOrActivateDocument(swApp, path, null).Document is not null;
         }
         if (!string.IsNullOrWhiteSpace(title))
         {
             var match = LiveDocumentResolver.FindOpenDocumentByTitle(swApp, title);
             if (match is not null)
             {
-                return LiveDocumentResolver.TryActivateDocument(swApp, match) is not null;
+                return LiveDocumentResolver.TryActivateDocument(swApp, match, null) is not null;
             }
         }
         return false;

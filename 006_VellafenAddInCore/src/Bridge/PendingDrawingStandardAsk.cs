@@ -72,6 +72,6 @@ internal sealed class PendingDrawingStandardAsks
         if (family is not null)
             return new DrawingStandardAnswer(partType, Family: family);
         var referenceId = TypeDefaults.ReferenceIdOf(value);
-        return referenceId is null ? null : new DrawingStandardAnswer(partType, ReferenceId: referenceId);
+        return referenceId is null ? null : new DrawingStandardAnswer(partType, Family: null, ReferenceId: referenceId);
     }
 }

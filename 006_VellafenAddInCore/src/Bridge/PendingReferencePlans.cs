@@ -59,7 +59,7 @@ internal sealed class PendingReferencePlan
         // Only the first non-null standard id among the picks is kept.
         string? madeStandardId = committed.Select(static pick => pick.MadeStandardId).OfType<string>().FirstOrDefault();
         lock (_gate)
-            _held ??= answered with { Anyway = new AddableAnyway(addable, madeStandardId) };
+            _held ??= answered with { Anyway = new AddableAnyway(addable.ToReadOnlySet(), madeStandardId) };
     }
 
     public HeldReferencePlan? Take(string planId, DrawingArtifactScope scope)

@@ -54,3 +54,9 @@ internal sealed record ReferenceOptionPayload(string OptionId, string FileName);
 internal sealed record ReferenceTypingPayload(
     string PlanId,
     IReadOnlyList<ReferenceTypeQuestionPayload> Questions);
+
+/// <summary>
+/// One reference whose part type the engineer is asked for: the option the answer quotes, the
+/// file, and the part types offered.
+/// </summary>
+internal sealed record ReferenceTypeQuestionPayload(string OptionId, string FileName, IReadOnlyList<string> Choices);

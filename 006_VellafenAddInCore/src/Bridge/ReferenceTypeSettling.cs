@@ -143,7 +143,7 @@ internal sealed record ReferenceTypeSettlement(
                     pick,
                     pick.Check.StoredType
                     ?? throw new InvalidOperationException($"{pick.FileName} was kept to be typed without a type"),
-                    Asked: false));
+                    ByTheEngineer: false));
                 continue;
             }
 
@@ -161,7 +161,7 @@ internal sealed record ReferenceTypeSettlement(
                 return null;
             }
 
-            typed.Add(new TypedPick(pick, type, Asked: true));
+            typed.Add(new TypedPick(pick, type, ByTheEngineer: true));
         }
 
         return typed;

@@ -133,7 +133,7 @@ internal sealed class ReferenceTypeSettlingBridge
                 () => DrawingStandardWire.SendPlanAsync(
                     bridge,
                     envelope.RequestId,
-                    DrawingStandardWire.NoPlanPayload(scope.StandardId, true)))
+                    DrawingStandardWire.NoPlanPayload(scope.StandardId, true, null)))
             .ConfigureAwait(false);
     }
 
@@ -154,7 +154,7 @@ internal sealed class ReferenceTypeSettlingBridge
         // A hold taken before any plan was built carries no plan, and is refused like a missing
         // one.
         var typed = held?.Plan != null ? held.Typed : null;
-        var decided = typed == null ? null : held!.Plan!.Commit(request!.Answers);
+        var decided = typed == null ? null : held!.Plan!.Commit(request!.Answers, request.NewStandardName);
 
         // A learning plan can shape the standard, and nothing here commits it: there is no model in
         // hand, so there is no project folder to file it under. Withdraw it rather than guess one.

@@ -100,7 +100,7 @@ internal static class SettingsArtifactRows
         CompanyDrawingStandard? learned)
         => EarlierReferences.ReadInTheNextLearn(ListedArtifacts.Parse(listing), learned, drawing => models.OnThisComputer(standardId, drawing))
             .Select(reference => reference.Drawing.ArtifactId)
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 
     /// <summary>
     /// True when this artifact is not typed as a part and the learned standard says its type was read.
@@ -129,7 +129,7 @@ internal static class SettingsArtifactRows
         => ListedArtifacts.Parse(listing)
             .Where(artifact => artifact.IsUntypedReference && models.OnThisComputer(standardId, artifact) is not null)
             .Select(artifact => artifact.ArtifactId)
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 
     /// <summary>
     /// What this business has learned. Null when it cannot be read - the listing then carries

@@ -55,5 +55,5 @@ internal static class SettingsTemplateChoice
                 && artifact.Fingerprint is { Length: > 0 } fingerprint
                 && ReferenceSheet.Stored(replicas, standardId, fingerprint)?.SheetFormatFile is { Length: > 0 })
             .Select(artifact => artifact.ArtifactId)
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
 }

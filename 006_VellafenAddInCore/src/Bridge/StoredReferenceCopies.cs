@@ -108,7 +108,7 @@ internal sealed class StoredReferenceCopies : IDisposable
         // A file that was not downloaded keeps its bare file name as its path and has no artifact
         // id.
         return downloadedTo is { } path
-            ? new DrawingArtifactUpload(path, file.FileName, file.ArtifactId, learnable)
+            ? new DrawingArtifactUpload(path, file.FileName, file.ArtifactId, learnable, null)
             { AlreadyHeld = true, PairKeys = new[] { Path.GetFileNameWithoutExtension(drawingFileName) } }
             : new DrawingArtifactUpload(file.FileName, file.FileName, null, learnable,
                 "network");

@@ -149,8 +149,8 @@ internal static class UpdateSaveGate
 		UnsavedWorkReport before,
 		OpenDocumentSaveReport saved) =>
 		new(
-			CanProceed: true,
-			UnsavedDocumentCount: before.Count,
+			Proceed: true,
+			UnsavedCount: before.Count,
 			Saved: saved,
 			NotSaved: Array.Empty<NotSavedDocument>(),
 			Certain: true);
@@ -165,8 +165,8 @@ internal static class UpdateSaveGate
 		IReadOnlyList<NotSavedDocument> notSaved,
 		bool certain) =>
 		new(
-			CanProceed: false,
-			UnsavedDocumentCount: before.Count,
+			Proceed: false,
+			UnsavedCount: before.Count,
 			Saved: saved,
 			NotSaved: notSaved,
 			Certain: certain);

@@ -1,0 +1,10 @@
+namespace Vellafen.AddIn.Core.Drawings;
+
+/// <summary>
+/// A picked or attached reference file that is not taken: its path and the refusal code; a
+/// refusal over a same-named file open elsewhere names that file as <see cref="NamesakePath"/>.
+/// </summary>
+public sealed record RefusedReference(string Path, string Reason, string? NamesakePath = null)
+{
+    public static RefusedReference Of(string path, PickRefusal why) => new(path, why.Reason, why.NamesakePath);
+}
