@@ -69,4 +69,11 @@ public static class NewerBclMembers
         public IEnumerable<TResult> Select<TResult>(Func<System.Text.RegularExpressions.Match, TResult> selector) =>
             System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Text.RegularExpressions.Match>(matches), selector);
     }
+
+    extension<TKey, TValue>(System.Collections.Concurrent.ConcurrentDictionary<TKey, TValue> dictionary)
+    {
+        /// <summary>Removes the entry only while the key still maps to the given value.</summary>
+        public bool TryRemove(KeyValuePair<TKey, TValue> item) =>
+            ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Remove(item);
+    }
 }
