@@ -10,4 +10,17 @@ public static class CadDocumentIdentity
 
     public static string OfUnsaved(string? title) =>
         UnsavedPrefix + (string.IsNullOrWhiteSpace(title) ? "unknown" : title!.Trim());
+
+    /// <summary>
+    /// The name the title bar shows for a document: the file name of a path (no folders), or the
+    /// title of an unsaved identity.
+    /// </summary>
+    public static string DisplayName(string path)
+    {
+        var trimmed = path.Trim();
+        if (trimmed.StartsWith(UnsavedPrefix, StringComparison.Ordinal))
+            return trimmed.Substring(UnsavedPrefix.Length);
+        var name = Path.GetFileName(trimmed.TrimEnd('\\', '/'));
+        return string.IsNullOrEmpty(name) ? trimmed : name;
+    }
 }

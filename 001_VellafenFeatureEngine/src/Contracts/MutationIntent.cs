@@ -18,5 +18,8 @@ public enum MutationIntent
     [JsonStringEnumMemberName("edit")]
     Edit,
     [JsonStringEnumMemberName("delete")]
-    Delete
+    Delete,
+    /// <summary>A closing action, such as a save, that leaves no in-memory fact to check.</summary>
+    [JsonStringEnumMemberName("terminal")]
+    Terminal
 }

@@ -1,4 +1,4 @@
-namespace Vellafen.FeatureEngine.Evidence;
+namespace Vellafen.FeatureEngine.Context;
 
 /// <summary>
 /// Orders screenshot view names so the views that best show a part's shape come first.

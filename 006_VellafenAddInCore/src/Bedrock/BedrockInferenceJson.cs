@@ -12,4 +12,11 @@ internal static class BedrockInferenceJson
         ArgumentNullException.ThrowIfNull(request);
         return JsonConvert.SerializeObject(request, settings);
     }
+
+    /// <summary>The streamed form's body: the same fields, written the same way.</summary>
+    public static string SerializeConverseRequest(ConverseStreamRequest request, JsonSerializerSettings settings)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        return JsonConvert.SerializeObject(request, settings);
+    }
 }

@@ -183,6 +183,10 @@ public static class ModelCatalog
     public static bool DefersColdTools(string? modelId) =>
         CapabilitiesOf(modelId)?.DefersColdTools ?? false;
 
+    /// <summary>Whether the catalog model speaks an OpenAI wire (chat/completions or Responses).</summary>
+    public static bool IsOpenAiModel(string? modelId) =>
+        FindById(modelId)?.Protocol is ModelProtocol.OpenAiChatCompletions or ModelProtocol.OpenAiResponses;
+
     /// <summary>Whether the model takes the typed effort/summary fields.</summary>
     public static bool TakesReasoningParameters(string? modelId) =>
         CapabilitiesOf(modelId)?.TakesReasoningParameters ?? false;

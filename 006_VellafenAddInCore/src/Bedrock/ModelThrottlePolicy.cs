@@ -51,6 +51,34 @@ public sealed partial class ModelThrottlePolicy
             : ModelThrottle.Window;
     }
 
+    /// <summary>How many times one request is re-sent after drawing the rate limit.</summary>
+    private const int MaxResends = 3;
+
+    /// <summary>
+    /// Sends through <paramref name="send"/>; a rate-limited answer is re-sent once the throttle
+    /// window reopens (the watcher is told of each wait), a bounded number of times. Any other fault,
+    /// or a cancelled caller, ends the send.
+    /// </summary>
+    public async Task<T> SendAsync<T>(Func<Task<T>> send, string route, CancellationToken cancellationToken)
+    {
+        for (var resends = 0; ; resends++)
+        {
+            try
+            {
+                return await send().ConfigureAwait(false);
+            }
+            catch (Exception fault) when (resends < MaxResends
+                                          && !cancellationToken.IsCancellationRequested
+                                          && WaitBeforeResending(fault) is { } wait)
+            {
+                Vellafen.AddIn.Utils.Logger.Warn(
+                    $"[Throttle] {route} drew the gateway's rate limit; re-sending after {wait.TotalSeconds:F0}s ({resends + 1}/{MaxResends}).");
+                WaitWatcher.Value?.Invoke(wait);
+                await _wait(wait, cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+
     /// <summary>Restores the caller's watcher on exit, including one an inner scope replaced, so a turn's watcher never outlives it.</summary>
     private sealed class WatcherScope(Action<TimeSpan>? outer) : IDisposable
     {

@@ -68,7 +68,7 @@ namespace Vellafen.AddIn.Core.Bedrock
             };
             // BEDROCK_CHAT_MODEL_ID wins over GEMMA_MODEL_ID, which wins over the catalog default;
             // all are read once, so environment changes after construction have no effect.
-            _defaultModel = EnvLoader.GetEnv("BEDROCK_CHAT_MODEL_ID", EnvLoader.GetEnv("GEMMA_MODEL_ID", ModelCatalog.GetDefault().Id));
+            _defaultModel = EnvLoader.GetEnv("BEDROCK_CHAT_MODEL_ID", EnvLoader.GetEnv("GEMMA_MODEL_ID", ModelCatalog.GetDefault().ModelId));
             _defaultMaxTokens = ParseMaxTokens();
         }
 
@@ -420,7 +420,7 @@ namespace Vellafen.AddIn.Core.Bedrock
                     ?? $"The AI model service returned an error ({(int)resp.StatusCode}).");
             }
 
-            await using var stream = await resp.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+            using var stream = await resp.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
             using var reader = new System.IO.StreamReader(stream);
             string line;
             while (!reader.EndOfStream)

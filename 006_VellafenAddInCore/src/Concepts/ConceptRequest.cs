@@ -158,7 +158,7 @@ public static class ConceptRequestComposer
 
     /// <summary>
     /// The turn's image attachments the concepts seam forwards: at most
-    /// <see cref="Shared.BudgetSections.ConceptsMaxReferenceImages"/>, each clamped on its long edge.
+    /// <see cref="Shared.ConceptRequestLimits.MaxReferenceImages"/>, each clamped on its long edge.
     /// </summary>
     internal static IReadOnlyList<ConceptReferenceImage> ReferenceImages(IEnumerable<FileAttachment> turnAttachments)
     {
@@ -168,7 +168,7 @@ public static class ConceptRequestComposer
         foreach (var attachment in turnAttachments)
         {
             // Checked before decoding, so attachments past the cap are never decoded or clamped.
-            if (accepted.Count >= Shared.BudgetSections.ConceptsMaxReferenceImages) break;
+            if (accepted.Count >= Shared.ConceptRequestLimits.MaxReferenceImages) break;
             var mediaType = Shared.AttachmentMediaTypes.NormalizeMimeType(attachment.ContentType);
             // Blank data, an unrecognised MIME type and non-image media such as documents are
             // skipped silently, with no warning.

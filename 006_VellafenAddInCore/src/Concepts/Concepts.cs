@@ -94,5 +94,7 @@ namespace Vellafen.AddIn.Core.Concepts
         NamedAssemblyBrief,
         OpenBrief,
         Conversation,
+        RepresentationSelectionRequest,
+        SketchOnly,
     }
 }

@@ -144,7 +144,7 @@ public static class RequestIntent
         return false;
     }
 
-    public static string Token(RequestIntentKind kind) => kind switch
+    public static string Token(this RequestIntentKind kind) => kind switch
     {
         RequestIntentKind.Question => "question",
         RequestIntentKind.Continuation => "continuation",
@@ -152,6 +152,8 @@ public static class RequestIntent
         RequestIntentKind.ObjectBrief => "object_brief",
         RequestIntentKind.NamedAssemblyBrief => "named_assembly_brief",
         RequestIntentKind.OpenBrief => "open_brief",
+        RequestIntentKind.RepresentationSelectionRequest => "representation_selection_request",
+        RequestIntentKind.SketchOnly => "sketch_only",
         _ => "conversation",
     };
 

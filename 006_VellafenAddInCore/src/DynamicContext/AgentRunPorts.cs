@@ -4,6 +4,9 @@ namespace Vellafen.AddIn.Core.DynamicContext;
 public interface IAgentActivitySink
 {
     void Accept(AgentActivity activity);
+
+    /// <summary>Completes once every activity accepted so far has been delivered.</summary>
+    Task DeliveredAsync();
 }
 
 /// <summary>Entities the agent learnt about a document, kept across sessions.</summary>

@@ -214,7 +214,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             return new RunLease(_runGate);
         }
         public bool HasActiveRun => _activeRunMessages != null;
-        internal IReadOnlyList<Vellafen.Shared.ModelMessage> ActiveRunMessages => _activeRunMessages ?? Array.Empty<Vellafen.Shared.ModelMessage>();
+        internal IReadOnlyList<Vellafen.Shared.ModelMessage> ActiveRunMessages => (IReadOnlyList<Vellafen.Shared.ModelMessage>?)_activeRunMessages ?? Array.Empty<Vellafen.Shared.ModelMessage>();
         public IReadOnlyList<FeatureTreeEntry>? LiveFeatureTreeHead { get; set; }
         public Dictionary<string, object>? LiveSituation { get; set; }
 

@@ -6,3 +6,9 @@ public enum AgentTurnScope
     Build,
     Action,
 }
+
+/// <summary>Scope names the build-control steps read: an exploration turn is a single-action turn.</summary>
+public static class AgentScope
+{
+    public const AgentTurnScope Exploration = AgentTurnScope.Action;
+}

@@ -145,30 +145,27 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 // context is passed, since this turn checks an existing change rather than
                 // planning a new one.
                 var verifyResult = await ExecuteLoopAsync(
-                    messageHistory: messageHistory,
+                    messages: messageHistory,
                     toolSpecs: toolSpecs,
                     session: session,
-                    initialPhase: AgentPhase.NormalSingleStep,
+                    phase: AgentPhase.NormalSingleStep,
                     maxSteps: MaxVerificationSteps,
-                    progress: new AgentActivityFeed(progress),
-                    isEffectivelyReadOnly: policy.IsEffectivelyReadOnly,
-                    shouldStop: false,
+                    feed: new AgentActivityFeed(progress),
+                    readOnlyMode: policy.IsEffectivelyReadOnly,
+                    returnInvalidActionContract: false,
                     turnPolicy: policy,
                     cancellationToken: cancellationToken,
-                    planFirstGateEnabled: false,
-                    isFollowUpTurn: false,
-                    selectedModeToken: policy.SelectedModeToken,
-                    drawingMicroplanContextSummary: string.Empty,
-                    drawingMicroplanPreflightSucceeded: false,
-                    mutationReceipt: mutationReceipt,
-                    recordModelReplyReceipt: true,
-                    turnAcceptanceCriteria: _turnAcceptanceCriteria,
+                    persistHistory: false,
+                    planningHints: false,
+                    sessionMode: policy.SelectedModeToken,
+                    seedMutationReceipt: mutationReceipt,
+                    conceptCriteria: _turnAcceptanceCriteria,
                     // Verification is its own run (its own budget), not a child that
                     // inherits the mutation run's budget or resets its records.
-                    inheritedScope: null,
-                    docType,
-                    null,
-                    AgentPromptPolicy.VerificationNeedsVbaContext(input)).ConfigureAwait(false);
+                    turnScope: null,
+                    docType: docType,
+                    carriedPrefix: null,
+                    includesVbaPreamble: AgentPromptPolicy.VerificationNeedsVbaContext(input)).ConfigureAwait(false);
                 return verifyResult;
             }
             finally

@@ -188,7 +188,7 @@ public sealed partial class BedrockToolAgentRunner {
             session.TaskIntent);
         var userParts = BuildInitialUserContent(
             request.ModelText, session, turnPolicy, readOnlyMode, preserveBuildSequence, sessionMode,
-            supersedesEarlierRead: turnPolicy.CanMutate, scope: scope);
+            scope: scope);
         // Last, after the instructions: the instructions are the prompt CACHE's prefix, and anything
         // put in front of this message lands between that prefix and the next transcript.
         if (supersededNotice is not null) {
@@ -215,7 +215,7 @@ public sealed partial class BedrockToolAgentRunner {
         var toolSpecs = ToolSpecificationBuilder.Build(
             routedToolNames,
             turnPolicy,
-            enableEmitSolidworksMacro: !readOnlyMode,
+            includeImplementationTools: !readOnlyMode,
             apiTargetYear: _apiTargetYear,
             modelId: _modelId,
             docType: docTypeForThisTurn);
@@ -234,19 +234,19 @@ public sealed partial class BedrockToolAgentRunner {
             feed,
             readOnlyMode,
             returnInvalidActionContract,
-            executionPolicy: turnPolicy,
+            turnPolicy: turnPolicy,
             cancellationToken,
-            persistHistoryOnSuccess: true,
+            persistHistory: true,
             preserveBuildSequence,
             sessionMode,
-            assistantTextSeed: request.UserText,
-            suppressBuildExecutionGuidance: PromptAssembly.SuppressesBuildGuidance(turnPolicy),
-            undoContext: null,
+            userText: request.UserText,
+            suppressBuildGuidance: PromptAssembly.SuppressesBuildGuidance(turnPolicy),
+            seedMutationReceipt: null,
             suppressConceptProposal: suppressConceptProposal,
             conceptCriteria: conceptCriteria,
             turnScope: scope,
             docType: docType,
-            prefixThisTurnExtends: prefixThisTurnExtends).ConfigureAwait(false);
+            carriedPrefix: prefixThisTurnExtends).ConfigureAwait(false);
         } finally {
             ProbeResultCache.LogRunDelta(session.ProbeCache, hits0, misses0, "planning");
         }
@@ -490,13 +490,13 @@ public sealed partial class BedrockToolAgentRunner {
             HasAnswerToken = hasAnswerToken,
             Budget = TurnEndBudget.OfTheTurn,
             EndTurnCtx = new NudgeEvalContext(
-                Ctx: ctx,
+                FeatureCtx: ctx,
                 Step: state.Step,
                 Phase: state.Phase,
-                AssistantText: strippedText,
+                LastText: strippedText,
                 HasAnswerToken: hasAnswerToken,
-                HasActionToken: parsedEnd2.IsAction,
-                HasVbaSnippet: !string.IsNullOrWhiteSpace(parsedEnd2.GeneratedVbaCode),
+                IsAction: parsedEnd2.IsAction,
+                HasGeneratedVbaCode: !string.IsNullOrWhiteSpace(parsedEnd2.GeneratedVbaCode),
                 ReadOnlyMode: state.ReadOnlyMode,
                 MaxSteps: state.MaxSteps,
                 MultiStepExecutionRequired: AgentRunOrchestrator.RequiresMultiStepExecution(ctx),

@@ -36,11 +36,11 @@ public sealed partial class BedrockToolAgentRunner
     }
 
     internal static string? SelectGuidance(bool hasAttachments, bool readOnlyMode, string? sessionMode,
-        bool hasHistory, bool planningHints, AgentTurnScope scope = AgentTurnScope.Build, bool startsANewBuild = false)
+        bool hasHistory, bool planningHints, AgentTurnScope scope = AgentTurnScope.Build, bool startsAConceptBuild = false)
     {
         // Planning guidance is given only when hints are on and the session can edit. It also
         // requires a fresh conversation, or a follow-up that starts a new build.
-        bool planning = planningHints && !readOnlyMode && (!hasHistory || startsANewBuild);
+        bool planning = planningHints && !readOnlyMode && (!hasHistory || startsAConceptBuild);
         string planGuidance = scope == AgentTurnScope.Action ? ActionModeTextGuidance : BuildModeTextGuidance;
         if (hasAttachments)
         {
@@ -253,7 +253,7 @@ public sealed partial class BedrockToolAgentRunner
         AgentSession session,
         List<ModelMessage> messages,
         ChatPrefix composedUnder,
-        ModelMessage? assistantFinal)
+        ModelMessage? assistantFinal = null)
     {
         // Post-turn observations are finalised before the history is copied, so the saved history
         // reflects them.

@@ -37,7 +37,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             sb.Append("[CONTEXT]\n");
             // The conversation window is sized to the same round budget that this turn's policy
             // allows.
-            sb.Append(ContextWindowBuilder.Build(session, AgentRunBudget.MaxRoundsFor(turnPolicy), includeConversationTurns: true))
+            sb.Append(ContextWindowBuilder.Build(session, AgentRunBudget.MaxRoundsFor(turnPolicy), includeActivePlan: true))
                 .Append('\n');
             sb.Append('\n');
 
@@ -480,7 +480,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             state.ToolSpecs.AddRange(ToolSpecificationBuilder.Build(
                 heldTools,
                 state.TurnPolicy,
-                allowMutatingTools: !state.ReadOnlyMode,
+                includeImplementationTools: !state.ReadOnlyMode,
                 _apiTargetYear,
                 _modelId,
                 state.FollowedDocType ?? state.DocType));

@@ -60,7 +60,7 @@ public sealed partial class BedrockToolAgentRunner
             modelWait.Restart();
             // Zero tokens are charged for the refused attempt. Only the wire attempt counts
             // against the budget.
-            state.Budget.RecordCall(tokens: 0, wireAttempts: 1);
+            state.Budget.RecordCall(newTokens: 0, wireAttempts: 1);
             result = await _roundTransport
                 .ExecuteAsync(BuildRoundRequest(state, systemBlocks), state.CancellationToken)
                 .ConfigureAwait(false);
@@ -307,87 +307,81 @@ public sealed partial class BedrockToolAgentRunner
     }
 
     /// <summary>
-    /// The nudge table. MaxFires caps how often each nudge is injected, and
-    /// StaleAfterStepsWithoutToken sets how long it waits for a response token.
+    /// The nudge table. MaxFiresPerWindow caps how often each nudge is injected, and
+    /// ResetsOnProgress clears that count once the run makes progress.
     /// </summary>
     internal static NudgeController BuildNudgeController() => new(
     [
         // Build-mode pressure: keep execution running and force macro fallback when stalled.
         new NudgeConfig(
             Name: "BuildContinue",
-            MaxFires: 8,
-            Eligible: ctx =>
+            MaxFiresPerWindow: 8,
+            ShouldFire: ctx =>
                 ctx.MultiStepExecutionRequired
                 && !ctx.ReadOnlyMode
                 && !ctx.IsAction
                 && !ctx.HasAnswerToken
                 && !AgentRunOrchestrator.RunHasCompletedRealWork(ctx.FeatureCtx),
-            Build: static (_, _) => AgentPromptLibrary.NudgeBuildContinue.Text,
+            BuildMessage: static (_, _) => AgentPromptLibrary.NudgeBuildContinue.Text,
             Intent: NudgeIntent.PushToAct,
-            StaleAfterStepsWithoutToken: 24,
-            SuppressWhenModelChangedGround: true),
+            ResetsOnProgress: true),
         // The floor: this turn is describing work as an offer.
         new NudgeConfig(
             Name: "MacroNudge",
-            MaxFires: 2,
+            MaxFiresPerWindow: 2,
 
             // Kept out when the turn cannot mutate, when the model has declared
             // work that macro generation should not paper over, or when the model is
             // already speaking as though the work were done.
-            Eligible: ctx =>
+            ShouldFire: ctx =>
                 !ctx.ReadOnlyMode
                 && !ctx.IsAction
                 && !ShouldSkipMacroEmitNudge(ctx.FeatureCtx, ctx.LastText, ctx.Phase),
-            Build: static (ctx, _) => BuildActionNudge(ctx),
-            Intent: NudgeIntent.PushToAct,
-            StaleAfterStepsWithoutToken: 2),
+            BuildMessage: static (ctx, _) => BuildActionNudge(ctx),
+            Intent: NudgeIntent.PushToAct),
         // Repetition the loop has measured and nobody intervened on, such as a
         // create-then-revert churn.
         new NudgeConfig(
             Name: "UndoChurn",
-            MaxFires: 1,
-            Eligible: ctx =>
+            MaxFiresPerWindow: 1,
+            ShouldFire: ctx =>
                 ctx.Phase == AgentPhase.Action
                 && AgentRunOrchestrator.ShouldHardStopUndoChurn(
                     ctx.FeatureCtx, ctx.FeatureCtx.Ledger.LastNativeFeatureEngineToolName),
-            Build: (ctx, _) => AgentRunOrchestrator.BuildUndoChurnAnswerNudge(ctx.FeatureCtx),
+            BuildMessage: (ctx, _) => AgentRunOrchestrator.BuildUndoChurnAnswerNudge(ctx.FeatureCtx),
             // Report, not push-to-act.
-            Intent: NudgeIntent.PushToReport,
-            StaleAfterStepsWithoutToken: 1),
+            Intent: NudgeIntent.PushToReport),
         new NudgeConfig(
             Name: "BuildMacroRedirect",
-            MaxFires: 3,
-            Eligible: ctx =>
+            MaxFiresPerWindow: 3,
+            ShouldFire: ctx =>
                 ctx.MultiStepExecutionRequired
                 && !ctx.ReadOnlyMode
                 && ctx.HasGeneratedVbaCode,
-            Build: static (_, _) => AgentPromptLibrary.NudgeBuildMacroRedirect.Text,
-            Intent: NudgeIntent.Correct,
-            StaleAfterStepsWithoutToken: 3),
+            BuildMessage: static (_, _) => AgentPromptLibrary.NudgeBuildMacroRedirect.Text,
+            Intent: NudgeIntent.Correct),
 
         new NudgeConfig(
             Name: "BuildPreconditionRetry",
-            MaxFires: 3,
-            Eligible: ctx =>
+            MaxFiresPerWindow: 3,
+            ShouldFire: ctx =>
                 ctx.MultiStepExecutionRequired
                 && ctx.FeatureCtx.Gate.PlanningBlockedOnUserPrecondition,
-            Build: static (_, _) => AgentPromptLibrary.NudgePreconditionRetry.Text,
+            BuildMessage: static (_, _) => AgentPromptLibrary.NudgePreconditionRetry.Text,
             Intent: NudgeIntent.Correct,
-            StaleAfterStepsWithoutToken: 9,
-            SuppressWhenModelChangedGround: true),
+            ResetsOnProgress: true),
 
         // Precondition recovery: the model just hit a precondition or validation error via a
         // native tool and needs to choose a concrete recovery step rather than re-planning.
         new NudgeConfig(
             Name: "PreconditionRecovery",
-            MaxFires: 4,
-            Eligible: ctx =>
+            MaxFiresPerWindow: 4,
+            ShouldFire: ctx =>
                 !ctx.ReadOnlyMode
                 && ctx.FeatureCtx.Gate.PlanningBlockedOnUserPrecondition,
-            Build: (ctx, _) => AgentRunOrchestrator.BuildPreconditionRecoveryNudge(ctx.FeatureCtx),
+            BuildMessage: (ctx, _) => AgentRunOrchestrator.BuildPreconditionRecoveryNudge(ctx.FeatureCtx),
             Intent: NudgeIntent.Correct,
-            StaleAfterStepsWithoutToken: 12,
-            SuppressWhenModelChangedGround: true),
+            ResetsOnProgress: true),
     ]);
 
     /// <summary>
@@ -554,7 +548,7 @@ public sealed partial class BedrockToolAgentRunner
 
         // The document went away between the gate that allowed this call and the call itself.
         if (Vellafen.FeatureEngine.Contracts.RunDispositionJson.Read(resultJson)
-            == Vellafen.FeatureEngine.Contracts.RunDisposition.HostConnectionLost)
+            == Vellafen.FeatureEngine.Contracts.RunDisposition.ConnectionLost)
         {
             // ??= keeps the first lost-connection summary in the run.
             ctx.Gate.ComConnectionLostSummary ??=
@@ -655,8 +649,8 @@ public sealed partial class BedrockToolAgentRunner
                         CreateRevertChurnGuard.Advance(
                             ctx.Gate.PendingCreateFromLastStep,
                             ctx.Gate.ConsecutiveCreateRevertCycles,
-                            reportedRevertedCreate: !reverted,
-                            callRevertedThatCreate: reverted);
+                            isCreateSuccess: !reverted,
+                            isRevertSuccess: reverted);
             }
             else if (!isJsonObject)
             {

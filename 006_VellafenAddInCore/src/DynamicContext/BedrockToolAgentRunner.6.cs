@@ -11,7 +11,6 @@ using Vellafen.ContextPipeline;
 using Vellafen.Drawings;
 using Vellafen.Drawings.Model;
 using Vellafen.FeatureEngine;
-using WebSearch = Vellafen.AddIn.Core.WebSearch.WebSearch;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 
@@ -292,7 +291,7 @@ public sealed partial class BedrockToolAgentRunner
                 {
                     var nudgeMessage = RepeatedFailureGuard.BuildNudgeMessage(
                         failingTool, activeRepeated, ctx.Gate.LastNativeFailureMessage,
-                        sameGoalAcrossSignatures: useGoalSignature);
+                        goalLevel: useGoalSignature);
 
                     Vellafen.AddIn.Utils.Logger.Warn(
                         $"[Agent] Step {step} ({phase}): repeated-failure guard — {failingTool} failed {activeRepeated}x " +

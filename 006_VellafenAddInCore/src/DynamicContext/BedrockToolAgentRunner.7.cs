@@ -500,7 +500,7 @@ public sealed partial class BedrockToolAgentRunner
                                                         string toolName, int failureCount, string lastErrorMessage)
         => AttachNotice(resultJson, StopCallingThisToolField,
             RepeatedFailureGuard.BuildStopCallingMessage(toolName, failureCount, lastErrorMessage,
-                includeCurrentCallInCount: true));
+                hostWillRefuseFurtherCalls: true));
 
     /// <summary>
     /// The refusal for a call the repeated-failure guard has blocked (RepeatedFailureBrake.ShouldRefuse). Same architectural
@@ -605,7 +605,7 @@ public sealed partial class BedrockToolAgentRunner
             var evidence = BuildPlanMutationEvidence(ctx, toolName, resultJson);
             // This is set after construction because the helper builds the evidence without
             // knowing which step the call served.
-            evidence.StepServed = stepServed;
+            evidence = evidence with { StepServed = stepServed };
             active.NoteMutatingToolExecution(evidence);
         }
         else if (PlanCapabilityVocabulary.CreditsPlanProgress(toolName))
@@ -660,7 +660,7 @@ public sealed partial class BedrockToolAgentRunner
     }
 
     private static bool AddsANamedTreeFeature(string toolName)
-        => MutationIntentPolicy.Infer(toolName) == MutationIntent.AddFeature;
+        => MutationIntentPolicy.Infer(toolName) == MutationIntent.Create;
 
     /// <summary>
     /// Blank values become null and others are trimmed, so "  Boss1 " is recorded as "Boss1".
@@ -715,7 +715,7 @@ public sealed partial class BedrockToolAgentRunner
             startMs,
             endMs,
             stepIndex: step,
-            type: ClassifyTool(toolName));
+            category: ClassifyTool(toolName));
     }
 
     /// <summary>The arguments a span records, as JSON. A value the serializer cannot represent simply has no arguments to record:
@@ -1059,7 +1059,7 @@ public sealed partial class BedrockToolAgentRunner
         // their definitions.
         NoteToolsUnlocked(call.ResultOrEmpty);
         call.NoteSpanEnd();
-        call.MarkRan(isAgentBuildingFeature: true);
+        call.MarkRan();
         Logger.Info(scope.Say($"find_tools over {_deferredToolsThisTurn.Count} deferred tool(s) returned: {TextTruncation.Ellipsize(call.ResultOrEmpty, PrewarmErrorLogChars)}"));
         NotePlanEvidence(scope.Session, scope.Ctx, call.Name, call.Result);
         lifecycle.Settle(call);

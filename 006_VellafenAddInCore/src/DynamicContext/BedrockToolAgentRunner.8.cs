@@ -53,7 +53,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 NotePlanEvidence(session, scope.Ctx, call.Name, call.Result, null);
                 // The call is marked as having run even though no tool executed. Later passes then
                 // treat it as settled and skip it.
-                call.MarkRan(cacheTouchOff: true);
+                call.MarkRan();
                 call.StampInstant();
                 Logger.Info(scope.Say($"{call.Name} served from cache (docHandle={docHandle:N})"));
                 lifecycle.Settle(call);
@@ -217,7 +217,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 catch (Exception toolEx)
                 {
                     call.SetResult(ThrownToolResult.Record(scope.Ctx, call.Name, toolEx));
-                    call.MarkRan(cacheTouchOff: true);
+                    call.MarkRan();
                     TrackToolResult(scope.Session, scope.Ctx, call.Name, call.ResultOrEmpty, call.Input, scope.Step);
                     verification.NoteCompleted(scope.Ctx, call, armedBefore);
                 }
@@ -418,7 +418,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
                 case ToolWatchdogVerdict.Completed:
                     call.SetResult(await execution.ConfigureAwait(false));
-                    call.MarkRan(cacheTouchOff: true);
+                    call.MarkRan();
                     return true;
 
                 default:

@@ -366,11 +366,17 @@ public sealed partial class BedrockToolAgentRunner
         /// The plan always goes to the trace; it goes to the user only when asked and when it
         /// differs from the last view shown, to avoid duplicate pulses.
         /// </summary>
-        public void SurfacePlan(ActivePlanState plan, bool toUser = true)
+        public void SurfacePlan(ActivePlanState plan, bool toUser = true, bool startingStepInProgress = false)
         {
             if (plan == null)
             {
                 return;
+            }
+
+            // A plan adopted as the turn starts shows its first step as under way.
+            if (startingStepInProgress && plan.HighestStepReached == 0)
+            {
+                plan.MarkStepReached(1);
             }
 
             var view = plan.ToView();

@@ -595,10 +595,10 @@ namespace Vellafen.AddIn.Core.DynamicContext
             AgentTurnScope scope = turnScope
                 ?? AgentTurnScopePolicy.Resolve(
                     turnPolicy,
-                    promptHadAttachments: session.Attachments.Count > 0,
-                    hadExplicitConceptCriteria: conceptCriteria != null && conceptCriteria.Count > 0,
-                    governingPlan: session.GoverningPlanFor(userText),
-                    taskIntent: session.TaskIntent);
+                    hasAttachments: session.Attachments.Count > 0,
+                    hasConceptCriteria: conceptCriteria != null && conceptCriteria.Count > 0,
+                    activePlan: session.GoverningPlanFor(userText),
+                    intent: session.TaskIntent);
 
             var state = new AgentLoopState
             {

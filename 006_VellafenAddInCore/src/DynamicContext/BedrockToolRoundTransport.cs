@@ -586,7 +586,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 				// A per-attempt CTS layered under the orchestrator's CT, so a hung attempt times out
 				// without cancelling the whole orchestration. It counts by the transport's clock, so a
 				// test asserts on the window the timeout carries without sitting it out for real.
-				using var stepCts = new CancellationTokenSource(prefill, round.Clock);
+				using var stepCts = round.Clock.CreateCancellationTokenSource(prefill);
 				// Cancellation from the orchestrator flows into the per-attempt source. The catch
 				// below tells the two apart by checking the outer token, so a timeout is retried
 				// and a user cancel is not.

@@ -32,10 +32,10 @@ namespace Vellafen.AddIn.Core.DynamicContext
         {
             switch (evidence)
             {
-                case BodyContactEvidence.SolidGeometry:
+                case BodyContactEvidence.GeometryConfirmed:
                     return "solidGeometry: every pair whose bounding boxes met was confirmed against the solids " +
                            "themselves, so islandCount and the overlaps below are real contact, not box proximity.";
-                case BodyContactEvidence.SolidGeometryPartial:
+                case BodyContactEvidence.GeometryPartial:
                     return "solidGeometryPartial: this part has more touching-box pairs than one probe budget covers. " +
                            "The closest pairs were confirmed against the solids; pairs beyond the budget were left " +
                            "UNJOINED rather than assumed touching, so islandCount is an UPPER bound — some of these " +

@@ -425,7 +425,7 @@ internal static class MutationReceiptLedger
             // dictionary do not reach the deferred credit.
             ctx.Gate.PendingMutationInput = input is null
                 ? null
-                : new Dictionary<string, object>(input, StringComparer.OrdinalIgnoreCase);
+                : input.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         }
 
         // A native mutation that failed to roll back leaves the model in a partial state.

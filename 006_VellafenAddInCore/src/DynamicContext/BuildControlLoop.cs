@@ -14,6 +14,12 @@ namespace Vellafen.AddIn.Core.DynamicContext;
 /// </summary>
 public static class BuildControlLoop
 {
+    /// <summary>The turn scopes the acceptance checks tell apart: a repair is a single-action turn.</summary>
+    public static class TaskScope
+    {
+        public const AgentTurnScope Repair = AgentTurnScope.Action;
+    }
+
     /// <summary>
     /// A repeated call whose tool name and input match an earlier one gets this many tries before
     /// it counts as stuck.

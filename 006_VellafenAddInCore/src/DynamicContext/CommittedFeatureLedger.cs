@@ -47,7 +47,7 @@ internal static class CommittedFeatureLedger
     // the gate's current receipt, becomes the working document.
     internal static void RecordCommittedFeature(LoopExecutionContext ctx, string toolName, JsonElement root, int holesCredited, string? mutationId)
     {
-        if (MutationIntentPolicy.Infer(toolName) != MutationIntent.Creating)
+        if (MutationIntentPolicy.Infer(toolName) != MutationIntent.Create)
         {
             return;
         }

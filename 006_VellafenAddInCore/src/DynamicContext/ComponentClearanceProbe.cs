@@ -225,7 +225,7 @@ internal static class ComponentClearanceProbe
         {
             foreach (var name in requestedNames)
             {
-                var resolved = LiveDocumentResolver.ResolveComponent(doc, null, name, preferLoaded: true);
+                var resolved = LiveDocumentResolver.ResolveComponent(doc, null, name);
                 if (resolved?.Component is null)
                 {
                     // One unresolved name fails the whole request instead of silently checking

@@ -49,7 +49,7 @@ public static class ComponentDetailsResponseBuilder
             ["isSuppressed"] = GetBool(properties, "isSuppressed"),
             ["isVirtual"] = GetBool(properties, "isVirtual"),
             ["isHidden"] = GetBool(properties, "isHidden"),
-            ["properties"] = new Dictionary<string, object>(properties, StringComparer.OrdinalIgnoreCase)
+            ["properties"] = properties.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase)
         };
 
         foreach (var key in PromotedKeys)

@@ -23,11 +23,11 @@ internal static class ComponentMatchFailureText
 		// fields differ by failure.
 		switch (match.Failure)
 		{
-			case ComponentMatchFailure.WrongDocumentType:
+			case ComponentMatchFailure.NoAssembly:
 				return JsonSerializer.Serialize(
 					new { error = ProbeErrors.RequiresDocumentType(NamingAComponent, docType, swDocumentTypes_e.swDocASSEMBLY) });
 
-			case ComponentMatchFailure.UnresolvableAssembly:
+			case ComponentMatchFailure.NoComponents:
 				return JsonSerializer.Serialize(new
 				{
 					error = "This assembly has no resolved components, so nothing can be named. A " +
@@ -36,7 +36,7 @@ internal static class ComponentMatchFailureText
 
 			// The listed instances are the candidates sharing the requested name, so the caller
 			// can pick one exactly.
-			case ComponentMatchFailure.AmbiguousImage:
+			case ComponentMatchFailure.Ambiguous:
 				return JsonSerializer.Serialize(new
 				{
 					error = $"'{requestedName}' matches more than one instance in this assembly.",

@@ -323,7 +323,7 @@ public static class ContextWindowBuilder
 	{
 		if (session.Attachments.Count > 0)
 		{
-			ChatAttachment attachment = session.Attachments[0];
+			var attachment = session.Attachments[0];
 			return ResolveKindFromFileName(attachment.FileName, attachment.ContentType);
 		}
 		ChatAttachment firstPersistedReference = session.PersistedReferenceAttachments.FirstOrDefault();

@@ -1,5 +1,6 @@
 using Vellafen.AddIn.Utils;
 using Vellafen.Shared;
+using FileKind = Vellafen.Shared.ModelFileKind;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

@@ -23,9 +23,9 @@ public static class FetchUrlProbe
             return KnowledgeResult.Unavailable(
                 "fetch_url needs an absolute https url — pass one of the urls web_search returned.",
                 "blocked",
-                webSearchAvailable: true,
-                webSearchIncluded: false,
-                nextWhenWebSearch: "Call web_search first and follow one of the urls it returns.");
+                available: true,
+                retryable: false,
+                guidance: "Call web_search first and follow one of the urls it returns.");
         }
 
         // maxChars defaults to 12000 and also bounds the text kept after sanitising.
@@ -46,9 +46,9 @@ public static class FetchUrlProbe
             return KnowledgeResult.Unavailable(
                 "The page was not read: " + page.FailureReason,
                 "blocked",
-                webSearchAvailable: true,
-                webSearchIncluded: true,
-                nextWhenWebSearch:
+                available: true,
+                retryable: true,
+                guidance:
                     "You have NOT seen this page. Do not state what it says from memory — try another result from web_search, or tell the user the reference could not be opened.");
         }
 
@@ -62,7 +62,6 @@ public static class FetchUrlProbe
             url,
             text,
             new[] { new KnowledgeEntry(title, page.Url, title, null) },
-            truncated: page.Truncated || text.Contains("...[truncated]"),
-            catalog: null);
+            truncated: page.Truncated || text.Contains("...[truncated]"));
     }
 }

@@ -220,14 +220,14 @@ namespace Vellafen.AddIn.Core.DynamicContext
 				return;
 
 			trace.AddSpan(
-				kind: spanName,
-				argumentsJson: JsonSerializer.Serialize(new { tool = toolName, verifiesFeature = verifies?.ExpectedFeatureName, verifiesDocument = verifies?.TargetDocument }),
-				result: output,
-				succeeded: succeeded,
-				error: null,
-				startedAtUnixMs: startMs,
-				endedAtUnixMs: Math.Max(startMs, NowMs()),
-				step: scope.Step,
+				name: spanName,
+				input: JsonSerializer.Serialize(new { tool = toolName, verifiesFeature = verifies?.ExpectedFeatureName, verifiesDocument = verifies?.TargetDocument }),
+				output: output,
+				success: succeeded,
+				errorMessage: null,
+				startMs: startMs,
+				endMs: Math.Max(startMs, NowMs()),
+				stepIndex: scope.Step,
 				category: HostSpanCategory);
 		}
 	}

@@ -1,6 +1,6 @@
 using Vellafen.Drawings;
 using System.Text;
-using HostFindingKinds = Vellafen.ContextPipeline.HostFindingKinds;
+using HostFindingKinds = Vellafen.AddIn.Core.DynamicContext.HostFindingKinds;
 
 namespace Vellafen.AddIn.Core.DynamicContext;
 

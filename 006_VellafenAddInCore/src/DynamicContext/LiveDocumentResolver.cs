@@ -239,7 +239,7 @@ public static class LiveDocumentResolver
         if (assemblyModel is not IAssemblyDoc)
             return null;
 
-        match = AssemblyComponentResolver.Match(
+        match = FeatureEngine.Context.AssemblyComponentResolver.Match(
             assemblyModel,
             pid,
             name,
@@ -388,8 +388,8 @@ public static class LiveDocumentResolver
             {
                 return DocumentOpenOutcome.Opened(
                     TryActivateDocument(swApp, existingDoc, logger) ?? existingDoc,
-                    errors: 0,
-                    warnings: 0);
+                    loadErrors: 0,
+                    loadWarnings: 0);
             }
         }
         catch (Exception ex)
@@ -401,7 +401,7 @@ public static class LiveDocumentResolver
         // An extension that is not native fails early with swInvalidFileTypeError instead of
         // letting OpenDoc6 guess.
         if (!docType.HasValue)
-            return DocumentOpenOutcome.Failed((int)swFileLoadError_e.swInvalidFileTypeError);
+            return DocumentOpenOutcome.Failed((int)swFileLoadError_e.swInvalidFileTypeError, 0);
 
         int errors = 0;
         int warnings = 0;

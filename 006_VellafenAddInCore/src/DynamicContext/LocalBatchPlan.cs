@@ -15,7 +15,7 @@ internal sealed record LocalBatchPlan(
         bool Truncated,
 
     /// <summary>Non-null when planning itself refused before any file could be acted on.</summary>
-    string? Refusal)
+    string? Refusal = null)
 {
     /// <summary>
     /// A refused plan carries no documents and zero counts. Callers should check Refused before

@@ -72,10 +72,10 @@ internal static class LocalCadAttachmentNote
     /// </summary>
     private static string LoadClause(string localPath) => CadFileHandling.For(localPath) switch
     {
-        CadFileLoad.OpenInSolidWorks =>
+        CadFileLoad.OpenNative =>
             "open_document opens it in SolidWorks.",
 
-        CadFileLoad.ImportAs2dGeometry =>
+        CadFileLoad.ImportToPartSketch =>
             // A sketch, not a finished body, and unfiltered: every layer in the file lands in
             // the one sketch, so the model is told before it tries to build on it.
             "open_document imports its 2D geometry into a new part as a sketch you can extrude. " +

@@ -43,6 +43,9 @@ public interface IConceptProposalPort
 {
     bool NativeFeatureEngineInvokedThisLoop { get; }
 
+    /// <summary>Whether this turn offers the model the concept-proposal tool.</summary>
+    bool ConceptProposalOffered { get; }
+
     bool SuppressConceptProposal { get; }
 
     void CaptureConceptProposal(ConceptProposalCapture capture);

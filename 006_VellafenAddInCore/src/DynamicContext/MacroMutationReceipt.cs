@@ -32,7 +32,7 @@ internal static class MacroMutationReceipt
         GeometryCounts? geometryAfter,
         RollbackReceipt rollback)
     {
-        // The first added feature stands in as the expected field path; with no added features it
+        // The first added feature stands in as the expected feature name; with no added features it
         // is null.
         var mutation = MutationReceipt.Pending(
             "emit_solidworks_macro",
@@ -40,8 +40,7 @@ internal static class MacroMutationReceipt
             targetDocument,
             parentDocument,
             componentPath,
-            deliveryTransport: null,
-            expectedFieldPath: addedFeatures.FirstOrDefault(),
+            expectedFeatureName: addedFeatures.FirstOrDefault(),
             mutationId: mutationId);
 
         // May stay empty, for example on failure or when nothing observable changed; the evaluator

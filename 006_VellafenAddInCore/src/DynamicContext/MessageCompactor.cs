@@ -480,7 +480,7 @@ internal sealed class MessageCompactor
         }
 
         IReadOnlyList<KeyValuePair<string, string>> knownEntities =
-            session.Memory.SnapshotKnownEntitiesMostRecentFirst(maxEntries: 24);
+            session.Memory.SnapshotKnownEntitiesMostRecentFirst(maxCount: 24);
 
         string entitiesBlock = string.Empty;
         if (knownEntities.Count > 0)

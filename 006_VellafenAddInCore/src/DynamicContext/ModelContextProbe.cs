@@ -29,8 +29,8 @@ public static class ModelContextProbe
         if (string.IsNullOrWhiteSpace(query))
             return KnowledgeResult.Unavailable(
                 "lookup_model_context needs a query — the question you want answered from this document's text.",
-                outcome: "blocked", retryable: true, local: false,
-                nextAction: "Ask the question you actually have, in the words the document would use.");
+                status: "blocked", available: true, retryable: true,
+                guidance: "Ask the question you actually have, in the words the document would use.");
         // A missing or non-positive maxResults falls back to six, and anything above twenty is
         // capped, e.g. 50 becomes 20.
         var topK = Math.Clamp(ToolInputReader.GetPositiveInt(input, "maxResults", DefaultHits), 1, MaxHits);
@@ -45,13 +45,13 @@ public static class ModelContextProbe
         if (outcome is null)
             return KnowledgeResult.Unavailable(
                 "The document index did not answer in time.",
-                outcome: "timed_out", retryable: true, local: true,
-                nextAction: "You have NOT seen the indexed text. Answer from the model probes, or say the index did not answer — never state what the document says from memory.");
+                status: "timed_out", available: true, retryable: true,
+                guidance: "You have NOT seen the indexed text. Answer from the model probes, or say the index did not answer — never state what the document says from memory.");
         if (outcome.Failure is { } failure)
             return KnowledgeResult.Unavailable(
                 $"The document index could not be searched: {failure}.",
-                outcome: "upstream_error", retryable: true, local: true,
-                nextAction: "You have NOT seen the indexed text. Answer from the model probes, or say the index could not be searched — never state what the document says from memory.");
+                status: "upstream_error", available: true, retryable: true,
+                guidance: "You have NOT seen the indexed text. Answer from the model probes, or say the index could not be searched — never state what the document says from memory.");
         // The outcome carries either a failure or a value, so Value is non-null once Failure is
         // ruled out.
         var hits = outcome.Value!;
@@ -60,12 +60,12 @@ public static class ModelContextProbe
 
         // Each hit is sanitized and capped at 1200 characters twice, once for the joined answer
         // and once for its entry, so both views stay identical.
-        var answer = string.Join("\n", hits.Select(hit => PromptSanitizer.SanitizeSnippet(hit, maxLength: 1200)));
+        var answer = string.Join("\n", hits.Select(hit => PromptSanitizer.SanitizeSnippet(hit, maxChars: 1200)));
         // Without a document path the entries carry an empty reference, since the search then ran
         // across the whole index.
         var reference = documentPath ?? "";
         var entries = hits
-            .Select(hit => new KnowledgeEntry(Title, reference, PromptSanitizer.SanitizeSnippet(hit, maxLength: 1200)))
+            .Select(hit => new KnowledgeEntry(Title, reference, PromptSanitizer.SanitizeSnippet(hit, maxChars: 1200)))
             .ToList();
         return KnowledgeResult.Found(query, answer, entries);
     }

@@ -58,7 +58,7 @@ internal sealed class ModelQuietWatch : IAsyncDisposable
     }
 
     private TimeSpan SinceLastHeard() =>
-        Stopwatch.GetElapsedTime(Interlocked.Read(in _lastHeard));
+        Stopwatch.GetElapsedTime(Interlocked.Read(ref _lastHeard));
 
     /// <summary>
     /// Sleeps on the target of the last frame rather than a fixed cadence: a frame arriving mid-sleep

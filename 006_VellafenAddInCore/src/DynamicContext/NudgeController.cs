@@ -189,7 +189,7 @@ public sealed class NudgeController
     {
         // The arbiter is asked first, so a decline leaves both counters untouched and the message
         // builder is never called.
-        if (Arbiter.Arbitrate(step, candidate).Winner is null)
+        if (Arbiter.Arbitrate(step, [candidate]).Winner is null)
             return null;
 
         // The number is computed before message() runs, so the builder and the result agree on the

@@ -150,7 +150,7 @@ internal sealed class OffUiToolBatch
                     DidNotCompleteInTime(call.Name),
                     ToolCallStage.Failed,
                     ToolFailureCodes.Counted("TIMED_OUT", "seconds", (long)bound.TotalSeconds));
-                call.MarkRan(succeeded: false);
+                call.MarkRan();
 
                 continue;
             }
@@ -160,7 +160,7 @@ internal sealed class OffUiToolBatch
                 // Result is only read after IsCompletedSuccessfully, so this never blocks or
                 // rethrows.
                 call.SetResult(work.Result);
-                call.MarkRan(succeeded: true);
+                call.MarkRan();
             }
             else
             {
@@ -171,7 +171,7 @@ internal sealed class OffUiToolBatch
                     $"[Agent] off-UI tool {call.Name} ended inside its batch without answering " +
                     $"({outcome.Fate}): {outcome.Detail}. The model is told so in this call's result.");
                 call.SetResult(EndedWithout(call.Name, outcome));
-                call.MarkRan(succeeded: false);
+                call.MarkRan();
             }
         }
 

@@ -59,9 +59,9 @@ namespace Vellafen.AddIn.Core.DynamicContext
             if (string.IsNullOrWhiteSpace(_apiKey))
                 return StreamedConverseResult.Failed("API key is not configured for this model provider.");
 
-            var systemText = OpenAiBedrockMessageConverter.ConcatenateSystemBlocks(request.System);
-            var messagesArr = OpenAiBedrockMessageConverter.BuildOpenAiMessages(systemText, request.Messages);
-            var toolsArr = OpenAiBedrockMessageConverter.BuildToolsArray(request.ToolSpecs);
+            var systemText = PromptPrefixWire.Instructions(request.System);
+            var messagesArr = OpenAiModelMessageConverter.BuildOpenAiMessages(systemText, request.Messages);
+            var toolsArr = OpenAiModelMessageConverter.BuildToolsArray(request.ToolSpecs, request.Messages);
 
             var body = new JsonObject
             {
@@ -76,7 +76,8 @@ namespace Vellafen.AddIn.Core.DynamicContext
             if (!OpenAiChatCompletionLimits.ShouldOmitTemperature(request.ApiModelName))
                 body["temperature"] = request.Inference.Temperature;
 
-            OpenAiChatCompletionLimits.ApplyMaxOutputTokens(body, request.ApiModelName, request.Inference.MaxTokens);
+            if (request.Inference.MaxTokens is { } maxTokens)
+                OpenAiChatCompletionLimits.ApplyMaxOutputTokens(body, request.ApiModelName, maxTokens);
 
             if (request.UseStreaming)
                 body["stream"] = true;
@@ -119,7 +120,11 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 return ParseNonStreamResponse(full);
             }
 
-            return await ParseSseStreamAsync(resp, request.Step, request.OnToken, cancellationToken)
+            // Streamed deltas reach the round's observer: text as text, reasoning as reasoning.
+            Action<int, string, bool>? onToken = request.Observer is { } observer
+                ? (_, delta, reasoning) => { if (reasoning) observer.Reasoning(delta); else observer.Text(delta); }
+                : null;
+            return await ParseSseStreamAsync(resp, request.Step, onToken, cancellationToken)
                 .ConfigureAwait(false);
         }
 
@@ -169,7 +174,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             Action<int, string, bool>? onToken,
             CancellationToken ct)
         {
-            await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
             using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
 
             var textSb = new System.Text.StringBuilder();

@@ -34,7 +34,7 @@ public sealed class PlanResumeEvidence
         var shared = names.SelectMany(WordsOf).GroupBy(word => word).Where(group => group.Count() > 1)
             .Select(group => group.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         _savedFiles = names.Select(name => WordsOf(name).Where(word => !shared.Contains(word))
-            .ToHashSet(StringComparer.OrdinalIgnoreCase)).ToList<IReadOnlySet<string>>();
+            .ToHashSet(StringComparer.OrdinalIgnoreCase).ToReadOnlySet()).ToList();
     }
 
     public string Describe() => $"{_features.Count} feature(s) in the active document and {_savedFiles.Count} saved file(s) from this build";

@@ -52,7 +52,7 @@ public sealed record ConceptProposalOutcome(
 /// <summary>
 /// Unlike the concept outcome, this passes no web-search sources to the base record.
 /// </summary>
-public sealed record FailureOutcome(string Reason) : AgentOutcome
+public sealed record FailureOutcome(string Reason) : AgentOutcome(Array.Empty<Vellafen.AddIn.Core.WebSearch.WebSearchResult>())
 {
     /// <summary>
     /// Set when the user stopped the turn, so the failure can be told apart from one the agent or

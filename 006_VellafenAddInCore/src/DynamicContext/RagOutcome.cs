@@ -16,7 +16,7 @@ namespace Vellafen.AddIn.Core.DynamicContext;
 /// </param>
 public sealed record RagOutcome<T>(
     T Value,
-    string? Failure,
+    string? Failure = null,
     HttpStatusCode? Status = null,
     string? Error = null,
     TimeSpan? RetryAfter = null)

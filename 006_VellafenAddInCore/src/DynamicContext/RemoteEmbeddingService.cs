@@ -26,6 +26,25 @@ public sealed class RemoteEmbeddingService : PipelineEmbeddings.IEmbeddingServic
     // The call posts as the signed-in account. With no account, the response
     // is null and the batch fails as not sent.
 
+    /// <summary>One text's vector; a failed call throws, as the pipeline's single-text seam expects.</summary>
+    public async Task<float[]> EmbedAsync(string text)
+    {
+        var batch = await EmbedBatchAsync(new[] { text ?? "" }, CancellationToken.None).ConfigureAwait(false);
+        return batch.Succeeded && batch.Vectors.Count == 1
+            ? batch.Vectors[0]
+            : throw new InvalidOperationException(batch.Failure ?? "the embeddings call answered no vector");
+    }
+
+    /// <summary>Every text's vector in input order; a failed call throws, as the pipeline's bulk seam expects.</summary>
+    public async Task<List<float[]>> EmbedBatchAsync(IEnumerable<string> texts)
+    {
+        var inputs = texts.ToList();
+        var batch = await EmbedBatchAsync(inputs, CancellationToken.None).ConfigureAwait(false);
+        return batch.Succeeded && batch.Vectors.Count == inputs.Count
+            ? batch.Vectors.ToList()
+            : throw new InvalidOperationException(batch.Failure ?? "the embeddings call answered the wrong number of vectors");
+    }
+
     public async Task<PipelineEmbeddings.EmbeddingBatch> EmbedBatchAsync(
         IReadOnlyList<string> texts,
         CancellationToken cancellationToken)

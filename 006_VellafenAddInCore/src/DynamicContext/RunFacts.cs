@@ -113,23 +113,23 @@ public sealed record RunFacts(
         // non-nullable. Callers must check for null.
         if (ctx.ConceptCriteria.Count == 0) return null;
         var measurements = new Vellafen.AddIn.Core.Concepts.ConceptBuildMeasurements(
-            MeasuredMassKg: ctx.Measurements.MeasuredMassKg,
-            Material: ctx.Measurements.MeasuredMaterialName,
-            NativeToolSuccessCounts: new System.Collections.Generic.Dictionary<string, int>(
+            MassKg: ctx.Measurements.MeasuredMassKg,
+            MaterialName: ctx.Measurements.MeasuredMaterialName,
+            ToolSuccessCounts: new System.Collections.Generic.Dictionary<string, int>(
                 ctx.Ledger.NativeToolSuccessCounts, System.StringComparer.OrdinalIgnoreCase),
             BoltCircles: ctx.Measurements.MeasuredBoltCircles.Count > 0
                 ? ctx.Measurements.MeasuredBoltCircles.ToList() : null,
             BoundingBoxMm: ctx.Measurements.MeasuredBoundingBoxMm,
             SolidBodyCount: ctx.Measurements.MeasuredSolidBodyCount,
             BodyIslandCount: ctx.Measurements.MeasuredBodyIslandCount,
-            MeasuredLoneBodyNames: ctx.Measurements.MeasuredLoneBodyNames,
+            LoneBodyNames: ctx.Measurements.MeasuredLoneBodyNames,
             DensityKgPerM3: ctx.Measurements.MeasuredDensityKgPerM3,
-            MeasuredComponentCount: ctx.Measurements.MeasuredComponentCount,
+            ComponentCount: ctx.Measurements.MeasuredComponentCount,
             Grounding: ctx.Measurements.MeasuredAssemblyGrounding,
             Bodies: ctx.Measurements.MeasuredBodies,
-            MeasuredShape: ctx.Measurements.MeasuredShape,
-            Equations: ctx.Measurements.EquationReadings.Values.ToList(),
-            SavedFiles: ctx.Ledger.SavedFilesThisRun.ToList());
+            Shape: ctx.Measurements.MeasuredShape,
+            EquationReadings: ctx.Measurements.EquationReadings.Values.ToList(),
+            SavedDocuments: ctx.Ledger.SavedFilesThisRun.ToList());
         return Vellafen.AddIn.Core.Concepts.ConceptAcceptanceEvaluator.Evaluate(
             ctx.ConceptCriteria, measurements);
     }
@@ -147,17 +147,17 @@ public sealed record RunFacts(
         var completion = PlanStepCompletionEvaluator.Evaluate(ctx);
         return new RunPlanFacts(
             Kind: kind,
-            Steps: structuredSteps?.Count ?? ctx.PlanSteps.Count,
-            Complete: completion.IsComplete,
-            Incomplete: completion.IncompleteSteps,
-            Blocker: completion.PrimaryBlocker,
-            Blocked: structured?.HasBlockedStep ?? false,
-            AllStepsDone: structured?.EveryStepIsDone(ctx.Ledger.CommittedFeaturesThisRun) ?? true,
-            StepsCompleted: structuredSteps?.Count(s => s.Status is PlanStepStatus.Completed
+            StepCount: structuredSteps?.Count ?? ctx.PlanSteps.Count,
+            IsComplete: completion.IsComplete,
+            IncompleteSteps: completion.IncompleteSteps,
+            PrimaryBlocker: completion.PrimaryBlocker,
+            HasBlockedStep: structured?.HasBlockedStep ?? false,
+            AllStepsResolved: structured?.EveryStepIsDone(ctx.Ledger.CommittedFeaturesThisRun) ?? true,
+            ResolvedStepCount: structuredSteps?.Count(s => s.Status is PlanStepStatus.Completed
                                                             or PlanStepStatus.Skipped)
                               ?? completion.CompletedStepCount,
-            Working: structured != null ? PlanStepCompletionEvaluator.WorkingStepOf(structured) : null,
-            Tracked: completion.StepsAreTracked);
+            WorkingStep: structured != null ? PlanStepCompletionEvaluator.WorkingStepOf(structured) : null,
+            StepsAreTracked: completion.StepsAreTracked);
     }
 
     private static BuildEvidenceFacts DeriveEvidenceFacts(
@@ -183,14 +183,14 @@ public sealed record RunFacts(
         }
 
         return new BuildEvidenceFacts(
-            FeatureEngineInvoked: ctx.Ledger.NativeFeatureEngineInvokedThisLoop,
-            HasMacroEmit: ctx.Step.CapturedMacroEmit != null,
-            TreeChanged: ctx.Ledger.ModelChanges.Any,
-            SolidFeatures: SuccessCount(ctx, "create_boss_extrude")
+            AnyNativeToolInvoked: ctx.Ledger.NativeFeatureEngineInvokedThisLoop,
+            MacroMutatedThisRun: ctx.Step.CapturedMacroEmit != null,
+            ModelChanged: ctx.Ledger.ModelChanges.Any,
+            SolidifyingSuccessCount: SuccessCount(ctx, "create_boss_extrude")
                          + SuccessCount(ctx, "create_cut_extrude")
                          + SuccessCount(ctx, "create_revolve_boss"),
-            HolesAsCut: PlanStepCompletionEvaluator.HoleCredits(ctx),
-            AnyConsumingFeature:
+            HoleCredits: PlanStepCompletionEvaluator.HoleCredits(ctx),
+            HasCommittedBuildMutation:
                 SuccessCount(ctx, "create_boss_extrude") > 0
                 || SuccessCount(ctx, "create_cut_extrude") > 0
                 || SuccessCount(ctx, "create_revolve_boss") > 0
@@ -199,9 +199,9 @@ public sealed record RunFacts(
                 || SuccessCount(ctx, "set_material") > 0,
             nativeModifications > 0,
             structuredSteps != null && structuredSteps.Any(s => s.Status == PlanStepStatus.Completed),
-            ObservedExistingSolidBody: ctx.Ledger.ObservedExistingSolidBody,
-            ObservedEmptyDocument: ctx.Ledger.ObservedEmptyDocument,
-            NativeModifications: nativeModifications,
+            ExistingSolidBodyObserved: ctx.Ledger.ObservedExistingSolidBody,
+            EmptyDocumentObserved: ctx.Ledger.ObservedEmptyDocument,
+            VerifiableMutationSuccessCount: nativeModifications,
             DroppedPastTheRoundCap: ctx.Ledger.DroppedPastTheRoundCap.Distinct(StringComparer.OrdinalIgnoreCase).ToList());
     }
 

@@ -24,15 +24,15 @@ internal static class SaveBlocks
         return BuildDocument.Named(document).NamesTheSameDocumentAs(new BuildDocument(entry.Path, entry.Title));
     }
 
-    internal static Vellafen.FeatureEngine.HostFindingKind Finding(SaveBlock block)
+    internal static HostFindingKind Finding(SaveBlock block)
     {
         // Any block not listed, including values added later, reports as unreported.
         return block switch
         {
-            SaveBlock.StartUnknown => Vellafen.FeatureEngine.HostFindingKinds.NotSavedStartUnknown,
-            SaveBlock.EarlierChanges => Vellafen.FeatureEngine.HostFindingKinds.NotSavedEarlierChanges,
-            SaveBlock.MayHoldEarlierChanges => Vellafen.FeatureEngine.HostFindingKinds.NotSavedMayHoldEarlierChanges,
-            _ => Vellafen.FeatureEngine.HostFindingKinds.NotSavedUnreported,
+            SaveBlock.StartUnknown => HostFindingKinds.NotSavedStartUnknown,
+            SaveBlock.EarlierChanges => HostFindingKinds.NotSavedEarlierChanges,
+            SaveBlock.MayHoldEarlierChanges => HostFindingKinds.NotSavedMayHoldEarlierChanges,
+            _ => HostFindingKinds.NotSavedUnreported,
         };
     }
 

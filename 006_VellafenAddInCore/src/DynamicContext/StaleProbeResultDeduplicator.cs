@@ -98,8 +98,8 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
             // Gate tool names match ignoring case; tool names as keys are compared ordinally
             // elsewhere.
-            HashSet<string>? awaited = probesAGateIsWaitingOn is { Count: > 0 }
-                ? new HashSet<string>(probesAGateIsWaitingOn, StringComparer.OrdinalIgnoreCase)
+            IReadOnlySet<string>? awaited = probesAGateIsWaitingOn is { Count: > 0 }
+                ? new HashSet<string>(probesAGateIsWaitingOn, StringComparer.OrdinalIgnoreCase).ToReadOnlySet()
                 : null;
 
             // Keys are the tool name plus the full payload, so the set compares payloads character

@@ -98,11 +98,11 @@ namespace Vellafen.AddIn.Core.DynamicContext
             var alreadyNamed = CallsNamedIn(conversation);
             var reads = new List<Read>();
 
-            // Only an assistant message immediately followed by a tool message is a call and its
-            // results; the bound stops one short so index + 1 is valid.
+            // Only an assistant message immediately followed by the user message that carries the
+            // tool results is a call and its results; the bound stops one short so index + 1 is valid.
             for (var index = 0; index < conversation.Count - 1; index++)
             {
-                if (conversation[index].Role != ModelRole.Assistant || conversation[index + 1].Role != ModelRole.Tool)
+                if (conversation[index].Role != ModelRole.Assistant || conversation[index + 1].Role != ModelRole.User)
                 {
                     continue;
                 }

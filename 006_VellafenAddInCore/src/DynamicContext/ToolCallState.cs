@@ -112,7 +112,7 @@ internal static class ToolCallReceipt {
         // the record carries no outcome.
         var outcome = batch.HasValue || featureName is not null || sources is not null || screenshotKey is not null
             ? new ToolOutcome(batch?.TotalAttempted, batch?.Succeeded, featureName, Verification: null,
-                Notes: ToolOutcomeNotes.None, Sources: sources, ScreenshotKey: screenshotKey)
+                Notes: ToolOutcomeNotes.None, Sources: sources, Screenshot: screenshotKey)
             : null;
 
         return new ExecutedReceipt(outcome, VerificationEvidenceFactory.TryReadMutationReceipt(root)?.MutationId);

@@ -36,7 +36,7 @@ public static class ToolFailureCodes
         new(gateKind != null && BlockCodes.Contains(gateKind) ? gateKind : RunnerBlocked, null);
 
     /// <summary>A tool's own failure; an unknown error type becomes the generic <c>ERROR</c>.</summary>
-    public static ToolFailure Failed(string? errorType) =>
+    public static ToolFailure Failed(string? errorType = null) =>
         new(errorType != null && FailureCodes.Contains(errorType) ? errorType : "ERROR", null);
 
     /// <summary>A failure carrying one counted parameter.</summary>

@@ -170,7 +170,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         }
 
         /// <summary>Typed read of a boolean tool-input field, tolerating model input quirks.</summary>
-        public static bool GetBool(IReadOnlyDictionary<string, object> input, string key, bool defaultValue)
+        public static bool GetBool(IReadOnlyDictionary<string, object> input, string key, bool defaultValue = false)
         {
             if (input == null || !input.TryGetValue(key, out var value))
             {

@@ -910,9 +910,9 @@ internal static class UpdatePlanTool
         if (!item.TryGetProperty("spec", out var element) || element.ValueKind != JsonValueKind.Object)
             return null;
 
-        var target = ReadSpecString(element, "targetPlaneOrFace");
+        var target = ReadSpecString(element, "plane");
         var dimensions = ReadSpecNumbers(element, "dimensionsMm");
-        var extents = ReadSpecNumbers(element, "extentsMm");
+        var extents = ReadSpecNumbers(element, "boundsMm");
 
         // Instances reuse the id reader, so 3 and "3" are both accepted. Zero or a negative count
         // means unset.

@@ -123,9 +123,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 toolName: toolName,
                 claimedSuccess: true,
                 targetDocument: null,
-                targetConfiguration: null,
                 componentPath: null,
-                sessionBaselineId: null,
                 expectedFeatureName: root.TryGetProperty("featureName", out var nameElement)
                     && nameElement.ValueKind == JsonValueKind.String
                         ? nameElement.GetString()
@@ -362,14 +360,14 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     return One(CrossDocumentEvidence(mutation, toolName, root, readDocument));
                 }
 
-                if (BuildControlLoop.BuildControlLoop.IsHierarchyVerificationProbe(toolName))
+                if (BuildControlLoop.IsHierarchyVerificationProbe(toolName))
                 {
                     return One(CreateHierarchyProbeEvidence(ctx, toolName, root, mutation));
                 }
 
                 // A tool that is neither a hierarchy probe nor a structural probe contributes no
                 // evidence at all.
-                if (!BuildControlLoop.BuildControlLoop.IsStructuralVerificationProbe(toolName))
+                if (!BuildControlLoop.IsStructuralVerificationProbe(toolName))
                 {
                     return Array.Empty<VerificationEvidence>();
                 }
@@ -493,7 +491,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             // Did the *instrument* witness this scope, and can its rows be read at all? A part's
             // tree cannot see a component's features, and its absence is no verdict on them — so
             // a wrong instrument is a failed probe, not a "not corroborated".
-            var instrumentIsRight = BuildControlLoop.BuildControlLoop.PostMutationVerificationContract
+            var instrumentIsRight = BuildControlLoop.PostMutationVerificationContract
                 .HierarchyProbeCorroborates(toolName, mutation, ctx.DocType)
                 && KnowsHowToReadRowsOf(toolName);
 
@@ -642,7 +640,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         {
             // The first listed probe for this mutation and document type is the one named in the
             // advice.
-            var rightProbe = BuildControlLoop.BuildControlLoop.PostMutationVerificationContract
+            var rightProbe = BuildControlLoop.PostMutationVerificationContract
                 .HierarchyProbesFor(mutation, ctx.DocType)[0];
             return toolName + " does not list what " + mutation.ToolName
                 + " changed, so nothing it returns can confirm or contradict this mutation. Run " + rightProbe + ".";

@@ -14,6 +14,9 @@ public sealed record UnsavedDocument(string Title, string? Path, string? HeldBy 
     public string Label => HeldBy is null
         ? WorkNotOnDisk.LabelOf(Title, Path)
         : $"{WorkNotOnDisk.LabelOf(Title, Path)} (in {HeldBy})";
+
+    /// <summary>Whether it is listed for unsaved work of its own, not only for being held by an unsaved document.</summary>
+    public bool HoldsItsOwnChanges => HeldBy is null;
 }
 
 /// <summary>What one open document's save state read as, free of SolidWorks.</summary>

@@ -582,7 +582,7 @@ public sealed class PluginUpdateService
         {
             try
             {
-                using var key = Registry.LocalMachine.OpenSubKey(
+                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                     $@"SOFTWARE\SolidWorks\SOLIDWORKS {year}\Setup");
                 if (key?.GetValue("SolidWorks Folder") is not string folder || string.IsNullOrWhiteSpace(folder))
                     continue;

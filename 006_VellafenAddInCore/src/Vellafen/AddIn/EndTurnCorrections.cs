@@ -80,22 +80,22 @@ namespace Vellafen.AddIn
         /// <summary>
         /// Asks the nudge arbiter for a correction; when it is not granted, the turn ends.
         /// </summary>
-        public GateOutcome AskFor(string nudgeName, NudgeIntent intent, Func<string> userText,
-            int lifetimeMaxFires, Func<string> subject, Action? onBought = null)
+        public GateOutcome AskFor(string nudgeName, NudgeIntent intent, Func<string> different,
+            int extraPerNudgeCallCap, Func<string> reason, Action? onBought = null)
             => GateOutcome.Nudge(new EndTurnNudge(
-                new NudgeBid.FromText(nudgeName, intent, userText, lifetimeMaxFires),
-                subject,
+                new NudgeBid.FromText(nudgeName, intent, different, extraPerNudgeCallCap),
+                reason,
                 WhenUnbought: () => Refused(nudgeName),
                 onBought));
 
         /// <summary>An ask whose prose lives on the nudge's own <see cref="IEndTurnNudge"/>.</summary>
-        public GateOutcome AskConfigured(string nudgeName, Func<string> subject,
-            Func<GateOutcome>? whenUnbought = null, Action? onBought = null)
+        public GateOutcome AskConfigured(string nudgeName, Func<string> reason,
+            Func<GateOutcome>? exitToAnswer = null, Action? onAccepted = null)
             => GateOutcome.Nudge(new EndTurnNudge(
                 new NudgeBid.FromConfig(nudgeName),
-                subject,
-                whenUnbought ?? (() => Refused(nudgeName)),
-                onBought));
+                reason,
+                exitToAnswer ?? (() => Refused(nudgeName)),
+                onAccepted));
 
         /// <summary>What an ask that lost its contest (or exhausted its lifetime) collapses to.</summary>
         private GateOutcome Refused(string nudgeName)

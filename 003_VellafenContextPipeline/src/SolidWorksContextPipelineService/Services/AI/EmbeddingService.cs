@@ -89,6 +89,21 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.AI
             return allResults;
         }
 
+        /// <summary>
+        /// Generates embeddings for multiple text chunks as one outcome; a failure is returned, not thrown.
+        /// </summary>
+        public async Task<EmbeddingBatch> EmbedBatchAsync(IReadOnlyList<string> texts, CancellationToken cancellationToken)
+        {
+            try
+            {
+                return EmbeddingBatch.Of(await EmbedBatchAsync((IEnumerable<string>)texts).ConfigureAwait(false));
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                return EmbeddingBatch.Failed(ex.Message);
+            }
+        }
+
         private async Task<List<float[]>> EmbedWithRetryAsync(IReadOnlyList<string> texts)
         {
             Exception? lastException = null;

@@ -14,4 +14,10 @@ public interface IEmbeddingService
     /// Bulk embedding.
     /// </summary>
     Task<List<float[]>> EmbedBatchAsync(IEnumerable<string> texts);
+
+    /// <summary>
+    /// Bulk embedding as one outcome: a vector per text in input order, or the failure that ended
+    /// the batch. Throws only on cancellation.
+    /// </summary>
+    Task<EmbeddingBatch> EmbedBatchAsync(IReadOnlyList<string> texts, CancellationToken cancellationToken);
 }
