@@ -8,7 +8,7 @@ namespace Vellafen.Drawings.Contracts;
 /// </summary>
 public static class Supplied
 {
-    public static string? Text(string? value) =>
+    public static string? Text(this string? value) =>
         string.IsNullOrWhiteSpace(value) ? null : value;
 
     /// <summary>

@@ -362,7 +362,7 @@ public static class AnnotationWriter {
 
 		ITableAnnotation? titleBlockTable = null;
 		try {
-			var sheetView = DrawingViewWalk.SheetView(drawing, warnings: null);
+			var sheetView = DrawingViewWalk.SheetView(drawing, diagnostics: null);
 			if (sheetView?.GetTableAnnotations() is object[] tables) {
 				foreach (var raw in tables) {
 					if (raw is ITableAnnotation candidate
@@ -532,8 +532,8 @@ public static class AnnotationWriter {
 
 		var available = SheetFormatCells.MergeStackedEmptyCells(SheetFormatCells.ReconstructEmptyCells(
 				horizontalSegments, verticalSegments, taken,
-				edgeTolerance: 0.008, rectangleTolerance: 0.004,
-				segmentsPerCell: 3)
+				minCellW: 0.008, minCellH: 0.004,
+				minEdges: 3)
 			.Where(c => c.CenterX >= minLeft
 				&& c.CenterY >= bandBottom
 				&& c.CenterY <= bandCeiling)
@@ -586,7 +586,7 @@ public static class AnnotationWriter {
 		IModelDoc2 drawingModelDoc, IDrawingDoc drawing, List<string> warnings) {
 		var taken = new List<double[]>();
 		try {
-			var sheetView = DrawingViewWalk.SheetView(drawing, warnings: null);
+			var sheetView = DrawingViewWalk.SheetView(drawing, diagnostics: null);
 			if (sheetView?.GetNotes() is object[] notes) {
 				foreach (var raw in notes) {
 					// The extent's first three and last three values are opposite corners. They

@@ -201,8 +201,7 @@ namespace Vellafen.Drawings.Execution
                     // always leaves it false. An empty path counts as not existing, but Classify
                     // reports Missing only for a .sldprt or .sldasm path, so an unread path falls
                     // through to the later checks.
-                    facts.FileExists = facts.Path.Length > 0 && !missingParts.Holds(facts.Path);
-                    switch (Classify(facts))
+                    switch (Classify(facts with { FileExists = facts.Path.Length > 0 && !missingParts.Holds(facts.Path) }))
                     {
                         case ComponentDisposition.Missing:
                             LeaveOut(result, facts.Path, ComponentDisposition.Missing);

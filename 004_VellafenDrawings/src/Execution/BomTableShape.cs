@@ -160,7 +160,7 @@ internal sealed record BomTableShape(
 		=> new(
 			ParseBomType(plan.BomType, swBomType_e.swBomType_PartsOnly),
 			ParseNumbering(plan.Numbering),
-			plan.DetailedCutList,
+			plan.DetailedCutList ?? false,
 			NoColumns);
 
 	/// <summary>

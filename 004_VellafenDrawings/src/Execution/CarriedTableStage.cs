@@ -40,7 +40,7 @@ internal static class CarriedTableStage
         catch (Exception ex)
         {
             // Losing one table must not cost the sheet its views and its balloons.
-            run.Skip(warning: true,
+            run.Skip(required: true,
                 $"the tables of {carried.Reference}: they could not be checked on the sheet " +
                 $"({ex.GetType().Name}: {ex.Message}) — compare the sheet with {carried.Reference} before releasing");
         }
@@ -239,7 +239,7 @@ internal static class CarriedTableStage
         // A shortfall in blank rows is reported as a skip that is not a warning, and the table is
         // still counted as placed.
         if (added.Missing != null)
-            run.Skip(warning: false, $"the blank rows of {reference}'s revision table: {added.Missing}");
+            run.Skip(required: false, $"the blank rows of {reference}'s revision table: {added.Missing}");
 
         return null;
     }

@@ -27,15 +27,15 @@ public sealed record ConfigurationUse(
         get
         {
             // Every merged configuration is redrawn, even the one the part opens in. ["A","B"]
-            // yields two entries, both with Redraw true.
+            // yields two entries, both with InTheFileName true.
             if (Used.Count > 1)
-                return Used.Select(name => new DrawnConfiguration(name, Redraw: true)).ToList();
+                return Used.Select(name => new DrawnConfiguration(name, InTheFileName: true)).ToList();
 
             // One name that matches OpensIn under ConfigurationNames.Same gives an empty list, the
             // same as no names at all. So ["A"] opening in "A" draws nothing extra, while ["B"]
-            // opening in "A" yields B with Redraw false.
+            // opening in "A" yields B with InTheFileName false.
             return Used is [var only] && !ConfigurationNames.Same(only, OpensIn)
-                ? [new DrawnConfiguration(only, Redraw: false)]
+                ? [new DrawnConfiguration(only, InTheFileName: false)]
                 : [];
         }
     }

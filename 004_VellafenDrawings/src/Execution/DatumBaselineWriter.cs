@@ -75,7 +75,7 @@ namespace Vellafen.Drawings.Execution
                     continue;
                 }
                 double[] box = AnnotationTextBoxReader.SheetMetreBox(
-                    annotation, position, display: null);
+                    annotation, position, displayDimension: null);
                 // A box that cannot be measured is skipped and not counted; only boxes known to
                 // fall outside the drawable area are moved.
                 if (box is null || box.Length < 4 || RectGeometry.Contains(drawable, box))
@@ -263,7 +263,7 @@ namespace Vellafen.Drawings.Execution
                     drawingModelDoc.ClearSelection2(true);
                     if (!ViewCircularEdgeSelector.SelectCircularEdgeAt(
                             view, hole.DiameterMm, hole.Position,
-                            frame.HorizontalAxis, frame.VerticalAxis, initialOnly: false))
+                            frame.HorizontalAxis, frame.VerticalAxis, append: false))
                     {
                         return false;
                     }
@@ -274,7 +274,7 @@ namespace Vellafen.Drawings.Execution
                     int toBaseline = isHorizontal ? frame.VerticalAxis : frame.HorizontalAxis;
                     int alongBaseline = isHorizontal ? frame.HorizontalAxis : frame.VerticalAxis;
                     if (ViewCircularEdgeSelector.SelectDatumEdge(
-                            view, toBaseline, alongBaseline, initialOnly: true) == 0)
+                            view, toBaseline, alongBaseline, append: true) == 0)
                     {
                         return false;
                     }

@@ -153,7 +153,7 @@ namespace Vellafen.Drawings.Execution
                 tag, DrawingViewAnnotations.Outline(host.View), drawableArea, occupancy, DrawingLayoutConstants.MaxLeaderMetres);
 
             // Other settle outcomes are accepted without a warning.
-            if (settled.Outcome is AnnotationSettler.Result.BlockingOverlap or AnnotationSettler.Result.HardOversize)
+            if (settled.Outcome is AnnotationSettler.Result.NoFreeSlot or AnnotationSettler.Result.MoveRejected)
             {
                 warnings.Add(
                     $"datum scheme: datum {label} in {host.ViewId} prints over another annotation and could " +

@@ -275,11 +275,11 @@ internal static class DefaultSheetFill
             }
             DrawingViewStage.ApplyScale(view, scale, plannedId, warnings);
         }
-        // Frozen at the raised scale with burying checks off; whether the result is acceptable is
-        // decided by the fresh measurement that follows.
+        // Frozen at the raised scale, with no scale ladder to step it back down; whether the result
+        // is acceptable is decided by the fresh measurement that follows.
         DrawingPlacementStage.FreezeBasePlacement(
             ctx, viewsByPlannedId, executedSteps, raise.Scale, warnings,
-            annotationReserveMetres, keepOuts, assertNothingBurying: false,
+            annotationReserveMetres, keepOuts, allowScaleLadder: false, lockedIds: new HashSet<string>(),
             drawableArea: drawableArea);
         return StandsClear(viewsByPlannedId, drawableArea, keepOuts);
     }

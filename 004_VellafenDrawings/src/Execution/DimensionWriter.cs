@@ -247,7 +247,7 @@ public static class DimensionWriter
         drawingModelDoc.ClearSelection2(true);
 
         if (!drawingModelDoc.Extension.SelectByID2(
-                viewName, "DRAWINGVIEW", 0, 0, 0, Append: false, Mark: 0, Callout: null, SelectOption: 0))
+                viewName, "DRAWINGVIEW", 0, 0, 0, append: false, mark: 0, callout: null, option: 0))
         {
             skippedOptional.Add($"dimensions for '{target.ViewId}': could not select view '{viewName}'");
             return null;
@@ -2215,12 +2215,12 @@ public static class DimensionWriter
             IsHoleCallout = isHoleCallout,
             AttachmentKey = attachment.Key,
             LocatesASketchLine = attachment.LocatesASketchLine,
+            HoleFeature = isHoleCallout ? AttachedHoleWizard(annotation) : null,
+            // Only angular dimensions get an angle-visibility verdict. All other types leave it null.
+            ShowsItsAngle = type == "angular" && value is double degrees
+                ? ShowsTheAngle(annotation, degrees, modelToSheet)
+                : null,
         };
-        candidate.HoleFeature = isHoleCallout ? AttachedHoleWizard(annotation) : null;
-        // Only angular dimensions get an angle-visibility verdict. All other types leave it null.
-        candidate.ShowsItsAngle = type == "angular" && value is double degrees
-            ? ShowsTheAngle(annotation, degrees, modelToSheet)
-            : null;
         return candidate;
     }
 

@@ -161,7 +161,7 @@ public static class DrawableAreaResolver
         // caller-supplied boxes go through the filter.
         if (LearnedOrStockBand(stockFormat, sizeToken, plan) is { } issued) return issued;
         var own = NoteLayoutRepair.FilterBandBoxes(
-            formatNoteBoxesNormalized ?? [], SheetFormatCatalog.SafeArea(sizeToken), borderMarginFraction: 0.4);
+            formatNoteBoxesNormalized ?? [], SheetFormatCatalog.SafeArea(sizeToken), bandTopNormalized: 0.4);
         return MeasuredBand(own, sizeToken);
     }
 
@@ -178,7 +178,7 @@ public static class DrawableAreaResolver
         => bandBoxes is not { Count: > 0 }
             ? null
             : NoteLayoutRepair.MeasureFormatContentBand(
-                bandBoxes, SheetFormatCatalog.SafeArea(sizeToken), borderMarginFraction: 0.4);
+                bandBoxes, SheetFormatCatalog.SafeArea(sizeToken), bandTopNormalized: 0.4);
 
     /// <summary>
     /// The STOCK format's dimensioning safe area — the one place the generation path
@@ -243,6 +243,6 @@ public static class DrawableAreaResolver
         // A title-block band is a sheet-area artifact: a band centroid still outside the safe
         // area after repair is a witness, not content.
         return NoteLayoutRepair.FilterBandBoxes(
-            raw, SheetFormatCatalog.SafeArea(sizeToken), borderMarginFraction: 0.4);
+            raw, SheetFormatCatalog.SafeArea(sizeToken), bandTopNormalized: 0.4);
     }
 }

@@ -67,7 +67,7 @@ public static class DrawingDimensionEditOps
     /// </summary>
     public static DrawingEditResult SetTolerance(
         IModelDoc2 drawingModelDoc, IDisplayDimension display, string dimensionLabel,
-        string? toleranceKind, double? minMm, double? maxMm, int? precision)
+        string? toleranceKind, double? minMm, double? maxMm, int? precision = null)
     {
         // An unknown kind is refused before anything is selected or written.
         if (DrawingDimensionToleranceKinds.ToSolidWorks(toleranceKind) is not { } toleranceType)

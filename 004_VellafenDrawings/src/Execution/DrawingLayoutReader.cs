@@ -591,6 +591,8 @@ public sealed class DrawingLayoutReader
         // Runs last because it unions the dimensions, notes and symbols gathered above into each
         // view's outline.
         ComputeAnnotatedOutlines(snapshot);
+        // The findings are read off everything gathered above, outlines included.
+        snapshot.Issues.AddRange(LayoutIssueDetector.Detect(snapshot, plan));
         return snapshot;
     }
 
@@ -614,22 +616,22 @@ public sealed class DrawingLayoutReader
         }
         int? decimalDisplay = Preference(extension, swUserPreferenceIntegerValue_e.swUnitsLinearDecimalDisplay, diagnostics);
         int? unitSystem = Preference(extension, swUserPreferenceIntegerValue_e.swUnitSystem, diagnostics);
-        var units = new DocumentUnitState
-        {
-            LinearDecimals = Preference(extension, swUserPreferenceIntegerValue_e.swUnitsLinearDecimalPlaces, diagnostics),
-            LinearDimensionDecimals = DimensionDecimals.OfTheDocument(doc, swUserPreferenceOption_e.swDetailingLinearDimension)
-        };
         // Trailing-zero display is read through DimensionDecimals, not Preference, so a failure
         // there adds no diagnostic from this method.
         swDetailingDimTrailingZero_e? trailingZeros = DimensionDecimals.TrailingZerosOf(doc);
-        units.TrailingZeros = trailingZeros?.ToString();
-        units.AngularDecimals = Preference(extension, swUserPreferenceIntegerValue_e.swUnitsAngularDecimalPlaces, diagnostics);
-        units.UnitSystem = unitSystem is { } system ? SwEnumNames.Of<swUnitSystem_e>(system) : null;
-        // Null when the decimal-display preference is unreadable or negative. Any readable value
-        // other than the fraction constant reports false.
-        units.UsesFractions = decimalDisplay is { } display ? display == (int)swFractionDisplay_e.swFRACTION : null;
-        units.FractionDenominator = Preference(extension, swUserPreferenceIntegerValue_e.swUnitsLinearFractionDenominator, diagnostics);
-        units.DualDimensions = DualDimensionDisplay.Read(doc);
+        var units = new DocumentUnitState
+        {
+            LinearDecimals = Preference(extension, swUserPreferenceIntegerValue_e.swUnitsLinearDecimalPlaces, diagnostics),
+            LinearDimensionDecimals = DimensionDecimals.OfTheDocument(doc, swUserPreferenceOption_e.swDetailingLinearDimension),
+            TrailingZeros = trailingZeros?.ToString(),
+            AngularDecimals = Preference(extension, swUserPreferenceIntegerValue_e.swUnitsAngularDecimalPlaces, diagnostics),
+            UnitSystem = unitSystem is { } system ? SwEnumNames.Of<swUnitSystem_e>(system) : null,
+            // Null when the decimal-display preference is unreadable or negative. Any readable value
+            // other than the fraction constant reports false.
+            UsesFractions = decimalDisplay is { } display ? display == (int)swFractionDisplay_e.swFRACTION : null,
+            FractionDenominator = Preference(extension, swUserPreferenceIntegerValue_e.swUnitsLinearFractionDenominator, diagnostics),
+            DualDimensions = DualDimensionDisplay.Read(doc),
+        };
         return units;
     }
 

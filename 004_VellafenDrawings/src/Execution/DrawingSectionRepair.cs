@@ -101,12 +101,12 @@ internal static class DrawingSectionRepair
                     swApp,
                     drawingModelDoc,
                     drawing,
-                    sectionName: anchor.SectionName,
-                    parentName: anchor.ParentName,
+                    sectionViewName: anchor.SectionName,
+                    parentViewName: anchor.ParentName,
                     sheetW,
                     sheetH,
                     warnings,
-                    measureDepthOverride: offsetMetres);
+                    offsetMetres: offsetMetres);
                 // A failed re-cut leaves the old section and its planned-id mapping untouched.
                 if (!recut.Success)
                 {
@@ -349,12 +349,12 @@ internal static class DrawingSectionRepair
                     swApp,
                     drawingModelDoc,
                     drawing,
-                    sectionName: detachedName,
-                    parentName: parentName,
+                    sectionViewName: detachedName,
+                    parentViewName: parentName,
                     sheetW,
                     sheetH,
                     warnings,
-                    measureDepthOverride: offsetMetresScaled);
+                    offsetMetres: offsetMetresScaled);
 
                 // Keep the dependency index aligned with the drawing: the replaced section's
                 // planned id must follow the recreation, or later passes address the deleted

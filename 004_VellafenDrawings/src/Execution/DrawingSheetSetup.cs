@@ -192,8 +192,8 @@ public static class DrawingSheetSetup
     public static bool AttachFormat(
         IDrawingDoc drawing, string sizeToken, FamilyPaperSize sheetSize,
         double scaleDecimal, string projection,
-        string? copiedFormatPath, List<string> warnings, string templateSource,
-        Action<string> onCopied)
+        string? copiedFormatPath, List<string> warnings, string? templateSource = null,
+        Action<string>? onCopied = null)
     {
         // The callback is checked before any work so that a null is rejected even when no copied
         // format is supplied.

@@ -15,7 +15,7 @@ internal static class DrawingViewEditOps
     public static DrawingEditResult MoveView(ISldWorks swApp, IModelDoc2 doc, IDrawingDoc drawing,
         DrawingEditRequest request, double sheetW, double sheetH)
     {
-        var name = Text(request.ViewName);
+        var name = Supplied.Text(request.ViewName);
         var target = Point(request.Center);
         if (name is null || target is null)
             return DrawingEditResult.Fail("move_drawing_view needs the view's name and a center");
@@ -222,7 +222,7 @@ internal static class DrawingViewEditOps
         // The gap between the box centre and the anchor explains why a centred target can still
         // overhang: the anchor need not be the box centre.
         var offset = new[] { RectGeometry.CentreX(box) - anchor[0], RectGeometry.CentreY(box) - anchor[1] };
-        return $"view '{name}' was not moved: with its anchor at {QueryText.Point(target)} its box would be {QueryText.Box(Qa.SheetBox.Of(moved))}, off the {QueryText.Size(sheetW, sheetH)} paper; the box centre sits {QueryText.Point(offset)} " +
+        return $"view '{name}' was not moved: with its anchor at {QueryText.Point(target)} its box would be {QueryText.Box(Qa::SheetBox.Of(moved))}, off the {QueryText.Size(sheetW, sheetH)} paper; the box centre sits {QueryText.Point(offset)} " +
                "from the anchor";
     }
 

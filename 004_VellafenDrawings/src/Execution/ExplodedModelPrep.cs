@@ -152,7 +152,7 @@ public static class ExplodedModelPrep
         // The callback fires only once consent and the rechecked need have both passed,
         // immediately before anything is laid out or moved.
         exploding?.Invoke();
-        var layout = ExplodeLayoutPlanner.Plan(ready.Components.Candidates);
+        var layout = ExplodeLayoutPlanner.Plan(ready.Components.Candidates, null, null);
         var result = ExplodedViewBuilder.Build(
             ready.Assembly,
             new ExplodedViewBuildRequest(
@@ -242,12 +242,12 @@ public static class ExplodedModelPrep
                 ? new AssemblySaveNeed.Consent(ready.AssemblyPath)
                 : new AssemblySaveNeed.Unsaved(ready.AssemblyPath, new UnsavedInAssembly(
                     opened,
-                    [.. unsaved.Select(component => component.Label)])
+                    [.. unsaved.Select(component => component.Label)]))
                 {
                     PartsOfEachUnsaved = [.. (opened ? new[] { ready.Assembly } : Array.Empty<IModelDoc2>())
                         .Concat(unsaved.Select(component => component.Document))
                         .Select(OpenDocuments.ComponentPathsOf)],
-                });
+                };
         }
         catch (Exception e)
         {

@@ -41,7 +41,7 @@ internal static class FlatConfigurationView
         if (drawn.Count == 0)
             return new FlatPatternAttempt(null, flat,
                 $"SolidWorks drew no top, front or right view of the part's own flat configuration '{flat}'",
-                Resolved: true);
+                WorthRetrying: true);
 
         DrawingRebuild.After(drawingModelDoc,
             $"the part's own flat configuration '{flat}' was drawn",

@@ -105,7 +105,7 @@ internal static class HoleTableWriter
             // A null result, or a call that threw inside ComRead, becomes a refusal that carries
             // the failure's description instead of an exception.
             return inserted.Value is { } table
-                ? new HoleTableInsert(table, Problem: null)
+                ? new HoleTableInsert(table, Missing: null)
                 : HoleTableInsert.Refused("InsertHoleTable2 gave no table (" + inserted.Describe() + ")");
         }
         finally

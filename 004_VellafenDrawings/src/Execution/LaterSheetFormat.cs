@@ -58,12 +58,12 @@ internal sealed class LaterSheetFormat : IDisposable
       // A sheet that follows a reference sheet takes the first sheet's saved format; any other
       // takes SolidWorks's choice.
       return DrawingSheetSetup.AttachFormat(drawing, sheet.Size, size, scale, projection,
-          format: sheet.FollowsReferenceSheet is null ? null : _firstSheets,
-          warnings, onSaved: null, onCopied: NotTheReferences);
+          copiedFormatPath: sheet.FollowsReferenceSheet is null ? null : _firstSheets,
+          warnings, templateSource: null, onCopied: NotTheReferences);
     }
 
     return DrawingSheetSetup.AttachFormat(drawing, sheet.Size, size, scale, projection, file, warnings,
-        onSaved: null, onCopied: onCopied);
+        templateSource: null, onCopied: onCopied);
   }
 
   /// <summary>Ignores copies: the first sheet's saved format is deleted on <see cref="Dispose"/>, not by the caller.</summary>

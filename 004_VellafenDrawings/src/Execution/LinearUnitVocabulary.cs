@@ -90,11 +90,11 @@ public static class LinearUnitVocabulary
     // The FeatureEngine unit a kind measures in. FeetInches measures in feet.
     public static LinearUnit? Measured(LinearUnitKind kind) => kind switch
     {
-        LinearUnitKind.Inches => LinearUnit.Inch,
-        LinearUnitKind.Millimetres => LinearUnit.Millimetre,
-        LinearUnitKind.Centimetres => LinearUnit.Centimetre,
-        LinearUnitKind.Metres => LinearUnit.Metre,
-        LinearUnitKind.Feet or LinearUnitKind.FeetInches => LinearUnit.Foot,
+        LinearUnitKind.Inches => LinearUnit.Inches,
+        LinearUnitKind.Millimetres => LinearUnit.Millimeters,
+        LinearUnitKind.Centimetres => LinearUnit.Centimeters,
+        LinearUnitKind.Metres => LinearUnit.Meters,
+        LinearUnitKind.Feet or LinearUnitKind.FeetInches => LinearUnit.Feet,
         _ => null
     };
 

@@ -149,7 +149,7 @@ public static class NoteLayoutRepair
                 var rebuiltBox = NoteBox(left, floorY, columnWidth, height);
                 placedBoxes.Add(rebuiltBox);
                 columnBoxes.Add(rebuiltBox);
-                issues.Add($"note '{DrawingText.FirstLine(note.Text, maxChars: 32)}' overlapped the title-block/format content at ({x:0.00}, {y:0.00}) — packed into the notes column beside the title block");
+                issues.Add($"note '{DrawingText.FirstLine(note.Text, max: 32)}' overlapped the title-block/format content at ({x:0.00}, {y:0.00}) — packed into the notes column beside the title block");
                 columnTop = left - NotesAreaGapX; // next note goes to the left in this same row
                 continue;
             }
@@ -174,7 +174,7 @@ public static class NoteLayoutRepair
                 // This is re-checked because the attempt limit or the bottom clamp can leave the
                 // note still overlapping.
                 var stillOverlapping = placedBoxes.Any(p => RectGeometry.Intersect(NoteBox(nx, ny, columnWidth, height), p));
-                var label = DrawingText.FirstLine(note.Text, maxChars: 32);
+                var label = DrawingText.FirstLine(note.Text, max: 32);
                 if (stillOverlapping && stackedBelow)
                     issues.Add($"note '{label}' shares its anchor with a note already placed and the safe area has no room below it — the two print on top of each other unless one is moved");
                 else if (stackedBelow)

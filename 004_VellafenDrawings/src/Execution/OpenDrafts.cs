@@ -20,7 +20,7 @@ public static class OpenDrafts
     /// </summary>
     public static IReadOnlySet<string> Of(string modelPath) => VellafenDrawingNames.Family(modelPath)
         .Prepend(VellafenDrawingNames.NamedLikeTheModel(modelPath))
-        .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        .ToHashSet(StringComparer.OrdinalIgnoreCase).ToReadOnlySet();
 
     /// <summary>Whether an open draft of this model holds work that has not been saved.</summary>
     public static DrawingHeldOpen.WithUnsavedChanges? HeldWithUnsavedChanges(ISldWorks swApp, string modelPath)

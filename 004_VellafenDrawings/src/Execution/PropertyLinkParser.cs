@@ -82,6 +82,7 @@ public static class PropertyLinkParser
         !string.IsNullOrEmpty(rawNoteText)
         && AnyKindOfLink
             .Matches(rawNoteText)
+            .Cast<Match>()
             .Any(link => Names(link.Groups["name"].Value, propertyName));
 
     /// <summary>The property named before the <c>@</c> of a raw note's link, or null where there is none.</summary>
@@ -215,7 +216,7 @@ public static class PropertyLinkParser
 
     /// <summary>Everything but a note's literal part: its property links, formatting codes and component scoping, in order.</summary>
     public static string LinksOnly(string? rawNoteText) =>
-        string.Concat(LinkSyntax.Matches(rawNoteText ?? "").Select(match => match.Value));
+        string.Concat(LinkSyntax.Matches(rawNoteText ?? "").Cast<Match>().Select(match => match.Value));
 
     /// <summary>Whether the resolved note shows exactly its literal words and nothing else.</summary>
     public static bool RendersOnlyItsLiteralWords(string? rawNoteText, string? resolvedNoteText) =>

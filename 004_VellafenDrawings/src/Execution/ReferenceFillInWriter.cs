@@ -145,7 +145,7 @@ public static class ReferenceFillInWriter
         var cells = titleBlock is null ? [] : ComRead.Attempt("ITitleBlock.GetNotes",
             () => titleBlock.GetNotes() as object[]).Value ?? [];
         return cells.OfType<SW.INote>().Select(SheetNoteReader.NameOf).OfType<string>()
-            .ToHashSet(StringComparer.Ordinal);
+            .ToHashSet(StringComparer.Ordinal).ToReadOnlySet();
     }
 
     /// <summary>Still wears the reference's own value.</summary>

@@ -291,7 +291,7 @@ public static class ReferenceFillIns
     /// </summary>
     private static bool IsAUnitOfMeasure(string words)
     {
-        return MassDisplay.NormalizeUnit(words) is not null || LinearUnitVocabulary.Canonical(words) != LinearUnits.Unrecognized;
+        return MassDisplay.NormalizeUnit(words) is not null || LinearUnitVocabulary.Canonical(words) != LinearUnitKind.Unknown;
     }
 
     /// <summary>

@@ -259,7 +259,7 @@ internal static class ReferencePlacementHold
     {
         // The boxes are copied so that seating one shift's candidate leaves the shared cluster
         // dictionary untouched.
-        var boxes = new Dictionary<string, double[]>(clustered, StringComparer.OrdinalIgnoreCase);
+        var boxes = clustered.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         var unseated = new List<string>();
 
         foreach (var view in free)

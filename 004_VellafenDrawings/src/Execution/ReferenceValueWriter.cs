@@ -103,7 +103,7 @@ public static class ReferenceValueWriter {
             // property is already blank and needs no write. A non-null result is the reference
             // value that remained.
             var left = value.LeftBlank
-                ? (Context.CustomPropertyRead.Current(properties, value.Property).Present
+                ? (FeatureEngine.Context.CustomPropertyRead.Current(properties, value.Property).Present
                     ? DrawingProperty.Empty(properties, value.Property) : null)
                 : DrawingProperty.Write(properties, value.Property, value.Value);
 

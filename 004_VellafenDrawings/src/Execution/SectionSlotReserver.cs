@@ -163,7 +163,7 @@ internal static class SectionSlotReserver
     {
         // Candidates come nearest first around the wanted centre, so the first that fits is taken.
         foreach (var candidate in DerivedViewCandidates.AcrossFreeSpace(
-            drawableArea, width, height, preferNear, freeAxis, centreGuide: preferNear))
+            drawableArea, width, height, preferNear, freeAxis, lockedTo: preferNear))
         {
             if (Fits(Box(candidate[0], candidate[1], width, height), drawableArea, blocked)) return candidate;
         }

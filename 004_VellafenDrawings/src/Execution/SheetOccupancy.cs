@@ -182,7 +182,7 @@ internal sealed class SheetOutcome
     public void SheetLost(DrawingSheetPlan sheet, string entry)
     {
         ViewsNotAsPlanned.AddRange(
-            sheet.Views.Select(static view => new ViewNotAsPlanned(view.Kind, view.Required, entry)));
+            sheet.Views.Select(view => new ViewNotAsPlanned(view.Kind, view.Required, entry)));
         // The lost sheet is one required skip if any of its views was required, otherwise one
         // optional skip, with a single entry for the whole sheet.
         Skip(sheet.Views.Any(static view => view.Required), entry);

@@ -66,12 +66,12 @@ public static class SymbolAnnotationStage
             DrawingEditResult outcome = DrawingAnnotationInsertOps.AddGeometricTolerance(
                 drawingModelDoc, drawing, DrawingViewNames.OrPlaceholder(host), [x, y],
                 characteristic: frame.Characteristic,
-                zone: Zone(frame),
+                toleranceValue: Zone(frame),
                 datums: frame.Datums,
                 diameterZone: frame.DiameterZone,
                 materialCondition: frame.MaterialCondition,
                 // No attachment is passed for a frame that names no hole.
-                attachTo: AttachTo(host, geometry, frame.TargetFeature));
+                attachToFeature: AttachTo(host, geometry, frame.TargetFeature));
             if (outcome.Success)
             {
                 frames++;
@@ -220,7 +220,7 @@ public static class SymbolAnnotationStage
         // The view name passed in is ignored; the selection uses the captured host view, so this
         // result only holds for that view.
         return viewName => ViewCircularEdgeSelector.SelectCircularEdgeAt(
-            host, bore.DiameterMm, bore.Position!, frame.HorizontalAxis, frame.VerticalAxis, includeHidden: false)
+            host, bore.DiameterMm, bore.Position!, frame.HorizontalAxis, frame.VerticalAxis, append: false)
             ? 1
             : 0;
     }

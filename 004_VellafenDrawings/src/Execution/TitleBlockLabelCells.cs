@@ -227,7 +227,7 @@ internal static class TitleBlockLabelCells
             labelled.Note.PropertyLinkedText = existing?.TrimEnd() + "  " + PropertyLinkParser.DrawingLink(labelled.Property);
             appended.Add(PendingLink.Checked(labelled.Note,
                 labelled.Label + " → $PRP:\"" + labelled.Property + "\"",
-                probe: note => TitleBlockWriter.RendersValue(note, labelled.Value)));
+                took: note => TitleBlockWriter.RendersValue(note, labelled.Value)));
         }
         catch (Exception e)
         {
@@ -246,7 +246,7 @@ internal static class TitleBlockLabelCells
         string action = labelled.Label + " '" + DrawingText.Quote(value.Cell.Text) + "'";
         NoteWording.Put(value.Note, PropertyLinkParser.DrawingLink(labelled.Property));
         bound.Add(PendingLink.Checked(value.Note, action,
-            probe: note => TitleBlockWriter.RendersValue(note, labelled.Value)));
+            took: note => TitleBlockWriter.RendersValue(note, labelled.Value)));
         return action;
     }
 

@@ -751,7 +751,7 @@ public static class TitleBlockTextFitter
     /// </remarks>
     public readonly record struct Cell(string Text, double[] Box, double CharHeightMetres, int WrittenLines = 1, bool Value = false)
     {
-        public static Cell Written(string text, double[] box, double charHeightMetres, bool value)
+        public static Cell Written(string text, double[] box, double charHeightMetres, bool value = false)
         {
             // The line count is taken before trimming. Leading or trailing breaks therefore still
             // count as written lines.

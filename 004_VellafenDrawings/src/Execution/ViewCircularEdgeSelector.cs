@@ -166,7 +166,7 @@ namespace Vellafen.Drawings.Execution
         private static IReadOnlyList<string> ViewNamesWhere(IDrawingDoc drawing, string? excludingViewName, Func<IView, bool> keep)
         {
             var names = new List<string>();
-            foreach (var view in DrawingViewWalk.ModelViewsOnCurrentSheet(drawing, graph: null))
+            foreach (var view in DrawingViewWalk.ModelViewsOnCurrentSheet(drawing, diagnostics: null))
             {
                 try
                 {
@@ -383,7 +383,7 @@ namespace Vellafen.Drawings.Execution
         }
 
         private static IReadOnlyList<object> VisibleEdges(IView? view)
-            => EntityResolver.Visible(view, graph: null, SolidWorks.Interop.swconst.swViewEntityType_e.swViewEntityType_Edge).Entities;
+            => EntityResolver.Visible(view, component: null, SolidWorks.Interop.swconst.swViewEntityType_e.swViewEntityType_Edge).Entities;
 
         private static double? CircleRadiusMm(object entity)
         {

@@ -525,7 +525,7 @@ internal static class ViewScaleLabels
         // The seat is recorded even when seating failed, so later labels still avoid the ink this
         // label left.
         occupied.Add(seated.Box);
-        if (seated.Written.Outcome is AnnotationPositionWriter.Result.NoSlotFreeOfInk or AnnotationPositionWriter.Result.OutOfBounds)
+        if (seated.Written.Outcome is AnnotationPositionWriter.Result.Unmoved or AnnotationPositionWriter.Result.Unreadable)
         {
             warnings.Add($"{labelling.Name}: its scale label '{text}' was written but not seated beside it: " +
                 seated.Written.Detail);

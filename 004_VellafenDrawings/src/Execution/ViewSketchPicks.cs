@@ -238,7 +238,7 @@ namespace Vellafen.Drawings.Execution
             return kept.ToDictionary(pair => pair.Key, pair => pair.Value
                 .Select(point => new Probe(point, Clearance(pair.Key, point, everyPoint)))
                 .OrderByDescending(probe => probe.ClearanceM).Take(ProbedPoints).ToList(),
-                ReferenceEqualityComparer.Instance);
+                (IEqualityComparer<ModelSketch>)ReferenceEqualityComparer.Instance);
         }
 
         private static double Clearance(ModelSketch sketch, SheetPoint point,

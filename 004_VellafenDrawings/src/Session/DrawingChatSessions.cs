@@ -92,7 +92,7 @@ public sealed class DrawingChatSessions
         // drawing is dropped; otherwise a lookup by drawing path could resolve to the wrong chat.
         foreach (var entry in _drafts)
             if (entry.Key != chatId && entry.Value.Draws(draft.DrawingPath))
-                _drafts.TryRemove(entry);
+                _drafts.TryRemove(entry.Key, out _);
         _drafts[chatId] = draft;
     }
 

@@ -124,7 +124,7 @@ public sealed class OpJournal
         Warnings = snapshot.Warnings.ToList(),
         ElapsedMs = snapshot.ElapsedMs,
         // A successful snapshot records its first created id.
-        Snapshot = snapshot.Status == DrawingStatus.Ok ? snapshot.Created.FirstOrDefault() : null,
+        Snapshot = snapshot.Status == ToolStatus.Ok ? snapshot.Created.FirstOrDefault() : null,
     });
 
     private OpJournalWrite Append(OpJournalEntry entry)

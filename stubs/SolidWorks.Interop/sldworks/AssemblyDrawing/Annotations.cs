@@ -253,7 +253,7 @@ public partial interface IDisplayData
     int GetTextInBoxStyleAtIndex(int index);
     double GetTextInBoxWidthAtIndex(int index);
     object GetTextPositionAtIndex(int index);
-    object GetTextRefPositionAtIndex(int index);
+    int GetTextRefPositionAtIndex(int index);
 }
 
 public partial interface TextFormat : ITextFormat
