@@ -591,6 +591,37 @@ public static class DrawingDimensionEditOps
     }
 
     /// <summary>
+    /// Writes the text below a dimension's line and reads it back. The line is only reached through
+    /// the dimension's whole property set, so the tolerance the dimension carries (type and limits)
+    /// and its other text parts are read first and written back as they are.
+    /// </summary>
+    public static DrawingEditResult SetLowerText(
+        IModelDoc2 drawingModelDoc, IDisplayDimension display, string dimensionLabel, string text)
+    {
+        return WriteOnePart(
+            drawingModelDoc, display, dimensionLabel, LowerTextPart,
+            () =>
+            {
+                double[] limits = (display.GetDimension2(0) as IDimension)?.GetToleranceValues() as double[] ?? [];
+                bool set = drawingModelDoc.Extension.EditDimensionProperties(
+                    ReadToleranceType(display),
+                    limits.Length >= 2 ? limits[1] : 0, limits.Length >= 2 ? limits[0] : 0,
+                    NoText, NoText, true, 0,
+                    UnchangedArrowStyle, UseDocumentArrows, ArrowsInside, ArrowsInside,
+                    TextPart(display, swDimensionTextParts_e.swDimensionTextPrefix),
+                    TextPart(display, swDimensionTextParts_e.swDimensionTextSuffix),
+                    ShowDimensionValue,
+                    TextPart(display, swDimensionTextParts_e.swDimensionTextCalloutAbove),
+                    TextPart(display, swDimensionTextParts_e.swDimensionTextCalloutBelow),
+                    text,
+                    CenterDimensionText, 1, null);
+                if (!set) throw new InvalidOperationException("EditDimensionProperties refused it");
+            },
+            () => ReadLowerText(display).Value,
+            text);
+    }
+
+    /// <summary>
     /// Selects the dimension, writes one part, and reads it back — the shape every single-part
     /// writer shares.
     /// </summary>

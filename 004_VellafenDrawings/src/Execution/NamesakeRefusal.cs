@@ -10,4 +10,10 @@ public sealed record NamesakeRefusal(string FileName, string OpenPath)
 {
     /// <summary>The refusal as a clause a message goes on from.</summary>
     public string Clause => $"another document named {FileName} is already open in SolidWorks ({OpenPath})";
+
+    /// <summary>The load-error bit SolidWorks sets when a different document of the same file name is already open.</summary>
+    private const int SameNameAlreadyOpen = 0x10000;
+
+    /// <summary>Whether an open's load errors say a namesake already holds the file name.</summary>
+    public static bool Reported(int loadErrors) => (loadErrors & SameNameAlreadyOpen) != 0;
 }
