@@ -16,12 +16,6 @@ public partial interface IAnnotation
     new int GetType();
 }
 
-public partial interface ICustomPropertyManager
-{
-    /// <summary>The names of the properties the manager holds (a string array), or null when it holds none.</summary>
-    object GetNames();
-}
-
 public partial interface ISketchBlockInstance
 {
     /// <summary>Selects the instance, appending to the selection or replacing it.</summary>
