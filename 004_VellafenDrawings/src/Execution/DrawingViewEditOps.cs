@@ -16,7 +16,7 @@ internal static class DrawingViewEditOps
         DrawingEditRequest request, double sheetW, double sheetH)
     {
         var name = Supplied.Text(request.ViewName);
-        var target = Point(request.Center);
+        var target = Supplied.Point(request.Center);
         if (name is null || target is null)
             return DrawingEditResult.Fail("move_drawing_view needs the view's name and a center");
 

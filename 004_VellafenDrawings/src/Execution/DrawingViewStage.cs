@@ -473,7 +473,7 @@ internal static class DrawingViewStage
         var source = FlatPatternSource.For(swApp, modelPath, drawnConfiguration);
         var outcome = FlatPatternViewCreator.Create(
             swApp, drawingModelDoc, drawing, modelPath, source, source.Flat ?? spec.ConfigName!,
-            spec.HideBendLines ?? false, spec.ShowBendNotes, publish: false, x, y, warnings);
+            spec.HideBendLines ?? false, spec.ShowBendNotes, flipped: false, x, y, warnings);
         if (outcome.View is { } view)
         {
             return ViewAttempt.Created(view) with { FlatShownAsConfiguration = outcome.ShownAsConfiguration };
