@@ -491,10 +491,10 @@ public sealed class CenterMarkStyleObservation : IViewOwned
     public bool? ShowLines { get; set; }
 
     [JsonPropertyName("centerLineFont")]
-    public string? CenterLineFont { get; set; }
+    public int? CenterLineFont { get; set; }
 
     [JsonPropertyName("connectionLines")]
-    public bool? ConnectionLines { get; set; }
+    public string? ConnectionLines { get; set; }
 
     [JsonPropertyName("usesDocumentDisplay")]
     public bool? UsesDocumentDisplay { get; set; }

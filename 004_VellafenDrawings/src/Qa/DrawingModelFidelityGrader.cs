@@ -185,7 +185,7 @@ public static class DrawingModelFidelityGrader
             // reading 119.6 still covers 120 within 0.5 mm.
             check(ok, "envelope_dimension_missing",
                   $"the part measures {Format(span)} mm along {GeometryAxis.Name(axis)} and no dimension on the " +
-                  "sheet carries that overall size", blocking: false);
+                  "sheet carries that overall size", false);
         }
     }
 
@@ -368,7 +368,7 @@ public static class DrawingModelFidelityGrader
         // passes within 0.001.
         check(Close(sheetViewScale, sheetScale, ScaleMatchTolerance), "title_block_scale_disagrees",
               $"the sheet scale reads {Format(sheetScale)} and the main view is drawn at {Format(sheetViewScale)}",
-              blocking: false);
+              false);
     }
 
     private static bool CallsOutDiameter(DimensionLayoutInfo dimension, double diameter) =>

@@ -110,12 +110,12 @@ public static class DrawingOutcomeBuilder {
                     source: "rubric"));
                 break;
             // Any outcome other than Pass, Skipped or Fail is tallied as unmeasured. It blocks
-            // only when the check's severity is Hard, because an unmeasured hard rule cannot be
+            // only when the check is a blocker, because an unmeasured hard rule cannot be
             // assumed to pass.
             default:
                 checks.Unmeasured++;
                 markers.Add(Marker("rubric." + check.Id,
-                    (check.Severity == QaSeverity.Hard) ? "blocker" : "review",
+                    (check.Severity == QualitySeverity.Blocker) ? "blocker" : "review",
                     detail,
                     source: "rubric",
                     unmeasured: true));

@@ -1040,7 +1040,7 @@ public static class DrawingQualityRubric
     {
         // Type names are compared after trimming and lower-casing, so the listed types are
         // expected to be in lower case.
-        string[] diameterTypes = DimensionCoverageExpectation.DiameterDimensionTypes;
+        IReadOnlyList<string> diameterTypes = DimensionCoverageExpectation.DiameterDimensionTypes;
 
         // Diameter dimensions the sheet places in this view each mark a circle.
         int viaDimensions = s.Dimensions.Count(d =>

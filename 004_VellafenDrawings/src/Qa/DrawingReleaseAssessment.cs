@@ -77,7 +77,7 @@ public static class DrawingReleaseAssessment
             ? DrawingQaChecker.RunPlanIndependent(snapshot, standard, partType, model)
             : DrawingQaChecker.Run(plan, snapshot, standard, partType, model);
         // Assemblies are exempt from the dimension-count part of the layout score.
-        var layout = DrawingLayoutScore.Score(snapshot, DimensionBudget(plan, standard), DimensionCoverageExpectation.Of(snapshot, plan, standard, model)?.Count, policyCoversDimensionCount: !AssemblyDrawingPolicy.Applies(partType));
+        var layout = DrawingLayoutScore.Score(snapshot, DimensionBudget(plan, standard), DimensionCoverageExpectation.Of(snapshot, plan, standard, model)?.Count, dimensionsBelongOnThisSheet: !AssemblyDrawingPolicy.Applies(partType));
         var quality = DrawingQualityRubric.Evaluate(new DrawingQualityInput
         {
             Snapshot = snapshot,
@@ -91,7 +91,7 @@ public static class DrawingReleaseAssessment
             Geometry = model?.Geometry,
             DrawingNumber = plan?.TitleBlock?.DrawingNumber,
             Title = plan?.TitleBlock?.Description,
-            DraftingStandard = plan?.Meta.Standard ?? standard?.Common?.Standard?.Value,
+            DraftingStandard = plan?.Meta.Standard ?? standard?.Common?.Standard?.Value?.ToString(),
             Requested = plan?.Requested ?? RequestedOutcome.Nothing,
             Standard = standard,
             PartType = partType,

@@ -527,7 +527,7 @@ public sealed class DrawingReviewSheetFacts
     [JsonPropertyName("name")]
     public string Name { get; init; } = "";
     [JsonPropertyName("paperSize")]
-    public int? PaperSize { get; init; }
+    public string? PaperSize { get; init; }
     [JsonPropertyName("widthMm")]
     public double? WidthMm { get; init; }
     [JsonPropertyName("heightMm")]
@@ -658,7 +658,7 @@ public sealed class DrawingReviewTitleBlockFacts
     /// <summary>True when the field shows resolved content. Sheet-format notes are not fields — see
     /// "sheetFormatNotes" in counts.</summary>
     [JsonPropertyName("displayed")]
-    public bool Displayed { get; init; }
+    public bool? Displayed { get; init; }
 }
 
 public sealed class DrawingReviewTableFacts
@@ -670,5 +670,5 @@ public sealed class DrawingReviewTableFacts
     [JsonPropertyName("columns")]
     public int Columns { get; init; }
     [JsonPropertyName("anchored")]
-    public bool Anchored { get; init; }
+    public bool? Anchored { get; init; }
 }

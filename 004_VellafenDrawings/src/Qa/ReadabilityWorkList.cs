@@ -73,7 +73,7 @@ public sealed class ReadabilityWorkList {
         var listed = Markers.Where(IsLayout).Select(Key).ToHashSet();
         // Markers that are not layout markers are carried over unchanged; only layout markers are
         // replaced by what the sheet measures now.
-        DrawingReviewMarker[] joined = [.. Markers.Where(marker => !IsLayout(marker)),
+        List<DrawingReviewMarker> joined = [.. Markers.Where(marker => !IsLayout(marker)),
             .. DrawingOutcomeBuilder.LayoutMarkers(snapshot.Issues)
                 .Where(marker => listed.Contains(Key(marker)))];
         var sheets = DrawingRevisionSheets.Of(new DrawingOutcome { Markers = joined });
@@ -104,6 +104,14 @@ public sealed class ReadabilityWorkList {
         ArgumentNullException.ThrowIfNull(issue);
         var key = ("layout." + issue.Code, issue.ViewName);
         return Markers.Any(marker => IsLayout(marker) && Key(marker) == key);
+    }
+
+    /// <summary>Whether this list carries the gate marker of <paramref name="code"/> on
+    /// <paramref name="view"/>.</summary>
+    public bool ListsGate(string code, string? view) {
+        ArgumentNullException.ThrowIfNull(code);
+        var key = (DrawingOutcomeBuilder.GatePrefix + code, view);
+        return Markers.Any(marker => Key(marker) == key);
     }
 
     /// <summary>The items of this list whose markers <paramref name="later"/> no longer

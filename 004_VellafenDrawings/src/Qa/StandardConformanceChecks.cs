@@ -149,7 +149,7 @@ public static class StandardConformanceChecks
     /// <summary>Is the sheet drawn in the learned projection?</summary>
     public static DrawingQaResult Projection(DrawingLayoutSnapshot snapshot, CompanyDrawingStandard? standard)
     {
-        var learned = standard?.Common?.Projection?.Value;
+        var learned = standard?.Common?.Projection?.Value?.ToString();
         if (standard is null || string.IsNullOrWhiteSpace(learned))
         {
             return Skipped("StandardProjectionConformance", "no learned projection convention — VELLAFEN defaults apply");
@@ -1212,7 +1212,7 @@ public static class StandardConformanceChecks
             : null;
 
         var required = followedStyle ?? PlanMetaBuilder.StatedStandard(standard.Common?.Metadata?.GeometricTolerancingStandard)
-            ?? PlanMetaBuilder.StatedStandard(standard.Common?.Standard?.Value);
+            ?? PlanMetaBuilder.StatedStandard(standard.Common?.Standard?.Value?.ToString());
         if (required is null)
         {
             return Skipped("StandardDraftingStandard", "the references name no drafting standard to conform to");

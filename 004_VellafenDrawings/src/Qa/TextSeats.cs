@@ -260,8 +260,8 @@ internal static class TextSeats
         {
             // Endpoints lying on an anchor stay put, so leaders and extension lines stretch
             // instead of detaching from what they point at.
-            var (x1, y1) = Follow(line.x1, line.y1, anchored, dx, dy);
-            var (x2, y2) = Follow(line.x2, line.y2, anchored, dx, dy);
+            var (x1, y1) = Follow(line.X1, line.Y1, anchored, dx, dy);
+            var (x2, y2) = Follow(line.X2, line.Y2, anchored, dx, dy);
             return (x1, y1, x2, y2);
         }).ToList();
 

@@ -31,7 +31,7 @@ internal static class MultiJogLeaderGeometry
 
     public static ComRead<List<MultiJogLeaderInfo>> Of(IAnnotation annotation)
     {
-        var count = ComRead.Attempt(CountMember, () => annotation.GetMultiJogLeaderCount());
+        var count = ComRead.Attempt(CountMember, () => (int)annotation.GetMultiJogLeaderCount());
         if (!count.HasValue) return ComRead<List<MultiJogLeaderInfo>>.Unread(CountMember, count.Describe());
         // No multi-jog leader is a genuine "none", and it is what every ordinary drawing says.
         if (count.Value == 0) return ComRead<List<MultiJogLeaderInfo>>.Measured(new List<MultiJogLeaderInfo>(), CountMember);

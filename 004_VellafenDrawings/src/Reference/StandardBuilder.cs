@@ -528,7 +528,7 @@ public sealed partial class StandardBuilder
             .Where(i => KeyEquals(i.Key, "standard") && !string.IsNullOrWhiteSpace(i.Value))
             .Any(i => i.Inferred is not true && i.Confidence >= StatedConfidently);
 
-        bool valueIsExplicit = HasExplicitStandardToken(baseRule.Value);
+        bool valueIsExplicit = HasExplicitStandardToken(baseRule.Value?.ToString());
 
         // Both tests must fail for the downgrade. Either a confident statement or an explicit
         // standard name keeps the merged variability and confidence.
@@ -1136,7 +1136,7 @@ public sealed partial class StandardBuilder
 
     private static void AppendRule(StringBuilder sb, string label, StandardRule rule)
     {
-        if (rule == null || string.IsNullOrWhiteSpace(rule.Value)) return;
+        if (rule == null || string.IsNullOrWhiteSpace(rule.Value?.ToString())) return;
 
         sb.AppendLine($"- {label}: {rule.Value} {Tag(rule.Confidence, rule.Variability)}");
     }

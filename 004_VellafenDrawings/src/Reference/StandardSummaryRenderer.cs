@@ -121,15 +121,15 @@ public static class StandardSummaryRenderer
         var lines = new List<string>();
 
         var wording = new List<string>();
-        var standard = NamedStandard(common.Standard?.Value);
+        var standard = NamedStandard(common.Standard?.Value?.ToString());
         if (standard is not null) wording.Add(standard);
 
         // Supplied.Text screens the raw value; null means no projection is reported.
-        var projection = Supplied.Text(common.Projection?.Value);
+        var projection = Supplied.Text(common.Projection?.Value?.ToString());
         // Underscores become spaces, so for example "third_angle" reads "third angle projection".
         if (projection is not null) wording.Add(Friendly(projection.Trim()) + " projection");
 
-        var units = Supplied.Text(common.Units?.Value);
+        var units = Supplied.Text(common.Units?.Value?.ToString());
         if (units is not null) wording.Add("dimensions in " + UnitsNamed(units.Trim()));
 
         if (wording.Count > 0)

@@ -41,8 +41,8 @@ public static class PackText
     /// <summary>A number with at most three decimals, in the invariant culture.</summary>
     public static string Number(double value) => value.ToString("0.###", CultureInfo.InvariantCulture);
 
-    /// <summary>A length in metres written in millimetres.</summary>
-    public static string ToMm(double metres) => Number(metres * MillimetresPerMetre);
+    /// <summary>A length in metres, in millimetres.</summary>
+    public static double ToMm(double metres) => metres * MillimetresPerMetre;
 
     /// <summary>The items joined with commas.</summary>
     public static string Joined(IEnumerable<string> items) => string.Join(", ", items);

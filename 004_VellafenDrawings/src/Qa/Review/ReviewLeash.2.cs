@@ -539,7 +539,7 @@ public static class ReviewLeash
         {
             return (false, true);   // sizes and locations no convention states
         }
-        var rules = input.Rules.Ordered.Select(rule => rule.Convention).ToList();
+        var rules = input.Rules.Ordered.Select(rule => rule.Value).ToList();
         // Only cites that resolve to conventions are weighed here; element cites are ignored.
         var cited = item.Cites.Select(input.Rules.Find).OfType<ConventionValue>()
             .Where(rule => Supports(item, rule, families, input)).ToList();
@@ -682,7 +682,7 @@ public static class ReviewLeash
         {
             "paper" => SamePaper(a, b),
             "scale" => WrittenScales.StatedIn(a) is { } first && WrittenScales.StatedIn(b) is { } second && Math.Abs(first - second) <= SameRatio * Math.Max(first, second),
-            "units" => LinearUnitVocabulary.Canonical(a) != LinearUnit.None && LinearUnitVocabulary.Canonical(a) == LinearUnitVocabulary.Canonical(b),
+            "units" => LinearUnitVocabulary.Canonical(a) != LinearUnitKind.Unknown && LinearUnitVocabulary.Canonical(a) == LinearUnitVocabulary.Canonical(b),
             "projection" => AngleOf(a) is { } angle && angle == AngleOf(b),
             "drafting_standard" => a.Contains(b, StringComparison.OrdinalIgnoreCase) || b.Contains(a, StringComparison.OrdinalIgnoreCase),
             _ => string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase),

@@ -189,6 +189,32 @@ public static partial class ReviewVerdict
         ReviewBasis? basis,
         string scope) => Answered([], gaps, basis, scope, null);
 
+    /// <summary>
+    /// The answer of a listed review: its verdict from the number of items and the open gaps, the status that
+    /// verdict gives, and each item's revision in the order listed.
+    /// </summary>
+    private static ReviewAnswer Answered(
+        IReadOnlyList<ReviewedItem> items,
+        IReadOnlyList<string> gaps,
+        ReviewBasis? basis,
+        string scope,
+        ReviewSheetPosition? sheet)
+    {
+        var verdict = Of(items.Count, gaps);
+        return new ReviewAnswer(
+            new ReviewSheetOutcome
+            {
+                Status = StatusOf(verdict),
+                Verdict = verdict,
+                Gaps = gaps,
+                Basis = basis!,
+                Scope = scope,
+                Sheet = sheet,
+                Revisions = items.Select(item => item.Revision).ToList(),
+            },
+            items);
+    }
+
     /// <summary>A measured finding, with its own revision and the SolidWorks names the agent acts on.</summary>
     private static ReviewedItem Found(MeasuredGroup group, ReviewPack drawing)
     {

@@ -50,12 +50,12 @@ public static class DdmRenderer
         var brought = front.Fault is { } bringing
             ? ComRead<DdmRenderedSheet>.Unsupported(ActivateDocMember, bringing +
                 ", and SOLIDWORKS captures whichever document is in front, so these images would be of another document")
-            : null;
+            : (ComRead<DdmRenderedSheet>?)null;
         // When bringing the document forward fails, whatever Bring did is still released, and
         // nothing is captured.
         if (brought is not null)
         {
-            reads.Add(brought);
+            reads.Add(brought.Value);
             if (front.Release() is { } stolen)
             {
                 reads.Add(ComRead<DdmRenderedSheet>.Unsupported(ActivateDocMember, stolen));

@@ -46,6 +46,15 @@ public static partial class DdmTextFormats
     }
 
     /// <summary>
+    /// The format's height in points; null where the read is refused or the format states no
+    /// positive point height (its height then stands in system units only).
+    /// </summary>
+    private static int? PointsOf(ITextFormat format) =>
+        ComRead.Attempt("ITextFormat.CharHeightInPts", () => format.CharHeightInPts).OrNull() is int points && points > 0
+            ? points
+            : null;
+
+    /// <summary>
     /// A recorded format taken off a reference that was drawn at something other than full size, with its height
     /// multiplied by the scale that reference was drawn at.
     /// </summary>

@@ -21,7 +21,7 @@ public static class RecordedStructure
 		};
 
 		foreach (var (name, property) in reference.Document.CustomProperties)
-			DrawingStructureReader.RecordProperty(structure, name, property.Value, property.Resolved, property.Linked);
+			DrawingStructureReader.RecordProperty(structure, name, property.Value, property.Resolved, property.Linked == true);
 
 		// Sheets are ordered by their recorded index rather than the order the reading lists them,
 		// so the sheet list lines up with one read live sheet by sheet.

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Vellafen.Drawings.Contracts.Ddm;
 using System.Text;
 
 namespace Vellafen.Drawings.Reference.Ddm;

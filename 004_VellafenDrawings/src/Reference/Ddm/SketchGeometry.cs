@@ -32,7 +32,7 @@ internal static class SketchGeometry
     /// segment is not a line or either end is not a usable point.
     /// </summary>
     public static double[]? LineInModel(SWD.ISketchSegment segment) =>
-        ComRead.Attempt("ISketchLine.GetStartPoint2", () =>
+        ComRead.Attempt<double[]?>("ISketchLine.GetStartPoint2", () =>
             segment is SWD.ISketchLine line
             && line.GetStartPoint2() is SWD.ISketchPoint start
             && line.GetEndPoint2() is SWD.ISketchPoint end
