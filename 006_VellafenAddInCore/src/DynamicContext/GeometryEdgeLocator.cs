@@ -152,7 +152,7 @@ internal static class GeometryEdgeLocator
         foreach (var edge in edges)
         {
             scanned++;
-            if (edge.Entity is null || edge.MidpointMm is not { Length: >= 3 } mid) continue;
+            if (edge.Entity is null || PointOf(edge) is not { Length: >= 3 } mid) continue;
             if (!MatchesType(edge.Type, edgeType)) continue;
             double x = mid[0] / 1000.0, y = mid[1] / 1000.0, z = mid[2] / 1000.0;
             if (!filter.Accepts(x, y, z)) continue;
@@ -183,11 +183,15 @@ internal static class GeometryEdgeLocator
             "" or "any" => true,
             "line" or "linear" or "straight" => type == "line",
             "arc" => type == "arc",
-            "circle" or "circular" => type == "circular",
-            "curved" or "curve" => type is "arc" or "circular",
+            "circle" or "circular" => type == "circle",
+            "curved" or "curve" => type is "arc" or "circle",
             _ => string.Equals(type, wanted, StringComparison.OrdinalIgnoreCase),
         };
     }
+
+    /// <summary>Where an edge is, in mm: a closed circle at its centre, every other edge at the midpoint of its curve.</summary>
+    private static double[] PointOf(EdgeTopologyInfo edge) =>
+        edge.Type == "circle" && edge.CenterMm is { Length: >= 3 } centre ? centre : edge.MidpointMm;
 
     private static EdgeHit ToHit(EdgeTopologyInfo edge, IComponent2? component)
     {
@@ -196,7 +200,7 @@ internal static class GeometryEdgeLocator
         {
             try { owner = (edge.Entity as IEntity)?.GetComponent() as IComponent2; } catch { }
         }
-        var mid = edge.MidpointMm;
+        var mid = PointOf(edge);
         return new EdgeHit
         {
             PartEdgeRaw = edge.Entity,
@@ -206,7 +210,7 @@ internal static class GeometryEdgeLocator
             MidZ = mid.Length >= 3 ? mid[2] / 1000.0 : 0,
             IsSharp = edge.IsSharp,
             IsArc = edge.Type == "arc",
-            IsClosedLoop = edge.Type == "circular",
+            IsClosedLoop = edge.Type == "circle",
             RadiusM = edge.RadiusMm / 1000.0,
         };
     }

@@ -22,6 +22,16 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
     private const int DefaultAssemblyTreeDepth = 3;
     private const int DefaultFeatureTreeDepth = 8;
 
+    /// <summary>The tools the SolidWorks-thread switch answers itself; any letter case.</summary>
+    private static readonly HashSet<string> SwitchedProbeTools = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "get_active_document", "list_features", "list_features_ui_order", "get_feature_tree_single_pass",
+        "get_assembly_top_summary", "get_assembly_components", "get_assembly_bottom_up_index",
+        "inspect_assembly_component", "get_assembly_third_levels", "get_assembly_component_second_levels",
+        "list_custom_properties", "list_materials", "get_mass_properties", "list_work_planes",
+        "list_dimension_values", "list_equations",
+    };
+
     /// <summary>The active document, or null when none is open or it cannot be read.</summary>
     private IModelDoc2? ActiveModelDoc()
     {

@@ -200,6 +200,16 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
 
         return new SolidWorksThreadProbe(() =>
         {
+            // Every tool but those of the switch below is answered by the document-bound
+            // dispatcher, which also runs the tools that need no open document, stamps its result
+            // with the document it read and answers an unknown tool itself.
+            if (!SwitchedProbeTools.Contains(toolName))
+            {
+                return VellafenToolResultEpoch.MergeIntoJson(
+                    ExecuteOnUi(toolName, input ?? new Dictionary<string, object?>(), epochSession!, new LocateScope(me, rev), rule),
+                    me, ce, rev);
+            }
+
             var doc = ActiveModelDoc();
             // With no active document the error is stamped here, inside the work; the caller
             // stamps it again, and the result is still cached as StampedAndCached.
@@ -220,7 +230,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
             var docPath = doc.GetPathName();
             // The tool name is lower-cased for matching, so tool names match in any letter case in
             // this switch.
-            var raw = (object?)(toolName.ToLowerInvariant() switch
+            var raw = (object)(toolName.ToLowerInvariant() switch
             {
                 "get_active_document" => new
                 {
@@ -251,17 +261,8 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
                 "list_work_planes" => HandleListWorkPlanes(doc),
                 "list_dimension_values" => HandleListDimensionValues(doc, input),
                 "list_equations" => HandleListEquations(doc),
-                _ => null,
+                _ => throw new ArgumentException($"Unknown SolidWorks probe tool: {toolName}."),
             });
-
-            // Every other tool is answered by the document-bound dispatcher, which stamps its own
-            // result with the document it read and answers an unknown tool itself.
-            if (raw is null)
-            {
-                return VellafenToolResultEpoch.MergeIntoJson(
-                    ExecuteOnUi(toolName, input ?? new Dictionary<string, object?>(), epochSession!, new LocateScope(me, rev), rule),
-                    me, ce, rev);
-            }
 
             var baseSerialized = System.Text.Json.JsonSerializer.Serialize(raw);
             if (_logger is not null && baseSerialized.Length > 120_000)
