@@ -18,7 +18,11 @@ public static class FeatureSpatialIndex
         double[] BoxMm,
         bool BoxMmIsUpperBound,
         IReadOnlyList<int> BodyIndices,
-        int FaceCount);
+        int FaceCount)
+    {
+        /// <summary>The body the feature's faces lie on, when they all lie on one named body; null otherwise.</summary>
+        public string? BodyName { get; init; }
+    }
 
     public static IReadOnlyList<FeatureSpatialSummary> Aggregate(IEnumerable<FaceTopologyInfo> faces) =>
         faces
@@ -66,6 +70,9 @@ public static class FeatureSpatialIndex
             box,
             boxes.Count == 0 || faces.Any(f => f.BoxMmIsUpperBound == true),
             faces.Select(f => f.BodyIndex).Distinct().OrderBy(i => i).ToList(),
-            faces.Count);
+            faces.Count)
+        {
+            BodyName = faces.Select(f => f.BodyName).Distinct().ToList() is [{ Length: > 0 } only] ? only : null,
+        };
     }
 }

@@ -54,7 +54,7 @@ internal static class AssemblyBatchCoordinator
 
         var queue = new List<BatchItem>();
         if (includeAssembly)
-            queue.Add(new(assemblyPath, IsAssembly: true, Configuration: null));
+            queue.Add(new(assemblyPath, Leads: true, Configuration: null));
 
         // Blank part paths are dropped before configurationsOf is called, so the callback never
         // sees them. A part with no configurations still gives one plain item.
@@ -75,8 +75,8 @@ internal static class AssemblyBatchCoordinator
     /// </summary>
     private static IEnumerable<BatchItem> ItemsOf(string partPath, IReadOnlyList<DrawnConfiguration> configurations) =>
         configurations.Count is 0
-            ? [new(partPath, IsAssembly: false, Configuration: null)]
-            : configurations.Select(configuration => new BatchItem(partPath, IsAssembly: false, configuration));
+            ? [new(partPath, Leads: false, Configuration: null)]
+            : configurations.Select(configuration => new BatchItem(partPath, Leads: false, configuration));
 
     /// <summary>
     /// One item's attempt. A cancellation, a stop of the whole batch and a failure are each
@@ -339,7 +339,7 @@ internal static class AssemblyBatchCoordinator
         private IEnumerable<BatchBlock> SharedNotices() =>
             from notice in Items.SelectMany(item => item.Notices).Where(Shared)
             group notice by NoticeKey(notice) into same
-            select BatchBlock.Of(BatchSaid.SharedBy(Items.Where(item => item.Notices.Any(notice => SameNotice(notice, same.First()))).Select(Named).ToList()).FollowedBy(same.First()));
+            select BatchBlock.Of(BatchSaid.SharedBy(Items.Where(item => item.Notices.Any(notice => SameNotice(notice, same.First()))).Select(Named).ToList()).FollowedBy([same.First()]));
 
         /// <summary>
         /// Whether two of a batch's working notes say the same — the same code, arguments and

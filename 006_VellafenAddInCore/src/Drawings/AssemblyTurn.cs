@@ -56,7 +56,7 @@ internal sealed record BatchInProgress(PartTypeBatch Run, BatchFrame Frame)
 			found,
 			Run.PlannedTotal - (asked ? 1 : 0),
 			kept.Count(item => !item.Leads),
-			holds: !asked && Run.Queue.Any(item => item.Leads));
+			assemblyDrawn: !asked && Run.Queue.Any(item => item.Leads));
 	}
 
 	/// The batch was given a plan notice after it began.

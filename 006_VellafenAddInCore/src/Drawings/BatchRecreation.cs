@@ -86,7 +86,7 @@ internal sealed class BatchRecreation
                 // was said and no result text.
                 return Made(
                     AssemblyBatchCoordinator.ItemOutcome.NotMade(modelPath,
-                        stopped.Said, resultText: null));
+                        stopped.Said, why: null));
             case StoredDrawingDrawn.Unwritten unwritten:
                 return Made(
                     AssemblyBatchCoordinator.ItemOutcome.Unwritten(
@@ -95,7 +95,7 @@ internal sealed class BatchRecreation
                 // A recreation reproduces the stored drawing as it was, so any instructions given
                 // for the batch are marked as ignored.
                 return Made(new AssemblyBatchCoordinator.ItemOutcome(
-                    modelPath, IgnoredInstructions: true, recreated.Answer)
+                    modelPath, Success: true, recreated.Answer)
                 { Notices = _recreatedNotices,
                   ReleaseReady =
                       Vellafen.Drawings.Replica.ReplicaSummary.IsExact(recreated.Made.Result) });

@@ -150,7 +150,7 @@ public sealed class BedrockDrawingVisualReviewer : IDrawingVisualReviewer
                 return DrawingVisualReviewResult.Skipped("the review model returned no report");
 
             // ReferenceSent tells the caller whether the second image actually went with the turn.
-            return new DrawingVisualReviewResult(request.Brief.Read(arguments), Reviewed: true, Outage: null)
+            return new DrawingVisualReviewResult(request.Brief.Read(arguments), ImageSent: true, SkipReason: null)
             {
                 ReferenceSent = reference is not null,
             };

@@ -65,7 +65,7 @@ internal sealed class ChatReferenceLearning
             string.Empty,
             id,
             (prior?.Standard.Version ?? 0) + 1,
-            PatternAccumulator.UnionByFingerprint(prior?.Standard.SourcePatterns, learned.Patterns, learned.LearnedAgainByName));
+            PatternAccumulator.UnionByFingerprint(prior?.Standard.SourcePatterns, learned.Patterns, learned.LearnedAgainByName.ToReadOnlySet()));
         var scope = new DrawingChatScope(id, standard, filesDirectory, prior?.TemplatePath, LearnedNames(prior, fresh, standard));
 
         try

@@ -66,7 +66,7 @@ internal sealed class DefaultViewChoice
     /// reply strays from it.
     /// </summary>
     private static readonly BoundedRead Read = new(
-        Tool: ToolName,
+        ToolName: ToolName,
         ToolDescription: "Record the views the drawing shows besides its front view.",
         Instructions: Instructions,
         Schema: new

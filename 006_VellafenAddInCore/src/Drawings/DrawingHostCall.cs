@@ -40,7 +40,7 @@ public sealed class SolidWorksUnansweredException : SolidWorksStopException
     /// <summary>
     /// Keeps Hold and Started unchanged so the rewrapped exception still says whether the step ran.
     /// </summary>
-    public override SolidWorksUnansweredException After(string unfinished)
+    public override SolidWorksStopException After(string unfinished)
     {
         return new SolidWorksUnansweredException(MessageAfter(unfinished), Hold, UnfinishedAfter(unfinished), Started);
     }
@@ -161,7 +161,7 @@ public static class DrawingHostCall
         if (refused != null)
             return starved(refused);
 
-        DispatchAttempt<T> attempt;
+        SolidWorksAttempt<T> attempt;
         // The guard is released as soon as TryInvoke returns, including on a timeout, while the
         // abandoned work keeps running on the SolidWorks thread.
         using (SolidWorksReentrancyGuard.Enter())

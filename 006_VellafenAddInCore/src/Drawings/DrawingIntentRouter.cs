@@ -579,7 +579,7 @@ public sealed class DrawingIntentRouter
         return new ModelTurnRequest
         {
             ModelId = _modelId,
-            System = _cachingStrategy.BuildSystemBlocks(GuardedSystemPrompt),
+            System = _cachingStrategy.BuildSystemBlocks(GuardedSystemPrompt, string.Empty),
             Messages = new List<ModelMessage>
             {
                 new()
@@ -588,7 +588,7 @@ public sealed class DrawingIntentRouter
                     Parts = BuildContent(userText, state, transcript, modelPng),
                 },
             },
-            Tools = DrawingRouteToolSchema.Tools(includeReply: true, _cachingStrategy),
+            Tools = DrawingRouteToolSchema.Tools(forced: true, _cachingStrategy),
             Inference = new ModelInference
             {
                 MaxTokens = 6000,
@@ -606,7 +606,7 @@ public sealed class DrawingIntentRouter
         return new ModelTurnRequest
         {
             ModelId = _modelId,
-            System = _cachingStrategy.BuildSystemBlocks(GuardedStreamingSystemPrompt),
+            System = _cachingStrategy.BuildSystemBlocks(GuardedStreamingSystemPrompt, string.Empty),
             Messages = new List<ModelMessage>
             {
                 new()
@@ -615,7 +615,7 @@ public sealed class DrawingIntentRouter
                     Parts = BuildContent(userText, state, transcript, modelPng),
                 },
             },
-            Tools = DrawingRouteToolSchema.Tools(includeReply: false, _cachingStrategy),
+            Tools = DrawingRouteToolSchema.Tools(forced: false, _cachingStrategy),
             Inference = new ModelInference { MaxTokens = 6000, Temperature = ReproducibleRouting },
         };
     }
@@ -720,7 +720,7 @@ public sealed class DrawingIntentRouter
         if (folder is null && files.Count == 0) return DrawingBatchRequest.None;
 
         return new DrawingBatchRequest(
-            folder, batch.Recursive ?? false, files, Source: folder ?? string.Join(", ", files));
+            folder, batch.Recursive ?? false, files, RawMatch: folder ?? string.Join(", ", files));
     }
 
     private static AssemblyBatchSelection? AssemblyScopeOf(RequestedAssembly? assembly)

@@ -14,7 +14,9 @@ namespace Vellafen.AddIn.Core.Drawings
     {
         SheetAndPicture,
         SheetOnly,
-        PictureOnly
+        PictureOnly,
+        DigestWithSheet = SheetAndPicture,
+        DigestOnly = SheetOnly,
     }
     /// <summary>The kinds of found files that count toward a batch's size, as closed words. Closed rather than
     /// free text so a pool cannot quietly count a kind of file the batch does not defend, and every reading site
@@ -46,6 +48,8 @@ namespace Vellafen.AddIn.Core.Drawings
         Saved,
         Rebuilt,
         RebuildRefused,
+        Flushed,
+        FlushedNoChange,
     }
 
     public enum DrawingChatIntent
@@ -99,6 +103,9 @@ namespace Vellafen.AddIn.Core.Drawings
         Resolved,
         OpenButUnsaved,
         None,
+        Drawing = Resolved,
+        DrawingFile = Resolved,
+        Found = Resolved,
     }
 
     internal static class NotRecreatedReasons
@@ -118,6 +125,7 @@ namespace Vellafen.AddIn.Core.Drawings
         Unreadable,
         None,
         Held,
+        Absent = Off,
     }
     internal enum DrawingTurn
     {
@@ -173,6 +181,7 @@ namespace Vellafen.AddIn.Core.Drawings
         Offered,
         AtTheStandardsLimit,
         NotOffered,
+        Withheld = NotOffered,
     }
 
     /// <summary>
@@ -220,6 +229,11 @@ namespace Vellafen.AddIn.Core.Drawings
         EditsRepeated,
         NothingTried,
         RoundCap,
+        RequestedLayoutStalled = SheetStoppedChanging,
+        LayoutStalled = IssuesStoppedChanging,
+        NoSuccessfulEdit = NoEditWorked,
+        NoChangingEdit = EditsRepeated,
+        Refused = NoEditWorked,
     }
 
     /// <summary>
@@ -256,5 +270,7 @@ namespace Vellafen.AddIn.Core.Drawings
         NoneStored,
         NoneAttached,
         NoneRecreatable,
+        AllDrawOtherModels,
+        NothingAttached = NoneAttached,
     }
 }

@@ -359,10 +359,10 @@ public sealed class DrawingQaRefineLoop
         if (progress.First is not { } first || final is null)
         {
             return new DrawingQaRefineResult(
-                CompletedPass: null,
-                Refinement: RefinementReport.None,
+                Final: null,
+                Report: RefinementReport.None,
                 Rounds: progress.Rounds,
-                ApplyCalls: 0,
+                Fixed: 0,
                 Halt: progress.Halt,
                 Stop: stop,
                 Diagnostics: progress.Diagnostics)
@@ -554,10 +554,10 @@ public sealed class DrawingQaRefineLoop
         if (checkpoint is null)
         {
             return new DrawingQaRefineResult(
-                CompletedPass: null,
-                Refinement: RefinementReport.None,
+                Final: null,
+                Report: RefinementReport.None,
                 Rounds: 0,
-                ApplyCalls: 0,
+                Fixed: 0,
                 Halt: null,
                 Stop: QaRefineStop.NoCheckpoint,
                 Diagnostics: ["the QA could not read the sheet and no copy of the drawing could be taken, so nothing was tidied"]);
@@ -593,10 +593,10 @@ public sealed class DrawingQaRefineLoop
                 ? "the tidy-up left more layout issues than it cleared, so the drawing was put back as it was before it"
                 : "the tidy-up left more layout issues than it cleared and the drawing could not be put back; its edits are not reported as tidied");
             return new DrawingQaRefineResult(
-                CompletedPass: null,
-                Refinement: RefinementReport.None,
+                Final: null,
+                Report: RefinementReport.None,
                 Rounds: 1,
-                ApplyCalls: 0,
+                Fixed: 0,
                 Halt: refined.Halt,
                 Stop: QaRefineStop.QaUnavailable,
                 Diagnostics: diagnostics)
@@ -616,10 +616,10 @@ public sealed class DrawingQaRefineLoop
         };
 
         return new DrawingQaRefineResult(
-            CompletedPass: null,
-            Refinement: refinement,
+            Final: null,
+            Report: refinement,
             Rounds: 1,
-            ApplyCalls: 0,
+            Fixed: 0,
             Halt: refined.Halt,
             Stop: QaRefineStop.QaUnavailable,
             Diagnostics: diagnostics);
@@ -741,7 +741,7 @@ public sealed class DrawingQaRefineLoop
 
         public Budget(TimeSpan wallTime, TimeProvider clock, CancellationToken turn)
         {
-            _wall = new CancellationTokenSource(wallTime, clock);
+            _wall = clock.CreateCancellationTokenSource(wallTime);
             // The linked source ends on either the caller's token or the wall clock. IsSpent
             // checks the wall source alone, so handlers can tell the budget apart from caller
             // cancellation.

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Vellafen.AddIn.Core;
+using Vellafen.AddIn.Core.Bridge;
 using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Utils;
 using Vellafen.Drawings.Contracts;
@@ -12,7 +13,6 @@ using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Model;
 using Vellafen.Drawings.Qa;
 using Vellafen.Shared;
-using VellafenModel = Vellafen.Foundation.Contracts.VellafenModelSnapshot;
 
 namespace Vellafen.AddIn.Core.Drawings;
 
@@ -20,12 +20,12 @@ public sealed partial class DrawingRefineAgent
 {
     public async Task<RefineOutcome> RunAsync(
         IDrawingSubsystem subsystem, string drawingPath, DrawingPlan? plan,
-        DrawingViewMap createdViews, VellafenModelSnapshot model,
-        VellafenModelSnapshot subject, string mode,
-        string userInstruction, DrawingConversation conversation,
-        Action<string>? onLog, Action<string>? onStep, CancellationToken ct,
-        StandardsInstructions? instructions = null, ReadabilityWorkList? workList = null,
-        string? referenceSheetPng = null)
+        IReadOnlyList<string>? createdViews, ModelContextSummary? model,
+        ModelContextSummary? subject, string mode,
+        string userInstruction, string? conversation,
+        Action<LocalizedText>? onLog, Action<LocalizedText>? onStep, CancellationToken ct,
+        string? instructions = null, ReadabilityWorkList? workList = null,
+        byte[]? referenceSheetPng = null)
     {
         if (subsystem == null) throw new ArgumentNullException(nameof(subsystem));
         // The cache pin is released when this method returns, on every path including exceptions.
@@ -541,7 +541,7 @@ public sealed partial class DrawingRefineAgent
                                       (string.IsNullOrWhiteSpace(request.Reason) ? "" : $" — {request.Reason}");
                     var logOutcome = edit.Success ? "ok" : edit.Rejected ? "refused" : "failed";
                     Logger.Info($"[DrawingRefine] round {round + 1} {request.Tool}({EditTarget(request)}) " +
-                                $"{logOutcome}: {edit.Message.EllipsizeSingleLine(120)} | reason: {request.Reason.EllipsizeSingleLine(120)}");
+                                $"{logOutcome}: {TextTruncation.EllipsizeSingleLine(edit.Message, 120)} | reason: {TextTruncation.EllipsizeSingleLine(request.Reason, 120)}");
 
                     if (edit.Success && !edit.Changed)
                     {
@@ -613,7 +613,7 @@ public sealed partial class DrawingRefineAgent
                     {
                         haltReason = "finish_refine called";
                         Logger.Info($"[DrawingRefine] round {round + 1} finish_refine: " +
-                                    $"{outcome.AgentSummary.EllipsizeSingleLine(SummaryLogChars)}");
+                                    $"{TextTruncation.EllipsizeSingleLine(outcome.AgentSummary, SummaryLogChars)}");
                         toolResults.Add(ToolResult(finishId, FinishAcknowledgedJson));
                     }
                 }

@@ -55,7 +55,7 @@ public static class DrawingRefineMarkdownRenderer
 		? save.Saved
 			? DrawingDocumentAnswers.Saved(fileName, save.Unrecorded)
 			: DrawingDocumentAnswers.NotSaved(fileName, save.Reason
-				?? "SolidWorks did not write the file").FollowedBy(OnlyInTheOpenDrawing)
+				?? "SolidWorks did not write the file").FollowedBy([OnlyInTheOpenDrawing])
 		: null;
 
 	private static LocalizedText Answer(

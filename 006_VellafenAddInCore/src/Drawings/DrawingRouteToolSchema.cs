@@ -80,7 +80,7 @@ internal static class DrawingRouteToolSchema
     /// Both enums are snapshotted once at type load, so a size class or family registered later is
     /// not offered to the model until the process restarts.
     /// </summary>
-    private static readonly string[] SheetSizes = DrawingExecution.SheetGeometry.SizeClasses.ToArray();
+    private static readonly string[] SheetSizes = global::Vellafen.Drawings.Execution.SheetGeometry.SizeClasses.ToArray();
     private static readonly string[] Standards = FamilyNames.All.ToArray();
 
     /// <summary>

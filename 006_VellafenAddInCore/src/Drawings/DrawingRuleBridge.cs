@@ -37,13 +37,13 @@ internal sealed class DrawingRuleBridge
             // changes.
             return result.Json is not null
                 ? (DrawingRulePayloads.ForPane(result.Json, standardId), true)
-                : (DrawingRulePayloads.Unavailable(standardId, unknownStandard: false,
-                    drawingRuntimeDown: !result.Unreachable), false);
+                : (DrawingRulePayloads.Unavailable(standardId, mined: false,
+                    reachable: !result.Unreachable), false);
         }
         catch (Exception ex)
         {
             Logger.Warn("[Settings] rules list failed: " + ex.Message);
-            return (DrawingRulePayloads.Unavailable(standardId, unknownStandard: false, drawingRuntimeDown: false), false);
+            return (DrawingRulePayloads.Unavailable(standardId, mined: false, reachable: false), false);
         }
     }
 

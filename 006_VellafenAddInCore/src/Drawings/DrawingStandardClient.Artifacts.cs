@@ -79,7 +79,7 @@ public sealed partial class DrawingStandardClient
             var path = Path.Combine(directory, Path.GetFileName(fileName));
             // The sink is closed before the path is returned, so the file is fully flushed when
             // the caller opens it.
-            await using (var sink = File.Create(path))
+            using (var sink = File.Create(path))
             {
                 await response.Content.CopyToAsync(sink, ct).ConfigureAwait(false);
             }

@@ -104,7 +104,7 @@ public sealed partial class DrawingStandardClient
             // Only the last segment of the server's name is used, keeping the file inside the
             // templates folder; an existing file of that name is overwritten.
             var path = Path.Combine(folder, Path.GetFileName(fileName));
-            await using (var sink = File.Create(path))
+            using (var sink = File.Create(path))
             {
                 await response.Content.CopyToAsync(sink, ct).ConfigureAwait(false);
             }

@@ -117,7 +117,10 @@ internal static class DrawingStandardWire
             cancelled,
             error,
             Array.Empty<RefusedReferencePayload>(),
-            Array.Empty<ReferenceQuestionPayload>()));
+            Array.Empty<ReferenceQuestionPayload>(),
+            FilesWithoutAQuestion: 0,
+            OffersNewStandard: false,
+            AtStandardsLimit: false));
 
     /// <summary>A callback that reports a file of the standard as being learned.</summary>
     public static Func<string, Task> SaysLearning(IWebViewBridge bridge, DrawingArtifactScope? scope) =>

@@ -20,7 +20,7 @@ namespace Vellafen.AddIn.Core.Drawings
             {
                 // Nothing happens without a trace context, and flush errors are logged at debug
                 // and ignored so tracing cannot fail the caller.
-                ObservabilityClient.Flush(traceCtx.BuildReport(null, outcome, currentStep: traceCtx.CurrentStep));
+                ObservabilityClient.Flush(traceCtx.BuildReport(null, outcome, totalSteps: traceCtx.CurrentStep));
             }
             catch (Exception ex)
             {

@@ -138,7 +138,7 @@ internal sealed class DrawingTurnHeartbeat : IAsyncDisposable, ISolidWorksThread
 
     private void AnnounceUnlessThePaneAlreadyWaitsItOut(TimeSpan silenceBudget)
     {
-        var previous = Volatile.Read(in _announced);
+        var previous = Volatile.Read(ref _announced);
         // Skips a new announcement that the old one still covers, with one quiet spell of slack.
         // For example, 40s left on the old promise plus a 12s spell covers a new 50s budget, so
         // nothing is sent.
@@ -169,7 +169,7 @@ internal sealed class DrawingTurnHeartbeat : IAsyncDisposable, ISolidWorksThread
     /// </summary>
     private void BeatIfDue()
     {
-        var seenAt = Interlocked.Read(in _lastDelivered);
+        var seenAt = Interlocked.Read(ref _lastDelivered);
         if (_clock.GetElapsedTime(seenAt) < QuietBeforeSolidWorks)
         {
             return;

@@ -89,7 +89,7 @@ internal sealed class DrawingTurnTargets
             target,
             scope,
             assembly,
-            open: path => SolidWorksThreadDispatcher.For(uiTarget).Invoke(() => OpenDocument.At(swApp, path) is not null));
+            isOpen: path => SolidWorksThreadDispatcher.For(uiTarget).Invoke(() => OpenDocument.At(swApp, path) is not null));
 
         // The comparison ignores case to match Windows paths, so only a truly different model is
         // logged.

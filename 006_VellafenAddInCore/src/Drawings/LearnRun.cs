@@ -36,7 +36,7 @@ internal sealed class LearnRun
     /// <summary>
     /// Whether some request claimed this run, by joining it or by claiming it while it was in flight.
     /// </summary>
-    public bool Claimed => Volatile.Read(in _claimed) == 1;
+    public bool Claimed => Volatile.Read(ref _claimed) == 1;
 
     internal LearnRunKey Key { get; }
 

@@ -143,9 +143,9 @@ namespace Vellafen.AddIn.Core.Drawings
             var userText = ReferenceExtraction.UserText(new ReferenceExtractionInput(
                 ReferenceName: referenceName,
                 Structure: document == null ? structure : null,
-                AttachedSpace: model?.AsTheExtractionSeesIt(),
-                DescribedPages: images?.Described,
-                ResponseLanguage: _language));
+                ModelSummary: model?.AsTheExtractionSeesIt(),
+                Described: images?.Described,
+                Language: _language));
 
             // One run line carrying exactly what the model was handed.
             long totalPngBytes = 0;

@@ -59,7 +59,7 @@ internal sealed class ReferenceLearningSubsystem : IReferenceLearningSubsystem
                 package.OrgId ?? prior?.OrgId ?? string.Empty,
                 package.StandardId ?? prior?.StandardId ?? string.Empty,
                 (prior?.Version ?? 0) + 1,
-                PatternAccumulator.UnionByFingerprint(prior?.SourcePatterns, learned.Patterns, learned.LearnedAgainByName));
+                PatternAccumulator.UnionByFingerprint(prior?.SourcePatterns, learned.Patterns, learned.LearnedAgainByName.ToReadOnlySet()));
             // Saving must not switch the standard in use on or off.
             standard.IsActive = fetched.Active ?? false;
 

@@ -109,7 +109,7 @@ public sealed class ReferencePatternLearner
     /// every stage downstream keys on it.
     /// </summary>
     internal static IReadOnlyList<PairToLearn> Fingerprinted(IEnumerable<ReferencePair> pairs) =>
-        pairs.SelectMany(pair => pair.DrawingPath is not { } drawingPath
+        pairs.SelectMany<ReferencePair, PairToLearn>(pair => pair.DrawingPath is not { } drawingPath
             ? []
             : [new PairToLearn(pair, drawingPath, DrawingFingerprint.FromFile(drawingPath))]).ToList();
 
@@ -187,7 +187,7 @@ public sealed class ReferencePatternLearner
 
     /// <summary>Why THIS reference was not learned when SOLIDWORKS stopped answering, so the company can act on it.</summary>
     private static string ReasonOf(SolidWorksUnansweredException stopped) => stopped.Started
-        ? stopped.Hold == SolidWorksHaltHold.HoldsForOperation
+        ? stopped.Hold == SolidWorksHold.StillWorking
             ? "SolidWorks was still reading this drawing when VELLAFEN stopped waiting for it, so it was not learned."
             : "SolidWorks stopped answering while this drawing was read, so it was not learned."
         : "It was not read, because SolidWorks had not finished reading an earlier drawing.";
@@ -1140,7 +1140,7 @@ public sealed class ReferencePatternLearner
         var images = new List<SheetImage>();
         try
         {
-            foreach (var sheet in _screenshots.CaptureDrawingSheets(openDrawing))
+            foreach (var sheet in _screenshots.CaptureNamedDrawingSheets(openDrawing))
             {
                 // A sheet without a picture file is skipped, so the image list can be shorter than
                 // the sheet count.

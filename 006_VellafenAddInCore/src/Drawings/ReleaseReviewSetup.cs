@@ -29,7 +29,7 @@ internal sealed record ReleaseReviewSetup(IReleaseReviewer? Reviewer, ReviewRefe
             : new BedrockReleaseReviewer(model, modelId);
         // Each setup gets a fresh ReplicaStore, while the reference cache is the shared
         // per-machine instance.
-        var references = new ReviewReference(standards, replica: new ReplicaStore(),
+        var references = new ReviewReference(standards, replicas: new ReplicaStore(),
             cache: ReferenceRecordCache.OnThisMachine);
         // The standard is settled before the record is built, so every query in the review reads
         // the same resolved standard; cancellation stops setup here.

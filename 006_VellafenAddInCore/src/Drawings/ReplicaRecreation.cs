@@ -114,10 +114,10 @@ internal sealed class ReplicaRecreation
         // The plan and part references stay null because the drawing comes from the stored
         // replica, not from a new plan.
         await DeliverAsync(replica, result, new SessionDraft(
-            DrawingPath: drawn,
-            HoldModel: slot.Target.ModelPath,
-            Plan: null,
-            PartReferences: null)).ConfigureAwait(false);
+            drawingPath: drawn,
+            modelPath: slot.Target.ModelPath,
+            plan: null,
+            createdViews: null)).ConfigureAwait(false);
 
         // The notice that the replica predates the reader comes first, followed by the slot
         // replies.

@@ -110,7 +110,7 @@ internal sealed class ReplicaSources
 
         // The set tells ChatFirst which models the chat holds, so the chat's candidate is kept
         // over the active one for those.
-        return ReplicaCandidates.ChatFirst(inChat, active, chatHolds);
+        return ReplicaCandidates.ChatFirst(inChat, active, chatHolds.ToReadOnlySet());
     }
 
     /// <summary>The model's own drawing, resolved once per model and kept.</summary>
@@ -127,4 +127,4 @@ internal sealed class ReplicaSources
 }
 
 /// <summary>A replica target paired with the reading of its reference model.</summary>
-public sealed record RecordedModel(ReplicaTarget Target, ReferenceModelReading Reading);
+public sealed record RecordedModel(ReplicaTarget Target, ReferenceModelReading? Reading = null);

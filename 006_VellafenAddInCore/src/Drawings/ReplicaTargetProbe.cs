@@ -49,7 +49,7 @@ public sealed class ReplicaTargetProbe
     /// </summary>
     public ReplicaTarget Read(string modelPath)
         => Borrowing(modelPath, (doc) =>
-            new RecordedModel(ReplicaTargetReader.Read(doc, modelPath), references: null)).Target;
+            new RecordedModel(ReplicaTargetReader.Read(doc, modelPath), Reading: null)).Target;
 
     /// <summary>
     /// The target and the references of its configurations, from one borrowing of the model:

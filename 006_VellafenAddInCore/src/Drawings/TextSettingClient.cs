@@ -98,7 +98,7 @@ public sealed class TextSettingClient
         // shared.
         bool shared = root?["sharedWithOrg"] is JsonValue flag && flag.TryGetValue(out bool b) && b;
         // The text is trimmed, so "  note " is read back as "note".
-        return new TextSetting(text?.Trim() ?? string.Empty, shared, available: true);
+        return new TextSetting(text?.Trim() ?? string.Empty, shared, Available: true);
     }
 
     private static Task<HttpResponseMessage> SendAuthedAsync(

@@ -79,7 +79,7 @@ internal sealed class TurnAttachmentSetup : System.IDisposable
         ReferenceDrawingPackage package = references.Package;
         // The role policy sees the whole package, so a file's role can depend on the others sent
         // with it.
-        ReferenceDrawingPackage classified = DrawingAttachmentRolePolicy.Classify(package);
+        DrawingAttachmentRoles classified = DrawingAttachmentRolePolicy.Classify(package);
         // Only the storable files are kept, with the package's org, standard and language carried
         // over unchanged.
         ReferenceDrawingPackage storable = new()

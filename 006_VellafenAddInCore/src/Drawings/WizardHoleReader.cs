@@ -162,7 +162,7 @@ public static class WizardHoleReader
 
         try
         {
-            group.InstanceCount = wizard.GetSketchPointCount();
+            group.InstanceCount = (int)wizard.GetSketchPointCount();
         }
         catch { }
 

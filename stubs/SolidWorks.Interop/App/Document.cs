@@ -112,7 +112,7 @@ public sealed partial class Document : StandInObject
 
     public bool IsOpenedReadOnly() => false;
 
-    public bool Visible => true;
+    public bool Visible { get; set; } = true;
 
     // ---- the feature tree ----
 

@@ -53,7 +53,7 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
                 SpanPrefix + tool,
                 $"round {round}",
                 $"{(answer.IsError ? "refused" : "answered")}, {answer.Text.Length} chars",
-                Ok: !answer.IsError,
+                success: !answer.IsError,
                 answer.IsError ? TextTruncation.Ellipsize(answer.Text, SpanErrorChars) : null,
                 _toolStart,
                 round);
@@ -64,8 +64,8 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
                 $"round {round.Number}{(round.Final ? " (final)" : "")}",
                 $"stop={round.StopReason ?? "-"} calls={round.Calls.Count} in={round.Usage?.InputTokens} "
                     + $"cached={round.Usage?.CachedInputTokens} out={round.Usage?.OutputTokens}",
-                Ok: true,
-                Error: null,
+                success: true,
+                error: null,
                 _roundStarts.GetValueOrDefault(round.Number, _nowMs()),
                 round.Number);
 

@@ -65,7 +65,7 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
                         _call.Envelope, modelPath, asked, request)),
                 StoredDrawingDrawn.Recreated recreated => new DrawingCreation(
                     new DrawingsWriteAnswer.Reached(
-                        DrawingsToolAnswer.Of(recreated.Answer.Transcript), Drew: true),
+                        DrawingsToolAnswer.Of(recreated.Answer.Transcript), Changed: true),
                     recreated.Made.Drawn),
                 var other => throw new InvalidOperationException(
                     $"{other.GetType().Name} is not a stored-drawing outcome the agent knows"),
@@ -92,10 +92,10 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
                                 ask,
                                 modelPath,
                                 request,
-                                allowScopeFallback: false,
-                                InProgress: null),
+                                PlanOnly: false,
+                                Batch: null),
                             planned.Message ?? string.Empty)),
-                    Written: null);
+                    DrawingPath: null);
             }
 
             if (planned.Success && planned.Plan is { } plan)
@@ -118,7 +118,7 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
                     WhenVellafensDrawingExists.AskBeforeOverwrite,
                     Bridge.DrawingOverwriteGrant.For(_call.Envelope),
                     plan.Meta?.SourceReferenceFingerprints,
-                    standards: null) switch
+                    configuration: null) switch
                 {
                     GeneratedSlot.Write slot => await WrittenAsync(
                         planning.Subsystem, modelPath, slot, plan, noticePrefix, ct).ConfigureAwait(false),
@@ -154,7 +154,7 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
                         new DrawingsTurnChoice.ConfirmOverwrite(
                             resume(asked),
                             GeneratedSlotReplies.Asks(asked, modelPath))),
-                    Written: null),
+                    DrawingPath: null),
                 GeneratedSlot.Full => Refused(
                     "RC-DRAWING-EXISTS", GeneratedSlotReplies.Full(modelPath).Transcript),
                 GeneratedSlot.Held { Drawing: var held } => Refused(
@@ -206,7 +206,7 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
                                     noticePrefix,
                                     _call.ModelId,
                                     CreateRun))),
-                        Written: null);
+                        DrawingPath: null);
                 case var other:
                     throw new InvalidOperationException(
                         $"an assembly-save step of {other.GetType().Name}");
@@ -234,13 +234,13 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
             return made.Success
                 ? new DrawingCreation(
                     new DrawingsWriteAnswer.Reached(
-                        DrawingsToolAnswer.Of(made.Markdown), Drew: true),
+                        DrawingsToolAnswer.Of(made.Markdown), Changed: true),
                     made.DrawingPath)
                 : new DrawingCreation(
                     new DrawingsWriteAnswer.Reached(
                         new DrawingsToolAnswer(made.Markdown, IsError: true),
-                        Drew: false),
-                    Written: null);
+                        Changed: false),
+                    DrawingPath: null);
         }
 
         public Task<DrawingReview> ReviewAsync(string drawingPath, CancellationToken ct)
@@ -261,7 +261,7 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
         {
             return new DrawingCreation(
                 new DrawingsWriteAnswer.Refused(DrawingsToolAnswer.Refused(code, reason)),
-                Written: null);
+                DrawingPath: null);
         }
     }
 }

@@ -98,9 +98,9 @@ internal sealed class DrawingsSolidWorks : IDrawingsSolidWorks
                     new ModelContextProjector(extractor).FromFile(thread, app, modelPath));
         return new DrawingsSolidWorks(thread, swApp,
             kernel: new ToolDispatchKernel(thread,
-                catalog: global::Vellafen.Drawings.Execution.Toolbox.DrawingToolRegistry.Default,
+                registry: global::Vellafen.Drawings.Execution.Toolbox.DrawingToolRegistry.Default,
                 swApp: swApp,
-                clock: clock, saveDestination: DrawingWriterLocation.ForThisAddIn()),
+                clock: clock, writer: DrawingWriterLocation.ForThisAddIn()),
             read: (drawing, app) => new DdmReader(SessionRead, thread.Headroom)
                 .ReadOpenDocument(drawing, app), readModel: AboutModel,
             fingerprint: static path => DrawingFileState.Of(path),
@@ -188,7 +188,7 @@ internal sealed class DrawingsSolidWorks : IDrawingsSolidWorks
 
     /// <inheritdoc />
     public IProgramHost ProgramHost(string drawingPath) =>
-        new KernelProgramHost(_kernel, _thread, _swApp, drawingPath, run: RunFor(drawingPath));
+        new KernelProgramHost(_kernel, _thread, _swApp, drawingPath, keepOuts: null, run: RunFor(drawingPath));
 
     /// <inheritdoc />
     public DrawingSaveResult Save(string drawingPath) =>
@@ -235,7 +235,7 @@ internal sealed class DrawingsSolidWorks : IDrawingsSolidWorks
         {
             Tool = "list_entities", Mode = "user_requested",
             ViewName = query.View, Component = query.Component, EntityKind = query.Kind,
-        }, run: RunFor(drawingPath)));
+        }, keepOuts: null, run: RunFor(drawingPath)));
 
     /// <inheritdoc />
     public DrawingPicture RenderSheet(string drawingPath) =>

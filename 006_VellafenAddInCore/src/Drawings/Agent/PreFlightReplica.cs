@@ -16,4 +16,8 @@ namespace Vellafen.AddIn.Core.Drawings.Agent
     /// to see whether the file changed.
     /// </summary>
     internal delegate DrawingFileState DrawingFileFingerprint(string drawingPath);
+    /// <summary>
+    /// Renders what the model at a path is, for the drafting agent to read; empty when there is nothing to say.
+    /// </summary>
+    internal delegate string ModelFactsReader(SolidWorks.Interop.sldworks.ISldWorks swApp, string modelPath);
 }

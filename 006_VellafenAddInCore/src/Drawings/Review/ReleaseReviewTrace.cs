@@ -158,5 +158,5 @@ internal static class ReleaseReviewTrace
 	/// trace.
 	/// </summary>
 	private static int[]? SizeOf(ReviewImage image) =>
-		BedrockImageGuard.SizeOf(image.Png) is { } size ? new[] { size.Width, size.Height } : null;
+		BedrockImageGuard.SizeOf(image.Png) is { } size ? new[] { size.width, size.height } : null;
 }

@@ -174,7 +174,7 @@ internal sealed class ReviewReference
             : await RenderAsync(standardless.StandardId, drawn.Fingerprint, reference, ct).ConfigureAwait(false);
 
         return new ChosenReference(request.Precedent, reference, picture, null, null, request.Standard?.Name, null,
-            FromTheChat: fromTheChat, Alive: true);
+            AttachedToTheChat: fromTheChat, Read: true);
     }
 
     /// <summary>The learned reference the precedent follows by name, from the chat's replica or from the standard.</summary>
@@ -194,7 +194,7 @@ internal sealed class ReviewReference
                 ? null
                 : OnSheet(Stored(new ReplicaStore(chat.ReplicaRoot), chat.StandardId, attached), FollowedSheet(chat.Standard, attached, request));
             return new ChosenReference(request.Precedent, onSheet, null, null, chat.Standard, null, null,
-                FromTheChat: true, Alive: onSheet is not null);
+                AttachedToTheChat: true, Read: onSheet is not null);
         }
 
         if (request.Standard is not { } standard)
@@ -209,7 +209,7 @@ internal sealed class ReviewReference
         // A missing document is reported as unread against the standard's name, and Alive is false
         // so the result does not count as a live comparison.
         return new ChosenReference(request.Precedent, document, null, document is null ? ReviewBasis.ReferencesUnread(standard.Name) : null, standard.Standard, standard.Name, null,
-            FromTheChat: false, Alive: document is not null);
+            AttachedToTheChat: false, Read: document is not null);
     }
 
     /// <summary>
@@ -227,7 +227,7 @@ internal sealed class ReviewReference
         var store = new ReplicaStore(chat.ReplicaRoot);
         var standard = chat.StandardId;
         var held = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.DistinctBy(
+            global::Polyfills.Polyfill.DistinctBy(
             LearnedReferences.OneSheetEach(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(chat.Standard.SourcePatterns,
                     pattern => !PatternAccumulator.IsFailed(pattern) && RuleScopes.SameClass(pattern.PartType, scope) && !string.IsNullOrWhiteSpace(pattern.Fingerprint))), scope),
                 pattern => pattern.Fingerprint, System.StringComparer.Ordinal),
@@ -247,7 +247,7 @@ internal sealed class ReviewReference
         }
 
         return new ChosenReference(ReferencePrecedent.ComparedWith(reference), reference, null, ReviewBasis.AttachedToTheChat(reference.File), chat.Standard, null, scope,
-            FromTheChat: true, Alive: true);
+            AttachedToTheChat: true, Read: true);
     }
 
     /// <summary>
@@ -294,7 +294,7 @@ internal sealed class ReviewReference
         }
 
         return new ChosenReference(ReferencePrecedent.ComparedWith(reference), reference, null, basis.Basis, standard.Standard, standard.Name, scope,
-            FromTheChat: false, Alive: true);
+            AttachedToTheChat: false, Read: true);
     }
 
     /// <summary>The sheet the fingerprint's drawing is narrowed to, for the role the request was drawn as.</summary>

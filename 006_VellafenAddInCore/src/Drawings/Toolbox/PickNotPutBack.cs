@@ -30,7 +30,7 @@ public sealed class PickNotPutBackException : SolidWorksStopException
     /// Each After builds a new exception that keeps this type, so callers that add context still
     /// see a pick that was not put back.
     /// </summary>
-    public override PickNotPutBackException After(string unfinished)
+    public override SolidWorksStopException After(string unfinished)
         => new(MessageAfter(unfinished), UnfinishedAfter(unfinished));
 }
 

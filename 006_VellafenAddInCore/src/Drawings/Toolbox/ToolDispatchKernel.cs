@@ -139,8 +139,8 @@ public sealed class ToolDispatchKernel
         try
         {
             return DrawingHostCall.RunWithin ( _dispatcher, op, budget, work,
-                whenUnanswered: unanswered => ToolReceipt.Refused ( $"RC-COM-HUNG: {unanswered}", 0 ),
-                whenHung: hung => ToolReceipt.Hung ( hung, ( long ) budget.TotalMilliseconds ) );
+                notStarted: unanswered => ToolReceipt.Refused ( $"RC-COM-HUNG: {unanswered}", 0 ),
+                abandoned: hung => ToolReceipt.Hung ( hung, ( long ) budget.TotalMilliseconds ) );
         }
         // A stop while parked bubbles out: it unwinds the retired turn in silence
         catch ( Exception ex ) when ( !ComConnectionLost.Describes ( ex ) && ex is not FeatureEngine.Context.SolidWorksStopException )

@@ -78,7 +78,7 @@ public partial interface IModelDoc2
     void UnblankSketch();
     void ViewZoomTo2(double minX, double minY, double onTheSheet, double maxX, double maxY, double onTheSheet2);
     void ViewZoomtofit2();
-    bool Visible { get; }
+    bool Visible { get; set; }
     void WindowRedraw();
     new int GetType();
 }

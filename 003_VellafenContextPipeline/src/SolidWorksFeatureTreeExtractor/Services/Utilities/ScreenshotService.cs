@@ -896,6 +896,13 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
             }
         }
 
+        /// <summary>
+        /// Every sheet of an ALREADY-OPEN drawing, each picture with the name of the sheet it shows; like
+        /// <see cref="CaptureDrawingSheets(IModelDoc2?, int)"/>, this never opens or closes the doc.
+        /// </summary>
+        public List<Screenshots.CapturedSheet> CaptureNamedDrawingSheets(IModelDoc2 drawingDoc, int maxSheets = 8)
+            => new Screenshots.DrawingSheetCapture(_logger, new Screenshots.DocumentImageExporter(_logger)).CaptureSheets(drawingDoc, maxSheets);
+
         private List<string> CaptureSheetsFromOpenDoc(IModelDoc2 modelDoc, int maxSheets)
         {
             var results = new List<string>();
