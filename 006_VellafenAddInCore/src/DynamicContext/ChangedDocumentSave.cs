@@ -54,7 +54,7 @@ internal static class ChangedDocumentSave
                 case DocumentWriteRefusal.None:
                     Note(HostFindingKinds.Saved, document.Label);
                     ctx.Ledger.ForgetUnwrittenChangesIn(document.Path);
-                    ctx.Ledger.SavedFilesThisRun.Add(document.Path);
+                    ctx.Ledger.RecordSavedFile(document.Path);
                     break;
                 case DocumentWriteRefusal.Unchanged:
                     ctx.Ledger.ForgetUnwrittenChangesIn(document.Path);

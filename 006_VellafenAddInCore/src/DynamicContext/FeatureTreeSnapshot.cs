@@ -92,7 +92,7 @@ internal static class FeatureTreeSnapshot
                 string? type = item.TryGetProperty("type", out JsonElement typeElement)
                     ? typeElement.GetString()
                     : null;
-                if (name is null || !ShouldInclude(name, type))
+                if (name is null || !IsSubstantiveFeature(name, type))
                 {
                     continue;
                 }
@@ -124,7 +124,7 @@ internal static class FeatureTreeSnapshot
         return null;
     }
 
-    private static bool ShouldInclude(string name, string? type)
+    internal static bool IsSubstantiveFeature(string name, string? type)
     {
         if (string.IsNullOrWhiteSpace(name))
         {

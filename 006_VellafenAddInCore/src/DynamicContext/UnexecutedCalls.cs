@@ -45,7 +45,7 @@ internal static class UnexecutedCalls
                     [
                         new ModelPart
                         {
-                            Text = System.Text.Json.JsonSerializer.Serialize(new
+                            Json = ModelJson.From(new
                             {
                                 success = false,
                                 status = "not_executed",
