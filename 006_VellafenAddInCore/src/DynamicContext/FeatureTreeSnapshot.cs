@@ -92,7 +92,7 @@ internal static class FeatureTreeSnapshot
                 string? type = item.TryGetProperty("type", out JsonElement typeElement)
                     ? typeElement.GetString()
                     : null;
-                if (name is null || !IsSubstantiveFeature(name, type))
+                if (name is null || !ShouldInclude(name, type))
                 {
                     continue;
                 }
@@ -124,7 +124,10 @@ internal static class FeatureTreeSnapshot
         return null;
     }
 
-    internal static bool IsSubstantiveFeature(string name, string? type)
+    /// <summary>Whether a tree row is a feature a caller would name, by the snapshot's own rule.</summary>
+    internal static bool IsSubstantiveFeature(string? name, string? type) => ShouldInclude(name ?? "", type);
+
+    private static bool ShouldInclude(string name, string? type)
     {
         if (string.IsNullOrWhiteSpace(name))
         {
