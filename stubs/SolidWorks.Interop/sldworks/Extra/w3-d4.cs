@@ -2,8 +2,4 @@
 // SolidWorks is the host CAD system and is not rebuilt; members and signatures are worked out from the call sites.
 namespace SolidWorks.Interop.sldworks;
 
-/// <summary>A document's custom properties; the readers take the names as a string array.</summary>
-public partial interface ICustomPropertyManager
-{
-    object GetNames();
-}
+// ICustomPropertyManager.GetNames stands in w3-a1.cs; the readers take the names as a string array.
