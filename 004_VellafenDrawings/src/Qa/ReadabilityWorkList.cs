@@ -106,14 +106,6 @@ public sealed class ReadabilityWorkList {
         return Markers.Any(marker => IsLayout(marker) && Key(marker) == key);
     }
 
-    /// <summary>Whether this list carries the gate marker of <paramref name="code"/> on
-    /// <paramref name="view"/>.</summary>
-    public bool ListsGate(string code, string? view) {
-        ArgumentNullException.ThrowIfNull(code);
-        var key = (DrawingOutcomeBuilder.GatePrefix + code, view);
-        return Markers.Any(marker => Key(marker) == key);
-    }
-
     /// <summary>The items of this list whose markers <paramref name="later"/> no longer
     /// carries.</summary>
     public IReadOnlyList<DrawingRevision> ResolvedBy(ReadabilityWorkList later) {

@@ -64,7 +64,7 @@ internal static class TextSeats
         // Only seats standing past their row are considered, and only when the float gate is
         // listed for that dimension's view.
         foreach (var seat in planning.Seats.Values.Where(seat =>
-            seat.PastItsRow > 0 && planning.ToRepair.ListsGate("legibility.dimension_floats", seat.Dimension.View)))
+            seat.PastItsRow > 0 && ReadabilityRepairs.ListsGate(planning.ToRepair, "legibility.dimension_floats", seat.Dimension.View)))
         {
             var item = Placed(planning, seat.Dimension.Id);
             if (item is null) continue;
@@ -107,7 +107,7 @@ internal static class TextSeats
     {
         var listed =
             planning.Measure.Findings()
-                .Where(finding => ReadabilityWeights.Weighs(finding.Code) && planning.ToRepair.ListsGate(finding.Code, finding.View))
+                .Where(finding => ReadabilityWeights.Weighs(finding.Code) && ReadabilityRepairs.ListsGate(planning.ToRepair, finding.Code, finding.View!))
                 .ToList();
         var entities = listed.SelectMany(finding =>
             finding.Entities ?? Array.Empty<string>()).ToHashSet(StringComparer.Ordinal);
