@@ -52,14 +52,20 @@ public sealed partial class DdmReader
         if (doc is not IDrawingDoc drawing)
         {
             _model.Diagnostics.Add("the document is not a drawing");
-            return Finished(watch);
+            return Finished(watch, null);
         }
 
         if (_options.SettleBeforeRead)
             Attempt("document", "IModelDoc2.GraphicsRedraw2", () => { doc.GraphicsRedraw2(); return true; });
 
+        var phases = new Dictionary<string, long>(StringComparer.Ordinal);
+        var phase = Stopwatch.StartNew();
         ReadDocument(doc);
+        phases[DdmReadPhases.Document] = phase.ElapsedMilliseconds;
+        phase.Restart();
         ReadSheets(drawing);
+        phases[DdmReadPhases.Sheets] = phase.ElapsedMilliseconds;
+        phase.Restart();
         _model.ActiveSheet = NullIfEmpty(Attempt("document", "IDrawingDoc.GetCurrentSheet", () => (drawing.GetCurrentSheet() as ISheet)?.GetName()));
         foreach (var present in DrawingViewWalk.Sheets(drawing, _model.Diagnostics))
         {
@@ -71,10 +77,11 @@ public sealed partial class DdmReader
                 ReadView(view, sheet);
         }
 
-        return Finished(watch);
+        phases[DdmReadPhases.Views] = phase.ElapsedMilliseconds;
+        return Finished(watch, phases);
     }
 
-    private DrawingDocumentModel Finished(Stopwatch watch)
+    private DrawingDocumentModel Finished(Stopwatch watch, Dictionary<string, long>? phases)
     {
         _model.ReadMs = watch.ElapsedMilliseconds;
         _model.ReadSummary = new DdmReadSummary
@@ -84,6 +91,7 @@ public sealed partial class DdmReader
             Unsupported = _model.Ledger.Count(entry => entry.Status == DdmReadEntry.StatusName(ComReadStatus.Unsupported)),
             UnreadByFamily = _model.Ledger.GroupBy(entry => entry.Subject.Split(':')[0])
                 .ToDictionary(group => group.Key, group => group.Count(), StringComparer.Ordinal),
+            PhasesMs = phases,
         };
         return _model;
     }
