@@ -18,8 +18,9 @@ internal static class ProbeMeasurementHarvester
     /// <summary>The situation digest's geometry block, read before the first round.</summary>
     internal static void NoteDigestMeasurements(LoopExecutionContext ctx, Dictionary<string, object>? liveSituation)
     {
-        if (liveSituation?.GetValueOrDefault("model") is not IDictionary<string, object?> model
-            || model.GetValueOrDefault("geometry") is not { } geometry)
+        if (liveSituation is null
+            || !liveSituation.TryGetValue("model", out var modelValue) || modelValue is not IDictionary<string, object?> model
+            || !model.TryGetValue("geometry", out var geometryValue) || geometryValue is not { } geometry)
             return;
         JsonElement root;
         try
