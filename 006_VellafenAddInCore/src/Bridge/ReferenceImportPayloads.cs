@@ -21,9 +21,9 @@ internal sealed record ReferencePlanPayload(
     string? Error,
     IReadOnlyList<RefusedReferencePayload> Refused,
     IReadOnlyList<ReferenceQuestionPayload> Questions,
-    int FilesWithoutAQuestion,
-    bool OffersNewStandard,
-    bool AtStandardsLimit);
+    int FilesWithoutAQuestion = 0,
+    bool OffersNewStandard = false,
+    bool AtStandardsLimit = false);
 
 /// <summary>
 /// NamesakePath is non-nullable, so a refusal with no namesake still carries a string.
