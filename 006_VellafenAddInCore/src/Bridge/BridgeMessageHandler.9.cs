@@ -156,12 +156,12 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
         var loop = new DrawingQaRefineLoop(
             reviewPass,
             (workList, token) => agent.RefineAsync(subsystem, drawingPath, plan, createdViews,
-                "auto_refine", modelToken: null, token, onStep,
+                "auto_refine", instruction: null, token, onStep,
                 // The model's own "I cannot verify what I just did — my effort ends here" is the
                 // harness's technical limit, not the document's; it belongs in the bottom drawer
                 // beside the request and the image, never in the transcript.
                 line => SendDrawingLog(bridge, requestId, line),
-                model, feature: null, instructions.Block, workList, referenceSheet),
+                model, transcript: null, instructions.Block, workList, referenceSheet),
             new SubsystemQaRepairs(subsystem, drawingPath, plan), checkpoints,
             2, 2, DrawingRefinePolicy.QaWallTime, DrawingRefinePolicy.QaLastLookTime, TimeProvider.System);
         var startMs = DrawingTraceSpans.NowMs();

@@ -214,7 +214,7 @@ internal sealed record ReferenceTypeSettlement(
             new PickedReferences(classified, new Dictionary<string, PickRefusal>(StringComparer.OrdinalIgnoreCase)),
             null,
             listed,
-            fingerprint: name => fingerprints[name]) with
+            fingerprintOf: name => fingerprints[name]) with
         {
             NewStandard = NewStandardOffer.NotOffered
         };

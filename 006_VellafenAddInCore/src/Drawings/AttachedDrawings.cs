@@ -74,6 +74,9 @@ internal sealed class AttachedDrawings : IDisposable
         }
     }
 
+    /// <summary>Whether a turn of this intent reviews the attached drawings itself, so their setup is left to the review.</summary>
+    public bool AreReviewedIn(DrawingChatIntent intent) => intent == DrawingChatIntent.Review && Paths.Count > 0;
+
     /// <summary>Ends the turn's hold. The copies stay for the drawing session; untouched ones are cleared with the
     /// other attachment copies.</summary>
     public void Dispose() => _held.Clear();
