@@ -247,7 +247,8 @@ public sealed class DrawingPlanSubsystem : IDrawingSubsystem
     }
 
     private ModelContextSummary ReadModel(string modelPath, DrawnConfiguration? configuration) =>
-        new ModelContextProjector(_extractor).FromFile(_thread, _swApp, modelPath, configuration?.NameInTheFile);
+        OnTheThread("reading '" + Path.GetFileName(modelPath) + "'",
+            () => new ModelContextProjector(_extractor).FromFile(_thread, _swApp, modelPath, configuration?.NameInTheFile));
 
     /// <summary>What stops a plan from being drawn: no sheet, or no view on any sheet.</summary>
     private static DrawingPlanValidationReport Validate(DrawingPlan plan, ModelContextSummary model)

@@ -3,7 +3,7 @@ namespace Vellafen.AddIn.Core.Drawings;
 /// <summary>One model picked as a reference, with the drawings of it that were picked with it.</summary>
 /// <param name="ModelPath">The part or assembly.</param>
 /// <param name="DrawingPaths">Its drawings, each once.</param>
-internal sealed record StandardReferencePair(string ModelPath, IReadOnlyList<string> DrawingPaths)
+public sealed record StandardReferencePair(string ModelPath, IReadOnlyList<string> DrawingPaths)
 {
     /// <summary>
     /// The names the pair's files go by without their extensions — the model's and each drawing's — so that an

@@ -31,7 +31,7 @@ public sealed class PickNotPutBackException : SolidWorksStopException
     /// see a pick that was not put back.
     /// </summary>
     public override SolidWorksStopException After(string unfinished)
-        => new(MessageAfter(unfinished), UnfinishedAfter(unfinished));
+        => new PickNotPutBackException(MessageAfter(unfinished), UnfinishedAfter(unfinished));
 }
 
 /// <summary>
