@@ -14,12 +14,6 @@ internal static class MatchCollectionEnumeration
                 yield return match;
     }
 
-    public static IEnumerable<TResult> Select<TResult>(this MatchCollection matches, System.Func<Match, TResult> selector)
-    {
-        foreach (Match match in matches)
-            yield return selector(match);
-    }
-
     public static bool Any(this MatchCollection matches, System.Func<Match, bool> predicate)
     {
         foreach (Match match in matches)
