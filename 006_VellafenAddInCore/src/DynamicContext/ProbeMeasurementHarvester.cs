@@ -18,8 +18,9 @@ internal static class ProbeMeasurementHarvester
     /// <summary>The situation digest's geometry block, read before the first round.</summary>
     internal static void NoteDigestMeasurements(LoopExecutionContext ctx, Dictionary<string, object>? liveSituation)
     {
-        if (liveSituation?.GetValueOrDefault("model") is not IDictionary<string, object?> model
-            || model.GetValueOrDefault("geometry") is not { } geometry)
+        if (liveSituation is null
+            || !liveSituation.TryGetValue("model", out var digest) || digest is not IDictionary<string, object?> model
+            || !model.TryGetValue("geometry", out var geometry) || geometry is null)
             return;
         JsonElement root;
         try
