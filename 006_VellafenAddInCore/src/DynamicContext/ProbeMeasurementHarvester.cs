@@ -19,8 +19,8 @@ internal static class ProbeMeasurementHarvester
     internal static void NoteDigestMeasurements(LoopExecutionContext ctx, Dictionary<string, object>? liveSituation)
     {
         if (liveSituation is null
-            || !liveSituation.TryGetValue("model", out var modelValue) || modelValue is not IDictionary<string, object?> model
-            || !model.TryGetValue("geometry", out var geometryValue) || geometryValue is not { } geometry)
+            || !liveSituation.TryGetValue("model", out var digest) || digest is not IDictionary<string, object?> model
+            || !model.TryGetValue("geometry", out var geometry) || geometry is null)
             return;
         JsonElement root;
         try
