@@ -420,7 +420,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
             // above, with the request still unknown.
             if (Vellafen.Drawings.Agent.DrawingsEnginePolicy.Current() == Vellafen.Drawings.Agent.DrawingsEngine.Agent)
             {
-                await RunDrawingsAgentTurnAsync(envelope, bridge, _bedrockChatClient, swApp, extractor, uiTarget, turnChatId, transcript, DrawingRequest.None, ct).ConfigureAwait(false);
+                await RunDrawingsAgentTurnAsync(envelope, bridge, _bedrockChatClient, swApp, extractor, uiTarget, turnChatId, transcript, Vellafen.Drawings.Contracts.DrawingRequest.None, ct).ConfigureAwait(false);
                 return;
             }
 

@@ -181,12 +181,12 @@ internal sealed class ReleaseReview
 		if (chosen.Relation is not (ReferenceRelation.UserShownDrawing or ReferenceRelation.BrandSeriesDrawing))
 			yield break;
 
-		var view = referencePack.Sheet.Views.FirstOrDefault();
-		// Only the first view names the scale; with no view or no display name the label keeps
+		var view = referencePack.All<PackView>().FirstOrDefault();
+		// The first view gives the label its name and the sheet its scale; with no view or no name the label keeps
 		// only the sheet number.
-		var label = view?.DisplayName is { Length: > 0 } name
-			? $"Reference drawing {Sheets.Number(referencePack.Sheet.Header)} ({view.Scale.Numerator}:{view.Scale.Denominator}, {name})"
-			: $"Reference drawing {Sheets.Number(referencePack.Sheet.Header)}";
+		var label = view?.Label is { Length: > 0 } name
+			? $"Reference drawing {Sheets.Number(referencePack.Sheet)} ({referencePack.Sheet.Scale}, {name})"
+			: $"Reference drawing {Sheets.Number(referencePack.Sheet)}";
 		yield return new ReviewImage(label, png);
 	}
 }
