@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Vellafen.Shared;
 
@@ -15,10 +16,13 @@ public static class QuotaBasis
 
     /// <summary>
     /// The cards published by model id. A model id with no entry has no published rates: a row
-    /// on it must carry a 'rates' object of its own.
+    /// on it must carry a 'rates' object of its own. The built-in lineup's models are on it at one
+    /// placeholder rate (a dollar per million input and output tokens): the product's prices are
+    /// not in the code.
     /// </summary>
     private static readonly IReadOnlyDictionary<string, ModelRates> Card =
-        new Dictionary<string, ModelRates>(StringComparer.OrdinalIgnoreCase);
+        new[] { "gpt-6-astra", "gpt-6-sol", "gpt-5-6-sol", "gpt-5-6-terra", "gpt-6-luna" }
+            .ToDictionary(id => id, _ => FromDollars(1m, 1m, 0m, 0m, 0m, 0m, 0m), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// The card of a row the customer runs on their own machine: nothing reaches a Vellafen
