@@ -16,6 +16,7 @@ using Xunit;
 
 namespace Vellafen.Tests.ContextPipeline;
 
+[Collection("VELLAFEN_API_BASE_URL")]
 public class VisionRequestTests
 {
     [Fact]
