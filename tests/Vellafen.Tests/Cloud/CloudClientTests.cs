@@ -57,12 +57,16 @@ public sealed class CloudClientTests : IDisposable
 
         var refused = await auth.SignInAsync(Email, "wrong");
         var profile = await auth.GetProfileAsync();
+        var token = UserAuthService.GetCachedAccessToken();
         await auth.SignOutAsync();
-        var afterSignOut = await auth.GetProfileAsync();
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        using var afterSignOut = await http.GetAsync(_server!.BaseUrl + "/api/me");
 
         Assert.False(refused.Success);
         Assert.Equal(Email, profile!.Email);
-        Assert.Null(afterSignOut);
+        Assert.False(UserAuthService.IsSignedIn);
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, afterSignOut.StatusCode);
     }
 
     [Fact]
