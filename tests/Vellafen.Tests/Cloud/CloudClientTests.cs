@@ -21,9 +21,10 @@ public sealed class CloudClientTests : IDisposable
 {
     private const string Email = "ann@example.test";
     private const string Password = "correct horse";
-    private static readonly string[] Settings = { "VELLAFEN_ENDPOINT_OVERRIDE", "VELLAFEN_API_BASE_URL", "VELLAFEN_WEB_API_BASE_URL" };
+    private static readonly string[] Settings = { "VELLAFEN_ENDPOINT_OVERRIDE", "VELLAFEN_API_BASE_URL", "VELLAFEN_WEB_API_BASE_URL", VellafenFolders.RedirectVariable };
 
     private readonly Dictionary<string, string?> _before = Settings.ToDictionary(s => s, Environment.GetEnvironmentVariable);
+    private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "vellafen-cloud-" + Path.GetRandomFileName());
     private CloudServer? _server;
 
     private async Task<CloudServer> SignedInAsync(Action<CloudSettings>? configure = null)
@@ -33,6 +34,7 @@ public sealed class CloudClientTests : IDisposable
         configure?.Invoke(settings);
         _server = new CloudServer(settings);
         _server.Start();
+        Environment.SetEnvironmentVariable(VellafenFolders.RedirectVariable, _dataDir);
         Environment.SetEnvironmentVariable("VELLAFEN_ENDPOINT_OVERRIDE", "1");
         Environment.SetEnvironmentVariable("VELLAFEN_API_BASE_URL", _server.BaseUrl);
         Environment.SetEnvironmentVariable("VELLAFEN_WEB_API_BASE_URL", _server.BaseUrl);
@@ -47,6 +49,7 @@ public sealed class CloudClientTests : IDisposable
         foreach (var setting in _before) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
         VellafenApiBase.ClearCache();
         _server?.Dispose();
+        if (Directory.Exists(_dataDir)) Directory.Delete(_dataDir, recursive: true);
     }
 
     [Fact]
