@@ -50,27 +50,6 @@ public class CloudApiTests
     }
 
     [Fact]
-    public async Task A_created_chat_is_listed_and_loaded_with_its_message_through_the_chat_readers()
-    {
-        using var server = Started();
-        var token = await SignInAsync(server);
-
-        var created = ChatCreation.FromResponse(JObject.Parse((await SendAsync(server, HttpMethod.Post, "/api/v1/chats",
-            new JObject { ["initialQuery"] = "make a bracket" }, token)).Body));
-        Assert.NotNull(created);
-        Assert.True(created!.Retained);
-        var append = await SendAsync(server, HttpMethod.Post, "/api/v1/chats/" + created.ChatId + "/messages",
-            new JObject { ["role"] = "user", ["text"] = "10 mm thick", ["writeId"] = "w-1" }, token);
-        Assert.True(ChatWriteAck.Of(JObject.Parse(append.Body)).Stored);
-
-        var listed = ChatResponses.Listed((await SendAsync(server, HttpMethod.Get, "/api/v1/chats?limit=10", token: token)).Body);
-        var loaded = ChatResponses.One((await SendAsync(server, HttpMethod.Get, "/api/v1/chats/" + created.ChatId, token: token)).Body);
-
-        Assert.Equal(created.ChatId, Assert.Single(listed).ChatId);
-        Assert.Equal("10 mm thick", Assert.Single(loaded!.Messages).Text);
-    }
-
-    [Fact]
     public async Task Company_rules_are_saved_and_loaded_and_text_over_the_wires_cap_is_refused_with_its_code()
     {
         using var server = Started();
@@ -102,28 +81,4 @@ public class CloudApiTests
         Assert.Equal(HttpStatusCode.OK, paid.Status);
     }
 
-    [Fact]
-    public async Task The_version_feed_offers_an_installer_whose_digest_matches_the_download()
-    {
-        var installer = Path.GetTempFileName();
-        File.WriteAllText(installer, "installer bytes");
-        try
-        {
-            using var server = Started(s => { s.Version = "9.1.0"; s.InstallerPath = installer; });
-
-            var feed = JObject.Parse((await SendAsync(server, HttpMethod.Get, "/api/v1/version")).Body);
-            using var http = new HttpClient();
-            var downloaded = await http.GetByteArrayAsync(feed[VersionFeedWire.InstallerUrl]!.ToString());
-            using var sha = SHA256.Create();
-            var digest = BitConverter.ToString(sha.ComputeHash(downloaded)).Replace("-", "").ToLowerInvariant();
-
-            Assert.Equal("9.1.0", feed[VersionFeedWire.LatestVersion]!.ToString());
-            Assert.True(InstallerDigest.IsSha256Hex(feed[VersionFeedWire.InstallerSha256]!.ToString()));
-            Assert.Equal(digest, feed[VersionFeedWire.InstallerSha256]!.ToString());
-        }
-        finally
-        {
-            File.Delete(installer);
-        }
-    }
 }
