@@ -46,13 +46,13 @@ public sealed class SelectionScope : IDisposable
         // Coordinates are zero because the entity is picked by name and type alone, not by a point
         // on the model.
         var ok = ext.SelectByID2(
-            pid,
-            entityType,
-            0d, 0d, 0d,
-            addToSelection,
-            mark,
-            null,
-            (int)swSelectOption_e.swSelectOptionDefault);
+            Name: pid,
+            Type: entityType,
+            X: 0d, Y: 0d, Z: 0d,
+            Append: addToSelection,
+            Mark: mark,
+            Callout: null,
+            SelectOption: (int)swSelectOption_e.swSelectOptionDefault);
 
         if (!ok)
             throw new InvalidOperationException(
@@ -79,13 +79,13 @@ public sealed class SelectionScope : IDisposable
 
         var ext = doc.Extension;
         return ext.SelectByID2(
-            pid,
-            entityType,
-            0d, 0d, 0d,
-            addToSelection,
-            mark,
-            null,
-            (int)swSelectOption_e.swSelectOptionDefault);
+            Name: pid,
+            Type: entityType,
+            X: 0d, Y: 0d, Z: 0d,
+            Append: addToSelection,
+            Mark: mark,
+            Callout: null,
+            SelectOption: (int)swSelectOption_e.swSelectOptionDefault);
     }
 
     public void Dispose()

@@ -247,7 +247,7 @@ public static class DimensionWriter
         drawingModelDoc.ClearSelection2(true);
 
         if (!drawingModelDoc.Extension.SelectByID2(
-                viewName, "DRAWINGVIEW", 0, 0, 0, append: false, mark: 0, callout: null, option: 0))
+                viewName, "DRAWINGVIEW", 0, 0, 0, Append: false, Mark: 0, Callout: null, SelectOption: 0))
         {
             skippedOptional.Add($"dimensions for '{target.ViewId}': could not select view '{viewName}'");
             return null;

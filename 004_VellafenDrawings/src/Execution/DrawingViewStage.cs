@@ -359,7 +359,7 @@ internal static class DrawingViewStage
             // The earlier selection is cleared and Append is false so exactly one view is selected
             // when the unfold runs; with more selected the unfold could start from the wrong view.
             drawingModelDoc.ClearSelection2(true);
-            if (!drawingModelDoc.Extension.SelectByID2(parentName, "DRAWINGVIEW", 0, 0, 0, append: false, mark: 0, callout: null, option: 0))
+            if (!drawingModelDoc.Extension.SelectByID2(parentName, "DRAWINGVIEW", 0, 0, 0, Append: false, Mark: 0, Callout: null, SelectOption: 0))
             {
                 // Refused rather than Rejected, so a selection failure gets the one retry from a
                 // cleared selection.

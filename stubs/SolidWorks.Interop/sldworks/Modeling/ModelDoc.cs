@@ -118,7 +118,7 @@ public partial interface IModelDocExtension
     void RotateOrCopy(bool copy, int numCopies, bool keepRelations, double arg4, double arg5, double arg6, double axisXMm, double axisYMm, double axisZMm, double angleRad);
     bool SaveAs(string path, int saveAsVersion, int options, object exportData, ref int errors, ref int warnings);
     void ScaleOrCopy(bool copy, int numCopies, double centerX, double centerY, double centerZ, double scaleFactor);
-    bool SelectByID2(string sketchName, string @type, double x, double y, double z, bool append, int mark, object callout, int option);
+    bool SelectByID2(string Name, string Type, double X, double Y, double Z, bool Append, int Mark, object Callout, int SelectOption);
     bool SetUserPreferenceDouble(int id, int option, double wanted);
     bool SetUserPreferenceInteger(int userPreferenceIntegerValue, int documentWide, int unitSystem);
     bool SetUserPreferenceString(int id, int option, object value);
