@@ -88,7 +88,7 @@ public sealed class ObservedScale
     [JsonPropertyName("value")] public string Value { get; set; } = "";
     [JsonPropertyName("partType")] public string PartType { get; set; } = "";
     [JsonPropertyName("sourceCount")] public int SourceCount { get; set; }
-    [JsonPropertyName("sourceFingerprints")] public List<string>? SourceFingerprints { get; set; }
+    [JsonPropertyName("sourceFingerprints")] public List<string> SourceFingerprints { get; set; } = [];
     [JsonPropertyName("confidence")] public double Confidence { get; set; }
 }
 

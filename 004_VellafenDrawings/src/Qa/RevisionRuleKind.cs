@@ -5,5 +5,6 @@ public enum RevisionRuleKind
     Ignored,
     Unchecked,
     Revision,
-    Sheet,
+    /// <summary>The revision sheet's name for <see cref="Revision"/>: a rule whose markers become the sheet's revisions.</summary>
+    Sheet = Revision,
 }
