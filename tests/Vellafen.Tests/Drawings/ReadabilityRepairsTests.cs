@@ -41,20 +41,41 @@ public class ReadabilityRepairsTests
         Assert.Empty(ReadabilityRepairs.Plan(Sheet(), A3, new DrawingPlan(), ReadabilityWorkList.Of(new DrawingOutcome())));
     }
 
+    private static readonly double[][] Border = [[0.01, 0.01, 0.41, 0.01], [0.41, 0.01, 0.41, 0.287], [0.41, 0.287, 0.01, 0.287], [0.01, 0.287, 0.01, 0.01]];
+
+    /// <summary>An A3 sheet at 1:10 with a BOM past its border and an anchored revision table, both listed.</summary>
+    private static DrawingLayoutSnapshot WithTables(params ViewLayoutInfo[] views) => new()
+    {
+        Sheet = new SheetLayoutInfo { Name = "Sheet1", WidthMetres = 0.42, HeightMetres = 0.297, ScaleDecimal = 0.1, FormatRulesM = [.. Border] },
+        Views = [.. views],
+        Tables = [new TableLayoutInfo { Type = "bom", Extent = [0.8, 0.8, 1.02, 0.95] }, new TableLayoutInfo { Type = "revision", Extent = [0.8, 0.1, 1.02, 0.2], Anchored = true }],
+        Issues = [new LayoutIssue { Severity = "error", Code = "table_outside_safe_area", TableType = "bom" }, new LayoutIssue { Severity = "error", Code = "table_outside_safe_area", TableType = "revision" }],
+    };
+
+    private static readonly DrawingPlan OneSheet = new() { Sheets = [new DrawingSheetPlan { Name = "Sheet1", Size = "A3" }] };
+
     [Fact]
     public void A_table_past_the_border_is_seated_inside_it_and_an_anchored_table_stays()
     {
-        double[][] border = [[0.01, 0.01, 0.41, 0.01], [0.41, 0.01, 0.41, 0.287], [0.41, 0.287, 0.01, 0.287], [0.01, 0.287, 0.01, 0.01]];
-        var sheet = new DrawingLayoutSnapshot
-        {
-            Sheet = new SheetLayoutInfo { WidthMetres = 0.42, HeightMetres = 0.297, FormatRulesM = [.. border] },
-            Tables = [new TableLayoutInfo { Type = "bom", Extent = [0.8, 0.8, 1.02, 0.95] }, new TableLayoutInfo { Type = "revision", Extent = [0.8, 0.1, 1.02, 0.2], Anchored = true }],
-            Issues = [new LayoutIssue { Severity = "error", Code = "table_outside_safe_area", TableType = "bom" }, new LayoutIssue { Severity = "error", Code = "table_outside_safe_area", TableType = "revision" }],
-        };
+        var sheet = WithTables();
 
-        var repair = Assert.Single(ReadabilityRepairs.Plan(null, sheet, new DrawingPlan(), ReadabilityWorkList.Of(sheet)));
+        var repair = Assert.Single(ReadabilityRepairs.Plan(null, sheet, OneSheet, ReadabilityWorkList.Of(sheet)));
 
         Assert.Equal(("move_drawing_table", "bom"), (repair.Request.Tool, repair.Request.TableType));
         Assert.InRange(repair.Request.Position![0] + 0.22, 0.9, 0.41 / 0.42);
+    }
+
+    [Fact]
+    public void Views_too_small_to_read_are_drawn_larger_first_and_the_tables_wait_for_a_later_round()
+    {
+        var sheet = WithTables(
+            new ViewLayoutInfo { Name = "Drawing View1", Type = "front", Outline = [0.2, 0.2, 0.24, 0.24] },
+            new ViewLayoutInfo { Name = "Drawing View2", Type = "right", BaseViewName = "Drawing View1", Outline = [0.3, 0.2, 0.32, 0.24] });
+
+        var repairs = ReadabilityRepairs.Plan(null, sheet, OneSheet, ReadabilityWorkList.Of(sheet));
+
+        Assert.Equal(["set_sheet_scale", "move_drawing_view", "move_drawing_view"], repairs.Select(repair => repair.Request.Tool));
+        Assert.True(repairs[0].Request.Scale > 0.1);
+        Assert.Equal(["Drawing View1", "Drawing View2"], repairs.Skip(1).Select(repair => repair.Request.ViewName));
     }
 }
