@@ -74,6 +74,10 @@ public class ReleaseReviewTests
         Assert.Contains(assessment.NotReadyBecause, reason => reason.StartsWith("professional drawing rubric"));
         Assert.Contains(assessment.QualityReport.Failed, check => check.Id == "titleblock.material");
         Assert.Null(assessment.Judgement);
+        // The outcome it gives asks for the sheet to be revised, the held material cell among the revisions.
+        var sheet = DrawingRevisionSheets.Of(DrawingOutcomeBuilder.FromAssessment(assessment, Snapshot()));
+        Assert.Equal("revise", sheet.Verdict);
+        Assert.Contains(sheet.Revisions, revision => revision.Markers.Any(marker => marker.Code == "rubric.titleblock.material"));
         Assert.NotNull(DrawingReleaseAssessment.Evaluate(Snapshot(), null, model, new CompanyDrawingStandard { StandardId = "std" }).Judgement);
     }
 
