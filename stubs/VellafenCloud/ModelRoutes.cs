@@ -1,6 +1,6 @@
 // Stand-in for the hosted VELLAFEN API: the model endpoints, usage and plans. The "model" is a plain
 // stand-in that computes its reply from the request: a newest user message naming "tool: NAME {json}"
-// gets that tool call back, a request carrying tool results gets a short text reporting them, and
+// gets that tool call back (the first JSON value after the name), a request carrying tool results gets a short text reporting them, and
 // anything else gets text built from the request. Usage is counted per account; the free plan runs
 // the ask and imagine modes only.
 using System.Text;
@@ -184,7 +184,7 @@ public sealed partial class CloudServer
             answer.ToolUseId = "tooluse_" + NewToken().Substring(0, 20);
             try
             {
-                answer.ToolInput = match.Groups["json"].Success ? JsonNode.Parse(match.Groups["json"].Value) : new JsonObject();
+                answer.ToolInput = match.Groups["json"].Success ? FirstJsonValue(match.Groups["json"].Value) : new JsonObject();
                 return answer;
             }
             catch (System.Text.Json.JsonException ex)
@@ -203,6 +203,16 @@ public sealed partial class CloudServer
         sb.Append(".)");
         answer.Text = sb.ToString();
         return answer;
+    }
+
+    /// <summary>The JSON value the text starts with; a prompt may go on after the tool call's input.</summary>
+    private static JsonNode? FirstJsonValue(string text)
+    {
+        var bytes = Encoding.UTF8.GetBytes(text);
+        var reader = new System.Text.Json.Utf8JsonReader(bytes);
+        reader.Read();
+        reader.Skip();
+        return JsonNode.Parse(Encoding.UTF8.GetString(bytes, 0, (int)reader.BytesConsumed));
     }
 
     private static JsonObject ContentOf(ModelAnswer answer) => answer.ToolName != null

@@ -214,8 +214,7 @@ public sealed class DrawingPlanSubsystem : IDrawingSubsystem
             if (OpenDocument.At(_swApp, drawingPath) is { } open)
             {
                 int activated = 0;
-                _swApp.ActivateDoc3(open.GetTitle(), false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref activated);
-                return false;
+                return _swApp.ActivateDoc3(open.GetTitle(), false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref activated) is not null;
             }
             Opened(drawingPath);
             return true;
@@ -223,7 +222,8 @@ public sealed class DrawingPlanSubsystem : IDrawingSubsystem
 
     public async Task<LocalizedText> WhileOpenAsync(string drawingPath, Func<string, Task> work, CancellationToken cancellationToken = default)
     {
-        var opened = await ShowDrawingAsync(drawingPath, cancellationToken).ConfigureAwait(false);
+        var opened = OnTheThread("finding '" + Path.GetFileName(drawingPath) + "'", () => OpenDocument.At(_swApp, drawingPath) is null);
+        await ShowDrawingAsync(drawingPath, cancellationToken).ConfigureAwait(false);
         await work(drawingPath).ConfigureAwait(false);
         var name = Path.GetFileName(drawingPath);
         return opened

@@ -9,7 +9,11 @@ namespace SolidWorks.Interop.sldworks.StandIn;
 public sealed class Application : StandInObject
 {
     private readonly List<Document> _documents = new();
-    private readonly Dictionary<int, object> _preferences = new();
+    private readonly Dictionary<int, object> _preferences = new()
+    {
+        // The default drawing template an installation records (the file itself is not read: a new document is empty).
+        [(int)swUserPreferenceStringValue_e.swDefaultTemplateDrawing] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates", "Drawing.drwdot"),
+    };
     private Form? _window;
     private Document? _active;
     private int _untitled;
