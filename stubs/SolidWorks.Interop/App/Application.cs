@@ -77,7 +77,13 @@ public sealed class Application : StandInObject
         return Add(new Document(this, type, "", prefix + ++_untitled));
     }
 
-    public Document? INewDocument2(string template, int paperSize, double width, double height) => NewDocument(template, paperSize, 0, 0);
+    /// <summary>A new document; a drawing's first sheet takes the width and height (metres) when they are given.</summary>
+    public Document? INewDocument2(string template, int paperSize, double width, double height)
+    {
+        var doc = NewDocument(template, paperSize, 0, 0);
+        if (doc?.Sheets.FirstOrDefault() is { } sheet && width > 0 && height > 0) (sheet.Width, sheet.Height) = (width, height);
+        return doc;
+    }
 
     /// <summary>The files opened or saved, most recent first.</summary>
     public List<string> GetRecentFiles() => _recent.ToList();

@@ -102,6 +102,21 @@ public sealed partial class Document
         return view;
     }
 
+    /// <summary>A view projected from the selected view, on its sheet at the point: the side it lies on names its orientation
+    /// (third angle: right of the parent is its right side; first angle folds the other way).</summary>
+    public DrawingView? CreateUnfoldedViewAt3(double x, double y, double z, bool notAligned)
+    {
+        if (SelectionManager.Items.Select(i => i.Item).OfType<DrawingView>().LastOrDefault() is not { } parent) return null;
+        double dx = x - parent.Position[0], dy = y - parent.Position[1];
+        if (Math.Abs(dx) < 1e-9 && Math.Abs(dy) < 1e-9) return null;
+        var side = Math.Abs(dx) >= Math.Abs(dy) ? (dx > 0 ? "Right" : "Left") : (dy > 0 ? "Top" : "Bottom");
+        if (parent.Sheet.FirstAngle) side = side switch { "Right" => "Left", "Left" => "Right", "Top" => "Bottom", _ => "Top" };
+        var view = new DrawingView(parent.Sheet, "Drawing View" + (Sheets.Sum(s => s.Views.Count) + 1), parent.GetReferencedModelName(), "*" + side, x, y);
+        parent.Sheet.Views.Add(view);
+        Changed();
+        return view;
+    }
+
     public List<object> GetViews() => Sheets.Select(s => (object)new[] { s.SheetView.Proxy }.Concat(s.Views.Select(v => v.Proxy)).ToArray()).ToList();
 
     /// <summary>Brings the models' dimensions into the current sheet's views (each dimension shown once per view).</summary>
@@ -250,6 +265,30 @@ public sealed class Sheet(Document drawing, string name) : StandInObject
     {
         width = Width;
         height = Height;
+    }
+
+    public int PaperSize { get; set; }
+
+    public int TemplateIn { get; set; }
+
+    public int Scale1 { get; set; } = 1;
+
+    public int Scale2 { get; set; } = 1;
+
+    public bool FirstAngle { get; set; }
+
+    /// <summary>[paper size, template, scale numerator, scale denominator, first angle (1) or third (0), width, height].</summary>
+    public double[] GetProperties() => [PaperSize, TemplateIn, Scale1, Scale2, FirstAngle ? 1 : 0, Width, Height];
+
+    public double[] GetProperties2() => GetProperties();
+
+    /// <summary>Sets what <see cref="GetProperties"/> reads; a scale or size that is not positive is left as it was.</summary>
+    public void SetProperties2(int paper, int templateIn, int scale1, int scale2, bool firstAngle, double width, double height, bool zoomToFit)
+    {
+        (PaperSize, TemplateIn, FirstAngle) = (paper, templateIn, firstAngle);
+        if (scale1 > 0 && scale2 > 0) (Scale1, Scale2) = (scale1, scale2);
+        if (width > 0 && height > 0) (Width, Height) = (width, height);
+        drawing.Changed();
     }
 
     public List<DrawingView> GetViews() => Views.ToList();

@@ -355,11 +355,28 @@ public sealed partial class Document : StandInObject
     }
 
     /// <summary>Writes the document; unless it is a copy (or another type's file), the document is that file from now on.</summary>
+    private static System.Drawing.Imaging.ImageFormat? PictureFormat(string path) => Path.GetExtension(path).ToLowerInvariant() switch
+    {
+        ".png" => System.Drawing.Imaging.ImageFormat.Png,
+        ".jpg" or ".jpeg" => System.Drawing.Imaging.ImageFormat.Jpeg,
+        ".bmp" => System.Drawing.Imaging.ImageFormat.Bmp,
+        ".tif" or ".tiff" => System.Drawing.Imaging.ImageFormat.Tiff,
+        _ => null,
+    };
+
     internal bool SaveTo(string path, int saveType, bool asCopy = false)
     {
         Raise("FileSaveNotify", path);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path, ToJson().ToJsonString());
+        if (PictureFormat(path) is { } picture)
+        {
+            // No renderer: a picture export is a blank page, a pixel per millimetre of the sheet (800 x 600 for a model).
+            var sheet = Sheets.FirstOrDefault();
+            using var bitmap = new System.Drawing.Bitmap(sheet == null ? 800 : (int)(sheet.Width * 1000), sheet == null ? 600 : (int)(sheet.Height * 1000));
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap)) graphics.Clear(System.Drawing.Color.White);
+            bitmap.Save(path, picture);
+        }
+        else File.WriteAllText(path, ToJson().ToJsonString());
         if (!asCopy && Application.TypeOfPath(path) == _type)
         {
             _path = Path.GetFullPath(path);
@@ -396,6 +413,9 @@ public sealed partial class Document : StandInObject
         ["sheets"] = new JsonArray(Sheets.Select(sheet => (JsonNode)new JsonObject
         {
             ["name"] = sheet.Name,
+            ["width"] = sheet.Width,
+            ["height"] = sheet.Height,
+            ["properties"] = new JsonArray(sheet.PaperSize, sheet.TemplateIn, sheet.Scale1, sheet.Scale2, sheet.FirstAngle),
             ["views"] = new JsonArray(sheet.Views.Select(v => (JsonNode)new JsonObject
             {
                 ["name"] = v.Name,
@@ -452,6 +472,9 @@ public sealed partial class Document : StandInObject
             foreach (var s in sheets.OfType<JsonObject>())
             {
                 var sheet = new Sheet(this, (string?)s["name"] ?? "Sheet" + (Sheets.Count + 1));
+                (sheet.Width, sheet.Height) = ((double?)s["width"] ?? sheet.Width, (double?)s["height"] ?? sheet.Height);
+                if (s["properties"] is JsonArray { Count: 5 } p)
+                    (sheet.PaperSize, sheet.TemplateIn, sheet.Scale1, sheet.Scale2, sheet.FirstAngle) = ((int)p[0]!, (int)p[1]!, (int)p[2]!, (int)p[3]!, (bool)p[4]!);
                 foreach (var v in s["views"]?.AsArray().OfType<JsonObject>() ?? [])
                     sheet.Views.Add(new DrawingView(sheet, (string?)v["name"] ?? "", (string?)v["model"] ?? "", (string?)v["orientation"] ?? "", (double?)v["x"] ?? 0, (double?)v["y"] ?? 0));
                 foreach (var n in s["notes"]?.AsArray().OfType<JsonArray>() ?? [])

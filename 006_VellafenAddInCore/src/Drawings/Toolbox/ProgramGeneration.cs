@@ -131,7 +131,7 @@ public static class ProgramGeneration
     private static string Tally(ProgramRunReport report)
     {
         int done = report.Runs.Count(run => run.State == ProgramOpState.Did);
-        int short_ = report.Runs.Count(run => run.State == ProgramOpState.Missed);
+        int short_ = report.Runs.Count(run => run.State == ProgramOpState.Deviated);
         int noop = report.Runs.Count(run => run.State == ProgramOpState.NoEffect);
         int skipped = report.Runs.Count(run => run.State == ProgramOpState.Skipped);
         return $"{done} of {report.Runs.Count} op(s) did what they claimed, {short_} drew theirs but missed an " +

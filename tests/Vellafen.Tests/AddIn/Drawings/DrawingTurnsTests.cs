@@ -159,8 +159,9 @@ public sealed class DrawingTurnsTests : IDisposable
         Assert.True(File.Exists(drawing!.GetPathName()), "the drawing of the open part was saved");
 
         var review = await SendAsync("drawing-chat", new JObject { ["text"] = "Review this drawing. tool: route_drawing_turn {\"intent\":\"review\"}" }, "chat-response");
-        Assert.False(string.IsNullOrWhiteSpace(review.ToString()));
-        Assert.Contains("finding", review.ToString(), StringComparison.OrdinalIgnoreCase);
+        // The findings are the review's revisions (none here: the stand-in's model gives the reviewer no answer).
+        Assert.Equal("drawings.reviewed", (string)review["code"]!);
+        Assert.NotNull(review["review"]?["revisions"]);
     }
 
     /// <summary>The host's UI thread, run inline.</summary>
