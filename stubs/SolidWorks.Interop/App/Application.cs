@@ -9,7 +9,11 @@ namespace SolidWorks.Interop.sldworks.StandIn;
 public sealed class Application : StandInObject
 {
     private readonly List<Document> _documents = new();
-    private readonly Dictionary<int, object> _preferences = new();
+    private readonly Dictionary<int, object> _preferences = new()
+    {
+        // The default drawing template an installation records (the file itself is not read: a new document is empty).
+        [(int)swUserPreferenceStringValue_e.swDefaultTemplateDrawing] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates", "Drawing.drwdot"),
+    };
     private Form? _window;
     private Document? _active;
     private int _untitled;
@@ -73,7 +77,13 @@ public sealed class Application : StandInObject
         return Add(new Document(this, type, "", prefix + ++_untitled));
     }
 
-    public Document? INewDocument2(string template, int paperSize, double width, double height) => NewDocument(template, paperSize, 0, 0);
+    /// <summary>A new document; a drawing's first sheet takes the width and height (metres) when they are given.</summary>
+    public Document? INewDocument2(string template, int paperSize, double width, double height)
+    {
+        var doc = NewDocument(template, paperSize, 0, 0);
+        if (doc?.Sheets.FirstOrDefault() is { } sheet && width > 0 && height > 0) (sheet.Width, sheet.Height) = (width, height);
+        return doc;
+    }
 
     /// <summary>The files opened or saved, most recent first.</summary>
     public List<string> GetRecentFiles() => _recent.ToList();
