@@ -140,9 +140,7 @@ public sealed class DrawingTurnsTests : IDisposable
         Assert.Equal("drawings", (string)reply["params"]!["mode"]!);
     }
 
-    // Under Mono every SolidWorks call of a drawing turn stops at the Windows graphics-object count
-    // (GraphicsObjectHeadroom: kernel32!GetCurrentProcess, user32!GetGuiResources), which Mono does not have.
-    [Fact(Skip = "Mono has no kernel32!GetCurrentProcess / user32!GetGuiResources, which every drawing call counts first")]
+    [Fact]
     public async Task A_drawing_chat_draws_the_open_part_into_a_drawing_and_a_review_of_it_returns_findings()
     {
         _server.SetPlan(Email, "enterprise");
