@@ -1,8 +1,8 @@
 // Stand-in for the hosted VELLAFEN API: the model endpoints, usage and plans. The "model" is a plain
 // stand-in that computes its reply from the request: a newest user message naming "tool: NAME {json}"
-// gets that tool call back, a request carrying tool results gets a short text reporting them, and
-// anything else gets text built from the request. Usage is counted per account; the free plan runs
-// the ask and imagine modes only.
+// (the last one in it) gets that tool call back, a request carrying tool results gets a short text
+// reporting them (one line each), and anything else gets text built from the request. Usage is counted
+// per account; the free plan runs the ask and imagine modes only.
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -11,7 +11,7 @@ namespace VellafenCloud;
 
 public sealed partial class CloudServer
 {
-    private static readonly Regex ToolRequest = new(@"tool:\s*(?<name>[A-Za-z0-9_.\-]+)\s*(?<json>\{[\s\S]*\})?", RegexOptions.Compiled);
+    private static readonly Regex ToolRequest = new(@"tool:\s*(?<name>[A-Za-z0-9_.\-]+)\s*(?<json>\{(?>[^{}]+|\{(?<d>)|\}(?<-d>))*(?(d)(?!))\})?", RegexOptions.Compiled);
     private static readonly Regex Measure = new(@"\d+(?:[.,]\d+)?\s*(?:mm|cm|m|in|kg|g|N|Nm|°|deg|rpm|bar)\b", RegexOptions.Compiled);
 
     private void MapModels()
@@ -172,12 +172,13 @@ public sealed partial class CloudServer
                 var said = string.Join(" ", Parts(result).Select(p => (string?)Field(p, "text") ?? Field(p, "json")?.ToJsonString()).Where(s => s != null));
                 return name + " (" + ((string?)Field(result, "status") ?? "success") + "): " + Short(said, 300);
             });
-            answer.Text = "Tool results: " + string.Join("; ", reports);
+            answer.Text = "Tool results:\n" + string.Join("\n", reports.Select(report => "- " + report));
             return answer;
         }
 
         var asked = TextOf(newest);
-        var match = ToolRequest.Match(asked);
+        // The newest "tool:" is the user's own words (the host may quote them earlier, e.g. in a JSON context block).
+        var match = ToolRequest.Match(asked, Math.Max(0, asked.LastIndexOf("tool:", StringComparison.Ordinal)));
         if (match.Success)
         {
             answer.ToolName = match.Groups["name"].Value;

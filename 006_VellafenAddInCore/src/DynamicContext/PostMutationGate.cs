@@ -110,7 +110,7 @@ internal static class PostMutationGate
            && reading.CorroboratesIndependently;
 
     private static bool ComparedTheOperationsClaim(VerificationEvidence reading)
-        => reading.Kind is VerificationEvidenceKind.Structural or VerificationEvidenceKind.Dimensional
+        => reading.Kind is VerificationEvidenceKind.Readback or VerificationEvidenceKind.Structural or VerificationEvidenceKind.Dimensional
            && BuildControlLoop.IsStructuralVerificationProbe(reading.Source)
            && reading.Semantic
            && reading.Successful;

@@ -5,7 +5,9 @@ public enum ToolVerification
 {
     Unverified,
     Verified,
-    Confirmed,
+    /// <summary>The receipt held: the same value the wire calls verified.</summary>
+    Confirmed = Verified,
     Contradicted,
-    Skipped,
+    /// <summary>Nothing new to check (unchanged or collateral): the same value the wire calls unverified.</summary>
+    Skipped = Unverified,
 }

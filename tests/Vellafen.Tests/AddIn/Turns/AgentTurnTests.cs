@@ -8,6 +8,8 @@ using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.AddIn.Core.Governance;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
+using Vellafen.AddIn.Utils;
+using Vellafen.Shared;
 using VellafenCloud;
 using Xunit;
 
@@ -18,12 +20,16 @@ namespace Vellafen.Tests.AddIn.Turns;
 /// hosted-API stand-in (its model answers "tool: NAME {json}" with that tool call) and a part open in the
 /// SolidWorks stand-in. The test's bridge is the page's side: it records every envelope the add-in sends.
 /// </summary>
-[Collection("add-in turns")]
+[Collection("VELLAFEN_API_BASE_URL")]
 public sealed class AgentTurnTests : IDisposable
 {
     private const string Email = "ann@example.test";
     private const string Password = "correct horse";
 
+    private static readonly string[] Settings = { "VELLAFEN_ENDPOINT_OVERRIDE", "VELLAFEN_API_BASE_URL", "VELLAFEN_WEB_API_BASE_URL", VellafenFolders.RedirectVariable };
+
+    private readonly Dictionary<string, string?> _before = Settings.ToDictionary(s => s, Environment.GetEnvironmentVariable);
+    private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "vellafen-turns-" + Path.GetRandomFileName());
     private readonly CloudServer _cloud;
     private readonly SldWorksApplication _app = new();
     private readonly IModelDoc2 _part;
@@ -37,13 +43,19 @@ public sealed class AgentTurnTests : IDisposable
         settings.Accounts.Add(new CloudAccount { Email = Email, Password = Password, Name = "Ann" });
         _cloud = new CloudServer(settings);
         _cloud.Start();
+        Environment.SetEnvironmentVariable(VellafenFolders.RedirectVariable, _dataDir);
+        Environment.SetEnvironmentVariable("VELLAFEN_ENDPOINT_OVERRIDE", "1");
         Environment.SetEnvironmentVariable("VELLAFEN_API_BASE_URL", _cloud.BaseUrl);
+        Environment.SetEnvironmentVariable("VELLAFEN_WEB_API_BASE_URL", _cloud.BaseUrl);
+        VellafenApiBase.ClearCache();
 
         var errors = 0;
         var warnings = 0;
         _part = ((ISldWorks)_app).OpenDoc6(
             Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
 
+        // SolidWorks has started up: the add-in's clock settles the gate its SolidWorks work waits on.
+        SolidWorksLoopClock.Start(SolidWorksSettledGate.Shared, () => ((ISldWorks)_app).StartupProcessCompleted).Dispose();
         _pipeline = new ContextPipelineManager(_app, NullLoggerFactory.Instance);
         _pipeline.SetUiInvokeTarget(new InlineThread());
         _handler = new BridgeMessageHandler(
@@ -58,7 +70,10 @@ public sealed class AgentTurnTests : IDisposable
     public void Dispose()
     {
         _pipeline.Dispose();
+        foreach (var setting in _before) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+        VellafenApiBase.ClearCache();
         _cloud.Dispose();
+        if (Directory.Exists(_dataDir)) Directory.Delete(_dataDir, recursive: true);
     }
 
     [Fact]
@@ -101,8 +116,10 @@ public sealed class AgentTurnTests : IDisposable
         });
 
         Assert.NotNull(FirstFeatureOfType("Extrusion"));
+        Assert.Contains(_page.Sent(second), e => e.Type == "agent-tool"
+            && (string?)e.Payload["tool"] == "create_boss_extrude" && (string?)e.Payload["state"] == "succeeded");
         var response = _page.Sent(second).Last(e => e.Type == "chat-response");
-        Assert.Contains("create_boss_extrude", response.Payload.ToString());
+        Assert.True((bool?)response.Payload["changeVerified"]);
     }
 
     [Fact]
