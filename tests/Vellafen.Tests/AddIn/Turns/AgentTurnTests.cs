@@ -1,9 +1,12 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Net.Http;
+using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using SolidWorks.Interop.sldworks;
 using Vellafen.AddIn.Core;
+using Vellafen.AddIn.Core.Auth;
 using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Bridge;
 using Vellafen.AddIn.Core.Governance;
@@ -21,38 +24,27 @@ namespace Vellafen.Tests.AddIn.Turns;
 /// SolidWorks stand-in. The test's bridge is the page's side: it records every envelope the add-in sends.
 /// </summary>
 [Collection("VELLAFEN_API_BASE_URL")]
-public sealed class AgentTurnTests : IDisposable
+public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDisposable
 {
-    private const string Email = "ann@example.test";
     private const string Password = "correct horse";
 
-    private static readonly string[] Settings = { "VELLAFEN_ENDPOINT_OVERRIDE", "VELLAFEN_API_BASE_URL", "VELLAFEN_WEB_API_BASE_URL", VellafenFolders.RedirectVariable };
-
-    private readonly Dictionary<string, string?> _before = Settings.ToDictionary(s => s, Environment.GetEnvironmentVariable);
-    private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "vellafen-turns-" + Path.GetRandomFileName());
-    private readonly CloudServer _cloud;
+    private readonly Cloud _cloud;
+    private readonly string _email;
     private readonly SldWorksApplication _app = new();
     private readonly IModelDoc2 _part;
     private readonly ContextPipelineManager _pipeline;
     private readonly BridgeMessageHandler _handler;
     private readonly Page _page = new();
 
-    public AgentTurnTests()
+    public AgentTurnTests(Cloud cloud)
     {
-        var settings = new CloudSettings();
-        settings.Accounts.Add(new CloudAccount { Email = Email, Password = Password, Name = "Ann" });
-        _cloud = new CloudServer(settings);
-        _cloud.Start();
-        Environment.SetEnvironmentVariable(VellafenFolders.RedirectVariable, _dataDir);
-        Environment.SetEnvironmentVariable("VELLAFEN_ENDPOINT_OVERRIDE", "1");
-        Environment.SetEnvironmentVariable("VELLAFEN_API_BASE_URL", _cloud.BaseUrl);
-        Environment.SetEnvironmentVariable("VELLAFEN_WEB_API_BASE_URL", _cloud.BaseUrl);
-        VellafenApiBase.ClearCache();
+        _cloud = cloud;
+        _email = cloud.NextAccount();
 
         var errors = 0;
         var warnings = 0;
         _part = ((ISldWorks)_app).OpenDoc6(
-            Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
+            Path.Combine(cloud.DataDir, Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
 
         // SolidWorks has started up: the add-in's clock settles the gate its SolidWorks work waits on.
         SolidWorksLoopClock.Start(SolidWorksSettledGate.Shared, () => ((ISldWorks)_app).StartupProcessCompleted).Dispose();
@@ -64,16 +56,52 @@ public sealed class AgentTurnTests : IDisposable
         _handler.SetContextPipelineManager(_pipeline);
         _pipeline.InitializeAsync().GetAwaiter().GetResult();
 
-        Send("auth-signin", new JObject { ["email"] = Email, ["password"] = Password }).GetAwaiter().GetResult();
+        Send("auth-signin", new JObject { ["email"] = _email, ["password"] = Password }).GetAwaiter().GetResult();
     }
 
-    public void Dispose()
+    public void Dispose() => _pipeline.Dispose();
+
+    /// <summary>
+    /// One stand-in server (and data folder) for the class, so that work a turn leaves running in the background
+    /// never meets a server it did not sign in to; each test signs in to an account of its own.
+    /// </summary>
+    public sealed class Cloud : IDisposable
     {
-        _pipeline.Dispose();
-        foreach (var setting in _before) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
-        VellafenApiBase.ClearCache();
-        _cloud.Dispose();
-        if (Directory.Exists(_dataDir)) Directory.Delete(_dataDir, recursive: true);
+        private static readonly string[] Settings = { "VELLAFEN_ENDPOINT_OVERRIDE", "VELLAFEN_API_BASE_URL", "VELLAFEN_WEB_API_BASE_URL", VellafenFolders.RedirectVariable };
+        private readonly Dictionary<string, string?> _before = Settings.ToDictionary(s => s, Environment.GetEnvironmentVariable);
+        private readonly CloudServer _server;
+        private int _accounts;
+
+        public Cloud()
+        {
+            var settings = new CloudSettings();
+            for (var i = 0; i < 10; i++)
+                settings.Accounts.Add(new CloudAccount { Email = $"ann{i}@example.test", Password = Password, Name = "Ann" });
+            _server = new CloudServer(settings);
+            _server.Start();
+            Directory.CreateDirectory(DataDir);
+            Environment.SetEnvironmentVariable(VellafenFolders.RedirectVariable, DataDir);
+            Environment.SetEnvironmentVariable("VELLAFEN_ENDPOINT_OVERRIDE", "1");
+            Environment.SetEnvironmentVariable("VELLAFEN_API_BASE_URL", _server.BaseUrl);
+            Environment.SetEnvironmentVariable("VELLAFEN_WEB_API_BASE_URL", _server.BaseUrl);
+            VellafenApiBase.ClearCache();
+        }
+
+        public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "vellafen-turns-" + Path.GetRandomFileName());
+
+        public string BaseUrl => _server.BaseUrl;
+
+        public string NextAccount() => $"ann{Interlocked.Increment(ref _accounts) - 1}@example.test";
+
+        public void SetPlan(string email, string plan) => _server.SetPlan(email, plan);
+
+        public void Dispose()
+        {
+            foreach (var setting in _before) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+            VellafenApiBase.ClearCache();
+            _server.Dispose();
+            if (Directory.Exists(DataDir)) Directory.Delete(DataDir, recursive: true);
+        }
     }
 
     [Fact]
@@ -84,6 +112,21 @@ public sealed class AgentTurnTests : IDisposable
         Assert.Contains(_page.Sent(id), e => e.Type == "agent-token");
         var response = _page.Sent(id).Last(e => e.Type == "chat-response");
         Assert.Contains("What is a fillet?", (string?)response.Payload["text"]);
+    }
+
+    [Fact]
+    public async Task A_chat_message_once_the_months_usage_is_spent_gets_the_limit_reply_and_no_answer()
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", UserAuthService.GetCachedAccessToken());
+        using var spent = await http.PostAsync(_cloud.BaseUrl + "/api/v1/usage/report",
+            new StringContent("{\"usage\":{\"input\":700000}}", Encoding.UTF8, "application/json"));
+        spent.EnsureSuccessStatusCode();
+
+        var id = await Send("chat-message", new JObject { ["text"] = "What is a fillet?", ["mode"] = "ask" });
+
+        Assert.DoesNotContain(_page.Sent(id), e => e.Type == "agent-token");
+        Assert.True((bool?)_page.Sent(id).Single(e => e.Type == "chat-response").Payload["limitReached"]);
     }
 
     [Fact]
@@ -102,7 +145,7 @@ public sealed class AgentTurnTests : IDisposable
     [Fact]
     public async Task Generate_macro_on_an_agent_plan_runs_the_tools_the_model_asks_for_against_the_open_part()
     {
-        _cloud.SetPlan(Email, "standard");
+        _cloud.SetPlan(_email, "standard");
 
         var first = await Send("generate-macro", new JObject { ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent" });
         var sketch = FirstFeatureOfType("ProfileFeature");
@@ -125,7 +168,7 @@ public sealed class AgentTurnTests : IDisposable
     [Fact]
     public async Task Approve_action_resumes_the_parked_turn_under_its_own_request()
     {
-        _cloud.SetPlan(Email, "standard");
+        _cloud.SetPlan(_email, "standard");
 
         var parked = await Send("generate-macro", new JObject
         {
