@@ -160,7 +160,7 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
 
         Assert.NotNull(FirstFeatureOfType("Extrusion"));
         Assert.Contains(_page.Sent(second), e => e.Type == "agent-tool"
-            && (string?)e.Payload["tool"] == "create_boss_extrude" && (string?)e.Payload["state"] == "succeeded");
+            && (string?)e.Payload["tool"] == "create_boss_extrude" && (string?)e.Payload["outcome"]?["verification"] == "verified");
         var response = _page.Sent(second).Last(e => e.Type == "chat-response");
         Assert.True((bool?)response.Payload["changeVerified"]);
     }
