@@ -147,19 +147,11 @@ public sealed record DrawingEditRequest
 
     [JsonPropertyName("bomNumbering")] public string? BomNumbering { get; init; }
 
-    /// <summary>
-    /// This property has no JsonPropertyName attribute, so its JSON name comes from the serializer
-    /// options in use rather than a fixed camelCase key. With default options the key must be
-    /// "BomAnchorCorner" exactly.
-    /// </summary>
-    public string? BomAnchorCorner { get; init; }
+    /// <summary>The sheet corner the bill of materials is anchored at.</summary>
+    [JsonPropertyName("bomAnchorCorner")] public string? BomAnchorCorner { get; init; }
 
-    /// <summary>
-    /// Like BomAnchorCorner, this has no JsonPropertyName attribute, so its key follows the
-    /// serializer's naming policy and case handling rather than the camelCase used by the
-    /// neighbouring fields.
-    /// </summary>
-    public string? TableAnchorCorner { get; init; }
+    /// <summary>The sheet corner a table is anchored at.</summary>
+    [JsonPropertyName("tableAnchorCorner")] public string? TableAnchorCorner { get; init; }
 
     [JsonPropertyName("detailedCutList")] public bool? DetailedCutList { get; init; }
 

@@ -290,9 +290,16 @@ public sealed class DrawingView(Sheet sheet, string name, string modelPath, stri
 
     public double[] Position { get; set; } = [x, y];
 
-    public List<Note> Notes { get; } = new();
+    private readonly List<Note> _notes = new();
 
-    public List<Table> Tables { get; } = new();
+    private readonly List<Table> _tables = new();
+
+    private bool IsSheet => Type == (int)swDrawingViewTypes_e.swDrawingSheet;
+
+    /// <summary>The sheet's own view carries the sheet's notes and tables; a drawing view its own.</summary>
+    public List<Note> Notes => IsSheet ? sheet.Notes : _notes;
+
+    public List<Table> Tables => IsSheet ? sheet.Tables : _tables;
 
     public List<DisplayDimension> DisplayDimensions { get; } = new();
 
@@ -366,7 +373,34 @@ public sealed class Note(string text, double x, double y) : StandInObject
         return true;
     }
 
-    public double[] GetTextPoint2() => [x, y, 0];
+    private double[] _at = [x, y];
+
+    public double[] GetTextPoint2() => [_at[0], _at[1], 0];
+
+    internal void MoveTo(double toX, double toY) => _at = [toX, toY];
+
+    /// <summary>The note's annotation: its name and where it sits on the sheet.</summary>
+    public NoteAnnotation GetAnnotation() => _annotation ??= new NoteAnnotation(this);
+
+    private NoteAnnotation? _annotation;
+}
+
+/// <summary>A note's annotation: named as the note, shown where the note sits.</summary>
+public sealed class NoteAnnotation(Note note) : StandInObject
+{
+    protected override string[] Kinds => ["IAnnotation", "Annotation"];
+
+    public string GetName() => note.Name;
+
+    public double[] GetPosition() => note.GetTextPoint2();
+
+    public bool SetPosition2(double x, double y, double z)
+    {
+        note.MoveTo(x, y);
+        return true;
+    }
+
+    public int Visible { get; set; } = (int)swAnnotationVisibilityState_e.swAnnotationVisible;
 }
 
 /// <summary>Transforms as their 16 numbers (rotation 3x3, translation, scale, unused), the layout the callers read.</summary>
