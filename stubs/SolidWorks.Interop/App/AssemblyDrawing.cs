@@ -85,7 +85,11 @@ public sealed partial class Document
         string format, double width, double height, string propertyView, double m1, double m2, double m3, double m4, int zones1, int zones2)
     {
         if (Type != swDocumentTypes_e.swDocDRAWING || get_Sheet(name) != null) return false;
-        CurrentSheet = new Sheet(this, string.IsNullOrEmpty(name) ? "Sheet" + (Sheets.Count + 1) : name) { Width = width, Height = height };
+        CurrentSheet = new Sheet(this, string.IsNullOrEmpty(name) ? "Sheet" + (Sheets.Count + 1) : name)
+        {
+            Width = width, Height = height, FirstAngle = firstAngle,
+            Scale = scaleNumerator > 0 && scaleDenominator > 0 ? [scaleNumerator, scaleDenominator] : [1, 1],
+        };
         Sheets.Add(CurrentSheet);
         Changed();
         return true;
@@ -231,6 +235,11 @@ public sealed class Sheet(Document drawing, string name) : StandInObject
 
     public double Height { get; set; } = 0.297;
 
+    /// <summary>The sheet scale as numerator and denominator.</summary>
+    public double[] Scale { get; set; } = [1, 1];
+
+    public bool FirstAngle { get; set; }
+
     public List<DrawingView> Views { get; } = new();
 
     public List<Note> Notes { get; } = new();
@@ -253,6 +262,21 @@ public sealed class Sheet(Document drawing, string name) : StandInObject
     }
 
     public List<DrawingView> GetViews() => Views.ToList();
+
+    /// <summary>[paper size, template, scale numerator, scale denominator, first angle (1 or 0), width, height], as the callers index it.</summary>
+    public double[] GetProperties() => [0, 0, Scale[0], Scale[1], FirstAngle ? 1 : 0, Width, Height];
+
+    public double[] GetProperties2() => GetProperties();
+
+    /// <summary>A scale of zero or less is refused, and the sheet is left as it was.</summary>
+    public void SetProperties2(int paper, int templateIn, int scale1, int scale2, bool firstAngle, double width, double height, bool sameCustomProperties)
+    {
+        if (scale1 <= 0 || scale2 <= 0) return;
+        Scale = [scale1, scale2];
+        FirstAngle = firstAngle;
+        if (width > 0 && height > 0) (Width, Height) = (width, height);
+        drawing.Changed();
+    }
 
     /// <summary>The sheet as a view (type swDrawingSheet), ahead of its drawing views.</summary>
     public DrawingView SheetView => _sheetView ??= new DrawingView(this, _name, "", "", 0, 0) { Type = (int)swDrawingViewTypes_e.swDrawingSheet };

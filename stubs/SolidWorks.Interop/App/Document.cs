@@ -396,6 +396,9 @@ public sealed partial class Document : StandInObject
         ["sheets"] = new JsonArray(Sheets.Select(sheet => (JsonNode)new JsonObject
         {
             ["name"] = sheet.Name,
+            ["scale"] = new JsonArray(sheet.Scale[0], sheet.Scale[1]),
+            ["firstAngle"] = sheet.FirstAngle,
+            ["size"] = new JsonArray(sheet.Width, sheet.Height),
             ["views"] = new JsonArray(sheet.Views.Select(v => (JsonNode)new JsonObject
             {
                 ["name"] = v.Name,
@@ -451,7 +454,9 @@ public sealed partial class Document : StandInObject
             Sheets.Clear();
             foreach (var s in sheets.OfType<JsonObject>())
             {
-                var sheet = new Sheet(this, (string?)s["name"] ?? "Sheet" + (Sheets.Count + 1));
+                var sheet = new Sheet(this, (string?)s["name"] ?? "Sheet" + (Sheets.Count + 1)) { FirstAngle = (bool?)s["firstAngle"] ?? false };
+                if (s["scale"] is JsonArray { Count: 2 } scale) sheet.Scale = [(double?)scale[0] ?? 1, (double?)scale[1] ?? 1];
+                if (s["size"] is JsonArray { Count: 2 } size) (sheet.Width, sheet.Height) = ((double?)size[0] ?? sheet.Width, (double?)size[1] ?? sheet.Height);
                 foreach (var v in s["views"]?.AsArray().OfType<JsonObject>() ?? [])
                     sheet.Views.Add(new DrawingView(sheet, (string?)v["name"] ?? "", (string?)v["model"] ?? "", (string?)v["orientation"] ?? "", (double?)v["x"] ?? 0, (double?)v["y"] ?? 0));
                 foreach (var n in s["notes"]?.AsArray().OfType<JsonArray>() ?? [])

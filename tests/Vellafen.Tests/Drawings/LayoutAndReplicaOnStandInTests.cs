@@ -58,21 +58,25 @@ public class LayoutAndReplicaOnStandInTests : IDisposable
     }
 
     [Fact]
-    public void The_layout_of_an_open_drawing_reads_its_views_and_the_notes_on_its_sheet()
+    public void The_layout_of_an_open_drawing_reads_its_active_sheet_with_its_views_and_notes()
     {
         var drawing = Open(Path.Combine(_root, "Bracket.SLDDRW"), 3);
-        ((IDrawingDoc)drawing).CreateDrawViewFromModelView3(_partPath, "*Front", 0.21, 0.15, 0);
-        ((IDrawingDoc)drawing).CreateText2("BREAK ALL SHARP EDGES", 0.042, 0.0297, 0, 0.0035, 0);
+        var sheets = (IDrawingDoc)drawing;
+        sheets.CreateText2("ON THE FIRST SHEET", 0.1, 0.1, 0, 0.0035, 0);
+        sheets.NewSheet4("Details", 0, 0, 1, 2, true, "", 0.42, 0.297, "", 0, 0, 0, 0, 0, 0);
+        sheets.CreateDrawViewFromModelView3(_partPath, "*Front", 0.21, 0.15, 0);
+        sheets.CreateText2("BREAK ALL SHARP EDGES", 0.042, 0.0297, 0, 0.0035, 0);
 
         var layout = new DrawingLayoutReader().ReadOpenDocument(drawing);
 
+        Assert.Equal(("Details", 0.5, "first_angle"), (layout.Sheet.Name, layout.Sheet.ScaleDecimal, layout.Sheet.Projection));
         var view = Assert.Single(layout.Views);
         Assert.Equal(("*Front", "Bracket.SLDPRT"), (view.Orientation, view.RefModel));
         Assert.Equal([0.5, 0.15 / 0.297], view.Center!, new Close());
         var note = Assert.Single(layout.Notes);
         Assert.Equal("BREAK ALL SHARP EDGES", note.Text);
         Assert.Equal([0.1, 0.1], note.Position!, new Close());
-        Assert.Equal(("Sheet1", false), (note.OwnerView, note.IsSheetFormatNote));
+        Assert.Equal(("Details", false), (note.OwnerView, note.IsSheetFormatNote));
         Assert.NotNull(note.NoteId);
     }
 
