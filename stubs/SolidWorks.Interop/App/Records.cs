@@ -187,7 +187,7 @@ public sealed class CustomProperties(Document doc) : StandInObject
 
     public int Count => _items.Count;
 
-    public int GetType2(string name) => IndexOf(name) is var i and >= 0 ? _items[i].Type : 0;
+    public int GetType2(string name) => IndexOf(name) is var i and >= 0 ? _items[i].Type : (int)swCustomInfoType_e.swCustomInfoUnknown;
 
     public int GetAll3(ref object names, ref object types, ref object values, ref object resolved, ref object linked)
     {

@@ -95,6 +95,7 @@ public class LayoutAndReplicaOnStandInTests : IDisposable
         var note = Assert.Single(layout.Notes);
         Assert.Equal("BREAK ALL SHARP EDGES", note.Text);
         Assert.Equal([0.3 / 0.42, 0.05 / 0.297], note.Position!, new Close());
+        Assert.True(GeneratedDrawingMarker.IsReplicated(layout.TitleBlock.ToDictionary(field => field.Name, field => field.Value ?? "")));
     }
 
     [Fact]
