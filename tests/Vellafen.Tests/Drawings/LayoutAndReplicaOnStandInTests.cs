@@ -35,13 +35,13 @@ public class LayoutAndReplicaOnStandInTests : IDisposable
     private static DrawingDocumentModel Reference(string modelFile, string modelPath) => new()
     {
         File = "Bracket-reference.SLDDRW",
-        Sheets = { new DdmSheet { Index = 0, Id = "Sheet1", WidthM = 0.42, HeightM = 0.297, ScaleNumerator = 1, ScaleDenominator = 1, ViewIds = { "v1" } } },
+        Sheets = { new DdmSheet { Index = 0, Id = "Sheet1", WidthM = 0.42, HeightM = 0.297, ScaleNumerator = 1, ScaleDenominator = 2, FirstAngle = true, ViewIds = { "v1" } } },
         Views =
         {
             new DdmView
             {
                 Id = "v1", Sheet = "Sheet1", Name = "Drawing View1", Type = "named", OrientationName = "*Front",
-                RefModel = modelPath, RefModelFile = modelFile, PositionM = [0.2, 0.12], ScaleDecimal = 1, UseSheetScale = true,
+                RefModel = modelPath, RefModelFile = modelFile, PositionM = [0.2, 0.12], ScaleDecimal = 0.5, UseSheetScale = true,
                 ModelToView = [1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0],
             },
         },
@@ -89,6 +89,7 @@ public class LayoutAndReplicaOnStandInTests : IDisposable
         Assert.Equal(target.Path, result.DrawingPath);
         Assert.Contains(result.Steps, step => step.Phase == "save" && step.Status == "done");
         var layout = new DrawingLayoutReader().ReadOpenDocument(Open(result.DrawingPath!, 3));
+        Assert.Equal((0.5, "first_angle"), (layout.Sheet.ScaleDecimal, layout.Sheet.Projection));
         var view = Assert.Single(layout.Views);
         Assert.Equal("*Front", view.Orientation);
         Assert.Equal([0.2 / 0.42, 0.12 / 0.297], view.Center!, new Close());
