@@ -79,7 +79,8 @@ public class SolidWorksExitTests
         processes.Add(SolidWorks, SolidWorksStarted, window: true, responding: false);
         var view = new FakeView { ClickEnd = true };
 
-        var outcome = await Wait(processes, view);
+        // A ceiling well past the hung time, so a busy machine does not end the wait first.
+        var outcome = await Wait(processes, view, Quick with { Ceiling = TimeSpan.FromSeconds(30) });
 
         Assert.True(outcome.Proceed);
         Assert.Equal([Text.NotResponding, Text.NotRespondingEnd], view.Asked);
