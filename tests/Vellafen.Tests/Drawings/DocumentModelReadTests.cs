@@ -46,14 +46,18 @@ public class DocumentModelReadTests
     }
 
     [Fact]
-    public void A_sheet_that_cannot_be_brought_forward_is_a_failed_rendering_not_an_image()
+    public void A_sheet_renders_to_an_image_of_its_size_and_one_that_cannot_be_brought_forward_is_a_failed_rendering()
     {
         var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
-        var reads = DdmRenderer.RenderSheets((ISldWorks)_app, _drawing, directory, "bracket", 150, ["Sheet9"]);
+        var reads = DdmRenderer.RenderSheets((ISldWorks)_app, _drawing, directory, "bracket", 150, ["Sheet1", "Sheet9"]);
 
-        var sheet = Assert.Single(reads, read => read.Source.Contains("Sheet9"));
-        Assert.False(sheet.HasValue);
-        Assert.Empty(Directory.GetFiles(directory));
+        var rendered = Assert.Single(reads, read => read.Source.Contains("Sheet1"));
+        Assert.True(rendered.HasValue);
+        Assert.True(File.Exists(rendered.Value.Path));
+        Assert.True(rendered.Value.WidthPx > rendered.Value.HeightPx, "a landscape sheet renders wider than high");
+        var failed = Assert.Single(reads, read => read.Source.Contains("Sheet9"));
+        Assert.False(failed.HasValue);
+        Assert.Single(Directory.GetFiles(directory));
     }
 }
