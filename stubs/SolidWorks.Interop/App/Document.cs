@@ -354,7 +354,7 @@ public sealed partial class Document : StandInObject
         return errors == 0 && SaveTo(path, 0, asCopy: true);
     }
 
-    /// <summary>Writes the document; unless it is a copy (or another type's file), the document is that file from now on.</summary>
+    /// <summary>The picture format a path's extension names; null for any other file.</summary>
     private static System.Drawing.Imaging.ImageFormat? PictureFormat(string path) => Path.GetExtension(path).ToLowerInvariant() switch
     {
         ".png" => System.Drawing.Imaging.ImageFormat.Png,
@@ -364,6 +364,7 @@ public sealed partial class Document : StandInObject
         _ => null,
     };
 
+    /// <summary>Writes the document; unless it is a copy (or another type's file), the document is that file from now on.</summary>
     internal bool SaveTo(string path, int saveType, bool asCopy = false)
     {
         Raise("FileSaveNotify", path);
