@@ -26,7 +26,8 @@ public static class SolidWorksApartment
     {
         // Eager cleanup is turned off so wrappers are released only through ReleaseGarbageWrappers
         // on this thread.
-        Thread.CurrentThread.DisableComObjectEagerCleanup();
+        // Mono has no eager cleanup to turn off and refuses the call (PlatformNotSupportedException).
+        try { Thread.CurrentThread.DisableComObjectEagerCleanup(); } catch (PlatformNotSupportedException) { }
         // The later claim simply overwrites the earlier one, so the last thread to claim wins.
         Volatile.Write(ref _claimedThreadId, Environment.CurrentManagedThreadId);
     }
