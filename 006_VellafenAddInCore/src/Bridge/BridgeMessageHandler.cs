@@ -544,7 +544,8 @@ namespace Vellafen.AddIn.Core.Bridge
                 ["creditsUsed"] = info.CreditsUsed,
                 ["creditsRemaining"] = info.CreditsRemaining,
                 ["pluginVersion"] = VersionCheckService.RunningVersion.ToString(),
-                ["buildChannel"] = VersionCheckService.RunningChannel
+                ["buildChannel"] = VersionCheckService.RunningChannel,
+                [AccountCapabilityPayload.SignedInKey] = true
             };
             foreach (var c in PlanCapabilities.OnTheWire)
                 payload[PlanCapabilities.WireKey(c)] = info.Has(c);
