@@ -112,6 +112,16 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
         Assert.Contains(_page.Sent(id), e => e.Type == "agent-token");
         var response = _page.Sent(id).Last(e => e.Type == "chat-response");
         Assert.Contains("What is a fillet?", (string?)response.Payload["text"]);
+
+        // The chat is then titled from ChatTitle.md filled with the exchange (the stand-in's model answers from it).
+        string? title = null;
+        for (var wait = 0; wait < 200 && (title is null || title == "What is a fillet?"); wait++)
+        {
+            await Task.Delay(100);
+            var list = await Send("chat-list", new JObject());
+            title = (string?)_page.Sent(list).Single().Payload["chats"]?.FirstOrDefault()?["title"];
+        }
+        Assert.Contains("What is a fillet?", title);
     }
 
     [Fact]
