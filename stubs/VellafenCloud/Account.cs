@@ -3,6 +3,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Vellafen.Shared;
 
 namespace VellafenCloud;
 
@@ -87,7 +88,7 @@ internal sealed class Standard
     public JsonObject? ActiveTemplate;
 }
 
-/// <summary>The plans the billing stand-in knows, and what each allows.</summary>
+/// <summary>The plans the billing stand-in knows, and what each allows (the project's own plan table and lineup).</summary>
 internal static class Plans
 {
     public const string Free = "free";
@@ -110,7 +111,7 @@ internal static class Plans
         _ => 700_000L,
     };
 
-    /// <summary>Every plan runs ask and imagine; agent needs a paid plan, drawings a plan that includes them.</summary>
+    /// <summary>Every plan runs ask and imagine; agent and drawings go by what the project's plan table grants.</summary>
     public static bool AllowsMode(string plan, string? mode)
     {
         var m = string.IsNullOrWhiteSpace(mode) ? "ask" : mode!.Trim().ToLowerInvariant();
@@ -122,7 +123,13 @@ internal static class Plans
         };
     }
 
-    public static bool Agent(string plan) => plan != Free;
-    public static bool Drawings(string plan) => plan == "enterprise" || plan == "dev";
-    public static bool EncryptionChoice(string plan) => plan == "professional" || plan == "enterprise" || plan == "dev";
+    /// <summary>A model level is allowed when the plan's rank reaches the level's lineup row (no row: no check).</summary>
+    public static bool AllowsLevel(string plan, string? level, IReadOnlyList<ModelRegistration> lineup) =>
+        VellafenModelIds.ParseTier(level ?? "") is not { } tier
+        || lineup.FirstOrDefault(row => row.Tier == tier) is not { } row
+        || row.MinPlanRank <= VellafenPlans.Rank(plan);
+
+    public static bool Agent(string plan) => PlanCapabilities.Has(plan, PlanCapability.Agent);
+    public static bool Drawings(string plan) => PlanCapabilities.Has(plan, PlanCapability.Drawings);
+    public static bool EncryptionChoice(string plan) => PlanCapabilities.Has(plan, PlanCapability.ContentEncryptionChoice);
 }

@@ -30,13 +30,14 @@ public class CloudApiTests
     }
 
     private static async Task<(HttpStatusCode Status, string Body)> SendAsync(
-        CloudServer server, HttpMethod method, string path, JObject? body = null, string? token = null, string? mode = null)
+        CloudServer server, HttpMethod method, string path, JObject? body = null, string? token = null, string? mode = null, string? level = null)
     {
         using var http = new HttpClient();
         using var request = new HttpRequestMessage(method, server.BaseUrl + path);
         if (body != null) request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
         if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         if (mode != null) request.Headers.TryAddWithoutValidation("X-Vellafen-Mode", mode);
+        if (level != null) request.Headers.TryAddWithoutValidation("X-Vellafen-Model-Tier", level);
         using var response = await http.SendAsync(request);
         return (response.StatusCode, await response.Content.ReadAsStringAsync());
     }
@@ -66,18 +67,18 @@ public class CloudApiTests
     }
 
     [Fact]
-    public async Task An_unpaid_account_is_refused_agent_turns_until_its_plan_is_set()
+    public async Task A_free_account_is_refused_the_max_model_until_its_plan_ranks_for_it()
     {
         using var server = Started();
         var token = await SignInAsync(server);
         var turn = new JObject { ["messages"] = new JArray(new JObject { ["role"] = "user", ["content"] = new JArray(new JObject { ["text"] = "add a fillet" }) }) };
 
-        var unpaid = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent");
+        var free = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent", level: "max");
         server.SetPlan(Email, "professional");
-        var paid = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent");
+        var paid = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent", level: "max");
 
-        Assert.Equal(HttpStatusCode.Forbidden, unpaid.Status);
-        Assert.Equal(ErrorCodes.PlanForbidden, JObject.Parse(unpaid.Body)[ErrorCodes.Key]!.ToString());
+        Assert.Equal(HttpStatusCode.Forbidden, free.Status);
+        Assert.Equal(ErrorCodes.PlanForbidden, JObject.Parse(free.Body)[ErrorCodes.Key]!.ToString());
         Assert.Equal(HttpStatusCode.OK, paid.Status);
     }
 

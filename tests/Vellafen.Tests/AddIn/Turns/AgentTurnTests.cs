@@ -130,23 +130,8 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
     }
 
     [Fact]
-    public async Task Generate_macro_on_a_plan_without_the_agent_gets_the_upgrade_reply_and_changes_nothing()
-    {
-        var id = await Send("generate-macro", new JObject
-        {
-            ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent",
-        });
-
-        var response = _page.Sent(id).Single(e => e.Type == "chat-response");
-        Assert.True((bool?)response.Payload["upgradeRequired"]);
-        Assert.Null(FirstFeatureOfType("ProfileFeature"));
-    }
-
-    [Fact]
     public async Task Generate_macro_on_an_agent_plan_runs_the_tools_the_model_asks_for_against_the_open_part()
     {
-        _cloud.SetPlan(_email, "standard");
-
         var first = await Send("generate-macro", new JObject { ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent" });
         var sketch = FirstFeatureOfType("ProfileFeature");
         Assert.NotNull(sketch);
