@@ -202,6 +202,9 @@ public sealed class PluginUpdateService
             keepPartial = true;
             await InstallerTransfer.MoveIntoPlaceAsync(tempPath, UpdatePaths.Bundle, cancellationToken)
                 .ConfigureAwait(false);
+            // Under Mono the launcher can start the bundle only with its execute bit; Windows has none (README).
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                File.SetUnixFileMode(UpdatePaths.Bundle, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             // Cleared after the move, so the partial path is now free; the finally skips cleanup
             // anyway because _verifiedSha256 is set next.
             keepPartial = false;
@@ -533,20 +536,23 @@ public sealed class PluginUpdateService
 
             Directory.CreateDirectory(stageDir);
 
-            // Missing files are skipped; only the exe decides whether staging succeeded.
-            foreach (var file in new[]
-                     {
-                         "Vellafen.UpdateLauncher.exe",
-                         "Vellafen.UpdateLauncher.dll",
-                         "Vellafen.UpdateLauncher.deps.json",
-                         "Vellafen.UpdateLauncher.runtimeconfig.json",
-                     })
+            // Missing files are skipped; only the exe decides whether staging succeeded. On net48 the
+            // launcher loads the assemblies it references from beside it: those found here, and theirs,
+            // are staged with it.
+            var pending = new Queue<string>(["Vellafen.UpdateLauncher.exe", "Vellafen.UpdateLauncher.exe.config"]);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            while (pending.Count > 0)
             {
+                var file = pending.Dequeue();
                 var source = Path.Combine(sourceDir, file);
-                if (!File.Exists(source))
+                if (!seen.Add(file) || !File.Exists(source))
                     continue;
 
                 File.Copy(source, Path.Combine(stageDir, file), overwrite: true);
+                if (file.EndsWith(".config", StringComparison.OrdinalIgnoreCase))
+                    continue;
+                foreach (var reference in System.Reflection.Assembly.ReflectionOnlyLoadFrom(source).GetReferencedAssemblies())
+                    pending.Enqueue(reference.Name + ".dll");
             }
 
             var staged = Path.Combine(stageDir, "Vellafen.UpdateLauncher.exe");

@@ -1,5 +1,7 @@
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text.Json;
+using SolidWorks.Interop.sldworks;
 using Vellafen.AddIn.Core.Auth;
 using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Chat;
@@ -167,6 +169,45 @@ public sealed class CloudClientTests : IDisposable
         finally
         {
             File.Delete(installer);
+        }
+    }
+
+    [Fact]
+    public async Task An_applied_update_stages_the_launcher_which_runs_the_downloaded_bundle_and_writes_its_result()
+    {
+        // A stand-in bundle that installs nothing and records its arguments.
+        var bundle = Path.GetTempFileName();
+        var runs = bundle + ".runs";
+        File.WriteAllText(bundle, $"#!/bin/sh\necho \"$*\" >> '{runs}'\n");
+        try
+        {
+            var running = VersionCheckService.RunningVersion;
+            await SignedInAsync(s => { s.Version = new System.Version(running.Major + 1, 0, 0).ToString(); s.InstallerPath = bundle; });
+            var check = new VersionCheckService();
+            VersionCheckService.UpdateInfo? offered = null;
+            check.UpdateAvailable += info => offered = info;
+            await check.CheckAsync();
+            var update = new PluginUpdateService();
+            await update.DownloadInstallerAsync(offered!.InstallerUrl, offered.InstallerSha256, null);
+
+            update.BeginApplyUpdate(new SldWorksApplication(), offered.LatestVersion);
+
+            JsonElement? result = null;
+            for (var waited = 0; result is null && waited < 120_000; waited += 250)
+            {
+                await Task.Delay(250);
+                try { result = JsonDocument.Parse(File.ReadAllText(UpdatePaths.LauncherResult)).RootElement; }
+                catch (Exception ex) when (ex is IOException or JsonException) { }
+            }
+            Assert.Equal("/quiet /norestart", File.ReadAllText(runs).Trim());
+            // The install folder is the one beside the add-in, still holding the running build.
+            Assert.Equal("install_no_op", result!.Value.GetProperty("outcome").GetString());
+            Assert.Equal(running.ToString(), result.Value.GetProperty("installedVersion").GetString());
+        }
+        finally
+        {
+            File.Delete(bundle);
+            File.Delete(runs);
         }
     }
 }
