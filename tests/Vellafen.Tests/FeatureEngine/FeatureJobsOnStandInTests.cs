@@ -27,6 +27,7 @@ public class FeatureJobsOnStandInTests
             SketchCreateFeatureTool.Instance, RefPlaneFeatureTool.Instance, ManageConfigurationFeatureTool.Instance,
             FeatureDeleteFeatureTool.Instance, Vellafen.FeatureEngine.Operations.SaveExport.SaveExportFeatureTool.Instance,
             Vellafen.FeatureEngine.Operations.MaterialSet.MaterialSetFeatureTool.Instance,
+            Vellafen.FeatureEngine.Operations.BossExtrude.BossExtrudeFeatureTool.Instance, RevertLastStepFeatureTool.Instance,
         });
         var errors = 0;
         var warnings = 0;
@@ -65,6 +66,20 @@ public class FeatureJobsOnStandInTests
 
         Assert.True(Succeeded(result), result.ToJsonString());
         Assert.Null(FeatureInTree(sketch));
+    }
+
+    [Fact]
+    public void Reverting_an_extrude_leaves_its_sketch_in_the_tree()
+    {
+        var sketch = Sketch();
+        var extrude = Dispatch("create_boss_extrude", new JsonObject { ["sketchName"] = sketch, ["depthMm"] = 10 });
+        Assert.True(Succeeded(extrude), extrude.ToJsonString());
+
+        var result = Dispatch("revert_last_step", new JsonObject());
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Null(FeatureInTree((string)extrude["featureName"]!));
+        Assert.NotNull(FeatureInTree(sketch));
     }
 
     [Fact]
