@@ -51,6 +51,19 @@ public class FeatureToolsOnStandInTests
     }
 
     [Fact]
+    public void A_circle_sketch_reads_back_where_it_was_asked_for()
+    {
+        var result = Dispatch("create_sketch", new JsonObject
+        {
+            ["plane"] = "front",
+            ["entities"] = new JsonArray(new JsonObject { ["type"] = "circle", ["cx"] = 5, ["cy"] = 5, ["radius"] = 8 }),
+        });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Equal("verified_changed", (string)result["mutationReceipt"]!["Verification"]!["State"]!);
+    }
+
+    [Fact]
     public void Rename_reads_the_new_name_back_from_the_tree()
     {
         var extrude = SketchAndExtrude(depthMm: 10);

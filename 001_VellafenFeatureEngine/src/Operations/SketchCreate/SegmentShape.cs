@@ -6,6 +6,6 @@ public enum SegmentShape
     Line,
     Arc,
     Circle,
-    FullCircle,
+    FullCircle = Circle,
     Other,
 }

@@ -8,5 +8,5 @@ public enum AttachmentDelivery
     Pdf,
     DocumentBlock,
     BinaryDocument,
-    ClaudeImageBase64,
+    ClaudeImageBase64 = Image,
 }

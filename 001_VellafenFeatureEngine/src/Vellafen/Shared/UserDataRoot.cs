@@ -6,5 +6,5 @@ public enum UserDataRoot
     Roaming,
     Local,
     Temp,
-    Transient,
+    Transient = Temp,
 }

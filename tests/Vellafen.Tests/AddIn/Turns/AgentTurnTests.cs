@@ -130,6 +130,41 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
     }
 
     [Fact]
+    public async Task An_image_sent_in_chunks_reaches_the_model_as_an_image_with_the_chat_message()
+    {
+        var png = Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==");
+        await Send("attachment-chunk", new JObject
+        {
+            ["attachmentId"] = "dot", ["fileName"] = "dot.png", ["contentType"] = "image/png", ["index"] = 0, ["total"] = 1,
+            ["totalBytes"] = png.Length, ["sha256"] = Sha256Hex.Of(png), ["data"] = Convert.ToBase64String(png),
+        });
+
+        var id = await Send("chat-message", new JObject
+        {
+            ["text"] = "What is in this picture?", ["mode"] = "ask",
+            ["attachments"] = new JArray(new JObject { ["attachmentId"] = "dot", ["fileName"] = "dot.png", ["contentType"] = "image/png" }),
+        });
+
+        var text = (string?)_page.Sent(id).Last(e => e.Type == "chat-response").Payload["text"];
+        Assert.Contains("1 file(s) attached", text);
+        Assert.DoesNotContain("could not be decoded", text);
+    }
+
+    [Fact]
+    public async Task Begin_uninstall_removes_the_temp_items_and_reports_no_data_left_behind()
+    {
+        var temp = new[] { VellafenUserData.ReferenceCopiesFolder, VellafenUserData.DrawingChatFolder }
+            .Select(VellafenFolders.Current.Transient).ToList();
+        temp.ForEach(folder => Directory.CreateDirectory(folder));
+
+        var id = await Send("begin-uninstall", new JObject { ["removeContent"] = false });
+
+        Assert.All(temp, folder => Assert.False(Directory.Exists(folder), folder));
+        Assert.DoesNotContain(_page.Sent(id), e => (string?)e.Payload?["code"] == "uninstall.dataNotFullyRemoved");
+    }
+
+    [Fact]
     public async Task Generate_macro_on_a_plan_without_the_agent_gets_the_upgrade_reply_and_changes_nothing()
     {
         var id = await Send("generate-macro", new JObject
