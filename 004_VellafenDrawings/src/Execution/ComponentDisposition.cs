@@ -10,6 +10,6 @@ public enum ComponentDisposition
     SubAssembly,
     NotADrawablePart,
     Draw,
-    SavedInAssembly,
-    NonPart,
+    SavedInAssembly = Virtual,
+    NonPart = NotADrawablePart,
 }

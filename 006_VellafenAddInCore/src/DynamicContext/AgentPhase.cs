@@ -8,5 +8,5 @@ public enum AgentPhase
     Action,
     Executing,
     Verification,
-    NormalSingleStep,
+    NormalSingleStep = Verification,
 }

@@ -6,7 +6,7 @@ public enum AgentRunPhase
     WaitingForModel,
     Reasoning,
     Writing,
-    Generating,
+    Generating = Writing,
     Executing,
     Verifying,
     Settling,

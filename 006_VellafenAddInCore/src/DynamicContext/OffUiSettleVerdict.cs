@@ -5,6 +5,6 @@ public enum OffUiSettleVerdict
 {
     Settled,
     Cancelled,
-    StoppedByUser,
+    StoppedByUser = Cancelled,
     WatchdogExpired,
 }

@@ -10,6 +10,6 @@ public enum ToolCallStage
     Failed,
     Blocked,
     Skipped,
-    Rejected,
-    Stale,
+    Rejected = Blocked,
+    Stale = Skipped,
 }

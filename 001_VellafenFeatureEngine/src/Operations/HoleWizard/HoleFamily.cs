@@ -1,6 +1,6 @@
 namespace Vellafen.FeatureEngine.Operations.HoleWizard;
 
-/// <summary>The Hole Wizard hole family (its numeric value is the host's general hole type); Ansi, Drilled and Tapped classify holes read back from existing features.</summary>
+/// <summary>The Hole Wizard hole family (its numeric value is the host's general hole type); Ansi classifies holes read back from existing features; Drilled and Tapped are what a hole read back without its wizard type is called, Simple and Tap.</summary>
 public enum HoleFamily
 {
     Counterbore,
@@ -10,6 +10,6 @@ public enum HoleFamily
     PipeTap,
     Legacy,
     Ansi,
-    Drilled,
-    Tapped,
+    Drilled = Simple,
+    Tapped = Tap,
 }

@@ -5,8 +5,8 @@ public enum DimensionKind
 {
     Unknown,
     Linear,
-    Length,
+    Length = Linear,
     Angular,
-    Angle,
+    Angle = Angular,
     Count,
 }

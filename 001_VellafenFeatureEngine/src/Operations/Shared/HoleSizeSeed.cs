@@ -4,7 +4,7 @@ namespace Vellafen.FeatureEngine.Operations.Shared;
 public enum HoleSizeSeed
 {
     Default,
-    HoleWizardSize,
     DrilledHole,
+    HoleWizardSize = DrilledHole,
     SketchedCircle,
 }

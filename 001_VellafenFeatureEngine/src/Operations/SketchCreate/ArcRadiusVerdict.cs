@@ -7,5 +7,5 @@ public enum ArcRadiusVerdict
     Correctable,
     BeyondCorrection,
     EndpointOnCentre,
-    Refuse,
+    Refuse = BeyondCorrection,
 }

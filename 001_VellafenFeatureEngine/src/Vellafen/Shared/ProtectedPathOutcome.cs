@@ -6,7 +6,7 @@ public enum ProtectedPathOutcome
     Allowed,
     ApprovalRequired,
     Undecidable,
-    RulesCannotBeRead,
-    Attention,
-    Block,
+    RulesCannotBeRead = Undecidable,
+    Attention = ApprovalRequired,
+    Block = Undecidable,
 }

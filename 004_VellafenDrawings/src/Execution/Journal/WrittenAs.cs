@@ -5,5 +5,5 @@ public enum WrittenAs
     EditedCopy,
     Batch,
     GeneratedDrawing,
-    EditCopy,
+    EditCopy = EditedCopy,
 }

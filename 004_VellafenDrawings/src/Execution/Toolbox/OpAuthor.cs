@@ -3,5 +3,5 @@ namespace Vellafen.Drawings.Execution.Toolbox;
 public enum OpAuthor
 {
     Agent,
-    Model,
+    Model = Agent,
 }

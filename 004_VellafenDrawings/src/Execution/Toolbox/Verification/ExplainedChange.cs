@@ -7,5 +7,5 @@ public enum ExplainedChange
     Disappearance,
     Appearance,
     Anything,
-    AnyField,
+    AnyField = Anything,
 }

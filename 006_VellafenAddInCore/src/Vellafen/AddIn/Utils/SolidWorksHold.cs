@@ -5,7 +5,7 @@ public enum SolidWorksHold
 {
     StillResponding,
     StillWorking,
-    Busy,
+    Busy = StillWorking,
     StoppedAnswering,
     NoContact,
 }
