@@ -107,13 +107,13 @@ public sealed class Application : StandInObject
         var open = Find(path);
         if (open != null) return Activate(open);
         var kind = TypeOfPath(path);
-        if (kind == swDocumentTypes_e.swDocNONE)
+        if (kind == swDocumentTypes_e.swDocNONE || !File.Exists(path))
         {
-            errors = 1;
+            errors = (int)(kind == swDocumentTypes_e.swDocNONE ? swFileLoadError_e.swInvalidFileTypeError : swFileLoadError_e.swFileNotFoundError);
             return null;
         }
         var doc = new Document(this, kind, Path.GetFullPath(path), Path.GetFileName(path));
-        if (File.Exists(path)) doc.Load(path);
+        doc.Load(path);
         Used(doc.GetPathName());
         return Add(doc);
     }

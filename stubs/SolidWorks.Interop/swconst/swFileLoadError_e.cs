@@ -5,6 +5,7 @@ namespace SolidWorks.Interop.swconst;
 [System.Flags]
 public enum swFileLoadError_e
 {
-    swFutureVersion = 1,
-    swInvalidFileTypeError = 2,
+    swFileNotFoundError = 2,
+    swInvalidFileTypeError = 0x400,
+    swFutureVersion = 0x2000,
 }

@@ -24,7 +24,9 @@ public class ExtractionOnStandInTests
     {
         var errors = 0;
         var warnings = 0;
-        _part = ((ISldWorks)_app).OpenDoc6(Path.Combine(Path.GetTempPath(), "Bracket-" + Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
+        var partPath = Path.Combine(Path.GetTempPath(), "Bracket-" + Guid.NewGuid().ToString("N") + ".SLDPRT");
+        File.WriteAllText(partPath, "");
+        _part = ((ISldWorks)_app).OpenDoc6(partPath, 1, 0, "", ref errors, ref warnings);
     }
 
     [Fact]
@@ -78,7 +80,9 @@ public class ExtractionOnStandInTests
         var errors = 0;
         var warnings = 0;
         _part.Save3(1, ref errors, ref warnings);
-        var assembly = ((ISldWorks)_app).OpenDoc6(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDASM"), 2, 0, "", ref errors, ref warnings);
+        var assemblyPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDASM");
+        File.WriteAllText(assemblyPath, "");
+        var assembly = ((ISldWorks)_app).OpenDoc6(assemblyPath, 2, 0, "", ref errors, ref warnings);
         ((IAssemblyDoc)assembly).AddComponent5(_part.GetPathName(), 0, "", false, "", 0, 0, 0);
 
         var document = new FeatureTreeExtractor().Extract(assembly);

@@ -24,8 +24,10 @@ public class DrawingWriterOnStandInTests : IDisposable
         var errors = 0;
         var warnings = 0;
         var partPath = Path.Combine(_root, "Bracket.SLDPRT");
+        File.WriteAllText(partPath, "");
         ((ISldWorks)_app).OpenDoc6(partPath, 1, 0, "", ref errors, ref warnings);
         _drawingPath = Path.Combine(_root, "Bracket.SLDDRW");
+        File.WriteAllText(_drawingPath, "");
         _drawing = ((ISldWorks)_app).OpenDoc6(_drawingPath, 3, 0, "", ref errors, ref warnings);
         var sheets = (IDrawingDoc)_drawing;
         sheets.CreateDrawViewFromModelView3(partPath, "*Front", 0.15, 0.15, 0);

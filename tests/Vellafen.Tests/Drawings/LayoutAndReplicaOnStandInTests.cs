@@ -21,6 +21,7 @@ public class LayoutAndReplicaOnStandInTests : IDisposable
     {
         Directory.CreateDirectory(_root);
         _partPath = Path.Combine(_root, "Bracket.SLDPRT");
+        File.WriteAllText(_partPath, "");
         int errors = 0, warnings = 0;
         var part = ((ISldWorks)_app).OpenDoc6(_partPath, 1, 0, "", ref errors, ref warnings);
         part.Extension.SaveAs(_partPath, 0, 1, null, ref errors, ref warnings);
@@ -60,7 +61,9 @@ public class LayoutAndReplicaOnStandInTests : IDisposable
     [Fact]
     public void The_layout_of_an_open_drawing_reads_its_active_sheet_with_its_views_and_notes()
     {
-        var drawing = Open(Path.Combine(_root, "Bracket.SLDDRW"), 3);
+        var drawingPath = Path.Combine(_root, "Bracket.SLDDRW");
+        File.WriteAllText(drawingPath, "");
+        var drawing = Open(drawingPath, 3);
         var sheets = (IDrawingDoc)drawing;
         sheets.CreateText2("ON THE FIRST SHEET", 0.1, 0.1, 0, 0.0035, 0);
         sheets.NewSheet4("Details", 0, 0, 1, 2, true, "", 0.42, 0.297, "", 0, 0, 0, 0, 0, 0);

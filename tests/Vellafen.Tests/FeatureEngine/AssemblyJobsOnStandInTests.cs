@@ -24,8 +24,11 @@ public class AssemblyJobsOnStandInTests
         var errors = 0;
         var warnings = 0;
         // The component file exists on disk, as insert_component requires.
+        File.WriteAllText(_partPath, "");
         ((ISldWorks)_app).OpenDoc6(_partPath, 1, 0, "", ref errors, ref warnings).Save3(1, ref errors, ref warnings);
-        _assembly = ((ISldWorks)_app).OpenDoc6(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDASM"), 2, 0, "", ref errors, ref warnings);
+        var assemblyPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDASM");
+        File.WriteAllText(assemblyPath, "");
+        _assembly = ((ISldWorks)_app).OpenDoc6(assemblyPath, 2, 0, "", ref errors, ref warnings);
         ((ISldWorks)_app).ActivateDoc3(_assembly.GetTitle(), false, 0, ref errors);
     }
 

@@ -30,7 +30,9 @@ public class FeatureJobsOnStandInTests
         });
         var errors = 0;
         var warnings = 0;
-        _part = ((ISldWorks)_app).OpenDoc6(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
+        var partPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".SLDPRT");
+        File.WriteAllText(partPath, "");
+        _part = ((ISldWorks)_app).OpenDoc6(partPath, 1, 0, "", ref errors, ref warnings);
     }
 
     [Fact]

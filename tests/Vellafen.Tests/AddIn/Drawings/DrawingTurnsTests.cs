@@ -81,7 +81,9 @@ public sealed class DrawingTurnsTests : IDisposable
         _handler.SetContextPipelineManager(_pipeline);
         _pipeline.InitializeAsync().GetAwaiter().GetResult();
         int errors = 0, warnings = 0;
-        var part = ((ISldWorks)app.Sw).OpenDoc6(Path.Combine(_dataDir, "Bracket.SLDPRT"), 1, 0, "", ref errors, ref warnings);
+        var partPath = Path.Combine(_dataDir, "Bracket.SLDPRT");
+        File.WriteAllText(partPath, "");
+        var part = ((ISldWorks)app.Sw).OpenDoc6(partPath, 1, 0, "", ref errors, ref warnings);
         Assert.True(part.Save3(1, ref errors, ref warnings));
         return app.Sw;
     }

@@ -43,8 +43,10 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
 
         var errors = 0;
         var warnings = 0;
-        _part = ((ISldWorks)_app).OpenDoc6(
-            Path.Combine(cloud.DataDir, Guid.NewGuid().ToString("N") + ".SLDPRT"), 1, 0, "", ref errors, ref warnings);
+        // The part's file is there to open, as a file SolidWorks opens must be.
+        var partPath = Path.Combine(cloud.DataDir, Guid.NewGuid().ToString("N") + ".SLDPRT");
+        File.WriteAllText(partPath, "");
+        _part = ((ISldWorks)_app).OpenDoc6(partPath, 1, 0, "", ref errors, ref warnings);
 
         // SolidWorks has started up: the add-in's clock settles the gate its SolidWorks work waits on.
         SolidWorksLoopClock.Start(SolidWorksSettledGate.Shared, () => ((ISldWorks)_app).StartupProcessCompleted).Dispose();
