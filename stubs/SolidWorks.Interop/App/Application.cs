@@ -118,6 +118,34 @@ public sealed class Application : StandInObject
         return Add(doc);
     }
 
+    /// <summary>The model files a document shows or holds, as name and path pairs: a drawing's views' models, an
+    /// assembly's components' models (with <paramref name="traverse"/>, theirs in turn). Read from the open document or
+    /// from its file; null for a file that is neither.</summary>
+    public string[]? GetDocumentDependencies2(string path, bool traverse, bool search, bool readOnlyInfo)
+    {
+        var found = new List<string>();
+        void Walk(string at)
+        {
+            var doc = Find(at);
+            if (doc == null && File.Exists(at) && TypeOfPath(at) is var kind && kind != swDocumentTypes_e.swDocNONE)
+            {
+                doc = new Document(this, kind, Path.GetFullPath(at), Path.GetFileName(at));
+                doc.Load(at);
+            }
+            var models = (doc?.Sheets.SelectMany(s => s.Views).Select(v => v.GetReferencedModelName()) ?? [])
+                .Concat(doc?.Components.Select(c => c.GetPathName()) ?? []);
+            foreach (var model in models.Where(m => m.Length > 0).Select(Path.GetFullPath))
+            {
+                if (found.Contains(model, StringComparer.OrdinalIgnoreCase)) continue;
+                found.Add(model);
+                if (traverse) Walk(model);
+            }
+        }
+        if (Find(path) == null && !File.Exists(path)) return null;
+        Walk(path);
+        return found.SelectMany(model => new[] { Path.GetFileName(model), model }).ToArray();
+    }
+
     /// <summary>A model an assembly references: the open one, or loaded from its file (or empty) without being activated.</summary>
     internal Document? Reference(string path)
     {

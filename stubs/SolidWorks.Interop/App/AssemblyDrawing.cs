@@ -28,20 +28,21 @@ public sealed partial class Document
         return component;
     }
 
-    /// <summary>A mate between the selected entities, recorded as a feature in the tree.</summary>
+    /// <summary>A mate between the selected entities, recorded as a feature in the assembly's Mates folder.</summary>
     public FeatureNode? AddMate5(int mateType, int align, bool flip, double distance, double distanceUpper, double distanceLower,
         double gearNumerator, double gearDenominator, double angle, double angleUpper, double angleLower, bool forPositioningOnly,
         bool lockRotation, int widthOption, out int errorStatus)
     {
-        errorStatus = 0;
+        errorStatus = (int)swAddMateError_e.swAddMateError_NoError;
         if (Type != swDocumentTypes_e.swDocASSEMBLY || SelectionManager.Items.Count < 2)
         {
-            errorStatus = 1;
+            errorStatus = (int)swAddMateError_e.swAddMateError_IncorrectSelections;
             return null;
         }
         var mate = FeatureManager.OnSelection("Mate", "MateCoincident", ("D1", distance, false), ("D2", angle, true));
         mate.Data["MateType"] = mateType;
         mate.Data["Align"] = align;
+        if (Features.FirstOrDefault(f => f.TypeName == "MateGroup") is { } mates && Features.Remove(mate)) mates.SubFeatures.Add(mate);
         return mate;
     }
 

@@ -40,6 +40,7 @@ public sealed partial class Document : StandInObject
             Add(new FeatureNode(this, "Top Plane", "RefPlane"));
             Add(new FeatureNode(this, "Right Plane", "RefPlane"));
             Add(new FeatureNode(this, "Origin", "OriginProfileFeature"));
+            if (type == swDocumentTypes_e.swDocASSEMBLY) Add(new FeatureNode(this, "Mates", "MateGroup"));
         }
         else
         {
@@ -527,6 +528,27 @@ public sealed class DocumentExtension(Document doc) : StandInObject
         doc.Type == swDocumentTypes_e.swDocPART && Body.Of(doc).Count > 0 ? new MassProperty(doc) : null;
 
     public FeatureNode? GetLastFeatureAdded() => doc.AllFeatures().LastOrDefault(f => f.Created > 0);
+
+    private static int _references;
+    private readonly Dictionary<StandInObject, int> _referenceOf = new();
+
+    /// <summary>A stable reference to a recorded object: the same bytes each time it is asked for, unique across
+    /// documents, and resolved back by this document's <see cref="GetObjectByPersistReference3"/>.</summary>
+    public byte[]? GetPersistReference3(StandInObject? entity)
+    {
+        if (entity == null) return null;
+        if (!_referenceOf.TryGetValue(entity, out var id)) _referenceOf[entity] = id = ++_references;
+        return BitConverter.GetBytes(id);
+    }
+
+    /// <summary>The object a reference this document handed out names: status 0 when it resolves, 1 when it does not.</summary>
+    public StandInObject? GetObjectByPersistReference3(byte[] reference, ref int status)
+    {
+        var id = reference is { Length: 4 } ? BitConverter.ToInt32(reference, 0) : 0;
+        var entity = _referenceOf.FirstOrDefault(r => r.Value == id).Key;
+        status = entity == null ? 1 : 0;
+        return entity;
+    }
 
     public bool ReorderFeature(string featureName, string anchorName, int position)
     {

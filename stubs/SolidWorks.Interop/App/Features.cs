@@ -18,7 +18,7 @@ public class FeatureNode : StandInObject
         Doc = doc;
         _name = name;
         TypeName = typeName;
-        Created = typeName is "RefPlane" or "OriginProfileFeature" ? 0 : ++_sequence;
+        Created = typeName is "RefPlane" or "OriginProfileFeature" or "MateGroup" ? 0 : ++_sequence;
     }
 
     protected override string[] Kinds => TypeName == "RefPlane" ? ["IFeature", "Feature", "IRefPlane", "RefPlane"] : ["IFeature", "Feature"];
@@ -179,7 +179,7 @@ public class FeatureNode : StandInObject
     internal static FeatureNode FromJson(Document doc, JsonObject json)
     {
         var type = (string?)json["type"] ?? "";
-        FeatureNode feature = type == Sketch.SketchTypeName ? new Sketch(doc, (string?)json["name"] ?? "") : new FeatureNode(doc, (string?)json["name"] ?? "", type);
+        FeatureNode feature = type is Sketch.SketchTypeName or Sketch.Sketch3DTypeName ? new Sketch(doc, (string?)json["name"] ?? "", type) : new FeatureNode(doc, (string?)json["name"] ?? "", type);
         foreach (var c in json["suppressedIn"]?.AsArray() ?? new JsonArray()) feature._suppressedIn.Add((string)c!);
         foreach (var d in json["dimensions"]?.AsObject() ?? new JsonObject()) feature.AddDimension(d.Key, (double?)d.Value ?? 0);
         foreach (var s in json["sub"]?.AsArray().OfType<JsonObject>() ?? []) feature.SubFeatures.Add(FromJson(doc, s));

@@ -12,7 +12,8 @@ public sealed class SelectionSet(Document doc) : StandInObject
 {
     protected override string[] Kinds => ["ISelectionMgr", "SelectionMgr"];
 
-    public List<(StandInObject Item, int Mark)> Items { get; } = new();
+    /// <summary>Each selected item with its mark and, for a component's feature selected in an assembly, that component.</summary>
+    public List<(StandInObject Item, int Mark, Component? In)> Items { get; } = new();
 
     internal void Clear()
     {
@@ -23,21 +24,23 @@ public sealed class SelectionSet(Document doc) : StandInObject
 
     internal void Forget(StandInObject item) => Items.RemoveAll(i => i.Item == item);
 
-    internal bool Select(StandInObject item, bool append, int mark)
+    internal bool Select(StandInObject item, bool append, int mark, Component? inComponent = null)
     {
         if (!append) Items.Clear();
-        Items.RemoveAll(i => i.Item == item);
-        Items.Add((item, mark));
+        Items.RemoveAll(i => i.Item == item && i.In == inComponent);
+        Items.Add((item, mark, inComponent));
         doc.Selected();
         return true;
     }
 
     /// <summary>Selects by name as SelectByID2 does: features, sketches and planes by name; "D1@Sketch1" dimensions;
-    /// "Line1@Sketch1" segments; components by name.</summary>
+    /// "Line1@Sketch1" segments; components by name; "Front Plane@Part1-1@Assem1" a component's feature.</summary>
     internal bool SelectByName(string name, string type, bool append, int mark)
     {
-        var item = Resolve(name ?? "", (type ?? "").ToUpperInvariant());
-        return item != null && Select(item, append, mark);
+        var parts = (name ?? "").Split('@');
+        var component = parts.Length >= 3 ? doc.GetComponentByName(parts[1]) : null;
+        var item = component != null ? OfType(component.FeatureByName(parts[0]), (type ?? "").ToUpperInvariant()) : Resolve(name ?? "", (type ?? "").ToUpperInvariant());
+        return item != null && Select(item, append, mark, component);
     }
 
     private StandInObject? Resolve(string name, string type)
@@ -57,7 +60,11 @@ public sealed class SelectionSet(Document doc) : StandInObject
                 return doc.Sheets.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
         }
         var featureName = name.Split('@')[0];
-        var feature = doc.FeatureByName(name) ?? doc.FeatureByName(featureName);
+        return OfType(doc.FeatureByName(name) ?? doc.FeatureByName(featureName), type);
+    }
+
+    private static StandInObject? OfType(FeatureNode? feature, string type)
+    {
         if (feature == null) return null;
         return type switch
         {
@@ -69,7 +76,7 @@ public sealed class SelectionSet(Document doc) : StandInObject
 
     public int GetSelectedObjectCount2(int mark) => Items.Count(i => mark == -1 || i.Mark == mark);
 
-    private (StandInObject Item, int Mark)? At(int index, int mark)
+    private (StandInObject Item, int Mark, Component? In)? At(int index, int mark)
     {
         var items = Items.Where(i => mark == -1 || i.Mark == mark).ToList();
         return index >= 1 && index <= items.Count ? items[index - 1] : null;
@@ -92,7 +99,7 @@ public sealed class SelectionSet(Document doc) : StandInObject
         _ => 0,
     };
 
-    public Component? GetSelectedObjectsComponent4(int index, int mark) => At(index, mark)?.Item as Component;
+    public Component? GetSelectedObjectsComponent4(int index, int mark) => At(index, mark) is { } at ? at.In ?? at.Item as Component : null;
 
     public SelectData CreateSelectData() => new();
 

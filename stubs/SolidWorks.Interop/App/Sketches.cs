@@ -6,12 +6,14 @@ using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks.StandIn;
 
-/// <summary>A sketch: a feature of type ProfileFeature that is also the sketch object.</summary>
+/// <summary>A sketch: a feature of type ProfileFeature (a 3D sketch: 3DProfileFeature) that is also the sketch object.</summary>
 public sealed class Sketch : FeatureNode
 {
     public const string SketchTypeName = "ProfileFeature";
 
-    public Sketch(Document doc, string name) : base(doc, name, SketchTypeName)
+    public const string Sketch3DTypeName = "3DProfileFeature";
+
+    public Sketch(Document doc, string name, string typeName = SketchTypeName) : base(doc, name, typeName)
     {
     }
 
@@ -96,7 +98,8 @@ public sealed class Sketch : FeatureNode
 
     public int GetEllipseCount() => Segments.Count(s => s.Kind == swSketchSegments_e.swSketchELLIPSE);
 
-    public bool Is3D() => false;
+    /// <summary>A 3D sketch lies on no plane: its coordinates are the model's.</summary>
+    public bool Is3D() => TypeName == Sketch3DTypeName;
 
     /// <summary>Nothing solves the sketch: a drawn sketch answers "under defined" (swConstrainedStatus 2), an empty one 1.</summary>
     public int GetConstrainedStatus() => Segments.Count == 0 ? 1 : 2;
@@ -263,7 +266,17 @@ public sealed class SketchManager(Document doc) : StandInObject
         doc.SelectionManager.Clear();
     }
 
-    public void Insert3DSketch(bool rebuild) => InsertSketch(rebuild);
+    /// <summary>Toggles 3D sketch editing: closes the open sketch, or opens a new 3D sketch (no plane needed).</summary>
+    public void Insert3DSketch(bool rebuild)
+    {
+        if (ActiveSketch != null)
+        {
+            InsertSketch(rebuild);
+            return;
+        }
+        ActiveSketch = doc.Add(new Sketch(doc, doc.NextName("3DSketch"), Sketch.Sketch3DTypeName));
+        doc.SelectionManager.Clear();
+    }
 
     /// <summary>Opens the selected sketch for editing.</summary>
     internal void EditSketch()
@@ -340,6 +353,35 @@ public sealed class SketchManager(Document doc) : StandInObject
         // Start and end first (the segment's end points), then every point in order.
         var list = new[] { all[0], all[^1] }.Concat(all).ToList();
         return ActiveSketch.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchSPLINE, "Spline", list.ToArray()));
+    }
+
+    /// <summary>Rounds the corner where the two selected lines meet: each line is cut back to where an arc of the radius
+    /// touches it, and the arc joins the cut ends. Null when the lines share no end, are parallel, or are too short.</summary>
+    public SketchSegment? CreateFillet(double radius, int cornerAction)
+    {
+        var lines = doc.SelectionManager.Items.Select(i => i.Item).OfType<SketchSegment>().Where(s => s.Kind == swSketchSegments_e.swSketchLINE).ToList();
+        if (ActiveSketch == null || lines.Count != 2 || radius <= 0) return null;
+        static double[] From(SketchPoint a, SketchPoint b) => [b.X - a.X, b.Y - a.Y, b.Z - a.Z];
+        static double Length(double[] v) => Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
+        var corners = from a in lines[0].EndPoints from b in lines[1].EndPoints where Length(From(a, b)) < 1e-9 select (a, b);
+        if (corners.FirstOrDefault() is not ({ } atFirst, { } atSecond)) return null;
+        var farFirst = lines[0].EndPoints.First(p => p != atFirst);
+        var farSecond = lines[1].EndPoints.First(p => p != atSecond);
+        double[] u = From(atFirst, farFirst), v = From(atSecond, farSecond);
+        double lu = Length(u), lv = Length(v);
+        var angle = Math.Acos(Math.Max(-1, Math.Min(1, (u[0] * v[0] + u[1] * v[1] + u[2] * v[2]) / (lu * lv))));
+        if (angle < 1e-6 || Math.PI - angle < 1e-6) return null;
+        var back = radius / Math.Tan(angle / 2);
+        if (back >= lu || back >= lv) return null;
+        var corner = new[] { atFirst.X, atFirst.Y, atFirst.Z };
+        var bisector = Enumerable.Range(0, 3).Select(i => u[i] / lu + v[i] / lv).ToArray();
+        var toCentre = radius / Math.Sin(angle / 2) / Length(bisector);
+        double At(double[] along, double length, double distance, int i) => corner[i] + along[i] / length * distance;
+        (atFirst.X, atFirst.Y, atFirst.Z) = (At(u, lu, back, 0), At(u, lu, back, 1), At(u, lu, back, 2));
+        (atSecond.X, atSecond.Y, atSecond.Z) = (At(v, lv, back, 0), At(v, lv, back, 1), At(v, lv, back, 2));
+        return ActiveSketch.Add(new SketchSegment(ActiveSketch, swSketchSegments_e.swSketchARC, "Arc",
+            Point(atFirst.X, atFirst.Y, atFirst.Z), Point(atSecond.X, atSecond.Y, atSecond.Z),
+            Point(corner[0] + bisector[0] * toCentre, corner[1] + bisector[1] * toCentre, corner[2] + bisector[2] * toCentre)) { Radius = radius });
     }
 
     public SketchPoint? CreatePoint(double x, double y, double z)

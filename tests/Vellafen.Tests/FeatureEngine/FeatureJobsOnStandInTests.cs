@@ -1,18 +1,21 @@
 using System.Text.Json.Nodes;
 using SolidWorks.Interop.sldworks;
 using Vellafen.FeatureEngine.Audit;
+using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.FeatureEngine.Operations.Configuration;
 using Vellafen.FeatureEngine.Operations.FeatureDelete;
 using Vellafen.FeatureEngine.Operations.RefPlane;
+using Vellafen.FeatureEngine.Operations.Sketch3DCreate;
 using Vellafen.FeatureEngine.Operations.SketchCreate;
+using Vellafen.FeatureEngine.Operations.SketchFillet;
 using Xunit;
 
 namespace Vellafen.Tests.FeatureEngine;
 
 /// <summary>
 /// More job groups through FeatureDispatcher.Dispatch on a part open in the SolidWorks stand-in, as the add-in
-/// dispatches them: reference geometry, configurations, materials, deleting from the tree and export.
+/// dispatches them: reference geometry, configurations, materials, deleting from the tree, export and sketch edits.
 /// </summary>
 public class FeatureJobsOnStandInTests
 {
@@ -27,6 +30,7 @@ public class FeatureJobsOnStandInTests
             SketchCreateFeatureTool.Instance, RefPlaneFeatureTool.Instance, ManageConfigurationFeatureTool.Instance,
             FeatureDeleteFeatureTool.Instance, Vellafen.FeatureEngine.Operations.SaveExport.SaveExportFeatureTool.Instance,
             Vellafen.FeatureEngine.Operations.MaterialSet.MaterialSetFeatureTool.Instance,
+            SketchFilletFeatureTool.Instance, Sketch3DCreateFeatureTool.Instance,
         });
         var errors = 0;
         var warnings = 0;
@@ -88,6 +92,48 @@ public class FeatureJobsOnStandInTests
 
         Assert.True(Succeeded(result), result.ToJsonString());
         Assert.Equal("AISI 1020", ((IPartDoc)_part).GetMaterialPropertyName2("", out _));
+    }
+
+    [Fact]
+    public void A_sketch_fillet_rounds_the_corner_where_two_drawn_lines_meet()
+    {
+        var sketch = Dispatch("create_sketch", new JsonObject
+        {
+            ["plane"] = "front", ["requireClosed"] = false,
+            ["entities"] = new JsonArray(
+                new JsonObject { ["type"] = "line", ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 0 },
+                new JsonObject { ["type"] = "line", ["x1"] = 40, ["y1"] = 0, ["x2"] = 40, ["y2"] = 30 }),
+        });
+        Assert.True(Succeeded(sketch), sketch.ToJsonString());
+        var sketchName = (string)sketch["featureName"]!;
+        // The segments' persistent ids, as the sketch introspection hands them to the agent.
+        var segments = ((object[])((ISketch)FeatureInTree(sketchName)!.GetSpecificFeature2()).GetSketchSegments())
+            .Select(segment => EntityPidReader.TryGetEntityPid(_part, segment)).ToArray();
+
+        var result = Dispatch("sketch_fillet", new JsonObject
+        {
+            ["sketchName"] = sketchName, ["segmentPids"] = new JsonArray(segments[0], segments[1]), ["radiusMm"] = 5,
+        });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        var arc = ((object[])((ISketch)FeatureInTree(sketchName)!.GetSpecificFeature2()).GetSketchSegments()).OfType<ISketchArc>().Single();
+        Assert.Equal(0.005, arc.GetRadius(), 6);
+    }
+
+    [Fact]
+    public void A_3d_sketch_is_drawn_without_a_plane_and_lands_in_the_tree()
+    {
+        var result = Dispatch("create_3d_sketch", new JsonObject
+        {
+            ["entities"] = new JsonArray(
+                new JsonObject { ["type"] = "line", ["x1"] = 0, ["y1"] = 0, ["z1"] = 0, ["x2"] = 40, ["y2"] = 0, ["z2"] = 0 },
+                new JsonObject { ["type"] = "line", ["x1"] = 40, ["y1"] = 0, ["z1"] = 0, ["x2"] = 40, ["y2"] = 30, ["z2"] = 20 }),
+        });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        var sketch = FeatureInTree((string)result["featureName"]!);
+        Assert.Equal("3DProfileFeature", sketch!.GetTypeName2());
+        Assert.Equal(2, ((object[])((ISketch)sketch.GetSpecificFeature2()).GetSketchSegments()).Length);
     }
 
     private string Sketch()

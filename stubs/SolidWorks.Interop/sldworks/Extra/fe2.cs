@@ -59,3 +59,8 @@ public partial interface ICustomBendAllowance
     int Type { get; set; }
     double KFactor { get; set; }
 }
+
+public partial interface IModelDocExtension
+{
+    object GetObjectByPersistReference3(byte[] persistReference, ref int status);
+}

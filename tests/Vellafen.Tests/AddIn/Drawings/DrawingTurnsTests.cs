@@ -164,6 +164,28 @@ public sealed class DrawingTurnsTests : IDisposable
         Assert.NotNull(review["review"]?["revisions"]);
     }
 
+    [Fact]
+    public async Task A_survey_of_references_pairs_a_drawing_saved_from_a_part_with_that_part()
+    {
+        _server.SetPlan(Email, "enterprise");
+        await SignInAsync();
+        var solidWorks = OpenPartInSolidWorks();
+        var partPath = Path.Combine(_dataDir, "Bracket.SLDPRT");
+        var drawing = (IModelDoc2)solidWorks.NewDocument("Drawing.drwdot", 0, 0, 0);
+        ((IDrawingDoc)drawing).CreateDrawViewFromModelView3(partPath, "*Front", 0.2, 0.15, 0);
+        var drawingPath = Path.Combine(_dataDir, "Bracket-drawing.SLDDRW");
+        int errors = 0, warnings = 0;
+        Assert.True(drawing.Extension.SaveAs(drawingPath, 0, 1, null, ref errors, ref warnings));
+        var standardId = (string)(await SendAsync("settings-standard-create", new JObject { ["name"] = "Shop floor" },
+            "settings-standard-result"))["standardId"]!;
+
+        var plan = await SendAsync("settings-standard-survey-references",
+            new JObject { ["standardId"] = standardId, ["paths"] = new JArray(drawingPath, partPath) }, "settings-standard-reference-plan");
+
+        Assert.False(string.IsNullOrEmpty((string?)plan["planId"]), plan.ToString());
+        Assert.Empty((JArray)plan["refused"]!);
+    }
+
     /// <summary>The host's UI thread, run inline.</summary>
     private sealed class InlineThread : System.ComponentModel.ISynchronizeInvoke
     {
