@@ -51,7 +51,7 @@ public sealed class CloudClientTests : IDisposable
         foreach (var setting in _before) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
         VellafenApiBase.ClearCache();
         _server?.Dispose();
-        if (Directory.Exists(_dataDir)) Directory.Delete(_dataDir, recursive: true);
+        try { Directory.Delete(_dataDir, recursive: true); } catch (IOException) { }
     }
 
     [Fact]

@@ -51,7 +51,7 @@ public sealed class DrawingTurnsTests : IDisposable
         foreach (var setting in _before) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
         VellafenApiBase.ClearCache();
         _server.Dispose();
-        if (Directory.Exists(_dataDir)) Directory.Delete(_dataDir, recursive: true);
+        try { Directory.Delete(_dataDir, recursive: true); } catch (IOException) { }
     }
 
     private async Task<JObject> SendAsync(string type, JObject payload, string answerType)

@@ -102,7 +102,7 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
             foreach (var setting in _before) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
             VellafenApiBase.ClearCache();
             _server.Dispose();
-            if (Directory.Exists(DataDir)) Directory.Delete(DataDir, recursive: true);
+            try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { }
         }
     }
 
@@ -176,6 +176,7 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
         Assert.DoesNotContain(_page.Sent(id), e => (string?)e.Payload?["code"] == "uninstall.dataNotFullyRemoved");
     }
 
+    [Fact]
     public async Task Generate_macro_on_an_agent_plan_runs_the_tools_the_model_asks_for_against_the_open_part()
     {
         var first = await Send("generate-macro", new JObject { ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent" });
