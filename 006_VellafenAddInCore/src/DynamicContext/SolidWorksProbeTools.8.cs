@@ -645,7 +645,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
             verdict = outcome,
             screenshotStatus,
             screenshotPaths,
-            screenshotViews = screenshot?.CapturedViewPaths ?? new Dictionary<string, string>()
+            localPaths = screenshot?.CapturedViewPaths ?? new Dictionary<string, string>()
         });
     }
 

@@ -189,7 +189,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     ? "Screenshot attached — the highlighted edge is the resolved one. Confirm it is the intended edge."
                     : "No screenshot could be captured — do NOT claim visual confirmation; rely on the coordinates/metadata above.",
                 capturedViewPaths    = capture.CapturedViewPaths.Keys.ToList(),
-                capturedScreenshots  = capture.CapturedViewPaths
+                localPaths           = capture.CapturedViewPaths
             });
         }
 
@@ -369,7 +369,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     ? "Screenshot attached — the highlighted vertex is the resolved one. Confirm it is the intended vertex."
                     : "No screenshot could be captured — do NOT claim visual confirmation; rely on the coordinates/metadata above.",
                 capturedViewPaths   = capture.CapturedViewPaths.Keys.ToList(),
-                capturedScreenshots = capture.CapturedViewPaths
+                localPaths          = capture.CapturedViewPaths
             }, new JsonSerializerOptions { WriteIndented = false });
         }
 
@@ -416,7 +416,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 requestedViews,
                 capturedViews = capture.CapturedViewPaths.Keys.ToList(),
                 summary = "Screenshots captured and attached below as images — inspect them directly to verify the geometry.",
-                capturedViewPaths = capture.CapturedViewPaths
+                localPaths = capture.CapturedViewPaths
             });
         }
 

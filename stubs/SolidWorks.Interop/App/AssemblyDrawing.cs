@@ -476,6 +476,29 @@ public sealed class Transform(double[] data) : StandInObject
     }
 }
 
+/// <summary>A vector as its numbers (a model view's translation).</summary>
+public sealed class Vector(double[] data) : StandInObject
+{
+    protected override string[] Kinds => ["IMathVector", "MathVector"];
+
+    public double[] ArrayData => data;
+}
+
+/// <summary>A document window's model view. Nothing is drawn: it holds the camera it is given, the front view
+/// (identity orientation, no translation, scale 1) to begin with.</summary>
+public sealed class ModelView : StandInObject
+{
+    protected override string[] Kinds => ["IModelView", "ModelView"];
+
+    public Transform Orientation3 { get; set; } = new([1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0]);
+
+    public Vector Translation3 { get; set; } = new([0, 0, 0]);
+
+    public double Scale2 { get; set; } = 1;
+
+    public int DisplayMode { get; set; }
+}
+
 /// <summary>A table annotation: cells of text, with column titles in row 0.</summary>
 public sealed class Table : StandInObject
 {

@@ -65,6 +65,9 @@ public sealed partial class Document : StandInObject
 
     public DocumentExtension Extension { get; }
 
+    /// <summary>The model view of the document's window.</summary>
+    public ModelView ActiveView { get; } = new();
+
     public FeatureManager FeatureManager { get; }
 
     public SketchManager SketchManager { get; }

@@ -198,6 +198,23 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
     }
 
     [Fact]
+    public async Task A_model_screenshot_turn_gives_its_tool_card_a_screenshot_key_the_gallery_reads_as_an_image()
+    {
+        var turn = await Send("generate-macro", new JObject
+        {
+            ["text"] = "tool: capture_model_screenshot {\"view\":\"isometric\"}", ["mode"] = "agent",
+        });
+
+        var key = _page.Sent(turn).Where(e => e.Type == "agent-tool")
+            .Select(e => (string?)e.Payload["outcome"]?["screenshot"]).LastOrDefault(k => k != null);
+        Assert.NotNull(key);
+        var read = await Send("read-tool-screenshot", new JObject { ["screenshot"] = key });
+        var thumbnail = _page.Sent(read).Single().Payload;
+        Assert.True((bool?)thumbnail["success"]);
+        Assert.StartsWith("data:image/png;base64,", (string?)thumbnail["url"]);
+    }
+
+    [Fact]
     public async Task Approve_action_resumes_the_parked_turn_under_its_own_request()
     {
         _cloud.SetPlan(_email, "standard");
