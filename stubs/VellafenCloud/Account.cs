@@ -88,7 +88,7 @@ internal sealed class Standard
     public JsonObject? ActiveTemplate;
 }
 
-/// <summary>The plans the billing stand-in knows, and what each allows (the project's own plan table and lineup).</summary>
+/// <summary>The plans the billing stand-in knows, and what each allows (the project's own plan table).</summary>
 internal static class Plans
 {
     public const string Free = "free";
@@ -122,12 +122,6 @@ internal static class Plans
             _ => Agent(plan),
         };
     }
-
-    /// <summary>A model level is allowed when the plan's rank reaches the level's lineup row (no row: no check).</summary>
-    public static bool AllowsLevel(string plan, string? level, IReadOnlyList<ModelRegistration> lineup) =>
-        VellafenModelIds.ParseTier(level ?? "") is not { } tier
-        || lineup.FirstOrDefault(row => row.Tier == tier) is not { } row
-        || row.MinPlanRank <= VellafenPlans.Rank(plan);
 
     public static bool Agent(string plan) => PlanCapabilities.Has(plan, PlanCapability.Agent);
     public static bool Drawings(string plan) => PlanCapabilities.Has(plan, PlanCapability.Drawings);

@@ -2,11 +2,10 @@
 // stand-in that computes its reply from the request: a newest user message naming "tool: NAME {json}"
 // (the last one in it) gets that tool call back, a request carrying tool results gets a short text
 // reporting them (one line each), and anything else gets text built from the request. Usage is counted
-// per account; what a plan may do (modes, model levels) is the project's own plan table and lineup.
+// per account; what a plan may do (modes) is the project's own plan table.
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Vellafen.Shared;
 
 namespace VellafenCloud;
 
@@ -87,16 +86,13 @@ public sealed partial class CloudServer
         long? budget;
         long used;
         lock (_gate) { plan = call.Me.Plan; budget = Plans.Budget(plan); used = call.Me.Used; }
-        var level = call.Header("X-Vellafen-Model-Tier");
-        var refused = !Plans.AllowsMode(plan, mode) ? "the " + mode + " mode"
-            : !Plans.AllowsLevel(plan, level, Lineup()) ? "the " + level + " model" : null;
-        if (refused != null)
+        if (!Plans.AllowsMode(plan, mode))
         {
             call.Reply(new JsonObject
             {
                 ["error"] = "plan_forbidden",
                 ["failure"] = "plan_forbidden",
-                ["message"] = "The " + plan + " plan does not include " + refused + ".",
+                ["message"] = "The " + plan + " plan does not include the " + mode + " mode.",
             }, 403);
             return false;
         }
@@ -107,11 +103,6 @@ public sealed partial class CloudServer
         }
         return true;
     }
-
-    /// <summary>The lineup the add-in runs on: the one served by <c>/api/v1/models</c>, else the project's compiled one.</summary>
-    private IReadOnlyList<ModelRegistration> Lineup() => _settings.LineupPath is { } path
-        ? ModelLineupWire.ReadSnapshot(File.ReadAllText(path), path).Rows
-        : ModelRegistry.Rows;
 
     private void ModelCall(Call call, Action<Call, ModelAnswer> reply, JsonObject? request = null)
     {

@@ -30,14 +30,12 @@ public class CloudApiTests
     }
 
     private static async Task<(HttpStatusCode Status, string Body)> SendAsync(
-        CloudServer server, HttpMethod method, string path, JObject? body = null, string? token = null, string? mode = null, string? level = null)
+        CloudServer server, HttpMethod method, string path, JObject? body = null, string? token = null)
     {
         using var http = new HttpClient();
         using var request = new HttpRequestMessage(method, server.BaseUrl + path);
         if (body != null) request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
         if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-        if (mode != null) request.Headers.TryAddWithoutValidation("X-Vellafen-Mode", mode);
-        if (level != null) request.Headers.TryAddWithoutValidation("X-Vellafen-Model-Tier", level);
         using var response = await http.SendAsync(request);
         return (response.StatusCode, await response.Content.ReadAsStringAsync());
     }
@@ -64,22 +62,6 @@ public class CloudApiTests
         Assert.Equal("Use M6 screws.", loaded[wire.TextField]!.ToString());
         Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
         Assert.Equal(wire.TooLongError, JObject.Parse(refused.Body)[ErrorCodes.Key]!.ToString());
-    }
-
-    [Fact]
-    public async Task A_free_account_is_refused_the_max_model_until_its_plan_ranks_for_it()
-    {
-        using var server = Started();
-        var token = await SignInAsync(server);
-        var turn = new JObject { ["messages"] = new JArray(new JObject { ["role"] = "user", ["content"] = new JArray(new JObject { ["text"] = "add a fillet" }) }) };
-
-        var free = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent", level: "max");
-        server.SetPlan(Email, "professional");
-        var paid = await SendAsync(server, HttpMethod.Post, "/api/v1/model/turn", turn, token, mode: "agent", level: "max");
-
-        Assert.Equal(HttpStatusCode.Forbidden, free.Status);
-        Assert.Equal(ErrorCodes.PlanForbidden, JObject.Parse(free.Body)[ErrorCodes.Key]!.ToString());
-        Assert.Equal(HttpStatusCode.OK, paid.Status);
     }
 
 }

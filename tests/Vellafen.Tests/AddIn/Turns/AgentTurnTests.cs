@@ -215,6 +215,21 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
         Assert.Contains(_page.Sent(parked), e => e.Type == "chat-response");
     }
 
+    [Fact]
+    public async Task An_imagine_brief_on_the_free_plan_sends_concept_cards_and_a_pick_of_none_of_them_is_stale()
+    {
+        var id = await Send("generate-macro", new JObject
+        {
+            ["text"] = "Design a wall hook for a coat. tool: read_request_intent {\"intent\":\"open_brief\",\"work\":\"concept_images\"}",
+            ["mode"] = "imagine",
+        });
+        Assert.Contains(_page.Sent(id), e => e.Type == "agent-concept-card");
+
+        await Send("select-concept", new JObject { ["requestId"] = id, ["conceptId"] = "no-such-concept" });
+
+        Assert.Contains(_page.Sent(id), e => e.Type == "chat-response" && (string?)e.Payload["code"] == "concepts.stale");
+    }
+
     private const string SketchInput =
         "{\"plane\":\"front\",\"entities\":[{\"type\":\"rectangle\",\"x1\":0,\"y1\":0,\"x2\":40,\"y2\":20}]}";
 
