@@ -85,8 +85,10 @@ public class AuditFileWriter : IOperationAuditSink
             // Omit raw sw pointer IDs
             RedactBinaryField(input, "facePid");
 
-            // The summary is built before cloud scrubbing so it reads the unscrubbed values.
-            row["summary"] = BuildSummary(entry.Tool, input, TryParseObject(entry.ResultJson), entry.Success);
+            // The summary is built before cloud scrubbing so it reads the unscrubbed values, and is
+            // then scrubbed itself when redacting for cloud.
+            var summary = BuildSummary(entry.Tool, input, TryParseObject(entry.ResultJson), entry.Success);
+            row["summary"] = redactForCloud ? LogRedactor.Scrub(summary) : summary;
             if (redactForCloud) RedactForCloud(input);
             row["input"] = input;
         }
@@ -434,7 +436,7 @@ public class AuditFileWriter : IOperationAuditSink
     private static void EnsureDirectory(string filePath)
     {
         var dir = Path.GetDirectoryName(filePath);
-        if (dir != null && !Directory.Exists(dir))
+        if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             Directory.CreateDirectory(dir);
     }
 }
