@@ -92,6 +92,9 @@ public static class BodyConnectivity
         // values are dropped, so indices below refer to measured, not to the input list.
         var measured = (bodies ?? Array.Empty<BodyExtent>())
             .Where(b => b.BoxMm is { Length: >= 6 }).ToList();
+        // The probe's shapes follow the input list, so each measured body keeps its input index.
+        var inputIndex = Enumerable.Range(0, bodies?.Count ?? 0)
+            .Where(k => bodies![k].BoxMm is { Length: >= 6 }).ToList();
         if (measured.Count == 0)
         {
             // With no measured bodies there are zero islands, and the evidence still reflects
@@ -149,7 +152,7 @@ public static class BodyConnectivity
                     // it is asked only where the boxes overlap in depth.
                     var wantCore = gap < -toleranceMm && interferenceBooleans > 0;
                     if (wantCore) interferenceBooleans--;
-                    contact = probe.Classify(i, j, wantCore);
+                    contact = probe.Classify(inputIndex[i], inputIndex[j], wantCore);
                     // Skipped pairs, whether past the cap or inconclusive, are never joined, so
                     // bodies may be reported as separate islands. The pairsSkipped count marks the
                     // verdict as partial.
@@ -303,36 +306,38 @@ public sealed class SolidWorksBodyContactProbe : IBodyContactProbe
         int edges;
         try
         {
-            // Any intersection edge means the bodies meet. Zero edges is read as Apart. A throw is
-            // inconclusive rather than apart.
+            // Any intersection edge means the bodies meet. Zero edges is read as Apart unless the
+            // volume check finds one body inside the other. A throw is inconclusive rather than apart.
             edges = a.IGetIntersectionEdgeCount((Body2)b);
         }
         catch
         {
             return BodyContact.Unknown;
         }
-        if (edges <= 0)
+        if (edges <= 0 && !distinguishInterference)
             return BodyContact.Apart;
         if (!distinguishInterference)
             return BodyContact.Touching;
         // Operations2 modifies the body it is applied to, so intersection
         // VOLUME is checked on copies: a touch shares faces but no volume,
         // an interference shares a solid region. A failed boolean is read as
-        // a touch.
+        // a touch when edges were found, and as inconclusive otherwise.
+        var failed = edges > 0 ? BodyContact.Touching : BodyContact.Unknown;
         try
         {
             if (a.Copy() is not IBody2 aCopy || b.Copy() is not IBody2 bCopy)
-                return BodyContact.Touching;
+                return failed;
             var vis = aCopy.Operations2(IntersectOperation, bCopy, out var opStatus);
             if (opStatus != 0)
-                return BodyContact.Touching;
+                return failed;
             // Any resulting body means the two solids share volume.
             return vis is object?[] bodies && bodies.Length > 0
-                ? BodyContact.Interpenetrating : BodyContact.Touching;
+                ? BodyContact.Interpenetrating
+                : edges > 0 ? BodyContact.Touching : BodyContact.Apart;
         }
         catch
         {
-            return BodyContact.Touching;
+            return failed;
         }
     }
 
