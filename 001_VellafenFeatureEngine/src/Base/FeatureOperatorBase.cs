@@ -229,9 +229,10 @@ public abstract class FeatureOperatorBase<TSpec> : IFeatureOperation<TSpec>
         // carries them too. Attaching them also clears them, so each note reaches exactly one
         // result.
         var result = WithResolutionNotes(incoming);
-        // A successful result keeps its restore points, and nothing is rolled back. When no
+        // A successful result drops its restore points, and nothing is rolled back. When no
         // restore point was registered, a failure is returned with its notes and without a
         // rollback receipt.
+        if (result.Success) _restorePoints.Clear();
         if (result.Success || _restorePoints.Count == 0) return result;
 
         var restored = new List<string>();
