@@ -190,10 +190,11 @@ public static class RebuildDeferral
             try { doc.EditRebuild3(); } catch { }
             return;
         }
-        // Unlike TryDeferExit and NoteWrite, this path does not count toward the settle cadence;
-        // it only adds to the pending list.
+        // Like TryDeferExit and NoteWrite, this path counts toward the settle cadence after adding
+        // to the pending list.
         DeferredOperations++;
         Track(doc);
+        CountTowardSettle();
     }
 
     /// <summary>
