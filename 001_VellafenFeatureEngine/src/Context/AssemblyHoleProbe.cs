@@ -268,7 +268,7 @@ public static class AssemblyHoleProbe
                 out var axisDir, out var location, out var radiusM ) )
                 return null;
 
-            var diameterMm = UnitConvert.MetersToMm( radiusM );
+            var diameterMm = UnitConvert.MetersToMm( radiusM * 2.0 );
 
             // Map into the ASSEMBLY frame. Direction and point transform differently (the
             // direction takes only the rotation).
