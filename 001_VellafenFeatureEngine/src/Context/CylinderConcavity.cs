@@ -26,7 +26,7 @@ public static class CylinderConcavity
         try
         {
             // Any failure while reading the surface sense becomes null instead of an exception.
-            return face.FaceInSurfaceSense();
+            return !face.FaceInSurfaceSense();
         }
         catch
         {
