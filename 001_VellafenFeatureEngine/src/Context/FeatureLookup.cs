@@ -21,9 +21,9 @@ public static class FeatureLookup
             return null;
         }
 
-        // The name is passed on as given; FindByName compares it without trimming, so padded names
-        // do not match.
-        string trimmed = featureName;
+        // The name is trimmed before it is passed on, since FindByName compares it without trimming
+        // and padded names would not match.
+        string trimmed = featureName.Trim();
         return FeatureNameSearch.FindByName(doc, trimmed);
     }
 }
