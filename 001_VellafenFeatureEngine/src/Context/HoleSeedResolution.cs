@@ -148,8 +148,11 @@ public static class HoleSeedResolver
         // returning nothing.
         if (unique.Count == 0 && seeds.Count > 0)
         {
+            // Seeds that are themselves patterns or modifiers are walked to their own seeds.
             unique = seeds
-                .Select(f => SafeName(f))
+                .SelectMany(f => HoleSeedKinds.NeedsSeedWalk(SafeType(f))
+                    ? (IEnumerable<string>)(Resolve(doc, f, targetRadiusMeters)?.Candidates ?? Array.Empty<string>())
+                    : new[] { SafeName(f) })
                 .Where(n => n.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
