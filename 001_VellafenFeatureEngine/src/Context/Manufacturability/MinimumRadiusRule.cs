@@ -69,7 +69,7 @@ public static class MinimumRadiusRule
         try
         {
             // An outward cylinder reads as no internal radius, not as its real radius.
-            if (surfaceType == "Cylinder" && face.FaceInSurfaceSense())
+            if (surfaceType == "Cylinder" && !face.FaceInSurfaceSense())
             {
                 return surface.CylinderParams is double[] cylinder && cylinder.Length > CylinderRadiusAt
                     ? MeasurementPrecision.LengthMmFromMeters(cylinder[CylinderRadiusAt])
