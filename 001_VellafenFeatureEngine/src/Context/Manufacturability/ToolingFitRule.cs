@@ -124,9 +124,9 @@ public static class ToolingFitRule
 
         if (trappedFaces == 0)
         {
-            // A null count means the verdict count was not supplied. Like zero, it leaves the
-            // clean Minor result.
-            if (facesWithoutVerdict is null or <= 0)
+            // A null count means the verdict count was not supplied. Unlike zero, it does not
+            // leave the clean Minor result, since the unchecked faces are unknown.
+            if (facesWithoutVerdict is <= 0)
             {
                 return new(
                     UndercutId,
@@ -139,7 +139,7 @@ public static class ToolingFitRule
                 UndercutId,
                 "Unverified",
                 "a trapped face is unreachable on a 3-axis machine",
-                $"no trapped face was found, but {facesWithoutVerdict} face(s) returned no undercut verdict. " +
+                $"no trapped face was found, but {facesWithoutVerdict?.ToString() ?? "an unknown number of"} face(s) returned no undercut verdict. " +
                 "Those faces were not checked, so this is not a clean pass.");
         }
 
