@@ -328,6 +328,7 @@ public static class PatternDirectionSelector
             if (!selectedPlaneA || !selectedPlaneB)
             {
                 topDoc.ClearSelection2(true);
+                selectionSnapshot?.Restore();
                 return false;
             }
 
@@ -337,10 +338,18 @@ public static class PatternDirectionSelector
             var inserted = topDoc.InsertAxis2(false);
             // Clears the two planes so they don't stay in the selection as extra direction picks.
             topDoc.ClearSelection2(true);
-            if (!inserted || !guard.FeatureWasAdded) return false;
+            if (!inserted || !guard.FeatureWasAdded)
+            {
+                selectionSnapshot?.Restore();
+                return false;
+            }
 
             var axisName = guard.FindNewFeatureName();
-            if (string.IsNullOrEmpty(axisName)) return false;
+            if (string.IsNullOrEmpty(axisName))
+            {
+                selectionSnapshot?.Restore();
+                return false;
+            }
 
             // Restored before selecting the axis so it is appended to the caller's earlier marks.
             selectionSnapshot?.Restore();
@@ -375,8 +384,10 @@ public static class PatternDirectionSelector
         }
         catch
         {
-            // Any exception leaves no partial plane selection behind and reports failure.
+            // Any exception leaves no partial plane selection behind, puts back the caller's earlier
+            // marks, and reports failure.
             try { topDoc.ClearSelection2(true); } catch { }
+            selectionSnapshot?.Restore();
             return false;
         }
     }
