@@ -285,6 +285,8 @@ public static class SketchSegmentPidSelector
 
         var selectionName = SketchSegmentGeometry.TryGetSelectionName(segment) ?? "";
         var option = (int)swSelectOption_e.swSelectOptionDefault;
+        // Only a pick that this call added is taken back, never an earlier entity it hit again.
+        var selectedBefore = append ? SelectedCount(doc) : 0;
         // The name and position are tried first, and a match is accepted even when the PID cannot
         // be read back.
         if (ext.SelectByID2(
@@ -298,7 +300,10 @@ public static class SketchSegmentPidSelector
                 null,
                 option))
         {
-            return VerifySelectedPid(doc, pidBase64, permissiveWhenUnknown: true);
+            if (VerifySelectedPid(doc, pidBase64, permissiveWhenUnknown: true))
+                return true;
+            DeselectLastSelected(doc, selectedBefore);
+            return false;
         }
 
         // A position-only retry can hit a neighbouring segment, so it requires a confirmed PID
@@ -313,13 +318,42 @@ public static class SketchSegmentPidSelector
                 append,
                 mark,
                 null,
-                option)
-            && VerifySelectedPid(doc, pidBase64, permissiveWhenUnknown: false))
+                option))
         {
-            return true;
+            if (VerifySelectedPid(doc, pidBase64, permissiveWhenUnknown: false))
+                return true;
+            DeselectLastSelected(doc, selectedBefore);
         }
 
         return false;
+    }
+
+    private static void DeselectLastSelected(IModelDoc2 doc, int selectedBefore)
+    {
+        try
+        {
+            if (doc.SelectionManager is not ISelectionMgr selectionMgr) return;
+            var count = selectionMgr.GetSelectedObjectCount2(-1);
+            if (count > selectedBefore) selectionMgr.DeSelect2(new[] { count }, -1);
+        }
+        catch
+        {
+            // Selection left as is when it cannot be read.
+        }
+    }
+
+    private static int SelectedCount(IModelDoc2 doc)
+    {
+        try
+        {
+            return doc.SelectionManager is ISelectionMgr selectionMgr
+                ? selectionMgr.GetSelectedObjectCount2(-1)
+                : 0;
+        }
+        catch
+        {
+            return 0;
+        }
     }
 
     /// <summary>
