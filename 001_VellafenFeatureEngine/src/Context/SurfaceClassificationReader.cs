@@ -39,8 +39,8 @@ namespace Vellafen.FeatureEngine.Context
                         {
                             if (CylinderGeometry.FromParams(surf.CylinderParams as double[], out var origin, out var unitDir, out var radiusM))
                             {
-                                reading.AxisOriginMm = new[] { UnitConvert.MetersToMm(unitDir.X), UnitConvert.MetersToMm(unitDir.Y), UnitConvert.MetersToMm(unitDir.Z) };
-                                reading.AxisNormal   = new[] { origin.X, origin.Y, origin.Z };
+                                reading.AxisOriginMm = new[] { UnitConvert.MetersToMm(origin.X), UnitConvert.MetersToMm(origin.Y), UnitConvert.MetersToMm(origin.Z) };
+                                reading.AxisNormal   = new[] { unitDir.X, unitDir.Y, unitDir.Z };
                                 // Rounding to 4 decimals keeps 0.1 µm. For example, 0.0125 m
                                 // becomes 12.5 mm.
                                 reading.RadiusMm     = Math.Round(UnitConvert.MetersToMm(radiusM), 4);
