@@ -278,8 +278,12 @@ public sealed class SystemOptionScope : IDisposable
       current.Holders--;
 
       settled = current.Holders == 0;
-      // Only the last holder restores the original captured by the first holder; an earlier leaver
-      // replays its own putter, returning the switch to what it found.
+      // Only the last holder restores the original captured by the first holder. The first holder
+      // leaving early leaves the switch as it is for the holders still running; any other earlier
+      // leaver replays its own putter, returning the switch to what it found.
+      if (!settled && ReferenceEquals(enlisted.PutBack, current.PutBackOriginal))
+        return PutBackOutcome.Done;
+
       put = settled ? current.PutBackOriginal : enlisted.PutBack;
     }
 
