@@ -28,8 +28,9 @@ public sealed record BatchShortfall(
         // Per-item readings and whole-batch counts can each claim the size; the larger wins, so 3
         // item readings beside a count of 5 requested gives 5.
         var requested = Math.Max(perItem.Count, wholeBatch.Sum(count => count.Requested));
-        // A single item has no partial outcome to report, so zero or one requested yields null.
-        if (requested < 2)
+        // A single item has no partial outcome to report, so zero or one requested yields null;
+        // per-item readings that do not cover every requested item leave the tally half-told.
+        if (requested < 2 || (perItem.Count > 0 && perItem.Count < requested))
         {
             return null;
         }
