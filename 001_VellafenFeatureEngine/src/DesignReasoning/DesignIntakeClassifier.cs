@@ -107,7 +107,7 @@ public static class DesignIntakeClassifier
         Opt);
 
     private static readonly Regex Functional = new(
-        @"\b(that (?:can|will|should|must)|capable of|able to|(?:to|of) (?:grip|hold|lift|carry|clamp|support|move|rotate|position)|(?:grip(?:ping|s)|hold(?:ing|s)|lift(?:ing|s)|carr(?:ying|ies)|clamp(?:ing|s)|support(?:ing|s)|rotat(?:ing|es)|position(?:ing|s)) \d|payload|requirement|spec(?:ification)?s?)\b",
+        @"\b(that (?:can|will|should|must)|capable of|able to|(?:to|of) (?:grip|hold|lift|carry|clamp|support|move|rotate|position)|(?:grip(?:ping|s)|hold(?:ing|s)|lift(?:ing|s)|carr(?:ying|ies)|clamp(?:ing|s)|support(?:ing|s)|rotat(?:ing|es)|position(?:ing|s)) \d+|payload|requirement|spec(?:ification)?s?)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex CadOp = new(

@@ -18,6 +18,14 @@ public class DesignReasoningTests
     }
 
     [Fact]
+    public void A_load_of_two_digits_after_a_verb_counts_as_functional_wording()
+    {
+        var result = DesignReasoningFacade.Propose("A gripper lifting 20 kg boxes");
+
+        Assert.True(result.IsDesignBrief);
+    }
+
+    [Fact]
     public void A_concrete_cad_operation_is_a_build_not_a_brief()
     {
         var result = DesignReasoningFacade.Propose("extrude the sketch 10 mm");
