@@ -81,10 +81,14 @@ public static class MaterialLibrary
         }
 
         // A word counts if it is exactly a grade token, or if it has no digits and names a family
-        // on its own. Digit-bearing words that are not exact tokens are ignored, so "1045x" does
-        // not count.
+        // on its own, magnesium and the superalloys included; the words with no digits, taken
+        // together, may also name a two-word family such as cast iron. Digit-bearing words that are
+        // not exact tokens are ignored, so "1045x" does not count.
+        var plain = string.Join(" ", WordsOf(text).Where(word => !word.Any(char.IsDigit)));
         return WordsOf(text).Any(word => GradeTokens.Contains(word)
-            || !word.Any(char.IsDigit) && TryClassify(word, out _));
+            || !word.Any(char.IsDigit) && (TryClassify(word, out _)
+                || FamilyMatch(word) is { Category: "magnesium" or "superalloy" }))
+            || TryClassify(plain, out _);
     }
 
     /// <summary>The default grade, medium carbon AISI 1045.</summary>
@@ -107,10 +111,10 @@ public static class MaterialLibrary
         }
 
         var h = hint.Trim().ToLowerInvariant();
-        // Grades are tried in list order and the first one with any token inside the text wins, so
+        // The grade with the longest token inside the text wins and list order breaks ties, so
         // reordering the list can change which grade a string resolves to. The match is a
         // substring test, so "aisi1045x" still finds "1045".
-        var named = Grades.FirstOrDefault(g => TokensOf(g.Name).Any(t => h.Contains(t)));
+        var named = NamedGrade(h);
         if (named is not null)
         {
             grade = named;
@@ -128,6 +132,12 @@ public static class MaterialLibrary
 
         return false;
     }
+
+    // The grade whose longest token occurs in the text; list order breaks ties.
+    private static MaterialGrade? NamedGrade(string h) =>
+        Grades.Where(g => TokensOf(g.Name).Any(t => h.Contains(t)))
+            .OrderByDescending(g => TokensOf(g.Name).Where(t => h.Contains(t)).Max(t => t.Length))
+            .FirstOrDefault();
 
     // What no grade's token named: the common words people actually type for a material, cut to a
     // representative grade of that family. A name that names none of these returns null.
@@ -237,9 +247,9 @@ public static class MaterialLibrary
         }
 
         var h = hint.Trim().ToLowerInvariant();
-        // This uses the same first-token-wins rule as TryResolve, so both methods agree on any
+        // This uses the same longest-token rule as TryResolve, so both methods agree on any
         // string that names a grade.
-        var named = Grades.FirstOrDefault(g => TokensOf(g.Name).Any(t => h.Contains(t)));
+        var named = NamedGrade(h);
         if (named is not null)
         {
             category = named.Category;
