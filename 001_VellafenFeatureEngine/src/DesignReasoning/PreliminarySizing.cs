@@ -38,7 +38,7 @@ public static partial class PreliminarySizing
         new Dictionary<string, (double, double)>
         {
             // The key is the property-class string. A class missing from this table makes the bolt
-            // sizer fall back to the 8.8 values.
+            // sizer fall back to the weakest (4.6) values.
             ["4.6"] = (225.0, 400.0),
             ["8.8"] = (600.0, 800.0),
             ["10.9"] = (830.0, 1040.0),
@@ -62,9 +62,9 @@ public static partial class PreliminarySizing
         if (shearLoadN <= 0.0) throw new ArgumentOutOfRangeException(nameof(shearLoadN), "Load must be positive.");
         if (safetyFactor <= 0.0) throw new ArgumentOutOfRangeException(nameof(safetyFactor));
 
-        // The strength comes from the 8.8 entry, but the result still carries the requested class
-        // string.
-        if (!BoltClasses.TryGetValue(propertyClass, out var pc)) pc = BoltClasses["8.8"];
+        // An unknown class falls back to the weakest tabulated entry, and the result carries the
+        // class actually used.
+        if (!BoltClasses.TryGetValue(propertyClass, out var pc)) { pc = BoltClasses["4.6"]; propertyClass = "4.6"; }
         var requiredCapacity = shearLoadN * safetyFactor;
         // IndexOfSize already returns 0 for an unknown size, so an unrecognised minSize starts the
         // search at M3.
