@@ -258,7 +258,7 @@ public sealed class AppearanceSetExecutor : FeatureOperatorBase<AppearanceSetSpe
         {
             // Each body is read, overlaid and written on its own, so bodies with different
             // starting colours keep their own untouched channels.
-            var before = ReadBodyValues(body);
+            var before = ReadBodyOrPartValues(body, doc);
             var vals = (double[])before.Clone();
 
             if (spec.RNorm is { } r) vals[IdxR] = r;
@@ -338,6 +338,18 @@ public sealed class AppearanceSetExecutor : FeatureOperatorBase<AppearanceSetSpe
         return (double[])SwDefaults.Clone();
     }
 
+    // A body without its own appearance shows the part's, so the part's values are its starting point.
+    private static double[] ReadBodyOrPartValues(IBody2 body, IModelDoc2 doc)
+    {
+        try
+        {
+            if (body.MaterialPropertyValues2 is double[] v && v.Length >= 9)
+                return v;
+        }
+        catch { /* fall through to the part */ }
+        return ReadCurrentValues(doc, null);
+    }
+
     /// <summary>
     /// One readback per channel the request actually set. Colour is reported as
     /// RGB() and transparency as a percentage so a user reads the value they asked
@@ -407,7 +419,15 @@ public sealed class AppearanceSetExecutor : FeatureOperatorBase<AppearanceSetSpe
                 return padded;
             }
         }
-        catch { /* fall through to defaults */ }
+        catch { /* fall through to the component's model, then defaults */ }
+        // A component without its own appearance shows its model's, so that is the starting point.
+        if (component is not null)
+        {
+            IModelDoc2? model = null;
+            try { model = component.GetModelDoc2() as IModelDoc2; }
+            catch { /* model unavailable; use defaults */ }
+            if (model is not null) return ReadCurrentValues(model, null);
+        }
         return (double[])SwDefaults.Clone();
     }
 
