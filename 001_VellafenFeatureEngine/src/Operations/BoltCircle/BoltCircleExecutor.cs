@@ -277,7 +277,7 @@ public sealed class BoltCircleExecutor : FeatureOperatorBase<BoltCircleSpec>
             Size          = WizardRingSize(spec),
             EndCondition  = spec.EndCondition,
             Depth         = spec.EndCondition == HoleEndCondition.Blind
-                            ? Math.Max(spec.Depth, 0.010)
+                            ? (spec.Depth > 0 ? spec.Depth : 0.010)
                             : 0,
             // First point as the primary hole, remainder as ExtraPositions.
             // This emits a single HoleWizard with N seed-points, which SW
