@@ -324,15 +324,15 @@ public sealed class BossExtrudeExecutor : FeatureOperatorBase<BossExtrudeSpec>
         {
             if (spec.ThinFeature)
             {
-                // Thin variant: single direction, with the wall thickness as Thk1.
+                // Thin variant: single direction unless a second side is requested, with the wall thickness as Thk1.
                 featureObj = featureMgr.FeatureExtrusionThin2(
-                    true,                    // Sd — single direction
+                    !hasSecondSide,          // Sd — single direction unless a second side is requested
                     false,                   // Flip — no side flip
                     upToSurfaceDirection,    // Dir — reverse direction 1 when the growth check says so
                     endType,                 // T1 — end condition for side 1
-                    0,                       // T2 — end condition for side 2 (unused)
+                    endType2Int,             // T2 — end condition for side 2
                     d1Meters,                // D1 — depth of side 1 in metres
-                    0.0,                     // D2 — depth of side 2 (unused)
+                    d2Meters,                // D2 — depth of side 2 in metres (required if T2 = blind)
                     draft.Direction1,        // Dchk1 — enable draft for side 1
                     draft.Direction2,        // Dchk2 — enable draft for side 2
                     draft.Outward,           // Ddir1 — outward draft for side 1
