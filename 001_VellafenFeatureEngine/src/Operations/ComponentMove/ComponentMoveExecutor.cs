@@ -121,7 +121,11 @@ public sealed class ComponentMoveExecutor : FeatureOperatorBase<ComponentMoveSpe
         // applied to the rotated transform, so the delta is ignored, but the orientation is kept.
         double[] target = spec.HasTranslation ? ComponentMoveTransform.Translated(rotated, delta) : rotated;
         if (spec.PositionMeters is Vec3 position)
+        {
             target = ComponentMoveTransform.PlacedAt(rotated, position);
+            // The read-back is checked against the move that reaches the absolute position.
+            delta = new Vec3(position.X - rotated[9], position.Y - rotated[10], position.Z - rotated[11]);
+        }
 
         try
         {
