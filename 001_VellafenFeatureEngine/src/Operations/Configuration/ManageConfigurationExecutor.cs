@@ -166,7 +166,9 @@ public sealed class ManageConfigurationExecutor : FeatureOperatorBase<ManageConf
         {
             // ShowConfiguration2 reports failure only by returning false, so the name list is read
             // afterwards to tell the cause.
-            ok = doc.ShowConfiguration2(spec.Name);
+            var storedName = TryGetConfigurationNames(doc)
+                .FirstOrDefault(n => string.Equals(n, spec.Name, StringComparison.OrdinalIgnoreCase)) ?? spec.Name;
+            ok = doc.ShowConfiguration2(storedName);
         }
         catch (Exception ex)
         {
