@@ -255,7 +255,8 @@ public sealed class Dimension : StandInObject
 
     public int GetToleranceType() => 0;
 
-    public int KindCode() => Angular ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : 0;
+    // A linear dimension reports 1, the code the project's DimensionKindReader reads as linear.
+    public int KindCode() => Angular ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : 1;
 }
 
 /// <summary>How a dimension is shown; it hands out the dimension it shows.</summary>

@@ -4,5 +4,5 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swDimensionParamType_e
 {
-    swDimensionParamTypeDoubleAngular = 1,
+    swDimensionParamTypeDoubleAngular = 2,
 }

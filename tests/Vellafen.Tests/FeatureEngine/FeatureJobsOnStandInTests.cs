@@ -4,6 +4,7 @@ using Vellafen.FeatureEngine.Audit;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.FeatureEngine.Operations.Configuration;
+using Vellafen.FeatureEngine.Operations.DimensionEdit;
 using Vellafen.FeatureEngine.Operations.FeatureDelete;
 using Vellafen.FeatureEngine.Operations.RefPlane;
 using Vellafen.FeatureEngine.Operations.Sketch3DCreate;
@@ -31,7 +32,7 @@ public class FeatureJobsOnStandInTests
             FeatureDeleteFeatureTool.Instance, Vellafen.FeatureEngine.Operations.SaveExport.SaveExportFeatureTool.Instance,
             Vellafen.FeatureEngine.Operations.MaterialSet.MaterialSetFeatureTool.Instance,
             Vellafen.FeatureEngine.Operations.BossExtrude.BossExtrudeFeatureTool.Instance, RevertLastStepFeatureTool.Instance,
-            SketchFilletFeatureTool.Instance, Sketch3DCreateFeatureTool.Instance,
+            SketchFilletFeatureTool.Instance, Sketch3DCreateFeatureTool.Instance, DimensionEditFeatureTool.Instance,
         });
         var errors = 0;
         var warnings = 0;
@@ -149,6 +150,19 @@ public class FeatureJobsOnStandInTests
         var sketch = FeatureInTree((string)result["featureName"]!);
         Assert.Equal("3DProfileFeature", sketch!.GetTypeName2());
         Assert.Equal(2, ((object[])((ISketch)sketch.GetSpecificFeature2()).GetSketchSegments()).Length);
+    }
+
+    [Fact]
+    public void A_linear_dimension_takes_a_millimetre_value()
+    {
+        var extrude = Dispatch("create_boss_extrude", new JsonObject { ["sketchName"] = Sketch(), ["depthMm"] = 10 });
+        Assert.True(Succeeded(extrude), extrude.ToJsonString());
+        var dimension = "D1@" + (string)extrude["featureName"]!;
+
+        var result = Dispatch("set_dimension", new JsonObject { ["dimensionName"] = dimension, ["valueMm"] = 25 });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Equal(0.025, ((IDimension)_part.Parameter(dimension)).SystemValue, 6);
     }
 
     private string Sketch()

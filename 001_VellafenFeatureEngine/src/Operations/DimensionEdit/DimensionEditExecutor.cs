@@ -47,7 +47,7 @@ public sealed class DimensionEditExecutor : FeatureOperatorBase<DimensionEditSpe
     private const double MaxDimensionMeters = 10.0;
     // Parameter type reported for an angular dimension, whose system value
     // is in RADIANS rather than metres.
-    private const int AngularDimensionParamType = 1;
+    private const int AngularDimensionParamType = (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular;
     // Post-set read-back tolerances used by the restore point. Linear values
     // are metres; angular values are radians.
     private const double RestoreToleranceMeters = 0.000001;
