@@ -22,13 +22,15 @@ public sealed class RenameBatchExecutor
 
         // When renaming items inside a specific component, resolve the component's own model doc.
         IModelDoc2 searchDoc = doc;
-        // A componentPath is only honoured in an assembly; if resolution fails the search silently
-        // falls back to the top document.
+        // A componentPath is only honoured in an assembly; if resolution fails the batch is
+        // rejected.
         if (!string.IsNullOrWhiteSpace(spec.ComponentPath) && isAssembly)
         {
             var (_, compModel, compErr) = AssemblyComponentResolver.Resolve(doc, spec.ComponentPath!);
             if (compErr is null && compModel is not null)
                 searchDoc = compModel;
+            else
+                return BatchOperationResult.PreconditionFailed($"Could not resolve component '{spec.ComponentPath}': {compErr?.UserFacingMessage}");
         }
 
         // The index is built once before any rename, so a name freed or taken by an earlier item
