@@ -1169,13 +1169,13 @@ public sealed class FilletCreateExecutor : FeatureOperatorBase<FilletCreateSpec>
     {
         if (isClosedLoop)
         {
-            // The first array holds radii and the second holds positions along the loop. A closed
+            // The first array holds positions along the loop and the second holds radii. A closed
             // loop puts the end radius halfway round. Example: 2 mm start and 5 mm end give
-            // ([0.002, 0.005], [0.0, 0.5]).
-            return ([startRadiusMeters, endRadiusMeters], [0.0, 0.5]);
+            // ([0.0, 0.5], [0.002, 0.005]).
+            return ([0.0, 0.5], [startRadiusMeters, endRadiusMeters]);
         }
 
-        return ([startRadiusMeters, endRadiusMeters], [0.0, 1.0]);
+        return ([0.0, 1.0], [startRadiusMeters, endRadiusMeters]);
     }
 
     private static Object? BoxDoubleArray(Double[] values)
