@@ -91,6 +91,12 @@ public sealed class HoleBatchEditExecutor
             }
         }
 
+        // Taken before verification rewrites rows, so a scope whose writes landed stays listed
+        // even when every item in it is later downgraded.
+        var writtenScopes = scoped
+            .Where(pending => pending.results.Any(run => run.Item.Success))
+            .Select(pending => pending.scope)
+            .ToList();
         collateralDiagnostics = new List<RebuildDiagnostic>();
         foreach ((AssemblyEditScope scope, IReadOnlyList<RebuildDiagnostic> errorBaseline, List<ScopedRun> scoped1) in scoped)
         {
@@ -145,9 +151,7 @@ public sealed class HoleBatchEditExecutor
             // The scope's components are a document of their own with their own undo stack, so a
             // rollback that restored only the top document would strand their edits. Naming them
             // here is what lets a rollback cover every part the call wrote.
-            ChangedDocuments = AssemblyEditScope.ComponentDocumentsOf(scoped
-                .Where(pending => pending.results.Any(run => run.Item.Success))
-                .Select(pending => pending.scope))
+            ChangedDocuments = AssemblyEditScope.ComponentDocumentsOf(writtenScopes)
         };
     }
 
@@ -245,7 +249,9 @@ public sealed class HoleBatchEditExecutor
 
         // No explicit list: act on every discovered target, optionally name-filtered.
         foreach (HoleTarget t in BatchSteps.UntilStopped(
-                     inventory.Targets.Where(t => FeatureNameGlob.Matches(t.SeedFeatureName, spec.NameFilter)).ToList(),
+                     inventory.Targets.Where(t => FeatureNameGlob.Matches(t.SeedFeatureName, spec.NameFilter))
+                         .Where(h => !targetBySeedName.TryGetValue(h.SeedFeatureName, out HoleTarget? first) || ReferenceEquals(first, h))
+                         .ToList(),
                      "edit_hole_batch", t => t.SeedFeatureName,
                      abandoned => results.Add(new ScopedRun(abandoned, abandoned.TargetName, null, null, null))))
         {
