@@ -1113,7 +1113,8 @@ public sealed class HoleDiamSetExecutor : FeatureOperatorBase<HoleDiamSetSpec>
             var note = ScaleProfileArcsByGeometry(active, targetRadiusMeters, rule,
                 out var arcCount, out var refuse);
             // The sketch is exited before any return below, including the refusal.
-            ExitSketchSave(partDoc);
+            if (sketchOpen)
+                ExitSketchSave(partDoc);
             sketchOpen = false;
             if (refuse != null)
                 return OperationResult.PreconditionFailed(
