@@ -22,10 +22,11 @@ public sealed class HoleDiamSetSpec : IComponentScopedSpec, IFeatureTargetedSpec
     public string? FeaturePid { get; init; }
 
     /// <summary>
-    /// The targeted-feature contract sees the plain feature name, which is empty when only a face
-    /// handle picked the hole.
+    /// The targeted-feature contract sees the feature name, falling back to the target reference's
+    /// owning feature; it is empty when only a face handle picked the hole.
     /// </summary>
-    string IFeatureTargetedSpec.TargetFeatureName => FeatureName;
+    string IFeatureTargetedSpec.TargetFeatureName =>
+        string.IsNullOrEmpty(FeatureName) ? TargetRef?.OwningFeature ?? "" : FeatureName;
 
     /// <summary>
     /// Used only for absolute requests; relative and bounded specs leave it at zero.
