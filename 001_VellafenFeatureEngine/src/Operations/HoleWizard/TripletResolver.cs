@@ -443,7 +443,7 @@ public static class TripletResolver
             // Every spelling of the designation under the supplied triplet, then the sweep sizes
             // under each tapped-hole standard.
             MetricTapSizeSet tapSize = MetricTapSizes(s);
-            foreach (string? candidateSize in tapSize.Candidates)
+            foreach (string? candidateSize in TapSizeCandidates(s))
             {
                 candidates.Add(new Triplet(standardIndex, fastenerTypeIndex, candidateSize));
             }
@@ -452,7 +452,7 @@ public static class TripletResolver
             // before the next standard starts.
             foreach ((int sweepStandard, int sweepType) in TapStandardsFor(s))
             {
-                foreach (string? sweepSize in tapSize.SweepSizes)
+                foreach (string? sweepSize in Context.InchThread.DesignatesAnInchThread(s) ? InchTapSizeCandidates(s) : tapSize.SweepSizes)
                 {
                     candidates.Add(new Triplet(sweepStandard, sweepType, sweepSize));
                 }
