@@ -109,8 +109,7 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
         try
         {
             // The API reads its sections from the current selection rather than from arguments.
-            // Tangent lengths are fixed at 1.0 whatever the spec says, and the thin wall uses only
-            // its first thickness.
+            // Tangent lengths come from the spec, and the thin wall uses only its first thickness.
             blendFeat = featMgr.InsertProtrusionBlend2(
                 spec.Closed,
                 true,
@@ -118,8 +117,8 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
                 1.0,
                 (short)spec.StartTangency,
                 (short)spec.EndTangency,
-                1.0,
-                1.0,
+                spec.StartTangentLength,
+                spec.EndTangentLength,
                 true,
                 true,
                 iface.IsThin,
