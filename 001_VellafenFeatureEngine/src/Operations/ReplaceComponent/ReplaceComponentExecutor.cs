@@ -433,9 +433,9 @@ public sealed class ReplaceComponentExecutor
     /// </summary>
     private static List<string> ReferencedPaths(IAssemblyDoc asm)
     {
-        // false requests every component, not only top-level, per the argument, but non-component
+        // true requests top-level components only, per the argument, and non-component
         // or pathless entries are skipped below.
-        if (asm.GetComponents(false) is not object[] raw)
+        if (asm.GetComponents(true) is not object[] raw)
         {
             throw new InvalidOperationException("IAssemblyDoc::GetComponents returned no component array.");
         }
