@@ -412,7 +412,9 @@ public sealed class SaveBodiesExecutor : FeatureOperatorBase<SaveBodiesSpec>
             safe = "Body";
         }
 
-        return (string.IsNullOrWhiteSpace(prefix) ? safe : prefix.Trim() + "-" + safe)
+        return (string.IsNullOrWhiteSpace(prefix) ? safe : new string(prefix.Trim()
+                .Select(c => System.Array.IndexOf(System.IO.Path.GetInvalidFileNameChars(), c) >= 0 ? '-' : c)
+                .ToArray()) + "-" + safe)
             + PartExtension;
     }
 
