@@ -704,7 +704,7 @@ public static class ContourValidator
         {
             SketchEntityKind.Line => Clone(e, x1: sx, y1: sy),
             SketchEntityKind.Centerline => Clone(e, x1: sx, y1: sy),
-            SketchEntityKind.Midline => Clone(e, x1: sx, y1: sy),
+            SketchEntityKind.Midline => Clone(e, x1: (sx + e.X2) * 0.5, y1: (sy + e.Y2) * 0.5),
             SketchEntityKind.CenterArc => Clone(e, x2: sx, y2: sy),
             SketchEntityKind.ThreePointArc => Clone(e, x1: sx, y1: sy),
             SketchEntityKind.TangentArc => Clone(e, x2: sx, y2: sy),
@@ -720,7 +720,7 @@ public static class ContourValidator
         {
             SketchEntityKind.Line => Clone(e, x2: ex, y2: ey),
             SketchEntityKind.Centerline => Clone(e, x2: ex, y2: ey),
-            SketchEntityKind.Midline => Clone(e, x2: ex, y2: ey),
+            SketchEntityKind.Midline => Clone(e, x1: (2 * e.X1 - e.X2 + ex) * 0.5, y1: (2 * e.Y1 - e.Y2 + ey) * 0.5, x2: ex, y2: ey),
             SketchEntityKind.CenterArc => Clone(e, x3: ex, y3: ey),
             SketchEntityKind.ThreePointArc => Clone(e, x3: ex, y3: ey),
             SketchEntityKind.TangentArc => Clone(e, x3: ex, y3: ey),
