@@ -10,8 +10,8 @@ namespace Vellafen.FeatureEngine.Operations.Shared;
 /// linear, angular or a count.
 /// </summary>
 /// <remarks>
-/// The parameter type is read first: zero for linear dimensions, one for angular
-/// dimensions, two for integers.  The display type is a second signal, used only
+/// The parameter type is read first: one for linear dimensions, two for angular
+/// dimensions, three for integers.  The display type is a second signal, used only
 /// when the parameter type does not classify.
 /// </remarks>
 public static class DimensionKindReader
@@ -47,9 +47,9 @@ public static class DimensionKindReader
     public static DimensionKind FromParameterType(int? parameterType) =>
         parameterType switch
         {
-            0 => DimensionKind.Linear,
-            1 => DimensionKind.Angular,
-            2 => DimensionKind.Count,
+            1 => DimensionKind.Linear,
+            2 => DimensionKind.Angular,
+            3 => DimensionKind.Count,
             _ => DimensionKind.Unknown,
         };
 
@@ -74,7 +74,7 @@ public static class DimensionKindReader
     /// </summary>
     public static DimensionKind Classify(int? parameterType, int? displayType)
     {
-        // The parameter type wins whenever it is 0, 1 or 2; the display type is consulted only for
+        // The parameter type wins whenever it is 1, 2 or 3; the display type is consulted only for
         // every other value, including null.
         var kind = FromParameterType(parameterType);
         return kind is DimensionKind.Unknown ? FromDisplayType(displayType) : kind;
