@@ -15,8 +15,8 @@ namespace Vellafen.FeatureEngine.Operations.Shared;
 /// </remarks>
 public static class FeatureDisplayDimensions
 {
-    /// <summary><c>IDimension.GetType() == 1</c> is an angle: stored and measured in RADIANS.</summary>
-    public const int AngularParamType = 1;
+    /// <summary><c>IDimension.GetType() == 2</c> is an angle: stored and measured in RADIANS.</summary>
+    public const int AngularParamType = 2;
 
     public static List<FeatureDimensionHandle> Read(IFeature feature)
     {
