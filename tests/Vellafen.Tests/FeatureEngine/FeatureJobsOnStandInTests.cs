@@ -9,6 +9,7 @@ using Vellafen.FeatureEngine.Operations.FeatureDelete;
 using Vellafen.FeatureEngine.Operations.RefPlane;
 using Vellafen.FeatureEngine.Operations.Sketch3DCreate;
 using Vellafen.FeatureEngine.Operations.SketchCreate;
+using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Operations.SketchFillet;
 using Xunit;
 
@@ -163,6 +164,13 @@ public class FeatureJobsOnStandInTests
 
         Assert.True(Succeeded(result), result.ToJsonString());
         Assert.Equal(0.025, ((IDimension)_part.Parameter(dimension)).SystemValue, 6);
+    }
+
+    [Fact]
+    public void A_name_filter_with_a_middle_segment_leaves_out_names_without_it()
+    {
+        Assert.True(FeatureNameGlob.Matches("HoleA1", "Hole*A*1"));
+        Assert.False(FeatureNameGlob.Matches("Hole1", "Hole*A*1"));
     }
 
     private string Sketch()

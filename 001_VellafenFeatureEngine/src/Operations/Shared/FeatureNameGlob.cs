@@ -18,8 +18,8 @@ public static class FeatureNameGlob
         if (!filter.Contains('*'))
             return string.Equals(name, filter, StringComparison.OrdinalIgnoreCase);
 
-        // Only the text before the first star and after the last star is checked; the middle
-        // segments are ignored. For example, "Hole*A*1" matches "Hole1" as well as "HoleA1".
+        // The text before the first star and after the last star anchors the ends; the middle
+        // segments must appear in order between them. For example, "Hole*A*1" matches "HoleA1" but not "Hole1".
         string[] parts = filter.Split('*');
         string prefix = parts[0];
         string suffix = parts[^1];
@@ -27,7 +27,20 @@ public static class FeatureNameGlob
         bool okSuffix = suffix.Length == 0 || name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase);
         // The length check stops a prefix and suffix from overlapping. For example, "ab*ba" does
         // not match "aba": both ends match, but 3 < 2 + 2.
-        return okPrefix && okSuffix && name.Length >= prefix.Length + suffix.Length;
+        if (!(okPrefix && okSuffix && name.Length >= prefix.Length + suffix.Length))
+            return false;
+        int pos = prefix.Length;
+        int end = name.Length - suffix.Length;
+        for (int i = 1; i < parts.Length - 1; i++)
+        {
+            if (parts[i].Length == 0)
+                continue;
+            int at = name.IndexOf(parts[i], pos, end - pos, StringComparison.OrdinalIgnoreCase);
+            if (at < 0)
+                return false;
+            pos = at + parts[i].Length;
+        }
+        return true;
     }
 
     /// <summary>Null filter and the literal "all" both mean no filter.</summary>
