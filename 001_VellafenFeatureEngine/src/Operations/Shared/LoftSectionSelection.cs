@@ -40,6 +40,7 @@ public static class LoftSectionSelection
             string? centerlineName)
     {
         var selected = new List<string>();
+        topDoc.ClearSelection2(true);
         // The profile list may be replaced by the batch's created sketches, in which case
         // fallbackCause says why.
         var (profiles, fallbackCause) = ProfilesToBlend(targetDoc, toolName, profileNames);
