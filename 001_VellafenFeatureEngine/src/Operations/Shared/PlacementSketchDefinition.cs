@@ -136,12 +136,12 @@ internal sealed class PlacementSketchDefinition
             addRelations: false,
             addDimensions: true);
 
-        bool acceptedRelevant = outcome.Result is
+        bool acceptedRelevant = outcome.Result is AutomaticDefinition.FullyDefined or
             AutomaticDefinition.DefinedByAutomaticRelation or AutomaticDefinition.NoRelevantGeometry;
-        if (!acceptedRelevant)
+        if (acceptedRelevant)
         {
-            // A definition that did not settle the sketch is still reported silent when nothing
-            // needed restoring or the restore completed; only an incomplete restore is reported.
+            // A definition that settled the sketch is silent when nothing needed restoring or the
+            // restore completed; only an incomplete restore is reported.
             if (outcome.Restore?.Complete != false)
             {
                 return null;
