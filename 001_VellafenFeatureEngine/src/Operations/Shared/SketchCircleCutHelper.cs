@@ -549,6 +549,7 @@ public static class SketchCircleCutHelper
         // itself; (3) each name candidate selected in the top doc. The first fire that
         // adds a feature wins; a throw ends the ladder.
         var guard = new FeatureCountGuard(targetDoc);
+        var topGuard = ReferenceEquals(targetDoc, topDoc) ? guard : new FeatureCountGuard(topDoc);
         // The guard counts features in the target doc from this point, so "added" means added by
         // this cut and not by the earlier sketch.
         cutFeat = null;
@@ -597,7 +598,7 @@ public static class SketchCircleCutHelper
 
             // Success is measured by the feature count, not by the return value, because
             // FeatureCut4 can return null even when it has added a feature.
-            return guard.FeatureWasAdded;
+            return (ReferenceEquals(featDoc, topDoc) ? topGuard : guard).FeatureWasAdded;
         }
 
         foreach (string name in nameCandidates)
@@ -645,7 +646,7 @@ public static class SketchCircleCutHelper
 
         // A feature can be added even when no attempt reported success, so the guard is checked
         // once more before calling the cut a silent failure.
-        if (!cutFired && !guard.FeatureWasAdded)
+        if (!cutFired && !guard.FeatureWasAdded && !topGuard.FeatureWasAdded)
         {
             return new Result
             {
@@ -660,8 +661,8 @@ public static class SketchCircleCutHelper
         {
             Success = true,
             CutFeature = cutFeat,
-            CutFeatureName = cutFeat?.Name ?? guard.FindNewFeatureName() ?? string.Empty,
-            FeatureCountDelta = guard.Delta,
+            CutFeatureName = cutFeat?.Name ?? (guard.FeatureWasAdded ? guard : topGuard).FindNewFeatureName() ?? string.Empty,
+            FeatureCountDelta = (guard.FeatureWasAdded ? guard : topGuard).Delta,
             AchievedCentersM = centersM,
             PlacementFrame = readFrame,
             PlacementMirrored = mirrored,
