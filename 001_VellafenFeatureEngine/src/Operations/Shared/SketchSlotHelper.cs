@@ -304,31 +304,27 @@ public static class SketchSlotHelper
         double pRightEnd1X = x2 + ux * halfWidth, pRightEnd1Y = y2 + uy * halfWidth, pRightEnd1Z = z2 + uz * halfWidth;
         double pRightEnd2X = x2 - ux * halfWidth, pRightEnd2Y = y2 - uy * halfWidth, pRightEnd2Z = z2 - uz * halfWidth;
 
-        if (capture is not null)
         {
             var l2 = sketchMgr.CreateLine(pLeftEnd1X, pLeftEnd1Y, pLeftEnd1Z, pRightEnd1X, pRightEnd1Y, pRightEnd1Z);
-            capture(l2, pLeftEnd1X, pLeftEnd1Y, pLeftEnd1Z, pRightEnd1X, pRightEnd1Y, pRightEnd1Z);
+            capture?.Invoke(l2, pLeftEnd1X, pLeftEnd1Y, pLeftEnd1Z, pRightEnd1X, pRightEnd1Y, pRightEnd1Z);
         }
 
-        if (capture is not null)
         {
             var l4 = sketchMgr.CreateLine(pRightEnd2X, pRightEnd2Y, pRightEnd2Z, pLeftEnd2X, pLeftEnd2Y, pLeftEnd2Z);
-            capture(l4, pRightEnd2X, pRightEnd2Y, pRightEnd2Z, pLeftEnd2X, pLeftEnd2Y, pLeftEnd2Z);
+            capture?.Invoke(l4, pRightEnd2X, pRightEnd2Y, pRightEnd2Z, pLeftEnd2X, pLeftEnd2Y, pLeftEnd2Z);
         }
 
         // Both caps are drawn clockwise (-1). The start and end orders are swapped between the two
         // caps so each cap bulges outward.
         int dir = -1;
-        if (capture is not null)
         {
             var a1 = sketchMgr.CreateArc(x2, y2, z2, pRightEnd1X, pRightEnd1Y, pRightEnd1Z, pRightEnd2X, pRightEnd2Y, pRightEnd2Z, (short)dir);
-            capture(a1, pRightEnd1X, pRightEnd1Y, pRightEnd1Z, pRightEnd2X, pRightEnd2Y, pRightEnd2Z);
+            capture?.Invoke(a1, pRightEnd1X, pRightEnd1Y, pRightEnd1Z, pRightEnd2X, pRightEnd2Y, pRightEnd2Z);
         }
 
-        if (capture is not null)
         {
             var a3 = sketchMgr.CreateArc(x1, y1, z1, pLeftEnd2X, pLeftEnd2Y, pLeftEnd2Z, pLeftEnd1X, pLeftEnd1Y, pLeftEnd1Z, (short)dir);
-            capture(a3, pLeftEnd2X, pLeftEnd2Y, pLeftEnd2Z, pLeftEnd1X, pLeftEnd1Y, pLeftEnd1Z);
+            capture?.Invoke(a3, pLeftEnd2X, pLeftEnd2Y, pLeftEnd2Z, pLeftEnd1X, pLeftEnd1Y, pLeftEnd1Z);
         }
     }
 
@@ -410,7 +406,8 @@ public static class SketchSlotHelper
         if (r < 1e-9) return;
 
         double p1ux = (sx - cx) / r, p1uy = (sy - cy) / r, p1uz = (sz - cz) / r;
-        double p2ux = (ex - cx) / r, p2uy = (ey - cy) / r, p2uz = (ez - cz) / r;
+        double re = Math.Sqrt((ex - cx) * (ex - cx) + (ey - cy) * (ey - cy) + (ez - cz) * (ez - cz));
+        double p2ux = (ex - cx) / re, p2uy = (ey - cy) / re, p2uz = (ez - cz) / re;
 
         double lOuterEnd1X = cx + p1ux * (r + halfWidth), lOuterEnd1Y = cy + p1uy * (r + halfWidth), lOuterEnd1Z = cz + p1uz * (r + halfWidth);
         double lOuterEnd2X = cx + p1ux * (r - halfWidth), lOuterEnd2Y = cy + p1uy * (r - halfWidth), lOuterEnd2Z = cz + p1uz * (r - halfWidth);
@@ -425,8 +422,8 @@ public static class SketchSlotHelper
 
         if (capture is not null)
         {
-            var a2 = sketchMgr.CreateArc(cx, cy, cz, rOuterEnd1X, rOuterEnd1Y, rOuterEnd1Z, lOuterEnd2X, lOuterEnd2Y, lOuterEnd2Z, (short)direction);
-            capture(a2, rOuterEnd1X, rOuterEnd1Y, rOuterEnd1Z, lOuterEnd2X, lOuterEnd2Y, lOuterEnd2Z);
+            var a2 = sketchMgr.CreateArc(cx, cy, cz, rOuterEnd2X, rOuterEnd2Y, rOuterEnd2Z, lOuterEnd2X, lOuterEnd2Y, lOuterEnd2Z, (short)(-direction));
+            capture(a2, rOuterEnd2X, rOuterEnd2Y, rOuterEnd2Z, lOuterEnd2X, lOuterEnd2Y, lOuterEnd2Z);
         }
 
         if (capture is not null)
@@ -439,7 +436,7 @@ public static class SketchSlotHelper
 
         if (capture is not null)
         {
-            var a4 = sketchMgr.CreateArc(ex, ey, ez, rOuterEnd1X, rOuterEnd1Y, rOuterEnd1Z, rOuterEnd2X, rOuterEnd2Y, rOuterEnd2Z, (short)direction);
+            var a4 = sketchMgr.CreateArc(cx + p2ux * r, cy + p2uy * r, cz + p2uz * r, rOuterEnd1X, rOuterEnd1Y, rOuterEnd1Z, rOuterEnd2X, rOuterEnd2Y, rOuterEnd2Z, (short)direction);
             capture(a4, rOuterEnd1X, rOuterEnd1Y, rOuterEnd1Z, rOuterEnd2X, rOuterEnd2Y, rOuterEnd2Z);
         }
     }
