@@ -1301,8 +1301,8 @@ public static class Sketch3DCreateInputNormalizer
             else
             {
                 // With neither an end angle nor a fraction, the sweep is a quarter turn starting
-                // from startAngle's value of 0 or more. The end is fixed at 90, not at start + 90.
-                endAngle = 90;
+                // from startAngle. The end is start + 90.
+                endAngle = startAngle + 90;
             }
         }
         return (new Sketch3DEntitySpec
