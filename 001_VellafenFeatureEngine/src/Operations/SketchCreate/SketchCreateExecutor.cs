@@ -864,6 +864,7 @@ namespace Vellafen.FeatureEngine.Operations.SketchCreate
                             if (drawn1.Count == 0 && !SketchEntityDrawing.DrawsNoSegments(e.Kind))
                             {
                                 AbortSketch(doc, sketchMgr);
+                                if (!string.IsNullOrWhiteSpace(createdSketchName)) TryDeleteSketch(doc, createdSketchName!);
                                 return OperationResult.Error(
                                     $"SolidWorks drew nothing for entity #{i + 1} ({e.Kind}) — the sketch API returned no " +
                                     $"segment, which it does silently rather than throwing. The partial sketch was removed. " +
@@ -883,6 +884,7 @@ namespace Vellafen.FeatureEngine.Operations.SketchCreate
                         catch (Exception ex)
                         {
                             AbortSketch(doc, sketchMgr);
+                            if (!string.IsNullOrWhiteSpace(createdSketchName)) TryDeleteSketch(doc, createdSketchName!);
                             return OperationResult.Error(
                                 $"Failed to draw entity #{i + 1} ({e.Kind}): {ex.Message}");
                         }
@@ -912,6 +914,7 @@ namespace Vellafen.FeatureEngine.Operations.SketchCreate
                             {
                                 var reported = errorWindow.Reported();
                                 AbortSketch(doc, sketchMgr);
+                                if (!string.IsNullOrWhiteSpace(createdSketchName)) TryDeleteSketch(doc, createdSketchName!);
                                 // The vertex is quoted from the preprocessed entity, not from the
                                 // anchored one. That keeps the reported coordinates in the frame
                                 // the caller sent.
@@ -938,6 +941,7 @@ namespace Vellafen.FeatureEngine.Operations.SketchCreate
                         catch (Exception ex)
                         {
                             AbortSketch(doc, sketchMgr);
+                            if (!string.IsNullOrWhiteSpace(createdSketchName)) TryDeleteSketch(doc, createdSketchName!);
                             return OperationResult.Error($"Failed to apply entity #{i + 1} ({e.Kind}): {ex.Message}");
                         }
                     }
