@@ -163,8 +163,8 @@ public static class SketchRelationCatalog
         Add(map, "parallel", ["parallelism"]);
         Add(map, "perpendicular", ["perp", "normal", "orthogonal", "ortho", "rightangle"]);
         Add(map, "collinear", ["colinear", "colinearrelation"]);
-        Add(map, "equal", ["equallength", "samelength", "same"]);
-        Add(map, "coradial", ["equalradius", "equalradii", "sameradius", "coradius", "samesize"]);
+        Add(map, "equal", ["equallength", "samelength", "same", "equalradius", "equalradii", "sameradius", "samesize"]);
+        Add(map, "coradial", ["coradius"]);
         Add(map, "concentric", ["concentricity", "coaxial"]);
         Add(map, "tangent", ["tangency", "tangential"]);
         Add(map, "midpoint", ["atmidpoint", "atmiddle", "middle", "mid"]);
