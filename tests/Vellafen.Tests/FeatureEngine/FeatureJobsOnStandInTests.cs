@@ -11,6 +11,7 @@ using Vellafen.FeatureEngine.Operations.Sketch3DCreate;
 using Vellafen.FeatureEngine.Operations.SketchCreate;
 using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Operations.SketchFillet;
+using Vellafen.FeatureEngine.Operations.SketchTrimCorner;
 using Xunit;
 
 namespace Vellafen.Tests.FeatureEngine;
@@ -171,6 +172,18 @@ public class FeatureJobsOnStandInTests
     {
         Assert.True(FeatureNameGlob.Matches("HoleA1", "Hole*A*1"));
         Assert.False(FeatureNameGlob.Matches("Hole1", "Hole*A*1"));
+    }
+
+    [Fact]
+    public void Two_lines_meeting_on_the_right_plane_resolve_a_corner()
+    {
+        // Right plane: the lines lie in model YZ, x = 0.
+        var line1 = new SketchTrimCornerLine(new SketchTrimCornerPoint(0, 0, 0), new SketchTrimCornerPoint(0, 0.04, 0));
+        var line2 = new SketchTrimCornerLine(new SketchTrimCornerPoint(0, 0.05, 0.01), new SketchTrimCornerPoint(0, 0.05, 0.03));
+
+        Assert.True(SketchTrimCornerGeometry.TryResolveKeepSidePicks(line1, line2, out var picks));
+        Assert.Equal(0.05, picks.Corner.Y, 9);
+        Assert.Equal(0.0, picks.Corner.Z, 9);
     }
 
     private string Sketch()

@@ -69,30 +69,30 @@ public static class SketchTrimCornerGeometry
             return false;
         }
 
-        // This is the 2D cross product in X/Y only, which assumes both lines lie in a plane
-        // parallel to model XY; Z is carried through PointAt but not solved for.
-        var denominator = d1.X * d2.Y - d1.Y * d2.X;
+        // This is the full 3D cross product, so the lines may lie in any sketch plane.
+        var cross = Cross(d1, d2);
+        var crossLength = Length(cross);
+        var denominator = crossLength * crossLength;
         // Scaling by both lengths makes the test compare the sine of the angle, so it holds for
-        // any segment size; for example, lengths 2 and 3 reject when |denominator| <= 6e-6.
-        if (Math.Abs(denominator) <= MinimumCornerSine * length1 * length2)
+        // any segment size; for example, lengths 2 and 3 reject when |cross| <= 6e-6.
+        if (crossLength <= MinimumCornerSine * length1 * length2)
         {
             return false;
         }
 
-        var startDelta = new
-        {
-            X = line2.Start.X - line1.Start.X,
-            Y = line2.Start.Y - line1.Start.Y,
-        };
+        var startDelta = (
+            X: line2.Start.X - line1.Start.X,
+            Y: line2.Start.Y - line1.Start.Y,
+            Z: line2.Start.Z - line1.Start.Z);
 
         // t0 and t1 may fall outside [0,1] when the corner lies beyond a segment end, which is the
         // extend case.
-        var t0 = (startDelta.X * d2.Y - startDelta.Y * d2.X) / denominator;
-        var t1 = (startDelta.X * d1.Y - startDelta.Y * d1.X) / denominator;
+        var t0 = Dot(Cross(startDelta, d2), cross) / denominator;
+        var t1 = Dot(Cross(startDelta, d1), cross) / denominator;
         var corner = PointAt(line1, t0);
         var otherCorner = PointAt(line2, t1);
-        // Both parameters come from X/Y only, so the two points can still differ in Z; a gap over
-        // 1e-4 means the lines do not truly meet.
+        // Both parameters give the closest points of the two lines, so skew lines leave a gap; a
+        // gap over 1e-4 means the lines do not truly meet.
         if (Distance(corner, otherCorner) > 1e-4)
         {
             return false;
@@ -140,6 +140,18 @@ public static class SketchTrimCornerGeometry
 
     private static double Length((double X, double Y, double Z) vector) =>
         Math.Sqrt(vector.X * vector.X + vector.Y * vector.Y + vector.Z * vector.Z);
+
+    private static (double X, double Y, double Z) Cross(
+        (double X, double Y, double Z) a,
+        (double X, double Y, double Z) b) =>
+        (a.Y * b.Z - a.Z * b.Y,
+         a.Z * b.X - a.X * b.Z,
+         a.X * b.Y - a.Y * b.X);
+
+    private static double Dot(
+        (double X, double Y, double Z) a,
+        (double X, double Y, double Z) b) =>
+        a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
     private static double Distance(
         SketchTrimCornerPoint a,
