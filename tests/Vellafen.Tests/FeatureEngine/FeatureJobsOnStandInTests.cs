@@ -12,6 +12,7 @@ using Vellafen.FeatureEngine.Operations.SketchCreate;
 using Vellafen.FeatureEngine.Operations.Shared;
 using Vellafen.FeatureEngine.Operations.SketchFillet;
 using Vellafen.FeatureEngine.Operations.SketchTrimCorner;
+using Vellafen.Shared;
 using Xunit;
 
 namespace Vellafen.Tests.FeatureEngine;
@@ -184,6 +185,18 @@ public class FeatureJobsOnStandInTests
         Assert.True(SketchTrimCornerGeometry.TryResolveKeepSidePicks(line1, line2, out var picks));
         Assert.Equal(0.05, picks.Corner.Y, 9);
         Assert.Equal(0.0, picks.Corner.Z, 9);
+    }
+
+    [Fact]
+    public void Two_persistent_ids_differing_only_in_letter_case_get_two_handles()
+    {
+        var lower = "f" + Guid.NewGuid().ToString("N") + new string('a', 120);
+        var upper = lower.ToUpperInvariant();
+
+        var first = TopologyHandles.Issue('f', lower);
+        var second = TopologyHandles.Issue('f', upper);
+
+        Assert.NotEqual(first, second);
     }
 
     private string Sketch()

@@ -26,7 +26,7 @@ public static class TopologyHandles
     /// </summary>
     private static readonly ConcurrentDictionary<string, IssuedHandle> ByHandle = new(StringComparer.Ordinal);
 
-    private static readonly ConcurrentDictionary<string, string> ByScopedPid = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, string> ByScopedPid = new(StringComparer.Ordinal);
 
     /// <summary>
     /// Oldest first, so eviction always forgets the earliest handle still queued.
@@ -222,7 +222,7 @@ public static class TopologyHandles
         && number <= Volatile.Read(ref _next);
 
     /// <summary>Scopes the cache by document, for the same reason the handle itself is</summary>
-    private static string ScopedPid(string document, string pid) => document + pid;
+    private static string ScopedPid(string document, string pid) => document.ToUpperInvariant() + pid;
 
     private static bool IsAllDigits(string token, int from)
     {
