@@ -59,9 +59,13 @@ public sealed class OpenSearchService : IDisposable
         var index = _options.IndexName;
         var headResponse = await _client.SendAsync(HttpMethod.Head, $"/{index}");
         
-        // Any non-404 response, including auth or server errors, is treated as "index exists".
-        // Those cases then fall into the mapping check, which asks for recreation when the mapping
-        // cannot be read.
+        // Auth or server errors stop here, so an unreachable index is never treated as missing.
+        // A mapping that cannot be read also stops here rather than triggering recreation.
+        if (!headResponse.IsSuccessStatusCode && !OpenSearchClient.IsNotFound(headResponse))
+        {
+            throw new InvalidOperationException("OpenSearch index check failed: " + headResponse.StatusCode);
+        }
+
         if (!OpenSearchClient.IsNotFound(headResponse))
         {
             // Index exists - check if it needs recreation
@@ -90,9 +94,8 @@ public sealed class OpenSearchService : IDisposable
             if (!mappingResponse.IsSuccessStatusCode)
             {
                 _logger.LogWarning("[OpenSearch] Failed to get mapping for index '{Index}': {Status}", index, mappingResponse.StatusCode);
-                // An unreadable mapping leads to deleting the index and all indexed chunks. Any
-                // transient GET failure therefore costs a full reindex of every document.
-                return true; // If we can't check, recreate
+                // An unreadable mapping fails the check so the index is kept and checked again later.
+                throw new InvalidOperationException("Failed to get OpenSearch index mapping: " + mappingResponse.StatusCode);
             }
 
             var mappingJson = await mappingResponse.Content.ReadAsStringAsync();
@@ -141,8 +144,8 @@ public sealed class OpenSearchService : IDisposable
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "[OpenSearch] Error checking mapping for index '{Index}', assuming recreation needed", index);
-            return true; // If we can't check, recreate to be safe
+            _logger.LogWarning(ex, "[OpenSearch] Error checking mapping for index '{Index}'", index);
+            throw;
         }
     }
 
@@ -409,6 +412,12 @@ public sealed class OpenSearchService : IDisposable
         
         if (chunksToUpdate.Count > 0)
         {
+            var chunkKeys = chunksToUpdate.Select(c => c.ChunkKey).Distinct().ToList();
+            var deleteQuery = JsonSerializer.Serialize(new
+            {
+                query = new { terms = new { chunk_key = chunkKeys } }
+            });
+            await _client.SendAsync(HttpMethod.Post, $"/{_options.IndexName}/_delete_by_query", deleteQuery, "application/json");
             await EmbedAndUpsertAsync(chunksToUpdate, embeddingService);
             result.UpdatedCount = chunksToUpdate.Count;
         }
