@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Vellafen.ContextPipeline.SolidWorksContextPipelineService.Models;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using SolidWorks.Interop.sldworks;
 
 namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Events
@@ -51,10 +52,10 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
             {
                 try
                 {
-                    // The cast yields null unless the supplied logger also implements the
-                    // handler's logger type, and the handler constructor throws on a null logger;
-                    // that exception lands in the catch below and selects polling.
-                    _nativeEventHandler = new NativeSolidWorksEventHandler(swApp, _logger as ILogger<NativeSolidWorksEventHandler>);
+                    // The supplied logger is used when it also implements the handler's logger
+                    // type; otherwise the handler gets a no-op logger. Any exception from the
+                    // handler lands in the catch below and selects polling.
+                    _nativeEventHandler = new NativeSolidWorksEventHandler(swApp, _logger as ILogger<NativeSolidWorksEventHandler> ?? NullLogger<NativeSolidWorksEventHandler>.Instance);
                     _nativeEventHandler.DocumentLoadNotify += OnNativeDocumentLoad;
                     _nativeEventHandler.FileSaveNotify += OnNativeFileSave;
                     _nativeEventHandler.RebuildNotify += OnNativeRebuild;

@@ -54,8 +54,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
                 // monitor catches to fall back to polling.
                 _swApp = (SldWorks)swApp;
             }
-            // Null logger throws; the monitor relies on this exception path when its logger cannot
-            // be cast.
+            // Null logger throws; the monitor passes a no-op logger when its own cannot be cast.
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
