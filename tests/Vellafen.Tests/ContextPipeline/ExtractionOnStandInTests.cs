@@ -1,5 +1,7 @@
 extern alias cp;
 
+using cp::Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Processing;
+using cp::Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
 using cp::Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using System.Text.Json.Nodes;
 using SolidWorks.Interop.sldworks;
@@ -91,6 +93,24 @@ public class ExtractionOnStandInTests
         Assert.Equal("Part", component.TypeName);
         Assert.Equal(_part.GetPathName(), component.Properties["referencedDocument"]);
         Assert.Equal(false, component.Properties["isSuppressed"]);
+    }
+
+    [Fact]
+    public void Features_whose_stable_id_is_empty_get_chunk_keys_of_their_own()
+    {
+        var tree = new FeatureTreeDocument
+        {
+            FeatureTree =
+            [
+                new FeatureTreeNode { Id = "node_1", StableId = "", NodeType = "Feature", Name = "Boss-Extrude1", TypeName = "Extrusion" },
+                new FeatureTreeNode { Id = "node_2", StableId = "", NodeType = "Feature", Name = "Fillet1", TypeName = "Fillet" },
+            ],
+        };
+
+        var keys = new ChunkingService().Chunkify(tree, "org", "project", "doc1", "part")
+            .Where(c => c.ChunkKey.StartsWith("doc1:feature:")).Select(c => c.ChunkKey).ToList();
+
+        Assert.Equal(["doc1:feature:node_1", "doc1:feature:node_2"], keys);
     }
 
     private sealed class NoAudit : IOperationAuditSink

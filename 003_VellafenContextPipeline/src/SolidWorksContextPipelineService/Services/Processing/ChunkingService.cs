@@ -313,9 +313,8 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Pro
             // NodeType is lowercased so that it can act both as a key segment and as chunk_type. A
             // null NodeType throws here.
             var nodeIdLower = node.NodeType.ToLower();
-            // The chunk key and native_id fall back to Id only when StableId is null. An empty
-            // StableId is kept as it is and gives a key such as "doc1:feature:".
-            var nativeId = node.StableId ?? node.Id;  // Prefer StableId, fallback to Id
+            // The chunk key and native_id fall back to Id when StableId is null or empty.
+            var nativeId = string.IsNullOrEmpty(node.StableId) ? node.Id : node.StableId;  // Prefer StableId, fallback to Id
             // Keys have the form "{docId}:{nodetype}:{id}", for example "doc1:feature:F12". Two
             // nodes with the same native id and type in one document produce the same key.
             var chunkKey = $"{docId}:{nodeIdLower}:{nativeId}";
