@@ -30,9 +30,8 @@ internal sealed class CutExtrudeFamilyReader : IFeatureFamilyReader
             return;
         }
 
-        // The cut path calls Extract directly without ComReadGuard, so a throw there is not caught
-        // in this method.
-        node.CutExtrude = ExtrudeFamilyReader.Extract(feature, node, references);
+        // The cut path calls Extract through ComReadGuard, so a throw there marks the node unreadable.
+        node.CutExtrude = ComReadGuard.Read(node, FamilyMarker, () => ExtrudeFamilyReader.Extract(feature, node, references));
     }
 
     /// <summary>
