@@ -20,7 +20,7 @@ internal sealed class SheetMetalFamilyReader : IFeatureFamilyReader
     private const int OnlyDimension = 0;
 
     /// <summary>Parameter type that marks an angular dimension.</summary>
-    private const int AngularParameter = 1;
+    private const int AngularParameter = 2;
 
     /// <summary>
     /// Records the family, then reads either the definition or the displayed
