@@ -1046,11 +1046,11 @@ public sealed partial class FeatureParameterExtractor(ILogger? logger = null)
                     }
                 }
 
-                // Second distance (Distance2) - only for DistanceDistance (type 0) chamfers
+                // Second distance (Distance2) - only for DistanceDistance (type 2) chamfers
                 double? distance2Value = null;
-                // Distance2 is read only for type 0, and the first source that yields any value
+                // Distance2 is read only for type 2, and the first source that yields any value
                 // stops the search. That value is kept only if it is positive.
-                if (type == 0)
+                if (type == 2)
                 {
                     var dist2Prop = ComInteropHelpers.SafeGetPropertyDouble(chamferData, "Distance2");
                     if (!dist2Prop.HasValue)
@@ -1373,9 +1373,9 @@ public sealed partial class FeatureParameterExtractor(ILogger? logger = null)
 
     private static string GetChamferTypeName(int type) => type switch
     {
-        0 => "DistanceDistance",
+        0 => "Distance",
         1 => "AngleDistance",
-        2 => "Distance",
+        2 => "DistanceDistance",
         3 => "Vertex",
         _ => $"Unknown({type})"
     };
@@ -1523,14 +1523,14 @@ public sealed partial class FeatureParameterExtractor(ILogger? logger = null)
                         if (transform != null)
                         {
                             var mthData = ((IMathTransform)transform).ArrayData as double[];
-                            // The transform array must hold at least 16 values. Elements 2, 5 and
+                            // The transform array must hold at least 16 values. Elements 6, 7 and
                             // 8 are read as the normal and elements 9 to 11 as the origin, so any
                             // other layout would place the normal and origin on the wrong numbers.
                             if (mthData != null && mthData.Length >= 16)
                             {
                                 transformMatrix = mthData;
-                                // Normal from elements 2, 5, 8; origin (translation) from elements 9-11
-                                normal = new double[] { mthData[2], mthData[5], mthData[8] };
+                                // Normal from elements 6, 7, 8; origin (translation) from elements 9-11
+                                normal = new double[] { mthData[6], mthData[7], mthData[8] };
                                 origin = new double[] { mthData[9], mthData[10], mthData[11] };
                             }
                         }
