@@ -559,7 +559,7 @@ public sealed partial class FeatureParameterExtractor(ILogger? logger = null)
                     var curve = edge.GetCurve();
                     if (curve != null)
                     {
-                        var curveType = ComInteropHelpers.SafeInvokeInt(curve, "GetCurveType");
+                        var curveType = (curve as ICurve)?.IsLine() == true ? 0 : ComInteropHelpers.SafeInvokeInt(curve, "GetCurveType");
                         if (curveType.HasValue)
                             edgeRef = edgeRef with { CurveType = GetCurveTypeName(curveType.Value) };
                         

@@ -692,10 +692,9 @@ public sealed partial class FeatureTreeExtractor
                             if (length.HasValue)
                             {
                                 var curve = edge.GetCurve() as ICurve;
-                                var curveType = ComInteropHelpers.SafeInvokeInt(curve, "GetCurveType");
 
                                 // Determine if edge is linear or curved
-                                var isLinear = curveType.HasValue && (curveType.Value == 0 || curveType.Value == 1); // Line
+                                var isLinear = curve?.IsLine() == true;
                                 var curvature = isLinear ? "linear" : "curved";
 
                                 selectionList.Add(new Dictionary<string, object?>
