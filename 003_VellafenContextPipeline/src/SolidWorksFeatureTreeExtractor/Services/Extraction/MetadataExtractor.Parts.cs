@@ -33,6 +33,11 @@ public sealed partial class MetadataExtractor
         {
             metadata.MaterialsByConfiguration = materialsByConfig;
         }
+        // Reading materials leaves the last configuration active, so the original one is restored.
+        if (metadata.ActiveConfiguration is string activeName && activeName.Length > 0)
+        {
+            ActivateConfiguration(modelDoc, activeName);
+        }
         return metadata;
     }
 

@@ -53,12 +53,16 @@ public sealed partial class MetadataExtractor
 		// before this call or after the restore.
 		ExtractConfigurations(modelDoc, metadata);
 		ExtractEquations(modelDoc, metadata);
-		// ExtractMaterials activates every configuration too and does not switch back afterwards,
-		// so the model may be left on the last configuration in the list.
+		// ExtractMaterials activates every configuration too and does not switch back itself,
+		// so the original configuration is activated again right after it.
 		Dictionary<string, MaterialModel> materialsByConfig = ExtractMaterials(modelDoc);
 		if (materialsByConfig.Count > 0)
 		{
 			metadata.MaterialsByConfiguration = materialsByConfig;
+		}
+		if (metadata.ActiveConfiguration is string activeName && activeName.Length > 0)
+		{
+			ActivateConfiguration(modelDoc, activeName);
 		}
 		ExtractColors(metadata, modelDoc, docType);
 		// Screenshots are taken only when an output directory is given; a null or empty directory
@@ -1052,6 +1056,28 @@ public sealed partial class MetadataExtractor
 		{
 		}
 		return materialsByConfig;
+	}
+
+	private static void ActivateConfiguration(IModelDoc2 doc, string configName)
+	{
+		try
+		{
+			object cfg = ComInteropHelpers.SafeInvokeObject(doc.ConfigurationManager, "GetConfigurationByName", new object[1] { configName });
+			if (cfg != null)
+			{
+				ComInteropHelpers.SafeInvokeObject(cfg, "Activate");
+			}
+		}
+		catch
+		{
+			try
+			{
+				doc.ShowConfiguration2(configName);
+			}
+			catch
+			{
+			}
+		}
 	}
 
 	private static void ExtractMassProperties(MetadataModel metadata, IModelDoc2 modelDoc, int docType)
