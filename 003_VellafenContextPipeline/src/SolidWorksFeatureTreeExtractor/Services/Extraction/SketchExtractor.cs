@@ -1690,7 +1690,7 @@ public sealed partial class SketchExtractor
 							// Extract control points
 							var pointsList = new List<double[]>();
 							int startIdx = 4; // After [dimension, order, numPoints, closed]
-							for (int i = 0; i < numPoints && startIdx + 2 < paramsObj.Length; i++)
+							for (int i = 0; i < numPoints && startIdx + 1 < paramsObj.Length; i++)
 							{
 								// A 2D spline keeps a Z of 0.0 here, since only dimension 3 reads
 								// a third value at this stride.

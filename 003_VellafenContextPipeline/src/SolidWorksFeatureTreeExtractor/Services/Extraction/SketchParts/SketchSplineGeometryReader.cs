@@ -84,7 +84,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
                                 int ptIdx = 4;
                                 // The bound on ptIdx stops the read at the end of the array even
                                 // if numCtrl claims more points than are present.
-                                for (int i = 0; i < numCtrl && ptIdx + 2 < bParams.Length; i++)
+                                for (int i = 0; i < numCtrl && ptIdx + 1 < bParams.Length; i++)
                                 {
                                     double x = bParams[ptIdx];
                                     double y = bParams[ptIdx + 1];
