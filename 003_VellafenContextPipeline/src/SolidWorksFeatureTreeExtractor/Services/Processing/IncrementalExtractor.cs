@@ -166,9 +166,8 @@ public sealed class IncrementalExtractor
                 if (extractedSegmentForReplacement != null && updatedTree != null)
                 {
                     _logger?.LogDebug("Replacing segment: {NodeId} ({NodeName})", changedId, changedNode.Name);
-                    // New roots are appended at the end of the tree rather than at their position
-                    // in the model, so root order in the result follows insertion, not the current
-                    // feature order.
+                    // New roots are appended here; the root list is reordered to the current
+                    // feature order after all segments are merged.
                     if (newSegmentIds.Contains(changedId))
                         updatedTree.Add(CloneNode(extractedSegmentForReplacement));
                     else
@@ -187,6 +186,12 @@ public sealed class IncrementalExtractor
             }
         }
         
+        // Put root segments in the current model's feature order
+        var rootOrder = level1Tree.Select(n => n.StableId).ToList();
+        updatedTree = updatedTree
+            .OrderBy(n => { var index = rootOrder.IndexOf(n.StableId); return index < 0 ? int.MaxValue : index; })
+            .ToList();
+
         // Step 5: Recompute hashes for the updated tree
         _logger?.LogDebug("Recomputing hashes for updated tree...");
         var recomputeStopwatch = DateTime.UtcNow;
