@@ -1,5 +1,6 @@
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
 using SolidWorks.Interop.swconst;
+using System.Globalization;
 using System.Text;
 
 namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Processing;
@@ -19,6 +20,10 @@ public sealed class MacroGenerationService
         if (document == null)
             throw new ArgumentNullException(nameof(document));
 
+        var previousCulture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try
+        {
         var sb = new StringBuilder();
         sb.AppendLine("' SolidWorks API Macro - Auto-generated from FeatureTreeDocument");
         sb.AppendLine($"' Document: {SingleLine(document.Metadata.DocumentName)}");
@@ -29,6 +34,24 @@ public sealed class MacroGenerationService
         sb.AppendLine("    Dim swModel As ModelDoc2");
         sb.AppendLine("    Dim swPart As PartDoc");
         sb.AppendLine("    Dim boolstatus As Boolean");
+        sb.AppendLine("    Dim swPlane As Object");
+        sb.AppendLine("    Dim swSketch As Sketch");
+        sb.AppendLine("    Dim swDim As Object");
+        sb.AppendLine("    Dim featureData As Object");
+        sb.AppendLine("    Dim feature As Object");
+        sb.AppendLine("    Dim swLine As Object");
+        sb.AppendLine("    Dim swCircle As Object");
+        sb.AppendLine("    Dim swArc As Object");
+        sb.AppendLine("    Dim swText As Object");
+        sb.AppendLine("    Dim depth As Double");
+        sb.AppendLine("    Dim radius As Double");
+        sb.AppendLine("    Dim distance As Double");
+        sb.AppendLine("    Dim angle As Double");
+        sb.AppendLine("    Dim diameter As Double");
+        sb.AppendLine("    Dim holeFeatureData As Object");
+        sb.AppendLine("    Dim revolveAngle As Double");
+        sb.AppendLine("    Dim revolveFeature As Object");
+        sb.AppendLine("    Dim planeFeatureData As Object");
         sb.AppendLine();
         sb.AppendLine("    Set swApp = Application.SldWorks");
         // A new part is always created from this fixed template path.
@@ -49,6 +72,11 @@ public sealed class MacroGenerationService
         GenerateHelperFunctions(sb);
 
         return sb.ToString();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previousCulture;
+        }
     }
 
     /// <summary>
@@ -75,6 +103,7 @@ public sealed class MacroGenerationService
         sb.AppendLine("            @\"C:\\ProgramData\\SolidWorks\\SOLIDWORKS 2024\\templates\\Part.prtdot\",");
         sb.AppendLine("            (int)swDocumentTypes_e.swDocPART, 0, 0);");
         sb.AppendLine("        var swPart = swModel as IPartDoc;");
+        sb.AppendLine("        double depth;");
         sb.AppendLine();
 
         GenerateCSharpFeatures(sb, document.FeatureTree, 2);
@@ -175,13 +204,11 @@ public sealed class MacroGenerationService
         {
             if (planeInfo.TryGetValue("planeName", out var name) && name is string nameStr)
             {
-                sb.AppendLine($"{indent}Dim {planeSelectCode} As Object");
                 sb.AppendLine($"{indent}Set {planeSelectCode} = swModel.GetRefPlaneByName(\"{VbaLiteral(nameStr)}\")");
             }
             // If sketch is on a face (planeType = "FaceBased"), try to select the face using stored reference or name
             else if (planeInfo.TryGetValue("planeType", out var ptype) && ptype as string == "FaceBased")
             {
-                sb.AppendLine($"{indent}Dim {planeSelectCode} As Object");
                 
                 // Try PRID first (most robust)
                 if (planeInfo.TryGetValue("persistentReferenceId", out var prid))
@@ -242,7 +269,6 @@ public sealed class MacroGenerationService
                     
                 // The plane name is computed before any PRID handling because it also serves as
                 // the fallback when PRID selection fails.
-                sb.AppendLine($"{indent}Dim {planeSelectCode} As Object");
                 
                 // Try to select by persistent ID first
                 if (planeInfo.TryGetValue("persistentReferenceId", out var prid))
@@ -273,13 +299,11 @@ public sealed class MacroGenerationService
         else
         {
             // Default to front plane
-            sb.AppendLine($"{indent}Dim {planeSelectCode} As Object");
             sb.AppendLine($"{indent}Set {planeSelectCode} = swModel.GetRefPlaneByName(\"Front Plane\")");
         }
 
         // Create sketch
         sb.AppendLine($"{indent}boolstatus = swModel.InsertSketch2(True)");
-        sb.AppendLine($"{indent}Dim swSketch As Sketch");
         sb.AppendLine($"{indent}Set swSketch = swModel.SketchManager.ActiveSketch");
         sb.AppendLine();
 
@@ -393,13 +417,12 @@ public sealed class MacroGenerationService
                     
                     // Select dimension and set value
                     sb.AppendLine($"{indent}' Apply dimension: {SingleLine(dimNameStr)} = {value}");
-                    // This Dim is repeated for every dimension in the same Sub.
-                    sb.AppendLine($"{indent}Dim swDim As Object");
+                    // swDim is declared once at the top of Main.
                     sb.AppendLine($"{indent}Set swDim = swModel.Parameter(\"{VbaLiteral(dimNameStr)}\")");
                     sb.AppendLine($"{indent}If Not swDim Is Nothing Then");
                     // The numeric code is taken from the swSetValueInConfiguration_e enum at
                     // generation time, so the macro holds a plain integer.
-                    sb.AppendLine($"{indent}    swDim.SetSystemValue3({value}, {(int)swSetValueInConfiguration_e.swSetValue_InThisConfiguration}, \"\")");
+                    sb.AppendLine($"{indent}    swDim.SetSystemValue3 {value}, {(int)swSetValueInConfiguration_e.swSetValue_InThisConfiguration}, \"\"");
                     if (isDriving)
                     {
                         sb.AppendLine($"{indent}    swDim.SetDriving(True)");
@@ -438,7 +461,6 @@ public sealed class MacroGenerationService
                                        constrObj is bool b && b;
                     
                     sb.AppendLine($"{indent}' Create line from ({start[0]}, {start[1]}, {start[2]}) to ({end[0]}, {end[1]}, {end[2]})");
-                    sb.AppendLine($"{indent}Dim swLine As Object");
                     sb.AppendLine($"{indent}Set swLine = swModel.SketchManager.CreateLine({start[0]}, {start[1]}, {start[2]}, {end[0]}, {end[1]}, {end[2]})");
                     
                     if (isConstruction)
@@ -468,7 +490,6 @@ public sealed class MacroGenerationService
                     var isConstruction = entityNode.Properties.TryGetValue("isConstruction", out var constrObj) && 
                                        constrObj is bool b && b;
                     
-                    sb.AppendLine($"{indent}Dim swCircle As Object");
                     // The second point passed to CreateCircle is a point on the circle, found by
                     // moving +radius along X. For example, center (1, 2, 0) with radius 3 gives
                     // (4, 2, 0).
@@ -490,7 +511,6 @@ public sealed class MacroGenerationService
                 var estimatedRadius = circumference / (2 * Math.PI);
                 sb.AppendLine($"{indent}' Create circle with estimated radius: {estimatedRadius}");
                 sb.AppendLine($"{indent}' Note: Center point not available, using default");
-                sb.AppendLine($"{indent}Dim swCircle As Object");
                 sb.AppendLine($"{indent}Set swCircle = swModel.SketchManager.CreateCircle(0, 0, 0, {estimatedRadius}, 0, 0)");
             }
         }
@@ -521,7 +541,6 @@ public sealed class MacroGenerationService
                     var isConstruction = entityNode.Properties.TryGetValue("isConstruction", out var constrObj) && 
                                        constrObj is bool b && b;
                     
-                    sb.AppendLine($"{indent}Dim swArc As Object");
                     sb.AppendLine($"{indent}Set swArc = swModel.SketchManager.CreateArc({center[0]}, {center[1]}, {center[2]}, {arcStartX}, {arcStartY}, {center[2]}, {arcEndX}, {arcEndY}, {center[2]}, 1)");
                     
                     if (isConstruction)
@@ -539,7 +558,7 @@ public sealed class MacroGenerationService
                 
                 if (start is not null && end is not null)
                 {
-                    // For 3-point arc, we need a midpoint - approximate it
+                    // CreateArc needs a center - approximate it with the chord midpoint
                     sb.AppendLine($"{indent}' Create 3-point arc from ({start[0]}, {start[1]}, {start[2]}) to ({end[0]}, {end[1]}, {end[2]})");
                     sb.AppendLine($"{indent}' Note: Midpoint estimated");
                     // This midpoint is the middle of the straight chord between the two ends, so
@@ -548,8 +567,7 @@ public sealed class MacroGenerationService
                     var midY = (start[1] + end[1]) / 2;
                     var midZ = (start[2] + end[2]) / 2;
                     
-                    sb.AppendLine($"{indent}Dim swArc As Object");
-                    sb.AppendLine($"{indent}Set swArc = swModel.SketchManager.CreateArc({start[0]}, {start[1]}, {start[2]}, {midX}, {midY}, {midZ}, {end[0]}, {end[1]}, {end[2]}, 1)");
+                    sb.AppendLine($"{indent}Set swArc = swModel.SketchManager.CreateArc({midX}, {midY}, {midZ}, {start[0]}, {start[1]}, {start[2]}, {end[0]}, {end[1]}, {end[2]}, 1)");
                 }
             }
         }
@@ -562,7 +580,7 @@ public sealed class MacroGenerationService
                 if (point is not null)
                 {
                     sb.AppendLine($"{indent}' Create point at ({point[0]}, {point[1]}, {point[2]})");
-                    sb.AppendLine($"{indent}swModel.SketchManager.CreatePoint({point[0]}, {point[1]}, {point[2]})");
+                    sb.AppendLine($"{indent}swModel.SketchManager.CreatePoint {point[0]}, {point[1]}, {point[2]}");
                 }
             }
         }
@@ -598,7 +616,6 @@ public sealed class MacroGenerationService
                 }
                 
                 sb.AppendLine($"{indent}' Create text: \"{SingleLine(text)}\" at ({x}, {y}, {z})");
-                sb.AppendLine($"{indent}Dim swText As Object");
                 sb.AppendLine($"{indent}Set swText = swModel.SketchManager.CreateText(\"{VbaLiteral(text)}\", {x}, {y}, {z}, 0, 0, 0)");
             }
         }
@@ -632,7 +649,6 @@ public sealed class MacroGenerationService
         {
             depth = Convert.ToDouble(depthObj);
         }
-        sb.AppendLine($"{indent}Dim depth As Double");
         sb.AppendLine($"{indent}depth = {depth}");
         
         // Get end condition
@@ -679,16 +695,15 @@ public sealed class MacroGenerationService
         {
             // For CUT EXTRUSION, use Cut method with directional parameters
             sb.AppendLine($"{indent}' Insert cut extrude");
-            sb.AppendLine($"{indent}Dim featureData As Object");
             sb.AppendLine($"{indent}Set featureData = swPart.FeatureManager.CreateDefinition(swFeatureNameID_e.swFmCutExtrude)");
             sb.AppendLine($"{indent}featureData.AccessSelections swModel, Nothing");
             // The end condition integer is written as stored. 0 is used when it is absent.
             sb.AppendLine($"{indent}featureData.SetEndCondition({endCondition})");
-            sb.AppendLine($"{indent}featureData.SetDepth({depth}, False, False, False, False, False, False, False, False, False)");
+            sb.AppendLine($"{indent}featureData.SetDepth {depth}, False, False, False, False, False, False, False, False, False");
             
             if (hasDraft)
             {
-                sb.AppendLine($"{indent}featureData.SetDraftAngle({draftAngle}, False)");
+                sb.AppendLine($"{indent}featureData.SetDraftAngle {draftAngle}, False");
             }
             
             // Try to flip side to cut if specified
@@ -699,29 +714,26 @@ public sealed class MacroGenerationService
             }
             
             // Insert the cut extrude
-            sb.AppendLine($"{indent}Dim feature As Object");
             sb.AppendLine($"{indent}Set feature = swPart.FeatureManager.InsertFeature(featureData)");
         }
         else
         {
             // For BOSS EXTRUSION, use Boss method
             sb.AppendLine($"{indent}' Insert boss extrude");
-            sb.AppendLine($"{indent}Dim featureData As Object");
             sb.AppendLine($"{indent}Set featureData = swPart.FeatureManager.CreateDefinition(swFeatureNameID_e.swFmBossExtrude)");
             sb.AppendLine($"{indent}featureData.AccessSelections swModel, Nothing");
             sb.AppendLine($"{indent}featureData.SetEndCondition({endCondition})");
-            sb.AppendLine($"{indent}featureData.SetDepth({depth}, False, False, False, False, False, False, False, False, False)");
+            sb.AppendLine($"{indent}featureData.SetDepth {depth}, False, False, False, False, False, False, False, False, False");
             
             if (hasDraft)
             {
-                sb.AppendLine($"{indent}featureData.SetDraftAngle({draftAngle}, False)");
+                sb.AppendLine($"{indent}featureData.SetDraftAngle {draftAngle}, False");
             }
             
             // Set merge result
             sb.AppendLine($"{indent}featureData.SetMergeResult({(merge ? "True" : "False")})");
             
             // Insert the boss extrude
-            sb.AppendLine($"{indent}Dim feature As Object");
             sb.AppendLine($"{indent}Set feature = swPart.FeatureManager.InsertFeature(featureData)");
         }
         
@@ -739,7 +751,6 @@ public sealed class MacroGenerationService
         {
             radius = Convert.ToDouble(radiusObj);
         }
-        sb.AppendLine($"{indent}Dim radius As Double");
         sb.AppendLine($"{indent}radius = {radius}");
         
         // Try to select edges if available
@@ -786,7 +797,6 @@ public sealed class MacroGenerationService
         }
 
         // Create fillet
-        sb.AppendLine($"{indent}Dim featureData As Object");
         sb.AppendLine($"{indent}Set featureData = swPart.FeatureManager.CreateDefinition(swFeatureNameID_e.swFmFillet)");
         sb.AppendLine($"{indent}featureData.AccessSelections swModel, Nothing");
         sb.AppendLine($"{indent}featureData.SetRadius({radius})");
@@ -802,7 +812,6 @@ public sealed class MacroGenerationService
         sb.AppendLine($"{indent}featureData.SetTangentPropagation({(tangentPropagation ? "True" : "False")})");
 
         // Insert the fillet
-        sb.AppendLine($"{indent}Dim feature As Object");
         sb.AppendLine($"{indent}Set feature = swPart.FeatureManager.InsertFeature(featureData)");
         sb.AppendLine($"{indent}swModel.ClearSelection2 True");
         sb.AppendLine();
@@ -812,14 +821,13 @@ public sealed class MacroGenerationService
     {
         sb.AppendLine($"{indent}' Create chamfer: {SingleLine(node.Name)}");
         
-        // Distance 1.0 and angle 45 are the defaults. The angle variable is declared in the macro
-        // only when the part stored an angle.
+        // Distance 1.0 and angle 45 are the defaults. The angle variable is set in the macro only
+        // when the part stored an angle.
         var distance = 1.0; // Default distance
         if (node.Properties.TryGetValue("chamferDistance", out var distanceObj))
         {
             distance = Convert.ToDouble(distanceObj);
         }
-        sb.AppendLine($"{indent}Dim distance As Double");
         sb.AppendLine($"{indent}distance = {distance}");
         
         // Get chamfer type
@@ -834,7 +842,6 @@ public sealed class MacroGenerationService
         if (node.Properties.TryGetValue("chamferAngle", out var angleObj))
         {
             angle = Convert.ToDouble(angleObj);
-            sb.AppendLine($"{indent}Dim angle As Double");
             sb.AppendLine($"{indent}angle = {angle}");
         }
         
@@ -878,7 +885,6 @@ public sealed class MacroGenerationService
         }
 
         // Create chamfer
-        sb.AppendLine($"{indent}Dim featureData As Object");
         sb.AppendLine($"{indent}Set featureData = swPart.FeatureManager.CreateDefinition(swFeatureNameID_e.swFmChamfer)");
         sb.AppendLine($"{indent}featureData.AccessSelections swModel, Nothing");
         sb.AppendLine($"{indent}featureData.SetType({chamferType})");
@@ -896,7 +902,6 @@ public sealed class MacroGenerationService
         }
 
         // Insert the chamfer
-        sb.AppendLine($"{indent}Dim feature As Object");
         sb.AppendLine($"{indent}Set feature = swPart.FeatureManager.InsertFeature(featureData)");
         sb.AppendLine($"{indent}swModel.ClearSelection2 True");
         sb.AppendLine();
@@ -912,7 +917,6 @@ public sealed class MacroGenerationService
         {
             depth = Convert.ToDouble(depthObj);
         }
-        sb.AppendLine($"{indent}Dim depth As Double");
         sb.AppendLine($"{indent}depth = {depth}");
         
         var diameter = 5.0; // Default diameter
@@ -920,7 +924,6 @@ public sealed class MacroGenerationService
         {
             diameter = Convert.ToDouble(diameterObj);
         }
-        sb.AppendLine($"{indent}Dim diameter As Double");
         sb.AppendLine($"{indent}diameter = {diameter}");
 
         // Get end condition
@@ -975,7 +978,6 @@ public sealed class MacroGenerationService
         }
 
         // Try to use Hole Wizard API if available, otherwise use basic feature creation
-        sb.AppendLine($"{indent}Dim holeFeatureData As Object");
         sb.AppendLine($"{indent}Set holeFeatureData = swPart.FeatureManager.CreateDefinition(swFeatureNameID_e.swFmHoleWizard)");
         sb.AppendLine($"{indent}holeFeatureData.AccessSelections swModel, Nothing");
         
@@ -992,7 +994,6 @@ public sealed class MacroGenerationService
         sb.AppendLine($"{indent}holeFeatureData.SetEndCondition({endCondition})");
 
         // Insert the hole
-        sb.AppendLine($"{indent}Dim feature As Object");
         sb.AppendLine($"{indent}Set feature = swPart.FeatureManager.InsertFeature(holeFeatureData)");
         sb.AppendLine($"{indent}swModel.ClearSelection2 True");
         sb.AppendLine();
@@ -1030,11 +1031,9 @@ public sealed class MacroGenerationService
         sb.AppendLine();
 
         // Create revolve
-        sb.AppendLine($"{indent}Dim revolveAngle As Double");
         // The "R" format with the invariant culture always writes a point as the decimal separator
         // and keeps enough digits to round-trip the double.
         sb.AppendLine($"{indent}revolveAngle = {angle.ToString("R", System.Globalization.CultureInfo.InvariantCulture)}");
-        sb.AppendLine($"{indent}Dim revolveFeature As Object");
         // The fourth argument switches between cut and boss, and the merge flag is passed near the
         // end.
         sb.AppendLine($"{indent}Set revolveFeature = swPart.FeatureManager.FeatureRevolve2(True, True, False, {(isCut ? "True" : "False")}, False, False, 0, 0, revolveAngle, 0#, False, False, 0#, 0#, 0, 0#, 0#, {(merge ? "True" : "False")}, False, True)");
@@ -1082,7 +1081,6 @@ public sealed class MacroGenerationService
         sb.AppendLine($"{indent}boolstatus = swModel.Extension.SelectByID2(\"{VbaLiteral(refPlaneName)}\", \"PLANE\", 0, 0, 0, False, 0, Nothing, 0)");
         
         // Create plane using FeatureManager
-        sb.AppendLine($"{indent}Dim planeFeatureData As Object");
         sb.AppendLine($"{indent}Set planeFeatureData = swPart.FeatureManager.CreateDefinition(swFeatureNameID_e.swFmRefPlane)");
         sb.AppendLine($"{indent}planeFeatureData.AccessSelections swModel, Nothing");
         sb.AppendLine($"{indent}planeFeatureData.SetType({planeType})");
@@ -1099,7 +1097,6 @@ public sealed class MacroGenerationService
         }
         
         // Insert the plane
-        sb.AppendLine($"{indent}Dim feature As Object");
         sb.AppendLine($"{indent}Set feature = swPart.FeatureManager.InsertFeature(planeFeatureData)");
         sb.AppendLine($"{indent}swModel.ClearSelection2 True");
         sb.AppendLine();
@@ -1137,7 +1134,7 @@ public sealed class MacroGenerationService
             if (node.Properties.TryGetValue("extrusionDepth", out var depthObj))
             {
                 var depth = Convert.ToDouble(depthObj);
-                sb.AppendLine($"{indent}var depth = {depth};");
+                sb.AppendLine($"{indent}depth = {depth.ToString(CultureInfo.InvariantCulture)};");
             }
             sb.AppendLine();
         }
