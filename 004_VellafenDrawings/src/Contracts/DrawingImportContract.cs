@@ -271,8 +271,9 @@ public static class DrawingEditToolNames
             ["delete_drawing_view"] = "view",
         };
 
-    /// <summary>The operations that leave the drawing itself unchanged.</summary>
-    public static readonly string[] LeavesTheDrawingAlone = [ExportDrawing, UndoDrawingEdit];
+    /// <summary>The operations never recorded as an edit to undo: those that leave the drawing
+    /// itself unchanged, and the undo itself.</summary>
+    public static readonly string[] LeavesTheDrawingAlone = [ExportDrawing, ListEntities, UndoDrawingEdit];
 }
 
 /// <summary>
