@@ -348,7 +348,7 @@ public static class DrawingToolSchemas
                 Arguments(
                     Text("title", "Column heading as it prints, e.g. 'LENGTH'."),
                     Text("customProperty", "Component custom property the column is filled from.")),
-                required: ["title", "customProperty"]),
+                required: ["title"]),
             Point("position", "[x, y] normalized. Omit to anchor the table to the sheet."),
             Reason()),
 
