@@ -205,6 +205,6 @@ public static class ModelGeometryOrder
     /// </summary>
     static string Where(PointMm point)
     {
-        return point != null ? $"{point.X:0.###},{point.Y:0.###},{point.Z:0.###}" : "";
+        return point != null ? FormattableString.Invariant($"{point.X:0.###},{point.Y:0.###},{point.Z:0.###}") : "";
     }
 }
