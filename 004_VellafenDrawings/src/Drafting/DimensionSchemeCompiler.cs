@@ -540,10 +540,14 @@ public static class DimensionSchemeCompiler
             var gaps = centres.Zip(centres.Skip(1), (a, b) => b - a).ToList();
             // Gaps may differ by up to 0.05 mm and still count as one pitch. For example, centres
             // 10, 30 and 50 give gaps 20 and 20, so the result is pitch 20 with 3 holes. Centres
-            // 10, 30 and 55 give no row on that axis.
+            // 10, 30 and 55 give no row at all, so every hole is located.
             if (gaps.All(g => Math.Abs(g - gaps[0]) < 0.05))
             {
                 found.Add((axis, gaps[0], centres.Count));
+            }
+            else
+            {
+                return null;
             }
         }
 

@@ -58,6 +58,25 @@ public class ProgramLoweringTests
     }
 
     [Fact]
+    public void Holes_evenly_spaced_along_one_axis_but_not_the_other_are_each_located()
+    {
+        var model = Plate();
+        foreach (var (x, y) in new[] { (20d, 10d), (40d, 15d), (60d, 45d) })
+        {
+            model.Geometry!.Holes.Add(new IndexedHole
+            {
+                FeatureName = "Hole1", Kind = "simple", DiameterMm = 6, IsThrough = true,
+                Position = new PointMm { X = x, Y = y, Z = 10 }, Axis = new DirectionXyz { Z = 1 },
+            });
+        }
+
+        var program = DraftingCompiler.Compile(new DraftingCompilerInput { Model = model, DraftingStandard = "ISO" });
+
+        var located = program.Dimensions.Where(intent => intent.Kind == "location" && intent.Feature == "Hole1").ToList();
+        Assert.Equal([10d, 15d, 45d], located.Where(intent => intent.Axis == 1).Select(intent => intent.ValueMm!.Value).OrderBy(v => v));
+    }
+
+    [Fact]
     public void An_assembly_bill_of_materials_reaches_the_tool_at_its_corner_and_balloons_each_part_once()
     {
         var model = Plate("frame.SLDASM");
