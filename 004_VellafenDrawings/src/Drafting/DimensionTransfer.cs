@@ -604,8 +604,14 @@ public static class DimensionTransfer
         // record lists it and another hole's of the same size otherwise.
         if (record.HoleCallout)
         {
+            var calloutHole = HoleFeature(record, geometry, value);
+            if (calloutHole is null)
+            {
+                return null;
+            }
+
             return ("callout", null,
-                    HoleFeature(record, geometry, value),
+                    calloutHole,
                     "hole", value);
         }
 
@@ -614,8 +620,14 @@ public static class DimensionTransfer
         if (record.Diametric || record.Type == "diameter")
         {
             // The feature kind is always "cylinder", even when the name resolved through a hole.
+            var diameterFeature = HoleFeature(record, geometry, value) ?? CylinderFeature(geometry, value);
+            if (diameterFeature is null)
+            {
+                return null;
+            }
+
             return ("size_diameter", null,
-                    HoleFeature(record, geometry, value) ?? CylinderFeature(geometry, value),
+                    diameterFeature,
                     "cylinder", value);
         }
 
