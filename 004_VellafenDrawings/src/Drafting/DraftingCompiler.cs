@@ -156,11 +156,10 @@ public static class DraftingCompiler
             {
                 program.Markers.Add(new ProgramMarker { Code = "sheet.no_fit", Message = solved.Step.Rationale });
             }
-            // The views were first solved at the requested scale, or at 1.0 when none was
-            // requested, even if a learned scale fed the coverage input. They are solved again
-            // only when the sheet solver's scale differs from that value, so a learned scale that
-            // the solver keeps still triggers a second pass.
-            if (Math.Abs(solved.Scale - sheetScale) > 1e-9)
+            // The views were first solved at the scale the coverage input carried: the requested
+            // scale, else the learned one, else 1.0. They are solved again only when the sheet
+            // solver's scale differs from that value.
+            if (Math.Abs(solved.Scale - coverage.Scale) > 1e-9)
             {
                 (views, proposed) = ViewCoverageSolver.Solve(new ViewCoverageInput
                 {
