@@ -152,7 +152,7 @@ public static class ScaleSheetSolver
         // Never empty, because the guard above always leaves the start sheet; candidates, however,
         // can be empty here if the ladder yields no scales.
         var lastSheet = sheets[^1];
-        var lastScale = candidates[^1];
+        var lastScale = candidates.LastOrDefault(input.PreferredScale ?? 1d);
         return new ScaleSheetResult(lastSheet, lastScale, 1.0, new ProgramStep
         {
             Source = "family_table",
