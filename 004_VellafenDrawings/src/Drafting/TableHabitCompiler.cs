@@ -119,7 +119,7 @@ public static class TableHabitCompiler
             DetailedCutList = RuleValue.Flag(body["detailedCutList"]) ?? false,
             Columns = Columns(body["columns"]),
             BalloonViews = BalloonViews(body["balloonViews"]),
-            AnchorCorner = RuleValue.Text(body["anchorRelativeTo"]?["corner"]),
+            AnchorCorner = RuleValue.Text((body["anchorRelativeTo"] as JsonObject)?["corner"]),
             AnchorOffsetMm = RuleValue.Pair(body["offsetMm"])
         };
     }
