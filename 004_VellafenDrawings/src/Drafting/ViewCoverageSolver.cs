@@ -380,7 +380,7 @@ public static class ViewCoverageSolver
             if (!visible.Contains(cylinder.OwningFeature!)) visible.Add(cylinder.OwningFeature!);
         }
         // Cut and shell features.
-        foreach (var feature in geometry.Features.Where(f => !f.Suppressed && !f.InsideEnvelope
+        foreach (var feature in geometry.Features.Where(f => !f.Suppressed && f.InsideEnvelope
             && f.Kind is "cut" or "shell"))
         {
             if (!visible.Contains(feature.Name)) visible.Add(feature.Name);
