@@ -360,9 +360,12 @@ namespace Vellafen.Drawings.Execution
                         Untyped(path, "SolidWorks has not loaded its model", result);
                         break;
                     // A decision that is neither null nor proven leaves the part out of
-                    // ProvenPartTypes and also out of UntypedPartPaths.
+                    // ProvenPartTypes and names it in UntypedPartPaths.
                     case { IsProven: true }:
                         result.ProvenPartTypes[path] = decision.Type;
+                        break;
+                    default:
+                        Untyped(path, "its type was not proven", result);
                         break;
                 }
             }
