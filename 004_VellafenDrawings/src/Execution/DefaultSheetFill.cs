@@ -141,7 +141,7 @@ internal static class DefaultSheetFill
         return ladder
             .Where(rung => rung > sheetScale + RungSlack && rung <= ceiling + RungSlack)
             .OrderByDescending(rung => rung)
-            .SelectMany(rung => growths.Select(grown => new Raise(rung, grown)))
+            .SelectMany(rung => growths.Where(grown => grown.Count > 0).Select(grown => new Raise(rung, grown)))
             .FirstOrDefault(raise => DrawingPlacementStage.Arrange(
                 Grown(measured, raise.Grown, raise.Scale / sheetScale), firstAngle,
                 drawableArea, keepOuts, gapMetres, arrangement) is not null);
