@@ -220,7 +220,7 @@ internal static class DerivedViewStage
                 $"auxiliary '{label}': the fold line could not be selected " +
                 $"({selectException.GetType().Name}: {selectException.Message}) — CreateAuxiliaryViewAt2 may not find it");
         }
-        var auxiliary = drawing.CreateAuxiliaryViewAt2(x, y, 0, AuxiliaryAligned, label, AuxiliaryShowArrow, AuxiliaryFlip) as IView;
+        var auxiliary = drawing.CreateAuxiliaryViewAt2(x, y, 0, !AuxiliaryAligned, label, AuxiliaryShowArrow, AuxiliaryFlip) as IView;
         if (auxiliary is null)
         {
             // The line is removed only on failure; a created auxiliary view keeps its fold line.
