@@ -59,11 +59,12 @@ public static class DrawingDateFormat
         // pattern is consulted.
         if (orders.Count == 1) return AnswerFrom(orders[0], DateOrderSource.Reference, null);
 
-        // A usable pattern the standard supplies settles the matter when the drawing's own dates do not.
+        // A usable pattern the standard supplies, in an order the drawing's dates leave open, settles
+        // the matter when the drawing's own dates do not.
         var supplied = Usable(evidence.StandardPattern);
         // The standard's pattern is returned as it stands, not reshaped to the title block's way
         // of writing dates.
-        if (supplied is not null) return new DateConvention(supplied, DateOrderSource.Standard, null);
+        if (supplied is not null && orders.Contains(FieldOrder(supplied))) return new DateConvention(supplied, DateOrderSource.Standard, null);
 
         // Settled can return no source, meaning the order fell to the month first preference or to
         // the first open order.
