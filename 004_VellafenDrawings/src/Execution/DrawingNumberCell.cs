@@ -27,9 +27,9 @@ public static class DrawingNumberCell
     /// </summary>
     private static readonly IReadOnlyList<string> FitsItsCell = [];
 
-    private static readonly IReadOnlyList<string> Unmeasured = [];
+    private static readonly IReadOnlyList<string> Unmeasured = new string[0];
 
-    private static readonly IReadOnlyList<string> SaidByTheTitleBlockFit = [];
+    private static readonly IReadOnlyList<string> SaidByTheTitleBlockFit = new string[0];
 
     /// <summary>
     /// Fits the drawing's sheet number into the cell it prints in — shrinking
