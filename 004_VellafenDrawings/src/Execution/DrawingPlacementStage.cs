@@ -1101,6 +1101,8 @@ internal static class DrawingPlacementStage
         if (drawableArea is not { Length: >= 4 })
             return 0;
 
+        // Where each view stands now; a view that has been settled is checked at its new place.
+        var current = outlines.ToDictionary(entry => entry.Key, entry => entry.Value);
         var settled = 0;
         foreach (var (id, outline) in outlines)
         {
@@ -1124,7 +1126,7 @@ internal static class DrawingPlacementStage
             var offset = RectGeometry.OffsetInto(outline, drawableArea);
             // The shifted outline is checked against the other views and the keep-outs before
             // writing. A settle that would create an overlap is not made.
-            var blocker = FirstBlocker(id, Shift(outline, offset), outlines, keepOuts);
+            var blocker = FirstBlocker(id, Shift(outline, offset), current, keepOuts);
             if (blocker is not null)
             {
                 warnings.Add(
@@ -1164,14 +1166,17 @@ internal static class DrawingPlacementStage
             {
                 // A partial move means SolidWorks held one axis. The slide retries along the axis
                 // the view actually moved on.
-                if (SlideAlongItsAxis(view, id, outline, before, actual, drawableArea, outlines, keepOuts, warnings))
+                if (SlideAlongItsAxis(view, id, outline, before, actual, drawableArea, current, keepOuts, warnings))
                     settled++;
+                if (TryReadPosition(view, out var after, out _))
+                    current[id] = Shift(outline, [after[0] - before[0], after[1] - before[1]]);
             }
             else
             {
                 warnings.Add(
                     $"placement: {id} was pulled {Millimetres(Math.Abs(offset[0]))}/{Millimetres(Math.Abs(offset[1]))} mm back inside the border safe area after the " +
                     "sections and annotations were in");
+                current[id] = Shift(outline, offset);
                 settled++;
             }
         }
