@@ -318,10 +318,10 @@ internal static class DrawingSheetEditOps
             return DrawingEditResult.Incomplete($"rename_drawing_sheet: SetName ran and afterwards {SheetListUnread} — whether '{newName}' took is unverified");
         }
 
-        // The rename counts only if the new name is listed and the old one is gone. After a
-        // case-only rename, Resolve finds both names in the same entry, so that case reads as
-        // failed.
-        if (Resolve(after, newName) is null || Resolve(after, target) is not null)
+        // The rename counts only if the new name is listed and the old one is gone. The old name
+        // is looked for with an exact match, so a case-only rename is not mistaken for the old
+        // entry still being present.
+        if (Resolve(after, newName) is null || after.Any(name => string.Equals(name, target, StringComparison.Ordinal)))
         {
             return DrawingEditResult.Fail($"rename_drawing_sheet: SetName ran but the drawing still lists {string.Join(", ", after.Select(n => $"'{n}'"))}");
         }

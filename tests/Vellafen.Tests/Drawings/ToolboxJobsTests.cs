@@ -105,4 +105,20 @@ public class ToolboxJobsTests
         Assert.Equal(ToolStatus.Ok, receipt.Status);
         Assert.Equal(["Details"], (string[])drawing.GetSheetNames());
     }
+
+    [Fact]
+    public void A_sheet_renamed_only_in_letter_case_is_verified_as_renamed()
+    {
+        var app = new SldWorksApplication();
+        var doc = (IModelDoc2)((ISldWorks)app).NewDocument("draw.drwdot", 0, 0, 0);
+        var drawing = (IDrawingDoc)doc;
+        var tool = DrawingToolRegistry.Default.ResolveOp("sheet.rename")!;
+        var context = new ToolContext(app, doc, drawing, "", 0.42, 0.297, []);
+        var request = new DrawingEditRequest { Tool = tool.Spec.Name, SheetName = "Sheet1", NewName = "SHEET1", Reason = "the user names the sheet" };
+
+        var receipt = tool.Verify(context, request, tool.Execute(context, request));
+
+        Assert.Equal(ToolStatus.Ok, receipt.Status);
+        Assert.Equal(["SHEET1"], (string[])drawing.GetSheetNames());
+    }
 }
