@@ -38,10 +38,12 @@ public static class DrawingSheetSetup
     private static IModelDoc2 Open(ISldWorks swApp, string modelPath, int options, out int errors)
     {
         // GetExtension can return null for a null path, so the empty fallback keeps
-        // ToLowerInvariant from throwing. Only ".sldasm" selects the assembly type; every other
-        // extension, including drawings and unknown ones, is opened as a part.
+        // ToLowerInvariant from throwing. ".sldasm" selects the assembly type and ".slddrw" the
+        // drawing type; every other extension, including unknown ones, is opened as a part.
         var ext = (System.IO.Path.GetExtension(modelPath) ?? "").ToLowerInvariant();
-        int docType = ext == ".sldasm" ? (int)swDocumentTypes_e.swDocASSEMBLY : (int)swDocumentTypes_e.swDocPART;
+        int docType = ext == ".sldasm" ? (int)swDocumentTypes_e.swDocASSEMBLY
+            : ext == ".slddrw" ? (int)swDocumentTypes_e.swDocDRAWING
+            : (int)swDocumentTypes_e.swDocPART;
         errors = 0;
         int warnings = 0;
         // A failed open leaves errors set by the host and the cast yields null; callers must check
