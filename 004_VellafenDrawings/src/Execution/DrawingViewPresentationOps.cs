@@ -30,6 +30,16 @@ public static class DrawingViewPresentationOps
             return DrawingEditResult.Refuse("set_view_display_mode: give a displayMode, a tangentEdges mode, or both");
         }
 
+        // An unknown tangent-edge mode is refused before anything is written, so the view is never
+        // left half-changed.
+        var tangentMode = DrawingTangentEdgeModes.ToSolidWorks(tangentEdges);
+        if (tangentEdges is not null && tangentMode is null)
+        {
+            return DrawingEditResult.Refuse(
+                $"set_view_display_mode: '{tangentEdges}' is not a tangent-edge mode — " +
+                $"use one of {string.Join(", ", DrawingTangentEdgeModes.All)}");
+        }
+
         // Collects one phrase for each write that read back correctly, so the success message
         // names only what really took effect.
         var done = new List<string>();
@@ -53,18 +63,9 @@ public static class DrawingViewPresentationOps
             done.Add("display mode " + displayMode);
         }
 
-        if (tangentEdges is not null)
+        if (tangentMode is { } tangentValue)
         {
-            // The tangent-edge mode is checked only after the display mode has been written, so a
-            // bad mode here is refused even though the display mode has already changed.
-            if (DrawingTangentEdgeModes.ToSolidWorks(tangentEdges) is not { } tangentMode)
-            {
-                return DrawingEditResult.Refuse(
-                    $"set_view_display_mode: '{tangentEdges}' is not a tangent-edge mode — " +
-                    $"use one of {string.Join(", ", DrawingTangentEdgeModes.All)}");
-            }
-
-            if (!TrySetTangentEdges(view, tangentMode, out var tangentFailure))
+            if (!TrySetTangentEdges(view, tangentValue, out var tangentFailure))
             {
                 return DrawingEditResult.Fail($"set_view_display_mode: {tangentFailure} on '{viewName}'");
             }
