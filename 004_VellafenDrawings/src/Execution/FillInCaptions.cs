@@ -75,7 +75,6 @@ internal static class FillInCaptions
             .Select(entry => entry.Cell.Caption is { } caption && SharesTheColumn(entry.Cell.Box, cell.Box) && WithinALine(entry.Gap, entry.Cell.Box, cell.Box)
                 ? new CellCaption(caption, entry.Gap)
                 : null)
-            .OfType<CellCaption>()
             .FirstOrDefault();
 
     /// <summary>
