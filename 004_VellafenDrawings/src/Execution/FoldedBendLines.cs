@@ -223,8 +223,8 @@ internal sealed class FoldedBendLines
             return [];
         }
 
-        // A part already known to have no folded flat pattern is not asked again.
-        var part = leaf.Path.Length > 0 ? leaf.Key : null;
+        // A part already known to have no folded flat pattern in this configuration is not asked again.
+        var part = leaf.Path.Length > 0 ? leaf.Key + KeySeparator + component.ReferencedConfiguration : null;
         if (part != null && _partsWithout.Contains(part))
         {
             return [];
