@@ -41,9 +41,9 @@ public static class FolderBatchFileEnumerator
             {
                 var option = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
                 IEnumerable<string> found;
-                // Enumeration is lazy, so a failure part-way through iterating is not caught here;
-                // only errors raised when the call is made are.
-                try { found = Directory.EnumerateFiles(folderPath, "*.*", option); }
+                // The listing is read in full here, so a failure part-way through iterating is
+                // caught as well as errors raised when the call is made.
+                try { found = Directory.EnumerateFiles(folderPath, "*.*", option).ToList(); }
                 catch (Exception ex)
                 {
                     result.FolderUnread = folderPath;
