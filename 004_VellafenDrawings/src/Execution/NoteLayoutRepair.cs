@@ -132,7 +132,7 @@ public static class NoteLayoutRepair
             {
                 var left = columnTop - columnWidth;
                 // A new row restarts at anchorRight. NotesAreaFloor then lifts it above the column
-                // boxes already placed, so rows stack upward.
+                // boxes and the bottom-band notes already placed, so rows stack upward.
                 if (left < column)
                 {
                     // Out of room to the left: start a new row from the notes area's right edge.
@@ -144,7 +144,7 @@ public static class NoteLayoutRepair
                 // The anchor is the top-left corner, so the top is set to floor + Pad + height. It
                 // is capped below the safe-area top, and at that cap the note can drop back into
                 // what it sits on.
-                var floorY = Math.Min(NotesAreaFloor(keepOuts, formatBoxes, columnBoxes, safeArea, left, columnWidth) + Pad + height, safeArea.Top - ClampPad);
+                var floorY = Math.Min(NotesAreaFloor(keepOuts, [.. formatBoxes, .. placedBoxes], columnBoxes, safeArea, left, columnWidth) + Pad + height, safeArea.Top - ClampPad);
                 notes[i] = WithPosition(note, left, floorY, NotesColumnSource);
                 var rebuiltBox = NoteBox(left, floorY, columnWidth, height);
                 placedBoxes.Add(rebuiltBox);
@@ -230,8 +230,8 @@ public static class NoteLayoutRepair
 
     /// <summary>
     /// The lowest y a column note at <paramref name="x"/> with the given <paramref name="width"/>
-    /// may start above: the highest top edge of every bottom-band zone, format box or column box it
-    /// would overlap horizontally, and never below the safe area's own bottom edge.
+    /// may start above: the highest top edge of every bottom-band zone, format box or placed note, or
+    /// column box it would overlap horizontally, and never below the safe area's own bottom edge.
     /// </summary>
     /// <param name="columnBoxes">
     /// Boxes this repair run has already packed into the column.

@@ -1,5 +1,6 @@
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Ddm;
+using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Qa;
 using Vellafen.Drawings.Qa.Gates;
 using Xunit;
@@ -77,5 +78,24 @@ public class ReadabilityRepairsTests
         Assert.Equal(["set_sheet_scale", "move_drawing_view", "move_drawing_view"], repairs.Select(repair => repair.Request.Tool));
         Assert.True(repairs[0].Request.Scale > 0.1);
         Assert.Equal(["Drawing View1", "Drawing View2"], repairs.Skip(1).Select(repair => repair.Request.ViewName));
+    }
+
+    [Fact]
+    public void A_note_moved_off_the_title_block_into_the_notes_column_clears_a_note_already_there()
+    {
+        var safeArea = new SheetFormatCatalog.Zone(0.02, 0.02, 0.98, 0.98);
+        var titleBlock = new SheetFormatCatalog.Zone(0.55, 0.02, 0.98, 0.2);
+        var notes = new List<PlannedNote>
+        {
+            new() { Text = "DEBURR ALL EDGES", NormalizedPosition = [0.535, 0.05] },
+            new() { Text = "BREAK SHARP CORNERS", NormalizedPosition = [0.7, 0.1] },
+        };
+
+        NoteLayoutRepair.Repair(notes, safeArea, titleBlock);
+
+        // With no font height given a note is one line of 0.022 of the sheet, hung from its anchor.
+        Assert.Equal(NoteLayoutRepair.NotesColumnSource, notes[1].PlacementSource);
+        Assert.True(notes[1].NormalizedPosition![1] - 0.022 >= notes[0].NormalizedPosition![1],
+            $"the moved note's anchor {notes[1].NormalizedPosition[1]} prints over the note anchored at {notes[0].NormalizedPosition[1]}");
     }
 }
