@@ -116,7 +116,8 @@ public static class ReferenceValueWriter {
         IModelDoc2 drawingModelDoc, ReferenceValuesPlan plan, List<string> warnings) {
 
         var links = new List<PendingLink>();
-        foreach (var cell in CellsOn(drawingModelDoc, plan, warnings) ?? Array.Empty<Cell>()) {
+        foreach (var cell in CellsOnEverySheet(drawingModelDoc, plan, warnings)
+                 ?? CellsOn(drawingModelDoc, plan, warnings) ?? Array.Empty<Cell>()) {
             // Cells that already print something other than the reference's value are left
             // untouched, so their own wording is kept.
             if (!Shows(cell.Note, cell.Value.Was)) continue;
