@@ -141,6 +141,7 @@ internal static class SectionSlotReserver
             {
                 Id = slot.Id,
                 Outline = outline,
+                Axis = slot.Axis,
                 Locked = true,
                 AnnotationReserveMetres = slot.AnnotationReserveMetres,
                 CentreFidelity = slot.CentreFidelity,
