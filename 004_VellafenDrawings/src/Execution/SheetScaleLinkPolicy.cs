@@ -47,9 +47,9 @@ public static class SheetScaleLinkPolicy
             return false;
         }
 
-        // A missing or non-positive plan scale skips this check, so then only the sheet and view
-        // agreement decides.
-        if (planScale is > 0 && Math.Abs(planScale.Value - sheetScale) > ScaleTolerance)
+        // A missing or non-positive plan scale (fit-to-span) is not a match, and a named plan
+        // scale must agree with the sheet.
+        if (planScale is not > 0 || Math.Abs(planScale.Value - sheetScale) > ScaleTolerance)
         {
             return false;
         }
