@@ -48,7 +48,7 @@ public static class SurfaceFinishWriter
             sheetPosition[1],
             OnTheSheet,
             (int)finish.Lay,
-            0,
+            (int)LeaderArrow,
             Text(swSurfaceFinishSymbolText_e.swSFSymbolMaterialRemovalAllowance),
             Text(swSurfaceFinishSymbolText_e.swSFSymbolOtherRoughnessValue),
             Text(swSurfaceFinishSymbolText_e.swSFSymbolProductionMethod),
