@@ -36,10 +36,10 @@ internal static class BomSeatChoice
         // With no readable position requested there is nothing to ask for, and Seat falls back on
         // the inserted place or the default corner.
         if (metres is null) return null;
-        // The y returned is measured from the top of the sheet, which is how the anchor array is
+        // The y returned is measured from the bottom of the sheet, which is how the anchor array is
         // built here.
-        var (x, yFromTop) = SheetGeometry.ToSheetMetres(metres, sheetW, sheetH);
-        return new BomPlace(TableAnchors.Of(request.BomAnchorCorner), [x, yFromTop], AskedFor);
+        var (x, y) = SheetGeometry.ToSheetMetres(metres, sheetW, sheetH);
+        return new BomPlace(TableAnchors.Of(request.BomAnchorCorner), [x, y], AskedFor);
     }
 
     /// <summary>Seat <paramref name="wanted"/> and say where the BOM stands.</summary>
