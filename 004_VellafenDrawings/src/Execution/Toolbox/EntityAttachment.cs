@@ -80,13 +80,14 @@ internal static class EntityAttachment
 		if (named.Refusal is not null)
 			return AttachedEdge.Blocked(ToolReceipt.Refused(named.Refusal, clock.ElapsedMilliseconds), warnings);
 
-		// This activates request.ViewName, not the view Resolve used, so with
-		// insteadOfTheNamedView the activated view and the walked view can differ.
-		var scope = ActiveViewScope.Activate(context.Drawing, request.ViewName, warnings);
+		// This activates the view Resolve used, so with insteadOfTheNamedView the activated view and
+		// the walked view are the same.
+		string viewName = insteadOfTheNamedView ?? request.ViewName;
+		var scope = ActiveViewScope.Activate(context.Drawing, viewName, warnings);
 		if (!scope.Activated)
 		{
 			return AttachedEdge.Blocked(ToolReceipt.Failed(
-				tool + ": view '" + request.ViewName + "' could not be activated, so the annotation would not have " +
+				tool + ": view '" + viewName + "' could not be activated, so the annotation would not have " +
 				"attached inside it", clock.ElapsedMilliseconds, members), warnings, scope);
 		}
 
@@ -97,7 +98,7 @@ internal static class EntityAttachment
 
 		// The walk is capped at 400 edges, the same figure EntityListing reports as the point
 		// where the walk stops.
-		var walk = EntityResolver.Walk(named.View, request.ViewName, named.Component,
+		var walk = EntityResolver.Walk(named.View, viewName, named.Component,
 			swViewEntityType_e.swViewEntityType_Edge, 400);
 		if (walk.Diagnostic is not null)
 			return AttachedEdge.Blocked(ToolReceipt.Failed(tool + ": " + walk.Diagnostic, clock.ElapsedMilliseconds, members), warnings, scope);
