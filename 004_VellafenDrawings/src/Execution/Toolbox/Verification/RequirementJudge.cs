@@ -214,6 +214,9 @@ internal static class RequirementJudge
         if (Subject(reads, key) is not (var before, { } after))
             return Judgement.Missing(DdmElementNames.Of(DdmElementKind.Property, name) + " is not on the drawing after the group");
 
+        if (reads.FailedToReadAfter(after, DdmFields.Property.Value) is { } failed)
+            return Judgement.Unobservable(NotRead(Owned(after, DdmFields.Property.Value), failed));
+
         var now = after.Value(DdmFields.Property.Value);
         var shown = before is not null
             ? $"{after.Name} {DdmFields.Property.Value} {before.Value(DdmFields.Property.Value).Show()} -> {now.Show()}"
