@@ -15,12 +15,13 @@ namespace Vellafen.Drawings.Execution;
 public static class UnitsDeclarationReconciler
 {
     /// <summary>
-    /// The unit capture is lazy and stops before trailing whitespace, a line break, a markup tag or
-    /// end of text, so "DIMENSIONS ARE IN MM &lt;MOD-PM&gt;.1" captures only "MM". Only the first
+    /// The unit capture is one word, or the two-part feet and inches, and stops before any further
+    /// words, a line break, a markup tag or end of text, so "DIMENSIONS ARE IN MM &lt;MOD-PM&gt;.1"
+    /// captures only "MM". Only the first
     /// declaration in a note is ever matched or rewritten.
     /// </summary>
     private static readonly Regex Declaration = new(
-        @"(?<prefix>DIMENSION[S]?\s+ARE\s+IN\s+)(?<unit>[A-Za-z][A-Za-z ]*?)(?=\s*(?:[\r\n]|<|$))",
+        @"(?<prefix>DIMENSION[S]?\s+ARE\s+IN\s+)(?<unit>FEET\s+AND\s+INCHES|FT\s+IN|[A-Za-z]+)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>

@@ -1,4 +1,5 @@
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Execution;
 using Vellafen.Drawings.Execution.Toolbox;
@@ -57,6 +58,21 @@ public class DrawingWriterOnStandInTests : IDisposable
         Assert.False(result.Success);
         Assert.Contains("left to undo", result.Message);
         Assert.Single(new DrawingLayoutReader().ReadOpenDocument(_drawing).Views);
+    }
+
+    [Fact]
+    public void A_units_note_that_agrees_keeps_the_words_after_its_unit()
+    {
+        const string text = "DIMENSIONS ARE IN MILLIMETERS UNLESS OTHERWISE SPECIFIED";
+        _drawing.Extension.SetUserPreferenceInteger((int)swUserPreferenceIntegerValue_e.swUnitsLinear, 0,
+            (int)swLengthUnit_e.swMM);
+        var note = (INote)((IDrawingDoc)_drawing).CreateText2(text, 0.05, 0.1, 0, 0.0035, 0);
+        var warnings = new List<string>();
+
+        DocumentUnitsWriter.ReconcileSheetUnitsDeclaration(_drawing, warnings);
+
+        Assert.Equal(text, note.GetText());
+        Assert.Empty(warnings);
     }
 
     public void Dispose()
