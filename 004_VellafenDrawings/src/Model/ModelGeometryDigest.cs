@@ -247,6 +247,7 @@ public static class ModelGeometryDigest
                 Cbore = h.CounterboreDiameterMm is { } c ? Math.Round(c, 2) : (double?)null,
                 Csink = h.CountersinkDiameterMm is { } s ? Math.Round(s, 2) : (double?)null,
                 h.FastenerSize,
+                h.FeatureName,
                 Axis = h.Axis?.DominantAxis ?? GeometryAxis.Z,
             })
             .OrderByDescending(g => g.Count());
