@@ -183,7 +183,7 @@ public static class DrawingDecisionEngine
                 || text.Equals("n/a", StringComparison.OrdinalIgnoreCase)
                 || text.Equals("n.a.", StringComparison.OrdinalIgnoreCase))
                 continue;
-            // The label comes from the key with spaces removed and lower-cased, so "Heat Treat
+            // The label comes from the key with non-letters removed and lower-cased, so "Heat Treat
             // Spec" becomes "heattreatspec" and reads under HEAT TREAT. Checks run in order, so a
             // key holding both "plating" and "coating" gets PLATING.
             string label = NoteLabelForKey(keyToken);
@@ -207,7 +207,7 @@ public static class DrawingDecisionEngine
         && (IsAProcessKey(property!)
             || TitleBlockFieldMapper.Map(property) == TitleBlockSlot.Finish);
 
-    private static string KeyToken(string key) => key.Replace(" ", "", StringComparison.Ordinal).ToLowerInvariant();
+    private static string KeyToken(string key) => Regex.Replace(key, "[^A-Za-z]+", "").ToLowerInvariant();
 
     /// <summary>The property KEY check: the key's words tokenize camel/space/
     /// underscore separators alike and are matched against the process key

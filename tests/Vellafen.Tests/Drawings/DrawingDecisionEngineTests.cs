@@ -52,4 +52,15 @@ public class DrawingDecisionEngineTests
 
         Assert.Equal("FINISH: CLEAR ANODIZE", note.Note.Text);
     }
+
+    [Fact]
+    public void A_heat_treatment_keyed_with_an_underscore_reads_under_heat_treat()
+    {
+        var model = Part();
+        model.CustomProperties["Heat_Treat"] = "through harden 40 HRC";
+
+        var note = Assert.Single(DrawingDecisionEngine.Decide(model).ProcessNotes);
+
+        Assert.Equal("HEAT TREAT: THROUGH HARDEN 40 HRC", note.Note.Text);
+    }
 }
