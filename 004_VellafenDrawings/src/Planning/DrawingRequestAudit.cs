@@ -47,7 +47,7 @@ public static class DrawingRequestAudit
                 AddMissingFeature(lines, known, callout.TargetFeature, $"the callout \"{callout.Text}\"");
                 // Text longer than 80 characters is reported with only its first 40 shown, so the
                 // reason stays short.
-                if (callout.Text!.Length > 80)
+                if (callout.Text != null && callout.Text.Length > 80)
                     lines.Add($"the callout \"{Head(callout.Text)}\" is longer than {80} characters, so it was not placed.");
             }
         }
