@@ -124,7 +124,7 @@ public static class LearnedFactAudit
             // checked by AuditPlannedViewRoles instead.
             if (learned.Role is not ("section" or "detail" or "auxiliary")) continue;
 
-            // "front view", "orientation view 2" — the last token names the parent the reference
+            // "below front", "right_of top" — the last token names the parent the reference
             // took this view from.
             var parentRole = learned.RelativeTo.Split(' ').Last().Trim();
             if (parentRole.Length == 0) continue;
