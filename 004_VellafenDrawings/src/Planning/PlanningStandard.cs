@@ -172,11 +172,11 @@ public static class PlanningStandard
             Fingerprint = fingerprint,
             ModelFileName = drawnFrom.ReferenceModel
         };
-        // If the learned standard no longer holds patterns for this reference, the result is null,
-        // even though the method promises a non-null standard.
+        // If the learned standard no longer holds patterns for this reference, the plan is judged
+        // against the learned standard itself.
         return ForReference(learned, candidate,
                    drawnFrom.PartType ?? DrawingPartTypes.Normalize(plan.Meta.DrawingType), drawnFrom.TargetModel)
-            ?.Standard;
+            ?.Standard ?? learned;
     }
 
     /// <summary>
