@@ -389,7 +389,7 @@ public static class ReferenceArrangement
             chosen,
             target,
             seatedOrientations,
-            seats: null,
+            seats: new Dictionary<string, ReferenceSeat>(),
             scale: seated.Scale ?? rangeFloor,
             ceiling: ceiling,
             ladder,
