@@ -149,10 +149,17 @@ internal static class ReferenceViewSet
         // Specs are matched back to slots by index, so the derived-view and section steps must
         // return one spec per input, in the same order.
         List<ReferenceSlot> placeable = slots.Select((slot, index) => slot with {Spec = specs[index]}).Where(slot => IsPlaceable(slot.Spec)).ToList();
-        HashSet<string> keptIds = placeable.Select(slot => slot.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // This is one pass: a child of a dropped view is removed, but a grandchild whose parent
-        // survives only this pass may still be kept.
-        return placeable.Where(slot => slot.Spec.ParentViewId is null || keptIds.Contains(slot.Spec.ParentViewId)).ToList();
+        // Repeated until nothing more is removed, so every descendant of a dropped view is removed too.
+        List<ReferenceSlot> kept = placeable;
+        int before;
+        do
+        {
+            before = kept.Count;
+            HashSet<string> keptIds = kept.Select(slot => slot.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            kept = kept.Where(slot => slot.Spec.ParentViewId is null || keptIds.Contains(slot.Spec.ParentViewId)).ToList();
+        }
+        while (kept.Count < before);
+        return kept;
     }
 
     /// <summary>
