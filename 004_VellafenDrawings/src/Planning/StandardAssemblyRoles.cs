@@ -66,5 +66,6 @@ public sealed record StandardAssemblyRoles(bool DrawsExploded, string? PlainRefe
     // A pattern with no sheet still counts when its part type is the plain assembly.
     private static bool IsAPlainAssemblySheet(ExtractedDrawingPattern pattern) =>
         !RuleScopes.IsExploded(pattern.PartType) &&
-        (pattern.Sheet is not null || string.Equals(pattern.PartType, "assembly", StringComparison.Ordinal));
+        (string.Equals(pattern.PartType, "assembly", StringComparison.Ordinal) ||
+         (pattern.Sheet is not null && pattern.PartType?.StartsWith("assembly/", StringComparison.Ordinal) == true));
 }
