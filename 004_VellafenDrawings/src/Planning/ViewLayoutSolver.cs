@@ -257,7 +257,7 @@ public static class ViewLayoutSolver
         var seated = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The null-forgiving centre is sound because HoldsTheStandardsPlace requires a centre of
         // length two or more. ToDictionary throws if two held views share an id, ignoring case.
-        var heldBoxes = laid.Where(view => HoldsTheStandardsPlace(view) && footprints.ContainsKey(view.Id))
+        var heldBoxes = laid.Where(view => HoldsTheStandardsPlace(view) && view.Id != null && footprints.ContainsKey(view.Id))
             .ToDictionary(view => view.Id, view => BoxMm(view.NormalizedCenter!, footprints[view.Id], sheet),
                 StringComparer.OrdinalIgnoreCase);
         var fit = true;
@@ -358,7 +358,8 @@ public static class ViewLayoutSolver
         var fit = true;
         for (var i = 0; i < laid.Count; i++)
         {
-            if (!HoldsTheStandardsPlace(laid[i]) || !footprints.TryGetValue(laid[i].Id, out var footprint))
+            if (!HoldsTheStandardsPlace(laid[i]) || laid[i].Id == null
+                || !footprints.TryGetValue(laid[i].Id, out var footprint))
                 continue;
             var box = BoxMm(laid[i].NormalizedCenter!, footprint, sheet);
             // The overlap check uses the unpadded declared boxes, so a view that sits inside the
@@ -404,7 +405,8 @@ public static class ViewLayoutSolver
     /// <summary>The boxes of every held view but the one being moved.</summary>
     private static IEnumerable<double[]> OtherHeldBoxesMm(IReadOnlyList<DrawingViewSpec> laid, int moving,
         IReadOnlyDictionary<string, SheetFitEstimator.ViewFootprint> footprints, (double Width, double Height) sheet)
-        => laid.Where((view, index) => index != moving && HoldsTheStandardsPlace(view) && footprints.ContainsKey(view.Id))
+        => laid.Where((view, index) => index != moving && HoldsTheStandardsPlace(view) && view.Id != null
+                && footprints.ContainsKey(view.Id))
             .Select(view => BoxMm(view.NormalizedCenter!, footprints[view.Id], sheet));
 
     /// <summary>A view's box in sheet millimetres around its normalized centre.</summary>
