@@ -150,7 +150,7 @@ public static class DimensionCoverageExpectation
                 ? CountByType(snapshot, DiameterDimensionTypes)
                 : DiameterCallout.DistinctDiametersStated(
                     snapshot,
-                    index.Holes.Select(hole => hole.DiameterMm),
+                    index.Holes.Select(hole => hole.DiameterMm).Concat(ExternalDiameters(index)),
                     listedByATableMm ?? Array.Empty<double>()),
             "internal_section" => snapshot.Views.Count(view => DrawingViewKinds.IsSection(view.Type)),
             _ => throw new ArgumentOutOfRangeException(nameof(coverageClass), coverageClass,
