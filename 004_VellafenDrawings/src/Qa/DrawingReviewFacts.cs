@@ -107,7 +107,7 @@ public sealed class DrawingReviewFacts
     {
         ArgumentNullException.ThrowIfNull(snapshot);
         var dimensionsByView = snapshot.Dimensions
-            .GroupBy(d => d.OwnerView ?? "")
+            .GroupBy(d => d.OwnerView ?? "", StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
         var placements = IndexPlacements(structure);
 
