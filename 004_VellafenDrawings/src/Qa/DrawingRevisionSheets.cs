@@ -17,7 +17,7 @@ public static class DrawingRevisionSheets
     {
         ArgumentNullException.ThrowIfNull(outcome);
         // Markers that stand feed the revise list; info, unmeasured and unseen markers never do.
-        var followsNothing = outcome.Markers.Where(Stands).ToList();
+        var followsNothing = outcome.Markers.Where(marker => Stands(marker) && !marker.FollowsReference).ToList();
         // Markers that follow their reference are grouped with polish rules kept, and ride along
         // on every sheet except cancelled and failed.
         var standards = Grouped(
