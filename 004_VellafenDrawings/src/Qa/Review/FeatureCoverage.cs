@@ -306,9 +306,9 @@ public static class FeatureCoverage
         // A note that prints the diameter, or for a bend the radius.
         string printedRadius = Rounded(diameterMm / 2, SizeDecimals);
         by.AddRange(pack.All<PackNote>()
-            .Where(note => Regex.IsMatch(note.Printed, @"Ø\s*" + Regex.Escape(printedDiameter) + @"\b")
+            .Where(note => Regex.IsMatch(note.Printed, @"Ø\s*" + Regex.Escape(printedDiameter) + @"\b(?!\.\d*[1-9])")
                            || featureClass == "bend"
-                               && Regex.IsMatch(note.Printed, @"\bR\s*" + Regex.Escape(printedRadius) + @"\b"))
+                               && Regex.IsMatch(note.Printed, @"\bR\s*" + Regex.Escape(printedRadius) + @"\b(?!\.\d*[1-9])"))
             .Select(note => note.Id));
         return by;
     }
