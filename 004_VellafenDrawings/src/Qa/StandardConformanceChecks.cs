@@ -1060,7 +1060,9 @@ public static class StandardConformanceChecks
             return Unmeasured(checkId, $"the {subject} table on the sheet reports no column titles");
         }
 
-        HashSet<string> onTable = table.ColumnTitles.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> onTable = table.ColumnTitles
+            .Select(LayoutPolicyBuilder.SanitizeColumnTitle)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var missing = expected.Where(title => !onTable.Contains(title)).ToList();
 
         return Judged(
