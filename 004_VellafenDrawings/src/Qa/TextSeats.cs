@@ -66,7 +66,8 @@ internal static class TextSeats
         foreach (var seat in planning.Seats.Values.Where(seat =>
             seat.PastItsRow > 0 && ReadabilityRepairs.ListsGate(planning.ToRepair, "legibility.dimension_floats", seat.Dimension.View)))
         {
-            var item = Placed(planning, seat.Dimension.Id);
+            var item = planning.Field.Placed.FirstOrDefault(each =>
+                each.Id == seat.Dimension.Id && each.View == seat.Dimension.View);
             if (item is null) continue;
             var now = planning.Score(item);
             var why = $"its dimension line floated {Mm(seat.FreeRun)} mm out from what it measures";
