@@ -29,8 +29,10 @@ namespace Vellafen.Drawings.Reference
 
             int errors = 0, warnings = 0;
             IModelDoc2 drawingDoc = null;
+            bool wasOpen = false;
             try
             {
+                wasOpen = swApp.GetOpenDocumentByName(drawingPath) != null;
                 // Opening silently and read-only keeps the export from showing dialogs or changing
                 // the drawing file.
                 drawingDoc = swApp.OpenDoc6(
@@ -54,7 +56,7 @@ namespace Vellafen.Drawings.Reference
             {
                 // The document is closed and released only when this overload opened it, so the
                 // other overload leaves a caller's document open.
-                if (drawingDoc != null)
+                if (drawingDoc != null && !wasOpen)
                 {
                     // Close and release each swallow their own failure so a release still runs
                     // when the close throws.
