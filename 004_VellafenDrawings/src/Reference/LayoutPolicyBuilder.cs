@@ -1005,7 +1005,9 @@ public static class LayoutPolicyBuilder
             var all = group.ToList();
             var dominantZone = all.Where(m => !string.IsNullOrEmpty(m.Zone))
                 .GroupBy(m => m.Zone).OrderByDescending(z => z.Count()).FirstOrDefault();
-            var inDominantZone = dominantZone?.Count() ?? 0;
+            var inDominantZone = dominantZone is null
+                ? 0
+                : list.Count(p => (p.Views ?? []).Any(v => v.Role == group.Key && v.Zone == dominantZone.Key));
 
             results.Add(new ViewLayoutRule
             {

@@ -63,4 +63,19 @@ public class StandardFromReferencesTests
         Assert.Null(rebuilt.Common.ScalePolicy);
         Assert.Same(rebuilt, builder.FromWhatItHolds(rebuilt));
     }
+
+    [Fact]
+    public void Sections_that_stand_in_one_reference_of_two_are_learned_as_variable()
+    {
+        static ViewLayoutRule View(string role, string zone) => new() { Role = role, Zone = zone };
+        var sectioned = Bracket("aa", "1:2");
+        sectioned.Layout = new LayoutPolicy { Views = [View("front", "middle_left"), View("section", "middle_right"), View("section", "middle_right"), View("section", "middle_right")] };
+        var plain = Bracket("bb", "1:2");
+        plain.Layout = new LayoutPolicy { Views = [View("front", "middle_left")] };
+
+        var standard = new StandardBuilder().Build("org", "std", 0, [sectioned, plain]);
+
+        var section = standard.Common.LayoutPolicy!.Views.Single(view => view.Role == "section");
+        Assert.Equal(("Variable", 0.5), (section.Variability, section.Confidence));
+    }
 }
