@@ -21,13 +21,13 @@ internal static class MultiJogLeaderGeometry
     // GetLineAtIndex returns (startX, startY, startZ, endX, endY, endZ, length).
     private const int LineValues = 7;
     /// <summary>
-    /// Indexes into the seven values GetLineAtIndex returns; Z at 3 and 6 and length at 6 are
+    /// Indexes into the seven values GetLineAtIndex returns; Z at 2 and 5 and length at 6 are
     /// skipped, so only the in-sheet X/Y endpoints are kept.
     /// </summary>
-    private const int StartXAt = 1;
-    private const int StartYAt = 2;
-    private const int EndXAt = 4;
-    private const int EndYAt = 5;
+    private const int StartXAt = 0;
+    private const int StartYAt = 1;
+    private const int EndXAt = 3;
+    private const int EndYAt = 4;
 
     public static ComRead<List<MultiJogLeaderInfo>> Of(IAnnotation annotation)
     {
@@ -87,8 +87,8 @@ internal static class MultiJogLeaderGeometry
 
     private static DisplayLine? Line(double[]? values)
     {
-        // A short array counts as unread; indexing it would throw for the end coordinates at 4 and
-        // 5.
+        // A short array counts as unread; indexing it would throw for the end coordinates at 3 and
+        // 4.
         if (values is null || values.Length < LineValues) return null;
         return new DisplayLine(values[StartXAt], values[StartYAt], values[EndXAt], values[EndYAt]);
     }
