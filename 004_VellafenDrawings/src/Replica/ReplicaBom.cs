@@ -109,7 +109,7 @@ internal static class ReplicaBom
     private static BomTableShape ShapeOf(DdmTable reference, DdmBom bom) => new(
         BomTableShape.ParseBomType(bom.Type, swBomType_e.swBomType_TopLevelOnly),
         BomNumberingKinds.Canonical(bom.Numbering) == "flat"
-            ? swNumberingType_e.swNumberingType_Detailed : swNumberingType_e.swNumberingType_Flat,
+            ? swNumberingType_e.swNumberingType_Flat : swNumberingType_e.swNumberingType_Detailed,
         bom.DetailedCutList ?? false,
         BomColumnWant.Recorded(reference.ColumnTitles, reference.ColumnTypes, DdmTables.BoundProperties(reference)));
 
