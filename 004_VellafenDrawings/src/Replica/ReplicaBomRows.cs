@@ -210,12 +210,12 @@ internal static class ReplicaBomRows
     private static int BlockHead(IReadOnlyList<Row> rows, int index)
     {
         var own = rows.First(candidate => candidate.Index == index);
-        if (IsTop(own.Item))
+        if (!own.Item.Contains(ChildSeparator))
         {
             return index;
         }
 
-        // For "3.2" the parent is "3"; IsTop has ruled out a missing separator.
+        // For "3.2" the parent is "3"; the check above has ruled out a missing separator.
         var parent = own.Item[..own.Item.IndexOf(ChildSeparator)];
         // Only rows above this one count, and the closest such row wins.
         return rows.LastOrDefault(candidate => candidate.Index < index && candidate.Item == parent)?.Index ?? index;
@@ -260,8 +260,8 @@ internal static class ReplicaBomRows
         return renumbered;
     }
 
-    private static bool IsItemNumber(string? item) => item is { Length: > 0 }
-        && char.IsDigit(item.Trim()[0]);
+    private static bool IsItemNumber(string? item) => item?.Trim() is { Length: > 0 } trimmed
+        && char.IsDigit(trimmed[0]);
 
     private static bool IsTop(string? item) => item is { Length: > 0 } && !item.Contains(ChildSeparator);
 
