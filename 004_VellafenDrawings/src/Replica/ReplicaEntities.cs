@@ -1010,7 +1010,7 @@ internal static class ReplicaEntities
                 SamePosition(attachment.PointM, SketchGeometry.PointInModel(point)),
             "edge" when picked is IEdge edge => SameCurveEnds(attachment.CurveParams, CurveParams(edge)),
             "vertex" when picked is IVertex => SamePosition(attachment.PointM, PointOf(picked)),
-            _ => false,
+            _ => null,
         };
 
     /// <summary>Whether a picked face has the reference's owner and covers the picked place.</summary>
