@@ -101,7 +101,7 @@ public sealed record ReplicaIdentity
 	/// measured or is unchanged since.
 	/// </summary>
 	[JsonIgnore]
-	public bool IsCurrent => Lacks.Count == 0 && (Measure is not null || UnmeasuredModel is { IsCurrent: true });
+	public bool IsCurrent => Lacks is { Count: 0 } && (Measure is not null || UnmeasuredModel is { IsCurrent: true });
 
 	/// <summary>
 	/// The model a reference's views project, with the configuration they agree they used.
