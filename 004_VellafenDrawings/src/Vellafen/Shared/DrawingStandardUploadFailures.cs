@@ -127,7 +127,7 @@ public static class DrawingStandardUploadFailures
         FileTooLarge, UnsupportedType, NotSignedIn, NoAccess,
         RateLimited, ServerError, Network, FileMissing,
         TooManyStandards, TooManyReferences, QuotaExhausted,
-        LearnFailed, TemplateAlreadyShipped,
+        LearnFailed, LearnCut, LearnTimedOut, PdfTooLarge, TemplateAlreadyShipped,
         SolidWorksUnanswered,
         SolidWorksBusy, ReadUnfinished, SolidWorksOutOfGraphics,
         ModelNotTyped,
