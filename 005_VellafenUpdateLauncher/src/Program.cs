@@ -123,7 +123,7 @@ internal static class Program
         var previous = KeepACopyToRollBackTo(installedBundle);
 
         var removeCode = RunBundle(installedBundle, "/uninstall /quiet /norestart");
-        if (!IsInstallSuccess(removeCode) || InstalledBuild.ReadVersion(options.InstallDirectory) is not null)
+        if (InstalledBuild.ReadVersion(options.InstallDirectory) is not null)
         {
             // Removal never left the machine bare, so this is the safe failure:
             // the user still has their build and can try again.
@@ -926,13 +926,16 @@ internal static class Program
             Directory.CreateDirectory(directory);
         }
 
-        _log = new StreamWriter(path, append: true, System.Text.Encoding.UTF8) { AutoFlush = true };
+        _log = new StreamWriter(
+            new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite),
+            System.Text.Encoding.UTF8) { AutoFlush = true };
         return new LogDisposer();
     }
 
     private static void Log(string message)
     {
         var line = FormattableString.Invariant($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}");
+        _log?.BaseStream.Seek(0, SeekOrigin.End);
         _log?.WriteLine(line);
     }
 

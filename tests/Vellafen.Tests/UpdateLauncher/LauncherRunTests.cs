@@ -73,6 +73,20 @@ public class LauncherRunTests
     }
 
     [Fact]
+    public void A_replace_whose_uninstaller_fails_after_removing_the_add_in_still_installs_the_selected_build()
+    {
+        using var machine = new LauncherMachine();
+        machine.Install("1.5.0");
+        var installed = machine.Bundle("installed", installs: "1.5.0", exitCode: 1);
+        var selected = machine.Bundle("selected", installs: "1.3.0");
+
+        var (exit, _) = machine.Run(Replace(machine, installed, selected, "1.3.0"));
+
+        Assert.Equal(0, exit);
+        Assert.Equal("1.3.0.0", machine.Installed);
+    }
+
+    [Fact]
     public void A_replace_with_a_tampered_bundle_removes_nothing_and_exits_41()
     {
         using var machine = new LauncherMachine();
