@@ -112,7 +112,7 @@ internal sealed class SolidWorksExit
             // The flag is taken and cleared in one step, so a click from the view is acted on
             // once, and only if the current decision still offers ending; a click on an offer that
             // has since changed is dropped.
-            if (Interlocked.Exchange(ref _endRequested, 0) == 1 && EndsOnRequest(block.Action))
+            if (Interlocked.Exchange(ref _endRequested, 0) == 1 && EndsOnRequest(block.Action) && block.SameAs(shown))
             {
                 _log("The user chose to end " + block.Describe() + ".");
                 var allEnded = EndOnRequest(block);

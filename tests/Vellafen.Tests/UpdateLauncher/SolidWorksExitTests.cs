@@ -107,6 +107,21 @@ public class SolidWorksExitTests
     }
 
     [Fact]
+    public async Task An_end_the_user_agreed_to_is_dropped_when_the_offer_changes_before_it_is_carried_out()
+    {
+        var processes = new FakeProcesses();
+        processes.Add(7000, SolidWorksStarted, window: true, responding: false);
+        var view = new FakeView { ClickEnd = true, ClickOnce = true };
+        // A second window hangs between the click and the next look, so the offer now names it too.
+        view.Clicked = () => processes.Add(7001, SolidWorksStarted, window: true, responding: false);
+
+        var outcome = await Wait(processes, view, Quick with { HungBeforeEnding = TimeSpan.Zero });
+
+        Assert.False(outcome.Proceed);
+        Assert.Empty(processes.Ends);
+    }
+
+    [Fact]
     public void With_automatic_ending_turned_off_a_leftover_is_offered_to_the_user_instead()
     {
         var leftover = new SolidWorksInstance(
@@ -166,6 +181,12 @@ public class SolidWorksExitTests
         /// <summary>Whether the user presses "End it" whenever it is offered.</summary>
         public bool ClickEnd { get; init; }
 
+        /// <summary>Whether the user presses "End it" only the first time it is offered.</summary>
+        public bool ClickOnce { get; init; }
+
+        /// <summary>What happens on the machine right after the user pressed "End it".</summary>
+        public Action? Clicked { get; set; }
+
         public List<string> Asked { get; } = [];
 
         public void Wait(string stage, int percent) { }
@@ -173,8 +194,14 @@ public class SolidWorksExitTests
         public void Ask(string reason, string action, Action act)
         {
             Asked.Add(reason);
-            if (ClickEnd && action == Text.EndIt)
+            if (ClickEnd && action == Text.EndIt && !(ClickOnce && _clicks > 0))
+            {
+                _clicks++;
                 act();
+                Clicked?.Invoke();
+            }
         }
+
+        private int _clicks;
     }
 }
