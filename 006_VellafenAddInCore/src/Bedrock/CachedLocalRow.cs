@@ -96,7 +96,7 @@ internal static class LocalRowStore
 				return CachedLocalRow.Empty;
 			var grant = LocalModelWire.Read(root[GrantKey]);
 			// A rounds value that is not a number, or one out of long range, throws
-			// FormatException or InvalidOperationException; only the former is caught here.
+			// FormatException or InvalidOperationException; both are caught here.
 			var rounds = root[RoundsKey] is JsonValue roundsNode ? roundsNode.GetValue<long>() : 0L;
 			var receipt = (root[ReceiptKey] as JsonValue)?.GetValue<string>();
 			// A missing or non-array "queued" reads as no reports, and non-object entries inside
@@ -109,7 +109,7 @@ internal static class LocalRowStore
 				queued.OfType<JsonObject>().Select(report => report.DeepClone().AsObject()).ToArray(),
 				(root[OwnerKey] as JsonValue)?.GetValue<string>());
 		}
-		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or FormatException)
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or FormatException or InvalidOperationException)
 		{
 			Logger.Warn($"LocalRowStore: the cached local row could not be read ({ex.Message}).");
 			return CachedLocalRow.Empty;

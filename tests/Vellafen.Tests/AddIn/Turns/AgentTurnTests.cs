@@ -177,6 +177,18 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
     }
 
     [Fact]
+    public void Forgetting_the_local_row_reads_a_cached_row_whose_rounds_is_text_as_empty()
+    {
+        var cached = VellafenFolders.Current.Roaming("local-model.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(cached)!);
+        File.WriteAllText(cached, "{\"rounds\":\"3\",\"queued\":[]}");
+
+        IssuedLocalRows.Forget();
+
+        Assert.False(File.Exists(cached));
+    }
+
+    [Fact]
     public async Task Generate_macro_on_an_agent_plan_runs_the_tools_the_model_asks_for_against_the_open_part()
     {
         var first = await Send("generate-macro", new JObject { ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent" });
