@@ -186,7 +186,7 @@ public sealed class LocalTurnTransport : IModelTurnClient, IDisposable
         }
 
         var json = body.ToJsonString();
-        Logger.Info($"[LocalTurn] {grant.ModelId} streaming={streaming} bodyChars={json.Length} tools={request.Tools?.Specs.Count ?? 0}");
+        Logger.Info($"[LocalTurn] {grant.ModelId} streaming={streaming} bodyChars={json.Length} tools={request.Tools?.Specs?.Count ?? 0}");
         var post = new global::System.Net.Http.HttpRequestMessage(
             global::System.Net.Http.HttpMethod.Post,
             $"{grant.BaseUrl}/chat/completions")

@@ -140,7 +140,7 @@ public sealed class RemoteModelTurnClient : IModelTurnClient
         return "[ModelTurn] turn-stream shape" +
                " model=" + (request.ModelId ?? string.Empty) +
                $" messages={request.Messages?.Count ?? 0}" +
-               $" tools={request.Tools?.Specs.Count ?? 0}" +
+               $" tools={request.Tools?.Specs?.Count ?? 0}" +
                $" systemChars={systemChars}" +
                $" bodyChars={bodyChars}";
     }
