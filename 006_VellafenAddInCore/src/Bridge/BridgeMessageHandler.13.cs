@@ -256,7 +256,7 @@ namespace Vellafen.AddIn.Core.Bridge
                     // A checkpoint taken at the ASSEMBLY level names no owning configuration, so the part
                     // save-back below could not put the model back after a revert. Attribute it to the part
                     // while the part is still the document we hold.
-                    var checkpointRoot = target.ParentDocument ?? targetDocument;
+                    var checkpointRoot = targetDocument;
                     // The run-wide checkpoint is created once per root and reused by later steps.
                     // The per-macro guard below is a separate, narrower snapshot.
                     RunCheckpointRegistry.EnsureCovers(checkpointRoot,
