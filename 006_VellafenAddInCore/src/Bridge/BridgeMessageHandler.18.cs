@@ -575,17 +575,17 @@ namespace Vellafen.AddIn.Core.Bridge
                 string? originalUserRequest,
                 int attempt)
             {
-                // The plan's values come first and the executed target only fills gaps. A null
-                // plan field therefore falls back to where the macro actually ran.
+                // The executed target's values come first and the plan only fills gaps. A null
+                // executed field therefore falls back to what the plan named.
                 return new VerificationRunInput
                 {
                     OriginalUserRequest = originalUserRequest ?? "",
                     PlanSummary = action?.ExecutionSummary,
                     MateValidationSummary = action?.MateValidationSummary,
-                    TargetScope = action?.TargetScope ?? target?.TargetScope,
-                    ComponentName = action?.ComponentName ?? target?.ComponentName,
-                    ComponentPid = action?.ComponentPid ?? target?.ComponentPid,
-                    ReferencedDocumentPath = action?.ReferencedDocumentPath ?? target?.ReferencedDocumentPath,
+                    TargetScope = target?.TargetScope ?? action?.TargetScope,
+                    ComponentName = target?.ComponentName ?? action?.ComponentName,
+                    ComponentPid = target?.ComponentPid ?? action?.ComponentPid,
+                    ReferencedDocumentPath = target?.ReferencedDocumentPath ?? action?.ReferencedDocumentPath,
                     MacroSucceeded = exec?.Success ?? false,
                     MacroErrorMessage = exec?.ErrorMessage,
                     LastMacroVbaCode = vba,
