@@ -30,9 +30,8 @@ internal sealed record PlannerPreflight(Task<string?>? CompanyRules, Task<string
     /// </summary>
     internal IEnumerable<Task> Pending()
     {
-        // CompanyRules is yielded even when null, so callers awaiting each task must allow for
-        // that.
-        yield return CompanyRules;
+        // CompanyRules is skipped when null, just as DocumentContext is.
+        if (CompanyRules != null) yield return CompanyRules;
         if (DocumentContext != null) yield return DocumentContext;
     }
 }
