@@ -156,16 +156,16 @@ namespace Vellafen.AddIn.Core.Drawings
             var drawingPath = target.Path;
             var file = Path.GetFileName(drawingPath);
             var saved = writer.PutBack(target, copyPath);
-            // A null result from the writer is treated as a success and goes on to reopen.
-            if (saved != null && !saved.Saved)
+            // A null result from the writer is treated as a failed replace, like an unsaved one.
+            if (saved == null || !saved.Saved)
             {
                 // On a failed replace the drawing is reopened from its unchanged file, so the user
                 // is not left with it closed.
                 var failure = Open(swApp, drawingPath);
                 return new DrawingPutBack.NotReplaced(failure != null
-                    ? $"the copy could not replace '{file}' ({saved.Reason}) and the drawing did not reopen ({failure.Describe()}); "
+                    ? $"the copy could not replace '{file}' ({saved?.Reason}) and the drawing did not reopen ({failure.Describe()}); "
                       + $"it is unchanged on disk, so open it from {Path.GetDirectoryName(drawingPath)}"
-                    : $"the copy could not replace '{file}' ({saved.Reason}), so the drawing reopened as it was last saved");
+                    : $"the copy could not replace '{file}' ({saved?.Reason}), so the drawing reopened as it was last saved");
             }
 
             try
