@@ -80,7 +80,7 @@ public static class DrawingHostCall
         // behind it would queue work that cannot start, so refuse first.
         var held = SolidWorksComHealth.Unanswered(solidWorksThread, NextStepNotStarted);
         if (held != null)
-            throw new SolidWorksUnansweredException(held);
+            throw SolidWorksUnansweredException.NotStarted(held);
 
         // Checked before entering the guard, so a refusal here leaves no operation open.
         solidWorksThread.Headroom.Require(NextStep);
