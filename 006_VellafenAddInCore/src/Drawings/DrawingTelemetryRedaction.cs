@@ -98,6 +98,14 @@ namespace Vellafen.AddIn.Core.Drawings
                     : ScrubString(text);
             }
 
+            // An array under a listed name has its string elements redacted whole as well.
+            if (value is JArray items && CustomerText.Contains(name))
+            {
+                for (var i = 0; i < items.Count; i++)
+                    items[i] = ScrubProperty(name, items[i]) ?? JValue.CreateNull();
+                return items;
+            }
+
             // Non-string values recurse, so customer-text names nested inside objects or arrays
             // are still caught.
             return ScrubNode(value) ?? JValue.CreateNull();
