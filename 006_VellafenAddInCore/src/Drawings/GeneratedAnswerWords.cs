@@ -18,6 +18,10 @@ internal static class GeneratedAnswerWords
     private static readonly HashSet<string> SheetFacts =
         new(new[] { "sheet_format", "paper", "projection", "scale" }, StringComparer.Ordinal);
 
+    /// <summary>The facts that Taken words itself.</summary>
+    private static readonly HashSet<string> TakenFacts =
+        new(new[] { "sheet_format", "paper", "projection", "scale", "views", "arrangement", "text_style", "date_format", "tables" }, StringComparer.Ordinal);
+
     /// <summary>Whether the fact describes the sheet itself.</summary>
     public static bool DescribesTheSheet(DrawnFact fact) => SheetFacts.Contains(fact.Code);
 
@@ -98,7 +102,8 @@ internal static class GeneratedAnswerWords
         "scale_raised" => ScaleRaised(fact),
         "scale_raised_to_fill" => ScaleRaised(fact) + "; " + fact.Value + " is the largest standard scale that fits the sheet",
         "date_order" => DateOrderChosen(fact),
-        _ => Capitalized(Taken(fact)),   // text and table styles carry their ready sentence
+        _ when TakenFacts.Contains(fact.Code) => Capitalized(Taken(fact)),
+        _ => Capitalized(fact.Value ?? fact.Code),   // text and table styles carry their ready sentence
     };
 
     /// <summary>The date order that was chosen, and what it was chosen by.</summary>
