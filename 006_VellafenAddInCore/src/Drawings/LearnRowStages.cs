@@ -90,7 +90,7 @@ internal sealed class LearnRowStages
     private async Task AfterEveryStageAsync(Func<Task> outcome)
     {
         // Reads the queue under the lock once; a step told after this point is not waited for.
-        await Told.ConfigureAwait(false);
+        await Told.ContinueWith(_ => { }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default).ConfigureAwait(false);
         await outcome().ConfigureAwait(false);
     }
 }
