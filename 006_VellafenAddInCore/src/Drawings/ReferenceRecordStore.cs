@@ -164,7 +164,7 @@ internal sealed class ReferenceRecordStore
         Func<ListedArtifact, bool> eligible, Func<ListedArtifact, bool> likeliest, Func<string, T?> read, CancellationToken ct) where T : class
     {
         // This computer's own copy before any download.
-        foreach (var artifact in listed.Where(eligible).OrderBy(artifact => likeliest(artifact) ? 0 : 1).Take(30))
+        foreach (var artifact in listed.Where(eligible).OrderBy(artifact => likeliest(artifact) ? 0 : 1))
         {
             var path = _cache.Find(artifact.Fingerprint, artifact.FileName)
                 ?? await DownloadAsync(standardId, artifact, ct).ConfigureAwait(false);
