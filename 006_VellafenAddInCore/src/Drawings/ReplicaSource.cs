@@ -113,9 +113,19 @@ internal sealed class ReplicaSources
         return ReplicaCandidates.ChatFirst(inChat, active, chatHolds.ToReadOnlySet());
     }
 
-    /// <summary>The model's own drawing, resolved once per model and kept.</summary>
-    private Task<StoredReplica?> OwnDrawingAsync(string modelPath, CancellationToken ct) =>
-        _ownDrawings.GetOrAdd(modelPath, model => StoredWhereItIsAsync(model, ct));
+    /// <summary>The model's own drawing, resolved once per model and kept unless the lookup
+    /// failed or was cancelled.</summary>
+    private Task<StoredReplica?> OwnDrawingAsync(string modelPath, CancellationToken ct)
+    {
+        var task = _ownDrawings.GetOrAdd(modelPath, model => StoredWhereItIsAsync(model, ct));
+        if (task.IsFaulted || task.IsCanceled)
+        {
+            _ownDrawings.TryRemove(new KeyValuePair<string, Task<StoredReplica?>>(modelPath, task));
+            task = _ownDrawings.GetOrAdd(modelPath, model => StoredWhereItIsAsync(model, ct));
+        }
+
+        return task;
+    }
 
     private async Task<StoredReplica?> StoredWhereItIsAsync(string modelPath, CancellationToken ct)
     {
