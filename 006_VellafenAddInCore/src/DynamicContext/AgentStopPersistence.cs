@@ -20,9 +20,9 @@ namespace Vellafen.AddIn.Core.DynamicContext
         /// </summary>
         public static bool ShouldPersistPartialTurn(bool persistHistory, int messageCount, int turnStartMessageCount)
         {
-            // Equal counts pass, so a turn is persisted even when nothing was appended after its
+            // Equal counts fail, so a turn is persisted only when something was appended after its
             // start.
-            return persistHistory && messageCount >= turnStartMessageCount;
+            return persistHistory && messageCount > turnStartMessageCount;
         }
 
         /// <summary>

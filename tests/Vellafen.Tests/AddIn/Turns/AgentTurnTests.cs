@@ -9,6 +9,7 @@ using Vellafen.AddIn.Core;
 using Vellafen.AddIn.Core.Auth;
 using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Bridge;
+using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Governance;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.AddIn.Utils;
@@ -186,6 +187,15 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
         IssuedLocalRows.Forget();
 
         Assert.False(File.Exists(cached));
+    }
+
+    [Fact]
+    public void A_stop_before_the_turns_request_reached_the_history_persists_no_turn()
+    {
+        // The runner's turn start is the history's count before the request goes in; a stop that leaves it unchanged
+        // appended nothing.
+        Assert.False(AgentStopPersistence.ShouldPersistPartialTurn(persistHistory: true, messageCount: 4, turnStartMessageCount: 4));
+        Assert.True(AgentStopPersistence.ShouldPersistPartialTurn(persistHistory: true, messageCount: 5, turnStartMessageCount: 4));
     }
 
     [Fact]
