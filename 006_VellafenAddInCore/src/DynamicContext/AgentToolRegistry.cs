@@ -595,7 +595,7 @@ public static class AgentToolRegistry
 	/// <summary>Whether <paramref name="name"/> can change the model, the selection, or the
 	/// active document.</summary>
 	public static bool CanChangeModelState(string name) =>
-		RequiresMutationAuthorization(name) || RequiresReentrancyGuard(name);
+		RequiresMutationAuthorization(name) || RequiresReentrancyGuard(name) || ViewportSelectionTools.Contains(name);
 
 	/// <summary>
 	/// Every derived set uses OrdinalIgnoreCase so that membership checks agree with Find.
