@@ -563,11 +563,10 @@ internal static class AnswerClaimReader
             return true;
         }
 
-        // A run that starts with an ASCII letter is not retreated.
-        if (char.IsAsciiLetter(text[at]))
+        // A run that starts with an ASCII letter and holds no kana is not retreated.
+        if (char.IsAsciiLetter(text[at]) && !text[at..end].Any(IsGrammaticalTail))
         {
-            // The retreat is for runs that start with a symbol such as the micro sign; "mmの" has
-            // no retreat here.
+            // Without kana in the run there is no symbol to retreat to.
             return false;
         }
 
