@@ -394,9 +394,10 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     Logger.Info("[Agent] tool " + call.Name + ": the user stopped the run while this call was in flight; revoked.");
                     call.Settle(StoppedWhileThisToolWasRunningJson,
                         ToolCallStage.Failed, new ToolFailure("STOPPED_MID_CALL"));
-                    // Only the calls after this one are filled, because this call has just been
-                    // settled as stopped mid-call.
-                    batch.FillUnresolvedFrom(call.Index + 1, StoppedBeforeThisToolRanJson, "STOPPED_BY_USER");
+                    // Every unsettled call from the start of the batch is filled, because the
+                    // dispatch order can differ from index order. This call has just been settled
+                    // as stopped mid-call and keeps that result.
+                    batch.FillUnresolvedFrom(0, StoppedBeforeThisToolRanJson, "STOPPED_BY_USER");
                     return false;
 
                 // The in-flight COM call is revoked before rethrowing. Revoking keeps its work
