@@ -873,6 +873,12 @@ namespace Vellafen.AddIn.Core.DynamicContext
 				}
 			}
 
+			// The last tool call's arguments have finished arriving once the stream has ended whole.
+			if (!truncationSalvaged && currentToolBlockIndex is { } last && toolBlocks.TryGetValue(last, out var lastBlock))
+			{
+				Relay(observer, o => o.ToolCallWritten(lastBlock.id, lastBlock.name, lastBlock.input.ToString()), "a tool call's arguments");
+			}
+
 			// A salvage that kept nothing at all is just a failed round; let the caller's retry path handle it rather than fabricating an empty "success".
 			if (truncationSalvaged && indexToText.Count == 0 && indexToReasoning.Count == 0 && toolBlocks.Count == 0)
 			{
