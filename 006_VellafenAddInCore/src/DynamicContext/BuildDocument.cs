@@ -281,7 +281,9 @@ public sealed class BuildDocuments
     public bool Contains(DocHandle? handle)
     {
         return handle is not null && Snapshot.Any(
-            entry => entry.NamesTheSameDocumentAs(new BuildDocument(handle.FilePath, handle.DisplayName)));
+            entry => entry.NamesTheSameDocumentAs(new BuildDocument(
+                string.IsNullOrWhiteSpace(handle.FilePath) ? null : handle.FilePath.Trim(),
+                string.IsNullOrWhiteSpace(handle.DisplayName) ? null : handle.DisplayName.Trim())));
     }
 
     /// <summary>
