@@ -351,9 +351,9 @@ internal static class ComponentClearanceProbe
                 }
                 catch
                 {
-                    // One unmeasurable body pair must not discard the verdict for the
-                    // assembly's other body pairs.
-                    continue;
+                    // One unmeasurable body pair leaves the whole component pair unmeasured,
+                    // since the skipped body pair could hold the smallest gap.
+                    return default;
                 }
 
                 // Only finite, non-negative distances count; closest points are kept only for the
@@ -400,6 +400,7 @@ internal static class ComponentClearanceProbe
         }
         catch
         {
+            return Array.Empty<IBody2>();
         }
 
         return copies;
