@@ -32,7 +32,7 @@ internal static class ComponentIdentityReads
 		{
 			isFixed = comp.IsFixed();
 		}
-		catch (System.Exception ex)
+		catch (global::System.Exception ex)
 		{
 			Logger.Debug($"[Probe] IsFixed failed: {ex.Message}");
 		}
