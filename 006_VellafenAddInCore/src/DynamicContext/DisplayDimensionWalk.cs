@@ -41,11 +41,12 @@ internal static class DisplayDimensionWalk
             // Member zero is always the top-level feature, so sub-features never put a whole
             // feature in scope.
             bool featureInScope = featureScope is null || Names(members[0], featureScope);
-            foreach (var entry in Attributed(members, yielded))
+            foreach (var entry in Attributed(members, new HashSet<string>(StringComparer.OrdinalIgnoreCase)))
             {
                 // Outside the scoped feature, entries are still let through when their owner
                 // segment names the scope.
-                if (featureInScope || entry.OwnerName.Equals(featureScope, StringComparison.OrdinalIgnoreCase))
+                if ((featureInScope || entry.OwnerName.Equals(featureScope, StringComparison.OrdinalIgnoreCase))
+                    && yielded.Add(entry.SelectionName))
                 {
                     yield return entry;
                 }
