@@ -72,10 +72,10 @@ internal readonly record struct DocumentCloseReadback(
       // The first case-insensitive match decides the result, so a duplicate entry for the same
       // path is never examined.
       if (string.Equals(name, closedAs, StringComparison.OrdinalIgnoreCase)) {
-        // A match never yields StillOpen here: a document still held resolves to Closed when it
-        // has no window, otherwise to LoadedAsReference.
+        // A document still held resolves to LoadedAsReference when it has no window, otherwise
+        // to StillOpen.
         return new DocumentCloseReadback(
-          HasNoWindow(open) ? DocumentCloseOutcome.Closed : DocumentCloseOutcome.LoadedAsReference,
+          HasNoWindow(open) ? DocumentCloseOutcome.LoadedAsReference : DocumentCloseOutcome.StillOpen,
           "");
       }
     }
@@ -104,7 +104,7 @@ internal readonly record struct DocumentCloseReadback(
     } catch (Exception ex) {
       Logger.Debug($"[Probe] close_document readback: Visible failed ({ex.Message})");
       // An unreadable Visible is treated as having a window, so the match is reported as
-      // LoadedAsReference rather than Closed.
+      // StillOpen rather than LoadedAsReference.
       return false;
     }
   }
