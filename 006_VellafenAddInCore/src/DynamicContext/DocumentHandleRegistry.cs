@@ -71,7 +71,9 @@ internal sealed class DocumentHandleRegistry
             {
                 var path = pair.Value.FilePath;
                 var match = string.Equals(pair.Value.DisplayName, fileName, StringComparison.OrdinalIgnoreCase)
-                    || path is { Length: > 0 } && path.EndsWith(fileName, StringComparison.OrdinalIgnoreCase);
+                    || path is { Length: > 0 } && path.Length > fileName.Length
+                        && path.EndsWith(fileName, StringComparison.OrdinalIgnoreCase)
+                        && path[path.Length - fileName.Length - 1] is '\\' or '/';
                 if (match) return Remove(pair.Key);
             }
             return null;
