@@ -92,7 +92,7 @@ internal sealed class EndTurnPass
         // Only one correction enters the generator, with the collected findings appended to it.
         return bought.Count == 0
             ? null
-            : gate.Correct(OneMessage(bought.Values.Single().Message));
+            : gate.Correct(OneMessage(string.Join("\n\n", bought.Values.Select(static result => result.Message))));
     }
 
     /// <summary>The turn is decided; what this turn said still has to be seen, and logged.</summary>
