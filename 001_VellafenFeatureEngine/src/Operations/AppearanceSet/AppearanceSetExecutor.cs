@@ -258,7 +258,7 @@ public sealed class AppearanceSetExecutor : FeatureOperatorBase<AppearanceSetSpe
         {
             // Each body is read, overlaid and written on its own, so bodies with different
             // starting colours keep their own untouched channels.
-            var before = ReadBodyOrPartValues(body, doc);
+            var before = ReadBodyValues(body, doc);
             var vals = (double[])before.Clone();
 
             if (spec.RNorm is { } r) vals[IdxR] = r;
@@ -325,29 +325,19 @@ public sealed class AppearanceSetExecutor : FeatureOperatorBase<AppearanceSetSpe
         catch { return string.Empty; }
     }
 
-    private static double[] ReadBodyValues(IBody2 body)
+    // A body without its own appearance shows the part's, so when a part is given its values are
+    // the starting point.
+    private static double[] ReadBodyValues(IBody2 body, IModelDoc2? part = null)
     {
         try
         {
-            // A short or non-double array is replaced wholesale by defaults instead of padded,
+            // A short or non-double array is replaced wholesale instead of padded,
             // unlike the document read.
             if (body.MaterialPropertyValues2 is double[] v && v.Length >= 9)
                 return v;
         }
         catch { /* fall through */ }
-        return (double[])SwDefaults.Clone();
-    }
-
-    // A body without its own appearance shows the part's, so the part's values are its starting point.
-    private static double[] ReadBodyOrPartValues(IBody2 body, IModelDoc2 doc)
-    {
-        try
-        {
-            if (body.MaterialPropertyValues2 is double[] v && v.Length >= 9)
-                return v;
-        }
-        catch { /* fall through to the part */ }
-        return ReadCurrentValues(doc, null);
+        return part is null ? (double[])SwDefaults.Clone() : ReadCurrentValues(part, null);
     }
 
     /// <summary>
