@@ -40,14 +40,6 @@ public static class MateEntitySupply
     private static MateEntitySupplyResult FromPids(
         IModelDoc2 doc, IReadOnlyList<string> pids, MateTypeDefinition definition, bool limited)
     {
-        if (pids.Count != definition.EntityCountWhen(limited))
-        {
-            return Failed(OperationResult.PreconditionFailed(
-                $"add_mate ({definition.WireName}) needs {definition.EntityCountWhen(limited)} " +
-                    $"entities and {pids.Count} entityPids were given.",
-                $"Pass entityPids in this order: {definition.EntityOrderWhen(limited)}."));
-        }
-
         var entities = new List<object>(pids.Count);
         for (var i = 0; i < pids.Count; i++)
         {
