@@ -155,7 +155,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             => MeasurementPrecision.VolumeMm3FromCubicMeters(cubicMetres).ToString("0.###", CultureInfo.InvariantCulture);
 
         private static int? ReadInt(JsonElement owner, string name)
-            => owner.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : null;
+            => owner.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) ? number : null;
 
         private static double? ReadDouble(JsonElement owner, string name)
             => owner.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetDouble() : null;
