@@ -682,7 +682,8 @@ internal sealed class MessageCompactor
             using JsonDocument envelope = JsonDocument.Parse(json);
             // Results wrapped in an envelope are summarised from their "payload". Any other JSON
             // is summarised as a whole.
-            if (envelope.RootElement.TryGetProperty("payload", out JsonElement payload))
+            if (envelope.RootElement.ValueKind == JsonValueKind.Object
+                && envelope.RootElement.TryGetProperty("payload", out JsonElement payload))
             {
                 target = payload.GetRawText();
             }
@@ -696,6 +697,10 @@ internal sealed class MessageCompactor
         {
             using JsonDocument document = JsonDocument.Parse(target ?? json);
             JsonElement root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return SummariseProse(raw);
+            }
 
             var parts = new List<string>(8) { tag };
 
@@ -705,10 +710,11 @@ internal sealed class MessageCompactor
             {
                 parts.Add($"changed={batch.Changed} unchanged={batch.LeftUnchanged.Count} failed={batch.Failed}");
             }
-            else if (root.TryGetProperty("success", out JsonElement success))
+            else if (root.TryGetProperty("success", out JsonElement success)
+                && (success.ValueKind == JsonValueKind.True || success.ValueKind == JsonValueKind.False))
             {
                 // GetBoolean throws InvalidOperationException, not JsonException, when "success"
-                // is not a boolean, so the catch below does not handle that case.
+                // is not a boolean, so only a boolean value is read here.
                 parts.Add(success.GetBoolean() ? "ok" : "fail");
             }
 
