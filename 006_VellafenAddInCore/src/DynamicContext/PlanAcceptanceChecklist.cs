@@ -295,6 +295,7 @@ public static class PlanAcceptanceChecklist
 
             if (facts.Evidence.HasVerifiableMutationSuccess
                 && !facts.Verification.IsVerifiedSuccess
+                && facts.Verification.State != VerificationState.VerificationPending
                 && !TerminalMutationIsUnverifiableByDesign(facts.Verification))
             {
                 blockers.Add(
