@@ -38,9 +38,6 @@ public static class PlanStepKind
     public static string TokenOf(PlanCapability kind) =>
         Declarable.FirstOrDefault(entry => entry.Kind == kind).Token;
 
-    private const PlanCapability NotFeatures = PlanCapability.MutatingFeature | PlanCapability.Part
-        | PlanCapability.Inspection | PlanCapability.Document;
-
     private const PlanCapability AssemblyWork = PlanCapability.Assembly | PlanCapability.Constraint;
 
     private const PlanCapability DocumentLevel = PlanCapability.MutatingFeature | PlanCapability.Document;
@@ -63,7 +60,7 @@ public static class PlanStepKind
         {
             PlanCapability.Assembly => (done & AssemblyWork) != 0
                 || ScopeOf(toolName) is ToolDocumentScope.AssemblyOnly
-                || (done & ~NotFeatures) == 0,
+                || (done & ~DocumentLevel) == 0,
             PlanCapability.Part => ScopeOf(toolName) is not ToolDocumentScope.AssemblyOnly,
             _ => PlanCapabilityVocabulary.Agree(kind, done)
         };
