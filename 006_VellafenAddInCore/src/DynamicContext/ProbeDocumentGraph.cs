@@ -516,7 +516,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             IEnumerable<string> all;
             try
             {
-                all = Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories);
+                all = Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories).ToList();
             }
             catch (Exception)
             {
