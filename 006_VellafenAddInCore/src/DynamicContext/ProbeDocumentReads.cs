@@ -363,9 +363,9 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 return ComponentEquationCensus.None;
 
             object[]? components;
-            // Passing true asks for top-level components only. Any failure or null answer yields
-            // an empty census that is not marked truncated.
-            try { components = assembly.GetComponents(true) as object[]; }
+            // Passing false asks for components at every level, so nested subassemblies are walked.
+            // Any failure or null answer yields an empty census that is not marked truncated.
+            try { components = assembly.GetComponents(false) as object[]; }
             catch { return ComponentEquationCensus.None; }
             if (components == null)
                 return ComponentEquationCensus.None;
