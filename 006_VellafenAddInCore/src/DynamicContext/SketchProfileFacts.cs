@@ -100,5 +100,9 @@ internal static class SketchProfileFacts
         {
             return (0, 0);
         }
+        catch (InvalidOperationException)
+        {
+            return (0, 0);
+        }
     }
 }
