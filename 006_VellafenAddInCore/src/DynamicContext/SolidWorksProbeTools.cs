@@ -313,6 +313,8 @@ namespace Vellafen.AddIn.Core.DynamicContext
             // Shares the rows' keys, so mass properties are read once per document and
             // configuration however many instances reference it.
             var geometryCache = new Dictionary<string, (double? MassG, double? VolumeMm3, double[]? BoundingBoxMm, string? Reason)>(StringComparer.OrdinalIgnoreCase);
+            // Keys whose material and geometry were read from a suppressed instance.
+            var suppressedSeeded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int unresolvedComponents = 0;
             int componentInstances = 0;
 
@@ -349,7 +351,9 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 // and configuration pair can run together into another pair's key.
                 string key = LiveDocumentResolver.NormalizeDocumentPath(path) + BomKeySeparator + configuration;
                 // Material, geometry, exclusion and envelope flags come from the first instance
-                // seen for a key; later instances only add to the counts and names.
+                // seen for a key, except that material and geometry read from a suppressed
+                // instance are read again from the first unsuppressed one; later instances
+                // otherwise only add to the counts and names.
                 if (!rowsByKey.TryGetValue(key, out BomRow? row))
                 {
                     row = new BomRow
@@ -374,6 +378,24 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     row.GeometryUnavailableReason = geometry.Reason;
 
                     rowsByKey[key] = row;
+                    if (suppressed)
+                    {
+                        suppressedSeeded.Add(key);
+                    }
+                }
+                else if (!suppressed && suppressedSeeded.Remove(key))
+                {
+                    var material = ComponentMaterialReader.Read(component);
+                    row.MaterialStatus = material.Status.ToString();
+                    row.Material = material.Name;
+                    row.MaterialUnavailableReason = material.Detail;
+
+                    geometryCache.Remove(key);
+                    var geometry = ReadBomGeometry(component, key, geometryCache);
+                    row.MassG = geometry.MassG;
+                    row.VolumeMm3 = geometry.VolumeMm3;
+                    row.BoundingBoxMm = geometry.BoundingBoxMm;
+                    row.GeometryUnavailableReason = geometry.Reason;
                 }
 
                 // At most 24 instance names are kept per row, to keep the reply small; the

@@ -13,6 +13,11 @@ using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Governance;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.AddIn.Utils;
+using Vellafen.FeatureEngine.Audit;
+using Vellafen.FeatureEngine.Context;
+using Vellafen.FeatureEngine.Dispatch;
+using Vellafen.FeatureEngine.Operations.BossExtrude;
+using Vellafen.FeatureEngine.Operations.SketchCreate;
 using Vellafen.Shared;
 using VellafenCloud;
 using Xunit;
@@ -267,6 +272,30 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
         await Send("select-concept", new JObject { ["requestId"] = id, ["conceptId"] = "no-such-concept" });
 
         Assert.Contains(_page.Sent(id), e => e.Type == "chat-response" && (string?)e.Payload["code"] == "concepts.stale");
+    }
+
+    [Fact]
+    public async Task A_bom_whose_first_instance_of_a_part_is_suppressed_states_the_mass_of_the_loaded_ones()
+    {
+        var tools = new FeatureDispatcher(_app, new CompositeAuditSink(), new INativeFeatureTool[] { SketchCreateFeatureTool.Instance, BossExtrudeFeatureTool.Instance });
+        // The part is built outside any run: a run of an earlier test may have left its document pinned.
+        RunDocumentBinding.Clear();
+        tools.Dispatch("create_sketch", SketchInput, "sketch");
+        tools.Dispatch("create_boss_extrude", "{\"sketchName\":\"" + FirstFeatureOfType("ProfileFeature")!.Name + "\",\"depthMm\":10}", "boss");
+        var errors = 0;
+        var warnings = 0;
+        _part.Save3(1, ref errors, ref warnings);
+        var assemblyPath = Path.Combine(_cloud.DataDir, Guid.NewGuid().ToString("N") + ".SLDASM");
+        File.WriteAllText(assemblyPath, "");
+        var assembly = (IAssemblyDoc)((ISldWorks)_app).OpenDoc6(assemblyPath, 2, 0, "", ref errors, ref warnings);
+        ((ISldWorks)_app).ActivateDoc3(((IModelDoc2)assembly).GetTitle(), false, 0, ref errors);
+        assembly.AddComponent5(_part.GetPathName(), 0, "", false, "", 0, 0, 0).SetSuppression2(0);
+        assembly.AddComponent5(_part.GetPathName(), 0, "", false, "", 0, 0, 0);
+
+        var id = await Send("chat-message", new JObject { ["text"] = "tool: get_bom {}", ["mode"] = "ask" });
+
+        // 40 x 20 x 10 mm at the stand-in's 1000 kg/m³ is 8 g, from the one loaded instance.
+        Assert.Contains("\"totalMassG\":8,", (string?)_page.Sent(id).Last(e => e.Type == "chat-response").Payload["text"]);
     }
 
     private const string SketchInput =
