@@ -122,10 +122,10 @@ public static class ToolActivities
     public static readonly ToolActivity ModelBaseline = Read("modelBaseline");
     public static readonly ToolActivity BaselineComparison = Read("baselineComparison");
     /// <summary>
-    /// Opening a document is classed as a read here, while opening a component or activating one is
+    /// Opening a document is classed as a write here, as opening a component or activating one is
     /// a write.
     /// </summary>
-    public static readonly ToolActivity OpenDocument = Read("openDocument");
+    public static readonly ToolActivity OpenDocument = Write("openDocument");
     /// <summary>
     /// View changes only alter the display, so they stay reads.
     /// </summary>
