@@ -91,7 +91,7 @@ public sealed partial class CloudServer
             call.Reply(new JsonObject
             {
                 ["error"] = "plan_forbidden",
-                ["failure"] = "plan_forbidden",
+                ["failure"] = "unauthorized",
                 ["message"] = "The " + plan + " plan does not include the " + mode + " mode.",
             }, 403);
             return false;

@@ -43,7 +43,7 @@ internal static class TransportFailure
         // A handler's refusal is already an answer; rewording it as "disconnected" would
         // turn a deliberate 403 into the opposite of what it says.
         CredentialUnavailableException credentials => new(credentials.HostCode, credentials.Message),
-        UpstreamStatusException upstream => upstream.IsPermanent && upstream.Failure == "unknown"
+        UpstreamStatusException upstream => upstream.IsPermanent && upstream.Failure == "unauthorized"
             // The API still rejects the SignIn token as unauthorized after keychain refreshes;
             // that should break the pipe, not masquerade as a mere mistyped `/login`.
             ? RefusalForARejection(upstream.GatewayError)
