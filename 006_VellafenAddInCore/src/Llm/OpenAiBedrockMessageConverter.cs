@@ -221,6 +221,8 @@ public static class OpenAiBedrockMessageConverter
         {
             try
             {
+                if (!string.IsNullOrEmpty(sub.Text))
+                    return sub.Text;
                 // A sub-block with no Json gives "{}" through DocumentToJsonNode's null case, so
                 // the loop stops there.
                 var node = DocumentToJsonNode(sub.Json);

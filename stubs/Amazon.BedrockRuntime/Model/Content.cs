@@ -55,6 +55,7 @@ public class ToolResultBlock
 
 public class ToolResultContentBlock
 {
+    public string? Text { get; set; }
     public Document Json { get; set; }
 }
 
