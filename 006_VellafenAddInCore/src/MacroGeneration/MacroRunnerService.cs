@@ -647,6 +647,16 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                 }
                 
                 var content = File.ReadAllText(macroPath);
+                // A Main procedure is the entry point even when helpers are declared before it.
+                var mainMatch = System.Text.RegularExpressions.Regex.Match(
+                    content,
+                    @"\b(?:Sub|Function)\s+(Main)\s*\(",
+                    System.Text.RegularExpressions.RegexOptions.IgnoreCase
+                );
+                if (mainMatch.Success)
+                {
+                    return mainMatch.Groups[1].Value;
+                }
                 // Match Sub/Function name pattern: Sub ProcedureName() or Function ProcedureName()
                 var subMatch = System.Text.RegularExpressions.Regex.Match(
                     content, 
