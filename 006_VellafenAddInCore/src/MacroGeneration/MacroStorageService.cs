@@ -209,7 +209,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
         /// <para>
         /// File format: plain Standard Module only VBA script (no class modules, no forms, no VERSION banner).
         /// Unless the code still defines Sub Main, a wrapper Sub Main is placed in front of it that
-        /// calls the first procedure and writes any run-time error to a sidecar file.
+        /// calls the renamed Main (else the first procedure) and writes any run-time error to a sidecar file.
         /// </para>
         /// </remarks>
         private MacroSaveResult SaveGeneratedMacroAsSwb(string vbaCode, string? macroName = null)
@@ -249,7 +249,10 @@ namespace Vellafen.AddIn.Core.MacroGeneration
 
             // If the code still defines Sub Main, the wrapper is left out, since it
             // would declare a second Main.
-            var wrapper = BuildSwbWrapperModule(ExtractFirstProcedureNameFromCode(normalized), errorMarkerPath);
+            var procToCall = Regex.IsMatch(normalized, @"\bSub\s+VellafenMacroBody\s*\(\s*\)", RegexOptions.IgnoreCase)
+                ? "VellafenMacroBody"
+                : ExtractFirstProcedureNameFromCode(normalized);
+            var wrapper = BuildSwbWrapperModule(procToCall, errorMarkerPath);
             // Step 2 of the normalisation already renamed every line-start Sub Main to
             // VellafenMacroBody, so this only matches a Main that the rename did not reach. When it
             // matches, the wrapper is left out so the module does not declare Main twice.
@@ -599,6 +602,8 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                 return false;
             }
 
+            dynamic? components = null;
+            dynamic? comp = null;
             try
             {
                 // Resolve the VBA automation object exposed by the host.
@@ -650,7 +655,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                 }
 
                 // VBComponents: VBA modules in current project
-                dynamic components = vbproj.VBComponents;
+                components = vbproj.VBComponents;
                 if (components == null)
                 {
                     diagnostics = "VBProject.VBComponents is null; cannot inject code.";
@@ -658,7 +663,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                 }
 
                 // Add Standard Module (type 1)
-                dynamic comp = components.Add(StandardVbaModule);
+                comp = components.Add(StandardVbaModule);
                 dynamic codeMod = comp.CodeModule;
 
                 // Wrap in a callable procedure when the input is a bare script.
@@ -713,6 +718,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                 {
                     diagnostics = "Failed to SaveAs VBA project as .swp via automation (SaveAs/SaveCopyAs not available).";
                     swpPath = null;
+                    RemoveAddedComponent(components, comp);
                     return false;
                 }
 
@@ -722,7 +728,25 @@ namespace Vellafen.AddIn.Core.MacroGeneration
             {
                 diagnostics = $"Exception while saving .swp via VBA automation: {ex.Message}";
                 swpPath = null;
+                RemoveAddedComponent(components, comp);
                 return false;
+            }
+        }
+
+        private static void RemoveAddedComponent(dynamic? components, dynamic? comp)
+        {
+            if (components is null || comp is null)
+            {
+                return;
+            }
+
+            try
+            {
+                components.Remove(comp);
+            }
+            catch (Exception removeEx)
+            {
+                Logger.Warn($"MacroStorageService: could not remove the added VBA module: {removeEx.Message}");
             }
         }
 
@@ -842,7 +866,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
 
             try
             {
-                return File.ReadAllText(filePath, Encoding.UTF8);
+                return File.ReadAllText(filePath, SwbEncoding);
             }
             catch (Exception ex)
             {
