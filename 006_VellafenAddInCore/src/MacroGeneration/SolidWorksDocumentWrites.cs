@@ -45,10 +45,10 @@ public static class SolidWorksDocumentWrites
         // The interface prefix comes off before matching, so ISaveAs3 is judged as SaveAs3.
         string name = Bare(member);
 
-        // Prefix matching is case-sensitive, so a member recorded as "save" in lower case does not
-        // match here.
-        return Prefixes.Any(prefix => name.StartsWith(prefix, System.StringComparison.Ordinal))
-            || Members.Contains(name);
+        // Matching ignores case, as VBA does, so a member recorded as "save" in lower case also
+        // matches here.
+        return Prefixes.Any(prefix => name.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
+            || Members.Contains(name, System.StringComparer.OrdinalIgnoreCase);
     }
 
     private static string Bare(string member)
