@@ -68,7 +68,7 @@ public static class VbaSecurityScanner
         {
             string function = call.Groups["fn"].Value;
             Match literal = FirstProgIdLiteral.Match(call.Groups["args"].Value);
-            // A call whose arguments hold no quoted text, such as CreateObject(progVar), is always
+            // A call whose first argument is not quoted text, such as CreateObject(progVar), is always
             // refused.
             if (!literal.Success)
             {
@@ -227,16 +227,17 @@ public static class VbaSecurityScanner
 
     /// <summary>
     /// CreateObject(...)/GetObject(...) call: the function, maximal non-terminating
-    /// argument capture (the first literal decides the ProgId).
+    /// argument capture (a literal opening the arguments, or following an omitted first one
+    /// as in GetObject(, "..."), decides the ProgId).
     /// </summary>
     private static readonly Regex CreateOrGetObjectCall = new(
-        @"(?<![\w.])(?<fn>CreateObject|GetObject)\s*\(\s*(?<args>[^)\r\n]*)", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        @"(?<![\w.])(?:VBA\.)?(?:Interaction\.)?(?<fn>CreateObject|GetObject)\s*\(\s*(?<args>[^)\r\n]*)", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
-    /// <summary>First quoted (single- or double-quoted) literal inside a captured
-    /// argument block — the ProgId when present; a variable ProgId contributes no
-    /// literal and remains blocked.</summary>
+    /// <summary>Quoted (single- or double-quoted) literal opening a captured
+    /// argument block or following its omitted first argument — the ProgId when present; a
+    /// variable ProgId contributes no literal and remains blocked.</summary>
     private static readonly Regex FirstProgIdLiteral = new(
-        @"(?<q>[""'])(?<prog>[^""']*)\k<q>", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        @"^(?:,\s*)?(?<q>[""'])(?<prog>[^""']*)\k<q>", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     /// <summary>
     /// A ProgId is allowed only when it refers to the SolidWorks application object
