@@ -175,9 +175,9 @@ public sealed class PerplexityClient : IDisposable
             Logger.Info($"PerplexityClient.SearchAsync: returned {parsed.Results.Count} results for '{Truncate(query, 80)}'.");
             return parsed.Results;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown rather than turned into null, so callers can stop the
+            // Caller cancellation is rethrown rather than turned into null, so callers can stop the
             // search.
             throw;
         }
@@ -240,7 +240,7 @@ public sealed class PerplexityClient : IDisposable
             Logger.Info($"PerplexityClient hosted search: {parsed.Results.Count} results for '{Truncate(query, 80)}'.");
             return parsed.Results;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
