@@ -75,8 +75,8 @@ namespace Vellafen.Shared
 
         // Estimated content-block tokens for one attachment. PDF: the page count
         // seeds TokensPerPdfPage per page; a PDF whose page count cannot be read
-        // estimates from bytes. Inline text costs its length over
-        // CharsPerInlineTextToken. Unknown media is an empty estimate.
+        // estimates from bytes. Inline text costs its length, capped at
+        // MaxInlineTextChars, over CharsPerInlineTextToken. Unknown media is an empty estimate.
         public static DocumentSizeEstimate Estimate(AttachmentDelivery delivery, byte[] bytes)
         {
             // A null byte array is treated as zero length, so the estimate is zero rather than an
@@ -89,7 +89,7 @@ namespace Vellafen.Shared
                 case AttachmentDelivery.InlineText:
                     // Bytes stand in for characters here, so multi-byte UTF-8 text is counted by
                     // its byte length. A 10 000-byte file estimates to 2 500 tokens.
-                    return new DocumentSizeEstimate(length / CharsPerInlineTextToken, 0, false);
+                    return new DocumentSizeEstimate(Math.Min(length, MaxInlineTextChars) / CharsPerInlineTextToken, 0, false);
                 case AttachmentDelivery.DocumentBlock:
                     // Integer math truncates: a 2 000-byte block estimates to 960 tokens, and
                     // anything under 3 bytes estimates to 0.

@@ -170,6 +170,26 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
     }
 
     [Fact]
+    public async Task A_text_file_longer_than_the_inline_cap_still_reaches_the_model()
+    {
+        var notes = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("Bolt M6, length 20 mm.\n", 130_000)));
+        await Send("attachment-chunk", new JObject
+        {
+            ["attachmentId"] = "notes", ["fileName"] = "notes.txt", ["contentType"] = "text/plain", ["index"] = 0, ["total"] = 1,
+            ["totalBytes"] = notes.Length, ["sha256"] = Sha256Hex.Of(notes), ["data"] = Convert.ToBase64String(notes),
+        });
+
+        var id = await Send("chat-message", new JObject
+        {
+            ["text"] = "What is in these notes?", ["mode"] = "ask",
+            ["attachments"] = new JArray(new JObject { ["attachmentId"] = "notes", ["fileName"] = "notes.txt", ["contentType"] = "text/plain" }),
+        });
+
+        var text = (string?)_page.Sent(id).Last(e => e.Type == "chat-response").Payload["text"];
+        Assert.Contains("1 file(s) attached", text);
+    }
+
+    [Fact]
     public async Task Begin_uninstall_removes_the_temp_items_and_reports_no_data_left_behind()
     {
         var temp = new[] { VellafenUserData.ReferenceCopiesFolder, VellafenUserData.DrawingChatFolder }
