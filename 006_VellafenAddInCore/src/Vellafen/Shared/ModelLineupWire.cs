@@ -592,8 +592,7 @@ public static class ModelLineupWire
     }
 
     private static ModelRegistration? TemplateFor(ModelTier tier, ModelProtocol protocol) =>
-        ModelRegistry.Default.FirstOrDefault(row => row.Tier == tier)
-        ?? ModelRegistry.Default.FirstOrDefault(row => row.Protocol == protocol);
+        ModelRegistry.Default.FirstOrDefault(row => row.Tier == tier && row.Protocol == protocol);
 
     private static LineupWireFault UnshippedField(
         ModelTier tier, string modelId, string field, string origin, int index) =>
