@@ -181,6 +181,7 @@ public static class ModelStopReason
             ContentFilter => ContentFiltered,
             { Length: > 0 } other => other,
             _ when status == ResponsesIncompleteStatus => ResponsesIncompleteStatus,
+            _ when status == ResponsesFailedStatus => ResponsesFailedStatus,
             _ => sawToolCall ? ToolCall : EndTurn,
         };
 
