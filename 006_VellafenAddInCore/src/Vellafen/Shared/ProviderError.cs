@@ -59,7 +59,7 @@ public sealed record ProviderError(string? Code, string? Type, string? Param, st
         // Flat shape: the members at the top of the payload.
         return new ProviderError(
             Scalar(frame[CodeField]),
-            null,
+            Scalar(frame[TypeField]),
             Scalar(frame[ParamField]),
             Scalar(frame[MessageField]));
     }
