@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -53,7 +54,7 @@ public sealed class WebSearchClient : IWebSearch
 
         if (string.IsNullOrWhiteSpace(query))
         {
-            return WebSearchOutcome.Failed(WebResearchFailure.NotConfigured("the query was empty"));
+            return WebSearchOutcome.Failed(WebResearchFailure.OfStatus(HttpStatusCode.BadRequest, "the query was empty"));
         }
 
         try
