@@ -383,24 +383,7 @@ public sealed partial class MetadataExtractor
 					{
 						if (cfgMgr != null)
 						{
-							try
-							{
-								object cfg = ComInteropHelpers.SafeInvokeObject(cfgMgr, "GetConfigurationByName", new object[1] { configName });
-								if (cfg != null)
-								{
-									ComInteropHelpers.SafeInvokeObject(cfg, "Activate");
-								}
-							}
-							catch
-							{
-								try
-								{
-									doc.ShowConfiguration2(configName);
-								}
-								catch
-								{
-								}
-							}
+							ActivateConfiguration(doc, configName);
 						}
 						ExtractFeatureSuppressionsForConfiguration(doc, configDetail);
 						ExtractDimensionOverridesForConfiguration(doc, configDetail);
@@ -418,30 +401,7 @@ public sealed partial class MetadataExtractor
 			}
 			if (activeConfigName != null && cfgMgr != null)
 			{
-				try
-				{
-					try
-					{
-						object cfg2 = ComInteropHelpers.SafeInvokeObject(cfgMgr, "GetConfigurationByName", new object[1] { activeConfigName });
-						if (cfg2 != null)
-						{
-							ComInteropHelpers.SafeInvokeObject(cfg2, "Activate");
-						}
-					}
-					catch
-					{
-						try
-						{
-							doc.ShowConfiguration2(activeConfigName);
-						}
-						catch
-						{
-						}
-					}
-				}
-				catch
-				{
-				}
+				ActivateConfiguration(doc, activeConfigName);
 			}
 		}
 		catch
@@ -984,24 +944,7 @@ public sealed partial class MetadataExtractor
 							SolidWorks.Interop.sldworks.ConfigurationManager confMgr = doc.ConfigurationManager;
 							if (confMgr != null)
 							{
-								try
-								{
-									object cfg2 = ComInteropHelpers.SafeInvokeObject(confMgr, "GetConfigurationByName", new object[1] { configName });
-									if (cfg2 != null)
-									{
-										ComInteropHelpers.SafeInvokeObject(cfg2, "Activate");
-									}
-								}
-								catch
-								{
-									try
-									{
-										doc.ShowConfiguration2(configName);
-									}
-									catch
-									{
-									}
-								}
+								ActivateConfiguration(doc, configName);
 							}
 							object? massPropObj = null;
 							SolidWorks.Interop.sldworks.ModelDocExtension extension = doc.Extension;
