@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Vellafen.Tests.Drawings;
 
-/// <summary>002's sheet gates and reviewer critique, on a drawing's document model built here.</summary>
+/// <summary>The sheet gates and reviewer critique, on a drawing's document model built here.</summary>
 public class QaGatesAndCritiqueTests
 {
     private static DrawingDocumentModel Drawing()
