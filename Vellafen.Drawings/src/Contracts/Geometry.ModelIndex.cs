@@ -1,4 +1,4 @@
-// Contracts/Geometry.cs
+// Contracts/Geometry.ModelIndex.cs
 using System;
 using System.Collections.Generic;
 using System.Linq;
