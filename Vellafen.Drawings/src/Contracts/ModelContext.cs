@@ -5,7 +5,7 @@ using Vellafen.Drawings.Learning;
 
 namespace Vellafen.Drawings.Contracts;
 
-/// <summary>ASP-0004: mass and volume properties.</summary>
+/// <summary>Mass and volume properties.</summary>
 public sealed class MetadataProfile
 {
     [System.Text.Json.Serialization.JsonPropertyName("massUnit")]
@@ -140,7 +140,7 @@ public sealed class ModelContextSummary
     public bool HasFlatPattern { get; set; }
 
     /// <summary>Sheet metal, or a model that genuinely carries a flat-pattern instance —
-    /// the condition under which a flat-pattern view belongs on the drawing (ASP-FD-0012).</summary>
+    /// the condition under which a flat-pattern view belongs on the drawing.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public bool MakesAFlatPattern => IsSheetMetal || HasFlatPattern;
 

@@ -31,7 +31,7 @@ public sealed record AddsElement(
 public sealed record RowCell(RevisionColumnRole Column, RequestedValue Value);
 
 /// <summary>
-/// A row lands in a recognized table region (layout-anchored, ADR-0031):
+/// A row lands in a recognized table region (layout-anchored):
 /// something added *to* a table, positioned among its elements rather than
 /// floating alone somewhere on the sheet.
 /// </summary>
@@ -41,7 +41,7 @@ public sealed record AddsTableRow(
 
 /// <summary>
 /// A table's *contents* changed without the table's *shape* changing: the
-/// derived-surface response to a property edit (ADR-0016). A BOM's PartNo
+/// derived-surface response to a property edit. A BOM's PartNo
 /// tracking the model's name.
 /// </summary>
 public sealed record MentionsText(
@@ -60,8 +60,7 @@ public sealed record WritesProperty(
 
 /// <summary>
 /// What an operation is *supposed* to produce, derived from what it did — an
-/// operation family's response as testable data, not displacement prose
-/// (ADR-0029).
+/// operation family's response as testable data, not displacement prose.
 /// </summary>
 public sealed record OpDelta
 {
@@ -137,7 +136,7 @@ public sealed record OpDelta
             ReadingValue = value,
         }, null);
 
-    /// <summary>A row added to a recognized table region — layout-anchored (ADR-0031).</summary>
+    /// <summary>A row added to a recognized table region — layout-anchored.</summary>
     public static OpDelta AddsRow(DdmSelector where, params RowCell[] cells) =>
         new(new AddsTableRow(where, cells), null);
 

@@ -170,7 +170,7 @@ public static class AnnotationIntentCompiler
 		}
 
 		// Drawing a callout the references chose to leave off altogether is its
-		// own decision, so it is recorded rather than taken silently (CAD-37).
+		// own decision, so it is recorded rather than taken silently.
 		if (RuleValue.Whole(value["leaderStyle"]?["leaderless"]) is { } leaderless and > 0)
 		{
 			program.Markers.Add(new ProgramMarker

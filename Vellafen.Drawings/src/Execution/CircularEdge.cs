@@ -26,7 +26,7 @@ internal sealed record EdgeCircle(double[] Params, bool Closed)
 /// it.
 ///
 /// <c>IEntity.GetDefinition()</c> on a view edge reports the whole circle even
-/// when the edge is only a half, a third, or a ninth of it (SWE-9353). The
+/// when the edge is only a half, a third, or a ninth of it. The
 /// endpoints are the one surface that makes that visible, so reassembly takes
 /// its radius from here and its extent from the endpoints.
 /// </summary>

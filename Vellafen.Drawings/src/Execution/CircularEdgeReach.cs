@@ -19,7 +19,7 @@ internal readonly record struct FarPoint(Vec3 Point, bool Proven);
 /// A radius runs from the rim to the centre, so its far side sits diametrically
 /// opposite the rim point along the revolve. A laid circle's ellipse is
 /// foreshortened along that axis in the drawn view, which is what makes the
-/// two candidates differ (SWE-9353). The edge's endpoints say which candidate
+/// two candidates differ. The edge's endpoints say which candidate
 /// the edge spans.
 /// </summary>
 internal static class CircularEdgeReach

@@ -19,7 +19,7 @@ namespace Vellafen.Drawings.Execution;
 /// <para>
 /// <b>Why the value is captured up front.</b> A <c>Dimension</c> value is loose inside the view's COM
 /// container, so it is readable only while the view is live — across the view's dispose it throws and
-/// would be swallowed into a zero (BUG-036 / DESIGN_PRINCIPLES §7.4). Reading it inside the pass keeps
+/// would be swallowed into a zero (DESIGN_PRINCIPLES §7.4). Reading it inside the pass keeps
 /// it on the live side of the dispose.
 /// </para>
 /// </remarks>
@@ -37,7 +37,7 @@ namespace Vellafen.Drawings.Execution;
 /// size: a pin-pattern span, or the section view's 5 mm cut height, is a size and belongs on the view's
 /// layer. Like <see cref="ValueMm"/> this is read up front and held here, so the truncation that swallows
 /// a call across the view's dispose (DESIGN_PRINCIPLES §7.4) cannot turn a read of the model's reply into
-/// an error the enumeration then loses (BUG-036).
+/// an error the enumeration then loses.
 /// </param>
 internal readonly record struct DimensionOnView(
     string Name, double ValueMm, IAnnotation? Annotation, ExtentClaim Claim, swDimensionType_e? Type)

@@ -70,7 +70,7 @@ public static class HoleAxes
         // List rather than a HashSet: equality here is the far tighter magnitude-relative parallel
         // test, which is NOT transitive — a hash table would quietly forget a representative it had
         // matched two different axes to. A linear list costs nothing, since a run of validated axes
-        // is a handful long and every proposal of it is validated once (ADR-0017).
+        // is a handful long and every proposal of it is validated once.
         List<Vec3> representatives = [];
         // Each non-null axis maps to the first representative it is parallel to, so two axes on
         // one line come back as the same representative; a null axis stays null and takes no part
@@ -89,8 +89,8 @@ public static class HoleAxes
     /// carries are exact MATED FRAMES, and "along X" over one of them arrives as a unit vector with
     /// a cosine error beneath a thousandth of a micron — printed as "(1, 0, 0)" it reads as not an
     /// axis at all, and a refusal that cannot be matched to the axis the callout was asked about is
-    /// a decision taken blind. The nearest gate is ten micrometers from an exact axis (ADR-0017,
-    /// `BoreAxes.LooksDown`, `length-callout-workflow.md` Tier 2) and a mismatch is three orders
+    /// a decision taken blind. The nearest gate is ten micrometers from an exact axis
+    /// (`BoreAxes.LooksDown`, `length-callout-workflow.md` Tier 2) and a mismatch is three orders
     /// below even that, so a component is far closer to zero than to one here — the same round the
     /// gate's own words do, with no fitting tolerance in a formatter: where a drawing could close
     /// the gap, the callout would be drawn rather than refused.
@@ -106,7 +106,7 @@ public static class HoleAxes
             return "unread";
         }
 
-        // The drawing's own word where there is one — per ADR-0017 a numeric category index has no
+        // The drawing's own word where there is one — a numeric category index has no
         // place in anything a designer could read, and "4" says nothing a drawing shows about where
         // the axis goes — and the axis's own components where it runs no way along one.
         foreach (var candidate in GeometryAxis.All)

@@ -21,7 +21,7 @@ namespace Vellafen.Drawings.Execution;
 /// into that hole's own feature. The index states which feature a hole is a distinct opening of —
 /// footprint, not through-extent (<c>bore-axis-workflow.md</c> §7.2) — so a dimension the index
 /// owns under the same name as a <i>blind</i> hole covers one opening of the two the table
-/// reports, exactly as the hole above the line covers its own (ADR-0015, Tier 2 coverage): under
+/// reports, exactly as the hole above the line covers its own: under
 /// that feature is where a bore stepped through it at the same diameter is recognized as a
 /// counterbore, and held off the table as part of a hole that is already there.
 /// </remarks>

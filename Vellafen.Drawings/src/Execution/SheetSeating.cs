@@ -1,8 +1,8 @@
 namespace Vellafen.Drawings.Execution;
 
 /// <summary>
-/// Where a view's box may go on a sheet, and where the search starts looking
-/// (test TB-21): the nearest whole-milli-metre origin at which the box of the
+/// Where a view's box may go on a sheet, and where the search starts looking:
+/// the nearest whole-milli-metre origin at which the box of the
 /// view's current size fits inside the sheet, clear of the title block, the border
 /// and every other view's box.
 /// </summary>
@@ -42,7 +42,7 @@ internal static class SheetSeating
     /// </param>
     /// <param name="acceptable">
     /// Whether a candidate is honourable, judged after the cheap real-fit test: the
-    /// leader-lead check (TB-20a) asks SolidWorks to clamp its attach point onto the
+    /// leader-lead check asks SolidWorks to clamp its attach point onto the
     /// view's own outline, so it is far too expensive to run over the whole field.
     /// </param>
     public static double[]? NearestClear(

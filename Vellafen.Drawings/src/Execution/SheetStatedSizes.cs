@@ -23,7 +23,7 @@ internal static class SheetStatedSizes
     /// A claim lands on the axes of the view that states it, or along the model line a
     /// length dimension pinned through a flat view's projection direction, and a
     /// diameter's claim also along the sighting direction: both the printed value and what
-    /// it measures must fit the depth through which the part is seen (TB-47b).
+    /// it measures must fit the depth through which the part is seen.
     /// </summary>
     public static StatedSizes Read(
         IDrawingDoc drawing,
@@ -78,7 +78,7 @@ internal static class SheetStatedSizes
     /// A dimension's annotation leader direction is not a proxy for where its claim should
     /// land: a vertical size line still leads out beside the part when one of its extension
     /// spans is pinned along the view's up axis. The claim is pinned on the
-    /// circle/centerline plane (TB-47b); layout never assigns a diameter's value to both
+    /// circle/centerline plane; layout never assigns a diameter's value to both
     /// in-plane axes — that overstated width/height versus the drawn outline and could seat
     /// a companion beside SolidWorks' true envelope.
     /// </summary>
@@ -120,9 +120,9 @@ internal static class SheetStatedSizes
             return null;
         }
 
-        // A diameter also claims the sighting direction (TB-47b): the printed value and the
+        // A diameter also claims the sighting direction: the printed value and the
         // drawn diameter both end where the part's own outline does, and the outline of a
-        // part is its silhouette straight through the view (TB-44b, TB-47).
+        // part is its silhouette straight through the view.
         if (frame.Look is { } look && axis is not ExtentClaimAxis.BothAxes && PrintsADiameter(dimension))
         {
             lines.Add(look);
@@ -146,7 +146,7 @@ internal static class SheetStatedSizes
 
     /// <summary>
     /// Whether the dimension really prints as a diameter — gated on the word the value is
-    /// formatted with rather than the driving name alone (TB-44b), which may say radius.
+    /// formatted with rather than the driving name alone, which may say radius.
     /// </summary>
     private static bool PrintsADiameter(DimensionOnView dimension) =>
         PrintedSize.PrintsAsADiameter(

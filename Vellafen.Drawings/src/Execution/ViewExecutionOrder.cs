@@ -7,7 +7,7 @@ namespace Vellafen.Drawings.Execution;
 /// reference view has been created.
 /// </summary>
 /// <remarks>
-/// BUG-035 (BUG-033 iter.11): the JSON walk and the C# spec both wrote auxiliary above the top view
+/// The JSON walk and the C# spec both wrote auxiliary above the top view
 /// in the views section (projected views last — SHEET_VIEW_ID_CONVENTION §2 / Contracts §4.5), and
 /// the execution loop went straight down that list — so
 /// a parented view whose reference had not been created yet hit <c>CanCreateAuxiliaryView == False</c>

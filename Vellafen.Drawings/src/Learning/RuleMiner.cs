@@ -7,7 +7,7 @@ namespace Vellafen.Drawings.Learning;
 
 /// <summary>
 /// Turns the references an author has accepted into the learned rules that make the next drawing of
-/// the same kind possible (DDM-DD-DR-008 §"Observed rules").
+/// the same kind possible.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -19,7 +19,7 @@ namespace Vellafen.Drawings.Learning;
 /// Every rule this emits is <b>observed</b> (<see cref="LearnedRules.Observed"/>): it carries how
 /// many references it was seen on and, where the prose carries a number, the range of values. None
 /// is presented as a hardware constraint — the tool turns a smaller table into finer ticks, it does
-/// not move a wall (DDM-DD-DR-012).
+/// not move a wall.
 /// </para>
 /// <para>
 /// A drawing with no references, or any number of references but none cover a pair the witness
@@ -32,13 +32,13 @@ public sealed partial class RuleMiner
 	/// <summary>
 	/// The leader notes that name their component say two things the drawing needs: what the caption
 	/// on that component says, and how the part list card reads. Both are now rules a new record of
-	/// the kind is judged against and stamped from (DDM-DD-DR-012).
+	/// the kind is judged against and stamped from.
 	/// </summary>
 	/// <remarks>
 	/// What the caption says is learned per <b>view role</b>, because the tool arranges views by role
 	/// and a caption names the view it sits on — naming the role first is what lets a generator
 	/// stamp a caption on the view it builds rather than on any view. Each note's leader target (the
-	/// attribute or section point the leader ends on, DDM-DD-DR-012) becomes a rule companion
+	/// attribute or section point the leader ends on) becomes a rule companion
 	/// too: the records of a kind that put their leaders on the same kind of point are the ones a
 	/// generator should put its leaders on, and one whose leader lands anywhere else is the one to
 	/// flag.
@@ -58,14 +58,14 @@ public sealed partial class RuleMiner
 
 		// The leader notes that do not name a component: a caption (`bearing B-B`), which
 		// `learn.annotations.captions` already learns per view — the same words, so this rule does
-		// not re-learn them under a second id (DDM-DD-DR-012).
+		// not re-learn them under a second id.
 		var unresolvedNotes = reads.Sum(r => r.Notes.Count(n => !n.NamesItsComponent));
 
 		// What the note says, learned from the notes themselves. `text_offsets` reads the gap as
 		// a fraction of the glyph height, but a leader note's offset is in drawing units: it pops
 		// clear of a focused part well beyond the six-millimetre ceiling `LabelTextRules` keeps,
 		// and the learned window is what lets a generator stamp such a caption rather than
-		// clamping it small (DDM-DD-DR-012).
+		// clamping it small.
 		var textOffsets = labels
 			.Select(n => n.Note.TextOffsetMm)
 			.Where(o => o.HasValue)
@@ -94,7 +94,7 @@ public sealed partial class RuleMiner
 			.ToArray();
 
 		// The case a caption is written in, aggregated over the notes: a generator should choose a
-		// new caption's case against the one this drawing uses (DDM-DD-DR-012). The dominant case
+		// new caption's case against the one this drawing uses. The dominant case
 		// is the most common one, but every case seen is stated so a
 		// reader can see the drawing is not of one mind about it.
 		var caseGroups = labels

@@ -3,7 +3,7 @@ using Vellafen.Drawings.Contracts;
 namespace Vellafen.Drawings.Model;
 
 /// <summary>
-/// The direction an AuxiliaryView (TDA-405/TDA-406) looks in: perpendicular to a face the six
+/// The direction an AuxiliaryView looks in: perpendicular to a face the six
 /// principal projections all see at an angle.
 /// </summary>
 public sealed record AuxiliaryViewTarget(

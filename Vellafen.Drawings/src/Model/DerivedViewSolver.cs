@@ -6,11 +6,11 @@ using Vellafen.Drawings.Contracts;
 namespace Vellafen.Drawings.Model;
 
 /// <summary>
-/// The part of SuggestDerivedViews (TDA-002) that turns the model's geometry index into
+/// The part of SuggestDerivedViews that turns the model's geometry index into
 /// concrete, placeable derived-view targets: one DetailView target for the largest cluster of
 /// holes too small to read, and one AuxiliaryView target for the largest face the six principal
 /// projections all see at an angle. Callers pass in the sheet scale, parent frame, and scale
-/// ladder so this class needs nothing but Model types (TDA-171).
+/// ladder so this class needs nothing but Model types.
 /// </summary>
 public static class DerivedViewSolver
 {
@@ -53,7 +53,7 @@ public static class DerivedViewSolver
     /// A detail around the largest cluster of end-on holes too small to read at the working
     /// scale, or <c>null</c> when there is no such cluster or no catalogued scale fits it.
     /// </summary>
-    /// <param name="index">The model's geometry index; a missing envelope yields no target (TDA-005).</param>
+    /// <param name="index">The model's geometry index; a missing envelope yields no target.</param>
     /// <param name="sheetScale">
     /// Current working scale, sheet-paper-millimetres per model-millimetre (the same
     /// <c>ViewInput.Scale</c> the six principal views share on one <c>SheetBuild</c>).
@@ -95,7 +95,7 @@ public static class DerivedViewSolver
             SpreadRadius(cluster, center, parent) + cluster.Max(h => h.DiameterMm));
 
         // What sheet space the rest of the parent could still afford, so a detail never needs a
-        // scale too small to keep it clear of its own parent (TDA-202) even when the only scale
+        // scale too small to keep it clear of its own parent even when the only scale
         // that keeps its smallest hole legible is that small.
         var enclosed = Math.Max(spreadRadius, SmallestDetailCircleOnPaperMm / sheetScale);
         // This is the parent's larger in-plane envelope extent on paper. For example, 200 x 100 mm
@@ -114,7 +114,7 @@ public static class DerivedViewSolver
         {
             // No catalogued scale is both tight enough to keep the cluster legible and wide
             // enough to fit its own parent—suggest nothing rather than a detail that reads as
-            // coincident with (TDA-202) or overrunning its own view.
+            // coincident with or overrunning its own view.
             return null;
         }
 

@@ -3,7 +3,7 @@ using Vellafen.FeatureEngine.Base;
 namespace Vellafen.Drawings.Model;
 
 /// <summary>
-/// The flat-blank size FlatPatternView (TDA-406) reads off the feature engine.
+/// The flat-blank size FlatPatternView reads off the feature engine.
 /// </summary>
 /// <param name="SizeMm">The blank's size in millimetres.</param>
 /// <param name="Unread">Why the engine could not read the blank, when <paramref name="SizeMm"/> is null.</param>

@@ -106,9 +106,9 @@ internal static class LegacyEditTools
             body: (context, request) => DrawingAnnotationEditOps.DeleteDimension(
                 context.Doc, context.Drawing, request)),
 
-        // why: ISSUE-005's "recreate the section view" guidance was
+        // why: the "recreate the section view" guidance was
         //      unbacked — EditToolKind.CreateSection was declared but unwired
-        //      (handoff-01 defect #2) and there was no delete tool, so the
+        //      and there was no delete tool, so the
         //      agent's only possible response to unanchored artifacts was
         //      manual section-artifact drags. This is the deterministic fix:
         //      DetachedSectionRepair now returns a concrete request and this

@@ -27,7 +27,7 @@ internal sealed class QueryHandles
     {
         var handles = new QueryHandles();
 
-        // A sheet is named: an unnamed one has no other way in (IMP-273).
+        // A sheet is named: an unnamed one has no other way in.
         foreach (var sheet in ddm.Sheets)
         {
             // The second argument is read here as the reason to use when the id is empty;
@@ -37,11 +37,11 @@ internal sealed class QueryHandles
         }
 
         // A duplicate display name cannot address its view, so each such view is refused
-        // as shared_name (IMP-274).
+        // as shared_name.
         handles.AddViews(ddm.Views);
 
         // One catalog across every sheet: the notes report spans all of them, and a fallback
-        // made here yields the id the write session re-derives for the same note (IMP-270),
+        // made here yields the id the write session re-derives for the same note,
         // which a per-sheet search would not.
         handles.AddNotes(ddm.Notes, activeSheet);
         // Dimensions come from the editable set the scope built, not from ddm, so the handles
@@ -74,7 +74,7 @@ internal sealed class QueryHandles
 
     /// <summary>
     /// The element a gate's entity names — scoped by the gate's own sheet, and for a single
-    /// entity narrowed to what the gate's view owns when anything is (IMP-270, IMP-274). No
+    /// entity narrowed to what the gate's view owns when anything is. No
     /// entity, no answer handle. An entity that still names more than one element is
     /// refused as <c>shared_id</c>.
     /// </summary>
@@ -103,7 +103,7 @@ internal sealed class QueryHandles
 
     /// <summary>
     /// A view is named by its display name only when no other view answers to the same
-    /// name (IMP-274).
+    /// name.
     /// </summary>
     private void AddViews(IReadOnlyList<DdmView> views)
     {
@@ -135,7 +135,7 @@ internal sealed class QueryHandles
     {
         var candidates = NoteCandidates(notes);
 
-        // ONE matcher for the whole answer (IMP-272): across sheets a second congruence
+        // ONE matcher for the whole answer: across sheets a second congruence
         // would leave the same physical note named in two places.
         var names = NoteMatchResolver.Handles(candidates, index => notes[index].Sheet != activeSheet);
         for (var index = 0; index < notes.Count; index++)
@@ -164,14 +164,14 @@ internal sealed class QueryHandles
     /// <summary>
     /// A table's name is its annotation kind. An unaddressable kind is refused as
     /// unknown_kind, an addressable one off the active sheet as other_sheet, and on the
-    /// active sheet only the table its kind addresses is named (IMP-168, IMP-274).
+    /// active sheet only the table its kind addresses is named.
     /// </summary>
     private void AddTables(IReadOnlyList<DdmTable> tables, bool onActiveSheet)
     {
         var kinds = tables.Select(table => TableAnnotationKind.OfRecorded(table.Type)).ToList();
         for (var index = 0; index < tables.Count; index++)
         {
-            // A shared kind cannot be the question's subject (IMP-274): its count and
+            // A shared kind cannot be the question's subject: its count and
             // listing name the whole identity category, so pointing at one table would lie.
             Record(_tables, tables[index], new Addressed(tables[index].Id, "table", tables[index].Sheet, tables[index].OwnerView,
                 DrawingTableKinds.IsAddressable(kinds[index])

@@ -9,7 +9,7 @@ internal readonly record struct QueryItem(string Kind, string Line);
 /// A query answer line with the addressability invariant enforced in one place: the
 /// constructor takes the sentence's subject in its one permitted form — a stable handle
 /// (<c>view="Front"</c>) — or an explicitly refused one. A hand-built prefix let
-/// unresolved subjects like <c>note=? view="Front"</c> through (IMP-276), and handle text
+/// unresolved subjects like <c>note=? view="Front"</c> through, and handle text
 /// could itself be weakened by interpolation.
 /// </summary>
 internal sealed class QueryLine

@@ -5,7 +5,7 @@ namespace Vellafen.Drawings.Execution.Toolbox.Query;
 
 /// <summary>
 /// A query answer lists items under the measure's character budget — never a per-query
-/// limit (IMP-037). Every page opens with a header saying which items came back; when
+/// limit. Every page opens with a header saying which items came back; when
 /// items are left, the page closes with a <see cref="MorePrefix"/> record naming the
 /// cursor that fetches the rest.
 /// </summary>
@@ -17,7 +17,7 @@ public static class QueryPages
     /// <summary>
     /// The record of omission: the prefix and a space, then how many items were left out —
     /// counted, so the caller knows the listing is not the whole story — and the cursor
-    /// that fetches them (IMP-037, IMP-167).
+    /// that fetches them.
     /// </summary>
     public const string MorePrefix = "more:";
 
@@ -54,7 +54,7 @@ public static class QueryPages
 
     /// <summary>
     /// How many items fit the budget with the header and, while items are still left, the
-    /// more-record sharing it (IMP-037). An item that cannot fit on its own is still the
+    /// more-record sharing it. An item that cannot fit on its own is still the
     /// whole page: a page of nothing cannot continue, so even a budget below the header
     /// yields one item.
     /// </summary>
@@ -86,7 +86,7 @@ public static class QueryPages
 
     /// <summary>
     /// An empty listing says "0 items" instead of a range, so the zero stays a closed word
-    /// an agent can tell from an answer (IMP-180).
+    /// an agent can tell from an answer.
     /// </summary>
     private static string Header(string topic, int total, int cursor, int shown, string? note)
     {

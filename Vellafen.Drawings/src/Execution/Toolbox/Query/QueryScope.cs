@@ -10,7 +10,7 @@ namespace Vellafen.Drawings.Execution.Toolbox.Query;
 /// handles, and what the request's WHERE parameters narrow to. Every family —
 /// views/components/sheets/references/BOM, notes/tables/format, dimensions/gdts — reads
 /// one instance, so a sheet or view becomes addressable in the whole query surface by
-/// being answered here once (IMP-270).
+/// being answered here once.
 /// </summary>
 internal sealed class QueryScope
 {
@@ -19,7 +19,7 @@ internal sealed class QueryScope
         Ddm = ddm;
         Request = request;
         // One rule for the whole surface, so the sheet a query reports is one every write
-        // thinks about (IMP-290).
+        // thinks about.
         ActiveSheet = ActiveSheetOf(ddm);
         Dimensions = DdmDimensions.Editable(ddm).ToList();
         Handles = QueryHandles.Of(ddm, Dimensions, ActiveSheet);
@@ -43,8 +43,8 @@ internal sealed class QueryScope
     public static QueryScope Of(DrawingDocumentModel ddm, QueryRequest request) => new(ddm, request);
 
     /// <summary>
-    /// The single rule for WHICH sheet a drawing-wide request answers about (IMP-221,
-    /// IMP-290): the document's active sheet, then the only sheet there is.
+    /// The single rule for WHICH sheet a drawing-wide request answers about:
+    /// the document's active sheet, then the only sheet there is.
     /// </summary>
     internal static string? ActiveSheetOf(DrawingDocumentModel ddm)
     {
@@ -53,7 +53,7 @@ internal sealed class QueryScope
         return ddm.ActiveSheet ?? (ddm.Sheets.Count == 1 ? ddm.Sheets[0].Id : null);
     }
 
-    /// <summary>The model tree view a WHERE names — exact display name, DW-QUR-006.</summary>
+    /// <summary>The model tree view a WHERE names — exact display name.</summary>
     public DdmView? ModelView(string? name) =>
         name is null ? null : Ddm.Views.FirstOrDefault(view => view.Name == name);
 
@@ -62,7 +62,7 @@ internal sealed class QueryScope
         || (ownerView is not null && DrawingViewNames.Answers(ownerView, wanted.Trim()));
 
     /// <summary>Dimension and GD&amp;T reports carry no owning view; they answer to a
-    /// component through their own attachments (IMP-180, DW-QUR-006).</summary>
+    /// component through their own attachments.</summary>
     public bool OnComponent(IEnumerable<DdmAttachment>? attachments)
     {
         var wanted = Request.Component;
@@ -71,7 +71,7 @@ internal sealed class QueryScope
                 .Answers(wanted.Trim()));
     }
 
-    /// <summary>The sheet clause, spoken on a multi-sheet document only (DW-QUR-006).</summary>
+    /// <summary>The sheet clause, spoken on a multi-sheet document only.</summary>
     public QueryLine OnSheet(QueryLine line, string? sheet) =>
         line.When(ManySheets && sheet is not null, "sheet", QueryText.Name(sheet!));
 }
