@@ -5,7 +5,7 @@ namespace Vellafen.Drawings.Contracts;
 
 /// <summary>
 /// One sheet's slot in a completed <c>drawing_review_submit</c>. <c>status</c> is the
-/// model-visible top level (1.7 §4); past SUBMITTING the only statuses are <c>confirmed</c>
+/// model-visible top level; past SUBMITTING the only statuses are <c>confirmed</c>
 /// and <c>needs_review</c>.
 /// </summary>
 public sealed record ReviewSheetOutcome

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Vellafen.Drawings.Contracts;
 
 /// <summary>
-/// One page's revision-date stamp (1.13 §2.2). <c>date</c> is the ISO 8601 calendar date as printed;
+/// One page's revision-date stamp. <c>date</c> is the ISO 8601 calendar date as printed;
 /// <c>pattern</c> names the cell role that held it. Shared by
 /// <c>vellafen.drawing.revision-dates@v1</c> and the <c>vellafen.drawing.sheet@v1</c> capsule.
 /// </summary>
@@ -13,11 +13,11 @@ public sealed record RevisionDateStamp(
     [property: JsonPropertyName("source")] DateStampSource Source)
 {
     /// <summary>Set (and only set) by <see cref="DateStampSource.Conflict"/>; null on an unsettled
-    /// conflict (1.13 §3.6).</summary>
+    /// conflict.</summary>
     [JsonPropertyName("settledBy")]
     public DateOrderSource? SettledBy { get; init; }
 
-    /// <summary>Set only for <see cref="DateStampSource.Unrecognized"/> (1.13 §2.3.1).</summary>
+    /// <summary>Set only for <see cref="DateStampSource.Unrecognized"/>.</summary>
     [JsonPropertyName("family")]
     public string? Family { get; init; }
 }

@@ -6,7 +6,7 @@ namespace Vellafen.Drawings.Execution;
 
 /// <summary>
 /// Where the run stands in the editing context of the drawing — the one decision that keeps the part's
-/// workspace safe and its saved files exactly as they were (§4.23 / §4.11).
+/// workspace safe and its saved files exactly as they were.
 ///
 /// The rule is simple: nothing is ever drawn inside the part's own window. Its configurations, units,
 /// bodies and any notes still being edited there stay untouched. A saved original that could carry such

@@ -19,7 +19,7 @@ namespace Vellafen.Drawings.Execution;
 ///
 /// So a dimension counts as a callout of a hole only where its value reads that hole's diameter
 /// into that hole's own feature. The index states which feature a hole is a distinct opening of —
-/// footprint, not through-extent (<c>bore-axis-workflow.md</c> §7.2) — so a dimension the index
+/// footprint, not through-extent — so a dimension the index
 /// owns under the same name as a <i>blind</i> hole covers one opening of the two the table
 /// reports, exactly as the hole above the line covers its own: under
 /// that feature is where a bore stepped through it at the same diameter is recognized as a
@@ -85,7 +85,7 @@ public static class HoleSizesCalledOut
 
     /// <summary>
     /// Whether a feature carries a cylindrical boss of the diameter asked — the boss its model
-    /// dimension reads across (<c>bore-axis-workflow.md</c> §9.7). A part model diametral reads the
+    /// dimension reads across. A part model diametral reads the
     /// bore <i>and</i> the rim built on more often than it reads the bore alone: with the rim among
     /// its holes, a plate's every recess of 40 mm what the part's dimensions say, and with it
     /// absent every one of fifty-two, the table lost its three largest. The properties still

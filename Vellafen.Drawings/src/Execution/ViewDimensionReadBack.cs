@@ -17,7 +17,7 @@ namespace Vellafen.Drawings.Execution;
 /// <c>Vellafen.Drawings.Reference.Dimensions</c> — resolves a spec dimension to a <i>named</i> model
 /// dimension and reads the <i>model</i> value. That does not serve here: the relocation sweep must
 /// enumerate the dimensions a placed view <i>actually stands on</i>, and the whole point of the sweep is
-/// to surface the ones the view-ref dimension names never reached (CODE_REVIEW §9).
+/// to surface the ones the view-ref dimension names never reached.
 /// </remarks>
 internal static class ViewDimensionReadBack
 {
@@ -26,7 +26,7 @@ internal static class ViewDimensionReadBack
     /// the model owns its size.
     /// </summary>
     /// <remarks>
-    /// One read: the pass consuming it works on this list rather than enumerating again (CODE_REVIEW §9).
+    /// One read: the pass consuming it works on this list rather than enumerating again.
     /// </remarks>
     public static List<DimensionOnView> Of(IView view)
     {
@@ -58,9 +58,9 @@ internal static class ViewDimensionReadBack
                         DimensionIdentity.Of(name, DrawingViewNames.OrPlaceholder(view), ordinal),
                         UnitConvert.MetersToMm(dimension.GetSystemValue2("")),
 
-                        // The annotation is the handle the receiver writes a move through — CODE_REVIEW
-                        // §11. Read it while the view is live: across the dispose it is a loose object,
-                        // and the call boundary truncates it (DESIGN_PRINCIPLES §7.4) into `null` exactly
+                        // The annotation is the handle the receiver writes a move through.
+                        // Read it while the view is live: across the dispose it is a loose object,
+                        // and the call boundary truncates it into `null` exactly
                         // as it does the display and the dimension beside it.
                         display.GetAnnotation() as IAnnotation,
                         ExtentClaimant.Classify(type, display, dimension, DimensionOwner.IsTheModel(name, null) ?? false),
@@ -88,7 +88,7 @@ internal static class ViewDimensionReadBack
     /// <c>DrawingDoc.DeleteDimension</c> is not the tool: it deletes the <i>named</i>,
     /// <i>model</i>-owned dimension, and a view's overall-extent dimension is exactly the kind the view
     /// derived from the model. Selecting the annotation and issuing <c>IModelDocExtension.DeleteSelection2</c>
-    /// removes an object only a view owns (CODE_REVIEW §9).
+    /// removes an object only a view owns.
     /// </remarks>
     public static void Delete(IModelDoc2 drawingModelDoc, IAnnotation? annotation)
     {

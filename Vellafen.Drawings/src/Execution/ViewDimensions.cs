@@ -53,6 +53,6 @@ internal static class ViewDimensions
 /// The ordinal is the identity the layout passes already key squash descriptors on, so a pass that rewrites
 /// a dimension by annotation rather than by ordinal can still record it under the same identifier. The
 /// annotation is read once, here, while the view is live — it is what a pass writes a move through, and a
-/// loose <c>Dimension</c> truncates across a view's dispose (DESIGN_PRINCIPLES §7.4).
+/// loose <c>Dimension</c> truncates across a view's dispose.
 /// </remarks>
 internal readonly record struct ViewDimension(int Ordinal, IDisplayDimension Display, IAnnotation? Annotation);

@@ -28,13 +28,13 @@ internal static class ViewDisplayModes
 
     /// <summary>
     /// Whether a view <paramref name="kind"/> is named and not pictorial — a view that carries center
-    /// geometry in the sheet's own frame (STRUCTURE_IS_GEOMETRY §9).
+    /// geometry in the sheet's own frame.
     /// </summary>
     /// <remarks>
     /// Single source for the kind names <c>HolePatternCenter</c> and <c>Block1View</c> both need:
     /// <c>HolePatternCenter.Exclude</c> masks a pictorial view off the both-sheet hole-pattern search,
     /// and <c>Block1View.Covers</c> makes a pictorial view supply no <i>shape name</i> to a cut
-    /// family. Two vocabularies for one fact is what STRUCTURE_IS_GEOMETRY §12 forbids.
+    /// family. Two vocabularies for one fact are not allowed.
     /// </remarks>
     public static bool CarriesCenterGeometry(string kind)
     {

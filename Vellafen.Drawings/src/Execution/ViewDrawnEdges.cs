@@ -15,8 +15,7 @@ namespace Vellafen.Drawings.Execution;
 /// <b>Why this is not <c>ViewSilhouette</c>.</b> <c>ViewSilhouette</c> reads the <i>model</i>: it
 /// projects the <i>referenced</i> body's tessellation, which is the only view geometry available
 /// <i>before</i> the view exists and the sole fallback where the DDM is absent. Once a view is placed,
-/// the placed drawing itself is the evidence and outranks the source
-/// (AUTHORITY_IS_A_PROPERTY §10, READBACK_EVIDENCE_OVER_WRITE_INTENT §2, STRUCTURE_IS_GEOMETRY §9).
+/// the placed drawing itself is the evidence and outranks the source.
 /// </remarks>
 internal static class ViewDrawnEdges
 {

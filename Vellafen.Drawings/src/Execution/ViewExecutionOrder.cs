@@ -8,10 +8,10 @@ namespace Vellafen.Drawings.Execution;
 /// </summary>
 /// <remarks>
 /// The JSON walk and the C# spec both wrote auxiliary above the top view
-/// in the views section (projected views last — SHEET_VIEW_ID_CONVENTION §2 / Contracts §4.5), and
+/// in the views section (projected views last), and
 /// the execution loop went straight down that list — so
-/// a parented view whose reference had not been created yet hit <c>CanCreateAuxiliaryView == False</c>
-/// (<c>SOLIDWORKS_NAMED_VIEW_CONTRACTS</c> §5.1), got
+/// a parented view whose reference had not been created yet hit <c>CanCreateAuxiliaryView == False</c>,
+/// got
 /// <c>no reference view selected</c>, and the rescue anchored it off the named sibling — the declared
 /// <c>parentViewId</c> was dead data. The dependency is now the pass's own invariant: the loop asks this type
 /// for the order it runs in, and a declaration order that disagrees is corrected, not assumed to be
@@ -25,8 +25,8 @@ public static class ViewExecutionOrder
     /// </summary>
     /// <remarks>
     /// A view whose <c>parentViewId</c> names no view in the spec is returned in <see cref="Result.Orphans"/>,
-    /// NOT folded into <see cref="Result.Ordered"/>: it cannot satisfy <c>CanCreateAuxiliaryView == True</c>
-    /// (<c>SOLIDWORKS_NAMED_VIEW_CONTRACTS</c> §5.1), so the loop falls through to the named-sibling
+    /// NOT folded into <see cref="Result.Ordered"/>: it cannot satisfy <c>CanCreateAuxiliaryView == True</c>,
+    /// so the loop falls through to the named-sibling
     /// rescue exactly as before — the ordering pass must not hand it a placeholder parent and turn a
     /// very visible dependency scar into a silent one.
     /// </remarks>
@@ -37,7 +37,7 @@ public static class ViewExecutionOrder
         if (views == null) throw new ArgumentNullException(nameof(views));
 
         // Two views that claim one Id is a malformed declaration: a single-marked dependency graph
-        // cannot say which of them a sibling's parentViewId means (SHEET_VIEW_ID_CONVENTION §2 — Id is
+        // cannot say which of them a sibling's parentViewId means (Id is
         // the view's identity). The first declaration wins.
         var known = views
             .Where(v => !string.IsNullOrWhiteSpace(v.Id))

@@ -18,8 +18,8 @@ namespace Vellafen.Drawings.Execution;
 ///
 /// What is cached is the facts and never the verdict about them. Which circle fits which bore,
 /// which of two drillings is concentric, and whether a pair of bore positions tolerate is a
-/// compatibility question over candidate *sets* (<c>length-callout-phases-8-9-revised.md</c> §Error
-/// model), so it stays with the matcher that asks it.
+/// compatibility question over candidate *sets*,
+/// so it stays with the matcher that asks it.
 /// </remarks>
 /// <param name="View">The view a callout would be added to; <see langword="null"/> for a flat
 /// pattern, which faces none of the model's way.</param>
@@ -66,7 +66,7 @@ internal sealed record ViewSight(
     /// the edge's plane is along the view's line — a parallel plane would put its circle edge on,
     /// which is not end on. The sets the matcher weighs *compatibly* — two bores a sheet metal part
     /// bends apart can agree and disagree about the same drilling without ANY of its positions
-    /// landing near it, per <c>length-callout-phases-8-9-revised.md</c> §Error model.
+    /// landing near it.
     /// </summary>
     public IEnumerable<SeenCircle> EndOn(double diameterMm)
     {

@@ -9,9 +9,9 @@ namespace Vellafen.Drawings.Learning;
 
 /// <summary>
 /// The deterministic rule miner: a corpus of reference drawings in, a layered
-/// rule set out (RULE-TAXONOMY.md). Standard rules describe the sheets exactly;
+/// rule set out. Standard rules describe the sheets exactly;
 /// the miner separates invariants from variables with the same tolerance measure
-/// the Conformance Critic later uses (RULE-TAXONOMY.md §14), worded with the same
+/// the Conformance Critic later uses, worded with the same
 /// words the drawings use (StandardWording). Fully-corroborated invariants
 /// promote into the compliance overlay; everything else stays the suggestion
 /// surface the pipeline consults.
@@ -74,14 +74,14 @@ public sealed partial class RuleMiner
         var fixedCount = byText.Count(c => c.Value.Count == refs.Count);
         // A note every reference carries is fixed (the customer's own notes are
         // how the convention is written down); a sublot rule that some
-        // references rely on is conditional (RULE-TAXONOMY.md §6).
+        // references rely on is conditional.
         set.Rules.Add(Observed(
             "learn.notes.canon", scope,
             $"{byText.Count} distinct sheet notes across the {scope} references; {fixedCount} appear on every one.",
             value, refs.Select(r => r.Record), fixedCount > 0 ? refs.Count : byText.Values.Max(v => v.Count), refs.Count,
             "the general notes written on every new drawing"));
-        // The block's geometry rides the sheet-corner frame (DRAWING-LANGUAGE.md
-        // §13): near one named corner means the notes stay one self-consistent
+        // The block's geometry rides the sheet-corner frame:
+        // near one named corner means the notes stay one self-consistent
         // block through a paper grow; unnamed, it is an absolute position that
         // bites on plan A only.
         var anchored = refs.Select(r => (Record: r.Record, Anchor: NotesAnchor(r.Ddm)))
@@ -122,7 +122,7 @@ public sealed partial class RuleMiner
     {
         // One scope at a time and across all of them ("any"), so a part train
         // with three drawings can ride the critic's part rules while the broader
-        // learning keeps waiting for more (RULE-TAXONOMY.md: "enough references to learn").
+        // learning keeps waiting for more.
         foreach (var scope in Scopes(refs).Append("any").Distinct(StringComparer.Ordinal))
         {
             // The "any" scope counts every reference, so its readiness can be met while each

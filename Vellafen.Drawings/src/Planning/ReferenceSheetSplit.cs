@@ -21,10 +21,10 @@ public sealed record FollowedSheet(DrawingStandardChoice.UseReference Use, Learn
     }
 }
 
-/// Which sheets a follower's own extracted reference can place (drawingspec2.txt §17). "This
+/// Which sheets a follower's own extracted reference can place. "This
 /// view on 1 Iso, Exploded on 3 Exploded": the reference drew one iso view, the rule left the
 /// project a choice between 1 Iso and 3 Exploded, both learned from its own partners, and the
-/// request said neither — so the follower's one view lands on both, which is the answer §17
+/// request said neither — so the follower's one view lands on both, which is the answer the choice
 /// asks for. Only for a standard the request's own tokens cannot narrow: a request that NAMES
 /// its sheet, or calls for a view type no learned reference drew, has already been answered,
 /// and a follower stays quiet about sheets it has found nothing better for.

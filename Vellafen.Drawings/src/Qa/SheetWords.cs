@@ -41,7 +41,7 @@ public sealed record DimensionSubject(string Printed, string View)
 }
 
 /// <summary>
-/// A result reported in the vocabulary a person uses (docs/architecture.md §9.8): a note by what it says,
+/// A result reported in the vocabulary a person uses: a note by what it says,
 /// a dimension by what it reads, a region by where to find it, a displacement in millimetres.
 /// </summary>
 public static class SheetWords
@@ -96,7 +96,7 @@ public static class SheetWords
     /// <summary>
     /// What a note says, shortened, in words that read on their own: "the note “Material AISI 304”".
     /// <paramref name="text"/> is what the sheet last said — the report holds no sheet to read and
-    /// must stay without one (docs/architecture.md §4.1), so the words are taken from the description.
+    /// must stay without one, so the words are taken from the description.
     /// </summary>
     /// <param name="text">
     /// What the note said, in writing. When it says nothing the note is still named: "a note".
@@ -137,7 +137,7 @@ public static class SheetWords
     };
 
     /// <summary>
-    /// Names what a dimension prints and the view it is in (docs/architecture.md §9.8), read from
+    /// Names what a dimension prints and the view it is in, read from
     /// the sheet. When no sheet was supplied or the sheet holds no such dimension, neither is named.
     /// </summary>
     public static DimensionSubject DimensionSubjectOf(string dimensionId, DrawingLayoutSnapshot? sheet)
@@ -172,7 +172,7 @@ public static class SheetWords
         return printed;
     }
 
-    /// <summary>What a dimension reads (docs/architecture.md §9.8). See <see cref="DimensionSubjectOf"/> for where the number comes from.</summary>
+    /// <summary>What a dimension reads. See <see cref="DimensionSubjectOf"/> for where the number comes from.</summary>
     public static string Dimension(string dimensionId, DrawingLayoutSnapshot? sheet) =>
         Said(DimensionSubjectOf(dimensionId, sheet));
 
@@ -210,7 +210,7 @@ public static class SheetWords
 
     /// <summary>
     /// Where a sheet position is, in millimetres from the left and bottom edges — the sheet's own
-    /// origin (docs/architecture.md §9.2.1), the way the checks quote positions. Without it a result
+    /// origin, the way the checks quote positions. Without it a result
     /// reports coordinates no one is able to look up.
     /// </summary>
     public static string Location(double[] atMm) =>
@@ -221,14 +221,14 @@ public static class SheetWords
     /// </summary>
     private static string Whole(double mm) => mm.ToString(WholeMillimetreFormat, CultureInfo.InvariantCulture);
 
-    /// <summary>What the sheet says a note says (docs/architecture.md §9.8) — the note as the check read it.</summary>
+    /// <summary>What the sheet says a note says — the note as the check read it.</summary>
     internal static NoteLayoutInfo? NoteIn(string noteId, DrawingLayoutSnapshot? sheet) =>
         string.IsNullOrWhiteSpace(noteId) || sheet is null
             ? null
             : sheet.Notes.FirstOrDefault(note =>
                 string.Equals(note.NoteId, noteId, StringComparison.Ordinal));
 
-    /// <summary>The dimension on the sheet with the given identifier or full name (docs/architecture.md §9.8).</summary>
+    /// <summary>The dimension on the sheet with the given identifier or full name.</summary>
     internal static DimensionLayoutInfo? DimensionIn(string dimensionId, DrawingLayoutSnapshot? sheet) =>
         string.IsNullOrWhiteSpace(dimensionId) || sheet is null
             ? null

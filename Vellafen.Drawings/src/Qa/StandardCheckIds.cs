@@ -11,7 +11,7 @@ using System.Reflection;
 /// <remarks>
 /// They are kept apart from the geometric checks the review statement also uses, because
 /// the vocabulary is the organizing unit for findings: "the sheet is failing *documentation
-/// conformance*" (docs/architecture.md §9.2.1).
+/// conformance*".
 /// </remarks>
 public static class StandardCheckIds
 {

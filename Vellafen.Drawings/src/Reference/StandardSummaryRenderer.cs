@@ -23,7 +23,7 @@ public static class StandardSummaryRenderer
 
     # region The short answer
 
-    /// <summary>The top summary shown right after learning (§26).</summary>
+    /// <summary>The top summary shown right after learning.</summary>
     public static string RenderShort(CompanyDrawingStandard std)
     {
         ArgumentNullException.ThrowIfNull(std);
@@ -58,7 +58,7 @@ public static class StandardSummaryRenderer
                 $"Drawing standards.");
         }
 
-        // Without drawing corroboration a note rule does not constrain output (§29), so the
+        // Without drawing corroboration a note rule does not constrain output, so the
         // summary must not present the note list as if it were obeyed — it is observations.
         var notice = NoteClassifier.UncorroboratedNotice(
             std.Common.Notes.Count(n => string.Equals(n.Scope, "part_specific", StringComparison.Ordinal)),

@@ -10,7 +10,7 @@ namespace Vellafen.Drawings.Reference;
 /// <para>This runs at the two places a sheet's fields enter learning: from
 /// <c>ObservationBuilder.Sheet</c> while observing (so <i>new</i> references land already
 /// normalized — no re-extraction, no network) and from <c>ReferenceSummary.ObserveAndLearn</c>
-/// while rehydrating a reference learned before normalization existed (§6.5). Pure and free of
+/// while rehydrating a reference learned before normalization existed. Pure and free of
 /// SolidWorks dependencies.</para>
 /// </summary>
 public static class TitleBlockFieldNormalizer
@@ -25,7 +25,7 @@ public static class TitleBlockFieldNormalizer
 
         /// <summary>
         /// Normalized fields also written as a drawing note — a company template's shared
-        /// footer/notes block, which reappears on every drawing in its text (§35). Excluded
+        /// footer/notes block, which reappears on every drawing in its text. Excluded
         /// from <see cref="Fields"/>; reported because an unreviewable exclusion is a bug.
         /// </summary>
         public List<string> AmbiguousFields { get; } = new();
@@ -139,7 +139,7 @@ public static class TitleBlockFieldNormalizer
     /// keeping distinct wording apart (<c>Checked By</c>, <c>Approved By</c>). Deliberately not
     /// a full punctuation normalizer: a company that writes <c>"Drawn&amp;By"</c> keeps that as
     /// its own entry rather than being merged — merging would silently revive <c>And</c> as a
-    /// mined Vocabulary role, exactly the artifact §6.5 exists to remove. A residual duplicate
+    /// mined Vocabulary role, exactly the artifact normalization exists to remove. A residual duplicate
     /// is the lesser, visible error.
     /// </summary>
     public static string CanonicalKey(string normalizedName) =>

@@ -5,9 +5,8 @@ namespace Vellafen.Drawings.Replica;
 /// <summary>
 /// <b>WHAT A MODEL FILE HAS LOOKED LIKE</b>: its bytes and the moment SolidWorks last wrote it. Two halves
 /// of the thread's own bookkeeping rest on this exact pair: "an earlier reply says you are looking at this
-/// file" and "this pass opened one file of the one part" (paragraph 17.9). Any drift names a different
-/// file and any absence names the file a save has taken away, so no record of the two can be reused
-/// (§17.9, SILENT-MODEL-REPLACEMENT).
+/// file" and "this pass opened one file of the one part". Any drift names a different
+/// file and any absence names the file a save has taken away, so no record of the two can be reused.
 ///
 /// <para>
 /// Module time is deliberately not part of the file. SolidWorks writes the package on save and leaves it

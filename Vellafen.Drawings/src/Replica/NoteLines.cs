@@ -9,9 +9,9 @@ using IModelDoc2 = SolidWorks.Interop.sldworks.IModelDoc2;
 namespace Vellafen.Drawings.Replica;
 
 /// <summary>
-/// <b>A NOTE WAS LAID IN THE WIDTH IT WAS LAID IN, AND A WIDTH OF ZERO IS NO WIDTH</b> (taskmaster §19.9):
+/// <b>A NOTE WAS LAID IN THE WIDTH IT WAS LAID IN, AND A WIDTH OF ZERO IS NO WIDTH</b>:
 /// a note the drafter's reference soft-wraps must be given the width it wrapped in, or a single-line note
-/// grows instead and its lines no longer match the reference. DDM's paragraph 20 says where the width
+/// grows instead and its lines no longer match the reference. The DDM says where the width
 /// lives: TextFormat.TextWidth on Annotation.GetTextFormat.
 ///
 /// This is the writer's half. After a note is set its laid OUTCOME is answerable by reading, and by
@@ -32,9 +32,9 @@ internal static class NoteLines
 
     /// <summary>
     /// Gives <paramref name="note"/> the width it had on the drafter's sheet when
-    /// <paramref name="reference"/> is her way (paragraph 20). Read, not inferred: a reference that does
+    /// <paramref name="reference"/> is her way. Read, not inferred: a reference that does
     /// not wrap returns null with the note untouched, and one that wraps but carries no width says why
-    /// instead. A method that may PROVE the refusal (paragraph 17) must not count that proof as its own
+    /// instead. A method that may PROVE the refusal must not count that proof as its own
     /// confirmation, so the reason is returned rather than journalled here.
     /// </summary>
     public static string? Wrap(IModelDoc2 doc, INote note, DdmNote reference)

@@ -3,25 +3,25 @@ namespace Vellafen.Drawings.Replica;
 using Vellafen.Drawings.Contracts.Ddm;
 
 /// <summary>
-/// <b>READING A NOTE'S TURN (§18.2), AND COMPARING A note.Angle AGAINST IT.</b>
+/// <b>READING A NOTE'S TURN, AND COMPARING A note.Angle AGAINST IT.</b>
 ///
 /// SolidWorks reports <c>INote.Angle</c> the way SolidWorks's own API reports everything else: counter-
 /// clockwise, INDEPENDENT OF VIEW ORIENTATION (measured, IView.RotateDrawingView against IAnnotationView.
 /// GetRotation: a view's GetRotation tracks its rotation, Note.Angle never moved, and a decomposed bearing
-/// moved with it). A NOTE IS NOT A rotated_draw SHEET GEOMETRY (§18.4.1): that is a SKETCH whose start,
+/// moved with it). A NOTE IS NOT A rotated_draw SHEET GEOMETRY: that is a SKETCH whose start,
 /// end, offsets and arc interpretation the RESIDUAL replays geometrically after its own Rotate, and turning
 /// the sheet is what relies on that to keep the three views together, so its lines carry nothing a check
 /// interprets geometrically. A note's exchange angle IS its geometry (a position on the sheet), so a turned
 /// sheet's notes are measured against <c>SheetView.SheetRotationRad</c> — the same declared quantity the
 /// residual is told and an HLR line's exchange direction is compared with: 0 (SolidWorks's own sense) on a
-/// sheet. Nothing else happens — no extent gate (§18.4.2), no note coverage gate (§18.4.4), no reference
+/// sheet. Nothing else happens — no extent gate, no note coverage gate, no reference
 /// geometry — so the SMALLEST rotated_draw the derivation produces prints the same one-pair answer on a
 /// sheet and on a turned one.
 ///
-/// The comparison is BUILD-ROOTED, as the whole contract is (paragraph 14): the persisted DDM note's
+/// The comparison is BUILD-ROOTED, as the whole contract is: the persisted DDM note's
 /// angle and the laid note's are each already decoded to one build's angle, and carrying a VALUE across
-/// a build boundary is what paragraph 14 refuses. A laid note's angle is its writer's assignment,
-/// verified by reading back (§18.2 step 10): the reader decodes whatever that assignment FOUND on
+/// a build boundary is what the contract refuses. A laid note's angle is its writer's assignment,
+/// verified by reading back: the reader decodes whatever that assignment FOUND on
 /// disk, so what is compared is the reader's reading against the reference, and the one writing rule
 /// is that SolidWorks TURNS THE TEXT, not the note.
 ///
@@ -31,7 +31,7 @@ internal static class NoteTurn
 {
     /// <summary>One FULL TURN, what a note's reading is compared MODULO: every turn a note could reach is
     /// a full-turn offset of one such turn, so reading back 0 at a sheet turn of 0° and 2π at 360°+ is what
-    /// "the drawn note's turn" MEANS (taskmaster paragraph 18.1's own rule, the page's absolute turn).</summary>
+    /// "the drawn note's turn" MEANS (the page's absolute turn).</summary>
     private const double FullTurn = 2 * Math.PI;
 
     /// <summary>Half a turn: a straight note reads 0 or π.</summary>

@@ -7,7 +7,7 @@ using SolidWorks.Interop.sldworks;
 namespace Vellafen.Drawings.Replica;
 
 /// <summary>
-/// What to say about the bodies a view shows (HOW.md §on what was done).
+/// What to say about the bodies a view shows.
 /// </summary>
 internal sealed record ReplicaBodies(string Detail, string? Fault, string? Unverified)
 {
@@ -16,8 +16,7 @@ internal sealed record ReplicaBodies(string Detail, string? Fault, string? Unver
 }
 
 /// <summary>
-/// Shows the bodies the reference drawing shows in a drawn view (HOW.md §the bodies
-/// of a view).
+/// Shows the bodies the reference drawing shows in a drawn view.
 /// </summary>
 internal static class ReplicaViewBodies
 {
@@ -25,7 +24,7 @@ internal static class ReplicaViewBodies
 
     /// <summary>
     /// Shows the bodies <paramref name="reference"/> shows in <paramref name="view"/>,
-    /// or reports why they could not be shown or read (HOW.md §the bodies of a view).
+    /// or reports why they could not be shown or read.
     /// </summary>
     /// <remarks>
     /// A reference that recorded no bodies leaves the view as drawn, and says the bodies

@@ -13,7 +13,7 @@ public sealed record ReplicaUnchecked(
     int SheetCount);
 
 /// <summary>
-/// The time budget of checking a drawing's views (HOW.md §a lossless drawing).
+/// The time budget of checking a drawing's views.
 /// </summary>
 internal sealed class ReplicaViewChecks
 {
@@ -33,7 +33,7 @@ internal sealed class ReplicaViewChecks
     public static readonly TimeSpan ViewBudget = TimeSpan.FromMilliseconds(5_000);
 
     /// <summary>
-    /// The wider span the whole check sits inside (HOW.md §a lossless drawing): all views of all
+    /// The wider span the whole check sits inside: all views of all
     /// sheets together.
     /// </summary>
     private static readonly TimeSpan DrawingBudget = TimeSpan.FromMilliseconds(10_000);
@@ -74,8 +74,7 @@ internal sealed class ReplicaViewChecks
     }
 
     /// <summary>
-    /// The checks to run, sheet by sheet, for as long as the budget lasts (HOW.md §a lossless
-    /// drawing).
+    /// The checks to run, sheet by sheet, for as long as the budget lasts.
     /// </summary>
     public IEnumerable<ReplicaElement> Due()
     {
@@ -90,7 +89,7 @@ internal sealed class ReplicaViewChecks
         }
     }
 
-    /// <summary>Runs one check and records that the view has been looked at (HOW.md §a lossless drawing).</summary>
+    /// <summary>Runs one check and records that the view has been looked at.</summary>
     public void Run(ReplicaContext context, ReplicaElement check)
     {
         // The name is recorded before the check runs, so a view whose check fails or throws is not
@@ -112,7 +111,7 @@ internal sealed class ReplicaViewChecks
         _setAside = null;
     }
 
-    /// <summary>Marks as not verified every drawn view that was not checked, with the reason (HOW.md §a lossless drawing).</summary>
+    /// <summary>Marks as not verified every drawn view that was not checked, with the reason.</summary>
     public void NoteUnchecked(ReplicaContext context)
     {
         foreach (var view in _sheets.SelectMany(sheet => ReplicaContext.ViewsOn(_reference, sheet)))
@@ -131,7 +130,7 @@ internal sealed class ReplicaViewChecks
                 + "was saved, so no view after it was checked";
     }
 
-    /// <summary>What was not checked, for the drawing's log (HOW.md §on what was done): which views, on which sheets.</summary>
+    /// <summary>What was not checked, for the drawing's log: which views, on which sheets.</summary>
     public ReplicaUnchecked? Unchecked(ReplicaContext context)
     {
         // Sheets are numbered by their place in the whole reference ordered by Index, not by their

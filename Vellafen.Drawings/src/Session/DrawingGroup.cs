@@ -10,28 +10,28 @@ namespace Vellafen.Drawings.Session;
 ///
 /// <para>
 /// The drawing in the open model is not a file: SolidWorks holds it, and a drafter's deletion, move, or
-/// note confirmation lives there until a write puts it on disk (§19.5 paragraphs 1 and 2). The ledger
+/// note confirmation lives there until a write puts it on disk. The ledger
 /// remembered only that SOMETHING was put there, so the drafter asked "undo your signing" had nothing to
 /// name: her own deletion and that signing (both still open, unsaved) were one composite snapshot,
 /// indistinguishable, and a whole sheet is far too coarse a tool to take back one note with without
-/// destroying the rest (§19.5 paragraph 3). A group is the remedy: one thread's changes to the open
+/// destroying the rest. A group is the remedy: one thread's changes to the open
 /// drawing, named "g1", "g2", and so on, grouping EVERY edit of that thread, the tools' and the drafter's
-/// own (which coalesce into one behind the timeline, paragraph 8). One ledger holds one snapshot between
-/// two writes, and every new write replaces it, so the ledger keeps only its LATEST group (§19.5
-/// paragraph 6): an older one's snapshot is gone. "Undo g2" names that; "undo g1" would be refused, with
+/// own (which coalesce into one behind the timeline). One ledger holds one snapshot between
+/// two writes, and every new write replaces it, so the ledger keeps only its LATEST group:
+/// an older one's snapshot is gone. "Undo g2" names that; "undo g1" would be refused, with
 /// a reason, exactly as a superseded revision was.
 /// </para>
 ///
 /// <para>
-/// Undone is not severed: the group stays in History (paragraph 9), so what was done can be named and
-/// asked about and done again. "Do it again" is a new write, and the ground truth (paragraph 10) lays it
+/// Undone is not severed: the group stays in History, so what was done can be named and
+/// asked about and done again. "Do it again" is a new write, and the ground truth lays it
 /// over whatever the drafter has moved since, which is how two drafters agree before one signs.
 /// </para>
 /// </summary>
-/// <param name="Id">Issued at the write, "g1", "g2", ... for this chat, and for this chat only (paragraph 7).</param>
-/// <param name="DrawingPath">The drawing the model held when the group was recorded; the group is for that one (§17.7).</param>
+/// <param name="Id">Issued at the write, "g1", "g2", ... for this chat, and for this chat only.</param>
+/// <param name="DrawingPath">The drawing the model held when the group was recorded; the group is for that one.</param>
 /// <param name="SnapshotPath">The file holding the drawing as it was before this group (its own model copy).</param>
-/// <param name="Before">The DDM of this same file as it was read before this group (§19.9).</param>
+/// <param name="Before">The DDM of this same file as it was read before this group.</param>
 public sealed record DrawingGroup(string Id, string DrawingPath, string SnapshotPath, DrawingDocumentModel Before)
 {
     /// <summary>The DDM of this same file as it read after this group (null: it could not be read back).</summary>
@@ -47,7 +47,7 @@ public sealed record DrawingGroup(string Id, string DrawingPath, string Snapshot
 /// <summary>
 /// How <see cref="DrawingGroupLedger.Pick"/> answered: the group to undo to (null when the request cannot
 /// be honoured), and why not when it cannot. THE GROUP HELD BY THE MODEL IS THE ONLY ONE THIS CHAT CAN
-/// UNDO (§19.5 paragraph 6): asking for "g2" while "g3" is what the model holds is an error, said in the
+/// UNDO: asking for "g2" while "g3" is what the model holds is an error, said in the
 /// words of the file when "g2" changed a different one.
 /// </summary>
 public sealed record DrawingGroupPick(DrawingGroup? Group, string? Refusal)
@@ -72,17 +72,17 @@ public sealed record DrawingGroupPick(DrawingGroup? Group, string? Refusal)
 public sealed record DrawingGroupHeld(DrawingGroup? Group, string? Released);
 
 /// <summary>
-/// <b>THE GROUPS EACH CHAT STILL HOLDS</b> (paragraph 6): the currently held group per conversation, to
-/// undo, do again, or name to History (§19.3). Groups are refused between chats ("Do it again" in another
+/// <b>THE GROUPS EACH CHAT STILL HOLDS</b>: the currently held group per conversation, to
+/// undo, do again, or name to History. Groups are refused between chats ("Do it again" in another
 /// conversation takes none of this one's, sharing would interleave as surely as file names did), and a
 /// group is refused once a newer one has been recorded, because one ledger holds one snapshot between two
 /// writes and the newer group's snapshot is the newer standing: restoring the older would retreat both,
-/// silently (§15.4's own lesson, read back into the paragraph that contradicted it). Process-lifetime, as
-/// every conversation's is (§12.3).
+/// silently. Process-lifetime, as
+/// every conversation's is.
 /// </summary>
 public sealed class DrawingGroupLedger
 {
-    /// <summary>What a group's label is made of: "g" then its number, "g1" through (paragraph 6).</summary>
+    /// <summary>What a group's label is made of: "g" then its number, "g1" through.</summary>
     public const string IdPrefix = "g";
 
     /// <summary>
@@ -101,7 +101,7 @@ public sealed class DrawingGroupLedger
     /// </summary>
     private int _issued;
 
-    /// <summary>The file holding what <b>Undo</b> would put back, and so the file a sweep must not delete: a model copy has no home until now (paragraph 2).</summary>
+    /// <summary>The file holding what <b>Undo</b> would put back, and so the file a sweep must not delete: a model copy has no home until now.</summary>
     public string? HeldSnapshot
     {
         // Read under the gate so a sweep racing a Record sees either the old snapshot or the new
@@ -116,9 +116,9 @@ public sealed class DrawingGroupLedger
     }
 
     /// <summary>
-    /// One thread's drawing-tool changes on this drawing, recorded as a group (§19.5 paragraph 3),
+    /// One thread's drawing-tool changes on this drawing, recorded as a group,
     /// REPLACING whatever the ledger held: there is one snapshot, so after this write the older group has
-    /// no way back and is gone (paragraph 6), and one whose snapshot file is not the new one is released
+    /// no way back and is gone, and one whose snapshot file is not the new one is released
     /// in the same breath, its file to be swept.
     /// </summary>
     /// <param name="drawingPath">The drawing file this write wrote.</param>
@@ -164,7 +164,7 @@ public sealed class DrawingGroupLedger
     }
 
     /// <summary>
-    /// Which group <b>Undo</b> would put back on this drawing (§19.5 paragraph 6), optionally checked
+    /// Which group <b>Undo</b> would put back on this drawing, optionally checked
     /// against the id the drafter named.
     /// </summary>
     public DrawingGroupPick Pick(string drawingPath, string? named)
@@ -216,7 +216,7 @@ public sealed class DrawingGroupLedger
     }
 
     /// <summary>
-    /// The group an undo put back is GONE (paragraph 9): it leaves this ledger and names its now-free
+    /// The group an undo put back is GONE: it leaves this ledger and names its now-free
     /// snapshot, whose work the file copy still carries.
     /// </summary>
     /// <returns>The released group's own model copy, for the file sweep to delete; null when it is not what this ledger holds.</returns>
@@ -234,8 +234,8 @@ public sealed class DrawingGroupLedger
     }
 
     /// <summary>
-    /// The group on this drawing is GONE because the drawing is: its sheet left the thread (§19.2
-    /// discussion.covers, excused by the stand-down notice), so its "undo" has no sheet to put back. Same
+    /// The group on this drawing is GONE because the drawing is: its sheet left the thread
+    /// (excused by the stand-down notice), so its "undo" has no sheet to put back. Same
     /// release as an undo, under the name the drawing ended instead of the name the drafter gave.
     /// </summary>
     public string? Forget(string drawingPath)
@@ -279,13 +279,13 @@ public sealed class DrawingGroupLedger
 }
 
 /// <summary>
-/// <b>THE THREAD'S DRAFT SHEET</b> (§17.5.3): what this conversation's session manager last saved as a
+/// <b>THE THREAD'S DRAFT SHEET</b>: what this conversation's session manager last saved as a
 /// sheet and the model its views came from. The session manager is one over the whole SolidWorks
-/// process (§17.4), and so is the open drawing's SuppressionState, so without this a drawing adopted by
+/// process, and so is the open drawing's SuppressionState, so without this a drawing adopted by
 /// another thread would inherit this thread's drafting, amount and fixture and read as no trouble at all:
 /// the thread could be told the wrong sheet had "finished". Matched by DocumentPath.Same on both
-/// dimensions, the ledgers' own rule (§12.4, §17.6). The session into which the sheet is adopted is
-/// disposed before the next begin, so the note describes the session the model still holds (§17.5.3).
+/// dimensions, the ledgers' own rule. The session into which the sheet is adopted is
+/// disposed before the next begin, so the note describes the session the model still holds.
 /// </summary>
 /// <param name="drawingPath">The sheet this thread saved, as SolidWorks reported the save.</param>
 /// <param name="modelPath">The model those views came from (the probe's copy, never the source).</param>
@@ -301,16 +301,16 @@ public sealed class SessionDraft(
     /// <summary>The model those views came from (the probe's copy, never the source).</summary>
     public string ModelPath { get; } = Required(modelPath, nameof(modelPath));
 
-    /// <summary>What was saved: a reply over these refusals saved nothing and stays unclaimed (§17.5.3).</summary>
+    /// <summary>What was saved: a reply over these refusals saved nothing and stays unclaimed.</summary>
     public Contracts.DrawingPlan Plan { get; } = plan;
 
-    /// <summary>The manager's returned names, in plan order, for split_views on a later attach (§17.6).</summary>
+    /// <summary>The manager's returned names, in plan order, for split_views on a later attach.</summary>
     public IReadOnlyList<string> CreatedViews { get; } = createdViews;
 
-    /// <summary>The same sheet and views AFTER SaveAs moved the sheet (§17.5.3): the stored path follows the move, so a later attach dedups correctly.</summary>
+    /// <summary>The same sheet and views AFTER SaveAs moved the sheet: the stored path follows the move, so a later attach dedups correctly.</summary>
     public SessionDraft SavedAs(string drawingPath) => new(drawingPath, ModelPath, Plan, CreatedViews);
 
-    /// <summary>True for the sheet the thread most recently saved, in either SLASH WORLD (§17.6).</summary>
+    /// <summary>True for the sheet the thread most recently saved, in either SLASH WORLD.</summary>
     public bool Draws(string drawingPath) => DocumentPath.Same(drawingPath, DrawingPath);
 
     /// <summary>True when this is the thread's own sheet, by the part behind its views.</summary>
