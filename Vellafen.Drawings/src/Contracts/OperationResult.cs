@@ -98,14 +98,14 @@ public sealed record OpDelta
     public static OpDelta Sets(DdmField field, RequestedValue value) =>
         Sets(new FieldValue(field, value));
 
-    /// <summary>One <c>SetValue</c> call writing several fields — e.g. a link reload writes <c>Quantity</c> and <c>In Direction</c> together (N17).</summary>
+    /// <summary>One <c>SetValue</c> call writing several fields — e.g. a link reload writes <c>Quantity</c> and <c>In Direction</c> together.</summary>
     public static OpDelta Sets(params FieldValue[] values) =>
         new(new SetsFields(values), null);
 
     /// <summary>A table header cell: renders shorter, the column tails left.</summary>
     public static OpDelta Shrinks(DdmField field) => new(new ShrinksField(field), null);
 
-    /// <summary>``:align-with`` semantics (N6): shares only the alignment.</summary>
+    /// <summary>``:align-with`` semantics: shares only the alignment.</summary>
     public static OpDelta LinesUp(RequestedValue alignment, RequestedValue other) =>
         new(new LinesUpWith(alignment, other), null);
 

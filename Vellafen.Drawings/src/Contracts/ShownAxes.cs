@@ -1,7 +1,7 @@
 namespace Vellafen.Drawings.Contracts;
 
 /// <summary>
-/// Which three world axes a standard view's printed axes show (System.md 23.41.12): two across
+/// Which three world axes a standard view's printed axes show: two across
 /// the view (x then y), one point toward or from the eye (z), each 1, 0, or -1.
 /// </summary>
 public readonly record struct ShownAxes(int Across, int Up, int Depth);

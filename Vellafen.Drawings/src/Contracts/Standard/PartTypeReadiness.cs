@@ -49,7 +49,7 @@ public sealed class PartTypeReadiness
 public sealed class ScopeReadiness
 {
     /// <summary>
-    /// The scope's standing (D23a): <c>none</c>, <c>single</c> (one drawing learned) or <c>ready</c>
+    /// The scope's standing: <c>none</c>, <c>single</c> (one drawing learned) or <c>ready</c>
     /// (two or more). Output-only — no input may carry it.
     /// </summary>
     [JsonPropertyName("status")] public string Status { get; set; } = ScopeReadinessStatuses.None;
@@ -62,7 +62,7 @@ public sealed class ScopeReadiness
 }
 
 /// <summary>
-/// A scope's readiness states (D23a).
+/// A scope's readiness states.
 /// </summary>
 public static class ScopeReadinessStatuses
 {

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Vellafen.Drawings.Contracts.Standard;
 
 /// <summary>
-/// A rule's kind (R2), read off its path and channel with no file edit: a copy-channel rule is `copy`;
+/// A rule's kind, read off its path and channel with no file edit: a copy-channel rule is `copy`;
 /// on the learn channel, a typography path is `typography` and every other path is `policy`.
 /// </summary>
 public static class RuleKinds

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace Vellafen.Drawings.Contracts.Standard;
 
-/// <summary>How many of a standard's drawings demonstrated one number at learn time (R5, skill/SKILL.md).</summary>
+/// <summary>How many of a standard's drawings demonstrated one number at learn time.</summary>
 public sealed class Corroboration
 {
     /// <summary>

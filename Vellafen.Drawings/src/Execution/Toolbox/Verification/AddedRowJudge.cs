@@ -5,8 +5,7 @@ namespace Vellafen.Drawings.Execution.Toolbox.Verification;
 
 /// <summary>
 /// An expectation that a table is to carry a row, held against the group's reading of
-/// which tables exist afterwards and of the rows each gained (<c>plan/verification.md</c>,
-/// the row handler is <c>plan/verification-vellafen.md</c>).
+/// which tables exist afterwards and of the rows each gained.
 /// </summary>
 /// <remarks>
 /// A table with no reading from before the group was made in it, so whether it gained

@@ -6,7 +6,7 @@ using swconst = SolidWorks.Interop.swconst;
 namespace Vellafen.Drawings.Execution.Toolbox.Verification;
 
 /// <summary>
-/// A view's alignment or line-up expectation (<c>plan/verification-vellafen.md</c>):
+/// A view's alignment or line-up expectation:
 /// a release is held against whether the view is still tied to its parent, any other
 /// alignment against the two views sitting on one line along the shared axis.
 /// </summary>
