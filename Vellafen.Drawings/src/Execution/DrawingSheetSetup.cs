@@ -48,8 +48,7 @@ public static class DrawingSheetSetup
         int warnings = 0;
         // A failed open leaves errors set by the host and the cast yields null; callers must check
         // the returned document for null.
-        var doc = (ModelDoc2)swApp.OpenDoc6(modelPath, docType, options, "", ref errors, ref warnings);
-        return doc;
+        return (ModelDoc2)swApp.OpenDoc6(modelPath, docType, options, "", ref errors, ref warnings);
     }
 
     // A freshly opened assembly may hold lightweight components. This resolves the whole tree with

@@ -465,8 +465,7 @@ internal static class ViewAnnotationReader
         {
             return [];
         }
-        var mapped = IndexedTexts(lines, i => TryText(() => gtol.GetBelowFrameTextAt(i)));
-        return mapped;
+        return IndexedTexts(lines, i => TryText(() => gtol.GetBelowFrameTextAt(i)));
     }
 
     /// <summary>

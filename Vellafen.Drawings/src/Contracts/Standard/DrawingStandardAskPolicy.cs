@@ -247,8 +247,7 @@ public static class DrawingStandardAskPolicy
         var pool = PoolFor(byPartType, scope);
         // References of the model being drawn are added whatever type they were drawn as; the
         // dedupe key matches CandidatesOf, so a reference in both sets is kept once.
-        var candidates = CandidatesOf(pool).Concat(CandidatesOf(byPartType).Where(candidate => Draws(candidate, modelFileName))).DistinctBy(candidate => (candidate.ArtifactId, candidate.Sheet?.Name)).ToList();
-        return candidates;
+        return CandidatesOf(pool).Concat(CandidatesOf(byPartType).Where(candidate => Draws(candidate, modelFileName))).DistinctBy(candidate => (candidate.ArtifactId, candidate.Sheet?.Name)).ToList();
     }
 
     /// <summary>
