@@ -258,8 +258,8 @@ public static class DraftingCompiler
                 {
                     // A missing "seen" counts as 0 and a missing "of" as 1. A note with neither is
                     // still drawn, but is flagged as seen on 0 of 1 references.
-                    var (seen, of) = ((int?)note?["seen"]?.GetValue<int>() ?? 0,
-                                       (int?)note?["of"]?.GetValue<int>() ?? 1);
+                    var (seen, of) = (note?["seen"]?.GetValue<int>() ?? 0,
+                                       note?["of"]?.GetValue<int>() ?? 1);
                     if (note?["partSpecific"]?.GetValue<bool>() == true)
                     {
                         // A note read in one part tells for that part, not this one.

@@ -54,7 +54,7 @@ public sealed partial class RuleMiner
             atSheetScale == 0
                 ? $"{Cap(scope)} drawings draw every view at the sheet scale."
                 : $"{atSheetScale} of {entries.Count} views are drawn at their own scale rather than the sheet's " +
-                  $"({string.Join(", ", roles.OfType<JsonObject>().Select(role => (string)$"{role["role"]} x{Median(role)}"))}).",
+                  $"({string.Join(", ", roles.OfType<JsonObject>().Select(role => $"{role["role"]} x{Median(role)}"))}).",
             new JsonArray(roles),
             entries.Select(entry => entry.Record).Distinct(), entries.Select(entry => entry.Record).Distinct().Count(), refs.Count,
             "the scale each view is drawn at, against the scale of its sheet"));

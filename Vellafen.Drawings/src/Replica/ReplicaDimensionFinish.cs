@@ -406,7 +406,7 @@ internal static class ReplicaDimensionFinish
         }
         // NaN means the override was refused or not turned on; NaN compares unequal to every
         // value, so it always records a fault.
-        double? taken = (double?)ComRead.Attempt(
+        double? taken = ComRead.Attempt(
             "IDisplayDimension.SetOverride",
             () => display.SetOverride(true, wanted) && display.GetOverride() ? display.GetOverrideValue() : double.NaN).OrNull();
         // Compared within 1e-9, since reading the value back may not return exactly the double

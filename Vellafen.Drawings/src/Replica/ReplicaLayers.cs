@@ -51,9 +51,9 @@ static class ReplicaLayers
 				actual = manager.AddLayer(
 					wanted.Name,
 					wanted.Description ?? string.Empty,
-					(int)(wanted.Color ?? Unset),
-					(int)(wanted.Style ?? Unset),
-					(int)(wanted.Width ?? Unset)) == Created
+					wanted.Color ?? Unset,
+					wanted.Style ?? Unset,
+					wanted.Width ?? Unset) == Created
 					&& manager.GetLayer(wanted.Name) is ILayer created
 					? created
 					: null!;

@@ -35,7 +35,7 @@ internal static class InlinedSchemaRefs
     /// <see cref="InvalidOperationException"/>.
     /// </summary>
     public static JsonObject Of(JsonNode exported) =>
-        Inline((JsonNode)exported.DeepClone(), exported, new HashSet<string>(StringComparer.Ordinal))
+        Inline(exported.DeepClone(), exported, new HashSet<string>(StringComparer.Ordinal))
             .AsObject();
 
     /// <summary>

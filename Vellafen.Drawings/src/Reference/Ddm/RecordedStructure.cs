@@ -182,7 +182,7 @@ public static class RecordedStructure
 	{
 		OwnerView = dimension.View,
 		Name = dimension.FullName,
-		Type = (int?)dimension.TypeRaw is { } type ? SwEnumNames.Of<swDimensionType_e>(type) : null,
+		Type = dimension.TypeRaw is { } type ? SwEnumNames.Of<swDimensionType_e>(type) : null,
 		MarkedForDrawing = dimension.MarkedForDrawing,
 		IsReference = dimension.IsReference,
 		ShowsParenthesis = dimension.ShowParenthesis,
