@@ -79,7 +79,7 @@ public sealed class ModelContextSummary
 {
     /// <summary>
     /// The <c>boundingBoxMm</c> wire member — named once for the contract JSON and
-    /// for the two code paths that owe it rounding (S23-048, S23-066).
+    /// for the two code paths that owe it rounding.
     /// </summary>
     private const string BoundingBoxMember = "boundingBoxMm";
 
@@ -122,8 +122,8 @@ public sealed class ModelContextSummary
     /// The raw envelope is what the model contributes to the geometry
     /// fingerprint — a fact about the file that the text the model is shown
     /// should not put in its mouth. This is the single writer of that text for
-    /// both paths that show it: the harness context (S23-066) and the reference
-    /// extractor (S23-048).
+    /// both paths that show it: the harness context and the reference
+    /// extractor.
     /// </remarks>
     [System.Text.Json.Serialization.JsonIgnore]
     public double[]? BoundingBoxSaidMm => BoundingBoxMm?
@@ -193,7 +193,7 @@ public sealed class ModelContextSummary
     /// that ships suppressed.
     /// </summary>
     /// <remarks>
-    /// Written into the wire context, and test_05 (S23-064) reads it off the variant it
+    /// Written into the wire context, and test_05 reads it off the variant it
     /// was shipped — which is why it must be the same word the sort asks about: the
     /// installed configurations, compared without case. The flat-pattern *instance* is
     /// drawn from wherever a model genuinely carries one (<see cref="HasFlatPattern"/>),
@@ -237,7 +237,7 @@ public sealed class ModelContextSummary
 
     /// <summary>What the model composition architecture makes decisions from: the one body
     /// being drawn — its envelope against the assembly's, its features measured in the
-    /// frame the view frames from (S23-037; Spec Div. 6.1.2).</summary>
+    /// frame the view frames from.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public ModelGeometryIndex? Geometry { get; set; }
 
@@ -278,7 +278,7 @@ public sealed class ModelContextSummary
     }
 
     /// <summary>
-    /// The summary as the model is in one configuration — nothing of another is left wearing its name (S23-068).
+    /// The summary as the model is in one configuration — nothing of another is left wearing its name.
     /// <para>
     /// The measurements of a pose travel with it: a sheet-metal model's flat pattern is straight geometry with
     /// <i>no bends at all</i>, and the index read off the folded shape does not describe it. Naming the flat
@@ -317,7 +317,7 @@ public sealed class ModelContextSummary
     }
 
     /// <summary>
-    /// The summary as the model reference extractor saw it, value for value (S23-066, Spec Div. 13.3.6).
+    /// The summary as the model reference extractor saw it, value for value.
     /// <para>
     /// The serialized harness context without the machine's part-type guess (which is the extractor's own to
     /// make), and with the model extents rounded as they are said.

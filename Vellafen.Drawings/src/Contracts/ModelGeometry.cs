@@ -28,12 +28,12 @@ public sealed class DimensionCandidates
     public int SurfaceFinishSymbolCount { get; set; }
 }
 
-// ── What the model is, geometrically (S23-037) ─────────────────────────────────
+// ── What the model is, geometrically ─────────────────────────────────
 //
 //  Model composition architecture makes its decisions from the model, and the model is
 //  known only through extents, feature names, and paths — never through its geometry.
 //  This is that missing side: measured, in the same millimetres and the same
-//  axis-aligned frame the views frame from (Spec Div. 6.1.2).
+//  axis-aligned frame the views frame from.
 //
 //  Every field is optional. A model that yields none of them reads exactly as it does to
 //  a constraint that asks the unknown question — withheld, never contradicted.
@@ -124,7 +124,7 @@ public sealed class ExtentsMm
 
     /// <summary>
     /// True when <paramref name="point"/> lies inside this box, shrunk by
-    /// <paramref name="marginMm"/> on every side (S23-038).
+    /// <paramref name="marginMm"/> on every side.
     /// </summary>
     public bool Contains(PointMm point, double marginMm) =>
         point.X >= MinX + marginMm && point.X <= MaxX - marginMm &&
@@ -133,7 +133,7 @@ public sealed class ExtentsMm
 
     /// <summary>True when <paramref name="other"/> lies wholly inside this box, each
     /// side shrunk by <paramref name="marginMm"/> — so with a positive margin a feature
-    /// lying <i>on</i> the envelope hull does not count as internal (S23-038).</summary>
+    /// lying <i>on</i> the envelope hull does not count as internal.</summary>
     public bool Encloses(ExtentsMm other, double marginMm) =>
         other.MinX >= MinX + marginMm && other.MaxX <= MaxX - marginMm &&
         other.MinY >= MinY + marginMm && other.MaxY <= MaxY - marginMm &&
@@ -141,7 +141,7 @@ public sealed class ExtentsMm
 
     /// <summary>The <c>[minX, minY, minZ, maxX, maxY, maxZ]</c> shape the application
     /// moves and measures boxes in — so a measured box can stand wherever a
-    /// manufacturer's moved one has until now (S23-041).</summary>
+    /// manufacturer's moved one has until now.</summary>
     public static ExtentsMm? FromBoxArray(double[]? box) => box is { Length: >= 6 }
         ? new ExtentsMm { MinX = box[0], MinY = box[1], MinZ = box[2], MaxX = box[3], MaxY = box[4], MaxZ = box[5] }
         : null;
@@ -277,12 +277,12 @@ public sealed class IndexedFeature
     public bool InsideEnvelope { get; set; }
 
     /// <summary>The body this feature was measured within — the body's own name — or
-    /// null where the index supplied no frame (S23-065).</summary>
+    /// null where the index supplied no frame.</summary>
     [System.Text.Json.Serialization.JsonPropertyName("bodyName")]
     public string? BodyName { get; set; }
 
     /// <summary>The component this feature was measured within — its transform applied
-    /// — or null under the same conditions as <see cref="BodyName"/> (S23-065).</summary>
+    /// — or null under the same conditions as <see cref="BodyName"/>.</summary>
     [System.Text.Json.Serialization.JsonPropertyName("componentName")]
     public string? ComponentName { get; set; }
 
