@@ -301,19 +301,19 @@ public sealed class ModelContextSummary
 
         // A shallow copy again. Lists and dictionaries that are not nulled out below, such as
         // Configurations, CustomProperties and FeatureFlags, are still shared with the original.
-        var temped = (ModelContextSummary)MemberwiseClone();
-        temped.Geometry = null;
-        temped.GeometryDigest = null;
-        temped.DimensionCandidates = null;
-        temped.Inventory = null;
-        temped.BoundingBoxMm = null;
-        temped.FlatBlankMm = null;
+        var unmeasured = (ModelContextSummary)MemberwiseClone();
+        unmeasured.Geometry = null;
+        unmeasured.GeometryDigest = null;
+        unmeasured.DimensionCandidates = null;
+        unmeasured.Inventory = null;
+        unmeasured.BoundingBoxMm = null;
+        unmeasured.FlatBlankMm = null;
         // False rather than unknown: the bool cannot say "not measured", so a re-posed summary
         // claims no internal features.
-        temped.HasInternalFeatures = false;
-        temped.MassKg = null;
-        temped.VolumeM3 = null;
-        return temped;
+        unmeasured.HasInternalFeatures = false;
+        unmeasured.MassKg = null;
+        unmeasured.VolumeM3 = null;
+        return unmeasured;
     }
 
     /// <summary>

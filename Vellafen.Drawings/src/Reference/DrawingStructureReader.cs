@@ -400,7 +400,7 @@ namespace Vellafen.Drawings.Reference
                 catch { }
                 int? noteColor = null;
                 // Only a positive colour value is kept; zero or negative leaves Color null.
-                try { int noteeColorValue = ann.Color; if (noteeColorValue > 0) noteColor = noteeColorValue; }
+                try { int noteColorValue = ann.Color; if (noteColorValue > 0) noteColor = noteColorValue; }
                 catch { }
                 result.NotePlacements.Add(new AnnotationPlacement
                 {

@@ -38,13 +38,13 @@ internal static class ReplicaBalloons
             return;
         }
         var extension = context.Doc.Extension;
-        var ores = extension.InsertBOMBalloon2(OptionsFor(extension, note));
-        if (ores is not INote balloon)
+        var inserted = extension.InsertBOMBalloon2(OptionsFor(extension, note));
+        if (inserted is not INote balloon)
         {
             context.Log.Missed(Phase, element, $"InsertBOMBalloon2 returned no balloon on {selection.How}");
             return;
         }
-        var annotation = ores.GetAnnotation() as IAnnotation;
+        var annotation = inserted.GetAnnotation() as IAnnotation;
         var gaps = new System.Collections.Generic.List<string>(selection.Gaps);
         var placed = ReplicaAnnotations.Place(annotation, note.PositionM);
         if (placed is not null) gaps.Add(placed);
