@@ -483,7 +483,7 @@ internal static class ReplicaViews
 
         // Both directions of the cut are tried: whichever section lands in the reference's
         // rotation is kept, and the other is deleted.
-        var first = Cut(context, parentView, cutting, letter, at, 1, warnings);
+        var first = Cut(context, parentView, cutting, letter, at, LookingOneWay, warnings);
         // Direction 1 is cut first. If it does not land in the reference's rotation, direction 5
         // is tried; whichever matches is kept and the other is deleted.
         var oriented = first is not null && ReplicaOrientation.Matches(first, rotation)
@@ -491,7 +491,7 @@ internal static class ReplicaViews
             : null;
         if (oriented == null)
         {
-            var second = Cut(context, parentView, cutting, letter, at, 5, warnings);
+            var second = Cut(context, parentView, cutting, letter, at, LookingTheOtherWay, warnings);
             if (second is not null && ReplicaOrientation.Matches(second, rotation))
             {
                 if (first is not null) ReplicaOrientation.Delete(context.Drawing, first);
