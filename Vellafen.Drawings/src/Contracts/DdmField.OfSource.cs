@@ -4,7 +4,7 @@ using Vellafen.Drawings.Execution.Toolbox.Verification;
 namespace Vellafen.Drawings.Contracts;
 
 /// <summary>One property of a native-document element and how its value is shaped. The reader is a delegate over an SDK COM element —
-/// the boundary-located dispatch; nothing reflects (Cardinal Rule 3). Not every property earns a row: only those carrying value the
+/// the boundary-located dispatch; nothing reflects. Not every property earns a row: only those carrying value the
 /// pipeline keys on, measures (a pinned scratch probe: a view's 96-odd raw members reduce to ~14, an annotation's 63 to ~13). The table
 /// is the contract; the reader is a row's implementation detail. G-Line: a field is the pin's unit; the table of them is its contract;
 /// what the table drives is another arc.</summary>

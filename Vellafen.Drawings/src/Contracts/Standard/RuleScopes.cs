@@ -1,7 +1,7 @@
 namespace Vellafen.Drawings.Contracts.Standard;
 
 /// <summary>
-/// The rule scopes — what a rule is allowed to speak for (skill/SKILL.md Rule 4), kept in step with the
+/// The rule scopes — what a rule is allowed to speak for, kept in step with the
 /// plugin (`VALID_RULE_SCOPES`, `PART_TYPE_SCOPES`, `RULE_SCOPES_BY_PART_TYPE` in
 /// skill/commands/standards.mjs; plugin-code.test.mjs pins the three to one set).
 ///
@@ -68,7 +68,7 @@ public static class RuleScopes
         => ClassOf(a) is { } left && string.Equals(left, ClassOf(b), StringComparison.Ordinal);
 
     /// <summary>
-    /// The scope the plugin's own classifier names for this part type (skill/SKILL.md Rule 4): turned,
+    /// The scope the plugin's own classifier names for this part type: turned,
     /// prismatic, purchased, plate and tube parts are <see cref="Machined"/>, and a retired label maps to
     /// its current scope. Returns null for any other state the plugin may write, such as <c>unknown</c>,
     /// so the caller can decide what that means per flow.

@@ -24,6 +24,6 @@ public sealed class RuleSetReference
     [JsonPropertyName("pairId")] public string? PairId { get; set; }
     [JsonPropertyName("sheets")] public int Sheets { get; set; }
 
-    /// <summary>Set when this document says which standard it regards as its own but is not counted for it (M3 item 3).</summary>
+    /// <summary>Set when this document says which standard it regards as its own but is not counted for it.</summary>
     [JsonPropertyName("refused")] public string? Refused { get; set; }
 }

@@ -4,7 +4,7 @@ namespace Vellafen.Drawings.Contracts.Standard;
 
 /// <summary>
 /// The rule paths VELLAFEN reads back out of a drawing's own geometry — the plugin owns every path it
-/// declares (skill/SKILL.md Rule 2). Spelled once here so the read, the application, and the test that
+/// declares. Spelled once here so the read, the application, and the test that
 /// pins the spelling all take it from one place.
 ///
 /// This is the model's side of a contract whose schema lives across the plugin's bridge (`VALID_RULE_PATHS`)
