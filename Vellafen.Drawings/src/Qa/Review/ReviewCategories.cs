@@ -57,7 +57,7 @@ namespace Vellafen.Drawings.Qa.Review
                 [ReviewFoundKinds.DuplicateNote.Name]        = "notes",
             };
 
-        /// <summary>The category a review item lands under.</summary>
+        /// <summary>The category a review item lands under (R13).</summary>
         public static string Of(ReviewItem item, ReviewPack drawing)
         {
             // Both checks run before any lookup, so a null drawing throws even for a kind ByKind
@@ -101,7 +101,7 @@ namespace Vellafen.Drawings.Qa.Review
             cites.Select(drawing.Find).OfType<PackElement>().Select(CategoryOf).OfType<string>().FirstOrDefault();
 
         /// <summary>
-        /// The review category a pack element is located under. An element kind without a
+        /// The review category a pack element is located under (R13). An element kind without a
         /// category of its own yields <c>null</c> rather than being filed under another category.
         /// </summary>
         private static string? CategoryOf(PackElement element) => element switch

@@ -70,7 +70,7 @@ public static class ReviewLeash
         ["missing_table"] = "tables", ["missing_balloon"] = "balloons", ["missing_title_entry"] = "titleBlock",
     };
 
-    /// <summary>The measured finding kinds that already cover a remark kind.</summary>
+    /// <summary>The measured finding kinds that already cover a remark kind (R11).</summary>
     private static readonly IReadOnlyDictionary<string, string[]> CoveredByMeasured =
         new Dictionary<string, string[]>(StringComparer.Ordinal)
         {
@@ -132,7 +132,7 @@ public static class ReviewLeash
                 dropped.Add(new DroppedItem(kindRekinded, firing[0], [.. firing.Skip(1)], kindWas));
                 continue;
             }
-            // A shown remark joins the list that later remarks test for duplicates, so with
+            // A shown remark joins the list that later remarks test for duplicates (R11), so with
             // two identical remarks the first is shown and the second is dropped.
             shown.Add(new ShownItem(kindRekinded, ReviewCategories.Of(kindRekinded, input.Drawing), kindWas));
         }
@@ -420,7 +420,7 @@ public static class ReviewLeash
             && ClassDimensionTypes[subject].Contains(dimension.Type, StringComparer.Ordinal));
     }
 
-    /// <summary>A hole callout is evidenced by a callout or chamfer dimension, a note attached to a hole, or a symbol family the drawing carries fewer of.</summary>
+    /// <summary>A hole callout is evidenced by a callout or chamfer dimension, a note attached to a hole, or a symbol family the drawing carries fewer of (D8).</summary>
     private static bool CalloutEvidence(PackElement element, LeashInput input) => element switch
     {
         PackDimension dimension => dimension.IsHoleCallout || dimension.Type == "chamfer",
@@ -435,7 +435,7 @@ public static class ReviewLeash
     private static int Count(ReviewPack? pack, string familyKey) =>
         pack is null ? 0 : pack.All<PackSymbol>().Count(symbol => symbol.FamilyKey == familyKey);
 
-    /// <summary>A toleranced dimension, a symbol, or a note reading as a tolerance note evidences a tolerance.</summary>
+    /// <summary>A toleranced dimension, a symbol, or a note reading as a tolerance note evidences a tolerance (D2).</summary>
     private static bool ToleranceEvidence(PackElement element) => element switch
     {
         PackDimension dimension => dimension.Toleranced,
@@ -593,7 +593,7 @@ public static class ReviewLeash
 
     /// <summary>
     /// The rule families a remark's ask reads by — its own kind and subject, not merely its cites: a notes remark
-    /// reads only by note-shaped conventions, a tol-kind remark by the general-tolerance family, sizes and
+    /// reads only by note-shaped conventions, a tol-kind remark by the general-tolerance family (D2), sizes and
     /// locations by none; a kind outside the list reads as null.
     /// </summary>
     private static IReadOnlySet<string>? RuleFamilies(ReviewItem item, LeashInput input)
@@ -782,13 +782,13 @@ public static class ReviewLeash
         }
     }
 
-    /// <summary>True when two views show the same presentation: the same outline within tolerance, the same display, and the same edge and center-line marks.</summary>
+    /// <summary>True when two views show the same presentation: the same outline within tolerance, the same display, and the same edge and center-line marks (D7).</summary>
     private static bool ViewsMatch(PackView view, PackView counterpart) =>
         Within(view.WidthMm, counterpart.WidthMm) && Within(view.HeightMm, counterpart.HeightMm)
         && string.Equals(view.Display, counterpart.Display, StringComparison.OrdinalIgnoreCase)
         && view.Edges == counterpart.Edges && view.CentreLines == counterpart.CentreLines;
 
-    /// <summary>True when both measured values are present and agree within the 0.1 relative outline tolerance.</summary>
+    /// <summary>True when both measured values are present and agree within the 0.1 relative outline tolerance (D7).</summary>
     private static bool Within(double? mine, double? theirs)
     {
         // The tolerance is relative to the other side's value. For example, 105 mm against 100 mm

@@ -58,14 +58,14 @@ namespace Vellafen.Drawings.Qa.Review
     /// </param>
     public sealed record ShownItem(ReviewItem Item, string Category, string? OriginalKind);
 
-    /// <summary>A candidate the leash dropped. Kept, never discarded: the rendering says what the tool withheld.</summary>
+    /// <summary>A candidate the leash dropped. Kept, never discarded (R16): the rendering says what the tool withheld.</summary>
     /// <param name="OriginalKind">
     /// The finding's original kind when it was rewritten; null when it was raised under its own
     /// name. Carried so the rendering attributes the kind honestly.
     /// </param>
     public sealed record DroppedItem(ReviewItem Item, string Rule, IReadOnlyList<string> AlsoFiring, string? OriginalKind);
 
-    /// <summary>Shown and dropped both kept: the rendering lists the drops.</summary>
+    /// <summary>Shown and dropped both kept (R16): the rendering lists the drops.</summary>
     public sealed record LeashResult(
         IReadOnlyList<ShownItem> Shown,
         IReadOnlyList<DroppedItem> Dropped);
