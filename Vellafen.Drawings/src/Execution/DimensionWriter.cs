@@ -2202,7 +2202,7 @@ public static class DimensionWriter
         }
 
         var attachment = AttachmentOf(annotation, systemValueMm);
-        var candidate = new DimensionReducer.Candidate
+        return new DimensionReducer.Candidate
         {
             Index = index,
             DimensionId = dimensionId,
@@ -2221,7 +2221,6 @@ public static class DimensionWriter
                 ? ShowsTheAngle(annotation, degrees, modelToSheet)
                 : null,
         };
-        return candidate;
     }
 
     /// <summary>

@@ -246,9 +246,8 @@ namespace Vellafen.Drawings.Execution
         {
             // Only points of other sketches count, so a sketch whose points all stand alone, or
             // the only sketch, gets infinite clearance and is probed first.
-            double nearest = everyPoint.Where(other => !ReferenceEqualityComparer.Instance.Equals(other.Sketch, sketch))
+            return everyPoint.Where(other => !ReferenceEqualityComparer.Instance.Equals(other.Sketch, sketch))
                 .Select(other => Distance(other.Point, point)).DefaultIfEmpty(double.PositiveInfinity).Min();
-            return nearest;
         }
 
         private static SheetPoint Placed(ModelSketch sketch, double[] point, double[] toSheet)

@@ -143,11 +143,10 @@ namespace Vellafen.Drawings.Qa
             // unmeasured rather than a false mismatch.
             if (actual is not { } value || !(value > 0))
             {
-                QualityCheck reported = Unmeasured(
+                return Unmeasured(
                     "conformance.scale",
                     requirement,
                     $"{source} {display} could not be checked — the delivered sheet reports no readable scale");
-                return reported;
             }
 
             // Outside the measuring band the sheet is contradicting the standard or the request

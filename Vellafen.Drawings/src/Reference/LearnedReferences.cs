@@ -64,9 +64,8 @@ public static class LearnedReferences
             return OneSheetEach(patterns, drawnAs);
         }
 
-        IReadOnlyList<ExtractedDrawingPattern> named = patterns
+        return patterns
             .Where(pattern => sheet.Names(pattern.Sheet?.Name)).ToList();
-        return named;
     }
 
     /// <summary>

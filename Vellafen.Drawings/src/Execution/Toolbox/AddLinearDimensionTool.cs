@@ -131,7 +131,7 @@ internal sealed class AddLinearDimensionTool : IDrawingTool
             // built, so the receipt is Incomplete with no created handle and no Inverse.
             if (id == null)
             {
-                var unnamed = new ToolReceipt(ToolStatus.Incomplete,
+                return new ToolReceipt(ToolStatus.Incomplete,
                     $"{message} — its name could not be read, so nothing can address it later",
                     [],
                     ["sheet:active"],
@@ -143,7 +143,6 @@ internal sealed class AddLinearDimensionTool : IDrawingTool
                     null, null,
                     Layout(created, request),
                     null, null, null);
-                return unnamed;
             }
             var done = ToolReceipt.Ok(ToolHandles.Dimension(id), message, watch.ElapsedMilliseconds) with
             {
