@@ -611,7 +611,7 @@ public sealed partial class BedrockToolAgentRunner
         else if (PlanCapabilityVocabulary.CreditsPlanProgress(toolName))
         {
             // Counts the failed edit — revisionHandled learns this turn owed a fix, where the value says whether
-            // the revision's request ever reached the agent (#213). Does not set IsRepairMode.
+            // the revision's request ever reached the agent. Does not set IsRepairMode.
             session.ActivePlan?.NoteFailedMutation(new PlanMutationEvidence(
                 MutationId: string.Empty,   // liveness only — no graph exists to own the obligation
                 FeatureName: AgentRunOrchestrator.TryExtractResultFeatureName(resultJson),

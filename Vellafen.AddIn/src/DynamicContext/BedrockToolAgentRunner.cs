@@ -651,7 +651,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 // SERIALISE RUNS ON ONE SESSION. A second prompt arriving while this session's run
                 // is mid-step waits for the holder to finish; cancelled, it is refused at once.
                 _runLease = await session.EnterRunAsync(cancellationToken).ConfigureAwait(false);
-                // User cancellation per ADR-D9 Scenario B - structured outcome + status transitions
+                // User cancellation - structured outcome + status transitions
                 try
                 {
                     // A restart reruns the preamble on the same state. The loop ends only once a

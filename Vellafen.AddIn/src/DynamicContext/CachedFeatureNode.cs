@@ -6,7 +6,7 @@ namespace Vellafen.AddIn.Core.DynamicContext;
 /// Flattened, on-disk-friendly projection of a SolidWorks feature-tree node.
 /// Deliberately omits <c>IFeature</c> — those live in SolidWorks memory and
 /// only matter inside the live session that produced them. The persisted form
-/// is read by future pre-warm / chat-reply tasks (DAT-012, -013).
+/// is read by future pre-warm / chat-reply tasks.
 /// </summary>
 public sealed class CachedFeatureNode
 {

@@ -4,7 +4,7 @@ using Vellafen.FeatureEngine;
 namespace Vellafen.AddIn.Core.DynamicContext;
 
 /// <summary>
-/// How <c>close_document</c>'s input reads the model's choice about UNSAVED edits (FeatureEngine#391). Held apart from the two consumers it used to span — the executor's denial-pass guard and the
+/// How <c>close_document</c>'s input reads the model's choice about UNSAVED edits. Held apart from the two consumers it used to span — the executor's denial-pass guard and the
 /// type's description — so the re-forming prompt offers exactly the primitive name its gate admits.
 /// </summary>
 internal static class CloseDocumentInput

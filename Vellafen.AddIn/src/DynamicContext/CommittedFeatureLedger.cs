@@ -10,7 +10,7 @@ using Vellafen.FeatureEngine.Dispatch;
 namespace Vellafen.AddIn.Core.DynamicContext;
 
 /// <summary>
-/// The committed-feature ledger (FeatureEngine#384): which features a successful creating tool put on the live part this run, the Undo legs that retire them, and the working-document resolution the
+/// The committed-feature ledger: which features a successful creating tool put on the live part this run, the Undo legs that retire them, and the working-document resolution the
 /// reopen checks read. Held apart from NativeHoleAccounting because it is not about sketches or holes — it is the record the reopen checks and the recovery hard-stop are answered from.
 /// </summary>
 internal static class CommittedFeatureLedger
@@ -219,7 +219,7 @@ internal static class CommittedFeatureLedger
     }
 
     // A removed mutation leaves no feature for exit-verification to find, so a stale receipt would let the fallback
-    // re-assert a plan step against an artifact the undo deleted (FeatureEngine#384).
+    // re-assert a plan step against an artifact the undo deleted.
     private static void ReopenPlanStepsBackedBy(LoopExecutionContext ctx, string? mutationId, string? featureName, string? documentKey)
     {
         // With no structured plan there is nothing to reopen and nothing is logged.
@@ -295,8 +295,7 @@ internal static class CommittedFeatureLedger
         ReopenPlanStepsBackedBy(ctx, feature.MutationId, feature.Name, feature.DocumentKey);
 
         // The removed feature's confirmation is no longer evidence of that targeted part — a later read
-        // targeting the same part must not treat the retired mutation as the current verification basis
-        // (FeatureEngine#389).
+        // targeting the same part must not treat the retired mutation as the current verification basis.
         var removedMutation = feature.MutationId;
         if (removedMutation is { Length: > 0 })
         {

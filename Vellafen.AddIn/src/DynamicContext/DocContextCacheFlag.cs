@@ -5,7 +5,7 @@ using Vellafen.AddIn.Utils;
 namespace Vellafen.AddIn.Core.DynamicContext;
 
 /// <summary>
-/// Gates the local-first doc-context store (DAT-011..013) per account.
+/// Gates the local-first doc-context store per account.
 ///
 /// Order of checks when the signed-in email changes:
 ///   1. Compiled-in internal tester allowlist (covers testers without config).

@@ -124,7 +124,7 @@ public static class KnowledgeResult
     /// The payload for a query that was answered.
     ///
     /// <para>A query whose sources came back empty but whose answer is present is a genuine empty
-    /// search and is allowed through as <c>Found</c> — HOST-26-040 shows the provider does this and
+    /// search and is allowed through as <c>Found</c> — the provider does this and
     /// the agent cannot be refused out of it.</para>
     /// </summary>
     public static string Found(
@@ -194,7 +194,7 @@ public static class KnowledgeResult
     /// <para>Shaped like a successful empty <see cref="Found"/> result so a model need not
     /// special-case it, except that it says plainly there is nothing left to clarify — because on
     /// the turns where this fires there is not, and the agent otherwise reads "No sources" as a
-    /// prompt to go and ask the user (HOST-26-040). The caller supplies the wording since what the
+    /// prompt to go and ask the user. The caller supplies the wording since what the
     /// agent does next is its business, not the wire contract's.</para>
     /// </summary>
     public static string Nothing(string query, string guidance)
@@ -234,7 +234,7 @@ public static class KnowledgeResult
     }
 
     /// <remarks>
-    /// <para>HOST-26-052 and LOOP-26-012: a model reads a bare <c>status: unknown</c> as a
+    /// <para>A model reads a bare <c>status: unknown</c> as a
     /// certificate that there is nothing to know. Both questions are present here: whether the host
     /// is able to search at all, and whether this particular outcome is the kind worth
     /// repeating.</para>

@@ -28,7 +28,7 @@ internal readonly record struct ProbeToolSpecContext(
 /// The header emits name/description/schema/routed-rule in that order so the cache-stable
 /// byte prefix is identical to the contract-list era.
 /// </summary>
-/// <param name="Description">The description is a function of the visibility context — it may name the tool's own bootstrap or describe things that just left the surface. This replaces the probe-set identity match: the roster (<see cref="ProbeToolSpecContext.RoutedToolNames"/>) is now exactly the surface the agent is built from (§7).</param>
+/// <param name="Description">The description is a function of the visibility context — it may name the tool's own bootstrap or describe things that just left the surface. This replaces the probe-set identity match: the roster (<see cref="ProbeToolSpecContext.RoutedToolNames"/>) is now exactly the surface the agent is built from.</param>
 /// <param name="Schema">Object initializers of the tool's own <c>RecordModelBuildToolSpec</c> schema types in production; non-<see cref="string"/> values (e.g. <c>JsonObject</c>) are materialized once at render. <see cref="string"/> values stay literal for anticipatory schemas.</param>
 /// <param name="RoutedBy">The name the <see cref="ProbeToolSpecContext.RoutedToolNames"/> list must contain for this surface to appear; defaults to the tool's own name.</param>
 internal sealed record ProbeToolContract(string Name, System.Func<ProbeToolSpecContext, string> Description, object Schema)

@@ -556,7 +556,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
                 var result = new Dictionary<string, object?>
                 {
-                    // CADEN-READ-17: sketchName == sketch != the feature being edited;
+                    // sketchName == sketch != the feature being edited;
                     // carry the feature identity so consumers cannot conflate them.
                     ["sketchFeatureName"] = sketchLabel,
                     ["segmentDetailsTruncated"] = segmentHitCap || (segmentCount is not null && segmentCount.Value > MaxSegmentDetails),

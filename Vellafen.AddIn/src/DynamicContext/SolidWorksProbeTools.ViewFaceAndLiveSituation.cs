@@ -486,7 +486,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             IReadOnlyDictionary<string, object> input)
         {
             // Resolution, segment/constraint read-back and measured zone centroid live
-            // in SketchIntrospectionProbe (standard/sketch_automation.md §2.2/§4.7).
+            // in SketchIntrospectionProbe.
             return SketchIntrospectionProbe.BuildJson(doc, sketchName, sketchPid, input);
         }
         #endregion
@@ -496,7 +496,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         /// so the agent can pick one tool instead of orienting through several.
         ///
         /// Every failure mode is normalized into the same three-way shape clients of this type
-        /// must handle (standard/live_working_state.md §4.3) — NoDocument, Captured, or
+        /// must handle — NoDocument, Captured, or
         /// Uncaptured — so the feature's one rule does not have to be re-derived at each caller.
         /// </summary>
         /// <param name="docRevision">
@@ -519,7 +519,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                                                "(rebuild or modal dialog in progress)");
                 }
                 // New-state outcomes (a closed Part, an open Assembly) resolve HERE, before the
-                // memo logic sees anything (live_working_state.md §4.3): neither has a settled
+                // memo logic sees anything: neither has a settled
                 // state to memoize against, and a closed Part must not be answered from the map
                 // remembered while that Part was open.
                 var resolved = Interpret(marshalled);
@@ -571,7 +571,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         }
 
         /// <summary>
-        /// The block a turn carries when no part is open (live_working_state.md §4.3's
+        /// The block a turn carries when no part is open (the three-way shape's
         /// NoDocument). <c>captured: true</c> means "the read ran" — consulting it cannot stall
         /// the turn. The selection says there is nothing selected BECAUSE there is nothing to
         /// select; it must not share a source with "the capture was abandoned".
@@ -592,7 +592,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
         /// <summary>
         /// The block a turn carries when the UI-thread capture was abandoned. Explicit rather
-        /// than absent: absence reads as "cannot consult" (standard/live_working_state.md §4.3).
+        /// than absent: absence reads as "cannot consult".
         /// </summary>
         internal static Dictionary<string, object> UncapturedSituation(string reason) => new()
         {
@@ -609,7 +609,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         };
 
         /// <summary>
-        /// The map's memo key, from what it would digest (standard/live_working_state.md §4.4):
+        /// The map's memo key, from what it would digest:
         /// the document's path, its name, and the settled revision. Null when nothing settled
         /// (no revision, or no path and no name — memoizing those would hand one unsaved part's
         /// map to the next), so such a turn takes a fresh digest every time rather than a stale one.
@@ -641,7 +641,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
         /// <summary>
         /// Places the remembered map into this turn's situation when the settled state it was
-        /// digested from still holds (standard/live_working_state.md §4.4) — no UI-thread
+        /// digested from still holds — no UI-thread
         /// marshall, no COM reads — and reports whether it did.
         /// </summary>
         private bool TryReuseModelDigest(object situationObject, long docRevision)
@@ -680,8 +680,8 @@ namespace Vellafen.AddIn.Core.DynamicContext
         }
 
         /// <summary>
-        /// Attaches the per-turn model map to a situation capture (standard/live_working_state.md
-        /// §4.4): the map is BUILT ON THE UI THREAD — the one thread that may touch SolidWorks —
+        /// Attaches the per-turn model map to a situation capture:
+        /// the map is BUILT ON THE UI THREAD — the one thread that may touch SolidWorks —
         /// and HANDED BACK WITHIN THE BUDGET, or not attached at all. Applied only to a
         /// live-document capture, only to a genuinely built map, and never at the cost of the
         /// request path: a late answer is discarded when it arrives (the abandoned-capture
@@ -702,7 +702,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 return; // no active document — nothing to model, and nothing on the UI thread to ask for it
             }
-            // ONE marshalled call (standard/live_working_state.md §4.4): the model block is
+            // ONE marshalled call: the model block is
             // assembled by the digest itself on the UI thread, then committed to the situation
             // here, on the reader's side of the marshaled form.
             var fields = new Dictionary<string, object>();
@@ -733,8 +733,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         }
 
         /// <summary>
-        /// Asks whether SolidWorks' UI thread is answering (standard/live_working_state.md
-        /// §4.8).
+        /// Asks whether SolidWorks' UI thread is answering.
         /// </summary>
         public UiThreadVerdict UiThreadResponds(int timeoutMs) => UiThreadHealthProbe.Ask(_uiInvokeTarget, timeoutMs);
 

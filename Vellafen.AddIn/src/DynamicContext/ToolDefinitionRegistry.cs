@@ -18,7 +18,7 @@ public sealed record OutstandingInterference(
 /// detection.
 ///
 /// <para>It lives beside the answer gate rather than inside it because, like the artifact
-/// record, this is a fact about a tool result — and because HOST-26-043 Interaction 2
+/// record, this is a fact about a tool result — and because one recorded run
 /// requires the same refusal to be possible for a task that is not a fix at all: a
 /// build-class editing assignment stated "all wires attached by their ends", the model
 /// produced two separate parts, and the only structural report that could have caught it
@@ -145,7 +145,7 @@ internal static class InterferenceFinding
     /// The largest overlap on any axis this assembly's interferences were measured along.
     ///
     /// <para>Surfaced because a clash is not always a total collision: the ring that
-    /// HOST-26-043 produced overlapped the face by thirteen millimetres, and "two parts are
+    /// one recorded run produced overlapped the face by thirteen millimetres, and "two parts are
     /// interfering" undersells that by not saying how far they are from fitting together.</para>
     /// </summary>
     private static double? DeepestOverlapMm(JsonElement root)
@@ -195,7 +195,7 @@ internal static class InterferenceFinding
     ///
     /// <para>This is a host message rather than model output precisely because the model did
     /// not get to say anything. Left to generate one it returns whatever reads smoothest, which
-    /// is how HOST-26-043's first turn ended: success copy, and the two parts still overlapping
+    /// is how one recorded run's first turn ended: success copy, and the two parts still overlapping
     /// on screen. A message the model did not write is allowed to name a consequence —
     /// that the parts "occupy the same space" is not an assembly — that no instruction in the
     /// system prompt can, because only this code knows the refusal happened.</para>

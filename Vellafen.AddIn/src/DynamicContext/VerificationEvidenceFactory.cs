@@ -11,8 +11,8 @@ namespace Vellafen.AddIn.Core.DynamicContext
     /// <summary>
     /// Builds the redundant evidence packets that decide whether a mutation was locally verified.
     /// The declaration never becomes evidence; every packet is derived from native execution or a
-    /// second read (rule 2.4), and every packet is accompanied by its own pre-state (rule 2.5,
-    /// enforced inside the receipt evaluator).
+    /// second read, and every packet is accompanied by its own pre-state
+    /// (enforced inside the receipt evaluator).
     /// </summary>
     internal static class VerificationEvidenceFactory
     {
@@ -27,7 +27,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         /// <summary>
         /// The executor's own receipt, if it self-reported one. Unreadable JSON yields null here
         /// and the host synthesises a receipt — a malformed self-report must never be the reason
-        /// a mutation escapes verification (rule 2.7).
+        /// a mutation escapes verification.
         /// </summary>
         internal static MutationReceipt? TryReadMutationReceipt(JsonElement root)
         {
@@ -205,7 +205,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         }
 
         /// <summary>
-        /// Rule 2.6: a mutation that *creates* something must be confirmed twice by *different*
+        /// A mutation that *creates* something must be confirmed twice by *different*
         /// instruments. One says what it did; the other looks at the model. The host counts as
         /// an instrument — it observed the mutation's effect with its own hands, plus the
         /// authoritative structural admission for the native execution tool.
@@ -313,7 +313,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
         /// <summary>
         /// Turns a native verification-tool result into evidence. A probe that failed or returned
-        /// unreadable output is recorded as a failed probe, never an implicit success (rule 2.7).
+        /// unreadable output is recorded as a failed probe, never an implicit success.
         /// A structural probe whose payload held nothing readable still yields an unsuccessful
         /// packet; a tool that is no verification probe yields nothing.
         /// </summary>
@@ -509,7 +509,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             var expectsPresent = mutation.Intent == MutationIntent.Create;
             // A present expected feature is proof regardless of what the list was filtered or
             // clipped down to; only the complete-tree assertion makes an *absent* one a verdict
-            // rather than a sample (rule 2.7.1).
+            // rather than a sample.
             var viewIsCompleteTree = FeatureViewIsCompleteTree(root);
             // Presence is proof from any view, but absence is a verdict only on the complete tree.
             // For example, a Create whose name is missing from a filtered page gives
@@ -726,7 +726,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         ///
         /// The contradiction is also anchored to *mutation provenance*, not length: the count
         /// alone cannot say whether what broke was the attempted feature, a feature it built
-        /// before, or one that was already broken (§2.9).
+        /// before, or one that was already broken.
         /// </summary>
         private static VerificationEvidence? CreateFeatureHealthEvidence(
             LoopExecutionContext ctx,
@@ -765,7 +765,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
             // A capped walk that found nothing inside it has answered a question it could not
             // finish. Reporting it as a completed health read would let a success stand on a
-            // feature the walk never looked at (rule 2.7).
+            // feature the walk never looked at.
             if (broken.Count == 0 && scanWasCapped)
             {
                 return new VerificationEvidence
