@@ -47,32 +47,29 @@ public static class ContextWindowBuilder
 	/// </summary>
 	public static string Build(AgentSession session, int modelCallCap, bool includeActivePlan = true)
 	{
-		List<string> list = DescribeKnownEntities(session.Memory.SnapshotKnownEntitiesMostRecentFirst(48));
+		List<string> knownEntities = DescribeKnownEntities(session.Memory.SnapshotKnownEntitiesMostRecentFirst(48));
 		IReadOnlyCollection<string> identifiers = session.Memory.SnapshotModifiedFeatures();
 		bool hasAttachmentContext = session.HasAttachmentContext;
-		string attachmentKind = (hasAttachmentContext ? ResolveAttachmentKind(session) : null);
-		string text = TruncateGoal(session.Goal);
+		string fileKind = (hasAttachmentContext ? ResolveAttachmentKind(session) : null);
+		string turnGoal = TruncateGoal(session.Goal);
 		BoundedPlanView boundedPlanView;
 		if (includeActivePlan)
 		{
 			ActivePlanState? activePlan = session.ActivePlan;
-			boundedPlanView = ((activePlan != null && !activePlan.Completed) ? BuildBoundedPlanView(activePlan, text) : default(BoundedPlanView));
+			boundedPlanView = ((activePlan != null && !activePlan.Completed) ? BuildBoundedPlanView(activePlan, turnGoal) : default(BoundedPlanView));
 		}
 		else
 		{
 			boundedPlanView = default(BoundedPlanView);
 		}
-		BoundedPlanView boundedPlanView2 = boundedPlanView;
-		string turnGoal = text;
-		string text2 = session.TurnIntent.Token();
+		string intent = session.TurnIntent.Token();
 		string? openBriefToken = session.OpenBrief?.Token;
 		string docId = session.DocId;
 		DocHandle lastSeenDocHandle = session.LastSeenDocHandle;
-		string text3 = lastSeenDocHandle?.DisplayName ?? string.Empty;
-		DocHandle lastSeenDocHandle2 = session.LastSeenDocHandle;
+		string activeDoc = lastSeenDocHandle?.DisplayName ?? string.Empty;
 		// Boxed true or null, so the key only appears when the active document has unsaved
 		// changes.
-		object unsaved = ((lastSeenDocHandle2 != null && !lastSeenDocHandle2.IsSaved) ? ((object)true) : null);
+		object unsaved = ((lastSeenDocHandle != null && !lastSeenDocHandle.IsSaved) ? ((object)true) : null);
 		object liveSituation = CapOpaque(session.LiveSituation, 8000);
 		long docRevision = session.ProbeCache.DocRevision;
 		long chatEpoch = session.ChatEpoch;
@@ -81,17 +78,15 @@ public static class ContextWindowBuilder
 		// names, then as a whole to 2000 serialized characters.
 		object? docMeta = CapOpaque(BuildBoundedDocMeta(session.DocMeta), 2000);
 		object lightStats = BuildBoundedLightStats(session.LightStats);
-		object hasAttachmentContext2 = (hasAttachmentContext ? ((object)true) : null);
-		string fileKind = attachmentKind;
-		List<string> knownEntities = list;
-		List<string> source = NameableOnly(identifiers);
+		object attachmentContextFlag = (hasAttachmentContext ? ((object)true) : null);
+		List<string> modifiedFeatures = NameableOnly(identifiers);
 		return JsonSerializer.Serialize(new
 		{
 			goal = turnGoal,
-			intent = text2,
+			intent = intent,
 			brief = openBriefToken,
 			docId = docId,
-			activeDoc = text3,
+			activeDoc = activeDoc,
 			activeDocUnsaved = unsaved,
 			liveSituation = liveSituation,
 			docRevision = docRevision,
@@ -99,14 +94,14 @@ public static class ContextWindowBuilder
 			ephemeralContextRevision = ephemeralContextRevision,
 			docMeta = docMeta,
 			lightStats = lightStats,
-			hasAttachmentContext = hasAttachmentContext2,
+			hasAttachmentContext = attachmentContextFlag,
 			fileKind = fileKind,
 			knownEntities = knownEntities,
-			modifiedFeatures = ((source.Count > 0) ? source.Take(32).ToList() : null),
+			modifiedFeatures = ((modifiedFeatures.Count > 0) ? modifiedFeatures.Take(32).ToList() : null),
 			priorToolCalls = ((session.StepCount > 0) ? ((object)session.StepCount) : null),
 			modelCallCap = modelCallCap,
-			activePlan = boundedPlanView2.View,
-			activePlanStepsOmitted = ((boundedPlanView2.StepsOmitted > 0) ? ((object)boundedPlanView2.StepsOmitted) : null),
+			activePlan = boundedPlanView.View,
+			activePlanStepsOmitted = ((boundedPlanView.StepsOmitted > 0) ? ((object)boundedPlanView.StepsOmitted) : null),
 			observationsSummary = Truncate(session.ObservationsSummary, 1500),
 			observationsGoal = (string.IsNullOrWhiteSpace(session.ObservationsSummary) ? TruncateGoal(session.Memory.PriorGoalObservationsGoal) : null),
 			observationsFromPriorGoal = (string.IsNullOrWhiteSpace(session.ObservationsSummary) ? Truncate(session.Memory.PriorGoalObservationsSummary, 1500) : null),
@@ -130,14 +125,13 @@ public static class ContextWindowBuilder
 		// count is 0, and Build drops the field.
 		int stepsOmitted = Math.Max(0, planSnapshot.Steps.Count - 20);
 		planSnapshot.Steps = planSnapshot.Steps.Take(20).ToList();
-		string text = TruncateGoal(planSnapshot.Goal) ?? "";
+		string planGoal = TruncateGoal(planSnapshot.Goal) ?? "";
 		// The plan goal is blanked when it matches the already-truncated turn goal, so the same
 		// text of up to 16000 characters is not sent twice.
-		planSnapshot.Goal = (string.Equals(text, turnGoal, StringComparison.Ordinal) ? "" : text);
+		planSnapshot.Goal = (string.Equals(planGoal, turnGoal, StringComparison.Ordinal) ? "" : planGoal);
 		foreach (ActivePlanState.PlanStepSnapshot step in planSnapshot.Steps)
 		{
-			ActivePlanState.PlanStepSnapshot planStepSnapshot = step;
-			planStepSnapshot.Text = Truncate(planStepSnapshot.Text, 300) ?? "";
+			step.Text = Truncate(step.Text, 300) ?? "";
 			step.Note = Truncate(step.Note, 300);
 			step.ReopenedBecause = Truncate(step.ReopenedBecause, 300);
 		}
@@ -200,33 +194,33 @@ public static class ContextWindowBuilder
 		{
 			return null;
 		}
-		string text = JsonSerializer.Serialize(value, SerializerOptions);
-		if (text.Length <= maxChars)
+		string json = JsonSerializer.Serialize(value, SerializerOptions);
+		if (json.Length <= maxChars)
 		{
 			return value;
 		}
-		if (!(JsonNode.Parse(text) is JsonObject jsonObject))
+		if (!(JsonNode.Parse(json) is JsonObject jsonObject))
 		{
 			return new
 			{
-				omittedBecauseTheContextBlockIsCapped = text.Length,
+				omittedBecauseTheContextBlockIsCapped = json.Length,
 				contextBlockCapChars = maxChars
 			};
 		}
-		JsonArray jsonArray = new JsonArray();
+		JsonArray omittedMembers = new JsonArray();
 		// The omitted-names list is written back into the object itself, so its own length counts
 		// against the cap on the next check.
 		while (jsonObject.ToJsonString().Length > maxChars)
 		{
-			string text2 = HeaviestMember(jsonObject);
-			if (text2 == null)
+			string heaviest = HeaviestMember(jsonObject);
+			if (heaviest == null)
 			{
 				// Only the marker list is left, so the result may still be over the cap.
 				break;
 			}
-			jsonObject.Remove(text2);
-			jsonArray.Add(text2);
-			jsonObject["omittedBecauseTheContextBlockIsCapped"] = jsonArray.DeepClone();
+			jsonObject.Remove(heaviest);
+			omittedMembers.Add(heaviest);
+			jsonObject["omittedBecauseTheContextBlockIsCapped"] = omittedMembers.DeepClone();
 		}
 		return jsonObject;
 	}
@@ -238,16 +232,16 @@ public static class ContextWindowBuilder
 	private static string? HeaviestMember(JsonObject root)
 	{
 		string result = null;
-		int num = 0;
+		int heaviestLength = 0;
 		foreach (KeyValuePair<string, JsonNode> item in root)
 		{
 			if (!string.Equals(item.Key, "omittedBecauseTheContextBlockIsCapped", StringComparison.Ordinal))
 			{
-				int num2 = item.Value?.ToJsonString().Length ?? 0;
-				if (num2 > num)
+				int length = item.Value?.ToJsonString().Length ?? 0;
+				if (length > heaviestLength)
 				{
 					result = item.Key;
-					num = num2;
+					heaviestLength = length;
 				}
 			}
 		}
@@ -260,15 +254,15 @@ public static class ContextWindowBuilder
 	/// </summary>
 	private static List<string> NameableOnly(IReadOnlyCollection<string> identifiers)
 	{
-		List<string> list = new List<string>(identifiers.Count);
+		List<string> nameable = new List<string>(identifiers.Count);
 		foreach (string identifier in identifiers)
 		{
 			if (!ToolSubjects.IsInternalEntityRef(identifier))
 			{
-				list.Add(Truncate(identifier, 80));
+				nameable.Add(Truncate(identifier, 80));
 			}
 		}
-		return list;
+		return nameable;
 	}
 
 	private static object? BoundedObservations(IReadOnlyList<string> observations)
@@ -303,16 +297,16 @@ public static class ContextWindowBuilder
 			return null;
 		}
 		HashSet<string> targetKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-		List<string> list = new List<string>(pairs.Count);
+		List<string> labels = new List<string>(pairs.Count);
 		foreach (KeyValuePair<string, string> pair in pairs)
 		{
-			string text = Truncate(pair.Value, 80);
-			if (text != null && text.Length > 0 && targetKeys.Add(text))
+			string label = Truncate(pair.Value, 80);
+			if (label != null && label.Length > 0 && targetKeys.Add(label))
 			{
-				list.Add(text);
+				labels.Add(label);
 			}
 		}
-		return (list.Count > 0) ? list : null;
+		return (labels.Count > 0) ? labels : null;
 	}
 
 	/// <summary>

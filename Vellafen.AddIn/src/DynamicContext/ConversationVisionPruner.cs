@@ -36,16 +36,16 @@ internal static class ConversationVisionPruner
 	/// </summary>
 	public static int ImagesKeptPerRequest(int imagesPerRequest, int usableContextTokens)
 	{
-		int val = (int)((double)usableContextTokens * 0.1) / EstimatedTokensPerImageBlock;
-		return Math.Max(Math.Min(imagesPerRequest, val), 0);
+		int affordable = (int)((double)usableContextTokens * 0.1) / EstimatedTokensPerImageBlock;
+		return Math.Max(Math.Min(imagesPerRequest, affordable), 0);
 	}
 
 	public static void PruneForRound(IEnumerable<ModelMessage>? messages, int imagesPerRequest, int usableContextTokens)
 	{
-		int num = StripSupersededScreenshotImages(messages, imagesPerRequest, usableContextTokens);
-		if (num != 0)
+		int stripped = StripSupersededScreenshotImages(messages, imagesPerRequest, usableContextTokens);
+		if (stripped != 0)
 		{
-			Logger.Info($"[Agent] dropped {num} superseded screenshot image(s) over the {imagesPerRequest} this model carries. Each one held re-bills {EstimatedTokensPerImageBlock} vision tokens as a cache read; rewriting a capture the wire already sent re-bills every token after it as a cache write, so the drop only pays once the model's own image budget is full.");
+			Logger.Info($"[Agent] dropped {stripped} superseded screenshot image(s) over the {imagesPerRequest} this model carries. Each one held re-bills {EstimatedTokensPerImageBlock} vision tokens as a cache read; rewriting a capture the wire already sent re-bills every token after it as a cache write, so the drop only pays once the model's own image budget is full.");
 		}
 	}
 
@@ -56,64 +56,64 @@ internal static class ConversationVisionPruner
 	/// </summary>
 	public static int StripSupersededScreenshotImages(IEnumerable<ModelMessage>? messages, int imagesPerRequest, int usableContextTokens)
 	{
-		List<List<(List<ModelPart>, int)>> list = CapturesInOrder(messages, out var images);
+		List<List<(List<ModelPart>, int)>> captures = CapturesInOrder(messages, out var images);
 		// The total also counts images that sit directly in message parts. Those push the total
 		// over the threshold but are never replaced, since only tool-result images form captures.
-		if (list.Count == 0 || images <= Math.Max(imagesPerRequest, 0))
+		if (captures.Count == 0 || images <= Math.Max(imagesPerRequest, 0))
 		{
 			return 0;
 		}
-		int num = ImagesKeptPerRequest(imagesPerRequest, usableContextTokens);
-		int num2 = list.Count - 1;
-		int num3 = 0;
-		int num4 = 0;
+		int keepBudget = ImagesKeptPerRequest(imagesPerRequest, usableContextTokens);
+		int newest = captures.Count - 1;
+		int kept = 0;
+		int stripped = 0;
 		// Walks captures from newest to oldest, spending the keep budget as it goes.
-		for (int num5 = num2; num5 >= 0; num5--)
+		for (int c = newest; c >= 0; c--)
 		{
-			List<(List<ModelPart>, int)> list2 = list[num5];
-			int num6 = ImagesIn(list2);
-			int num7 = num - num3;
+			List<(List<ModelPart>, int)> capture = captures[c];
+			int imagesInCapture = ImagesIn(capture);
+			int budgetLeft = keepBudget - kept;
 			// The newest capture may be partly kept, up to the remaining budget. Each older
 			// capture is kept whole only if it fits completely, otherwise all of its images are
 			// dropped.
-			int num8 = ((num5 != num2) ? ((num6 <= num7) ? num6 : 0) : Math.Min(num6, num7));
-			int num9 = 0;
+			int keepHere = ((c != newest) ? ((imagesInCapture <= budgetLeft) ? imagesInCapture : 0) : Math.Min(imagesInCapture, budgetLeft));
+			int keptHere = 0;
 			// Within a capture the later images are kept first.
-			for (int num10 = list2.Count - 1; num10 >= 0; num10--)
+			for (int j = capture.Count - 1; j >= 0; j--)
 			{
-				(List<ModelPart> item, int item2) = list2[num10];
-				if (item[item2].File?.Kind == FileKind.Image)
+				(List<ModelPart> parts, int index) = capture[j];
+				if (parts[index].File?.Kind == FileKind.Image)
 				{
-					if (num9 < num8)
+					if (keptHere < keepHere)
 					{
-						num9++;
+						keptHere++;
 						continue;
 					}
-					item[item2] = new ModelPart
+					parts[index] = new ModelPart
 					{
 						Text = "[screenshot image omitted — a later capture in this conversation supersedes this view, and the model it showed has changed since. The JSON metadata above still describes what was measured at this point; call capture_model_screenshot if you need to see the model as it stands now.]"
 					};
-					num4++;
+					stripped++;
 				}
 			}
-			num3 += num9;
+			kept += keptHere;
 		}
-		return num4;
+		return stripped;
 	}
 
 	private static int ImagesIn(List<(List<ModelPart> Parts, int Index)> capture)
 	{
-		int num = 0;
+		int count = 0;
 		foreach (var item in capture)
 		{
-			List<ModelPart> item2 = item.Parts;
-			int item3 = item.Index;
-			if (item2[item3].File?.Kind == FileKind.Image)
+			List<ModelPart> parts = item.Parts;
+			int index = item.Index;
+			if (parts[index].File?.Kind == FileKind.Image)
 			{
-				num++;
+				count++;
 			}
 		}
-		return num;
+		return count;
 	}
 
 	public static int CountImageBlocks(IEnumerable<ModelMessage>? messages)
@@ -128,45 +128,45 @@ internal static class ConversationVisionPruner
 	/// </summary>
 	private static List<List<(List<ModelPart> Parts, int Index)>> CapturesInOrder(IEnumerable<ModelMessage>? messages, out int images)
 	{
-		List<List<(List<ModelPart>, int)>> list = new List<List<(List<ModelPart>, int)>>();
+		List<List<(List<ModelPart>, int)>> captures = new List<List<(List<ModelPart>, int)>>();
 		images = 0;
 		if (messages == null)
 		{
-			return list;
+			return captures;
 		}
-		foreach (ModelMessage item in messages.Where((ModelMessage m) => m != null))
+		foreach (ModelMessage message in messages.Where((ModelMessage m) => m != null))
 		{
-			List<ModelPart> parts = item.Parts;
+			List<ModelPart> parts = message.Parts;
 			if (parts == null)
 			{
 				continue;
 			}
-			foreach (ModelPart item2 in parts)
+			foreach (ModelPart part in parts)
 			{
-				if (item2?.File?.Kind == FileKind.Image)
+				if (part?.File?.Kind == FileKind.Image)
 				{
 					images++;
 				}
-				List<ModelPart> list2 = item2?.ToolResult?.Parts;
-				if (list2 == null)
+				List<ModelPart> resultParts = part?.ToolResult?.Parts;
+				if (resultParts == null)
 				{
 					continue;
 				}
-				List<(List<ModelPart>, int)> list3 = null;
-				for (int i = 0; i < list2.Count; i++)
+				List<(List<ModelPart>, int)> capture = null;
+				for (int i = 0; i < resultParts.Count; i++)
 				{
-					if (list2[i].File?.Kind == FileKind.Image)
+					if (resultParts[i].File?.Kind == FileKind.Image)
 					{
-						(list3 ?? (list3 = new List<(List<ModelPart>, int)>())).Add((list2, i));
+						(capture ?? (capture = new List<(List<ModelPart>, int)>())).Add((resultParts, i));
 						images++;
 					}
 				}
-				if (list3 != null)
+				if (capture != null)
 				{
-					list.Add(list3);
+					captures.Add(capture);
 				}
 			}
 		}
-		return list;
+		return captures;
 	}
 }
