@@ -47,7 +47,7 @@ public static class ContextWindowBuilder
 	/// </summary>
 	public static string Build(AgentSession session, int modelCallCap, bool includeActivePlan = true)
 	{
-		List<string> knownEntities = DescribeKnownEntities(session.Memory.SnapshotKnownEntitiesMostRecentFirst(48));
+		List<string> knownEntities = DescribeKnownEntities(session.Memory.SnapshotKnownEntitiesMostRecentFirst(MaxKnownEntitiesEmitted));
 		IReadOnlyCollection<string> identifiers = session.Memory.SnapshotModifiedFeatures();
 		bool hasAttachmentContext = session.HasAttachmentContext;
 		string fileKind = (hasAttachmentContext ? ResolveAttachmentKind(session) : null);
@@ -70,13 +70,13 @@ public static class ContextWindowBuilder
 		// Boxed true or null, so the key only appears when the active document has unsaved
 		// changes.
 		object unsaved = ((lastSeenDocHandle != null && !lastSeenDocHandle.IsSaved) ? ((object)true) : null);
-		object liveSituation = CapOpaque(session.LiveSituation, 8000);
+		object liveSituation = CapOpaque(session.LiveSituation, MaxOpaqueObjectChars);
 		long docRevision = session.ProbeCache.DocRevision;
 		long chatEpoch = session.ChatEpoch;
 		long ephemeralContextRevision = session.EphemeralContextRevision;
 		// The doc meta is bounded twice: first to a fixed set of fields and 12 configuration
 		// names, then as a whole to 2000 serialized characters.
-		object? docMeta = CapOpaque(BuildBoundedDocMeta(session.DocMeta), 2000);
+		object? docMeta = CapOpaque(BuildBoundedDocMeta(session.DocMeta), MaxDocMetaChars);
 		object lightStats = BuildBoundedLightStats(session.LightStats);
 		object attachmentContextFlag = (hasAttachmentContext ? ((object)true) : null);
 		List<string> modifiedFeatures = NameableOnly(identifiers);
@@ -97,14 +97,14 @@ public static class ContextWindowBuilder
 			hasAttachmentContext = attachmentContextFlag,
 			fileKind = fileKind,
 			knownEntities = knownEntities,
-			modifiedFeatures = ((modifiedFeatures.Count > 0) ? modifiedFeatures.Take(32).ToList() : null),
+			modifiedFeatures = ((modifiedFeatures.Count > 0) ? modifiedFeatures.Take(MaxModifiedEmitted).ToList() : null),
 			priorToolCalls = ((session.StepCount > 0) ? ((object)session.StepCount) : null),
 			modelCallCap = modelCallCap,
 			activePlan = boundedPlanView.View,
 			activePlanStepsOmitted = ((boundedPlanView.StepsOmitted > 0) ? ((object)boundedPlanView.StepsOmitted) : null),
-			observationsSummary = Truncate(session.ObservationsSummary, 1500),
+			observationsSummary = Truncate(session.ObservationsSummary, MaxObservationsSummaryChars),
 			observationsGoal = (string.IsNullOrWhiteSpace(session.ObservationsSummary) ? TruncateGoal(session.Memory.PriorGoalObservationsGoal) : null),
-			observationsFromPriorGoal = (string.IsNullOrWhiteSpace(session.ObservationsSummary) ? Truncate(session.Memory.PriorGoalObservationsSummary, 1500) : null),
+			observationsFromPriorGoal = (string.IsNullOrWhiteSpace(session.ObservationsSummary) ? Truncate(session.Memory.PriorGoalObservationsSummary, MaxObservationsSummaryChars) : null),
 			cachedRelevantObservations = BoundedObservations(session.CachedRelevantObservations),
 			featureTreeHead = BoundedTreeHead(session.LiveFeatureTreeHead)
 		}, SerializerOptions);
@@ -123,17 +123,17 @@ public static class ContextWindowBuilder
 		}
 		// For example, 25 steps keep the first 20 and report 5 omitted. With 20 or fewer steps the
 		// count is 0, and Build drops the field.
-		int stepsOmitted = Math.Max(0, planSnapshot.Steps.Count - 20);
-		planSnapshot.Steps = planSnapshot.Steps.Take(20).ToList();
+		int stepsOmitted = Math.Max(0, planSnapshot.Steps.Count - MaxPlanStepsEmitted);
+		planSnapshot.Steps = planSnapshot.Steps.Take(MaxPlanStepsEmitted).ToList();
 		string planGoal = TruncateGoal(planSnapshot.Goal) ?? "";
 		// The plan goal is blanked when it matches the already-truncated turn goal, so the same
 		// text of up to 16000 characters is not sent twice.
 		planSnapshot.Goal = (string.Equals(planGoal, turnGoal, StringComparison.Ordinal) ? "" : planGoal);
 		foreach (ActivePlanState.PlanStepSnapshot step in planSnapshot.Steps)
 		{
-			step.Text = Truncate(step.Text, 300) ?? "";
-			step.Note = Truncate(step.Note, 300);
-			step.ReopenedBecause = Truncate(step.ReopenedBecause, 300);
+			step.Text = Truncate(step.Text, MaxPlanStepTextChars) ?? "";
+			step.Note = Truncate(step.Note, MaxPlanStepNoteChars);
+			step.ReopenedBecause = Truncate(step.ReopenedBecause, MaxPlanStepNoteChars);
 		}
 		ActivePlanState activePlanState = ActivePlanState.FromSnapshot(planSnapshot);
 		// If the trimmed snapshot cannot be rebuilt, the untrimmed view is sent and no steps are
@@ -157,10 +157,10 @@ public static class ContextWindowBuilder
 		List<string> configurations = meta.Configurations;
 		if (configurations != null && configurations.Count > 0)
 		{
-			dictionary["configurations"] = configurations.Take(12).Select((string name) => Truncate(name, 80)).ToList();
-			if (configurations.Count > 12)
+			dictionary[DocMetaConfigurationsField] = configurations.Take(MaxConfigurationNamesEmitted).Select((string name) => Truncate(name, ContextEntityLabelChars)).ToList();
+			if (configurations.Count > MaxConfigurationNamesEmitted)
 			{
-				dictionary["configurationsOmitted"] = configurations.Count - 12;
+				dictionary[DocMetaConfigurationsOmittedField] = configurations.Count - MaxConfigurationNamesEmitted;
 			}
 		}
 		return (dictionary.Count > 0) ? dictionary : null;
@@ -177,9 +177,9 @@ public static class ContextWindowBuilder
 		{
 			rootNodeCount = stats.RootNodeCount,
 			recursiveComponentCount = stats.RecursiveComponentCount,
-			coarseTypeCounts = ((countByTypeName == null || countByTypeName.Count == 0) ? null : countByTypeName.OrderByDescending((KeyValuePair<string, int> kv) => kv.Value).ThenBy((KeyValuePair<string, int> kv) => kv.Key, StringComparer.Ordinal).Take(24)
+			coarseTypeCounts = ((countByTypeName == null || countByTypeName.Count == 0) ? null : countByTypeName.OrderByDescending((KeyValuePair<string, int> kv) => kv.Value).ThenBy((KeyValuePair<string, int> kv) => kv.Key, StringComparer.Ordinal).Take(MaxLightStatsTypeEntries)
 				.ToDictionary((KeyValuePair<string, int> kv) => kv.Key, (KeyValuePair<string, int> kv) => kv.Value, StringComparer.Ordinal)),
-			coarseTypesOmitted = ((countByTypeName != null && countByTypeName.Count > 24) ? ((object)(countByTypeName.Count - 24)) : null)
+			coarseTypesOmitted = ((countByTypeName != null && countByTypeName.Count > MaxLightStatsTypeEntries) ? ((object)(countByTypeName.Count - MaxLightStatsTypeEntries)) : null)
 		};
 	}
 
@@ -220,7 +220,7 @@ public static class ContextWindowBuilder
 			}
 			jsonObject.Remove(heaviest);
 			omittedMembers.Add(heaviest);
-			jsonObject["omittedBecauseTheContextBlockIsCapped"] = omittedMembers.DeepClone();
+			jsonObject[OmittedMembersField] = omittedMembers.DeepClone();
 		}
 		return jsonObject;
 	}
@@ -235,7 +235,7 @@ public static class ContextWindowBuilder
 		int heaviestLength = 0;
 		foreach (KeyValuePair<string, JsonNode> item in root)
 		{
-			if (!string.Equals(item.Key, "omittedBecauseTheContextBlockIsCapped", StringComparison.Ordinal))
+			if (!string.Equals(item.Key, OmittedMembersField, StringComparison.Ordinal))
 			{
 				int length = item.Value?.ToJsonString().Length ?? 0;
 				if (length > heaviestLength)
@@ -259,7 +259,7 @@ public static class ContextWindowBuilder
 		{
 			if (!ToolSubjects.IsInternalEntityRef(identifier))
 			{
-				nameable.Add(Truncate(identifier, 80));
+				nameable.Add(Truncate(identifier, ContextEntityLabelChars));
 			}
 		}
 		return nameable;
@@ -271,7 +271,7 @@ public static class ContextWindowBuilder
 		{
 			return null;
 		}
-		return observations.Take(8).Select((string observation) => Truncate(observation, 1500)).ToList();
+		return observations.Take(MaxCachedObservationsEmitted).Select((string observation) => Truncate(observation, MaxObservationsSummaryChars)).ToList();
 	}
 
 	private static object? BoundedTreeHead(IReadOnlyList<FeatureTreeEntry>? head)
@@ -280,9 +280,9 @@ public static class ContextWindowBuilder
 		{
 			return null;
 		}
-		return head.Take(28).Select((FeatureTreeEntry entry) => entry with
+		return head.Take(MaxFeatureTreeHeadEmitted).Select((FeatureTreeEntry entry) => entry with
 		{
-			Name = Truncate(entry.Name, 80)
+			Name = Truncate(entry.Name, ContextEntityLabelChars)
 		}).ToList();
 	}
 
@@ -300,7 +300,7 @@ public static class ContextWindowBuilder
 		List<string> labels = new List<string>(pairs.Count);
 		foreach (KeyValuePair<string, string> pair in pairs)
 		{
-			string label = Truncate(pair.Value, 80);
+			string label = Truncate(pair.Value, ContextEntityLabelChars);
 			if (label != null && label.Length > 0 && targetKeys.Add(label))
 			{
 				labels.Add(label);
@@ -344,7 +344,7 @@ public static class ContextWindowBuilder
 
 	private static string? TruncateGoal(string? s)
 	{
-		return TextTruncation.MarkTruncatedKeepingEnds(s, 16000);
+		return TextTruncation.MarkTruncatedKeepingEnds(s, MaxGoalChars);
 	}
 
 	private static readonly JsonSerializerOptions SerializerOptions = new JsonSerializerOptions

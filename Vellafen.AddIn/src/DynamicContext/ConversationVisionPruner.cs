@@ -27,7 +27,7 @@ internal static class ConversationVisionPruner
 		{
 			return 1;
 		}
-		return Math.Clamp(viewsOffered, 1, Math.Min(4, Math.Max(1, imagesPerRequest)));
+		return Math.Clamp(viewsOffered, 1, Math.Min(MaxImagesPerCapture, Math.Max(1, imagesPerRequest)));
 	}
 
 	/// <summary>
@@ -36,7 +36,7 @@ internal static class ConversationVisionPruner
 	/// </summary>
 	public static int ImagesKeptPerRequest(int imagesPerRequest, int usableContextTokens)
 	{
-		int affordable = (int)((double)usableContextTokens * 0.1) / EstimatedTokensPerImageBlock;
+		int affordable = (int)(usableContextTokens * MaxContextShareForCarriedImages) / EstimatedTokensPerImageBlock;
 		return Math.Max(Math.Min(imagesPerRequest, affordable), 0);
 	}
 
@@ -91,7 +91,7 @@ internal static class ConversationVisionPruner
 					}
 					parts[index] = new ModelPart
 					{
-						Text = "[screenshot image omitted — a later capture in this conversation supersedes this view, and the model it showed has changed since. The JSON metadata above still describes what was measured at this point; call capture_model_screenshot if you need to see the model as it stands now.]"
+						Text = SupersededNote
 					};
 					stripped++;
 				}
