@@ -30,7 +30,7 @@ internal readonly record struct ApproximatePositionFilter(
     /// </summary>
     internal static ApproximatePositionFilter From(IReadOnlyDictionary<string, object> input) =>
         new(AxisMeters(input, XKey), AxisMeters(input, YKey), AxisMeters(input, ZKey),
-            UnitConvert.MmToMeters(ToolInputReader.GetNullableDouble(input, ToleranceKey) ?? 5d));
+            UnitConvert.MmToMeters(ToolInputReader.GetNullableDouble(input, ToleranceKey) ?? ProbeLimits.ApproximateMatchToleranceMm));
 
     /// <summary>
     /// Is the position within tolerance on <b>every axis the caller named</b> — an omitted

@@ -71,7 +71,7 @@ internal static class AssemblyProbeRequest {
         // The <c>maxRows</c> bound lives here and nowhere else.
         return (null, new BomRequest(
             ToolInputReader.GetBool(input, "includeSuppressed", true),
-            Math.Clamp(ToolInputReader.GetPositiveInt(input, "maxRows", 200), 1, 1000)));
+            Math.Clamp(ToolInputReader.GetPositiveInt(input, "maxRows", ProbeLimits.BomDefaultMaxRows), 1, ProbeLimits.BomMaxRows)));
     }
 
     /// <summary>

@@ -95,7 +95,7 @@ public sealed partial class BedrockToolAgentRunner
                     toolUseBlocks.Select(tb => tb.Name), stepResult.VerificationWasRequiredBeforeThisStep))
             && !ctx.Gate.PostMutationVerificationRequired
             && !ctx.Ledger.NativeFeatureEngineFailedThisLoop
-            && state.NudgeController.ConsumeInspectionPush(4))
+            && state.NudgeController.ConsumeInspectionPush(MaxBuildInspectionStreak))
         {
             // Report-and-finish applies only to an action-scoped turn that does not need
             // multi-step execution. Every other case gets the push to act.

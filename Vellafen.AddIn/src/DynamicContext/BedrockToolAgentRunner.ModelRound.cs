@@ -315,7 +315,7 @@ public sealed partial class BedrockToolAgentRunner
         // Build-mode pressure: keep execution running and force macro fallback when stalled.
         new NudgeConfig(
             Name: "BuildContinue",
-            MaxFiresPerWindow: 8,
+            MaxFiresPerWindow: MaxBuildContinueNudges,
             ShouldFire: ctx =>
                 ctx.MultiStepExecutionRequired
                 && !ctx.ReadOnlyMode
@@ -343,7 +343,7 @@ public sealed partial class BedrockToolAgentRunner
         // create-then-revert churn.
         new NudgeConfig(
             Name: "UndoChurn",
-            MaxFiresPerWindow: 1,
+            MaxFiresPerWindow: MaxUndoChurnAnswerNudges,
             ShouldFire: ctx =>
                 ctx.Phase == AgentPhase.Action
                 && AgentRunOrchestrator.ShouldHardStopUndoChurn(
@@ -353,7 +353,7 @@ public sealed partial class BedrockToolAgentRunner
             Intent: NudgeIntent.PushToReport),
         new NudgeConfig(
             Name: "BuildMacroRedirect",
-            MaxFiresPerWindow: 3,
+            MaxFiresPerWindow: MaxBuildMacroRedirects,
             ShouldFire: ctx =>
                 ctx.MultiStepExecutionRequired
                 && !ctx.ReadOnlyMode
@@ -363,7 +363,7 @@ public sealed partial class BedrockToolAgentRunner
 
         new NudgeConfig(
             Name: "BuildPreconditionRetry",
-            MaxFiresPerWindow: 3,
+            MaxFiresPerWindow: MaxBuildPreconditionRetries,
             ShouldFire: ctx =>
                 ctx.MultiStepExecutionRequired
                 && ctx.FeatureCtx.Gate.PlanningBlockedOnUserPrecondition,
@@ -375,7 +375,7 @@ public sealed partial class BedrockToolAgentRunner
         // native tool and needs to choose a concrete recovery step rather than re-planning.
         new NudgeConfig(
             Name: "PreconditionRecovery",
-            MaxFiresPerWindow: 4,
+            MaxFiresPerWindow: MaxPreconditionRecoveryNudges,
             ShouldFire: ctx =>
                 !ctx.ReadOnlyMode
                 && ctx.FeatureCtx.Gate.PlanningBlockedOnUserPrecondition,

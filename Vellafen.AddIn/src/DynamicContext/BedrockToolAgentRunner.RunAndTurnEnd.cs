@@ -35,7 +35,7 @@ public sealed partial class BedrockToolAgentRunner {
         if (!Shared.EnvFlags.IsTruthy(Utils.EnvLoader.GetEnv("VELLAFEN_DEV_MODE", ""))) {
             return 0;
         }
-        return 32768;
+        return DevModeRoundOutputTokens;
     }
 
     private UnsavedWhenTheTurnBegan _unsavedWhenTheTurnBegan = UnsavedWhenTheTurnBegan.Unread;
@@ -104,9 +104,9 @@ public sealed partial class BedrockToolAgentRunner {
             ModelCatalog.GetCompactionBudgets(modelId);
         return new MessageCompactor(
             MaxConversationMessages,
-            400,
+            MessagesToKeepAfterCompaction,
             _maxConversationTokensBudget,
-            400,
+            MaxHistoryMessages,
             HistoryMessagesToKeepAfterCompaction,
             _maxHistoryTokensBudget,
             modelId);
@@ -140,7 +140,7 @@ public sealed partial class BedrockToolAgentRunner {
         using var _stopScope = FeatureEngine.Base.RunCancellation.BeginRun(cancellationToken);
         // First thing, before the first model request and before this turn's commands are
         // started: whether an abandoned call means SolidWorks itself has stopped answering.
-        if (!SolidWorksComHealth.ConfirmUsable(() => _probeTools.UiThreadResponds(4000))) {
+        if (!SolidWorksComHealth.ConfirmUsable(() => _probeTools.UiThreadResponds(SolidWorksComHealth.HostPingBudgetMs))) {
             Utils.Logger.Warn("[Agent] Turn blocked — SolidWorks COM marked suspect: " +
                               SolidWorksComHealth.SuspectReason);
             Telemetry.VellafenTelemetry.Emit("agent_guard", Telemetry.TelemetryLevel.Warn,
@@ -803,14 +803,14 @@ public sealed partial class BedrockToolAgentRunner {
 
         // When the catalog has no cap (0), planning falls back to 8192. Otherwise it takes the
         // smaller of the model cap and the planning request cap.
-        var planningCap = modelCap > 0 ? Math.Min(modelCap, PlanningRequestCapTokens) : 8192;
+        var planningCap = modelCap > 0 ? Math.Min(modelCap, PlanningRequestCapTokens) : PlanningMaxTokensDefault;
         if (phase == AgentPhase.Verification)
         {
             return Math.Min(VerificationMaxTokensDefault, planningCap);
         }
 
         return EscalateForTruncation(
-            step <= 1 ? planningCap : Math.Min(8192, planningCap),
+            step <= 1 ? planningCap : Math.Min(ExecutionRequestCapTokens, planningCap),
             modelCap,
             truncationEscalations);
     }
@@ -829,7 +829,7 @@ public sealed partial class BedrockToolAgentRunner {
 
         // The escalation ceiling is 32768 unless the catalog reports a smaller positive cap for
         // the model. A model cap of 0 means unknown and leaves 32768.
-        var ceiling = modelCap > 0 ? Math.Min(modelCap, 32768) : 32768;
+        var ceiling = modelCap > 0 ? Math.Min(modelCap, TruncationEscalatedCapTokens) : TruncationEscalatedCapTokens;
         // Shifts by at most three doublings in long so the shift cannot overflow, then clamps to
         // the larger of the round cap and the ceiling. For example, a round cap of 8192 with two
         // escalations gives 32768, and with five escalations it is still capped at 32768. A round

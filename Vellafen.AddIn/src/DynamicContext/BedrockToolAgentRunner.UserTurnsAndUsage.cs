@@ -291,7 +291,7 @@ public sealed partial class BedrockToolAgentRunner
     /// Caching counts as dead once two rounds in a row have met the dead-cache test in
     /// LogStreamUsage.
     /// </summary>
-    internal bool CachingConfirmedDead => _consecutiveCacheDeadRounds >= 2;
+    internal bool CachingConfirmedDead => _consecutiveCacheDeadRounds >= PrefixBillingDiagnostics.CacheDeadRoundThreshold;
 
     /// <summary>
     /// Add one model round to the current request's trace. No-op outside a traced
@@ -407,13 +407,13 @@ public sealed partial class BedrockToolAgentRunner
             // as uncached input or cache writes. Two such rounds in a row confirm it; any other
             // round resets the streak.
             if (_cachingStrategy.SupportsPromptCaching && step >= 2
-                && PrefixBillingDiagnostics.BilledPrefixTokens(result.Usage?.InputTokens, cacheWrite) > 30000
+                && PrefixBillingDiagnostics.BilledPrefixTokens(result.Usage?.InputTokens, cacheWrite) > PrefixBillingDiagnostics.CacheDeadInputTokenFloor
                 && (cacheRead ?? 0) == 0)
             {
                 // The warning and telemetry fire only on exactly the second round in a row. A
                 // longer streak does not repeat them until a good round resets the count.
                 _consecutiveCacheDeadRounds++;
-                if (_consecutiveCacheDeadRounds == 2)
+                if (_consecutiveCacheDeadRounds == PrefixBillingDiagnostics.CacheDeadRoundThreshold)
                 {
                     Logger.Warn($"[Agent] PROMPT CACHING APPEARS DEAD: 2 consecutive rounds billed " +
                                 $"{result.Usage?.InputTokens} input tokens with cacheRead=0 (cacheWrite={cacheWrite}). " +

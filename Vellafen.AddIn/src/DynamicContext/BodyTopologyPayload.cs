@@ -69,7 +69,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         /// True only at the 500 ceiling, which matches the maxFaces limit given in
         /// EntityListsWithheldNote.
         /// </summary>
-        internal bool WantsEveryEntity => RankedFaceCount >= 500;
+        internal bool WantsEveryEntity => RankedFaceCount >= ProbeLimits.RankedFacesMax;
 
         /// <summary>
         /// Reads the scope arguments and clamps maxFaces to 1..500, defaulting to 24.
@@ -84,9 +84,9 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     ToolInputReader.GetNullableInt(input, BodyIndexKey),
                     ToolInputReader.GetString(input, FaceTypeKey)),
                 Math.Clamp(
-                    ToolInputReader.GetNullableInt(input, MaxFacesKey) ?? 24,
+                    ToolInputReader.GetNullableInt(input, MaxFacesKey) ?? ProbeLimits.RankedFacesDefault,
                     1,
-                    500));
+                    ProbeLimits.RankedFacesMax));
         }
     }
 }

@@ -15,7 +15,7 @@ internal static class ComponentFeatureApiWalk
 	/// </summary>
 	internal static string ListFeatures(IModelDoc2 doc, IReadOnlyDictionary<string, object> input)
 	{
-		var pageSize = ToolInputReader.GetPositiveInt(input, "pageSize", 100);
+		var pageSize = ToolInputReader.GetPositiveInt(input, "pageSize", ProbeLimits.ComponentFeaturesPageSize);
 		var pageToken = ToolInputReader.GetInt(input, "pageToken", 0);
 		var typeFilter = ToolInputReader.GetString(input, "typeFilter");
 		var nameFilter = ToolInputReader.GetString(input, "nameFilter");

@@ -53,7 +53,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         /// </summary>
         internal static DfmRequest ReadRequest(IReadOnlyDictionary<string, object> input) => new(
             ReadDouble(input, "minDraftDeg", 1.0),
-            new DfmThresholds(ReadDouble(input, "minRadiusMm", 0.5), ReadDouble(input, "minWallMm", 1.0)));
+            new DfmThresholds(ReadDouble(input, "minRadiusMm", DefaultMinRadiusMm), ReadDouble(input, "minWallMm", DefaultMinWallMm)));
 
         internal static string Review(IModelDoc2 doc, IReadOnlyDictionary<string, object> input)
         {

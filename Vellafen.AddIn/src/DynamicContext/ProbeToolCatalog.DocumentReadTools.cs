@@ -94,7 +94,7 @@ internal static partial class ProbeToolCatalog
             properties = new
             {
                 includeSuppressed = new { type = "boolean", description = "Include suppressed instances as suppressedQuantity (default true). They are counted separately and never added to totalMassG." },
-                pageSize = new { type = "integer", minimum = 1, maximum = 1000, description = "Maximum BOM rows to return (default 200, max 1000). rowsTruncated reports whether any were withheld." }
+                pageSize = new { type = "integer", minimum = 1, maximum = ProbeLimits.BomMaxRows, description = "Maximum BOM rows to return (default 200, max 1000). rowsTruncated reports whether any were withheld." }
             }
         };
     }

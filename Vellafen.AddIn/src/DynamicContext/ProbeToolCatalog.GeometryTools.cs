@@ -293,7 +293,7 @@ internal static partial class ProbeToolCatalog
                         {
                             type = "integer",
                             minimum = 1,
-                            maximum = 500,
+                            maximum = ProbeLimits.RankedFacesMax,
                             description = "How many faces rankedFaces[] carries (default 24). Each is complete: pid, type, area, box centre, adjacency degree, neighbouring facePids, edgePids and role tags. Set it to 500 to also get the raw faces[]/edges[]/vertices[] lists — they are withheld below that because a PID is ~372 characters, so the full lists blow the result budget and get truncated by byte length instead of by importance."
                         }
                     }

@@ -290,7 +290,7 @@ public sealed class RunPace
     /// <summary>
     /// Calls the budget still allows, as of the latest recorded round.
     /// </summary>
-    public int CallsRemaining { get; private set; } = 400;
+    public int CallsRemaining { get; private set; } = AgentRunBudget.DefaultMaxBedrockCalls;
 
     /// <summary>
     /// Wall seconds per model round since the turn started; null before the

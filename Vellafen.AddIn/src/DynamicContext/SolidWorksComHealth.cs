@@ -37,7 +37,7 @@ public static class SolidWorksComHealth
     public const int HostPingBudgetMs = 4000;
 
     /// <summary>How long a throwaway host ping, and the wait for an abandoned call, may take.</summary>
-    public static readonly TimeSpan HostPingBudget = TimeSpan.FromMilliseconds(4000);
+    public static readonly TimeSpan HostPingBudget = TimeSpan.FromMilliseconds(HostPingBudgetMs);
 
     public static bool IsSuspect => Volatile.Read(ref _suspect) != 0;
 

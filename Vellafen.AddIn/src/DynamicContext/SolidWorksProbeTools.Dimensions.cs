@@ -28,7 +28,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             double? searchedMm = GetNullableDouble(input, "valueMm") ?? GetNullableDouble(input, "value");
             double? searchedDeg = GetNullableDouble(input, "valueDeg");
             double tolerance = GetNullableDouble(input, "toleranceMm") ?? DefaultDimensionSearchToleranceMm;
-            double toleranceDeg = GetNullableDouble(input, "toleranceDeg") ?? 0.5;
+            double toleranceDeg = GetNullableDouble(input, "toleranceDeg") ?? DefaultDimensionSearchToleranceDeg;
             bool drivingOnly = GetBool(input, "drivingOnly", defaultValue: true);
 
             // The prior selection is put back when this method returns, and only if the walk
@@ -531,7 +531,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             return true;
         }
 
-        internal static int EffectiveFeatureListPageSize => 200;
+        internal static int EffectiveFeatureListPageSize => ProbeLimits.FeatureListPageSize;
 
         internal static Dictionary<string, object> BuildFeatureListRow(FeatureTreeNode n)
         {

@@ -837,7 +837,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 // Both caps are rechecked before each root so a later root is not enumerated once
                 // either limit has been reached.
-                if (results.Count >= 8) break;
+                if (results.Count >= OpenDocumentMaxNearMisses) break;
                 if (filesScanned >= 20000) break;
 
                 System.Collections.Generic.IEnumerable<string> files;
@@ -855,7 +855,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 {
                     foreach (var file in files)
                     {
-                        if (results.Count >= 8) break;
+                        if (results.Count >= OpenDocumentMaxNearMisses) break;
                         // The pre-increment counts this file before the check, so the total
                         // scanned across all roots never exceeds 20000 even when one folder holds
                         // more.

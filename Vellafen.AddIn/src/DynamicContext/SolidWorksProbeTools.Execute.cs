@@ -417,14 +417,14 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
         // At most 25 targets are read per call; the rest are reported as dropped.
         var requestCount = pidList.Count + nameList.Count;
         var dropped = new List<string>();
-        if (requestCount > 25)
+        if (requestCount > ProbeLimits.FeaturesBulkMaxRequests)
         {
-            Logger.Warn($"[Probe] get_features_bulk: clamping {requestCount} requests to {25}");
+            Logger.Warn($"[Probe] get_features_bulk: clamping {requestCount} requests to {ProbeLimits.FeaturesBulkMaxRequests}");
 
             // Clamping drops from the tail, names first and then pids, until 25 remain; for
             // example 20 pids and 10 names keep all 20 pids and the first 5 names, dropping 5
             // names.
-            while (pidList.Count + nameList.Count > 25)
+            while (pidList.Count + nameList.Count > ProbeLimits.FeaturesBulkMaxRequests)
             {
                 // Drop from the tail, names before pids.
                 if (nameList.Count > 0)
@@ -558,7 +558,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
             clamped = dropped.Count > 0,
             droppedRequests = dropped.Count > 0 ? dropped : null,
             droppedNote = dropped.Count > 0
-                ? $"{dropped.Count} of {requestCount} requests exceeded the {25}-per-call cap and were NOT "
+                ? $"{dropped.Count} of {requestCount} requests exceeded the {ProbeLimits.FeaturesBulkMaxRequests}-per-call cap and were NOT "
                     + "read. They are listed in droppedRequests — call again for those before concluding anything about them."
                 : null,
         };

@@ -61,7 +61,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
             xMm,
             yMm,
             zMm,
-            GetNullableDouble(input, "toleranceMm") ?? 0.5,
+            GetNullableDouble(input, "toleranceMm") ?? ProbeLimits.SketchPointMatchToleranceMm,
             GetBool(input, "append", false));
     }
 

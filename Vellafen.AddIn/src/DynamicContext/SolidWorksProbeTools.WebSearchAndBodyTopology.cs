@@ -34,7 +34,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
             // A tool-use layer may send the number as a JSON string, and a bare `as`
             // cast would ignore "8".
-            int maxResults = 5;
+            int maxResults = ProbeLimits.WebSearchDefaultResults;
             if (input != null && input.TryGetValue("maxResults", out var raw) && raw != null)
             {
                 try
@@ -43,13 +43,13 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 }
                 catch
                 {
-                    maxResults = 5;
+                    maxResults = ProbeLimits.WebSearchDefaultResults;
                 }
             }
 
             // Clamp 1..10 before the network: a model-supplied 500 neither comes back nor
             // should cost more latency, and 0/negative would ask the API for nothing.
-            maxResults = Math.Clamp(maxResults, 1, 10);
+            maxResults = Math.Clamp(maxResults, ProbeLimits.WebSearchMinResults, ProbeLimits.WebSearchMaxResults);
 
             try
             {
@@ -78,7 +78,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 // Sanitize each field at the single producer, so every surface — grounding
                 // summary and structured results alike — carries clean text.
                 return KnowledgeResult.Found(query,
-                    PromptSanitizer.SanitizeRetrievedText(outcome.Answer, 16000),
+                    PromptSanitizer.SanitizeRetrievedText(outcome.Answer, ProbeLimits.WebSearchAnswerMaxChars),
                     outcome.Results.Select(r => new KnowledgeEntry(
                         PromptSanitizer.SanitizeField(r.Title, 512),
                         PromptSanitizer.SanitizeField(r.Url, 512),
