@@ -182,7 +182,7 @@ public static class LiveDocumentResolver
         {
             // The typed interop call comes first. Late-bound reflection is the fallback when the
             // typed call throws. If both fail, the sequence is empty.
-            documentsObj = ((ISldWorks)swApp).GetDocuments();
+            documentsObj = swApp.GetDocuments();
         }
         catch (Exception)
         {
@@ -331,7 +331,7 @@ public static class LiveDocumentResolver
         {
             // The path may already be open as its own document even when the component's model was
             // not loaded.
-            var openDoc = ((ISldWorks)swApp).GetOpenDocumentByName(referencedPath) as IModelDoc2;
+            var openDoc = swApp.GetOpenDocumentByName(referencedPath) as IModelDoc2;
             if (openDoc != null)
                 return openDoc;
         }
@@ -348,7 +348,7 @@ public static class LiveDocumentResolver
         {
             int openErrors = 0;
             int openWarnings = 0;
-            var opened = ((ISldWorks)swApp).OpenDoc6(
+            var opened = swApp.OpenDoc6(
                 referencedPath,
                 docType.Value,
                 (int)swOpenDocOptions_e.swOpenDocOptions_Silent,
@@ -383,7 +383,7 @@ public static class LiveDocumentResolver
         {
             // When a document is already open, it is reported as Opened with zero errors and
             // warnings, and the load codes are never queried.
-            var existingDoc = ((ISldWorks)swApp).GetOpenDocumentByName(documentPath) as IModelDoc2;
+            var existingDoc = swApp.GetOpenDocumentByName(documentPath) as IModelDoc2;
             if (existingDoc is not null)
             {
                 return DocumentOpenOutcome.Opened(
@@ -407,7 +407,7 @@ public static class LiveDocumentResolver
         int warnings = 0;
         try
         {
-            var opened = ((ISldWorks)swApp).OpenDoc6(
+            var opened = swApp.OpenDoc6(
                 documentPath,
                 docType.Value,
                 (int)swOpenDocOptions_e.swOpenDocOptions_Silent,
@@ -442,7 +442,7 @@ public static class LiveDocumentResolver
 
         var targetPath = DocumentPath(document);
         if (IsActiveDoc(swApp, document, targetPath) is not null)
-            return (swApp as ISldWorks)?.ActiveDoc as IModelDoc2;
+            return swApp?.ActiveDoc as IModelDoc2;
 
         // Try activation by the title, then by the path and its file names.
         var candidates = new List<string>();
@@ -471,7 +471,7 @@ public static class LiveDocumentResolver
             try
             {
                 int errors = 0;
-                ((ISldWorks)swApp).ActivateDoc3(candidate, false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref errors);
+                swApp.ActivateDoc3(candidate, false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref errors);
                 // Success is verified by checking what is actually active, not by the errors
                 // value. ActivateDoc3 can return without activating this document.
                 var activated = IsActiveDoc(swApp, document, targetPath);
@@ -488,7 +488,7 @@ public static class LiveDocumentResolver
                 // ActivateDoc2 is attempted as a second activation call whenever ActivateDoc3 did
                 // not leave the document active.
                 int errors = Silent;
-                ((ISldWorks)swApp).ActivateDoc2(candidate, false, ref errors);
+                swApp.ActivateDoc2(candidate, false, ref errors);
                 var activated = IsActiveDoc(swApp, document, targetPath);
                 if (activated is not null)
                     return activated;
@@ -677,7 +677,7 @@ public static class LiveDocumentResolver
 
     private static IModelDoc2? IsActiveDoc(SldWorks swApp, IModelDoc2 document, string? targetPath)
     {
-        var active = (swApp as ISldWorks)?.ActiveDoc as IModelDoc2;
+        var active = swApp?.ActiveDoc as IModelDoc2;
         if (active is null)
             return null;
         if (!string.IsNullOrWhiteSpace(targetPath))

@@ -58,7 +58,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
             // Asked before any template is consulted and before NewDocument runs, so a refusal leaves
             // nothing half-created.
-            var active = ((ISldWorks)_swApp).ActiveDoc as IModelDoc2;
+            var active = _swApp.ActiveDoc as IModelDoc2;
             string displacedTitle = null;
             // -1 marks a type that could not be read; failures reading the displaced document's
             // title or type are swallowed so they cannot block creating the new one.
@@ -86,7 +86,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     : swUserPreferenceStringValue_e.swDefaultTemplateAssembly);
                 // A null preference becomes empty so the blank check below reports a missing
                 // template rather than passing null to NewDocument.
-                templatePath = ((ISldWorks)_swApp).GetUserPreferenceStringValue(prefKey) ?? string.Empty;
+                templatePath = _swApp.GetUserPreferenceStringValue(prefKey) ?? string.Empty;
             }
             catch (Exception ex)
             {
@@ -108,7 +108,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 // NewDocument may throw or return null; both are reported, the null case naming
                 // the template path tried.
-                newDoc = ((ISldWorks)_swApp).NewDocument(templatePath, 0, 0, 0) as IModelDoc2;
+                newDoc = _swApp.NewDocument(templatePath, 0, 0, 0) as IModelDoc2;
             }
             catch (Exception ex)
             {
@@ -140,7 +140,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
             // Make the new document ACTIVE. This is what the verb has to do — everything downstream
             // targets the active document — and it is what NewDocument itself does not guarantee.
-            var current = ((ISldWorks)_swApp).ActiveDoc as IModelDoc2;
+            var current = _swApp.ActiveDoc as IModelDoc2;
             // Activation is attempted only when SolidWorks does not already report this same
             // object as active; a failed attempt is ignored because the document exists either
             // way.
@@ -336,7 +336,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 try
                 {
-                    found = ((ISldWorks)_swApp).GetOpenDocumentByName(documentName) as IModelDoc2;
+                    found = _swApp.GetOpenDocumentByName(documentName) as IModelDoc2;
                 }
                 catch { /* non-fatal */ }
             }
@@ -366,7 +366,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             var activated = LiveDocumentResolver.TryActivateDocument(_swApp, found, _logger);
 
             // Prefer the document activation returned, else whatever SolidWorks reports as active.
-            var activeDoc = (activated ?? (((ISldWorks)_swApp).ActiveDoc as IModelDoc2));
+            var activeDoc = (activated ?? (_swApp.ActiveDoc as IModelDoc2));
             var resolvedPath = activeDoc?.GetPathName() ?? string.Empty;
             var resolvedTitle = activeDoc?.GetTitle() ?? string.Empty;
             // Zero when no active document is left; that and any type other than part or assembly
@@ -396,7 +396,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         {
             try
             {
-                return ((ISldWorks)_swApp).GetDocumentCount();
+                return _swApp.GetDocumentCount();
             }
             catch
             {
@@ -434,7 +434,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
 
             try
             {
-                Vellafen.FeatureEngine.Context.OpenDocument.Close((ISldWorks)_swApp, holder);
+                Vellafen.FeatureEngine.Context.OpenDocument.Close(_swApp, holder);
             }
             catch (Exception ex)
             {
@@ -453,7 +453,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             {
                 try
                 {
-                    Vellafen.FeatureEngine.Context.OpenDocument.Close((ISldWorks)_swApp, imported);
+                    Vellafen.FeatureEngine.Context.OpenDocument.Close(_swApp, imported);
                 }
                 catch (Exception ex)
                 {
@@ -572,7 +572,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             CloseSupersededDxfImport(resolvedPath);
 
             // Captured before the import so a failed import can hand this document back as active.
-            var priorActive = ((ISldWorks)_swApp).ActiveDoc as IModelDoc2;
+            var priorActive = _swApp.ActiveDoc as IModelDoc2;
 
             var outcome = DxfDwgSketchImport.Import(_swApp, resolvedPath, units.Unit);
             // A document with no primary sketch counts as a failure: the half-made Part is closed
@@ -643,7 +643,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             try
             {
                 // 1. Active document's own folder — most reliable when the user is opening a companion.
-                var activeModel = ((ISldWorks)_swApp).ActiveDoc as IModelDoc2;
+                var activeModel = _swApp.ActiveDoc as IModelDoc2;
                 var activePath  = activeModel?.GetPathName();
                 if (!string.IsNullOrWhiteSpace(activePath))
                 {
@@ -659,7 +659,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             try
             {
                 // 2. Folders of every other open document (covers multi-document sessions).
-                var openDocs = ((ISldWorks)_swApp).GetDocuments() as object[];
+                var openDocs = _swApp.GetDocuments() as object[];
                 if (openDocs != null)
                 {
                     foreach (var obj in openDocs)
@@ -678,7 +678,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             try
             {
                 // 3. SolidWorks most-recently-used file list — resolves files in user's working dirs.
-                var recents = ((ISldWorks)_swApp).GetRecentFiles() as object[];
+                var recents = _swApp.GetRecentFiles() as object[];
                 if (recents != null)
                 {
                     foreach (var obj in recents)

@@ -458,7 +458,7 @@ public sealed partial class SolidWorksProbeTools : IAgentToolExecutor
                 var errors = 0;
                 // The false argument keeps the document from being rebuilt on activation, and the
                 // error out-value and return value are ignored.
-                _ = ((ISldWorks)_swApp).IActivateDoc3(title, false, ref errors);
+                _ = _swApp.IActivateDoc3(title, false, ref errors);
             }
         }
         catch
