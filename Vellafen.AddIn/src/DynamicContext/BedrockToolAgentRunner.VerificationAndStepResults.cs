@@ -144,7 +144,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
                 // Plan-first gating and follow-up handling are off and no drawing microplan
                 // context is passed, since this turn checks an existing change rather than
                 // planning a new one.
-                var verifyResult = await ExecuteLoopAsync(
+                return await ExecuteLoopAsync(
                     messages: messageHistory,
                     toolSpecs: toolSpecs,
                     session: session,
@@ -166,7 +166,6 @@ namespace Vellafen.AddIn.Core.DynamicContext
                     docType: docType,
                     carriedPrefix: null,
                     includesVbaPreamble: AgentPromptPolicy.VerificationNeedsVbaContext(input)).ConfigureAwait(false);
-                return verifyResult;
             }
             finally
             {

@@ -142,10 +142,9 @@ internal sealed class MessageCompactor
         // The floor of SmallestUsefulConversationBudget stops a large overhead or ratio from
         // driving the budget to zero or below. The configured budget caps the result, so the
         // ceiling can only lower it.
-        int fitted = (int)System.Math.Min(
+        return (int)System.Math.Min(
             _configuredConversationBudget,
             System.Math.Max(SmallestUsefulConversationBudget, headroom));
-        return fitted;
     }
 
     // A request the model has refused as too large cannot be retried as it stands: the budget

@@ -106,10 +106,9 @@ namespace Vellafen.AddIn.Core.DynamicContext
             // as an empty document or scope, not as a filter miss.
             if (scanned == 0)
             {
-                var where = "No driving dimension exists anywhere in this document"
+                return "No driving dimension exists anywhere in this document"
                     + (featureScope != null ? " under '" + featureScope + "'" : "") + ". "
                     + NoAxisDimensionResizeHint;
-                return where;
             }
 
             // Only the criteria the caller actually supplied are listed. A call with no filters
