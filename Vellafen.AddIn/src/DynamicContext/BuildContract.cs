@@ -26,7 +26,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
         /// </summary>
         private static (string name, object value)[] HostFacts() => new[]
         {
-            ("maxToolsPerRound", (object)16),
+            ("maxToolsPerRound", (object)BedrockToolAgentRunner.MaxToolsPerStep),
             ("jointClearanceMm",
                 (object)2d.ToString(CultureInfo.InvariantCulture)),
             ("runningClearancePercent",
