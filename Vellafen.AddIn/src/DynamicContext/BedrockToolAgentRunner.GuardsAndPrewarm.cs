@@ -716,11 +716,11 @@ public sealed partial class BedrockToolAgentRunner
                 // An implicit store is assumed only for a model that does not mark its own cache
                 // boundary and only when at least 1024 input tokens were sent. For example, 900
                 // input tokens with no counters counts as not cached.
-                var implicitallyStoredPrefix = !ModelCatalog.ModelMarksItsOwnCacheBoundary(_modelId)
+                var implicitlyStoredPrefix = !ModelCatalog.ModelMarksItsOwnCacheBoundary(_modelId)
                     && (input ?? 0) >= 1024;
                 // `is not > 0` is true for both null and zero counters. The warm counts only when
                 // some counter shows a store or a hit, or when an implicit store is assumed.
-                if (cacheWrite is not > 0 && cached is not > 0 && !implicitallyStoredPrefix)
+                if (cacheWrite is not > 0 && cached is not > 0 && !implicitlyStoredPrefix)
                 {
                     Vellafen.AddIn.Utils.Logger.Warn(
                         $"[Prewarm] NOT CACHED {settings}: the round succeeded but the provider reported {describeUsage()}, so " +
