@@ -278,7 +278,7 @@ public sealed partial class BedrockToolAgentRunner
         messages.Add(new ModelMessage { Role = ModelRole.User, Parts = toolResults });
     }
 
-    /// <summary>The tools an agent calls to write a sketch — the two the feature engine's same-round binding (v369)
+    /// <summary>The tools an agent calls to write a sketch — the two the feature engine's same-round binding
     /// applies to. Named here rather than claimed as knowledge of the tools' internals: "can the host fill the sketch
     /// field themselves" is a question about the tool's custody, and places that cannot ask the registry directly need
     /// something to ask.</summary>
@@ -976,7 +976,7 @@ public sealed partial class BedrockToolAgentRunner
     /// request was not authority for this run.</summary>
     private static bool TryBlockUnauthorizedMutation(ToolDispatchScope scope, ToolCallState call, ToolCallLifecycle lifecycle)
     {
-        // The routing seam, which a follow-up answer passes through before anything else (v402). A turn may only
+        // The routing seam, which a follow-up answer passes through before anything else. A turn may only
         // request tools the run-build minted for it; a name outside that set is the model reaching past the router,
         // and the decline that follows is this scope's, so two follow-ups in one trigger scope cannot reuse it.
         var blockReason = TurnMutationGate.TryGetBlockReason(
