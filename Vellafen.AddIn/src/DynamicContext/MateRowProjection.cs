@@ -78,9 +78,7 @@ internal static class MateRowProjection
                 var row = new Dictionary<string, object?>();
                 foreach (string key in EntityKeys)
                 {
-                    // The cast assumes the node's properties are a Dictionary; any other
-                    // implementation throws InvalidCastException here.
-                    object? value = Read((Dictionary<string, object?>)entity.Properties, key);
+                    object? value = Read(entity.Properties, key);
                     if (value != null) row[key] = value;
                 }
                 // An entity carrying none of the listed keys is dropped, so "entities" holds only

@@ -151,7 +151,7 @@ namespace Vellafen.AddIn.Core.DynamicContext
             Logger.Info("[Observability] Native tool audit wired. The build transcript is ALWAYS-ON at %TEMP%\\Vellafen\\reports\\vellafen-build-*.jsonl and carries RAW absolute paths — it is a local record, not a shareable one.");
 
             _featureDispatcher = new FeatureDispatcher(
-                (ISldWorks)swApp,
+                swApp,
                 operationAuditSink,
                 AgentToolRegistry.EnabledNativeFeatureTools());
         }
