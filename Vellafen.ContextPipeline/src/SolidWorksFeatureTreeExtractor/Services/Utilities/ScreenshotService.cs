@@ -263,7 +263,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
 
             // Explicit defaults — refuse sizes whose Width or Height is 0.
             if (screenshotSize.Width <= 0 || screenshotSize.Height <= 0)
-                screenshotSize = new Size(960, 540);
+                screenshotSize = Screenshots.ScreenshotDefaults.ViewTile;
 
             var shotDir = Path.Combine(outputDirectory, "screenshots");
             Directory.CreateDirectory(shotDir);
@@ -339,7 +339,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
                 return captured;
 
             if (screenshotSize.Width <= 0 || screenshotSize.Height <= 0)
-                screenshotSize = new Size(960, 540);
+                screenshotSize = Screenshots.ScreenshotDefaults.ViewTile;
 
             Directory.CreateDirectory(outputDirectory);
 
@@ -801,7 +801,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
                 var tempPath = Path.Combine(Path.GetTempPath(), $"drawing_capture_{Guid.NewGuid()}.png");
                 // On success the temp PNG outlives this call and belongs to the caller, while the
                 // document opened here is closed in finally.
-                if (CaptureDrawingSheet(drawingDoc, tempPath, 3400, 2400))
+                if (CaptureDrawingSheet(drawingDoc, tempPath, Screenshots.ScreenshotDefaults.DrawingSheetWidthPixels, Screenshots.ScreenshotDefaults.DrawingSheetHeightPixels))
                     return tempPath;
                 return null;
             }
@@ -826,7 +826,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
         ///
         /// This opens the drawing if not already open, then closes it if we opened it.
         /// </summary>
-        public List<string> CaptureDrawingSheets(ISldWorks? swApp, string filePath, int maxSheets = 8)
+        public List<string> CaptureDrawingSheets(ISldWorks? swApp, string filePath, int maxSheets = Screenshots.ScreenshotDefaults.MaxDrawingSheets)
         {
             var results = new List<string>();
             if (swApp == null || string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
@@ -880,7 +880,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
         /// its own drawing-open lifecycle uses this overload so the same document stays open;
         /// this path never opens or closes the doc.
         /// </summary>
-        public List<string> CaptureDrawingSheets(IModelDoc2? drawingDoc, int maxSheets = 8)
+        public List<string> CaptureDrawingSheets(IModelDoc2? drawingDoc, int maxSheets = Screenshots.ScreenshotDefaults.MaxDrawingSheets)
         {
             var results = new List<string>();
             if (drawingDoc == null)
@@ -900,7 +900,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
         /// Every sheet of an ALREADY-OPEN drawing, each picture with the name of the sheet it shows; like
         /// <see cref="CaptureDrawingSheets(IModelDoc2?, int)"/>, this never opens or closes the doc.
         /// </summary>
-        public List<Screenshots.CapturedSheet> CaptureNamedDrawingSheets(IModelDoc2 drawingDoc, int maxSheets = 8)
+        public List<Screenshots.CapturedSheet> CaptureNamedDrawingSheets(IModelDoc2 drawingDoc, int maxSheets = Screenshots.ScreenshotDefaults.MaxDrawingSheets)
             => new Screenshots.DrawingSheetCapture(_logger, new Screenshots.DocumentImageExporter(_logger)).CaptureSheets(drawingDoc, maxSheets);
 
         private List<string> CaptureSheetsFromOpenDoc(IModelDoc2 modelDoc, int maxSheets)
@@ -970,7 +970,7 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
         /// Captures a drawing sheet as PNG.
         /// Matches Python: capture_drawing_sheet
         /// </summary>
-        public bool CaptureDrawingSheet(IModelDoc2 drawingModelDoc, string outputPath, int width = 3400, int height = 2400)
+        public bool CaptureDrawingSheet(IModelDoc2 drawingModelDoc, string outputPath, int width = Screenshots.ScreenshotDefaults.DrawingSheetWidthPixels, int height = Screenshots.ScreenshotDefaults.DrawingSheetHeightPixels)
         {
             // This goes through the same export chain as model views; 3400 × 2400 is the default
             // sheet size, and the tiling defaults are sized for it.
@@ -993,9 +993,9 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utili
         public List<byte[]> TileSheetImage(
             byte[] sheetPng,
             IReadOnlyList<double[]> normalizedRegions,
-            double padFraction = 0.04,
-            int overviewLongEdge = 1568,
-            int cropLongEdge = 1500)
+            double padFraction = Screenshots.ScreenshotDefaults.TileRegionPadFraction,
+            int overviewLongEdge = Screenshots.ScreenshotDefaults.TileOverviewLongEdgePixels,
+            int cropLongEdge = Screenshots.ScreenshotDefaults.TileCropLongEdgePixels)
         {
             var results = new List<byte[]>();
             // A null or empty input gives an empty list, not an overview.
