@@ -969,7 +969,7 @@ public sealed partial class SketchExtractor
 									// Fallback to ModelDoc2 helper
 									try
 									{
-										entityName = modelDoc.GetEntityName(seg) as string;
+										entityName = modelDoc.GetEntityName(seg);
 									}
 									catch { }
 								}
@@ -1207,7 +1207,7 @@ public sealed partial class SketchExtractor
 								// Try to get entity name via ModelDoc2 helper
 								try
 								{
-									pointName = modelDoc.GetEntityName(pt) as string;
+									pointName = modelDoc.GetEntityName(pt);
 								}
 								catch { }
 							}
