@@ -30,11 +30,10 @@ namespace Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extra
                 object? reference = null;
                 try
                 {
-                    var sketchRef = (ISketch)sketch;
                     int status = 0;
                     // If GetReferenceEntity throws, reference stays null and the method returns
                     // null without logging.
-                    reference = ComReleaseScope.Own(sketchRef.GetReferenceEntity(ref status));
+                    reference = ComReleaseScope.Own(sketch.GetReferenceEntity(ref status));
                 }
                 catch { }
 
