@@ -21,7 +21,7 @@ public sealed partial class CloudServer
             {
                 var body = chat.Row();
                 body["initialQuery"] = chat.InitialQuery;
-                body["messages"] = new JsonArray(chat.Messages.Select(m => (JsonNode)m.DeepClone()).ToArray());
+                body["messages"] = new JsonArray(chat.Messages.Select(m => m.DeepClone()).ToArray());
                 call.Reply(body);
             }
         });
@@ -144,7 +144,7 @@ public sealed partial class CloudServer
             {
                 ["success"] = true,
                 ["removedCount"] = removed,
-                ["messages"] = new JsonArray(chat.Messages.Select(m => (JsonNode)m.DeepClone()).ToArray()),
+                ["messages"] = new JsonArray(chat.Messages.Select(m => m.DeepClone()).ToArray()),
             });
         }
     }

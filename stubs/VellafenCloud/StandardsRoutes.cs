@@ -71,7 +71,7 @@ public sealed partial class CloudServer
             else call.Reply(new JsonObject
             {
                 ["schemaVersion"] = 1,
-                ["readings"] = new JsonArray(s.Readings.Select(r => (JsonNode)r.DeepClone()).ToArray()),
+                ["readings"] = new JsonArray(s.Readings.Select(r => r.DeepClone()).ToArray()),
             });
         }));
         Drawings("POST", Root + "/{id}/reextractions", call =>
