@@ -86,7 +86,7 @@ public abstract class StandInObject
             if (target == null && FindRaw(record.GetType(), method) is { } raw)
             {
                 // A record member taking the whole argument list (object[]) for calls with long neutral tails.
-                var rawResult = raw.Invoke(record, [args.Select(a => (object?)(a is IStandInObject s ? s.Record : a)).ToArray()]);
+                var rawResult = raw.Invoke(record, [args.Select(a => a is IStandInObject s ? s.Record : a).ToArray()]);
                 FillNeutralOuts(invocation);
                 if (method.ReturnType != typeof(void)) invocation.ReturnValue = Outgoing(rawResult, method.ReturnType);
                 return;
