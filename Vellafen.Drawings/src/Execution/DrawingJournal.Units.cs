@@ -104,8 +104,8 @@ internal static class StatedThreadCallouts
     /// </summary>
     private static bool ShowsItsBaseViewsFeatures(IView view) =>
         ComRead.Attempt("IView.Type", () => view.Type).OrNull() is
-            (int)swViewTypes_e.swDrawingSectionView or
-            (int)swViewTypes_e.swDrawingDetailView;
+            (int)swDrawingViewTypes_e.swDrawingSectionView or
+            (int)swDrawingViewTypes_e.swDrawingDetailView;
 
     private static List<ThreadCallout>? ThreadCalloutsIn(
         IView view,

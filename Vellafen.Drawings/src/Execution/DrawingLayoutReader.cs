@@ -988,8 +988,8 @@ public sealed class DrawingLayoutReader
         catch { return null; }
         return state switch
         {
-            (int)swDrivenState_e.swDrivenStateDriven => true,
-            (int)swDrivenState_e.swDrivenStateDriving => false,
+            (int)swDimensionDrivenState_e.swDimensionDriven => true,
+            (int)swDimensionDrivenState_e.swDimensionDriving => false,
             _ => null   // unknown state — omit rather than guess.
         };
     }

@@ -151,7 +151,7 @@ internal static class DrawingSheetEditOps
             created = drawing.NewSheet4(
                 newName,
                 (int)props[0],                         // paper size
-                (int)swDwgTemplateSizes_e.swDwgTemplateNone,
+                (int)swDwgTemplates_e.swDwgTemplateNone,
                 props[2], props[3],                    // scale numerator and denominator
                 props[4] != 0d,                        // first-angle projection
                 "",

@@ -78,8 +78,8 @@ public static class DocumentUnitSystem
             // rather than a guess.
             return doc.GetUserPreferenceIntegerValue((int)swUserPreferenceIntegerValue_e.swUnitsAngular) switch
             {
-                (int)swAngularUnit_e.swDEGREES => false,
-                (int)swAngularUnit_e.swRADIANS => true,
+                (int)swAngleUnit_e.swDEGREES => false,
+                (int)swAngleUnit_e.swRADIANS => true,
                 _ => null,
             };
         }

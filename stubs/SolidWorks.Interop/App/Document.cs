@@ -32,7 +32,7 @@ public sealed partial class Document : StandInObject
         // A new document is MMGS: millimetres, degrees, two decimals.
         _preferences[(int)swUserPreferenceIntegerValue_e.swUnitSystem] = (int)swUnitSystem_e.swUnitSystem_MMGS;
         _preferences[(int)swUserPreferenceIntegerValue_e.swUnitsLinear] = (int)swLengthUnit_e.swMM;
-        _preferences[(int)swUserPreferenceIntegerValue_e.swUnitsAngular] = (int)swAngularUnit_e.swDEGREES;
+        _preferences[(int)swUserPreferenceIntegerValue_e.swUnitsAngular] = (int)swAngleUnit_e.swDEGREES;
         _preferences[(int)swUserPreferenceIntegerValue_e.swUnitsLinearDecimalPlaces] = 2;
         if (type != swDocumentTypes_e.swDocDRAWING)
         {

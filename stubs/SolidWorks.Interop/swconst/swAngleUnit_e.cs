@@ -4,4 +4,6 @@ namespace SolidWorks.Interop.swconst;
 
 public enum swAngleUnit_e
 {
+    swDEGREES = 0,
+    swRADIANS = 1,
 }
