@@ -8,8 +8,8 @@ using Vellafen.Shared;
 
 namespace Vellafen.AddIn.Core.Bridge;
 
-/// <summary>The exchange with the operator BEFORE the learned standard is made
-/// (ADR 0167 A16): the companion models the scope and names the parts the
+/// <summary>The exchange with the operator BEFORE the learned standard is made:
+/// the companion models the scope and names the parts the
 /// operator never typed; the panel asks.</summary>
 /// <remarks>
 /// <para>The operator was never going to give its type: is it a standard that,
@@ -17,12 +17,12 @@ namespace Vellafen.AddIn.Core.Bridge;
 /// companion was never asked to make standard — exactly the document the
 /// context server refused as a second reference on the same sheet. The operator
 /// says which of the two, BEFORE the reference is made, because once it is made
-/// there is nothing left to take back (timeline rollback, A11).</para>
+/// there is nothing left to take back (timeline rollback).</para>
 /// <para>The companion does the modelling, not the panel. The answers, the
 /// replacement of the standard already held and the fingerprint are committed
 /// with the reference in the same committed pick — one transaction from the
 /// operator's OK to a learned standard, a standard to stop coping with and a
-/// second copy of the reference (A15).</para>
+/// second copy of the reference.</para>
 /// </remarks>
 internal sealed record ReferenceTypeSettlement(
     string PlanId,
@@ -32,7 +32,7 @@ internal sealed record ReferenceTypeSettlement(
     /// <summary>The ids the panel's questions carry — nothing the file names decides the path.</summary>
     private const string OptionIdPrefix = "type-";
 
-    /// <summary>The settlement from the exchange, or nothing — the learning is refused on the bad shape of learning twice (A12), which the first learnings of a scope share.</summary>
+    /// <summary>The settlement from the exchange, or nothing — the learning is refused on the bad shape of learning twice, which the first learnings of a scope share.</summary>
     public static ReferenceTypeSettlement? Of(
         DrawingArtifactScope scope,
         IReadOnlyList<DrawingArtifactUpload> uploads,
@@ -96,7 +96,7 @@ internal sealed record ReferenceTypeSettlement(
             : new ReferenceTypeSettlement(Guid.NewGuid().ToString("N"), scope, picks);
     }
 
-    /// <summary>The questions the panel asks (ADR 0167 A16) — the claimed type among
+    /// <summary>The questions the panel asks — the claimed type among
     /// the choices, not to be declined. Every pick to type from the model's own
     /// pair, who already has standard and nothing about a NEW as standard.</summary>
     public IReadOnlyList<ReferenceTypeQuestion> Questions => Picks
@@ -107,8 +107,8 @@ internal sealed record ReferenceTypeSettlement(
             pick.Check.Choices))
         .ToList();
 
-    /// <summary>The types the single choice makes of what the exchange asked
-    /// (ADR 0167 A16): a pick as it claims it, untouched, every one the
+    /// <summary>The types the single choice makes of what the exchange asked:
+    /// a pick as it claims it, untouched, every one the
     /// companion could not ask of — and, asked of, every one whose type is
     /// among its choices (a type nothing else has, the companion's to
     /// register) — and NONE of those not asked before. Nothing when the
@@ -168,11 +168,11 @@ internal sealed record ReferenceTypeSettlement(
     }
 
     /// <summary>The pick the learning made of the exchange: one pair per
-    /// drawing, grouped by its model (ADR 0167 A16) — the drawing the operator
+    /// drawing, grouped by its model — the drawing the operator
     /// sent is the standard, over the reference it stood on; a sheet the model
     /// is not of is refused; a name from the rename of a standard that no
     /// longer carries it is kept NOT taken back, its supersede the one pick's
-    /// to keep (ADR 0167 A15). Nothing when no typed drawing pairs.</summary>
+    /// to keep. Nothing when no typed drawing pairs.</summary>
     public ReferencePickPlan? PlanFor(IReadOnlyList<TypedPick> typed, IReadOnlyList<ListedArtifact> listed)
     {
         ArgumentNullException.ThrowIfNull(typed);
@@ -221,7 +221,7 @@ internal sealed record ReferenceTypeSettlement(
     }
 
     /// <summary>The part the drawing was made of by its listing — paired models
-    /// first, the strongest link a sheet has (ADR 0165 A16).</summary>
+    /// first, the strongest link a sheet has.</summary>
     private static ListedArtifact? ModelOf(IReadOnlyList<ListedArtifact> listed, ListedArtifact drawing)
     {
         // A drawing without a non-empty pair id has no model to group under, so it is never asked
@@ -237,18 +237,18 @@ internal sealed record ReferenceTypeSettlement(
 }
 
 /// <summary>What was learned about the companion's picks before the standard was
-/// made (ADR 0167 A16): how many were given their type, how many were not, and
+/// made: how many were given their type, how many were not, and
 /// how many the operator took back.</summary>
 internal sealed record TypesSettled(int Typed, int NotTyped, int TakenBack)
 {
     /// <summary>Whether nothing the companion was asked about the type is left
     /// unanswered — which a part that stopped being one (a rename) is not:
-    /// not given, and not taken back either (ADR 0167 A15).</summary>
+    /// not given, and not taken back either.</summary>
     public bool Complete => NotTyped == 0;
 }
 
 /// <summary>The exchange with the operator BEFORE the standard is made
-/// (ADR 0167 A16) and the committing of what it settled.</summary>
+/// and the committing of what it settled.</summary>
 internal sealed class ReferenceTypeSettling
 {
     private readonly StandardFiles _files;
@@ -258,11 +258,11 @@ internal sealed class ReferenceTypeSettling
         _files = new StandardFiles(writes);
     }
 
-    /// <summary>The exchange, before the learned standard is made (ADR 0167 A16):
+    /// <summary>The exchange, before the learned standard is made:
     /// the companion models the scope and names the parts the operator never
     /// typed, and what it answers — a type claim, the operator's choice between
     /// the types and not to declare one — is committed with the reference in
-    /// the same committed pick (A15). Nothing that cannot be asked is lost in
+    /// the same committed pick. Nothing that cannot be asked is lost in
     /// the meantime: the parts that can be told apart are registered, the rest
     /// stand as reference still, and the standard waits for the next pick with
     /// every part typed.</summary>
@@ -301,14 +301,14 @@ internal sealed class ReferenceTypeSettling
         return learned with { Settlement = settlement };
     }
 
-    /// <summary>Committing what the exchange settled (ADR 0167 A16, A15): a
+    /// <summary>Committing what the exchange settled: a
     /// transmittal's part typed its type — the model it is a revision of kept as
     /// the standard, bounded like any name from a transmittal; what the operator
     /// took back is its reference, the replacement of the standard it held
     /// removed; and what the companion was asked about without an answer is
     /// returned to the next ask — its standard held, which a part whose scope
     /// changed (it stopped being one) but never answers no other scope, so a
-    /// scope of one kind holding it asks of the other (ADR 0167 A12).</summary>
+    /// scope of one kind holding it asks of the other.</summary>
     public async Task<TypesSettled> TypedAsync(
         DrawingArtifactScope scope,
         IReadOnlyList<TypedPick> typed,
@@ -323,7 +323,7 @@ internal sealed class ReferenceTypeSettling
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Only what this commit removed — the rest of the plan's replacements
         // are earlier commits' own, carried again, whose replacement is gone
-        // already (the operator was never asked about them, ADR 0167 A12, A15).
+        // already (the operator was never asked about them).
         var retyped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Only drawings the commit actually paired are retyped. Typed entries outside the decided
         // pairs are skipped.
@@ -351,10 +351,10 @@ internal sealed class ReferenceTypeSettling
         // Mining runs only when something was retyped and nothing was removed.
         if (retyped.Count > 0 && removed.Count == 0)
         {
-            // The context server mines a standard seen the first time (A13): the
+            // The context server mines a standard seen the first time: the
             // model a transmittal's part typed its type at is today's standard,
             // and a language model asks about it before any pick does — mined in
-            // the gap before the reference ever lands (ADR 0167 A15, A16).
+            // the gap before the reference ever lands.
             await _files.MinedAsync(scope).ConfigureAwait(false);
         }
 
