@@ -73,7 +73,7 @@ namespace Vellafen.AddIn.Core.Bridge
                 return;
             }
 
-            // The chat is told this the moment it is — not at the end of the batch (§10).
+            // The chat is told this the moment it is — not at the end of the batch.
             await ParkOnStandardAskAsync(
                     bridge,
                     transcript,
@@ -270,7 +270,7 @@ namespace Vellafen.AddIn.Core.Bridge
             var requestId = envelope.RequestId;
 
             // Before a word of the enumeration or the grouping — a many-model batch would otherwise
-            // draw every sheet and hit the gate on the first save (ADR 0041 §8).
+            // draw every sheet and hit the gate on the first save.
             if (await RefusedUntilApprovedAsync(envelope, bridge, transcript, DrawingGenerationWork).ConfigureAwait(false)) return;
 
             // The collecting step is shown before enumeration, because a recursive folder walk can
@@ -303,7 +303,7 @@ namespace Vellafen.AddIn.Core.Bridge
             // A turn already running in the background has to land before this one looks at the
             // store: the two would otherwise both decide what template each part is to get, and
             // neither would build anything the other still remembered. Ahead of the run's telemetry
-            // the way the one-model path holds it (§3, ADR 0037 §9).
+            // the way the one-model path holds it.
             await AwaitInFlightLearnAsync(bridge, requestId).ConfigureAwait(false);
 
             // The telemetry run starts only after the background learn has landed, so its trace
@@ -376,7 +376,7 @@ namespace Vellafen.AddIn.Core.Bridge
         }
 
         /// <summary>
-        /// Ends the current turn on a question for the user (§10): draws the card and parks the
+        /// Ends the current turn on a question for the user: draws the card and parks the
         /// turn until the answer comes.
         /// </summary>
         internal async Task ParkOnStandardAskAsync(
@@ -412,7 +412,7 @@ namespace Vellafen.AddIn.Core.Bridge
             }
 
             // The continuation owns its own telemetry trace and chat id — the turn it resumes was
-            // already correlated when it was asked (§10).
+            // already correlated when it was asked.
             await ResumeParkedDrawingTurnAsync(
                     pending.Envelope,
                     envelope,
@@ -471,7 +471,7 @@ namespace Vellafen.AddIn.Core.Bridge
             var parked = answered.Pending.Envelope;
 
             // A turn still finishing is finishing against the store this one would read — so it
-            // lands first (§3, ADR 0037 §9).
+            // lands first.
             await AwaitInFlightLearnAsync(bridge, parked.RequestId).ConfigureAwait(false);
 
             var subsystem = PlanSubsystem(
@@ -536,7 +536,7 @@ namespace Vellafen.AddIn.Core.Bridge
             if (answered == null) return;
             var (requestId, pending, value) = answered;
 
-            // Whatever the user chose is the only value this turn will save with (ADR 0039 §7c).
+            // Whatever the user chose is the only value this turn will save with.
             if (AssemblySaveDecisions.Saves(value) is not { } saves)
             {
                 await RefuseAnswerNotOfferedAsync(bridge, requestId, "assembly-save question", value)
@@ -577,7 +577,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
         /// <summary>
         /// A human-paced continuation reloads its trace and chat id from the parked envelope
-        /// rather than trusting the agent to re-send them (dependency-review #30) — the values
+        /// rather than trusting the agent to re-send them — the values
         /// this turn returns to and the next window switches to are the ones that parked.
         /// </summary>
         private async Task ResumeParkedDrawingTurnAsync(
@@ -588,7 +588,7 @@ namespace Vellafen.AddIn.Core.Bridge
             string trace,
             Func<DrawingChatTranscript, CancellationToken, Task> resume)
         {
-            // A drawing never continues under the chat now in front (§2) — the turn goes back to
+            // A drawing never continues under the chat now in front — the turn goes back to
             // the conversation it was asked in, and that is the chat its transcript, its record of
             // the work and the window switching to it all belong to.
             var chatId = await EnsureChatForTurnAsync(
@@ -713,7 +713,7 @@ namespace Vellafen.AddIn.Core.Bridge
 
         /// <summary>
         /// An overwrite question on a model that has since been saved over is no longer about
-        /// what it earlier was here to overwrite (§12g). Asking about a file that changed
+        /// what it earlier was here to overwrite. Asking about a file that changed
         /// substance would be worse than refusing: drawing would go ahead under a question that
         /// is no longer the one on the screen.
         /// </summary>

@@ -252,7 +252,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
             // not offered again against a document it no longer matches.
             if (stale)
             {
-                // CAB-2042: a stale disk approval is not an invitation to write it.
+                // A stale disk approval is not an invitation to write it.
                 await RefuseTurnAsync(
                     bridge,
                     start.RequestId,
