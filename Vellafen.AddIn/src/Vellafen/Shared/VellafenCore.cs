@@ -182,7 +182,7 @@ public static class ConceptForms
 /// <summary>
 /// User-visible concept-request bounds: the single source the panel's concept
 /// textarea and the control-plane request validation both read. Optional digest/
-/// envelope blocks and the image cap stay server-owned (0005).
+/// envelope blocks and the image cap stay server-owned.
 /// </summary>
 public static class ConceptRequestLimits
 {
@@ -243,7 +243,7 @@ public static class ConceptRequestLimits
     /// the attach path allows still sends with the prefix-audit marker instead of silently doubling the request.</summary>
     public const int ReferenceImageMaxBase64Chars = 1_400_000;
 
-    /// <summary>Seed-explore iteration (0010, plan §2: "a user may attach a preferred
+    /// <summary>Seed-explore iteration ("a user may attach a preferred
     /// concept as a seed"): up to <see cref="MaxRefineSeeds"/> prior concepts per
     /// turn, each rendered into the request as bounded structured context
     /// — profile.seedConcepts on the stream; Custom "Image N name --- spec" blocks
