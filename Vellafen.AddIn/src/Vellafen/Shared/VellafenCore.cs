@@ -197,8 +197,8 @@ public static class ConceptRequestLimits
     public const int BriefMaxChars = 6000;
 
     /// <summary>
-    /// Attached document digest (SOLIDWORKS Bridge profile boundedDocumentContext,
-    /// 0010): rides beside the brief on the stream (profile.currentDocument on
+    /// Attached document digest (SOLIDWORKS Bridge profile boundedDocumentContext):
+    /// rides beside the brief on the stream (profile.currentDocument on
     /// Decide), INSIDE the 6000-char budget. Trimmed MRU lane digests only;
     /// the panel recomputes on every request so a changed model or confirmed
     /// lane replaces the value verbatim. Wire key: currentDocument.
