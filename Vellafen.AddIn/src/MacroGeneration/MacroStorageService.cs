@@ -508,8 +508,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
 
             if (match.Success)
             {
-                var name = match.Groups[1].Value;
-                return name;
+                return match.Groups[1].Value;
             }
 
             // With parameters but also fallback matching the Sub name
@@ -519,8 +518,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                 RegexOptions.IgnoreCase);
             if (match.Success)
             {
-                var name = match.Groups[1].Value;
-                return name;
+                return match.Groups[1].Value;
             }
 
             // Fallback: Select the first Sub or Function name
@@ -530,8 +528,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                 RegexOptions.IgnoreCase);
             if (match.Success)
             {
-                var name = match.Groups[1].Value;
-                return name;
+                return match.Groups[1].Value;
             }
 
             return null;
