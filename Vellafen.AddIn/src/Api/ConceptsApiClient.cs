@@ -322,8 +322,8 @@ public static class ConceptsApiClient
     private static string? ImageDataUrlOf(JToken node)
     {
         return node["imageDataUrl"] is JValue { Type: JTokenType.String } image &&
-               !string.IsNullOrWhiteSpace(((JValue)image).ToString())
-            ? ((JValue)image).ToString()
+               !string.IsNullOrWhiteSpace(image.ToString())
+            ? image.ToString()
             : null;
     }
 
