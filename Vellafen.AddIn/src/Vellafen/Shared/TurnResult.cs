@@ -51,7 +51,7 @@ public sealed record ModelTurnAnswer(
         }
 
         return new ModelTurnAnswer(
-            (int)@object.Value<int>("status")!,
+            @object.Value<int>("status")!,
             Body: @object.Value<string>("body") ?? "",
             EffectiveModel: @object.Value<string>("effectiveModel"),
             RetryAfter: @object["retryAfterSeconds"] is {
