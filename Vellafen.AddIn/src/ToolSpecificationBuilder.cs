@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using Vellafen.AddIn.Core.DynamicContext;
+using Vellafen.AddIn.Core.Registry;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.Shared;
 
@@ -20,7 +21,7 @@ public static class ToolSpecificationBuilder
     public static List<ModelToolSpec> Build(IReadOnlyList<string> toolNames,
         TurnExecutionPolicy turnPolicy,
         bool includeImplementationTools = true,
-        int apiTargetYear = 2020,
+        int apiTargetYear = SolidWorksApiTargetYearResolver.DefaultYear,
         string? modelId = null, string? docType = null)
     {
         ArgumentNullException.ThrowIfNull(turnPolicy);

@@ -47,7 +47,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
     // The model level the active plan runs at. A refresh that brings a blank
     // tier or plan keeps the value the last good read carried.
     private SessionModelLevel _sessionLevel = SessionModelLevel.Unknown;
-    private int _apiTargetYearForAgentMacro = 2020;
+    private int _apiTargetYearForAgentMacro = SolidWorksApiTargetYearResolver.DefaultYear;
     private readonly AccountTenure _accountTenure = new(() => UserAuthService.CurrentSub);
     private readonly ConceptSetMemory _conceptSets = new();
     internal readonly ConcurrentDictionary<string, byte> _conceptSelectionHandoffs =

@@ -7,6 +7,7 @@ using Vellafen.AddIn.Core.Concepts;
 using Vellafen.AddIn.Core.DynamicContext;
 using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.Drawings.Agent;
+using Vellafen.AddIn.Core.Registry;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.AddIn.Core.WebSearch;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
@@ -223,7 +224,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
 
         public string ActiveDocType = string.Empty;
         public string DocumentContext = string.Empty;
-        public int MacroApiTargetYear = 2020;
+        public int MacroApiTargetYear = SolidWorksApiTargetYearResolver.DefaultYear;
         public bool HasUploads;
         public string? WireMode;
         public bool UseReactApproval;
@@ -347,7 +348,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
 
         public int ProgressSequence { get; set; }
 
-        public int ApiTargetYear { get; set; } = 2020;
+        public int ApiTargetYear { get; set; } = SolidWorksApiTargetYearResolver.DefaultYear;
 
         public Vellafen.AddIn.Core.Usage.AgentTraceContext? TraceContext
         {

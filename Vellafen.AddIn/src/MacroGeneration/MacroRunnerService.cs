@@ -250,7 +250,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
                     var activeDocType = GetActiveDocumentType();
                     // 2020 is the default API year when none is given, the same default
                     // ValidateMacro uses.
-                    var target = apiTargetYear ?? 2020;
+                    var target = apiTargetYear ?? SolidWorksApiTargetYearResolver.DefaultYear;
                     var validationResult = _validator.Validate(vbaCode, activeDocType, target);
                     result.ValidationResult = validationResult;
                     
@@ -598,7 +598,7 @@ namespace Vellafen.AddIn.Core.MacroGeneration
             var activeDocType = string.IsNullOrWhiteSpace(activeDocTypeOverride)
                 ? GetActiveDocumentType()
                 : activeDocTypeOverride;
-            return _validator.Validate(vbaCode, activeDocType, apiTargetYear ?? 2020);
+            return _validator.Validate(vbaCode, activeDocType, apiTargetYear ?? SolidWorksApiTargetYearResolver.DefaultYear);
         }
 
         /// <summary>

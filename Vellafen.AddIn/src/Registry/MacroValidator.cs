@@ -28,7 +28,7 @@ public class MacroValidator
     /// <param name="apiTargetYear">
     /// SW API year the checks target.
     /// </param>
-    public MacroValidationResult Validate(string vbaCode, string activeDocType, int apiTargetYear = 2020)
+    public MacroValidationResult Validate(string vbaCode, string activeDocType, int apiTargetYear = SolidWorksApiTargetYearResolver.DefaultYear)
     {
         var result = new MacroValidationResult();
 
@@ -309,7 +309,7 @@ public class MacroValidator
     {
         // Hints apply only to targets of 2020 or earlier; the match is a plain substring, so a
         // token inside a comment or string also triggers one.
-        if (apiTargetYear > 2020 || string.IsNullOrEmpty(vbaCode))
+        if (apiTargetYear > SolidWorksApiTargetYearResolver.DefaultYear || string.IsNullOrEmpty(vbaCode))
             return;
 
         foreach (var (memberToken, hint) in ToolDefinitionYearResolver.ObsoleteHintsFor2020)

@@ -19,7 +19,7 @@ namespace Vellafen.AddIn.Core.Registry
         /// <summary>
         /// Generate comprehensive LLM summary of all available tools
         /// </summary>
-        public string GenerateLLMSummary(int apiTargetYear = 2020)
+        public string GenerateLLMSummary(int apiTargetYear = SolidWorksApiTargetYearResolver.DefaultYear)
         {
             var summary = new StringBuilder();
 
@@ -119,7 +119,7 @@ namespace Vellafen.AddIn.Core.Registry
         /// <summary>
         /// Generate detailed reference for a specific tool
         /// </summary>
-        public string GenerateDetailedReference(string toolId, int apiTargetYear = 2020)
+        public string GenerateDetailedReference(string toolId, int apiTargetYear = SolidWorksApiTargetYearResolver.DefaultYear)
         {
             // An unknown id returns a message string rather than throwing, so callers can pass the
             // text straight to the model.
@@ -298,7 +298,7 @@ namespace Vellafen.AddIn.Core.Registry
         /// <summary>
         /// Generate context for specific document type
         /// </summary>
-        public string GenerateContextForDocType(string docType, int apiTargetYear = 2020)
+        public string GenerateContextForDocType(string docType, int apiTargetYear = SolidWorksApiTargetYearResolver.DefaultYear)
         {
             var tools0 = _registry.GetToolsByDocType(docType);
 
