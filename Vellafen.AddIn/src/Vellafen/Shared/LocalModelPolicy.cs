@@ -99,7 +99,7 @@ public static class LocalModelPolicy
         false,
         false,
         true,
-        128,
+        MaxTools,
         false,
         false,
         20,
