@@ -39,9 +39,9 @@ namespace Vellafen.AddIn.Core.Bridge
             var raw = planText ?? string.Empty;
             // CRLF is folded to LF first, so no step text keeps a trailing carriage return; a lone
             // CR is left in place.
-            foreach (var raw2line in raw.Replace("\r\n", "\n").Split('\n'))
+            foreach (var rawLine in raw.Replace("\r\n", "\n").Split('\n'))
             {
-                var line = raw2line.Trim();
+                var line = rawLine.Trim();
                 if (line.Length == 0)
                 {
                     continue;
