@@ -221,12 +221,12 @@ public sealed class CompanyRulesClient
             // This tool name must match the tool the prompt side registers, or the model will be
             // told to call a tool that does not exist.
             sb.AppendLine("Detailed sections are available via the get_company_standard_detail tool (call it before work that touches one of these topics):");
-            foreach (var doc2 in index!)
+            foreach (var entry in index!)
             {
                 // A missing fileName shows as "document", and a missing topics array yields no
                 // lines for that entry.
-                var fileName = doc2["fileName"]?.ToString() ?? "document";
-                var topics = doc2["topics"] as JArray ?? new JArray();
+                var fileName = entry["fileName"]?.ToString() ?? "document";
+                var topics = entry["topics"] as JArray ?? new JArray();
 
                 foreach (var t in topics)
                 {
