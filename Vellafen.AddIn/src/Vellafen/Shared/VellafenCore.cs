@@ -31,7 +31,7 @@ public static class VellafenLanguages
 }
 
 /// <summary>
-/// The client-held budget for one conversation turn (plan Budget section).
+/// The client-held budget for one conversation turn.
 /// Pinned values: 130s user-visible ceiling measured from click, minus
 /// an 8s locate-compute-apply handshake. The control-plane side (Worker
 /// record request + /v1/home breadcrumb) is deployed; the in-extension
@@ -87,7 +87,7 @@ public static class ConceptTurnBudget
     }
 
     /// <summary>
-    /// The streaming receipt cap: declared model p95 + 50% headroom (plan pinned).
+    /// The streaming receipt cap: declared model p95 + 50% headroom.
     /// A model that outruns its own declared p95 is cut at the receipt cap, not
     /// the full deadline — the 55s v0.10.22 placement silence came from a 90s cap.
     /// </summary>
@@ -101,7 +101,7 @@ public static class ConceptTurnBudget
 }
 
 /// <summary>
-/// Serve-time response-silence telemetry facts: pinned in 0008
+/// Serve-time response-silence telemetry facts, pinned server-side
 /// (deploy/controlplane/src/serve-time.ts RESPONSE_SILENCE*_MS — keep in sync).
 /// The extension's pinned 4-local defaults are within them; Drawings 5-per-user,
 /// vault, zero-retained lanes carry their own diagnostic widening.
@@ -286,7 +286,7 @@ public static class ConceptRequestLimits
 
 /// <summary>
 /// The closed <c>/v1/usage</c> and live-bootstrap response vocabulary (control
-/// plane, authority; plan item 6). Pooled budget plus explicitly-owned retained
+/// plane, authority). Pooled budget plus explicitly-owned retained
 /// credits: de-retention swaps the billed prompt capability (stable model id,
 /// distinct cache keys) and credits settle pooled tokens first.
 /// </summary>
@@ -343,7 +343,7 @@ public static class UsageWire
 /// <summary>
 /// Hop vocabulary for drawing usage events: opaque to the control plane (never interpret
 /// receipts) and never part of /v1/cache/inspect's geometry-classification input.
-/// The SDK constants are from the lane 2 contract (plan item 1b).
+/// The SDK constants are from the lane 2 contract.
 /// </summary>
 public static class DrawingHops
 {
@@ -380,11 +380,11 @@ public static class DrawingHops
 /// Ask / Agent / Drawings is the whole task-mode taxonomy. A prior v10 "Build"
 /// value and the Command path were a shipped extension-internal intermediate (never
 /// the canonical v10 mode taxonomy); the migration is ONE-WAY with NO compatibility
-/// read (plan item 4A): no parser accepts
+/// read: no parser accepts
 /// the legacy spelling, no compatibility alias maps it to a replacement, and the
 /// scoped preferences reader RESETS an unknown stored value rather than coercing.
 /// Safe default: every mode is read-only unless a task mode explicitly authorizes
-/// one action (plan B4 — least privilege).
+/// one action (least privilege).
 /// </summary>
 public static class VellafenModes
 {
@@ -398,14 +398,14 @@ public static class VellafenModes
 
     /// <summary>
     /// The least-privilege starting mode: nothing is authorized until a task
-    /// mode explicitly grants an action (plan B4).
+    /// mode explicitly grants an action.
     /// </summary>
     public const string LeastPrivilege = Ask;
 
     /// <summary>
     /// Resolves a raw mode string to its canonical v10 id, or false for anything
     /// outside the closed set. A prior v10-intermediate spelling is rejected
-    /// outright — no alias, no compatibility mapping (plan item 4A).
+    /// outright — no alias, no compatibility mapping.
     /// </summary>
     public static bool TryParse(string? raw, out string mode)
     {
