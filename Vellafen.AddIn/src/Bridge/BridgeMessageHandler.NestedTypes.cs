@@ -16,6 +16,7 @@ using Vellafen.Drawings.Replica;
 using Vellafen.Drawings.Session;
 using Vellafen.FeatureEngine.Contracts;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace Vellafen.AddIn.Core.Bridge;
 
@@ -68,12 +69,12 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
     {
         // The type guessed from the path wins; only when it yields nothing does the target's
         // stated type decide, with "Part" mapping to 1 and anything else to 2.
-        int documentType = LiveDocumentResolver.GuessSwDocumentType(targetDocumentPath) ?? (string.Equals(scope.target.TargetDocumentType, "Part", StringComparison.OrdinalIgnoreCase) ? 1 : 2);
+        int documentType = LiveDocumentResolver.GuessSwDocumentType(targetDocumentPath) ?? (string.Equals(scope.target.TargetDocumentType, "Part", StringComparison.OrdinalIgnoreCase) ? (int)swDocumentTypes_e.swDocPART : (int)swDocumentTypes_e.swDocASSEMBLY);
         int errors = 0;
         int warnings = 0;
         // The error and warning codes start at zero and are written by the call; only a null
         // return is treated as failure here.
-        IModelDoc2 openedDocument = scope.swApp.OpenDoc6(targetDocumentPath, documentType, 1, "", ref errors, ref warnings);
+        IModelDoc2 openedDocument = scope.swApp.OpenDoc6(targetDocumentPath, documentType, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref errors, ref warnings);
         if (openedDocument != null)
         {
             // The freshly opened document is still checked against the active one, since opening

@@ -21,6 +21,7 @@ using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.AddIn.Core.Usage;
 using Vellafen.AddIn.Utils;
 using Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Utilities;
+using SolidWorks.Interop.swconst;
 
 namespace Vellafen.AddIn.Core.Bridge;
 
@@ -232,7 +233,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
                 (swApp.ActiveDoc as SolidWorks.Interop.sldworks.IModelDoc2)?.GetType());
             if (docType == null) return "None";
             // SW doc type: 1=Part, 2=Assembly, 3=Drawing
-            return docType == 1 ? "Part" : docType == 2 ? "Assembly" : docType == 3 ? "Drawing" : "Unknown";
+            return docType == (int)swDocumentTypes_e.swDocPART ? "Part" : docType == (int)swDocumentTypes_e.swDocASSEMBLY ? "Assembly" : docType == (int)swDocumentTypes_e.swDocDRAWING ? "Drawing" : "Unknown";
         }
         catch (Exception ex)
         {
