@@ -58,7 +58,7 @@ public sealed record BatchItemResult
 /// <summary>The succeeded/unsupported/failed arithmetic — one definition the
 /// server (<see cref="BatchOperationResult"/>) and the UI
 /// (<c>BatchRunTally</c>) both derive from, the
-/// <c>FeatureInventoryDiagnosticsCounts</c> shape: the 2026-08-20 review pin
+/// <c>FeatureInventoryDiagnosticsCounts</c> shape: an earlier review
 /// showed the UI's private copy could say "no unexplained failures" for a
 /// result whose explained-success flag it compared differently — the two
 /// decisions MUST come from one place.</summary>
@@ -77,11 +77,11 @@ public readonly record struct BatchItemTally(
     /// for (succeeded or declared-unsupported). 0/N — everything declared
     /// unsupported — is NOT a landing: dropdown chips and partial values carry
     /// the sentence, but no FeatureBatchCompleted seal may say
-    /// “Run completed” for it (2026-08-26 visual-review pin of a
+    /// “Run completed” for it (a review once found a
     /// <c>N=0 unsupported=1</c> seal on the outer radius apply). The rule ONE
     /// definition — the server
     /// (<see cref="BatchOperationResult.Success"/>) and the operations list
-    /// decide here; before the review-pin fix each kept a private copy and
+    /// decide here; before this each kept a private copy and
     /// dialog-dismissed runs could leave the seal body/status contradiction.</summary>
     public bool Landed => Failed == 0 && Succeeded > 0 && Succeeded + Unsupported == Total;
 
@@ -154,7 +154,7 @@ public sealed record BatchOperationResult : IOperationResult
     /// <summary>True when at least one item succeeded AND at least one item
     /// was skipped or failed — the run landed for what it could, and the
     /// per-item rows say which targets need a different species
-    /// (docs/reviews/2026-07-05-from-runs.md — a 7/12 pattern run should not
+    /// (a 7/12 pattern run should not
     /// read as a bare failure).</summary>
     public bool PartialSuccess => Succeeded > 0 && (Failed > 0 || SkippedUnsupported > 0);
 
@@ -166,7 +166,7 @@ public sealed record BatchOperationResult : IOperationResult
     /// <see cref="BatchSummary"/>; nothing downstream composes its own — the
     /// feedback doc's principled fix). Present on every non-PRECONDITION_FAILED
     /// result: the deadline, no-subject and fallback shapes carry it too,
-    /// through <see cref="Tallied"/> — before review #36's shared clamp pin
+    /// through <see cref="Tallied"/> — before the shared clamp
     /// the rehearsal-only shapes re-composed "Stopped at the N-second
     /// deadline …" inline and the clamp exempted it by string-matching.</summary>
     public BatchSummary Summary { get; init; }
@@ -218,8 +218,8 @@ public sealed record BatchOperationResult : IOperationResult
 
     public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
 
-    /// <summary>Silent-substitution channel (docs/reviews/2026-07-13-ui-feedback.md
-    /// §10): one entry per item whose write was resolved by a non-dispatcher
+    /// <summary>Silent-substitution channel: one entry per item whose write
+    /// was resolved by a non-dispatcher
     /// route, naming exactly what was substituted so "completed" never hides
     /// that the file got something else. Empty for all-dispatcher runs.</summary>
     public IReadOnlyList<string> Substitutions { get; init; } = Array.Empty<string>();
@@ -236,8 +236,8 @@ public sealed record BatchOperationResult : IOperationResult
     /// </summary>
     public long DurationMs { get; init; }
 
-    /// <summary>Absolute paths of the documents the batch changed (owner
-    /// round 3, R3-011/R3-012: a covered batch is reachable from the NORMAL
+    /// <summary>Absolute paths of the documents the batch changed (a covered
+    /// batch is reachable from the NORMAL
     /// shared tally — see <see cref="ToJson"/>). Empty for a fully-blocked
     /// batch.</summary>
     [JsonPropertyName("changedDocuments")]

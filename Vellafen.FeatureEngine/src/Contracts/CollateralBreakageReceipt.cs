@@ -1,7 +1,7 @@
 namespace Vellafen.FeatureEngine.Contracts;
 
 /// <summary>
-/// #111 F9: collateral breakage that is REAL must survive into the receipt.
+/// Collateral breakage that is REAL must survive into the receipt.
 /// </summary>
 public static class CollateralBreakageReceipt
 {

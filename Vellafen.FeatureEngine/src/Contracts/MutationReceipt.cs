@@ -204,7 +204,7 @@ public static class MutationReceiptEvaluator
             var authorized = matched.FindAll(item => EvidenceCanAuthorize(mutation, item));
             var newest = LatestPerInstrument(authorized);
 
-            // #111 F10: a per-item verdict is the TRUE state of a partial batch, so it
+            // A per-item verdict is the TRUE state of a partial batch, so it
             // outranks both an optimistic VerifiedChanged and a ContradictsExpected
             // failure. The contradiction sweep below must not run first and hide the shortfall.
             if (PerItemVerdict(newest, matched) is { } perItem)
@@ -219,7 +219,7 @@ public static class MutationReceiptEvaluator
             else if (newest.Exists(item => item.Kind == VerificationEvidenceKind.CollateralBreakage
                 && !item.MatchesExpected))
             {
-                // #111 F9: the edit landed and the target changed, but it broke something
+                // The edit landed and the target changed, but it broke something
                 // downstream. That is not a clean success; never report it as one.
                 verification = Receipt(
                     VerificationState.VerifiedChangedWithCollateral,
@@ -251,7 +251,7 @@ public static class MutationReceiptEvaluator
         };
     }
 
-    /// <summary>#111 F10: the per-item verdict for a grouped batch.</summary>
+    /// <summary>The per-item verdict for a grouped batch.</summary>
     private static VerificationReceipt? PerItemVerdict(
         List<VerificationEvidence> newest,
         List<VerificationEvidence> matched)
@@ -263,7 +263,7 @@ public static class MutationReceiptEvaluator
     }
 
     /// <summary>The per-item shortfall of an already-evaluated receipt, for callers that
-    /// must re-run an operation at the granularity the verdict reports (#111 F10).</summary>
+    /// must re-run an operation at the granularity the verdict reports.</summary>
     public static BatchShortfall? ShortfallOf(MutationReceipt mutation)
     {
         // Recomputes the shortfall from the evidence stored on the receipt, using the same
