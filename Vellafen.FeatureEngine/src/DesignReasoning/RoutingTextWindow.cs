@@ -17,7 +17,7 @@ namespace Vellafen.FeatureEngine.DesignReasoning;
 /// the response cap (<c>DesignReasoningActions.SerializeAndCapWithTrace</c>).</para>
 ///
 /// <para>Head+tail, the same shape as <c>MacroOperationResult.LogDisplayMaxChars</c>
-/// (the <c>signal_run_complete</c> clamp, review #36): opening lines plus tail
+/// (the <c>signal_run_complete</c> clamp): opening lines plus tail
 /// carry the summary and the current actionable diagnostic while the middle —
 /// the verbose cause analysis — is what the WARNING explicitly allows to be
 /// dropped.</para>
