@@ -31,7 +31,7 @@ public sealed class FeatureDispatcher
 
     /// <summary>
     /// Whether the given tool name is handled by a registered native implementation in this dispatcher.
-    /// Used by the bridge to receive the tool registry grouped by implementation (P3).
+    /// Used by the bridge to receive the tool registry grouped by implementation.
     /// </summary>
     public bool Handles(string toolName) => _tools.ContainsKey(toolName);
 
@@ -46,7 +46,7 @@ public sealed class FeatureDispatcher
 
     /// <summary>
     /// Names of all tools registered here, so the host can hand the bridge a grouped registry
-    /// instead of a static CRUD list (P3).
+    /// instead of a static CRUD list.
     /// </summary>
     public IEnumerable<string> RegisteredToolNames => _tools.Keys;
 
@@ -66,7 +66,7 @@ public sealed class FeatureDispatcher
     /// </summary>
     private string DispatchInvariant(string toolName, string inputJson, string requestId)
     {
-        // Cooperative cancellation (docs/AGENTIC_EDITING_NORTH_STAR.md §7): if the run has
+        // Cooperative cancellation: if the run has
         // been stopped, do NOT run the next change. Check at the step boundary, BEFORE doing
         // anything — so no tool can be left half-applied by a stop that arrived mid-step.
         if (RunCancellation.IsStopRequested)
@@ -78,7 +78,7 @@ public sealed class FeatureDispatcher
         if (doc is null)
             return OperationResult.PreconditionFailed("No SolidWorks document is currently open.").ToJson();
 
-        // Lease-vs-active-document guard (foundation decision #20). Refuse before ANY tool
+        // Lease-vs-active-document guard. Refuse before ANY tool
         // runs — including the save_as/save_or_export family, which the write-class flag
         // alone would otherwise admit against whatever document happens to be active.
         var bindingMismatch = RunDocumentBinding.DescribeMismatch(doc);
@@ -110,7 +110,7 @@ public sealed class FeatureDispatcher
         if (contract.DocType is { } requiredType && doc.GetType() != (int)requiredType)
             return OperationResult.PreconditionFailed($"This operation requires {DocumentTypeNames.Describe(requiredType)} document.").ToJson();
 
-        // A length carrying a foreign unit on a field the tool reads in millimetres (#132).
+        // A length carrying a foreign unit on a field the tool reads in millimetres.
         // Pre-flight, not normaliser-local, because every implementation reads meters through
         // this one field name — a check wedged into one normaliser is a check some other
         // tool silently lacks. Runs before the selection preflight so a caller naming the
@@ -125,7 +125,7 @@ public sealed class FeatureDispatcher
 
         // Selection preflight. A tool that trusts the user's live selection is only sound
         // WHILE that selection still caused it: a selection left over from one tool call must
-        // not silently become the input to the next (docs/AGENTIC_EDITING_NORTH_STAR.md §7).
+        // not silently become the input to the next.
         if (contract.RequiresSelection && !SelectionPreflight.IsRequirementMet(doc, inputJson, contract))
         {
             // A contract-specific requirement becomes the second field of the refusal. Without
@@ -143,7 +143,7 @@ public sealed class FeatureDispatcher
         using var step = RunCancellation.BeginStep(toolName);
 
         // Agent-write stamp: open around the tool call so any native edit it makes raises
-        // observable state for the store's change log (foundation decision #28).
+        // observable state for the store's change log.
         AgentMutationStamp.BeginDispatch();
         // EndDispatch sits in finally so the stamp is closed even if ExecuteStamped throws.
         // Otherwise later native edits would still be attributed to the agent.
@@ -181,7 +181,7 @@ public sealed class FeatureDispatcher
 
         // The dispatcher-internal cross-tool checkpoint is the BINDING one now: one snapshot
         // per backend, capturing every registry position, plus the rollback anchor that
-        // made this document recoverable (docs/AGENTIC_EDITING_NORTH_STAR.md §7, decision #21).
+        // made this document recoverable.
         IReadOnlyList<BuildCheckpoint> checkpoints;
         using (var checkpointPhase = DispatchPhaseClock.Time("checkpoints"))
         {
@@ -191,12 +191,12 @@ public sealed class FeatureDispatcher
                 ? BuildCheckpointSet.Capture(_swApp, doc).Checkpoints
                 : Array.Empty<BuildCheckpoint>();
 
-            // An agent write EXTENDS a checkpoint stack — it never builds one (decision #32):
+            // An agent write EXTENDS a checkpoint stack — it never builds one:
             // a document with no anchor and no checkpoint yet has nothing to restore to, and
             // that is exactly the state the guard refuses. Restore and discard tools are the
             // EXCEPTION: they restore whatever is registered and never verify a target of their
             // own — refusing them there would refuse the very operation a document the guard
-            // rejected at every write needs (review #9, the dispatch half).
+            // rejected at every write needs.
             if (!isRevertTool)
                 RunCheckpointRegistry.EnsureCovers(
                     doc,
@@ -220,7 +220,7 @@ public sealed class FeatureDispatcher
         try
         {
             // Keep view animation off across the tool call AND its verification
-            // (docs/AGENTIC_EDITING_NORTH_STAR.md §2, background work must not become operator
+            // (background work must not become operator
             // inconvenience). The tool's OWN verification sits inside this scope, so everything
             // it does has the animation bypass present.
             using (DispatchPhaseClock.Time("execute"))
@@ -358,7 +358,7 @@ public sealed class FeatureDispatcher
     /// be a relative depth <em>and</em> that the executing implementation does not interpret —
     /// and equally for every unrecognised property a contract-backed tool received.
     ///
-    /// <para>This is the truthful half of the relative-depth fix (issue #127). Reinterpreting
+    /// <para>This is the truthful half of the relative-depth fix. Reinterpreting
     /// the ratio is impossible without changing result semantics for every existing caller, so
     /// the dispatcher instead goes on <em>record</em> that it was handed one. The bridge lifts
     /// these strings verbatim into <c>trace_warnings</c>, where the finaliser hoists them out
@@ -475,7 +475,7 @@ public sealed class FeatureDispatcher
                     intent);
             // The dispatcher's request is the authority for human-facing correlation. The
             // internal mutation key remains collision-safe, but it is never the identity
-            // parsed back by the bridge (issue #151).
+            // parsed back by the bridge.
             mutation = MutationReceiptScoping.WithRequestScope(mutation, requestId);
 
             var evidence = new List<VerificationEvidence>(MutationReceiptScoping.ToReceiptScope(mutation));
