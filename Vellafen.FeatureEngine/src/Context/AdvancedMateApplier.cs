@@ -106,8 +106,8 @@ namespace Vellafen.FeatureEngine.Context
             try
             {
                 // CreateMate, not AddMate(p1, type, p2, align, …) or AddMate5: the void
-                // members report failure as a NaN stored in a VARIANT (SlotWidth.md §3.1,
-                // and this session's own test — AddMate returned NaN on eight consecutive
+                // members report failure as a NaN stored in a VARIANT (seen in this session's
+                // own test — AddMate returned NaN on eight consecutive
                 // transactions and AddMate5 returned NaN on bodies the folder then listed,
                 // which overturned the earlier in-transaction result). CreateMate reports
                 // nothing in the return value: it hands back the added mate or Nothing, and
@@ -124,7 +124,7 @@ namespace Vellafen.FeatureEngine.Context
             finally
             {
                 // A declined mate occasionally leaves its editing state occupied for the
-                // next call on the same context — SlotWidth.md §3.1.
+                // next call on the same context.
                 AssemblyMateApplier.TryClear(doc);
             }
 
@@ -289,7 +289,7 @@ namespace Vellafen.FeatureEngine.Context
             // configured: the property is read-only in this type library (CA on
             // put_SelectionMode; only the getter and InSelectionMode exist) and the
             // getter throws on SeeJust2025 — calling it here aborted the build as a
-            // transaction error and produced no model change (TESTING_PLAN.md §3.5).
+            // transaction error and produced no model change.
 
             if (options.WidthConstraint == swMateWidthOptions_e.swMateWidth_Dimension)
             {
@@ -326,7 +326,7 @@ namespace Vellafen.FeatureEngine.Context
             centre.FlipDimension = options.FlipDimension;
             centre.LockRotation = options.LockRotation;
             // A nonzero Offset Distance makes this a "Center in 2 Edges" mate rather than
-            // the plain Profile Center (SlotWidth.md §2.2) — so the value is not belt and
+            // the plain Profile Center — so the value is not belt and
             // braces, it is what distinguishes the two mates in the folder.
             centre.OffsetDistance = options.DistanceM;
             return null;

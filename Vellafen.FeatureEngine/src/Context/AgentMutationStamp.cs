@@ -5,8 +5,8 @@ namespace Vellafen.FeatureEngine.Context
 {
     /// <summary>
     /// Records that Vellafen's own command dispatch is in flight, so a mutating host command
-    /// that follows a routed command can be classified as agent move rather than user input
-    /// (v8-17 §4.5). Reads and confirm-preview commands never bracket this.
+    /// that follows a routed command can be classified as agent move rather than user input.
+    /// Reads and confirm-preview commands never bracket this.
     /// </summary>
     public static class AgentMutationStamp
     {

@@ -27,8 +27,7 @@ public readonly record struct SwErrorWindow(ISldWorks App)
     /// The same read, made into one sentence a person can use.
     ///
     /// SolidWorks sometimes leaves
-    /// <c>GetErrorMessages</c> empty for a call that fails (SWBF-021 r2,
-    /// scene 003).
+    /// <c>GetErrorMessages</c> empty for a call that fails.
     /// </summary>
     public string Reported()
     {
