@@ -26,7 +26,7 @@ public static class ChamferEditInputNormalizer
     };
 
     /// <summary>
-    /// Shared with create_chamfer (InputAliases.SecondDistanceMm, CH-1): edit_chamfer and
+    /// Shared with create_chamfer (InputAliases.SecondDistanceMm): edit_chamfer and
     /// create_chamfer spell the D2 key differently and the old decoder only recognised the
     /// edit_chamfer spelling, so every create_chamfer spelling — the one the agent used — was
     /// dropped as unknown and the chamfer came out symmetric. newDistance2Mm is edit_chamfer's own
@@ -94,7 +94,7 @@ public static class ChamferEditInputNormalizer
                 {
                     componentPath = ComponentPathReader.Read(prop.Value);
                 }
-                // Anything else is not ours to report (envelope-level keys reach here too) — identified by key, not position ([AW-4]).
+                // Anything else is not ours to report (envelope-level keys reach here too) — identified by key, not position.
             }
 
             if (string.IsNullOrWhiteSpace(featureName))
@@ -127,7 +127,7 @@ public static class ChamferEditInputNormalizer
                     $"Second chamfer distance {dist2Meters.Value:F3} m is implausibly large. Did you mean mm? Use distance2Mm=N.",
                     "Example: 5 mm → distance2Mm=5."));
 
-            // A unitless distance=0.003 chamfers three microns (CH-5).
+            // A unitless distance=0.003 chamfers three microns.
             if (FeatureSizeLimits.IsUnbuildablySmall(dist1Meters))
                 return (null, OperationResult.PreconditionFailed(
                     $"Chamfer distance {dist1Meters} m is implausibly small.",

@@ -5,7 +5,7 @@ using SolidWorks.Interop.sldworks;
 namespace Vellafen.FeatureEngine.Operations.Shared;
 
 /// <summary>
-/// Selection of a loft's profiles and guide curves (BUG-010, BUG-012).
+/// Selection of a loft's profiles and guide curves.
 ///
 /// A sketch belongs to exactly one feature: a sketch already consumed by another feature is
 /// refused as a profile, guide curve or centerline, because reusing it re-runs the ORIGINAL
@@ -26,7 +26,7 @@ public static class LoftSectionSelection
 
     /// <summary>
     /// Clears the part selection and selects every profile, guide curve and centerline. Returns the
-    /// resolved profile names (BUG-063), the cause when the profiles came from the current batch
+    /// resolved profile names, the cause when the profiles came from the current batch
     /// instead of the requested names, and the structured failure, or null on success.
     /// </summary>
     public static (List<string> Selected, string? FallbackCause, IOperationResult? Failure)
@@ -166,7 +166,7 @@ public static class LoftSectionSelection
     }
 
     /// <summary>
-    /// Resolves a loft's profile-sketch list when none of its names is a sketch in the document (BUG-072).
+    /// Resolves a loft's profile-sketch list when none of its names is a sketch in the document.
     ///
     /// SolidWorks names a sketch, not the caller, so names predicted before create_sketch returned may
     /// not exist. When the caller named as many profiles as <paramref name="authoredThisBatch"/> holds

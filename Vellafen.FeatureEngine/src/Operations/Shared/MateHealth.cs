@@ -20,7 +20,7 @@ public readonly record struct MateHealthReading(int Code, bool IsWarning)
 }
 
 /// <summary>
-/// Normalises SolidWorks mate error code readings (BUG-008, BUG-085).
+/// Normalises SolidWorks mate error code readings.
 /// </summary>
 public static class MateHealth
 {
@@ -31,8 +31,8 @@ public static class MateHealth
     public const string Error = "Error";
 
     /// <summary>
-    /// Reads the GetErrorCode2 code and its warning out-parameter (BUG-085). Null means the query
-    /// itself failed — distinct from a mate that reads healthy (BUG-086).
+    /// Reads the GetErrorCode2 code and its warning out-parameter. Null means the query
+    /// itself failed — distinct from a mate that reads healthy.
     /// </summary>
     public static MateHealthReading? Read(IFeature? mate)
     {
@@ -53,7 +53,7 @@ public static class MateHealth
     }
 
     /// <summary>
-    /// The explicit marker a mate whose health could not be read carries (BUG-093), shared by
+    /// The explicit marker a mate whose health could not be read carries, shared by
     /// every consumer so the phrasing does not vary.
     /// </summary>
     public static string UnreadWarning(string mateName) =>
@@ -62,7 +62,7 @@ public static class MateHealth
 
     /// <summary>
     /// Classifies a GetErrorCode2 reading.
-    /// Treat a suppressed mate as Suppressed, not governance failure (BUG-008).
+    /// Treat a suppressed mate as Suppressed, not governance failure.
     /// </summary>
     public static string Classify(bool suppressed, int errorCode, bool isWarning)
     {
@@ -83,7 +83,7 @@ public static class MateHealth
 
     /// <summary>
     /// Symbolic name for a mate error code, so diagnostics can report
-    /// OverDefined (46) rather than a bare number (BUG-054).
+    /// OverDefined (46) rather than a bare number.
     /// Any other code is reported by number rather than invented a name for.
     /// </summary>
     public static string ErrorCodeName(int errorCode) => errorCode switch

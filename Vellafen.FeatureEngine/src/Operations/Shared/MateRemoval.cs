@@ -4,7 +4,7 @@ using SolidWorks.Interop.swconst;
 namespace Vellafen.FeatureEngine.Operations.Shared;
 
 /// <summary>
-/// Behavior-level mate removal (BUG-027, mirrors BUG-008 governance removal).
+/// Behavior-level mate removal, mirroring governance removal.
 /// </summary>
 public static class MateRemoval
 {
@@ -17,7 +17,7 @@ public static class MateRemoval
             if (!feature.Select2(false, 0))
                 return MateRemovalOutcome.NotSelectable;
 
-            // Deletes the selected mate together with its children (BUG-081).
+            // Deletes the selected mate together with its children.
             var removed = doc.Extension.DeleteSelection2((int)swDeleteSelectionOptions_e.swDelete_Children);
             doc.ClearSelection2(true);
             try

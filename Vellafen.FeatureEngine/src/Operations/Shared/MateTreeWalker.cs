@@ -48,7 +48,7 @@ public sealed record MateInventory(
     IReadOnlyList<string> UnreadableSubAssemblies)
 {
     /// <summary>
-    /// The walk's completeness contract (BUG-095), in one sentence a caller can act on: which
+    /// The walk's completeness contract, in one sentence a caller can act on: which
     /// sub-assemblies could not be opened, and that absence from <see cref="Mates"/>
     /// is therefore not evidence a mate does not exist beneath them. <c>null</c> when nothing was
     /// lost.
@@ -62,7 +62,7 @@ public sealed record MateInventory(
 }
 
 /// <summary>
-/// The mate features a walk produced, and whether the walk was complete (BUG-082), so a caller
+/// The mate features a walk produced, and whether the walk was complete, so a caller
 /// can tell "no mates" from "mates that could not be read".
 /// </summary>
 public readonly record struct MateWalk(List<IFeature> Mates, bool Complete);

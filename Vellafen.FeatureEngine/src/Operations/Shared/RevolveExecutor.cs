@@ -92,7 +92,7 @@ public abstract class RevolveExecutor : FeatureOperatorBase<RevolveSpec>
 
         // A Part-level revolve needs an INACTIVE sketch and the assembly path
         // switches in place, the same constraint every sketch consumer
-        // documents (outstanding item 4).
+        // documents.
         return isPart
             ? DocumentContext.RequireNoActiveSketch(doc, _variant.ToolName)
             : PreconditionResult.Ok();
@@ -143,9 +143,9 @@ public abstract class RevolveExecutor : FeatureOperatorBase<RevolveSpec>
 
         // A consumed sketch is invisible to GetFeatures (the consuming feature
         // absorbs it as a child) while still being the one resolved here,
-        // which surfaced as an opaque SilentFailure below (examples B.6/C5).
+        // which surfaced as an opaque SilentFailure below.
         // Refuse explicitly rather than letting FeatureRevolve2_2 bail on a
-        // sketch it cannot select (feedback_silent_failure_on_sketch_create).
+        // sketch it cannot select.
         if (SketchTreeHelper.TryFindConsumingFeature(targetDoc, sketchName, out var consumer))
         {
             return OperationResult.PreconditionFailed(
@@ -175,7 +175,7 @@ public abstract class RevolveExecutor : FeatureOperatorBase<RevolveSpec>
         // the name-based axisName below cannot reach one, so construction-line
         // designs had no way to choose their axis on create at all — only the
         // repair stamp, after the feature already existed with the wrong one
-        // (outstanding item 10: the construction-line blocker, which the
+        // (the construction-line blocker, which the
         // fallback chain resolved silently to a line that was not the one the
         // caller wanted).
         if (!string.IsNullOrWhiteSpace(spec.AxisPid))
@@ -462,8 +462,8 @@ public abstract class RevolveExecutor : FeatureOperatorBase<RevolveSpec>
                 .WithDetail("createdEdges", topologyDiff.CreatedEdgesForResult);
         }
 
-        // Item 15: read the committed angle(s) back through SolidWorks and
-        // attach the shared CF-1 receipt when the declared angle differs. Every
+        // Read the committed angle(s) back through SolidWorks and
+        // attach the shared committed-parameter receipt when the declared angle differs. Every
         // speced revolve had no post-commit check of its angle.
         string compactId = System.Guid.NewGuid().ToString("N");
         var angleReadback = RevolveAngleReadback.TryBuild(
