@@ -8,14 +8,14 @@ namespace Vellafen.FeatureEngine.Operations.ReplaceComponent;
 
 /// <summary>
 /// The decisions behind replace_component, held behind seams so they can be
-/// decided without a SolidWorks document (ADR-0019).
+/// decided without a SolidWorks document.
 ///
 /// <para>
 /// SolidWorks keeps AT MOST ONE open document per disk file name and treats files as identical
-/// by name alone, regardless of folder (AGENTS.md non-negotiable 3; ADR-0006). Every attempt to
+/// by name alone, regardless of folder. Every attempt to
 /// replace a component with a file of the same name therefore SUCCEEDS while leaving the
-/// assembly untouched — that is the Q2 live gap this policy exists to close, and why the
-/// cross-folder name-collision refusal is deleted rather than served (ADR-0019).
+/// assembly untouched — that is the gap this policy exists to close, and why the
+/// cross-folder name-collision refusal is deleted rather than served.
 /// </para>
 /// </summary>
 internal static class ReplaceComponentSwapPolicy
@@ -36,12 +36,12 @@ internal static class ReplaceComponentSwapPolicy
     /// Resolves the path the swap is actually driven at, given what SolidWorks has open.
     ///
     /// <para>
-    /// A LOADED DOCUMENT WINS by its very existence (ADR-0019). SolidWorks will not open a second
+    /// A LOADED DOCUMENT WINS by its very existence. SolidWorks will not open a second
     /// disk file that shares an already-open file name, so a caller naming THAT file and letting
-    /// ReplaceComponents2 run would report success with nothing changed (Q2 G2). A BARE FILE NAME
+    /// ReplaceComponents2 run would report success with nothing changed. A BARE FILE NAME
     /// resolves to the open copy and says so; a PATH refuses, because substituting silently would
     /// make "does the name resolve?" depend on what is loaded — the very division of labour the
-    /// ADR was written to remove.
+    /// policy was written to remove.
     /// </para>
     /// </summary>
     internal static ReplacementChoice ChooseReplacement(
@@ -97,8 +97,8 @@ internal static class ReplaceComponentSwapPolicy
     }
 
     /// <summary>
-    /// A recognised limitation, checked as a PRECONDITION — before anything is driven
-    /// (ADR-0019). ReplaceComponents2 replaces top-level components only: a sub-assembly
+    /// A recognised limitation, checked as a PRECONDITION — before anything is driven.
+    /// ReplaceComponents2 replaces top-level components only: a sub-assembly
     /// component driven from the top assembly reports success while nothing changes.
     /// </summary>
     internal static PreconditionResult CheckSwapIsPossible(
@@ -108,7 +108,7 @@ internal static class ReplaceComponentSwapPolicy
     {
         // Resolve the owner from the NAME the caller holds, independently of Component2.GetParent().
         // GetParent() climbs several levels and, from a top component, can return ANOTHER TOP
-        // component that only looks like a parent (Q2 run 7, live).
+        // component that only looks like a parent (seen in a live run).
         string? owner = AssemblyComponentResolver.OwningSubAssembly(instanceName);
 
         // The sub-assembly check runs first, so an instance inside a sub-assembly is refused for
@@ -140,16 +140,16 @@ internal static class ReplaceComponentSwapPolicy
     }
 
     /// <summary>
-    /// Verification by the quantity the swap is actually about (ADR 0019; Q2 gap G1). A component's
+    /// Verification by the quantity the swap is actually about. A component's
     /// Name2 cannot decide the outcome: a wrong deferred-load argument was observed leaving the
     /// GEOMETRY at its old size with the requested name and MarkForUnload both in place. So every
     /// counting test asked is listed here — a silent swap was observed in the counts and the name
     /// together — and any of them can fail a reported swap.
     /// </summary>
     /// <param name="originalRefsBefore">Components referencing the swapped-out file before.</param>
-    /// <param name="originalRefsAfter">Components referencing it afterwards (Q2 G3: all instances).</param>
+    /// <param name="originalRefsAfter">Components referencing it afterwards (all instances).</param>
     /// <param name="newRefsBefore">Components referencing the replacement before.</param>
-    /// <param name="newRefsAfter">Components referencing the replacement afterwards (Q2 G4).</param>
+    /// <param name="newRefsAfter">Components referencing the replacement afterwards.</param>
     /// <param name="replaceAll">Whether every instance of the old file was asked to change.</param>
     /// <returns>A defect to report, or <c>null</c> when the references show a real swap.</returns>
     internal static string? DescribeFailedSwap(
@@ -163,7 +163,7 @@ internal static class ReplaceComponentSwapPolicy
         string newFile)
     {
         // The replacement must now be referenced by a component that was not referencing it before —
-        // G4, and the observed G2 shape where this was 0 while success was reported.
+        // the observed failure had this at 0 while success was reported.
         if (newRefsAfter <= newRefsBefore)
             return
                 $"replace_component: ReplaceComponents2 reported success for '{instanceName}' but " +
@@ -171,14 +171,14 @@ internal static class ReplaceComponentSwapPolicy
                 "did not take — the replacement may use a configuration not present on this machine, or resolved to a no-op. " +
                 "Confirm the file/configuration and retry.";
 
-        // G3: a Replace-All that left instances of the old file behind is not the swap asked for.
+        // A Replace-All that left instances of the old file behind is not the swap asked for.
         if (replaceAll && originalRefsAfter > 0)
             return
                 $"replace_component: replaceAll=true, but {originalRefsAfter} component(s) still " +
                 $"reference '{originalFile}' after the swap, so the replacement was only PARTIAL. Call " +
                 "list_components to see which instances were left behind before relying on this assembly.";
 
-        // G1's shape: names said "replaced" while the file behind the named instance did not change.
+        // Names said "replaced" while the file behind the named instance did not change.
         if (!replaceAll && originalRefsBefore > 0 && originalRefsAfter >= originalRefsBefore)
             return
                 $"replace_component: '{instanceName}' was supposed to stop referencing " +
