@@ -85,7 +85,7 @@ public static class BoltCircleInputNormalizer
 
             // SuppliedProperties drops a supplied JSON null, so `"depth": null`
             // arrives here already gone and hits the defaults below — which is
-            // right, that key was never in play (GAP-094).
+            // right, that key was never in play.
             foreach (var prop in OptionalJsonValue.SuppliedProperties(root))
             {
                 var propName = prop.Name;
@@ -343,7 +343,7 @@ public static class BoltCircleInputNormalizer
 
     /// <summary>
     /// A key that names a number, returned when its value is a JSON number or
-    /// string that the reader cannot take. See GAP-108.
+    /// string that the reader cannot take.
     ///
     /// JSON null is not here. It is absent by then — SuppliedProperties drops it
     /// at enumeration, so <c>"depth": null</c> arrives as a key never sent and
@@ -381,8 +381,8 @@ public static class BoltCircleInputNormalizer
     /// a JSON number, or a string that parses as one. JSON null, booleans,
     /// objects and arrays are not; neither is an empty string.
     ///
-    /// The string branch exists because agents quote numbers (GAP-110).
-    /// GAP-128: "29.13mm" and "29.13 mm" do not parse as they stand, so a
+    /// The string branch exists because agents quote numbers.
+    /// "29.13mm" and "29.13 mm" do not parse as they stand, so a
     /// trailing unit is cut off the END and what is left is read again.
     /// </summary>
     private static double? TryGetDouble(JsonElement el)
@@ -651,7 +651,7 @@ public static class BoltCircleInputNormalizer
 
     /// <summary>
     /// Every key read as a number (length or angle), across the distance and
-    /// angle families. Anchors the GAP-108 finding in
+    /// angle families. Anchors the unreadable-number report in
     /// <see cref="NumericKeyThatCouldNotBeRead"/>.
     /// </summary>
     private static readonly HashSet<string> NumericKeys =
