@@ -122,7 +122,7 @@ public sealed class FeatureReorderExecutor : FeatureOperatorBase<FeatureReorderS
                 $"Call list_features() to find the exact target feature name, then retry.");
         }
 
-        // CI-1: refuse up front when the move would contradict the dependency DAG.
+        // Refuse up front when the move would contradict the dependency DAG.
         // SolidWorks' ReorderFeature silently accepts these and the document never changes.
         var blockage = ReorderDependencyDiagnosis.Diagnose(
             targetDoc, spec.FeatureName, spec.TargetFeatureName, spec.Position);
@@ -174,7 +174,7 @@ public sealed class FeatureReorderExecutor : FeatureOperatorBase<FeatureReorderS
         // value.
         int positionAfter = FindFeaturePosition(targetDoc, spec.FeatureName);
 
-        // CI-2: verify the requested relative ORDER took, not just that the call returned
+        // Verify the requested relative ORDER took, not just that the call returned
         // true. Before/after are relative moves — an accepted call can still leave the
         // feature where it was when SolidWorks treats it as a no-op for a cycle it didn't
         // block. For top/end the target is empty, so there is

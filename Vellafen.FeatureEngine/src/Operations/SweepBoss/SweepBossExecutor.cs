@@ -27,7 +27,7 @@ public sealed class SweepBossExecutor : FeatureOperatorBase<SweepBossSpec>
         {
             bool isPart     = DocumentContext.IsPart(doc);
             bool isAssembly = DocumentContext.IsAssembly(doc);
-            // OP-4: any document except a Part or Assembly (Drawing, Unknown) is refused with a
+            // Any document except a Part or Assembly (Drawing, Unknown) is refused with a
             // message that names the invoked tool. A null doc is the public diagnostic entry point
             // and defers to the Execute-time checks below.
             if (!isPart && !isAssembly)
