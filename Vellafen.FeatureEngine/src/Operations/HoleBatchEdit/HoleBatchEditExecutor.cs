@@ -506,7 +506,7 @@ public sealed class HoleBatchEditExecutor
             ? scope.InstanceNames[0]
             : "";
 
-        // FINDING H16: a size limit wins over any size or relative request. The bore as measured is
+        // A size limit wins over any size or relative request. The bore as measured is
         // clamped into the limit and the size is dropped, so a Hole Wizard hole above the bound is
         // not sent down the path whose instruction is "choose a standard nominal size".
         if (bounds.IsSpecified)
@@ -531,7 +531,7 @@ public sealed class HoleBatchEditExecutor
 
         bool isWizard = holeTarget.Strategy == HoleEditStrategy.HoleWizard;
 
-        // FINDING H16 (strategy case): a plain cut has no standard to move; the standard token's
+        // Strategy case: a plain cut has no standard to move; the standard token's
         // nominal diameter is the intent, as a free bore.
         string? strategyNote = null;
         // A whitespace-only size is treated as no size here and in the payload.
