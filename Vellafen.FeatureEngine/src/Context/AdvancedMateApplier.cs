@@ -28,8 +28,8 @@ namespace Vellafen.FeatureEngine.Context
         const int ErrorStatusUnreadable = -1;
 
         /// <summary>
-        /// The v4-07 committed cam mate. This SolidWorks build exposes a cam mate, but
-        /// does not author the mechanical cam condition described there: both creator
+        /// The committed cam mate. This SolidWorks build exposes a cam mate, but
+        /// does not author the mechanical cam condition it calls for: both creator
         /// routes terminate SolidWorks on a non-cam profile, and there is no safe success
         /// oracle that distinguishes a genuine cam profile before creating a follower.
         /// </summary>
