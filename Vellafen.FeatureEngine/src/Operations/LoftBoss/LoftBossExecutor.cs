@@ -93,7 +93,7 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
         // the loft created.
         var topoSnapshot = CapturePreMutationTopology(mDoc);
 
-        (var profileNames, var mterials, var failure) = LoftSectionSelection.Select(
+        (var profileNames, var substitution, var failure) = LoftSectionSelection.Select(
             topDoc, mDoc, scope.Component, ToolName,
             spec.ProfileSketchNames, spec.GuideCurveNames, spec.CenterlineName);
         if (failure != null) return failure;
@@ -161,7 +161,7 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
 
         // The null-forgiving operator assumes a feature was found. If both lookups miss, a null
         // reaches the receipt readback.
-        return BuildSuccess(featureLabel, displayName, exactCreatedFeature!, profileNames, mterials, spec, mDoc, topoSnapshot, countGuard.Delta);
+        return BuildSuccess(featureLabel, displayName, exactCreatedFeature!, profileNames, substitution, spec, mDoc, topoSnapshot, countGuard.Delta);
     }
 
     private sealed record LoftParams(bool IsThin, double Thk1);
@@ -186,7 +186,7 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
     }
 
     private static IOperationResult BuildSuccess(
-        string featureName, string displayName, IFeature created, IReadOnlyList<string> profiles, string? mterials,
+        string featureName, string displayName, IFeature created, IReadOnlyList<string> profiles, string? substitution,
         LoftBossSpec spec, IModelDoc2 doc, BodyTopologySnapshot topoSnapshot, int featureCountDelta)
     {
         var profileList = string.Join(" → ", profiles);
@@ -211,7 +211,7 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
             FeatureCountDelta = featureCountDelta,
             UserFacingMessage = $"Loft **{displayName}** created blending {profileCount} profiles ({profileList})" +
                                 $"{closed}{thin}{guidePart}{centerlinePart}{componentPart}.",
-            Substitutions = mterials == null ? Array.Empty<string>() : new[] { mterials }
+            Substitutions = substitution == null ? Array.Empty<string>() : new[] { substitution }
         };
 
         var diff = BodyTopologyHelper.Diff(doc, topoSnapshot);
