@@ -392,9 +392,9 @@ public sealed class HoleWizardEditExecutor : FeatureOperatorBase<HoleWizardEditS
         {
             // A size-derived diameter is judged only when no explicit diameter was given; with
             // both, the explicit diameter decides and the size branch judges the callout alone.
-            var berried = targetMeters is null ? HoleEditAcceptance.CalloutImpliedDiameterMeters(family, spec.Size) : null;
+            var impliedDiameterMeters = targetMeters is null ? HoleEditAcceptance.CalloutImpliedDiameterMeters(family, spec.Size) : null;
             var sizeMatches = HoleEditAcceptance.CalloutSatisfiesRequest(spec.Size, after.Callout);
-            switch (HoleEditAcceptance.Judge(berried, before.BoreMeters, after.BoreMeters, sizeMatches, MeasuredToleranceM))
+            switch (HoleEditAcceptance.Judge(impliedDiameterMeters, before.BoreMeters, after.BoreMeters, sizeMatches, MeasuredToleranceM))
             {
                 case HoleEditVerdict.NothingChanged:
                     return NothingChanged(
@@ -408,7 +408,7 @@ public sealed class HoleWizardEditExecutor : FeatureOperatorBase<HoleWizardEditS
                     return OperationResult.SilentFailure(
                         $"edit_hole_wizard asked for size '{spec.Size}' but '{executionFeature.Name ?? spec.FeatureName}' " +
                         $"now measures {HoleEditAcceptance.FormatMm(after.BoreMeters)} under the callout " +
-                        $"'{after.Callout}' — not the {HoleEditAcceptance.FormatMm(berried)} that size names. " +
+                        $"'{after.Callout}' — not the {HoleEditAcceptance.FormatMm(impliedDiameterMeters)} that size names. " +
                         "The committed row is a different hole from the one requested.");
 
                 case HoleEditVerdict.Unmeasurable:
