@@ -39,11 +39,11 @@ public static class RefPlaneParameterReadback {
         }
 
         // Distance takes precedence when the bitmask carries both the distance and the angle flag.
-        bool owndDistance = Carries(
+        bool ownsDistance = Carries(
             constraints.FirstConstraint, swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_Distance);
         bool ownsAngle = Carries(
             constraints.FirstConstraint, swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_Angle);
-        if (!owndDistance && !ownsAngle) {
+        if (!ownsDistance && !ownsAngle) {
             return [];
         }
 
@@ -56,7 +56,7 @@ public static class RefPlaneParameterReadback {
             // The sign is dropped because the expected value is already a magnitude and the side
             // is carried separately. This catches unit or size errors, not side inversion through
             // the sign.
-            magnitude = Math.Abs(owndDistance ? data.Distance : data.Angle);
+            magnitude = Math.Abs(ownsDistance ? data.Distance : data.Angle);
         } catch {
             // GetDefinition / Distance / Angle are not reliably available on every feature.
             // No readback is the correct degrade.
@@ -69,7 +69,7 @@ public static class RefPlaneParameterReadback {
             return [];
         }
 
-        if (owndDistance) {
+        if (ownsDistance) {
             // IRefPlaneFeatureData.Distance is metres; both sides are converted to mm here.
             return new[] {
                 CommittedParameterReadback.Evidence(
