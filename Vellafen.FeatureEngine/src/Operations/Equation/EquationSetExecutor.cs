@@ -289,9 +289,9 @@ public sealed class EquationSetExecutor : FeatureOperatorBase<EquationSpec>
         }
 
         // Unlike the add path, an empty read-back here fails the edit.
-        var (btrack, stored) = ReadsBackAs(eqMgr, index, spec.Expression);
+        var (storedOk, stored) = ReadsBackAs(eqMgr, index, spec.Expression);
         var actualLhs = stored;
-        if (!btrack)
+        if (!storedOk)
         {
             return OperationResult.Error(
                 $"SolidWorks did not accept the equation '{spec.Expression}' " +
