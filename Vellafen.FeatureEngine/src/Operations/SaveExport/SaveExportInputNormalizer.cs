@@ -62,23 +62,23 @@ public static class SaveExportInputNormalizer
                     // A path or format value that is not a readable identifier is skipped, not
                     // rejected. The field then stays null, so a later alias for the same field can
                     // still supply it.
-                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var perr))
-                        rawPath = perr;
+                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var pathText))
+                        rawPath = pathText;
                 }
                 else if (rawFormat is null && FormatAliases.Contains(key))
                 {
-                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var ferr))
-                        rawFormat = ferr;
+                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var formatText))
+                        rawFormat = formatText;
                 }
                 else if (explicitStepAp is null && StepApAliases.Contains(key))
                 {
-                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var serr))
-                        explicitStepAp = serr;
+                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var stepApText))
+                        explicitStepAp = stepApText;
                 }
                 else if (dxfSourceKeyword is null && DxfSourceAliases.Contains(key))
                 {
-                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var derr))
-                        dxfSourceKeyword = derr;
+                    if (JsonScalarReader.TryReadIdentifier(property.Value, out var dxfSourceText))
+                        dxfSourceKeyword = dxfSourceText;
                 }
                 else if (SaveFirstAliases.Contains(key))
                 {
