@@ -130,8 +130,7 @@ public sealed class DeleteMateExecutor : FeatureOperatorBase<DeleteMateSpec>
         {
             // Any exception, including one from the removal or the recount, becomes an Error; its
             // duration is reported as 0 rather than the elapsed time.
-            var result = OperationResult.Error($"delete_mate failed for '{removedName}': {ex.Message}", 0L);
-            return result;
+            return OperationResult.Error($"delete_mate failed for '{removedName}': {ex.Message}", 0L);
         }
     }
 }
