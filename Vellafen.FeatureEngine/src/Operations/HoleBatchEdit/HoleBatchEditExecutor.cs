@@ -175,8 +175,7 @@ public sealed class HoleBatchEditExecutor
     {
         // Instances is overwritten even on failed or abandoned-free results, so every row names
         // how many bores its target stands for.
-        var resolved = run with { Item = run.Item with { Instances = target.BoreCount } };
-        return resolved;
+        return run with { Item = run.Item with { Instances = target.BoreCount } };
     }
 
     /// <summary>
