@@ -11,7 +11,7 @@ namespace Vellafen.FeatureEngine.Operations.HoleBatchEdit;
 
 /// <summary>
 /// Resizes hole features, discovering them by inventory scan rather than trusting a name
-/// list (finding H12, the universal batch-op pattern).
+/// list (the universal batch-op pattern).
 ///
 /// <para>A free-bore target is resized with <c>edit_hole_diameter</c>; a Hole Wizard hole through
 /// <c>edit_hole_wizard</c>, which moves the standard <c>SK_DIAM</c> callout.</para>
@@ -167,7 +167,7 @@ public sealed class HoleBatchEditExecutor
     }
 
     /// <summary>
-    /// A target that stood for <em>every</em> bore on a motif feature (finding H27) carries the
+    /// A target that stood for <em>every</em> bore on a motif feature carries the
     /// per-item instance count on its result, so a holes[] row whose feature has three cylinders is
     /// visibly three resolved holes — not one row that looks like the whole story.
     /// </summary>
@@ -392,7 +392,7 @@ public sealed class HoleBatchEditExecutor
     /// </summary>
     /// <remarks>
     /// A motif feature's dimensions can name a cap or foot rather than the bore, so the narrowest of the
-    /// feature's own cylindrical faces is consulted first, and its <i>radius</i> doubled (finding H27).
+    /// feature's own cylindrical faces is consulted first, and its <i>radius</i> doubled.
     /// </remarks>
     private static BoreMeasurement? MeasuredBore(SolidWorks.Interop.sldworks.IFeature? feature)
     {
@@ -426,7 +426,7 @@ public sealed class HoleBatchEditExecutor
     }
 
     /// <summary>
-    /// The batch path's name-resolution fallback (finding H27): looks the feature up by name and
+    /// The batch path's name-resolution fallback: looks the feature up by name and
     /// measures it.
     /// </summary>
     private static BoreMeasurement? MeasuredBore(FeatureNameIndex featuresByName, string featureName)
@@ -664,7 +664,7 @@ public sealed class HoleBatchEditExecutor
         else if (bounds.IsSpecified && !isWizard)
         {
             // A Hole Wizard hole keeps the clamped absolute diameter below.
-            // A free-bore hole takes the limits themselves as bounds (finding H16), so the
+            // A free-bore hole takes the limits themselves as bounds, so the
             // instrument can refuse an out-of-bound write instead of this call
             // clamping the number and telling nobody.
             if (bounds.MaxMeters is { } max)
