@@ -53,7 +53,7 @@ internal readonly record struct MateDefinitionValues(
         {
             // Maps the spec's alignment to the swMateAlign_e integer the mate data interfaces
             // store, the same mapping add_mate uses.
-            var value = (int)Vellafen.FeatureEngine.Operations.AddMate.AddMateExecutor.AlignFrom(alignment);
+            var value = Vellafen.FeatureEngine.Operations.AddMate.AddMateExecutor.AlignFrom(alignment);
             // Returns at the first refused write, so earlier changes stay written on the in-memory
             // definition and in the list; nothing here commits them.
             if (!TryWriteAlignment(definition, value)) return false;
