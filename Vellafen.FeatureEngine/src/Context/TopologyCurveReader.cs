@@ -316,7 +316,7 @@ namespace Vellafen.FeatureEngine.Context {
 			centerM[1] = circle[1];
 			centerM[2] = circle[2];
 			// Radius sits at index 6 of the validated 7-element array.
-			radiusM = circle[6];
+			radiusM = circle[RadiusIndex];
 			// The comparison is strict. A radius equal to minRadiusM fails, and with the default
 			// of 0, so does a zero radius.
 			return radiusM > minRadiusM;
@@ -339,7 +339,7 @@ namespace Vellafen.FeatureEngine.Context {
 
 			// Example: a radius of 0.0125 m becomes 12.5 mm, kept to 4 decimal places. The center
 			// is kept to 3.
-			radiusMm = Math.Round(UnitConvert.MetersToMm(circle[6]), 4);
+			radiusMm = Math.Round(UnitConvert.MetersToMm(circle[RadiusIndex]), 4);
 			centerMm = [
 				Math.Round(UnitConvert.MetersToMm(circle[0]), 3),
 				Math.Round(UnitConvert.MetersToMm(circle[1]), 3),
