@@ -70,7 +70,7 @@ public static class DesignProposalComposer
             var shaft = PreliminarySizing.SizeShaftForBendingAndTorsion(
                 bendingMomentNm: f.Value * PreliminarySizing.MmToM(reach),
                 torqueNm: torque.RequiredTorqueNm,
-                material: mat, safetyFactor: 2.0);
+                material: mat, safetyFactor: DefaultStructuralSafetyFactor);
             components.Add(new ProposedComponent("Output shaft / axis pin", "rotating structural", shaft.Summary, shaft.Assumptions));
 
             // Component 2 — support bearing.
@@ -80,7 +80,7 @@ public static class DesignProposalComposer
             components.Add(new ProposedComponent("Support bearing", "rotation", bearing.Summary, bearing.Assumptions));
 
             // Component 3 — mounting bolts.
-            var bolts = PreliminarySizing.SizeBoltGroupForShear(f.Value, 2.0, "8.8", 4, "M4");
+            var bolts = PreliminarySizing.SizeBoltGroupForShear(f.Value, DefaultStructuralSafetyFactor, "8.8", 4, "M4");
             components.Add(new ProposedComponent("Mounting bolt group", "fastening", bolts.Summary, bolts.Assumptions));
         }
         else
