@@ -146,7 +146,7 @@ public static partial class PreliminarySizing
     {
         if (torqueNm <= 0.0) throw new ArgumentOutOfRangeException(nameof(torqueNm));
         // τ_allow is kept in Pa. For example, σ_y = 250 MPa with SF 2 gives 62.5 MPa.
-        var allow = 0.5 * material.YieldMPa * 1e6 / safetyFactor; // Pa
+        var allow = MaxShearStressYieldFactor * material.YieldMPa * 1e6 / safetyFactor; // Pa
         // The result is in metres. For example, T = 100 N·m with τ_allow = 62.5 MPa gives d ≈
         // 0.0201 m, which is 20.1 mm.
         var dM = Math.Cbrt(16.0 * torqueNm / (Math.PI * allow));
@@ -175,7 +175,7 @@ public static partial class PreliminarySizing
         // Zero is allowed for either moment. With M = 0 this reduces to the torsion-only diameter,
         // and with both at zero d = 0.
         if (bendingMomentNm < 0.0 || torqueNm < 0.0) throw new ArgumentOutOfRangeException();
-        var allow = 0.5 * material.YieldMPa * 1e6 / safetyFactor;
+        var allow = MaxShearStressYieldFactor * material.YieldMPa * 1e6 / safetyFactor;
         // The root of M² + T² is the equivalent moment. For example, M = 30 and T = 40 give 50
         // N·m.
         var combined = Math.Sqrt(bendingMomentNm * bendingMomentNm + torqueNm * torqueNm);
