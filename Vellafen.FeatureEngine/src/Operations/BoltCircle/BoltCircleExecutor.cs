@@ -40,7 +40,7 @@ public sealed class BoltCircleExecutor : FeatureOperatorBase<BoltCircleSpec>
     // radius inward by this factor until it does. 0.85 trims the radius by 15% a step.
     private const double PcdShrinkStep = 0.85;
     /// <summary>
-    /// Nothing in this file reads this value. BoxMeasuresFacePlane applies its own 1e-6 literal.
+    /// How far short of its full length a normal's largest component may fall in BoxMeasuresFacePlane.
     /// </summary>
     public const double AxisDominanceTolerance = 1e-6;
 
@@ -578,7 +578,7 @@ public sealed class BoltCircleExecutor : FeatureOperatorBase<BoltCircleSpec>
 
         // The normal passes when its largest component is at least 1 − 1e-6 of its length. A
         // zero-length normal never passes.
-        return length > 1e-9 && dominant / length >= 1 - 1e-6;
+        return length > 1e-9 && dominant / length >= 1 - AxisDominanceTolerance;
     }
 
     public static double ComputeDefaultPcdFromBoxAndArea(
