@@ -119,17 +119,17 @@ public sealed class SketchDimSetExecutor : FeatureOperatorBase<SketchDimSetSpec>
         if (dim is null)
         {
             // Exact name wasn't found via the parameter resolver; match the sketch's own dimensions instead.
-            var segLines2 = CollectDimsForSketch(doc, sketchScope);
+            var drivingDims = CollectDimsForSketch(doc, sketchScope);
             // Only driving dimensions are collected, so a driven dimension that shares the name is
             // never matched here.
-            var fuzzyMatch = segLines2.FirstOrDefault(d =>
+            var fuzzyMatch = drivingDims.FirstOrDefault(d =>
                 string.Equals(d.name, dimName, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(d.name.Split('@')[0], dimName.Split('@')[0], StringComparison.OrdinalIgnoreCase));
             if (fuzzyMatch.dim is null)
             {
                 // The hint lists at most six names so that a sketch with many dimensions keeps the
                 // message short.
-                var available2 = string.Join(", ", segLines2.Take(6).Select(d => $"'{d.name}'"));
+                var available2 = string.Join(", ", drivingDims.Take(6).Select(d => $"'{d.name}'"));
                 return OperationResult.PreconditionFailed(
                     $"Dimension '{dimName}' not found in sketch '{sketchScope}'. " +
                     (available2.Length > 0
