@@ -163,7 +163,7 @@ public static class InchThread
         if (tapDrillInches <= 0) return false;
 
         // 0.20 in × 25.4 = 5.08 mm, which becomes 0.00508 m.
-        tapDrillMetres = UnitConvert.MmToMeters(tapDrillInches * 25.4);
+        tapDrillMetres = UnitConvert.MmToMeters(tapDrillInches * UnitConvert.MmPerInch);
         return true;
     }
 
