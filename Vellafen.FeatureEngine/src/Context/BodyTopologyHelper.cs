@@ -117,9 +117,9 @@ namespace Vellafen.FeatureEngine.Context
                 // Per-body budgets share the global caps (500 faces, 1500 edges, 1000 vertices)
                 // across the selected bodies, with the last argument as a floor, so one large body
                 // cannot use up the whole cap before later bodies are reached.
-                int faceBodyBudget = TopologyCapPolicy.PerBodyBudget(500, selectedSources.Count, 24);
-                int edgeBodyBudget = TopologyCapPolicy.PerBodyBudget(1500, selectedSources.Count, 72);
-                int vertexBodyBudget = TopologyCapPolicy.PerBodyBudget(1000, selectedSources.Count, 48);
+                int faceBodyBudget = TopologyCapPolicy.PerBodyBudget(TopologyCapPolicy.MaxFaces, selectedSources.Count, TopologyCapPolicy.MinFacesPerBody);
+                int edgeBodyBudget = TopologyCapPolicy.PerBodyBudget(TopologyCapPolicy.MaxEdges, selectedSources.Count, TopologyCapPolicy.MinEdgesPerBody);
+                int vertexBodyBudget = TopologyCapPolicy.PerBodyBudget(TopologyCapPolicy.MaxVertices, selectedSources.Count, TopologyCapPolicy.MinVerticesPerBody);
 
                 foreach (var (bodyObj, isSheet, owner, ownerName, componentXf, bodyIndex) in selectedSources)
                 {
@@ -139,7 +139,7 @@ namespace Vellafen.FeatureEngine.Context
                     object? faces = null;
                     // The global total is checked before calling GetFaces so that a body past the
                     // cap costs no API call; it is still recorded as unwalked.
-                    if (faceTotal >= 500)
+                    if (faceTotal >= TopologyCapPolicy.MaxFaces)
                         TopologyCapPolicy.MarkBodyUnwalked(snap, bodyNameForLog, "faces");
                     else faces = body.GetFaces();
                     if (faces is object[] faceArr)
@@ -150,7 +150,7 @@ namespace Vellafen.FeatureEngine.Context
                             // or a duplicate still uses up budget. Cap membership therefore
                             // depends only on the enumeration order, not on what the PID read
                             // returns.
-                            if (faceTotal >= 500 || bodyFacesDone >= faceBodyBudget)
+                            if (faceTotal >= TopologyCapPolicy.MaxFaces || bodyFacesDone >= faceBodyBudget)
                             {
                                 TopologyCapPolicy.MarkBodyUnwalked(snap, bodyNameForLog, "faces");
                                 break;
@@ -180,14 +180,14 @@ namespace Vellafen.FeatureEngine.Context
 
                     // --- Edges ---
                     object? edges = null;
-                    if (edgeTotal >= 1500)
+                    if (edgeTotal >= TopologyCapPolicy.MaxEdges)
                         TopologyCapPolicy.MarkBodyUnwalked(snap, bodyNameForLog, "edges");
                     else edges = body.GetEdges();
                     if (edges is object[] edgeArr)
                     {
                         foreach (var edgeObj in edgeArr)
                         {
-                            if (edgeTotal >= 1500 || bodyEdgesDone >= edgeBodyBudget)
+                            if (edgeTotal >= TopologyCapPolicy.MaxEdges || bodyEdgesDone >= edgeBodyBudget)
                             {
                                 TopologyCapPolicy.MarkBodyUnwalked(snap, bodyNameForLog, "edges");
                                 break;
@@ -220,14 +220,14 @@ namespace Vellafen.FeatureEngine.Context
                     try
                     {
                         object? vertices = null;
-                        if (vertexTotal >= 1000)
+                        if (vertexTotal >= TopologyCapPolicy.MaxVertices)
                             TopologyCapPolicy.MarkBodyUnwalked(snap, bodyNameForLog, "vertices");
                         else vertices = body.GetVertices();
                         if (vertices is object[] vertArr)
                         {
                             foreach (var vertObj in vertArr)
                             {
-                                if (vertexTotal >= 1000 || bodyVerticesDone >= vertexBodyBudget)
+                                if (vertexTotal >= TopologyCapPolicy.MaxVertices || bodyVerticesDone >= vertexBodyBudget)
                                 {
                                     TopologyCapPolicy.MarkBodyUnwalked(snap, bodyNameForLog, "vertices");
                                     break;
