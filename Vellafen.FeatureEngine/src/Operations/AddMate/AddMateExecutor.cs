@@ -531,7 +531,7 @@ public sealed class AddMateExecutor : FeatureOperatorBase<AddMateSpec>
 
         // The same movement thresholds are used as in the positioning-only check.
         var components = AssemblyPlacementSnapshot.Compare(
-            placementsBefore, AssemblyPlacementSnapshot.Capture(doc), 0.001, 0.01);
+            placementsBefore, AssemblyPlacementSnapshot.Capture(doc), AssemblyPlacementSnapshot.MovementToleranceMm, AssemblyPlacementSnapshot.RotationToleranceDeg);
 
         string movementNote = $" Solver moved: " +
             $"{AssemblyPlacementSnapshot.Describe(components)}.";
@@ -600,7 +600,7 @@ public sealed class AddMateExecutor : FeatureOperatorBase<AddMateSpec>
         IReadOnlyDictionary<string, double[]> placementsBefore)
     {
         var components = AssemblyPlacementSnapshot.Compare(
-            placementsBefore, AssemblyPlacementSnapshot.Capture(doc), 0.001, 0.01);
+            placementsBefore, AssemblyPlacementSnapshot.Capture(doc), AssemblyPlacementSnapshot.MovementToleranceMm, AssemblyPlacementSnapshot.RotationToleranceDeg);
 
         // No movement cannot separate "already aligned" from "nothing free to move", so the
         // outcome is reported as indeterminate rather than as success or failure.
