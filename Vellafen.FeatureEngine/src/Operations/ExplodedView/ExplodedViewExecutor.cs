@@ -96,11 +96,11 @@ public sealed class ExplodedViewExecutor : FeatureOperatorBase<ExplodedViewSpec>
         }
         // The upper bound of forty is inclusive: forty candidates are authored, forty-one are
         // refused, and in both cases nothing has been written yet.
-        if (read.Candidates.Count > 40)
+        if (read.Candidates.Count > ExplodeLayoutPlanner.MaxComponents)
         {
             return OperationResult.PreconditionFailed(
                 $"This assembly holds {read.Candidates.Count} top-level components, and {"create_exploded_view"} authors one explode step per component beyond the " +
-                $"first — past {40} that is a slow SolidWorks operation and " +
+                $"first — past {ExplodeLayoutPlanner.MaxComponents} that is a slow SolidWorks operation and " +
                 "an unreadable drawing.",
                 "Pass 'components' with the parts the exploded view is meant to show — the ones a reader has to identify — and leave the rest assembled.");
         }
