@@ -1010,7 +1010,7 @@ namespace Vellafen.FeatureEngine.Operations.SketchCreate
             {
                 // Closure is checked on the preprocessed entities, with snapping and arc
                 // correction already applied, using the same tolerance as the closure snap.
-                requestValidation = ContourValidator.Validate(preprocessedEntities, 0.0001);
+                requestValidation = ContourValidator.Validate(preprocessedEntities, ContourValidator.DefaultToleranceMeters);
                 (realized, segmentReadings) = TryReadRealizedContour(doc, createdSketchName!, anchor);
             }
             // A drop means the request closed but the built geometry reads as open. A request that
@@ -1211,7 +1211,7 @@ namespace Vellafen.FeatureEngine.Operations.SketchCreate
             }
             // The arc radius is corrected before the closure snap, so the snap works on the
             // corrected endpoints.
-            return ContourValidator.SnapClosure(SketchArcRadiusCorrection.Apply(entities, corrections), 0.0001);
+            return ContourValidator.SnapClosure(SketchArcRadiusCorrection.Apply(entities, corrections), ContourValidator.DefaultToleranceMeters);
         }
 
         private static bool TryDeleteSketch(IModelDoc2 doc, string sketchName)
