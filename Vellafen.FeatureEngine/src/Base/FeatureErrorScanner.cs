@@ -173,7 +173,7 @@ namespace Vellafen.FeatureEngine.Base
             // Passes int.MaxValue and 1 to the walk, with a 4000 cap; the incomplete flag and read
             // log come back beside the records, and both go onto the scan so an empty diagnostics
             // list alone never reads as a clean tree.
-            var records = FeatureTreeErrorWalk.Collect(doc, int.MaxValue, 1, out bool incomplete, out ComReadLog readLog, 4000);
+            var records = FeatureTreeErrorWalk.Collect(doc, int.MaxValue, FeatureTreeErrorWalk.MateDepth, out bool incomplete, out ComReadLog readLog, FeatureTreeErrorWalk.DefaultMaxVisited);
             var diagnostics = new List<RebuildDiagnostic>(records.Count);
             foreach (var r in records)
             {

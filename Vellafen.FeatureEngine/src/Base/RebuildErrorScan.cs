@@ -30,7 +30,7 @@ public readonly record struct RebuildErrorScan(
             // have stopped at the 4000-entry cap.
             return unread is { Any: true }
                 ? FeatureEngineErrors.ReadsFailed("The post-rebuild feature-error scan", unread.Notes)
-                : FeatureEngineErrors.ScanStoppedAtCap("The post-rebuild feature-error scan", 4000);
+                : FeatureEngineErrors.ScanStoppedAtCap("The post-rebuild feature-error scan", FeatureTreeErrorWalk.DefaultMaxVisited);
         }
     }
 }
