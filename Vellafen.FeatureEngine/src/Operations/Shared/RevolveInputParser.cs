@@ -186,7 +186,7 @@ public static class RevolveInputParser
             }
 
             // Degrees beat radians, and 360 is used when neither was given, a full revolve.
-            var angle = angleDeg ?? angleRad ?? 360;
+            var angle = angleDeg ?? angleRad ?? RevolveAngleRange.DefaultDegrees;
             var secondAngle = angle2Deg ?? 0;
 
             // An unmapped mode is refused before any angle check, so the caller first hears about
