@@ -125,10 +125,10 @@ public sealed class BossExtrudeExecutor : FeatureOperatorBase<BossExtrudeSpec>
         }
 
         // The draft angle must be finite and within [0, 89] degrees.
-        if (!double.IsFinite(spec.DraftAngleDeg) || spec.DraftAngleDeg < 0 || spec.DraftAngleDeg > 89.0)
+        if (!double.IsFinite(spec.DraftAngleDeg) || spec.DraftAngleDeg < 0 || spec.DraftAngleDeg > PlausibleInputLimits.MaxDraftAngleDegrees)
         {
             return OperationResult.ValidationFailed(
-                $"draftAngleDeg {spec.DraftAngleDeg:F1}° must be a finite value in range [0, {89.0:0}].");
+                $"draftAngleDeg {spec.DraftAngleDeg:F1}° must be a finite value in range [0, {PlausibleInputLimits.MaxDraftAngleDegrees:0}].");
         }
 
         // Thin extrusion (FeatureExtrusionThin2) takes the wall thickness as a required parameter.

@@ -490,12 +490,12 @@ public static class CutExtrudeInputNormalizer
             }
 
             // The range is checked inclusive at both ends: 0 and 89 degrees pass, 89.5 is refused.
-            if (draftAngleDeg < 0.0 || draftAngleDeg > 89.0)
+            if (draftAngleDeg < 0.0 || draftAngleDeg > PlausibleInputLimits.MaxDraftAngleDegrees)
             {
                 return (
                     null,
                     OperationResult.PreconditionFailed(
-                        $"draftAngleDeg {draftAngleDeg:F1}° is outside the valid range [0, {89.0:0}]. " +
+                        $"draftAngleDeg {draftAngleDeg:F1}° is outside the valid range [0, {PlausibleInputLimits.MaxDraftAngleDegrees:0}]. " +
                         "Use 0 for no draft.",
                         "Example: draftAngleDeg=5 for a 5° draft."
                     )
