@@ -166,11 +166,11 @@ public static class ScalePartInputNormalizer
                     "This would shrink the model to near-zero size."));
             }
 
-            if (factor > 1000.0)
+            if (factor > PlausibleInputLimits.MaxScaleFactor)
             {
                 // 1000.0 itself is accepted, and 1000.5 is refused.
                 return (null, OperationResult.ValidationFailed(
-                    $"scaleFactor {factor} seems implausibly large (> {1000.0:0}). " +
+                    $"scaleFactor {factor} seems implausibly large (> {PlausibleInputLimits.MaxScaleFactor:0}). " +
                     "If intentional, contact support."));
             }
 
