@@ -136,9 +136,9 @@ public static class AddMateRequirements
         // Only the Angle kind bounds angleDeg to [0, 360], both ends included. Hinge takes its
         // range from the limits below instead.
         if (definition.Kind == MateKind.Angle &&
-            (spec.AngleDeg < 0 || spec.AngleDeg > 360))
+            (spec.AngleDeg < 0 || spec.AngleDeg > PlausibleInputLimits.FullRevolutionDegrees))
             return OperationResult.PreconditionFailed(
-                $"{ToolVocabulary.AddMate.Name} angle mate requires angleDeg in [0, {360}] (got {spec.AngleDeg}).",
+                $"{ToolVocabulary.AddMate.Name} angle mate requires angleDeg in [0, {PlausibleInputLimits.FullRevolutionDegrees}] (got {spec.AngleDeg}).",
                 "Provide angleDeg between 0 and 360. For a 90° angle mate, use angleDeg=90.");
 
         // As with distance limits, a single angle bound is refused rather than read as a one-sided
