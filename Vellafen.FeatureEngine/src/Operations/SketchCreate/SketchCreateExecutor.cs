@@ -1175,7 +1175,7 @@ namespace Vellafen.FeatureEngine.Operations.SketchCreate
             return OperationResult.ValidationFailed(
                 $"Entity #{index + 1} (arc) is not a circular arc: its start point is {UnitConvert.MetersToMm(reading.StartRadiusM):0.###} mm from centre " +
                 $"({UnitConvert.MetersToMm(e.X1):0.###}, {UnitConvert.MetersToMm(e.Y1):0.###}) but its end point is {UnitConvert.MetersToMm(reading.EndRadiusM):0.###} mm — " +
-                $"{reading.MismatchMm:0.###} mm apart, past the {0.02:P0} of the start radius this tool " +
+                $"{reading.MismatchMm:0.###} mm apart, past the {SketchArcRadiusCorrection.MaxCorrectableFractionOfStartRadius:P0} of the start radius this tool " +
                 "moves onto the radius for you. A centrepoint arc has ONE radius, so SolidWorks would ignore the end distance " +
                 "and build an arc that misses the requested end point. " +
                 $"Either move the end point to ({UnitConvert.MetersToMm(reading.CorrectedEndXM):0.###}, " +
