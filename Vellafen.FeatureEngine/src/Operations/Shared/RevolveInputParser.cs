@@ -21,7 +21,7 @@ public static class RevolveInputParser
         {
             return (null, OperationResult.ValidationFailed(
                 $"{variant.ToolName} received empty input. " +
-                $"angleDeg defaults to {360d:0} for a full {variant.Noun}. " +
+                $"angleDeg defaults to {RevolveAngleRange.DefaultDegrees:0} for a full {variant.Noun}. " +
                 "Optional: sketchName, revolveType (single/midPlane), axisName, thinFeature, wallThicknessMm."));
         }
 
