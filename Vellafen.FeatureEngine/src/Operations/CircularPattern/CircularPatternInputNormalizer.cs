@@ -238,7 +238,7 @@ public static class CircularPatternInputNormalizer
                 "A pattern of 1 is a no-op. Use 2+ to produce additional instances."));
         }
         // Upper bound on instance count; anything above 1000 is rejected as a likely mistake.
-        if (count.Value > 1000)
+        if (count.Value > PlausibleInputLimits.MaxPatternInstances)
         {
             return (null, OperationResult.PreconditionFailed(
                 $"{operationName} 'totalInstances' of {count.Value} is implausibly large.",

@@ -305,7 +305,7 @@ public static class LinearPatternInputNormalizer
 
             // Counts above 1000 are refused rather than clamped, so the caller has to restate the
             // number.
-            if (totalInstances1.Value > 1000)
+            if (totalInstances1.Value > PlausibleInputLimits.MaxPatternInstances)
             {
                 return (null, OperationResult.PreconditionFailed(
                     $"{CommandNames.LinearPattern} 'totalInstances1' of {totalInstances1.Value} is implausibly large. Are you sure you want that many instances?",
@@ -360,7 +360,7 @@ public static class LinearPatternInputNormalizer
                         "Use 1 to keep a 1D pattern in Direction 2 (i.e. do not use bidir)."));
                 }
 
-                if (totalInstances2 > 1000)
+                if (totalInstances2 > PlausibleInputLimits.MaxPatternInstances)
                 {
                     return (null, OperationResult.PreconditionFailed(
                         $"{CommandNames.LinearPattern} 'totalInstances2' of {totalInstances2} is implausibly large. Are you sure?",
