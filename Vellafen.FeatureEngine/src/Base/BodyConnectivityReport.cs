@@ -26,7 +26,7 @@ public sealed record BodyGap(string BodyA, string BodyB, double GapMm, double Ru
     /// running clearance between two designed parts rather than an
     /// accidental separation.
     /// </summary>
-    public bool IsRunningClearance => GapMm > 0.05 && GapMm <= RunningClearanceCeilingMm;
+    public bool IsRunningClearance => GapMm > BodyConnectivity.ContactToleranceMm && GapMm <= RunningClearanceCeilingMm;
 }
 
 /// <summary>

@@ -39,7 +39,7 @@ public static class ModelFragmentationScan
     /// Contact tolerance handed to every connectivity analysis here; both captures must use the
     /// same value for their island counts to compare.
     /// </summary>
-    private const double ContactSeam = 0.05;
+    private const double ContactSeam = BodyConnectivity.ContactToleranceMm;
 
     /// <summary>
     /// The fragmentation a feature introduced: null when the model after is one connected
