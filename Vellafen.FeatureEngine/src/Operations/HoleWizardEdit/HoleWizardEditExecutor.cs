@@ -20,7 +20,7 @@ public sealed class HoleWizardEditExecutor : FeatureOperatorBase<HoleWizardEditS
     /// The tolerance the hole's measured bore is compared at once a diameter has been written and
     /// the part rebuilt.
     /// </summary>
-    private const double MeasuredToleranceM = 5e-6;
+    private const double MeasuredToleranceM = HoleEditAcceptance.MeasuredToleranceMeters;
 
     /// <summary>
     /// SolidWorks' hole depth is the distance to the deepest point of the conical/cylindrical tip,
