@@ -239,7 +239,7 @@ public static class RefPlaneInputNormalizer {
                 }
                 // The bound is open at both ends, so 0 and 360 are rejected along with negatives.
                 // Angles are not folded the way offsets are.
-                if (angleDeg.Value <= 0 || angleDeg.Value >= 360) {
+                if (angleDeg.Value <= 0 || angleDeg.Value >= PlausibleInputLimits.FullRevolutionDegrees) {
                     return (null, OperationResult.PreconditionFailed(
                         $"angleDeg must be in range (0, 360). Received: {angleDeg.Value:F2}°.",
                         "Provide a valid angle, e.g. angleDeg=45 or angleDeg=90."));
