@@ -27,7 +27,7 @@ public static class ComponentTransform
     /// The first twelve elements carry the rotation and the translation;
     /// element 12 carries the scale.
     /// </summary>
-    public const int ArrayDataLength = 16;
+    public const int ArrayDataLength = MathTransformArrayData.Length;
 
     /// <summary>
     /// The length below which the antisymmetric turn vector, and the angle
@@ -63,7 +63,7 @@ public static class ComponentTransform
     {
         // Fewer than twelve elements cannot hold both the nine rotation entries and the three
         // translation entries, so no padding is attempted.
-        if (arrayData.Length < 12)
+        if (arrayData.Length < MathTransformArrayData.PlacementLength)
             throw new ArgumentException($"A component transform needs at least {ArrayDataLength - 4} elements to carry " +
                 $"rotation and translation; got {arrayData.Length}.", nameof(arrayData));
         // A full-length array is returned as the same instance, not a copy, so a caller that
@@ -78,8 +78,8 @@ public static class ComponentTransform
         Array.Copy(arrayData, full, Math.Min(arrayData.Length, ArrayDataLength));
         // Only a block of exactly twelve gets the unit scale; for 13 to 15 elements, element 12
         // keeps whatever the caller supplied.
-        if (arrayData.Length <= 12)
-            full[12] = 1.0;
+        if (arrayData.Length <= MathTransformArrayData.PlacementLength)
+            full[MathTransformArrayData.ScaleIndex] = 1.0;
         return full;
     }
 
@@ -103,7 +103,7 @@ public static class ComponentTransform
             var xf = ComReleaseScope.Own(comp.Transform2);
             // The length check matches FullArrayData's minimum, so any array returned here can be
             // passed straight to CreateTransform.
-            if (xf is not null && ComReleaseScope.Own(xf.ArrayData) is double[] arr && arr.Length >= 12)
+            if (xf is not null && ComReleaseScope.Own(xf.ArrayData) is double[] arr && arr.Length >= MathTransformArrayData.PlacementLength)
                 return arr;
         }
         catch { }
@@ -133,7 +133,7 @@ public static class ComponentTransform
     {
         // With too little data to compare, no movement is reported, but the requested length is
         // kept so a caller still sees that motion was asked for.
-        if (before.Length < 12 || after.Length < 12)
+        if (before.Length < MathTransformArrayData.PlacementLength || after.Length < MathTransformArrayData.PlacementLength)
             return new MoveDisplacement(0, 0, requestedMeters.Length);
         // Elements 9 to 11 carry the translation, so only position is compared here and any change
         // in rotation is ignored.
@@ -178,7 +178,7 @@ public static class ComponentTransform
     {
         // Each rotation block needs nine entries; a short array is reported as no turn, perfectly
         // aligned with the requested axis.
-        if (before.Length < 9 || after.Length < 9)
+        if (before.Length < MathTransformArrayData.RotationLength || after.Length < MathTransformArrayData.RotationLength)
             return new RelativeTurn(0, 0, 1, false);
 
         // One entry of the relative rotation between the two rotation blocks.
@@ -193,7 +193,7 @@ public static class ComponentTransform
         var trace = 0.0;
         // The element-wise sum of the two blocks' products equals the trace of the relative
         // rotation. A quarter turn gives trace 1, so acos(0) = π/2.
-        for (var k = 0; k < 9; k++)
+        for (var k = 0; k < MathTransformArrayData.RotationLength; k++)
             trace += after[k] * before[k];
         // The clamp keeps rounding from pushing the cosine past ±1, which would make Acos return
         // NaN for turns near 0 or π.
@@ -280,7 +280,7 @@ public static class ComponentTransform
     {
         // The inverse only works this way because the rotation block is orthonormal: transposing
         // it undoes it.
-        if (xf is null || xf.Length < 12) return pM;
+        if (xf is null || xf.Length < MathTransformArrayData.PlacementLength) return pM;
         // Translation sits at [9..12); the scale is divided back out.
         var scale = MathTransformArrayData.ScaleOf(xf);
         var dx = (pM.X - xf[9]) / scale;
@@ -301,7 +301,7 @@ public static class ComponentTransform
     /// </summary>
     public static Vec3 InverseTransformDirection(double[] xf, Vec3 d)
     {
-        if (xf is null || xf.Length < 9) return d;
+        if (xf is null || xf.Length < MathTransformArrayData.RotationLength) return d;
         return new Vec3(
             xf[0] * d.X + xf[1] * d.Y + xf[2] * d.Z,
             xf[3] * d.X + xf[4] * d.Y + xf[5] * d.Z,
@@ -328,7 +328,7 @@ public static class ComponentTransform
     /// </summary>
     public static Vec3 TransformDirection(double[] xf, Vec3 d)
     {
-        if (xf is null || xf.Length < 9) return d;
+        if (xf is null || xf.Length < MathTransformArrayData.RotationLength) return d;
         // This reads the block column-wise, the transpose of InverseTransformDirection, so the two
         // functions undo each other.
         return new Vec3(
@@ -376,7 +376,7 @@ public static class ComponentTransform
     /// </summary>
     public static bool RotatesGeometry(double[]? xf)
     {
-        if (xf is null || xf.Length < 9) return false;
+        if (xf is null || xf.Length < MathTransformArrayData.RotationLength) return false;
         for (var row = 0; row < 3; row++)
         for (var col = 0; col < 3; col++)
         {
