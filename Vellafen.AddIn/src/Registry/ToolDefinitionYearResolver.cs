@@ -1,89 +1,166 @@
-using Vellafen.AddIn.Utils;
-using Vellafen.Shared;
-using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace Vellafen.AddIn.Core.Registry
 {
     /// <summary>
-    /// Merges optional <see cref="ToolDefinition.ApiByYear"/> bucket entries onto the base row
-    /// whenever <c>solidworks.api_year</c> (or <c>documentation_target_api_year</c> framing) changes.
-    /// Shallow merge: only sections present in the slice replace base keys.
+    /// Merges a shipped per-year SolidWorks override slice onto a copy of the registry definition, leaving the source untouched.
     /// </summary>
     public static class ToolDefinitionYearResolver
     {
-        public static ToolDefinition ResolveForYear(ToolDefinition baseDefinition, int year)
+        /// <summary>Obsolete SolidWorks 2020 API keywords, each with a replacement hint.</summary>
+        public static readonly IReadOnlyList<(string Keyword, string Hint)> ObsoleteHintsFor2020 = new List<(string, string)>
         {
-            // With no slices the base object itself is returned, not a copy, so callers must not
-            // modify it.
-            if (baseDefinition?.ApiByYear == null || baseDefinition.ApiByYear.Count == 0)
-                return baseDefinition;
+            ("NewSheet3", "NewSheet3 is obsolete; use NewSheet4 for drawings on SW 2020."),
+            ("SetupSheet5", "SetupSheet5 is obsolete; use SetupSheet6."),
+            ("SetDisplayMode4", "Prefer later SetDisplayMode overloads documented for your year."),
+            ("AutoDimension2", "IModelDocExtension.AutoDimension2 may be unavailable or discouraged; confirm 2020 API help.")
+        };
 
-            foreach (var kv in baseDefinition.ApiByYear)
+        /// <summary>
+        /// Returns a merged copy of source for apiTargetYear; the source definition is never
+        /// modified. With no usable slice for that year, the result is a plain deep copy.
+        /// </summary>
+        public static ToolDefinition ResolveForYear(ToolDefinition source, int apiTargetYear)
+        {
+            // A null source is a caller error and throws; a missing or null year slice does not.
+            if (source == null)
+                throw new ArgumentNullException(nameof(source));
+
+            // Slices are keyed by the year's decimal text, so 2020 looks up "2020". A year stored
+            // under any other text will never match.
+            var key = apiTargetYear.ToString();
+            // The clone is made before any merge, so every write below lands on the copy and never
+            // on the registry snapshot.
+            var merged = Clone(source);
+            if (source.ApiByYear != null && source.ApiByYear.TryGetValue(key, out var slice) && slice != null)
             {
-                // If several keys resolve to the same year, only the first in dictionary order is
-                // merged.
-                int bucket = ParseBucketYearOrDefaultApiYear(kv.Key, baseDefinition);
-                if (bucket != year)
-                    continue;
-
-                var slice = kv.Value;
-                // A null slice under a matching key stops the search and returns the base row,
-                // even if a later key also matches.
-                if (slice == null)
-                    return baseDefinition;
-
-                Vellafen.AddIn.Utils.Logger.Debug(
-                    $"[ToolDefinitionYearResolver] tool '{baseDefinition.ToolId}' api_by_year[\"{kv.Key}\"] merged before output");
-
-                return MergeSlice(baseDefinition, slice);
+                // A whole section is replaced only when the slice supplies it, and then it is
+                // merged field by field, so an absent section keeps the base values.
+                if (slice.SolidWorks != null)
+                    merged.SolidWorks = MergeSolidWorks(merged.SolidWorks, slice.SolidWorks);
+                if (slice.Api != null)
+                    merged.Api = MergeApi(merged.Api, slice.Api);
+                if (slice.Preconditions != null)
+                    merged.Preconditions = MergePreconditions(merged.Preconditions, slice.Preconditions);
+                if (slice.Validation != null)
+                    merged.Validation = MergeValidation(merged.Validation, slice.Validation);
+                if (slice.Purpose != null)
+                    merged.Purpose = MergePurpose(merged.Purpose, slice.Purpose);
+                if (slice.ErrorHandling != null)
+                    merged.ErrorHandling = MergeErrorHandling(merged.ErrorHandling, slice.ErrorHandling);
+                // Examples are replaced as a whole list, not merged; an empty slice list counts as
+                // absent and keeps the base examples.
+                if (slice.Examples != null && slice.Examples.Count > 0)
+                    merged.Examples = slice.Examples;
             }
 
-            return baseDefinition;
+            return merged;
         }
 
-        /// <summary>True when <c>api_by_year</c> contains a bucket whose key parses to <paramref name="year"/>.</summary>
-        public static bool HasYearSlice(ToolDefinition baseDefinition, int year)
-        {
-            if (baseDefinition?.ApiByYear == null || baseDefinition.ApiByYear.Count == 0)
-                return false;
+        /// <summary>
+        /// A JSON round trip gives a deep copy, so nested lists can be replaced on the copy without
+        /// touching the source. Only members that Newtonsoft serializes survive it.
+        /// </summary>
+        private static ToolDefinition Clone(ToolDefinition t) =>
+            JsonConvert.DeserializeObject<ToolDefinition>(JsonConvert.SerializeObject(t))
+            ?? throw new InvalidOperationException("A serialized ToolDefinition round-tripped to null.");
 
-            foreach (var kv in baseDefinition.ApiByYear)
+        /// <summary>
+        /// Override wins per field, and the base fills any gap. A null base becomes an empty one,
+        /// so a slice section can stand on its own.
+        /// </summary>
+        private static SolidWorksInfo MergeSolidWorks(SolidWorksInfo b, SolidWorksInfo o)
+        {
+            if (b == null)
+                b = new SolidWorksInfo();
+            return new SolidWorksInfo
             {
-                if (ParseBucketYearOrDefaultApiYear(kv.Key, baseDefinition) == year)
-                    return true;
-            }
-
-            return false;
-        }
-
-        private static int ParseBucketYearOrDefaultApiYear(string bucketKey, ToolDefinition baseDefinition)
-        {
-            if (NumberTokens.TryReadCount(bucketKey, out int y))
-                return y;
-
-            // A non-numeric key falls back to the base api_year, or 0 without solidworks info. For
-            // example, "latest" on a row with api_year 2020 matches year 2020.
-            return baseDefinition.SolidWorks?.ApiYear ?? 0;
-        }
-
-        private static ToolDefinition MergeSlice(ToolDefinition baseDef, ToolDefinitionYearSlice slice)
-        {
-            // The merge is per section, not per field: a slice api section with only a note
-            // replaces the whole base api, losing its signature.
-            return new ToolDefinition
-            {
-                ToolId = baseDef.ToolId,
-                UiLabel = baseDef.UiLabel,
-                Category = baseDef.Category,
-                SolidWorks = slice.SolidWorks ?? baseDef.SolidWorks,
-                Purpose = slice.Purpose ?? baseDef.Purpose,
-                Preconditions = slice.Preconditions ?? baseDef.Preconditions,
-                Api = slice.Api ?? baseDef.Api,
-                Validation = slice.Validation ?? baseDef.Validation,
-                Examples = slice.Examples ?? baseDef.Examples,
-                ErrorHandling = slice.ErrorHandling ?? baseDef.ErrorHandling,
-                ApiByYear = null
+                DocTypes = o.DocTypes ?? b.DocTypes,
+                ApiYear = o.ApiYear != 0 ? o.ApiYear : b.ApiYear,
+                Units = o.Units ?? b.Units,
+                MinVersion = o.MinVersion ?? b.MinVersion
             };
         }
+
+        /// <summary>
+        /// String fields use Nz, so a blank or whitespace override falls back to the base; list and
+        /// object fields fall back only on null.
+        /// </summary>
+        private static ApiInfo MergeApi(ApiInfo b, ApiInfo o)
+        {
+            if (b == null)
+                b = new ApiInfo();
+            return new ApiInfo
+            {
+                CanonicalMethod = Nz(o.CanonicalMethod, b.CanonicalMethod),
+                CallSignature = Nz(o.CallSignature, b.CallSignature),
+                PropertySignature = Nz(o.PropertySignature, b.PropertySignature),
+                Verified = o.Verified || b.Verified,
+                VerifiedDate = Nz(o.VerifiedDate, b.VerifiedDate),
+                VerifiedSource = Nz(o.VerifiedSource, b.VerifiedSource),
+                DefaultCallVector = o.DefaultCallVector ?? b.DefaultCallVector,
+                ParameterMapping = o.ParameterMapping ?? b.ParameterMapping,
+                VbaExample = Nz(o.VbaExample, b.VbaExample),
+                Note = Nz(o.Note, b.Note)
+            };
+        }
+
+        private static PreconditionsInfo MergePreconditions(PreconditionsInfo b, PreconditionsInfo o)
+        {
+            if (b == null)
+                b = new PreconditionsInfo();
+            return new PreconditionsInfo
+            {
+                MustBeTrue = o.MustBeTrue ?? b.MustBeTrue,
+                RecommendedChecks = o.RecommendedChecks ?? b.RecommendedChecks
+            };
+        }
+
+        private static ValidationInfo MergeValidation(ValidationInfo b, ValidationInfo o)
+        {
+            if (b == null)
+                b = new ValidationInfo();
+            return new ValidationInfo
+            {
+                SignatureChecks = o.SignatureChecks ?? b.SignatureChecks,
+                PreconditionChecks = o.PreconditionChecks ?? b.PreconditionChecks,
+                ParameterRanges = o.ParameterRanges ?? b.ParameterRanges
+            };
+        }
+
+        private static PurposeInfo MergePurpose(PurposeInfo b, PurposeInfo o)
+        {
+            if (b == null)
+                b = new PurposeInfo();
+            return new PurposeInfo
+            {
+                OneLiner = Nz(o.OneLiner, b.OneLiner),
+                TypicalUse = o.TypicalUse ?? b.TypicalUse
+            };
+        }
+
+        private static ErrorHandlingInfo MergeErrorHandling(ErrorHandlingInfo b, ErrorHandlingInfo o)
+        {
+            if (b == null)
+                b = new ErrorHandlingInfo();
+            return new ErrorHandlingInfo
+            {
+                CommonErrors = o.CommonErrors ?? b.CommonErrors
+            };
+        }
+
+        /// <summary>
+        /// Whitespace-only counts as missing: Nz("  ", "x") returns "x".
+        /// </summary>
+        private static string Nz(string preferred, string fallback) =>
+            string.IsNullOrWhiteSpace(preferred) ? fallback : preferred;
+
+        /// <summary>Returns true when a shipped <c>ApiByYear</c> slice exists for <paramref name="apiTargetYear"/>.</summary>
+        public static bool HasYearSlice(ToolDefinition source, int apiTargetYear) =>
+            source?.ApiByYear != null
+            && source.ApiByYear.TryGetValue(apiTargetYear.ToString(), out var slice)
+            && slice != null;
     }
 }
