@@ -33,7 +33,6 @@ using SldWorks = SolidWorks.Interop.sldworks.SldWorks;
 using swDocTemplateTypes_e = SolidWorks.Interop.swconst.swDocTemplateTypes_e;
 using swErrorCode_e = SolidWorks.Interop.swconst.swErrorCode_e;
 using swDocumentTypes_e = SolidWorks.Interop.swconst.swDocumentTypes_e;
-using swMateTypes_e = SolidWorks.Interop.swconst.swMateTypes_e;
 using swOpenDocOptions_e = SolidWorks.Interop.swconst.swOpenDocOptions_e;
 using swSaveAsOptions_e = SolidWorks.Interop.swconst.swSaveAsOptions_e;
 using System.Linq.Expressions;
