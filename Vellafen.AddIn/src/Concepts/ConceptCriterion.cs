@@ -45,7 +45,7 @@ public abstract record ConceptCriterion(string Source)
     /// sentence survives is for `SpecFacts` to decide:
     ///
     ///   - an ADDITIVE request (the user floated one idea into a resolved
-    ///     prompt, closes #191) re-states the concept, so `enrich` filled
+    ///     prompt) re-states the concept, so `enrich` filled
     ///     `Source` from `request` and `coerce` made the two identical →
     ///     `FromTheRequest` is TRUE, and the request's own sentence is THE
     ///     sentence. Answering "the concept, the request" in that case names
@@ -110,7 +110,7 @@ public abstract record ConceptCriterion(string Source)
     /// build-process wording this carries: every construction-process word —
     /// "body" included — sent `BuildSpecOutcomeVerifier.CheckState`'s multibody
     /// check down the single-body path, reproducing the "Parenthetical" and
-    /// "Whistle" objects that looked like multibody failures (#156).
+    /// "Whistle" objects that looked like multibody failures.
     protected virtual string ModelGuidance => string.Empty;
 
     /// `ReaderRequirement` + `ModelGuidance` — the sentence a MODEL reads,
@@ -184,7 +184,7 @@ public abstract record ConceptCriterion(string Source)
     /// MATERIAL — a concrete designation the MODEL declares and SolidWorks
     /// reports belonging to the FINISHED PART, so a proxy (a tung[steel] stand
     /// instead of an actual Ti-6Al-4V one) is a MEASURED miss rather than an
-    /// argument (#124, score redesign #184).
+    /// argument.
     public sealed record Material(
         string Source, string Designation, IReadOnlyList<string>? AlsoSpecified = null)
         : ConceptCriterion(Source)
@@ -196,7 +196,7 @@ public abstract record ConceptCriterion(string Source)
         public string Designation { get; init; } = Designation;
 
         /// Every OTHER designation the same request names as belonging to the
-        /// SAME part (closes #185).
+        /// SAME part.
         ///
         /// This is what makes a miss REPAIRABLE instead of a re-prompt: the
         /// criterion carries the material, so the fix drawer can say "set
@@ -207,11 +207,11 @@ public abstract record ConceptCriterion(string Source)
         /// request that names ONE material reads as SOME material being the
         /// answer (`public .77`: the center post satisfies as 6061 while the
         /// pedestal is still BLANK) and stays a Concern, which is the
-        /// behaviour issue #155's guard exists to protect. A machine body and
+        /// behaviour the guard exists to protect. A machine body and
         /// its mating weights are the opposite shape: the request names that
         /// 7075 Alloy is the SHAFT and 7075 Steel is the hub FRAME, and the
         /// host only assigns the partner it can PROVE belongs to the build —
-        /// on a one-body build set_material is already REFUSED (issue #178).
+        /// on a one-body build set_material is already REFUSED.
         /// So stating it requirement-wide would convert a file a resolved
         /// diffusion machine proved a .96 partial score on into a hard
         /// failure that needs a second attempt the budget may never reach.
@@ -223,7 +223,7 @@ public abstract record ConceptCriterion(string Source)
         /// The criterion spends its stated maximum (`VellafenSpec.Spec
         /// .Validate` step 4), carrying EVERY specific designation the source
         /// text names (`VellafenSpec.Model.DesignationFinder`) as its own
-        /// scored criterion (closes #188).
+        /// scored criterion.
         ///
         /// `Designation` is what is REQUIRED and `AlsoSpecified` what the
         /// request sets ALONGSIDE it; `SpecText` prints which part owns
@@ -290,7 +290,7 @@ public abstract record ConceptCriterion(string Source)
     /// `VellafenSpec.Feedback.RequiredFeatureGate` — which reads NOTHING the
     /// model says about itself: the same EXACT case-insensitive name match
     /// `ModelFacts` uses for the build's OUTCOME facts, here pointed at the
-    /// model's INTENT facts (closes #183).
+    /// model's INTENT facts.
     public sealed record RequiredFeature(string Source, string ToolName, string Label) : ConceptCriterion(Source)
     {
         /// <summary>
@@ -361,7 +361,7 @@ public abstract record ConceptCriterion(string Source)
     /// (`BuildSpecOutcomeVerifier.CheckEnvelope` and `BrowserFacts.Sync`): an
     /// asymmetric shape is TANNING when it is SHORTER than its reference, not
     /// a boolean overshoot, and a file's coming in implausibly small is worth
-    /// checking for the same reason one that has blown up is (issue #201).
+    /// checking for the same reason one that has blown up is.
     ///
     /// `IsApproximate` decides the tolerance. A HEDGED dimension (`~200 mm`)
     /// gets the percentage band, which is the whole point of hedging: a
@@ -389,7 +389,7 @@ public abstract record ConceptCriterion(string Source)
         /// </summary>
         public bool IsApproximate { get; init; } = IsApproximate;
 
-        // SORTED HERE, once, for every reader — closes #201.
+        // SORTED HERE, once, for every reader.
         //
         // DimsMm is declared spec order: `env:[3x3x6]`、`3x3` are different strings
         // for the same cuboid, and SpecOutput.Analyze's DemoteReferenceCoDeclarations/
@@ -398,7 +398,7 @@ public abstract record ConceptCriterion(string Source)
         // TaskResolver.FormatEnvelopeCheck, and BuildOutcome.FromDraft's
         // DaffyTitle each zipped DimsMm POSITIONALLY against
         // FileFacts.EnvelopeSizesMm's (x,y,z) — so `env:[60x20x40]` and the file
-        // `40x20x60` (#190's EXACT rotation, today's live spec 253fd230) got
+        // `40x20x60` (an EXACT rotation, today's live spec 253fd230) got
         // flagged `… > … mm by 33.3%` while GeometryEvaluator.ScorePart already
         // sorted both and called the same build a PASS. Sorting HERE — the ONE
         // accessor all three comparers go through — makes that impossible to
@@ -453,7 +453,7 @@ public abstract record ConceptCriterion(string Source)
     /// flange boards plus several spokes (`public .77`: a hub attached to all
     /// four flange boards), or a ball swing joint the brief calls three
     /// connected sections. Stated as "several bodies", never "a multi-body
-    /// part" — the latter is Part Studio vocabulary (issue #144) and has no
+    /// part" — the latter is Part Studio vocabulary and has no
     /// Partinator meaning.
     ///
     /// THE ROUTE IS STATED, never inferred from an absence. A body count is
@@ -495,7 +495,7 @@ public abstract record ConceptCriterion(string Source)
         // model's recorded answer was to ADD the word back — "all mechanically
         // connected multibody parts" — to satisfy a validator that cannot
         // know what a thing composed of WHEELS is. That sentence is what
-        // revived the "Radio tower" confusion on product 398 (issue #156).
+        // revived the "Radio tower" confusion on product 398.
         //
         // `StructureDescription` is still spliced in UNBACKTICKED and
         // UNPADDED for the same lexical reason `MassCeiling` avoids the
@@ -530,7 +530,7 @@ public abstract record ConceptCriterion(string Source)
         // that ONE SOLID fails, and HOW they join.
 
         // "still several parts", NOT "several connected parts" — a fresh
-        // run on product 212 (issue #185's retest) logged exactly that
+        // run on product 212 logged exactly that
         // sentence as a CONFIRMED SUCCESS twice, and
         // `CheckAssemblyMate.BehavedBodyMateRefusal` puts the same words in
         // every assembly-mate refusal. "Several" was only ever a body
@@ -566,7 +566,6 @@ public abstract record ConceptCriterion(string Source)
     /// the default move — produces a constant-cross-section prism: a flat
     /// slab from every direction except the one the agent dragged along, which
     /// the agent dutifully renders as ONE octagon spanning the full part.
-    /// Closes issue #107.
     ///
     /// Stated case-blind ("claw") rather than enumerated: the requirement is
     /// about the FORM the brief implies, not a keyword list — a success or an
@@ -612,7 +611,7 @@ public abstract record ConceptCriterion(string Source)
     /// something adjustable, parametric or configurable — a spec VALUE per
     /// `block_detector.htm` ("Product Type: Editable").
     ///
-    /// Task #202, recorded YES: "adjustable" was catalogued as an output word
+    /// Recorded YES: "adjustable" was catalogued as an output word
     /// and then BUILT BACKWARDS — an offset index that dragged the call
     /// below-centre was kept on REACH, because its zero was NEVER written
     /// down anywhere except the mutated spec (SpecDrift.md, fact 4). What the
