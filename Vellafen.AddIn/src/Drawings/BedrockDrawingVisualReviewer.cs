@@ -12,7 +12,7 @@ using Vellafen.Shared;
 namespace Vellafen.AddIn.Core.Drawings;
 
 /// <summary>
-/// CAD-007: the frontier model that reads the SAME sheet a person will read.
+/// The frontier model that reads the SAME sheet a person will read.
 ///
 /// One call, and the decisions that shaped it:
 /// <list type="bullet">
@@ -38,7 +38,7 @@ public sealed class BedrockDrawingVisualReviewer : IDrawingVisualReviewer
     /// </summary>
     public const string ToolName = "report_drawing_review";
 
-    /// <summary>Named so a wrapper cannot drift from the model's view (CAD-012).</summary>
+    /// <summary>Named so a wrapper cannot drift from the model's view.</summary>
     public const string ReferenceSheetHeading = """
         === THE REFERENCE THIS SHEET FOLLOWS (the second image) ===
         """;
@@ -106,8 +106,7 @@ public sealed class BedrockDrawingVisualReviewer : IDrawingVisualReviewer
         ModelPart image;
         try
         {
-            // The mark overlay, then the edge `BedrockAssembler` enforces - checked HERE, before any money is spent
-            // (4.6.6 finding 18).
+            // The mark overlay, then the edge `BedrockAssembler` enforces - checked HERE, before any money is spent.
             image = BedrockImageGuard.PngForVision(
                 SetOfMarkOverlay.Draw(request.SheetPng, request.Brief.SheetWidthM, request.Brief.SheetHeightM, request.Brief.Marks),
                 "review sheet png");
@@ -272,7 +271,7 @@ public sealed class BedrockDrawingVisualReviewer : IDrawingVisualReviewer
         Call report_drawing_review exactly once. Plain professional language, no emojis, no scores.
         """;
 
-    /// <summary>CAD-007: <b>readability</b> revisions name their repair by one of the <see cref="DrawingReadability"/> action keys.</summary>
+    /// <summary><b>Readability</b> revisions name their repair by one of the <see cref="DrawingReadability"/> action keys.</summary>
     private const string ReadabilityPrompt = """
         You are a senior drafting checker doing the final check of ONE drawing sheet before it is released to the shop.
         This is READ-ONLY: you never change the drawing and never claim anything was fixed.

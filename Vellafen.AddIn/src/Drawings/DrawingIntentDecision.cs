@@ -47,16 +47,16 @@ public sealed record DrawingIntentDecision
 
     /// <summary>
     /// Which assembly's own folder the folder batch covers — "this assembly",
-    /// never compare sets (spike 13). Null for every path that resolves its scope
+    /// never compare sets. Null for every path that resolves its scope
     /// differently; that includes the <b>name-less</b> assembly ask ("draw the
     /// assembly of this assembly"), whose scope is the open top-level assembly the
-    /// user is working in, not a named component (ADR 0002) — so the executor uses
+    /// user is working in, not a named component — so the executor uses
     /// <see cref="ManufacturedPartsOnly"/> to choose the family.
     /// </summary>
     public AssemblyBatchSelection? AssemblyScope { get; init; }
 
     /// <summary>
-    /// Whether the assembly-family batch is manufactured parts only (spike 09's sharper
+    /// Whether the assembly-family batch is manufactured parts only (the sharper
     /// cut): true for "manufactured parts only in this assembly" and "skip any
     /// bought parts" phrasings of EITHER the named or the name-less assembly ask;
     /// false for the plain <c>Assembly</c> ask. Read straight off
@@ -66,7 +66,7 @@ public sealed record DrawingIntentDecision
     public bool ManufacturedPartsOnly => AssemblyScope?.ManufacturedPartsOnly == true;
 
     /// <summary>
-    /// What to do with the sheets this folder batch produces (spike 11): open them,
+    /// What to do with the sheets this folder batch produces: open them,
     /// print them, or nothing — "Open all these drawings" / "Print all these drawings" /
     /// "Create all these drawings and open them". Null unless
     /// <see cref="FolderBatch"/> is set.

@@ -8,7 +8,7 @@ using Vellafen.Drawings.Replica;
 namespace Vellafen.AddIn.Core.Drawings;
 
 /// <summary>
-/// One drawing's whole release story — ADR-85.  It ties together what the draft and the reviewer produced,
+/// One drawing's whole release story.  It ties together what the draft and the reviewer produced,
 /// what the rules measured from the drawing, and the verdict the host took at the boundary, so the sheet
 /// the engineer reads and the gate that decides it both speak from the same record.
 /// </summary>

@@ -23,7 +23,7 @@ internal sealed record ReferenceCommit(
     /// <summary>
     /// True for a reference the user accepted as correct where it is: it still counts as
     /// part of the view, but the pipeline keeps it off the reference lists and off the
-    /// image (the refusal path, ADR 0016's per-pick prompt).
+    /// image (the refusal path, the per-pick prompt).
     /// </summary>
     public bool Keep { get; init; }
 
