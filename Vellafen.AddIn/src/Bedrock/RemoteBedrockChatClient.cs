@@ -40,10 +40,10 @@ namespace Vellafen.AddIn.Core.Bedrock
         private readonly string _defaultModel;
         private readonly int _defaultMaxTokens;
 
-        /// <summary>Floor for the output cap (GEN-110). Anything below this is treated as misconfiguration.</summary>
+        /// <summary>Floor for the output cap. Anything below this is treated as misconfiguration.</summary>
         private const int MinMaxTokens = 256;
 
-        /// <summary>Ceiling for the output cap (GEN-110).</summary>
+        /// <summary>Ceiling for the output cap.</summary>
         private const int MaxMaxTokens = 32768;
 
         /// <summary>Industry-standard ChatGPT-class default. Used when BEDROCK_MAX_TOKENS is unset/invalid.</summary>
@@ -116,7 +116,7 @@ namespace Vellafen.AddIn.Core.Bedrock
                 m => $"\"bytes\":\"<REDACTED {m.Groups[1].Value.Length} chars>\"");
 
         /// <summary>
-        /// GEN-103: extract the human-readable "message" property out of a non-2xx service body, when present.
+        /// Extract the human-readable "message" property out of a non-2xx service body, when present.
         /// Surfacing it makes service-error UX read like the gateway is talking back instead of a bare status code.
         /// Returns null when the body is blank or carries no message, and the caller falls back to a generic message.
         /// </summary>
@@ -382,7 +382,7 @@ namespace Vellafen.AddIn.Core.Bedrock
         {
             var effectiveModel = ResolveModel(modelOverride);
             const string systemPrompt = "You are VELLAFEN, an AI assistant for SolidWorks. Respond concisely with helpful design and CAD guidance. Do not use emojis in your responses unless the user explicitly asks for them. Do not volunteer disclaimers about lacking real-time web search; if no web results are provided, answer from your available knowledge and note uncertainty only when it materially affects the answer.";
-            // GEN-110: use the output cap resolved at construction (BEDROCK_MAX_TOKENS -> FallbackMaxTokens)
+            // Use the output cap resolved at construction (BEDROCK_MAX_TOKENS -> FallbackMaxTokens)
             // with a 0.4 temperature.
             var effectiveMaxTokens = _defaultMaxTokens;
             return SendBedrockRequestAsync(systemPrompt, prompt, effectiveMaxTokens, 0.4f, cancellationToken, effectiveModel);
