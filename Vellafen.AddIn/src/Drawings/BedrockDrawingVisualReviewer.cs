@@ -117,7 +117,7 @@ public sealed class BedrockDrawingVisualReviewer : IDrawingVisualReviewer
             return DrawingVisualReviewResult.Skipped("the sheet image could not be prepared");
         }
 
-        // 7.26.15: the read-only reference sheet is part of the page the user compares, but it must fit the same
+        // The read-only reference sheet is part of the page the user compares, but it must fit the same
         // vision edge as the sheet. Validate it BEFORE the model turn too.
         var reference = BedrockImageGuard.PngWithinVisionEdge(request.ReferenceSheetPng, "review reference sheet png");
 

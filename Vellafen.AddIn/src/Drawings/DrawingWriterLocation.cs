@@ -5,7 +5,7 @@ namespace Vellafen.AddIn.Core.Drawings;
 
 /// <summary>
 /// The drawing writing engine's configuration: its store directory (the shared root, see <see cref="DrawingRecordsLocation"/>)
-/// and the build identity it reports (7.19.2).
+/// and the build identity it reports.
 /// </summary>
 internal static class DrawingWriterLocation
 {

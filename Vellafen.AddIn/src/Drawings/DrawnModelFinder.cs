@@ -138,7 +138,7 @@ internal sealed class DrawnModelFinder
         return modelPath;
     }
 
-    /// <summary>A file as it stands: the same file with a newer stamp is a model somebody wrote since (7.21.1).</summary>
+    /// <summary>A file as it stands: the same file with a newer stamp is a model somebody wrote since.</summary>
     private static string ModelKey(string modelPath)
     {
         var file = new FileInfo(modelPath);
