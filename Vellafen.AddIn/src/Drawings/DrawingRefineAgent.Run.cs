@@ -55,10 +55,10 @@ public sealed partial class DrawingRefineAgent
 
         // A pass the user asked for has no readability work list; any other
         // pass works only on the readability items that are workable.
-        var workedOnThis = IsUserRequested(mode);
+        var userRequested = IsUserRequested(mode);
         // On the user's pass readWork is null, which skips both early exits below and leaves the
         // model without a work list.
-        var readWork = workedOnThis ? null
+        var readWork = userRequested ? null
             : (workList ?? ReadabilityWorkList.Of(start)).Workable;
 
         // An empty work list ends the pass before the model is involved; AgentRan stays false,
@@ -85,7 +85,7 @@ public sealed partial class DrawingRefineAgent
         // their instruction by now, not the breach that moved it, so where
         // the model chooses to act is the user's and its work is reported
         // against the sheet as well.
-        outcome.Tidy = RefineTidyScope.For(workedOnThis, outcome.InitialIssues);
+        outcome.Tidy = RefineTidyScope.For(userRequested, outcome.InitialIssues);
         var tidy = outcome.Tidy;
 
         // Deterministic spacing repair BEFORE the model sees anything:
@@ -147,7 +147,7 @@ public sealed partial class DrawingRefineAgent
         // for in this request wants it.
         var firstUser = BuildFirstUserMessage(afterTidy, plan, userInstruction,
             left == null ? ModelAnswerFacts.Render(model) : null,
-            workedOnThis ? conversation : null,
+            userRequested ? conversation : null,
             instructions, left);
 
         // The picture is for spatial situations — overlap, a view with no
@@ -165,7 +165,7 @@ public sealed partial class DrawingRefineAgent
                 // The picture is what decides whether the sheet has room
                 // for resizing the views; the guidance says so when the
                 // pass may relayout.
-                var sizable = !workedOnThis && LegibleViews.MayRelayout(plan);
+                var sizable = !userRequested && LegibleViews.MayRelayout(plan);
                 // The guidance is appended to the text part, not to the image part, even though
                 // the variable is named for the image.
                 var oneImage = firstParts[0];
@@ -216,7 +216,7 @@ public sealed partial class DrawingRefineAgent
             plan?.Meta.DrawingType ?? model?.PartTypeGuess);
         // The user's pass defaults to 8 rounds; an unrequested pass uses the deployment setting,
         // which may be zero.
-        var budget = workedOnThis ? (Budget?.Rounds ?? 8) : _autoModelRounds;
+        var budget = userRequested ? (Budget?.Rounds ?? 8) : _autoModelRounds;
 
         for (int round = 0; round < budget; round++)
         {
@@ -379,16 +379,16 @@ public sealed partial class DrawingRefineAgent
                         // Neither the pass's held-back tools nor anything from
                         // outside it: this pass must not grow into a
                         // constraint- or feature-authoring run.
-                        var gapToken = DrawingEditResult.Refuse(
+                        var notOffered = DrawingEditResult.Refuse(
                             $"{call.Name} is not one of the tools this pass offers, " +
                             "so it was not run — use only the tools you were given");
                         outcome.NotApplied(
-                            $"{call.Name}: {gapToken.Message}",
+                            $"{call.Name}: {notOffered.Message}",
                             DrawingEditWords.NotApplied(
                                 new DrawingEditRequest { Tool = call.Name }, previous));
                         Logger.Warn($"[DrawingRefine] round {round + 1} refused {call.Name}: the pass never offered it");
                         toolResults.Add(ToolResult(call.ToolCallId,
-                            JsonSerializer.Serialize(gapToken, JsonOpts)));
+                            JsonSerializer.Serialize(notOffered, JsonOpts)));
                         continue;
                     }
 
@@ -491,9 +491,9 @@ public sealed partial class DrawingRefineAgent
                     DrawingEditResult edit;
                     try
                     {
-                        // The relayout flag is the inverse of workedOnThis: only a pass nobody
+                        // The relayout flag is the inverse of userRequested: only a pass nobody
                         // asked for may relayout.
-                        edit = await ExecuteAsync(subsystem, drawingPath, plan, request, !workedOnThis, previous,
+                        edit = await ExecuteAsync(subsystem, drawingPath, plan, request, !userRequested, previous,
                             roundLayout, ct).ConfigureAwait(false);
                     }
                     catch (Exception ex) when (!DrawingTurnStop.Describes(ex))
@@ -654,7 +654,7 @@ public sealed partial class DrawingRefineAgent
                         // the edits must also have moved nothing the model sees, because a
                         // user-asked rearrangement may keep the same issues while still being the
                         // work.
-                        var unchangedRound = !workedOnThis
+                        var unchangedRound = !userRequested
                             ? issueSetUnchanged
                             : issueSetUnchanged &&
                               DrawingLayoutDelta.NothingTheEditsMoved(previous, after);
@@ -667,7 +667,7 @@ public sealed partial class DrawingRefineAgent
                         // the pass.
                         lastUnchangedSignature = issueSignature;
 
-                        var allowance = UnchangedRoundBudget(!workedOnThis);
+                        var allowance = UnchangedRoundBudget(!userRequested);
                         // A stall with no issues left is not a halt: an empty issue set can stay
                         // unchanged forever without meaning the repair is stuck.
                         if (unchangedRounds >= allowance &&
@@ -675,9 +675,9 @@ public sealed partial class DrawingRefineAgent
                         {
                             outcome.RemainingIssues = after.Issues.ToList();
                             outcome.Halt = new RefineHalt(
-                                workedOnThis ? RefineHaltKind.RequestedLayoutStalled : RefineHaltKind.LayoutStalled,
+                                userRequested ? RefineHaltKind.RequestedLayoutStalled : RefineHaltKind.LayoutStalled,
                                 allowance);
-                            haltReason = !workedOnThis
+                            haltReason = !userRequested
                                 ? $"{allowance} rounds of edits left the issue set unchanged " +
                                   $"({after.Issues.Count} still open) — these need a different repair, not another pass"
                                 : $"{allowance} rounds of edits changed nothing on the sheet " +
@@ -691,7 +691,7 @@ public sealed partial class DrawingRefineAgent
                         // asked for the rearrangement.
                         if (haltReason == null && afterScore.HasValue && scoreBaseline.HasValue &&
                             afterScore.Value < scoreBaseline.Value - 3 &&
-                            !workedOnThis)
+                            !userRequested)
                         {
                             outcome.RemainingIssues = after.Issues.ToList();
                             outcome.Halt = new RefineHalt(
@@ -704,7 +704,7 @@ public sealed partial class DrawingRefineAgent
                         // but it never overrules its judgement.
                         var regression = afterScore.HasValue && scoreBaseline.HasValue &&
                                          afterScore.Value < scoreBaseline.Value - 3 &&
-                                         workedOnThis
+                                         userRequested
                             ? RegressionNote(scoreBaseline.Value, afterScore.Value)
                             : null;
                         if (regression != null)
@@ -723,7 +723,7 @@ public sealed partial class DrawingRefineAgent
                         if (haltReason == null)
                         {
                             var inspection = BuildRoundInspectionText(after, previous,
-                                workedOnThis ? DrawingReadability.IsWorkable : null);
+                                userRequested ? DrawingReadability.IsWorkable : null);
                             toolResults.Add(new ModelPart
                             {
                                 Text = inspection + (regression == null ? "" : "\n" + regression)

@@ -172,7 +172,7 @@ public sealed partial class DrawingRefineAgent
         // This object is rebuilt with its keys in ordinal order. Two reads that differ only in the
         // order of their arguments then produce the same signature, e.g. {"b":1,"a":2} and
         // {"a":2,"b":1} both sign as name:{"a":2,"b":1}.
-        var importance = new JsonObject();
+        var identity = new JsonObject();
         // When the input is not a JSON object, the read is signed as the name followed by an empty
         // object. As a result, all such calls to the same tool are treated as the same read.
         var arguments = call.Input as JsonObject ?? [];
@@ -185,12 +185,12 @@ public sealed partial class DrawingRefineAgent
             // The value is cloned because a JsonNode can only have one parent. Attaching the
             // model's own node here would throw, because it is already a child of the call's
             // input.
-            importance[key] = node?.DeepClone();
+            identity[key] = node?.DeepClone();
         }
 
         // The name is lower-cased so that the signature agrees with the case-insensitive tool-name
         // sets above. "Get_View" and "get_view" are therefore the same read.
-        return call.Name.ToLowerInvariant() + ":" + importance.ToJsonString();
+        return call.Name.ToLowerInvariant() + ":" + identity.ToJsonString();
     }
 
     /// <summary>
