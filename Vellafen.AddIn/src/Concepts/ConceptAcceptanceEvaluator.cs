@@ -306,10 +306,10 @@ public static class ConceptAcceptanceEvaluator
 
         // A saved part counts as driven when its own reading has driving globals or when another
         // reading lists it among its driven documents.
-        var freeSoldiers = partStems.Where(stem => !driven.Contains(stem)).ToList();
+        var undrivenParts = partStems.Where(stem => !driven.Contains(stem)).ToList();
         // A part that was read and is undriven fails, and this takes precedence over parts that
         // were never read. One provable failure outweighs the unknowns.
-        if (freeSoldiers is { Count: > 0 } && freeSoldiers.Where(read.Contains).ToList() is { Count: > 0 } kept)
+        if (undrivenParts is { Count: > 0 } && undrivenParts.Where(read.Contains).ToList() is { Count: > 0 } kept)
         {
             return Verdict(criterion, ConceptCriterionStatus.Fail,
                 $"{string.Join(", ", kept)} {(kept.Count == 1 ? "was" : "were")} read and no " +
@@ -320,7 +320,7 @@ public static class ConceptAcceptanceEvaluator
 
         // Every part left here is undriven and was never read, so the result is unknown rather
         // than a failure.
-        if (freeSoldiers is { Count: > 0 } unread)
+        if (undrivenParts is { Count: > 0 } unread)
         {
             return Unchecked(criterion,
                 $"global variables drive {string.Join(", ", driven)}, but " +
@@ -764,7 +764,7 @@ public static class ConceptAcceptanceEvaluator
                 $"the part measures {FormatDims(measured)} mm — fewer distinct dimensions than the specified {FormatDims(wanted)} mm");
         }
 
-        var offspring = new List<string>();
+        var outOfTolerance = new List<string>();
         for (int i = 0; i < wanted.Count; i++)
         {
             // The tolerance is looked up for each specified dimension, so different dimensions can
@@ -772,14 +772,14 @@ public static class ConceptAcceptanceEvaluator
             double tol = criterion.ToleranceMmFor(wanted[i]);
             double diff = measured[i] - wanted[i];
             if (Math.Abs(diff) <= tol) continue;
-            offspring.Add($"{Mm(measured[i])} mm is {Mm(Math.Abs(diff))} mm " +
+            outOfTolerance.Add($"{Mm(measured[i])} mm is {Mm(Math.Abs(diff))} mm " +
                 $"{(diff > 0 ? "over" : "under")} the specified {Mm(wanted[i])} mm " +
                 $"(accept {Mm(wanted[i] - tol)}–{Mm(wanted[i] + tol)} mm)");
         }
-        if (offspring.Count > 0)
+        if (outOfTolerance.Count > 0)
             return Verdict(criterion, ConceptCriterionStatus.Fail,
                 $"the built envelope is {FormatDims(measured)} mm against the specified {FormatDims(wanted)} mm — " +
-                string.Join("; ", offspring));
+                string.Join("; ", outOfTolerance));
 
         return Verdict(criterion, ConceptCriterionStatus.Pass,
             $"the built envelope {FormatDims(measured)} mm matches the specified {FormatDims(wanted)} mm");
