@@ -33,8 +33,8 @@ internal static class StandardUseLine
 
         // A miss for a different reference is ignored, so a miss recorded for one drawing never
         // describes another.
-        var miss2 = CouldNotRecreate(use, reference, askedToRecreate, miss);
-        if (miss2 is not null) lines.Add(miss2);
+        var notRecreated = CouldNotRecreate(use, reference, askedToRecreate, miss);
+        if (notRecreated is not null) lines.Add(notRecreated);
         return lines;
     }
 
