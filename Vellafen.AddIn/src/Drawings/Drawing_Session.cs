@@ -25,7 +25,7 @@ internal abstract record DrawingEditOpening
     /// <summary>What a start means for the agent, or what it refuses to do.</summary>
     public static DrawingEditOpening Of(DrawingEditStart start) => start switch
     {
-        DrawingEditStart.InPlace sector => new DrawingEditOpening.InPlace(sector.Path),
+        DrawingEditStart.InPlace inPlace => new DrawingEditOpening.InPlace(inPlace.Path),
         DrawingEditStart.Copied copied => Copying(copied),
         DrawingEditStart.NotCopied notCopied => new DrawingEditOpening.Refused(DrawingSteps.CopyNotStarted(notCopied), "RC-NO-COPY", null),
         DrawingEditStart.CopyNotReady notReady => new DrawingEditOpening.Refused(DrawingSteps.CopyNotReady(notReady), "RC-NO-COPY", notReady.Copy),
