@@ -406,7 +406,7 @@ namespace Vellafen.AddIn.Core.Drawings
             /// example, [12.34, 5.06, 0] becomes [12.3, 5.1].
             /// </summary>
             private static JArray Millimetres(double[] mm)
-                => new(((IEnumerable<double>)mm).Take(2).Select(value => Math.Round(value, 1)));
+                => new(mm.Take(2).Select(value => Math.Round(value, 1)));
 
             public static JObject Note(NoteSubject note)
             {
