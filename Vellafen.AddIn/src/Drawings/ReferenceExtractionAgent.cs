@@ -362,8 +362,7 @@ namespace Vellafen.AddIn.Core.Drawings
             }
             // Example: Type "A" with RunnerUp "B" gives "A/B"; with no runner-up it gives just
             // "A".
-            var split = $"{verdict.Type}{(verdict.RunnerUp != null ? "/" + verdict.RunnerUp : "")}";
-            return split;
+            return $"{verdict.Type}{(verdict.RunnerUp != null ? "/" + verdict.RunnerUp : "")}";
         }
 
         /// <summary>

@@ -1073,7 +1073,7 @@ public sealed class ReferencePatternLearner
 
                 // The drawing's observed type, with the source model's alongside.
                 var drawnType = detected is null ? null : PartTypeDetector.WithItsDrawing(detected, DrawingTypeFacts.Of(document));
-                var captured = Ddm.ReferenceRecordCapture.CaptureRead(
+                return Ddm.ReferenceRecordCapture.CaptureRead(
                     _swApp,
                     openDrawing,
                     sheetCopyResult?.Doc ?? openDrawing,
@@ -1084,7 +1084,6 @@ public sealed class ReferencePatternLearner
                     drawnType,
                     ReferenceRecordWorkDirectory(fingerprint),
                     use != ReferenceRecordUse.KeptLocally);
-                return captured;
             }
         }
         catch (Exception ex) when (ex is not SolidWorksModels.SolidWorksStopException)
