@@ -263,8 +263,7 @@ namespace Vellafen.AddIn.Core.Bedrock
             try
             {
                 var response = await PostConverseAsync(request, cancellationToken).ConfigureAwait(false);
-                var text = ExtractConverseText(response);
-                return text;
+                return ExtractConverseText(response);
             }
             catch (Exception ex)
             {
