@@ -32,7 +32,7 @@ internal static class SheetPicture
         try
         {
             // A document that is not a drawing, or has no current sheet, yields no picture.
-            var sheetName = (((IModelDoc2)drawing) as IDrawingDoc)?.GetCurrentSheet() is ISheet on
+            var sheetName = (drawing as IDrawingDoc)?.GetCurrentSheet() is ISheet on
                 ? on.GetName()
                 : null;
 
