@@ -216,7 +216,7 @@ public sealed partial class DrawingRefineAgent
             plan?.Meta.DrawingType ?? model?.PartTypeGuess);
         // The user's pass defaults to 8 rounds; an unrequested pass uses the deployment setting,
         // which may be zero.
-        var budget = userRequested ? (Budget?.Rounds ?? 8) : _autoModelRounds;
+        var budget = userRequested ? (Budget?.Rounds ?? MaxRounds) : _autoModelRounds;
 
         for (int round = 0; round < budget; round++)
         {
@@ -541,7 +541,7 @@ public sealed partial class DrawingRefineAgent
                                       (string.IsNullOrWhiteSpace(request.Reason) ? "" : $" — {request.Reason}");
                     var logOutcome = edit.Success ? "ok" : edit.Rejected ? "refused" : "failed";
                     Logger.Info($"[DrawingRefine] round {round + 1} {request.Tool}({EditTarget(request)}) " +
-                                $"{logOutcome}: {TextTruncation.EllipsizeSingleLine(edit.Message, 120)} | reason: {TextTruncation.EllipsizeSingleLine(request.Reason, 120)}");
+                                $"{logOutcome}: {TextTruncation.EllipsizeSingleLine(edit.Message, EditMessageLogChars)} | reason: {TextTruncation.EllipsizeSingleLine(request.Reason, EditMessageLogChars)}");
 
                     if (edit.Success && !edit.Changed)
                     {
@@ -690,7 +690,7 @@ public sealed partial class DrawingRefineAgent
                         // (damage the model did on its own), since nobody there
                         // asked for the rearrangement.
                         if (haltReason == null && afterScore.HasValue && scoreBaseline.HasValue &&
-                            afterScore.Value < scoreBaseline.Value - 3 &&
+                            afterScore.Value < scoreBaseline.Value - ScoreRegressionTolerance &&
                             !userRequested)
                         {
                             outcome.RemainingIssues = after.Issues.ToList();
@@ -703,7 +703,7 @@ public sealed partial class DrawingRefineAgent
                         // On the user's pass the model is told the score drop,
                         // but it never overrules its judgement.
                         var regression = afterScore.HasValue && scoreBaseline.HasValue &&
-                                         afterScore.Value < scoreBaseline.Value - 3 &&
+                                         afterScore.Value < scoreBaseline.Value - ScoreRegressionTolerance &&
                                          userRequested
                             ? RegressionNote(scoreBaseline.Value, afterScore.Value)
                             : null;

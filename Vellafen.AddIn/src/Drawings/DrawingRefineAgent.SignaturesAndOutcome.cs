@@ -230,7 +230,7 @@ public sealed partial class DrawingRefineAgent
                         // the same signature, while a bare 10.00041 and 10.0004 do not.
                         array[index] = Math.Round(
                             array[index]!.GetValue<double>(),
-                            3);
+                            SignatureCoordinateDecimals);
                     }
                 }
             }

@@ -120,7 +120,7 @@ public sealed partial class DrawingRefineAgent
                     .Select(n => new
                     {
                         id = n.NoteId,
-                        firstText = n.Text is { } text ? TextTruncation.Ellipsize(text, n.IsSheetFormatNote == false ? 120 : FormatNoteTextChars) : null,
+                        firstText = n.Text is { } text ? TextTruncation.Ellipsize(text, n.IsSheetFormatNote == false ? SheetNoteTextChars : FormatNoteTextChars) : null,
                         position = SheetCoordinates(n.Position),
                         extent = SheetCoordinates(n.Extent),
                         ownerView = n.OwnerView,
@@ -222,7 +222,7 @@ public sealed partial class DrawingRefineAgent
         // The array keeps its length, so a two-value point stays a point and a four-value box
         // stays a box; 0.1234567 becomes 0.12346.
         for (int i = 0; i < coordinates.Length; i++)
-            rounded[i] = Math.Round(coordinates[i], 5);
+            rounded[i] = Math.Round(coordinates[i], SheetCoordinateDecimals);
         return rounded;
     }
 
