@@ -278,7 +278,7 @@ static class ReviewImages
             .Where(entry => entry.Marks.Count > 0)
             .OrderByDescending(entry => entry.Marks.Count)
             .ThenBy(entry => entry.View.Id, StringComparer.Ordinal)
-            .Take(4)
+            .Take(CloseUpViews)
             .SelectMany(entry => RegionOf(
                 views.GetValueOrDefault(entry.View.SourceId),
                 entry.Marks,
