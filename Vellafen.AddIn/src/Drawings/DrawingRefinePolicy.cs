@@ -15,13 +15,13 @@ internal static class DrawingRefinePolicy
 	public const int DefaultAutoModelRounds = 2;
 
 	/// <summary>
-	/// QA's own budgets (spec <c>09</c>): at most 2 model rounds, at most 2 host rounds,
+	/// QA's own budgets: at most 2 model rounds, at most 2 host rounds,
 	/// and a 60-second wall clock for the whole step.
 	/// </summary>
 	public const int MaxQaRounds = 2;
 
 	/// <summary>
-	/// Host rounds share the QA budget with model rounds; see the spec 09 note above.
+	/// Host rounds share the QA budget with model rounds; see the note above.
 	/// </summary>
 	public const int MaxQaHostRounds = 2;
 
@@ -57,7 +57,7 @@ internal static class DrawingRefinePolicy
 		return string.IsNullOrWhiteSpace(resolved) ? null : resolved;
 	}
 
-	/// <summary>Spec <c>09</c>: the judgement has 60 seconds of wall clock.</summary>
+	/// <summary>The judgement has 60 seconds of wall clock.</summary>
 	public static readonly TimeSpan QaWallTime = TimeSpan.FromSeconds(60);
 
 	/// <summary>The reserved portion at the end of the QA budget.</summary>
