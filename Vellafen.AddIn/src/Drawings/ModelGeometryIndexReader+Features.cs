@@ -153,7 +153,7 @@ public sealed partial class ModelGeometryIndexReader
         var result = new IndexedDimension
         {
             Name = name,
-            ValueMm = isAngular ? Math.Round(raw * (180.0 / Math.PI), 3) : Math.Round(UnitConvert.MetersToMm(raw), 3),
+            ValueMm = isAngular ? Math.Round(raw * (180.0 / Math.PI), 3) : Math.Round(UnitConvert.MetersToMm(raw), RoundedLengthDecimals),
         };
 
         try { result.MarkedForDrawing = display.MarkedForDrawing; } catch { }
@@ -207,5 +207,5 @@ public sealed partial class ModelGeometryIndexReader
 
     /// <summary>An angular tolerance is radians from the shell; a length tolerance is metres.</summary>
     private static double ConvertToleranceValue(double raw, bool isAngular)
-        => isAngular ? Math.Round(raw * (180.0 / Math.PI), 3) : Math.Round(UnitConvert.MetersToMm(raw), 3);
+        => isAngular ? Math.Round(raw * (180.0 / Math.PI), 3) : Math.Round(UnitConvert.MetersToMm(raw), RoundedLengthDecimals);
 }

@@ -45,13 +45,13 @@ public sealed partial class ModelGeometryIndexReader
             {
                 FeatureName = hole.OwningFeatureName,
                 ComponentName = string.IsNullOrWhiteSpace(hole.ComponentName) ? null : hole.ComponentName,
-                DiameterMm = Math.Round(hole.DiameterMm, 3),
+                DiameterMm = Math.Round(hole.DiameterMm, RoundedLengthDecimals),
                 IsThrough = hole.ThroughHole == true,
                 Position = new PointMm
                 {
-                    X = Math.Round(hole.Axis.Px, 3),
-                    Y = Math.Round(hole.Axis.Py, 3),
-                    Z = Math.Round(hole.Axis.Pz, 3),
+                    X = Math.Round(hole.Axis.Px, RoundedLengthDecimals),
+                    Y = Math.Round(hole.Axis.Py, RoundedLengthDecimals),
+                    Z = Math.Round(hole.Axis.Pz, RoundedLengthDecimals),
                 },
                 Axis = DirectionXyz.FromArray([hole.Axis.Dx, hole.Axis.Dy, hole.Axis.Dz]),
                 Kind = "bore",

@@ -540,7 +540,7 @@ public sealed partial class ModelGeometryIndexReader
     {
         // Only radii from half a millimetre up to a quarter of a metre are indexed.
         var cylinders = topology.Faces.Where(face => string.Equals(face.Type, "cylinder", StringComparison.OrdinalIgnoreCase) &&
-                   face.RadiusMm is >= 0.5 and <= MaximumBoreRadiusMm).ToList();
+                   face.RadiusMm is >= MinimumBoreRadiusMm and <= MaximumBoreRadiusMm).ToList();
 
         // Every cylinder's wall summary is built first, because judging one cylinder compares it
         // against all of them.
@@ -552,7 +552,7 @@ public sealed partial class ModelGeometryIndexReader
             var face = cylinders[i];
             index.Cylinders.Add(new IndexedCylinder
             {
-                RadiusMm = Math.Round(face.RadiusMm!.Value, 3),
+                RadiusMm = Math.Round(face.RadiusMm!.Value, RoundedLengthDecimals),
                 IsBore = face.IsBore,
                 Axis = DirectionXyz.FromArray(face.AxisNormal),
                 Center = PointMm.FromArray(face.CenterMm ?? face.AxisOriginMm ?? face.BoxCenterMm),
