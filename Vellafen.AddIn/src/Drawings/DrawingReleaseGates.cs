@@ -50,7 +50,7 @@ namespace Vellafen.AddIn.Core.Drawings {
             bool success = true, string? error = null, long startMs = 0, int stepIndex = 0)
             => _span(name, input, output, success, error, startMs, stepIndex);
 
-        // The critic panel over the sheet the model can see (Critique.md §3).
+        // The critic panel over the sheet the model can see.
         // Host renders, host composes and imports, host writes the stamp.
         // Returns null when the critics are off, there is no document model to
         // critique, or there is no chat client. The contract shares the gates'
@@ -123,7 +123,7 @@ namespace Vellafen.AddIn.Core.Drawings {
         }
 
         // The gates, measured as separate facts over the model the turn can
-        // see (Gates.md §3). Host settles, host reads, host diffs into the
+        // see. Host settles, host reads, host diffs into the
         // score; DrawingOutcomeBuilder.WithGates is the outcome side; the chat
         // block (DrawingChatSummary.FormatGates) is the human-read face.
         //
