@@ -163,7 +163,7 @@ public sealed partial class BridgeMessageHandler : IAgentMacroExecutor, IDrawing
                 line => SendDrawingLog(bridge, requestId, line),
                 model, transcript: null, instructions.Block, workList, referenceSheet),
             new SubsystemQaRepairs(subsystem, drawingPath, plan), checkpoints,
-            2, 2, DrawingRefinePolicy.QaWallTime, DrawingRefinePolicy.QaLastLookTime, TimeProvider.System);
+            DrawingRefinePolicy.MaxQaRounds, DrawingRefinePolicy.MaxQaHostRounds, DrawingRefinePolicy.QaWallTime, DrawingRefinePolicy.QaLastLookTime, TimeProvider.System);
         var startMs = DrawingTraceSpans.NowMs();
         // The usage hop stays open until the method returns, so the loop run and the trace span
         // are both attributed to "refine".
