@@ -7,6 +7,7 @@ using Vellafen.Shared;
 
 namespace Vellafen.Drawings.Session;
 
+// The dialogue is held per client conversation; see DrawingChatTranscript and DrawingChatSessions.
 /// <summary>
 /// Which turn of a dialogue an entry is, counted within the conversation it belongs to rather than within
 /// the whole application.

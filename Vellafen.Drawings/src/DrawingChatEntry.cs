@@ -1,1 +1,0 @@
-// The dialogue is held per client conversation; see DrawingChatTranscript and DrawingChatSessions.
