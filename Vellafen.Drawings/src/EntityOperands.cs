@@ -1,1 +1,0 @@
-using Vellafen.Drawings.Reference.Ddm;
