@@ -9,7 +9,7 @@ namespace Vellafen.Drawings.Execution;
 
 /// <summary>
 /// The outcome of reinstating the per-dimension-type preferences of a document that differ from what the
-/// reference implies (#94). <see cref="Drifted"/> are the keys that differed; <see cref="Written"/> is the
+/// reference implies. <see cref="Drifted"/> are the keys that differed; <see cref="Written"/> is the
 /// minimal document style that holds them; <see cref="Report"/> is what the applier reported on writing it;
 /// <see cref="Warnings"/> is the applier's account for every preference it could not write.
 /// </summary>
@@ -45,14 +45,14 @@ public sealed record DimensionTypeHold(
 }
 
 /// <summary>
-/// The per-dimension-type preferences a reference style implies, and their reinstatement on a document (#94).
+/// The per-dimension-type preferences a reference style implies, and their reinstatement on a document.
 /// </summary>
 public static class DimensionTypeStyle
 {
     /// <summary>
     /// The per-type preferences of <paramref name="doc"/> that differ from what <paramref name="reference"/>
     /// implies, written back to the implied values, or <see langword="null"/> when the reference implies none or
-    /// none differ (#94).
+    /// none differ.
     /// </summary>
     public static DimensionTypeHold? Hold(IModelDoc2 doc, DocumentStyle reference)
     {
@@ -76,7 +76,7 @@ public static class DimensionTypeStyle
 
     /// <summary>
     /// The per-type style <paramref name="reference"/> answers to: the values <see cref="Implied"/> gives,
-    /// overlaid with every per-type preference the reference sets itself (#94, #96).
+    /// overlaid with every per-type preference the reference sets itself.
     /// </summary>
     public static DocumentStyle ByType(DocumentStyle reference)
     {

@@ -14,7 +14,7 @@ public sealed class DrawingDecisions
 {
     public bool SectionRecommended { get; set; }
     public string? SectionReason { get; set; }
-    /// <summary>The ground-truthed cut plane (#207), when the solver could compute one.</summary>
+    /// <summary>The ground-truthed cut plane, when the solver could compute one.</summary>
     public SectionPlaneRecommendation? SectionPlane { get; set; }
     /// <summary>"measured" when SectionPlane solved, "inferred" when only the
     /// tallies-only reasons fired — what the gallery must say, in words.</summary>
@@ -120,11 +120,11 @@ public static class DrawingDecisionEngine
                 sectionReasons.Add("revolved part with internal bore — full section is the conventional primary view treatment");
         }
         // Internal features must also gate inspection so non-revolved parts
-        // still get sections (#170).
+        // still get sections.
         if (sectionReasons.Count == 0 && model.HasInternalFeatures)
             sectionReasons.Add("internal features are not visible in exterior views");
 
-        // The ground-truthed section plane (#207). Null → plain full section on
+        // The ground-truthed section plane. Null → plain full section on
         // its tallies-only reason.
         decisions.SectionPlane = SectionPlaneSolver.Solve(model.Geometry);
         SectionPlaneRecommendation? plane = decisions.SectionPlane;
@@ -161,7 +161,7 @@ public static class DrawingDecisionEngine
 
     private static void DecideProcessNotes(ModelContextSummary model, DrawingDecisions decisions)
     {
-        // Process/finish notes the part itself STATES (#210). Source is the
+        // Process/finish notes the part itself STATES. Source is the
         // part's own property: either its key names a process field, or it maps
         // to the finish slot and its value sounds like a process. Junk values
         // (none, n/a, fewer than three characters) are no evidence.
@@ -249,7 +249,7 @@ public static class DrawingDecisionEngine
     }
 }
 
-/// <summary>A process/finish note the part states as fact (#210): anodize, zinc
+/// <summary>A process/finish note the part states as fact: anodize, zinc
 /// plating, powder coating.</summary>
 public sealed class DecidedNote
 {
