@@ -226,7 +226,7 @@ internal static class LegacyEditTools
 
         // why: both cells handed over by the sheet were authored in one
         //      inch-based title block and mean other things in a millimetre
-        //      one (DAT-1:11:38-12:25) — so the date is due and a drawing
+        //      one — so the date is due and a drawing
         //      number is assigned, neither being anything the agent should
         //      guess. These write ONE named field each and SAY whether the
         //      sheet's format displays it, because a template with no note
