@@ -567,7 +567,9 @@ public static class DimensionSchemeCompiler
         {
             depth = family.Text(FamilyClauses.CalloutThroughSuffix);
         }
-        else if (hole.DepthMm is > 0 and var d)
+        // A blind depth rides in the callout only where the family's callout carries it; else it is
+        // dimensioned in a section. A tapped hole keeps it in its tap note either way.
+        else if (hole.DepthMm is > 0 and var d && (hole.Kind == "tapped" || family.Flag(FamilyClauses.CalloutCarriesDepth)))
         {
             depth = family.Text(FamilyClauses.CalloutDepthPrefix) + Size(d);
         }
