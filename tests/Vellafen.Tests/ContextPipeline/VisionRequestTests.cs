@@ -63,4 +63,26 @@ public class VisionRequestTests
             File.Delete(image);
         }
     }
+
+    [Fact]
+    public async Task A_blank_chunk_in_an_embedding_batch_gets_a_zero_vector_and_the_other_chunks_their_own()
+    {
+        var embeddings = new EmbeddingService(Options.Create(new AiOptions { VectorSize = 3 }), new RefusesBlankInput(),
+            NullLogger<EmbeddingService>.Instance);
+
+        var vectors = await embeddings.EmbedBatchAsync(new[] { "bracket", "", "flange" });
+
+        Assert.Equal(new[] { new[] { 1f, 1f, 1f }, new float[3], new[] { 1f, 1f, 1f } }, vectors);
+    }
+
+    /// <summary>Answers an embedding request as the model does: a blank input text is refused.</summary>
+    private sealed class RefusesBlankInput : IBedrockRegionFallbackClient
+    {
+        public Task<Amazon.BedrockRuntime.Model.ConverseResponse> ConverseAsync(Amazon.BedrockRuntime.Model.ConverseRequest request) => throw new NotSupportedException();
+
+        public Task<string> InvokeModelAsync(string modelId, string contentType, string accept, byte[] body) =>
+            string.IsNullOrEmpty((string?)JObject.Parse(Encoding.UTF8.GetString(body))["inputText"])
+                ? throw new InvalidOperationException("Bedrock invoke-model API error 400: inputText is empty")
+                : Task.FromResult("{\"embedding\":[1,1,1]}");
+    }
 }

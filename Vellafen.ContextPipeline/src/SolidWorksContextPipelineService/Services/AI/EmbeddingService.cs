@@ -149,6 +149,14 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.AI
 
             await Task.WhenAll(texts.Select(async (text, index) =>
             {
+                // Blank text never reaches Bedrock, which refuses it, and yields an all-zero
+                // vector of the configured size, as in EmbedAsync.
+                if (string.IsNullOrWhiteSpace(text))
+                {
+                    results[index] = new float[_options.VectorSize];
+                    return;
+                }
+
                 await gate.WaitAsync().ConfigureAwait(false);
                 try
                 {
@@ -196,8 +204,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.AI
 
         private static string TruncateText(string text, int maxChars)
         {
-            // Null and empty text pass through unchanged, so EmbedBatchAsync may send them to
-            // Bedrock.
+            // Null and empty text pass through unchanged; CallBedrockAsync gives them a zero vector.
             if (string.IsNullOrEmpty(text) || text.Length <= maxChars)
             {
                 return text;
