@@ -1,9 +1,11 @@
 extern alias cp;
 
+using cp::Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Events;
 using cp::Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Processing;
 using cp::Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Models.Core;
 using cp::Vellafen.ContextPipeline.SolidWorksFeatureTreeExtractor.Services.Extraction;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging.Abstractions;
 using SolidWorks.Interop.sldworks;
 using Vellafen.FeatureEngine.Audit;
 using Vellafen.FeatureEngine.Dispatch;
@@ -111,6 +113,23 @@ public class ExtractionOnStandInTests
             .Where(c => c.ChunkKey.StartsWith("doc1:feature:")).Select(c => c.ChunkKey).ToList();
 
         Assert.Equal(["doc1:feature:node_1", "doc1:feature:node_2"], keys);
+    }
+
+    [Fact]
+    public void A_save_is_announced_once_the_file_is_written()
+    {
+        using var monitor = new EventBasedDocumentMonitor((ISldWorks)_app, NullLogger<EventBasedDocumentMonitor>.Instance);
+        string? written = null;
+        DateTime? stamped = null;
+        monitor.DocumentModified += (_, e) => { written = File.ReadAllText(e.DocumentPath); stamped = e.ModifiedTime; };
+        monitor.Start();
+        var errors = 0;
+        var warnings = 0;
+
+        _part.Save3(1, ref errors, ref warnings);
+
+        Assert.NotEqual("", written);
+        Assert.Equal(File.GetLastWriteTime(_part.GetPathName()), stamped);
     }
 
     private sealed class NoAudit : IOperationAuditSink

@@ -65,7 +65,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
                     _partRegenHandler = OnPartDocRegenPost;
                     _partAddItemHandler = OnPartDocAddItem;
                     _partDeleteItemHandler = OnPartDocDeleteItem;
-                    ev.FileSaveNotify += _partSaveHandler;
+                    ev.FileSavePostNotify += _partSaveHandler;
                     ev.ModifyNotify += _partModifyHandler;
                     ev.RegenPostNotify += _partRegenHandler;
                     ev.AddItemNotify += _partAddItemHandler;
@@ -80,7 +80,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
                     _asmRegenHandler = OnAsmDocRegenPost;
                     _asmAddItemHandler = OnAsmDocAddItem;
                     _asmDeleteItemHandler = OnAsmDocDeleteItem;
-                    ev.FileSaveNotify += _assemblySaveHandler;
+                    ev.FileSavePostNotify += _assemblySaveHandler;
                     ev.ModifyNotify += _asmModifyHandler;
                     ev.RegenPostNotify += _asmRegenHandler;
                     ev.AddItemNotify += _asmAddItemHandler;
@@ -92,7 +92,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
                     DDrawingDocEvents_Event ev = (DDrawingDocEvents_Event)drawDoc;
                     _drawingSaveHandler = OnDrawingDocFileSave;
                     _drawingRegenHandler = OnDrawingDocRegenPost;
-                    ev.FileSaveNotify += _drawingSaveHandler;
+                    ev.FileSavePostNotify += _drawingSaveHandler;
                     ev.RegenPostNotify += _drawingRegenHandler;
                     _logger.LogDebug("Subscribed to DrawingDoc events");
                 }

@@ -17,9 +17,9 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
         private bool _isDisposed;
         private IModelDoc2? _docWithSaveSubscribed;
         // Typed event-handler delegates for clean attach/detach using native signature
-        private DPartDocEvents_FileSaveNotifyEventHandler? _partSaveHandler;
-        private DAssemblyDocEvents_FileSaveNotifyEventHandler? _assemblySaveHandler;
-        private DDrawingDocEvents_FileSaveNotifyEventHandler? _drawingSaveHandler;
+        private DPartDocEvents_FileSavePostNotifyEventHandler? _partSaveHandler;
+        private DAssemblyDocEvents_FileSavePostNotifyEventHandler? _assemblySaveHandler;
+        private DDrawingDocEvents_FileSavePostNotifyEventHandler? _drawingSaveHandler;
         // Modify-tracking handlers for PartDoc / AssemblyDoc (DrawingDoc has no ModifyNotify in this interop)
         private DPartDocEvents_ModifyNotifyEventHandler? _partModifyHandler;
         private DAssemblyDocEvents_ModifyNotifyEventHandler? _asmModifyHandler;
@@ -82,7 +82,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
             return 0;
         }
 
-        /// <summary>Unsubscribe from FileSaveNotify for the document we were subscribed to</summary>
+        /// <summary>Unsubscribe from FileSavePostNotify for the document we were subscribed to</summary>
         private void UnsubscribeFromDocSave()
         {
             if (_docWithSaveSubscribed == null)
@@ -96,7 +96,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
                     // The document interfaces expose events only through the event interface,
                     // hence the cast before removing handlers.
                     DPartDocEvents_Event ev = (DPartDocEvents_Event)partDoc;
-                    if (_partSaveHandler != null)          ev.FileSaveNotify     -= _partSaveHandler;
+                    if (_partSaveHandler != null)          ev.FileSavePostNotify -= _partSaveHandler;
                     if (_partModifyHandler != null)        ev.ModifyNotify        -= _partModifyHandler;
                     if (_partRegenHandler != null)         ev.RegenPostNotify     -= _partRegenHandler;
                     if (_partAddItemHandler != null)       ev.AddItemNotify       -= _partAddItemHandler;
@@ -106,7 +106,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
                 else if (_docWithSaveSubscribed is IAssemblyDoc asmDoc)
                 {
                     DAssemblyDocEvents_Event ev = (DAssemblyDocEvents_Event)asmDoc;
-                    if (_assemblySaveHandler != null)      ev.FileSaveNotify     -= _assemblySaveHandler;
+                    if (_assemblySaveHandler != null)      ev.FileSavePostNotify -= _assemblySaveHandler;
                     if (_asmModifyHandler != null)         ev.ModifyNotify        -= _asmModifyHandler;
                     if (_asmRegenHandler != null)          ev.RegenPostNotify     -= _asmRegenHandler;
                     if (_asmAddItemHandler != null)        ev.AddItemNotify       -= _asmAddItemHandler;
@@ -116,7 +116,7 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
                 else if (_docWithSaveSubscribed is IDrawingDoc drawDoc)
                 {
                     DDrawingDocEvents_Event ev = (DDrawingDocEvents_Event)drawDoc;
-                    if (_drawingSaveHandler != null)       ev.FileSaveNotify     -= _drawingSaveHandler;
+                    if (_drawingSaveHandler != null)       ev.FileSavePostNotify -= _drawingSaveHandler;
                     if (_drawingRegenHandler != null)      ev.RegenPostNotify     -= _drawingRegenHandler;
                     _logger.LogDebug("Unsubscribed from DrawingDoc events");
                 }
@@ -147,8 +147,8 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
             }
         }
 
-        /// <summary>Native FileSaveNotify handler for PartDoc path</summary>
-        private int OnPartDocFileSave(string path)
+        /// <summary>Native FileSavePostNotify handler for PartDoc path</summary>
+        private int OnPartDocFileSave(int saveType, string path)
         {
             // Every save is reported against the subscribed document, whatever the native path
             // argument says about which file was written.
@@ -157,16 +157,16 @@ namespace Vellafen.ContextPipeline.SolidWorksContextPipelineService.Services.Eve
             return 0;
         }
 
-        /// <summary>Native FileSaveNotify handler for AssemblyDoc path</summary>
-        private int OnAssemblyDocFileSave(string path)
+        /// <summary>Native FileSavePostNotify handler for AssemblyDoc path</summary>
+        private int OnAssemblyDocFileSave(int saveType, string path)
         {
             if (_docWithSaveSubscribed != null)
                 TriggerFileSave(_docWithSaveSubscribed, path);
             return 0;
         }
 
-        /// <summary>Native FileSaveNotify handler for DrawingDoc path</summary>
-        private int OnDrawingDocFileSave(string path)
+        /// <summary>Native FileSavePostNotify handler for DrawingDoc path</summary>
+        private int OnDrawingDocFileSave(int saveType, string path)
         {
             if (_docWithSaveSubscribed != null)
                 TriggerFileSave(_docWithSaveSubscribed, path);
