@@ -361,11 +361,11 @@ public sealed partial class DrawingRefineAgent
         );
 
     /// <summary>
-    /// The tools' hops for <paramref name="mode"/>. A user-requested edit is offered the optional
-    /// tools too; an automated pass keeps the task tools only.
+    /// The tools' hops for <paramref name="mode"/>. A user-requested edit is offered the user QA
+    /// hop's tools, the optional ones too; an automated pass keeps the automatic QA hop's task tools only.
     /// </summary>
     private static ToolHops HopOf(string mode) =>
-        IsUserRequested(mode) ? ToolHops.Optional : ToolHops.Task;
+        IsUserRequested(mode) ? ToolHops.QaUser : ToolHops.QaAuto;
 
     private static ModelToolSpec Tool(ToolSpec spec) =>
         Tool(spec.Name, spec.Description, spec.ArgumentSchema, DrawingEditToolArguments.SchemaRequired(spec.Name));

@@ -4,8 +4,14 @@ using SolidWorks.Interop.sldworks;
 using Vellafen.AddIn.Core;
 using Vellafen.AddIn.Core.Bedrock;
 using Vellafen.AddIn.Core.Bridge;
+using Vellafen.AddIn.Core.Drawings;
 using Vellafen.AddIn.Core.SolidWorksAutomation;
 using Vellafen.AddIn.Utils;
+using Vellafen.Drawings.Contracts;
+using Vellafen.Drawings.Contracts.Ddm;
+using Vellafen.Drawings.Execution;
+using Vellafen.Drawings.Reference.Ddm;
+using Vellafen.Drawings.Session;
 using Vellafen.Shared;
 using VellafenCloud;
 using Xunit;
@@ -186,6 +192,16 @@ public sealed class DrawingTurnsTests : IDisposable
         Assert.Empty((JArray)plan["refused"]!);
     }
 
+    [Fact]
+    public async Task A_refine_pass_the_user_asked_for_runs_the_edit_the_model_sends()
+    {
+        var refined = await new DrawingRefineAgent(new RenameAViewThenStop(), "model", null!).RefineAsync(
+            new OneSheet(new DrawingLayoutSnapshot()), "Bracket.SLDDRW", null, null,
+            DrawingEditModes.UserRequested, "Call the first view Front.", CancellationToken.None);
+
+        Assert.Single(refined.EditsApplied);
+    }
+
     /// <summary>The host's UI thread, run inline.</summary>
     private sealed class InlineThread : System.ComponentModel.ISynchronizeInvoke
     {
@@ -207,5 +223,53 @@ public sealed class DrawingTurnsTests : IDisposable
             _sent.Enqueue(envelope);
             return Task.CompletedTask;
         }
+    }
+
+    /// <summary>A model that renames a view in its first round and, shown the sheet read back, stops.</summary>
+    private sealed class RenameAViewThenStop : IModelTurnClient
+    {
+        public string ReadAfterTheEdits { get; private set; } = "";
+        public bool HasApiKey => true;
+
+        public Task<ModelTurnResponse> CompleteTurnAsync(ModelTurnRequest request, CancellationToken cancellationToken = default)
+        {
+            if (request.Messages.Count == 1)
+                return Answer(ModelPart.OfToolCall("call-1", "rename_drawing_view", new System.Text.Json.Nodes.JsonObject
+                {
+                    ["viewName"] = "Drawing View1", ["newName"] = "Front", ["reason"] = "asked",
+                }));
+            ReadAfterTheEdits = string.Concat(request.Messages.Last().Parts.Select(part => part.Text));
+            return Answer(ModelPart.OfText("Renamed the view."));
+        }
+
+        private static Task<ModelTurnResponse> Answer(ModelPart part) => Task.FromResult(new ModelTurnResponse
+        {
+            Message = ModelMessage.From(ModelRole.Assistant, new List<ModelPart> { part }), StopReason = "end_turn",
+        });
+
+        public Task<string> SendChatAsync(string prompt, CancellationToken cancellationToken = default, string? modelOverride = null) => throw new NotSupportedException();
+        public IAsyncEnumerable<ModelStreamEvent> StreamTurnAsync(ModelTurnRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public IAsyncEnumerable<ModelStreamEvent> StreamTurnAsync(ModelTurnRequest request, Action onOpened, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public void Dispose() { }
+    }
+
+    /// <summary>A drawing that always reads as the one sheet given, and takes every edit.</summary>
+    private sealed class OneSheet(DrawingLayoutSnapshot sheet) : IDrawingSubsystem
+    {
+        public Task<DrawingLayoutSnapshot> ReadLayoutAsync(string drawingPath, DrawingPlan? plan = null, IReadOnlyList<string>? createdViews = null, CancellationToken cancellationToken = default) => Task.FromResult(sheet);
+        public Task<DrawingEditResult> ExecuteEditAsync(string drawingPath, DrawingEditRequest request, DrawingPlan? plan = null, CancellationToken cancellationToken = default) => Task.FromResult(new DrawingEditResult { Success = true, Message = "done" });
+        public Task<byte[]?> CaptureSheetPngAsync(string drawingPath, CancellationToken cancellationToken = default) => Task.FromResult<byte[]?>(null);
+        public Task<DrawingPlanResult> PlanAsync(string modelPath, Action<LocalizedText>? onStep = null, DrawingRequest? request = null, CancellationToken cancellationToken = default, string? drawnBy = null, DrawingChatScope? chatScope = null, DrawnConfiguration? configuration = null) => throw new NotSupportedException();
+        public GeneratedSlot SlotFor(string modelPath, WhenVellafensDrawingExists policy, ReplaceConsent consent, IReadOnlyCollection<string> learnedFingerprints, DrawnConfiguration? configuration = null) => throw new NotSupportedException();
+        public Task<AssemblySaveNeed> AssemblySaveNeedAsync(string modelPath, DrawingPlan plan, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<DrawingResult> GenerateAsync(DrawingWriteTarget.Generated target, DrawingPlan plan, AssemblySaveAnswer assemblySave, Action<LocalizedText>? onStep = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<DrawingLayoutSnapshot> ReadOpenLayoutAsync(string drawingPath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<DrawingDocumentModel> ReadDocumentModelAsync(string drawingPath, DdmReadOptions read, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<byte[]?> RenderSheetPngAsync(string drawingPath, int dpi, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<byte[]?> CaptureModelPngAsync(string modelPath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<DrawingEditStart> StartEditAsync(string drawingPath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<DrawingSaveResult> SaveAsync(string drawingPath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<bool> ShowDrawingAsync(string drawingPath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<LocalizedText> WhileOpenAsync(string drawingPath, Func<string, Task> work, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 }
