@@ -723,7 +723,7 @@ public sealed partial class DrawingRefineAgent
                         if (haltReason == null)
                         {
                             var inspection = BuildRoundInspectionText(after, previous,
-                                userRequested ? DrawingReadability.IsWorkable : null);
+                                userRequested ? null : DrawingReadability.IsWorkable);
                             toolResults.Add(new ModelPart
                             {
                                 Text = inspection + (regression == null ? "" : "\n" + regression)

@@ -202,6 +202,23 @@ public sealed class DrawingTurnsTests : IDisposable
         Assert.Single(refined.EditsApplied);
     }
 
+    [Fact]
+    public async Task A_refine_pass_the_user_asked_for_reads_back_every_issue_left_on_the_sheet()
+    {
+        // No drawing edit tool repairs this issue, and the user's pass works on the whole sheet: the reading after
+        // its edits still lists it to the model.
+        var sheet = new DrawingLayoutSnapshot
+        {
+            Issues = { new LayoutIssue { Severity = "warning", Code = "title_block_filename_overflow", Message = "The file name overflows its box." } },
+        };
+        var model = new RenameAViewThenStop();
+
+        await new DrawingRefineAgent(model, "model", null!).RefineAsync(new OneSheet(sheet), "Bracket.SLDDRW", null, null,
+            DrawingEditModes.UserRequested, "Call the first view Front.", CancellationToken.None);
+
+        Assert.Contains("- [warning] title_block_filename_overflow:", model.ReadAfterTheEdits);
+    }
+
     /// <summary>The host's UI thread, run inline.</summary>
     private sealed class InlineThread : System.ComponentModel.ISynchronizeInvoke
     {
