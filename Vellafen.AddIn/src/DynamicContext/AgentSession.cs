@@ -74,10 +74,10 @@ namespace Vellafen.AddIn.Core.DynamicContext
             // The new references have not been resolved against this machine yet.
             ReferenceAttachmentsHydrated = false;
 
-            // Empty or null input also clears the per-turn Attachments, not only the references.
+            // Empty or null input leaves the references empty; the per-turn Attachments are not
+            // this method's to clear.
             if (attachments == null || attachments.Count == 0)
             {
-                Attachments.Clear();
                 return;
             }
 

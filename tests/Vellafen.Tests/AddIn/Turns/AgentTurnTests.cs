@@ -224,6 +224,17 @@ public sealed class AgentTurnTests : IClassFixture<AgentTurnTests.Cloud>, IDispo
     }
 
     [Fact]
+    public void Restoring_a_chat_whose_saved_references_are_none_keeps_the_files_attached_this_turn()
+    {
+        var session = new AgentSession();
+        session.Attachments.Add(new FileAttachment { FileName = "notes.txt", ContentType = "text/plain", Data = "Qm9sdCBNNg==" });
+
+        session.SetPersistedReferenceAttachments(new List<ChatAttachment>());
+
+        Assert.Equal("notes.txt", Assert.Single(session.Attachments).FileName);
+    }
+
+    [Fact]
     public async Task Generate_macro_on_an_agent_plan_runs_the_tools_the_model_asks_for_against_the_open_part()
     {
         var first = await Send("generate-macro", new JObject { ["text"] = "tool: create_sketch " + SketchInput, ["mode"] = "agent" });
