@@ -275,8 +275,7 @@ public sealed class ProtectedPathClient
             "no_org_or_not_enterprise" => ProtectedPathPolicy.NoRules,
 
             _ => ProtectedPathPolicy.Unavailable(
-                "this account is a member of an organisation but its plan no longer includes "
-                + "protected paths, so the rules it is subject to could not be read"),
+                "the organisation's protected-path rules could not be read (HTTP 403)"),
         };
     }
 
