@@ -260,7 +260,8 @@ public sealed class ProtectedPathClient
     /// <c>{"error":"…"}</c> body.
     /// <list type="bullet">
     ///   <item><c>no_org_or_not_enterprise</c> — read as no rules.</item>
-    ///   <item><c>plan_forbidden</c> — read as no rules.</item>
+    ///   <item><c>plan_forbidden</c> — unavailable: the member's organisation has rules its plan no
+    ///         longer lets the member read.</item>
     ///   <item>anything else — including an empty or non-JSON body, which is what an edge or a load
     ///         balancer answers a request it refused — is unavailable.</item>
     /// </list></summary>
@@ -270,7 +271,9 @@ public sealed class ProtectedPathClient
         // branch.
         return ErrorCodeOf(body) switch
         {
-            "plan_forbidden" => ProtectedPathPolicy.NoRules,
+            "plan_forbidden" => ProtectedPathPolicy.Unavailable(
+                "this account is a member of an organisation but its plan no longer includes "
+                + "protected paths, so the rules it is subject to could not be read"),
 
             "no_org_or_not_enterprise" => ProtectedPathPolicy.NoRules,
 
