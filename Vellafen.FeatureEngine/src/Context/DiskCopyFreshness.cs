@@ -67,8 +67,8 @@ public static class DiskCopyFreshness
     public const Int32 MaxFeaturesRead = 4000;
 
     /// <summary>
-    /// The modification stamp arrives as TEXT; it is parsed with the invariant, installed UI and
-    /// current cultures in turn, and null when none of them reads it.
+    /// The modification stamp arrives as TEXT; it is parsed with the current, installed UI and
+    /// invariant cultures in turn, and null when none of them reads it.
     /// </summary>
     private static DateTime? ParseModificationUtc(String? stamp)
     {
@@ -77,7 +77,7 @@ public static class DiskCopyFreshness
             return null;
 
         // The first culture that parses the stamp wins, so an ambiguous day/month stamp takes the
-        // invariant reading.
+        // reading of the local date format it was written in.
         foreach (var culture in ParsingCultures())
         {
             // A stamp with no offset is taken as local time and converted to UTC.
@@ -97,10 +97,10 @@ public static class DiskCopyFreshness
 
     private static IEnumerable<System.Globalization.CultureInfo> ParsingCultures()
     {
-        // The invariant culture is tried first, then the installed UI culture, then the current
+        // The current culture is tried first, then the installed UI culture, then the invariant
         // culture.
-        yield return System.Globalization.CultureInfo.InvariantCulture;
-        yield return System.Globalization.CultureInfo.InstalledUICulture;
         yield return System.Globalization.CultureInfo.CurrentCulture;
+        yield return System.Globalization.CultureInfo.InstalledUICulture;
+        yield return System.Globalization.CultureInfo.InvariantCulture;
     }
 }

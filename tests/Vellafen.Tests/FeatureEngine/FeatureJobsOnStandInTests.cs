@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.sldworks.StandIn;
 using Vellafen.FeatureEngine.Audit;
 using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Dispatch;
@@ -153,6 +155,24 @@ public class FeatureJobsOnStandInTests
         var sketch = FeatureInTree((string)result["featureName"]!);
         Assert.Equal("3DProfileFeature", sketch!.GetTypeName2());
         Assert.Equal(2, ((object[])((ISketch)sketch.GetSpecificFeature2()).GetSketchSegments()).Length);
+    }
+
+    [Fact]
+    public void A_day_first_feature_stamp_is_read_in_the_local_date_format()
+    {
+        // SolidWorks writes the stamps in the machine's date format: here 5 March, day first.
+        for (var feature = _part.FirstFeature() as IFeature; feature != null; feature = feature.GetNextFeature() as IFeature)
+            typeof(FeatureNode).GetProperty(nameof(FeatureNode.DateModified))!.SetValue(StandInObject.RecordOf(feature), "05/03/2024 10:00:00");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        try
+        {
+            Assert.Equal(new DateTime(2024, 3, 5, 10, 0, 0, DateTimeKind.Local).ToUniversalTime(), DiskCopyFreshness.NewestFeatureModificationUtc(_part));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
