@@ -158,6 +158,24 @@ public class FeatureJobsOnStandInTests
     }
 
     [Fact]
+    public void A_midline_starting_a_hair_off_the_previous_end_is_drawn_from_that_end()
+    {
+        var result = Dispatch("create_3d_sketch", new JsonObject
+        {
+            ["requireClosed"] = false,
+            ["entities"] = new JsonArray(
+                new JsonObject { ["type"] = "line", ["x1"] = 0, ["y1"] = 0, ["z1"] = 0, ["x2"] = 40, ["y2"] = 0, ["z2"] = 0 },
+                // Its start, mirrored from the end through the midpoint, is (40, 0.04, 0).
+                new JsonObject { ["type"] = "midline", ["midX"] = 40, ["midY"] = 10.02, ["midZ"] = 0, ["endX"] = 40, ["endY"] = 20, ["endZ"] = 0 }),
+        });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        var midline = (ISketchLine)((object[])((ISketch)FeatureInTree((string)result["featureName"]!)!.GetSpecificFeature2()).GetSketchSegments())[1];
+        var start = (ISketchPoint)midline.GetStartPoint2();
+        Assert.Equal((0.04, 0.0), (Math.Round(start.X, 9), Math.Round(start.Y, 9)));
+    }
+
+    [Fact]
     public void A_day_first_feature_stamp_is_read_in_the_local_date_format()
     {
         // SolidWorks writes the stamps in the machine's date format: here 5 March, day first.

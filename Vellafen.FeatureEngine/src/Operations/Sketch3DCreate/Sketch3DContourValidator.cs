@@ -237,12 +237,14 @@ internal static class Sketch3DContourValidator
 
     private static Sketch3DEntitySpec WithStartPoint(Sketch3DEntitySpec e, double sx, double sy, double sz)
     {
-        // A Midline start edit writes X1, which GetEndpoints reads as the midpoint. The start is
-        // then reflected from that new midpoint, not set to it.
+        // A Midline keeps its midpoint in X1, so a start edit moves the midpoint halfway between
+        // the new start and the kept end.
         return e.Kind switch
         {
-            SketchEntityKind.Line or SketchEntityKind.Centerline or SketchEntityKind.Midline =>
+            SketchEntityKind.Line or SketchEntityKind.Centerline =>
                 Clone(e, x1: sx, y1: sy, z1: sz),
+            SketchEntityKind.Midline =>
+                Clone(e, x1: (sx + e.X2) * 0.5, y1: (sy + e.Y2) * 0.5, z1: (sz + e.Z2) * 0.5),
             SketchEntityKind.CenterArc =>
                 Clone(e, x2: sx, y2: sy, z2: sz),
             SketchEntityKind.ThreePointArc =>
@@ -260,7 +262,8 @@ internal static class Sketch3DContourValidator
             SketchEntityKind.Line or SketchEntityKind.Centerline =>
                 Clone(e, x2: ex, y2: ey, z2: ez),
             SketchEntityKind.Midline =>
-                Clone(e, x2: ex, y2: ey, z2: ez),
+                Clone(e, x1: (2 * e.X1 - e.X2 + ex) * 0.5, y1: (2 * e.Y1 - e.Y2 + ey) * 0.5,
+                    z1: (2 * e.Z1 - e.Z2 + ez) * 0.5, x2: ex, y2: ey, z2: ez),
             SketchEntityKind.CenterArc =>
                 Clone(e, x3: ex, y3: ey, z3: ez),
             SketchEntityKind.ThreePointArc =>
