@@ -6,6 +6,7 @@ using Vellafen.FeatureEngine.Operations.BossExtrude;
 using Vellafen.FeatureEngine.Operations.CustomProperty;
 using Vellafen.FeatureEngine.Operations.DimensionEdit;
 using Vellafen.FeatureEngine.Operations.Equation;
+using Vellafen.FeatureEngine.Operations.ExtrudeEdit;
 using Vellafen.FeatureEngine.Operations.FeatureRename;
 using Vellafen.FeatureEngine.Operations.FeatureSuppress;
 using Vellafen.FeatureEngine.Operations.LinearPattern;
@@ -32,7 +33,7 @@ public class FeatureToolsOnStandInTests
             SketchCreateFeatureTool.Instance, BossExtrudeFeatureTool.Instance, FeatureRenameFeatureTool.Instance,
             FeatureSuppressFeatureTool.Instance, CustomPropertyFeatureTool.Instance, EquationSetFeatureTool.Instance,
             DimensionEditFeatureTool.Instance, LinearPatternFeatureTool.Instance,
-            SaveBodiesFeatureTool.Instance,
+            SaveBodiesFeatureTool.Instance, ExtrudeEditFeatureTool.Instance,
         });
         var errors = 0;
         var warnings = 0;
@@ -120,6 +121,17 @@ public class FeatureToolsOnStandInTests
 
         Assert.True(Succeeded(result), result.ToJsonString());
         Assert.Equal(0.025, ((IDimension)_part.Parameter("D1@" + extrude)).SystemValue, 6);
+    }
+
+    [Fact]
+    public void An_extrude_asked_for_the_direction_it_already_has_reads_back_as_asked()
+    {
+        var extrude = SketchAndExtrude(depthMm: 10);
+
+        var result = Dispatch("edit_extrude", new JsonObject { ["featureName"] = extrude, ["reversed"] = false });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Equal("verified_idempotent", (string)result["mutationReceipt"]!["Verification"]!["State"]!);
     }
 
     [Fact]

@@ -318,11 +318,11 @@ public sealed class ExtrudeEditExecutor : FeatureOperatorBase<ExtrudeEditSpec>
 
                 var inLbl      = component is not null ? $" in {spec.ComponentPath}" : "";
                 var beforeDir  = wasReversed ? "reversed" : "forward";
-                // The after-state assumes a toggle, so with an explicit Reversed equal to the
-                // current state, the message and the expected readback still report a flip.
-                var afterDir   = wasReversed ? "forward" : "reversed";
+                // The after-state is the one written: an explicit Reversed value, else the toggle,
+                // so a Reversed equal to the current state is reported and read back as kept.
+                var afterDir   = (spec.Reversed ?? !wasReversed) ? "reversed" : "forward";
 
-                var flipMessage = $"{messageFacts.Kind} **{feat.Name}**{inLbl} direction flipped: {beforeDir} → {afterDir}{bothDirectionsMessage}.";
+                var flipMessage = $"{messageFacts.Kind} **{feat.Name}**{inLbl} direction {(afterDir == beforeDir ? "kept" : "flipped")}: {beforeDir} → {afterDir}{bothDirectionsMessage}.";
 
                 var directionResult = new OperationResult { Success = true };
                 directionResult.FeatureName = feat.Name ?? spec.FeatureName;
@@ -335,7 +335,7 @@ public sealed class ExtrudeEditExecutor : FeatureOperatorBase<ExtrudeEditSpec>
                     spec.ComponentPath,
                     ExtrudeEditReadback.ReverseDirection(
                         feat,
-                        requestedReversed: !wasReversed,
+                        requestedReversed: spec.Reversed ?? !wasReversed,
                         priorReversed: wasReversed,
                         directionMutationId,
                         spec.ComponentPath));
