@@ -135,6 +135,17 @@ public class FeatureToolsOnStandInTests
     }
 
     [Fact]
+    public void A_bare_extrude_depth_is_read_in_the_unit_hint()
+    {
+        var extrude = SketchAndExtrude(depthMm: 10);
+
+        var result = Dispatch("edit_extrude", new JsonObject { ["featureName"] = extrude, ["depth"] = 0.035, ["unit"] = "m" });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.Equal(0.035, ((IDimension)_part.Parameter("D1@" + extrude)).SystemValue, 6);
+    }
+
+    [Fact]
     public void A_boss_extrude_without_a_sketch_changes_nothing()
     {
         var before = _part.GetFeatureCount();

@@ -426,7 +426,6 @@ public static class ExtrudeEditInputNormalizer
         "thicknessMm", "thickness_mm", "thicknessmm",
         "valueMm", "value_mm", "valuemm",
         "newDepthMm", "newdepthmm", "newHeightMm", "newheightmm",
-        "depth", "height", "thickness",
         "toMm", "to_mm", "tomm",
         "targetMm", "target_mm", "targetmm",
         "targetDepthMm", "targetdepthmm",
@@ -451,6 +450,7 @@ public static class ExtrudeEditInputNormalizer
     static readonly HashSet<string> DepthRawKeys = new(StringComparer.OrdinalIgnoreCase)
     {
         "newDepth", "newHeight", "newValue", "value",
+        "depth", "height", "thickness",
     };
 
     /// <summary>Depth2 length-class keys, mm tier.</summary>
