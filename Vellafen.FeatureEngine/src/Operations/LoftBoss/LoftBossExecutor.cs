@@ -109,7 +109,8 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
         try
         {
             // The API reads its sections from the current selection rather than from arguments.
-            // Tangent lengths come from the spec, and the thin wall uses only its first thickness.
+            // Tangent lengths and the guide curve influence come from the spec, and the thin wall
+            // uses only its first thickness.
             blendFeat = featMgr.InsertProtrusionBlend2(
                 spec.Closed,
                 true,
@@ -128,7 +129,7 @@ public sealed class LoftBossExecutor : FeatureOperatorBase<LoftBossSpec>
                 spec.Merge,
                 true,
                 true,
-                0);
+                (int)spec.GuideCurveInfluence);
         }
         catch (Exception ex)
         {
