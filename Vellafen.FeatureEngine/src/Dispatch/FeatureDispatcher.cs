@@ -714,8 +714,14 @@ public sealed class FeatureDispatcher
                 }
             }
 
-            // Reached only when some checkpoint exists and none gained a feature: the step changed
-            // geometry in place.
+            // A step whose own readback shows the requested state already held changed nothing.
+            if (result?.MutationReceipt is { } receipt
+                && MutationReceiptEvaluator.Evaluate(receipt with { ClaimedSuccess = true }, receipt.Verification.Evidence)
+                    .Verification.State == VerificationState.VerifiedIdempotent)
+                return;
+
+            // Reached only when some checkpoint exists, none gained a feature and the step did not
+            // read back as changing nothing: the step changed geometry in place.
             RunCheckpointRegistry.RecordNonRevertibleChange(detail + " (in-place edit)");
         }
         catch

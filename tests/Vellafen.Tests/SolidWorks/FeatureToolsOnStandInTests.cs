@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using SolidWorks.Interop.sldworks;
 using Vellafen.FeatureEngine.Audit;
+using Vellafen.FeatureEngine.Context;
 using Vellafen.FeatureEngine.Dispatch;
 using Vellafen.FeatureEngine.Operations.BossExtrude;
 using Vellafen.FeatureEngine.Operations.CustomProperty;
@@ -132,6 +133,18 @@ public class FeatureToolsOnStandInTests
 
         Assert.True(Succeeded(result), result.ToJsonString());
         Assert.Equal("verified_idempotent", (string)result["mutationReceipt"]!["Verification"]!["State"]!);
+    }
+
+    [Fact]
+    public void A_step_that_changed_nothing_is_not_held_against_a_whole_build_revert()
+    {
+        var extrude = SketchAndExtrude(depthMm: 10);
+        var recorded = RunCheckpointRegistry.NonRevertibleChanges.Count;
+
+        var result = Dispatch("edit_extrude", new JsonObject { ["featureName"] = extrude, ["reversed"] = false });
+
+        Assert.True(Succeeded(result), result.ToJsonString());
+        Assert.DoesNotContain(RunCheckpointRegistry.NonRevertibleChanges.Skip(recorded), change => change.StartsWith("edit_extrude"));
     }
 
     [Fact]
