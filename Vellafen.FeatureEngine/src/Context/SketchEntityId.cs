@@ -20,8 +20,9 @@ public static class SketchEntityId
     /// </remarks>
     public static string? KeyOf(object? entity)
     {
-        // The segment key carries the runtime type name, so a line and an arc sharing a GetID
-        // value get different keys; an entity whose ID cannot be keyed yields null.
+        // The segment key carries the segment's kind (ISketchSegment.GetType, not the runtime
+        // type), so a line and an arc sharing a GetID value get different keys; an entity whose
+        // ID cannot be keyed yields null.
         return entity switch
         {
             ISketchSegment segment when NumberOf(segment) is { } number
