@@ -279,7 +279,8 @@ public sealed class ExtrudeEditExecutor : FeatureOperatorBase<ExtrudeEditSpec>
             {
                 var wasReversed = Extrude.ReverseDirection;
                 // An explicit Reversed value wins; without one the current direction is toggled.
-                Extrude.ReverseDirection = spec.Reversed ?? !wasReversed;
+                var requestedReversed = spec.Reversed ?? !wasReversed;
+                Extrude.ReverseDirection = requestedReversed;
                 priorValues.Add(new PriorValue(
                     Description: $"'{feat.Name}' direction back to {(wasReversed ? "reversed" : "forward")}",
                     Apply: d => d.ReverseDirection = wasReversed,
@@ -318,9 +319,9 @@ public sealed class ExtrudeEditExecutor : FeatureOperatorBase<ExtrudeEditSpec>
 
                 var inLbl      = component is not null ? $" in {spec.ComponentPath}" : "";
                 var beforeDir  = wasReversed ? "reversed" : "forward";
-                // The after-state is the one written: an explicit Reversed value, else the toggle,
-                // so a Reversed equal to the current state is reported and read back as kept.
-                var afterDir   = (spec.Reversed ?? !wasReversed) ? "reversed" : "forward";
+                // The after-state is the one written, so a Reversed equal to the current state is
+                // reported and read back as kept.
+                var afterDir   = requestedReversed ? "reversed" : "forward";
 
                 var flipMessage = $"{messageFacts.Kind} **{feat.Name}**{inLbl} direction {(afterDir == beforeDir ? "kept" : "flipped")}: {beforeDir} → {afterDir}{bothDirectionsMessage}.";
 
@@ -335,7 +336,7 @@ public sealed class ExtrudeEditExecutor : FeatureOperatorBase<ExtrudeEditSpec>
                     spec.ComponentPath,
                     ExtrudeEditReadback.ReverseDirection(
                         feat,
-                        requestedReversed: spec.Reversed ?? !wasReversed,
+                        requestedReversed: requestedReversed,
                         priorReversed: wasReversed,
                         directionMutationId,
                         spec.ComponentPath));
