@@ -42,7 +42,7 @@ public static class SketchMoveContracts
                 destYMm = new { type = "number", description = "Destination Y in sketch-plane millimetres." },
                 deltaXMm = new { type = "number", description = "Alternative: offset from base X." },
                 deltaYMm = new { type = "number", description = "Alternative to destYMm: Y offset from the base point, in millimetres." },
-                keepRelations = new { type = "boolean", description = "Default true. Keep the sketch relations on the entities that are not moving; false detaches them first." },
+                keepRelations = new { type = "boolean", description = "Default false. True keeps the sketch relations on the entities that are not moving; false detaches them first." },
             },
             required = new[] { "sketchName", "segmentPids" },
         },
