@@ -120,7 +120,7 @@ public static class DerivedViewSolver
 
         return new DetailViewTarget(
             CenterMm: center,
-            RadiusMm: spreadRadius,
+            RadiusMm: enclosed,
             Scale: scale,
             Reason: $"{cluster.Count} hole(s) down to D{smallestMm:0.##} mm render at " +
                     $"{smallestMm * sheetScale:0.##} mm on the sheet, below the {LegibleFeatureSizeMm:0.##} mm " +

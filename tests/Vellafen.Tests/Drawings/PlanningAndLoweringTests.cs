@@ -1,6 +1,7 @@
 using Vellafen.Drawings.Contracts;
 using Vellafen.Drawings.Contracts.Program;
 using Vellafen.Drawings.Drafting;
+using Vellafen.Drawings.Model;
 using Vellafen.Drawings.Planning;
 using Xunit;
 
@@ -35,5 +36,19 @@ public class PlanningAndLoweringTests
         var plan = new DrawingPlanner().Plan(CompanyDrawingStandard.BuiltIn("iso"), Bracket(2400, 300, 900), today: Today);
 
         Assert.True((plan.Sheets[0].Scale ?? plan.Meta.DefaultScale) < 1);
+    }
+
+    [Fact]
+    public void A_detail_circle_is_drawn_no_smaller_than_the_solver_fit_its_scale_to()
+    {
+        var index = new ModelGeometryIndex
+        {
+            Envelope = new ExtentsMm { MaxX = 200, MaxY = 100, MaxZ = 10 },
+            Holes = [new IndexedHole { DiameterMm = 2, Position = new PointMm { X = 50, Y = 50, Z = 10 }, Axis = new DirectionXyz { Z = 1 } }],
+        };
+
+        var detail = DerivedViewSolver.SolveDetail(index, 0.2, new ViewAxisFrame(2, 0, 1, 1, 1), [0.5, 1, 2, 5]);
+
+        Assert.Equal(2.0, detail!.RadiusMm * 0.2, 6);
     }
 }
