@@ -90,7 +90,7 @@ public static class SketchRotateContracts
                 {
                     type = "boolean",
                     description =
-                        "Default true. Keep the sketch relations on the entities that are not moving; false detaches them first.",
+                        "Default false. True keeps the sketch relations on the entities that are not moving; false detaches them first.",
                 },
             },
             required = new[] { "sketchName", "segmentPids", "angleDegrees" },

@@ -47,8 +47,7 @@ public static class SketchRotateInputNormalizer
         if (numCopiesRaw is not null && numCopiesRaw.Value >= 1)
             numCopies = (int)Math.Round(numCopiesRaw.Value);
 
-        // The default here is false, which differs from the "default true" stated in the
-        // contract's keepRelations description.
+        // The default here is false, as the contract's keepRelations description states.
         var keepRelations = SketchModifyInputParser.ReadBool(root, "keepRelations", "keep_relations") ?? false;
 
         var spec = new SketchRotateSpec
